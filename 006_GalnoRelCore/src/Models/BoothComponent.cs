@@ -1,0 +1,4 @@
+namespace GalnoRel.Core.Models;
+
+/// <summary>The parts of a booth.</summary>
+public enum BoothComponent { Camera, Printer, Delivery, Storage, Payment }
