@@ -274,6 +274,46 @@ public sealed partial class BoothStateMachine
             }
 
             screen = nextScreen;
+
+            // A screen set to skip when the internet is down, while it is. The start screen never is.
+            bool OfflineSkippable(Screen s) => offline && ScreenGraph.SkipsWhenOffline(_profile, s);
+
+            // A screen only part of the flow when a print is coming, on a night when none is. The
+            // start screen always shows.
+            bool DigitalSkippable(Screen s) => digitalOnly && s.PrintOnly
+                && !string.Equals(s.Id, _profile.StartScreenId, StringComparison.Ordinal);
+
+            // An interruption screen is shown by what it waits for, never walked through.
+            bool InterruptedBy(Screen s) => s.IsInterruption;
+
+            // Whether the walk passes over a screen: hidden, print-only on a digital night, offline,
+            // or its skip rule holds. The screen whose photos are still being taken is never passed.
+            bool ShouldSkip(Screen s)
+            {
+                if (ReferenceEquals(s, repeating)) return false;
+                return s.Hidden || DigitalSkippable(s) || OfflineSkippable(s) || RuleSkips(s);
+            }
+
+            bool RuleSkips(Screen s) =>
+                s.SkipWhen is { Checks.Count: > 0 } rule
+                && !string.Equals(s.Id, _profile.StartScreenId, StringComparison.Ordinal)
+                && RuleChecker.Holds(rule, RuleFactsNow());
+
+            // Where a passed-over screen sends the guest, noting why it was passed so this move's
+            // reason can name it.
+            string? SkipReason(Screen s)
+            {
+                if (s.Hidden || DigitalSkippable(s)) return ScreenGraph.SkipTargetOf(s);
+                if (OfflineSkippable(s))
+                {
+                    string? offlineTarget = ScreenGraph.OfflineSkipTargetOf(_profile, s);
+                    if (offlineTarget is not null) skippedOffline.Add(s);
+                    return offlineTarget;
+                }
+                string? ruleTarget = ScreenGraph.RuleSkipTargetOf(s);
+                if (ruleTarget is not null) skippedByRule.Add(s);
+                return ruleTarget;
+            }
         }
     }
 
@@ -482,7 +522,7 @@ public sealed partial class BoothStateMachine
 
                 if (IsInterrupted)
                 {
-                    RunDetached(DismissInterruptionAsync(CancellationToken.None, restoreWhenOpen: false),
+                    RunDetached(DismissInterruptionAsync(CancellationToken.None, runEntryActions: false),
                         "leaving the waiting screen after payment");
                 }
             }

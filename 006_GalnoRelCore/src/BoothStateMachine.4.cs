@@ -145,7 +145,7 @@ public sealed partial class BoothStateMachine
         // original photo gets.
         byte[]? finished = null;
         // An empty image is treated like no image.
-        if (result.Outcome == AiOutcome.Applied && result.Jpeg is { Length: > 0 } filtered)
+        if (result.Outcome == AiOutcome.Done && result.Jpeg is { Length: > 0 } filtered)
         {
             var styled = _photoFilter is { } f ? f.Apply(filtered, filterAtStart, _profile.CustomFilters) : filtered;
             finished = _watermarker is { IsActive: true } ? _watermarker.Apply(styled) : styled;
@@ -171,11 +171,11 @@ public sealed partial class BoothStateMachine
                 return;
             }
 
-            // An Applied answer with no usable image counts as Failed; Refused and Failed keep
+            // A Done answer with no usable image counts as Failed; Refused and Failed keep
             // their own outcome.
             _aiOutcomes[index] = finished == null
-                ? result.Outcome == AiOutcome.Applied ? AiOutcome.Failed : result.Outcome
-                : AiOutcome.Applied;
+                ? result.Outcome == AiOutcome.Done ? AiOutcome.Failed : result.Outcome
+                : AiOutcome.Done;
 
             if (late != null)
             {
@@ -214,7 +214,7 @@ public sealed partial class BoothStateMachine
         Announce(() => AiPhotoFinished?.Invoke(this,
             new AiPhotoReport(session?.Code, index, result.Outcome, _aiTransformer?.Service ?? "",
                 request.Model, elapsed, cost, result.Reason)));
-        if (result.Outcome != AiOutcome.Applied)
+        if (result.Outcome != AiOutcome.Done)
         {
             Announce(() => ErrorOccurred?.Invoke(this,
                 new BoothFault(BoothComponent.Storage, "",
@@ -867,7 +867,7 @@ public sealed partial class BoothStateMachine
     private void KeepNumber(NumberPrompt prompt, int picked)
     {
         ChosenNumber = picked;
-        if (prompt.Meaning == NumberMeaning.Quantity)
+        if (prompt.Meaning == NumberMeaning.PrintCount)
         {
             // Clamp here so the printer never gets asked for more than the
             // profile allows.

@@ -139,9 +139,6 @@ public sealed partial class BoothStateMachine
                 }
                 if (price is decimal booked)
                 {
-                    // In FreePrint mode no card is asked for and nothing is approved here. The
-                    // action just ends.
-                    if (mode != BoothMode.FreePrint)
                     {
                         if (!againThisSession)
                         {
@@ -381,7 +378,7 @@ public sealed partial class BoothStateMachine
                                 ? SessionValueCatalog.CleanName(count[1..^1])
                                 : "", count, action.PrintUnit);
                     }
-                    if (!await PrintNowAsync(action.Target, autoAnswer: true, ct))
+                    if (!await PrintNowAsync(action.Target, confirmFirst: true, ct))
                     {
                         return false;
                     }
@@ -446,9 +443,9 @@ public sealed partial class BoothStateMachine
             case ActionType.AskForNumber:
                 NumberPrompt prompt = AsOffered(action.Number ?? new NumberPrompt());
                 // A prompt for images to print is skipped entirely when nothing will print.
-                if (prompt.Meaning != PromptMeaning.ImagesToPrint || !NothingWillPrint)
+                if (prompt.Meaning != NumberMeaning.PrintCount || !NothingWillPrint)
                 {
-                    if (prompt.Meaning == PromptMeaning.ImagesToPrint &&
+                    if (prompt.Meaning == NumberMeaning.PrintCount &&
                         PrintsLeft is 0)
                     {
                         return false;
@@ -519,7 +516,7 @@ public sealed partial class BoothStateMachine
                     if (PrintCountHandler == null)
                     {
                         // No choice to offer: print as set.
-                        if (!await PrintNowAsync(action.Target, autoAnswer: true, ct))
+                        if (!await PrintNowAsync(action.Target, confirmFirst: true, ct))
                         {
                             return false;
                         }
@@ -552,7 +549,7 @@ public sealed partial class BoothStateMachine
                         // The guest answered the copies question; a count from an
                         // earlier print's button must not outlive it.
                         _printAmount = null;
-                        if (!await PrintNowAsync(action.Target, autoAnswer: false, ct))
+                        if (!await PrintNowAsync(action.Target, confirmFirst: false, ct))
                         {
                             return false;
                         }
@@ -854,7 +851,7 @@ public sealed partial class BoothStateMachine
 
             // A zero tick is sent before recording starts, so the progress display appears at
             // once.
-            RecordingProgressed?.Invoke(this, new RecordingTick(TimeSpan.Zero, length, Done: false));
+            RecordingProgressed?.Invoke(this, new RecordingTick(TimeSpan.Zero, length, Finished: false));
 
             RecordedVideo clip;
             try
@@ -862,13 +859,13 @@ public sealed partial class BoothStateMachine
                 clip = await _videoRecorder.RecordAsync(
                     request,
                     elapsed => RecordingProgressed?.Invoke(this,
-                        new RecordingTick(elapsed, length, Done: false)),
+                        new RecordingTick(elapsed, length, Finished: false)),
                     ct);
             }
             finally
             {
                 // The progress display is taken down on every path.
-                RecordingProgressed?.Invoke(this, new RecordingTick(length, length, Done: true));
+                RecordingProgressed?.Invoke(this, new RecordingTick(length, length, Finished: true));
             }
 
             // A take that arrives after the walk has ended is a file nobody

@@ -465,9 +465,9 @@ public sealed partial class BoothStateMachine
                     == BoothMode.DigitalOnly;
         // The first ask reachable from the start screen decides. The screen it sits on is then
         // found by reference.
-        BoothAction? ask = PaymentQuotes.AsksFrom(_profile, start, free).FirstOrDefault().Action;
+        BoothAction? ask = PaymentQuotes.AsksFrom(_profile, start, free).FirstOrDefault().Ask;
         return ask is null ? null : _profile.Screens.FirstOrDefault(s =>
-            PaymentQuotes.AsksOn(s, _profile).Any(a => ReferenceEquals(a.Action, ask)));
+            PaymentQuotes.AsksOn(s, _profile).Any(a => ReferenceEquals(a.Ask, ask)));
     }
 
     private async Task ApproveWithoutChargeAsync(Screen paywall, string reason, CancellationToken ct)
@@ -618,8 +618,8 @@ public sealed partial class BoothStateMachine
         bool watermark = _watermarker is { IsActive: true };
         CancellationToken stop = _recordingFinish.Token;
         var request = new VideoRecordingRequest(file, maxSeconds, width, fps, sound, framing, adjustments,
-            FilterId: null, WatermarkActive: watermark, Stop: stop,
-            FilterProvider: settings.FollowFilter ? () => SelectedFilterId : null,
+            FilterId: null, Watermark: watermark, Finish: stop,
+            CurrentFilter: settings.FollowFilter ? () => SelectedFilterId : null,
             Shape: settings.Shape, Microphone: settings.Microphone,
             CustomFilters: _profile.CustomFilters);
         IVideoRecorder recorder = _sessionRecorder;
@@ -684,5 +684,87 @@ public sealed partial class BoothStateMachine
             return;
         }
         MarkSessionVideoSent("cloud", visit);
+    }
+
+    // Ends the filming, if it runs, and waits up to RecordingStopTimeout for the recorder to
+    // finish the file. The finished file loses its .partial ending and becomes the visit's video.
+    private async Task StopSessionRecordingAsync()
+    {
+        Task<RecordedVideo> task;
+        lock (_recordingLock)
+        {
+            task = _recordingTask;
+            _recordingFinish?.Cancel();
+        }
+        if (task is null) return;
+        RecordedVideo finished;
+        try
+        {
+            finished = await task.WaitAsync(RecordingStopTimeout);
+        }
+        catch (TimeoutException)
+        {
+            Report("RecordingFailed", $"The session recording did not finish within {RecordingStopTimeout.TotalSeconds:0} s of being stopped.");
+            return;
+        }
+        if (finished is null || !File.Exists(finished.Path)) return;
+        string path = finished.Path;
+        try
+        {
+            if (path.EndsWith(".partial", StringComparison.OrdinalIgnoreCase))
+            {
+                string done = path[..^".partial".Length];
+                File.Move(path, done, overwrite: true);
+                path = done;
+            }
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+        {
+            Report("RecordingFailed", $"The session recording could not be finished: {e.Message}");
+        }
+        // A reset since the wait began belongs to a newer visit, which this file is not.
+        lock (_recordingLock)
+            if (ReferenceEquals(_recordingTask, task)) _recordingFile = path;
+    }
+
+    // At the end of a visit: stops the filming, has the host let go of the video, files it in
+    // the session's folder (with its sent marker when it was already sent) and clears the
+    // recording for the next visit. A video still being sent is copied, since the send has it open.
+    private async Task EndSessionRecordingAsync()
+    {
+        await StopSessionRecordingAsync();
+        ReleaseSessionVideo?.Invoke();
+        string file;
+        bool sent, sending;
+        lock (_recordingLock)
+        {
+            file = _recordingFile;
+            sent = _recordingSent;
+            sending = _recordingSending;
+        }
+        BoothSession session = CurrentSession;
+        if (file is not null && session is not null && File.Exists(file))
+        {
+            try
+            {
+                string dir = SessionDirectory(session);
+                Directory.CreateDirectory(dir);
+                string filed = Path.Combine(dir, SessionArchive.RecordingFileName);
+                if (sending) File.Copy(file, filed, overwrite: true);
+                else File.Move(file, filed, overwrite: true);
+                lock (_recordingLock)
+                {
+                    _recordingFile = filed;
+                    _recordingFiled = true;
+                }
+                if (sent) WriteSentMarker(filed, "this visit");
+                Report("RecordingFiled", $"The session video is kept with session {session.Code}.");
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Report("RecordingFailed", $"Keeping the session video with the session failed: {e.Message}");
+            }
+        }
+        ResetSessionRecording();
     }
 }

@@ -363,6 +363,37 @@ public sealed partial class BoothStateMachine
         FileAudioRecording();
     }
 
+    /// <summary>Stops the sound and the microphone at the end of a visit, so
+    /// neither carries into the next guest's; the recording is filed.</summary>
+    private async Task EndSoundAsync()
+    {
+        StopSound();
+        await StopAudioRecordingAsync();
+    }
+
+    /// <summary>Moves the finished audio recording into the session's folder
+    /// as <see cref="SessionArchive.AudioFileName"/>. Without a session yet it
+    /// stays in staging until the next call; a move that fails is reported.</summary>
+    private void FileAudioRecording()
+    {
+        string file;
+        lock (_audioLock) file = _audioFile;
+        BoothSession session = CurrentSession;
+        if (file == null || session == null || !File.Exists(file)) return;
+        try
+        {
+            string dir = SessionDirectory(session);
+            Directory.CreateDirectory(dir);
+            File.Move(file, Path.Combine(dir, SessionArchive.AudioFileName), overwrite: true);
+            lock (_audioLock) if (_audioFile == file) _audioFile = null;
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+        {
+            ErrorOccurred?.Invoke(this, new BoothFault(BoothComponent.Storage, "",
+                $"Keeping the audio recording with the session failed: {e.Message}"));
+        }
+    }
+
     /// <summary>The value chosen this visit under a catalog key: a stored
     /// value first, then a form answer whose cleaned field name matches, and
     /// for "number" the chosen number. Null if there is none.</summary>

@@ -225,7 +225,7 @@ public sealed partial class BoothStateMachine
         {
             lock (_aiLock)
             {
-                return _aiOutcomes.Values.Count(o => o != AiOutcome.Transformed);
+                return _aiOutcomes.Values.Count(o => o != AiOutcome.Done);
             }
         }
     }
@@ -633,7 +633,7 @@ public sealed partial class BoothStateMachine
             BoothMode scheduled = _profile.Activity.ModeAt(now);
             // Until the session pins its mode, a schedule that is off is judged as free, so rules
             // still have a mode to test.
-            facts.Mode = EffectiveMode(scheduled == BoothMode.Off ? BoothMode.Free : scheduled);
+            facts.Mode = EffectiveMode(scheduled == BoothMode.Closed ? BoothMode.PrintAndDigital : scheduled);
         }
         else
         {
@@ -839,6 +839,26 @@ public sealed partial class BoothStateMachine
         return index;
     }
 
+    /// <summary>
+    /// Lets go of what a retaken slot held: its AI source, result and job are dropped and its
+    /// generation moves on, so a job still running for the old photo keeps its result to itself.
+    /// The slot's file is set aside in _discardedPaths, where the retake's save picks it up.
+    /// </summary>
+    private void DiscardPhotoAt(int index)
+    {
+        lock (_aiLock)
+        {
+            _aiGeneration[index] = _aiGeneration.GetValueOrDefault(index) + 1;
+            _aiSources.Remove(index);
+            _aiOutputs.Remove(index);
+            _aiJobs.Remove(index);
+            _aiOutcomes.Remove(index);
+            if (_photoPaths.Remove(index, out string path)) _discardedPaths[index] = path;
+        }
+        _composedSessionImage = null;
+        _composedAnimation = null;
+    }
+
     private void ForgetPhotos()
     {
         lock (_photoLock)
@@ -955,7 +975,7 @@ public sealed partial class BoothStateMachine
     /// </summary>
     public NumberPrompt AsOffered(NumberPrompt prompt) {
         // Only a number-to-print prompt whose top end lies above the prints left is changed.
-        if (!((prompt.Meaning == PromptMeaning.NumberToPrint) && (PrintsLeft is int left && left < prompt.SafeRange().Item2)))
+        if (!((prompt.Meaning == NumberMeaning.PrintCount) && (PrintsLeft is int left && left < prompt.SafeRange().Item2)))
         {
             return prompt;
         }

@@ -633,7 +633,7 @@ public static class Preflight
 
                     // An If holding the countdown or the photo is reported only under this
                     // headline, never also as half inside the loop.
-                    if (inside.Any(s => s.Type is ActionType.Countdown or ActionType.TriggerCapture))
+                    if (inside.Any(s => s.Type is ActionType.StartCountdown or ActionType.TriggerCapture))
                     {
                         findings.Add(new PreflightFinding(
                             PreflightSeverity.Serious,
@@ -1234,6 +1234,6 @@ public static class Preflight
     /// A "Go to screen" step with a blank target does nothing when it runs.
     /// </summary>
     private static bool IsEmptyNavigation(BoothAction action) =>
-        action.Type == ActionType.NavigateToScreen && string.IsNullOrWhiteSpace(action.Target);
+        action.Type == ActionType.GoToScreen && string.IsNullOrWhiteSpace(action.Target);
 
 }

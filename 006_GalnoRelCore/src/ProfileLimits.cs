@@ -142,6 +142,19 @@ public static class ProfileLimits
     public static readonly NumberRange Price = new(0, 9999, "");
 
     /// <summary>
+    /// The note beside a named price's amount: what a payment step using it charges, or why it
+    /// charges nothing or too much.
+    /// </summary>
+    public static string PriceText(CustomPrice price)
+    {
+        ArgumentNullException.ThrowIfNull(price);
+        if (price.Amount <= 0) return "No amount yet, so a payment step using it has nothing to charge.";
+        return Price.Contains((double)price.Amount)
+            ? "Charges $" + SessionValueNumbers.Money(price.Amount) + "."
+            : "Too high: a price can be " + Price.Describe() + ".";
+    }
+
+    /// <summary>
     /// A folder-safe id: lower-case ASCII letters and digits, every other run of
     /// characters as one dash. Falls back to "booth" when nothing is left.
     /// </summary>

@@ -100,10 +100,7 @@ public static class ProfilePackage
         }
 
         bool usesSuggestions = actions.Any(a =>
-            a.Type is ActionType.PickFromTray or ActionType.PickFromMenu or ActionType.ShowCatalog ||
-            (a.Type == ActionType.TriggerDelivery && a.Send == DeliveryContent.SessionVideo));
-        bool usesAltText = profile.Screens.Any(s =>
-            s.ElementConditions.Values.Any(w => w is ShowWhen.PhotoFilled or ShowWhen.PhotoEmpty or ShowWhen.PickupFilled));
+            a.Type == ActionType.TriggerDelivery && a.Send == DeliveryContent.SessionVideo);
 
         bool usesRules = actions.Any(a =>
             {
@@ -119,16 +116,15 @@ public static class ProfilePackage
         }
 
         bool usesOffline = profile.Screens.Any(s => s.SkipWhenOffline || s.ShowSessionVideo);
-        if (usesSuggestions || usesAltText || usesOffline)
+        if (usesSuggestions || usesOffline)
         {
             return 3;
         }
 
-        bool usesOpenAi = actions.Any(a => a.Type is ActionType.SuggestFromAi or ActionType.AskAboutPhoto);
         bool usesNumbers = actions.Any(a => a.Price != null ||
             (a.Type == ActionType.AskForNumber && a.Number != null &&
              (!string.IsNullOrWhiteSpace(a.Number.SaveAs) || a.Number.Step > 1)));
-        if (usesOpenAi || usesNumbers)
+        if (usesNumbers)
         {
             return 2;
         }

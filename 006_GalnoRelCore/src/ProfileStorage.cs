@@ -214,7 +214,7 @@ public static class ProfileStorage {
         // The blank profile is saved, reloaded, converted and saved again, so the file is written
         // twice.
         var profile = ProfileLoader.Load(directory);
-        IosCopy.MakeIos(profile, IosDevices.Default, seedChecks: true);
+        IosCopy.MakeIos(profile, IosDevices.Default, portrait: profile.Display.IsPortrait);
         ProfileLoader.Save(profile, directory);
         return directory;
     }

@@ -170,7 +170,7 @@ public static class SessionRecordingFlow
                     if (!conditional) running = false;
                     continue;
                 }
-                if (a.Type == ActionType.Jump)
+                if (a.Type == ActionType.GoToScreen)
                 {
                     Enqueue(a.Target, running);
                     if (conditional) continue;

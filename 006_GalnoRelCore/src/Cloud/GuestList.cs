@@ -116,6 +116,16 @@ public static partial class GuestList {
             answers.GetValueOrDefault("name") ?? "", email, phone, marketing, phoneMarketing, wording, phoneWording);
     }
 
+    /// <summary>One journal session as a guest row, under the name its profile goes by in
+    /// <paramref name="names"/> (the profile id when it has none there). The session kind is not
+    /// part of a row. None (null) when the session left no contact.</summary>
+    public static GuestRow? Row(string code, DateTime startedUtc, string? deliveryRecipient, string profileId,
+        string? answers, string? kind, IReadOnlyDictionary<string, (bool Upload, bool Mask, string Name)> names)
+    {
+        string profile = names.TryGetValue(profileId, out var known) && !string.IsNullOrWhiteSpace(known.Name) ? known.Name : profileId;
+        return Read(new GuestSource(code, startedUtc, profile, deliveryRecipient, answers));
+    }
+
     /// <summary>The suffix of an opt-in's link to the contact field it covers.</summary>
     private const string OptInSuffix = ".for";
 

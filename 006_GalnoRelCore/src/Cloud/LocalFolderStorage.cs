@@ -67,5 +67,5 @@ public sealed class LocalFolderStorage : ICloudStorage
     }
 
     /// <summary>The storage for the offline test mode, or none (null) when the test mode is off or no folder is set.</summary>
-    public static LocalFolderStorage? FromTesting(TestingSettings? testing) => testing is { Enabled: true } && !string.IsNullOrWhiteSpace(testing.MockCloudFolder) ? new LocalFolderStorage(testing.MockCloudFolder) : null;
+    public static ICloudStorage? FromTesting(TestingSettings? testing) => testing is { Enabled: true } && !string.IsNullOrWhiteSpace(testing.MockCloudFolder) ? new LocalFolderStorage(testing.MockCloudFolder) : null;
 }

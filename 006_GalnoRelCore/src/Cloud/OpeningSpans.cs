@@ -23,7 +23,7 @@ DateTime? runStart = null;
 // being cut at now.
 for (var t = nowLocal.Date.AddDays(-1); t <= end; t += Step)
 {
-var active = schedule.ModeAt(t) != ActivityMode.Standby;
+var active = schedule.ModeAt(t) != BoothMode.Closed;
 // A span opens at its first active sample and closes at the first standby sample, so edges are
 // exact only to 5 minutes.
 if (active && runStart is null) runStart = t;

@@ -78,6 +78,14 @@ public static class RemoteControl
     public const int MinPinLength = 4;
     public const string DefaultPin = "123456";
 
+    /// <summary>How long the fleet page waits for a booth's status before marking it missing:
+    /// longer than the slowest push cadence the monitor allows.</summary>
+    public const int GoneMinutes = 15;
+
+    /// <summary>A fresh random PIN of <see cref="MinSigningPinLength"/> digits, long enough to sign.</summary>
+    public static string NewPin()
+        => string.Concat(Enumerable.Range(0, MinSigningPinLength).Select(_ => (char)('0' + RandomNumberGenerator.GetInt32(10))));
+
     /// <summary>A booth whose pin is shorter than this keeps its topic but will not sign or honor
     /// signed commands.</summary>
     public static bool CanSign(string? pin) => (pin ?? "").Trim().Length >= MinSigningPinLength;

@@ -118,7 +118,7 @@ public static class IosCopy
     {
         // The source directory is only read. All clearing happens on the duplicate, with its media
         // already copied.
-        string target = ProfileStorage.DuplicateProfile(sourceDirectory, name, includeMedia: true, profilesRoot: iosRoot);
+        string target = ProfileStorage.DuplicateProfile(sourceDirectory, name, copyIntegrationCredentials: true, intoRoot: iosRoot);
         try
         {
             var copied = ProfileLoader.Load(target);

@@ -6,9 +6,4 @@ public interface IMachineIdentityReader
     MachineIdentity Read();
 }
 
-/// <summary>
-/// Trial is the default value; member order fixes each numeric value.
-/// </summary>
-public enum LicenseStatus { Trial, Licensed, Grace, Expired, Revoked }
-
 public enum SignatureStatus { Valid, Unsigned, Tampered, Unknown }

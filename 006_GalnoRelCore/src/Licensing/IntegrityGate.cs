@@ -23,7 +23,7 @@ public static class IntegrityGate
         ArgumentNullException.ThrowIfNull(modules);
         // If the entry executable is unsigned or could not be verified, module signatures prove
         // nothing about tampering, so the answer is false whatever they say.
-        if (entryExecutable != SignatureStatus.Signed) return false;
+        if (entryExecutable != SignatureStatus.Valid) return false;
         return modules.Any(s => s == SignatureStatus.Tampered);
     }
 }

@@ -16,7 +16,7 @@ public sealed record PluginLicense(
     string Reason)
 {
     /// <summary>
-    /// Pending unlocks as well as Active; every other status keeps the plugin locked.
+    /// Only Licensed unlocks; every other status keeps the plugin locked.
     /// </summary>
-    public bool Unlocks => Status is LicenseStatus.Active or LicenseStatus.Pending;
+    public bool Unlocks => Status is LicenseStatus.Licensed;
 }

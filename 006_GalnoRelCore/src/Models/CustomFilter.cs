@@ -55,7 +55,7 @@ public sealed class CustomFilter
     /// <summary>Every color value sits at its neutral position.</summary>
     [JsonIgnore]
     public bool HasNeutralColor =>
-        Tone == FilterTone.Normal && Exposure == 0 && Brightness == 0 && Contrast == 0 &&
+        Tone == FilterTone.Color && Exposure == 0 && Brightness == 0 && Contrast == 0 &&
         Saturation == 0 && Warmth == 0 && Tint == 0 && Fade == 0;
 
     /// <summary>Neither vignette nor grain is set, so

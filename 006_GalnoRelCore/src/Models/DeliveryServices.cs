@@ -238,7 +238,7 @@ public static class DeliveryServices
                     false),
                 PublicPhotoBaseUrl,
             ],
-            PageUrl: "https://textbelt.com"),
+            Site: "https://textbelt.com"),
 
         new(
             Channel: "Sms",
@@ -270,7 +270,7 @@ public static class DeliveryServices
                     Required: false),
                 PublicPhotoBaseUrl,
             ],
-            PageUrl: "https://www.clicksend.com"),
+            Site: "https://www.clicksend.com"),
 
         new(
             Channel: "Sms",
@@ -300,7 +300,7 @@ public static class DeliveryServices
                     "The number guests receive the message from, in full international form such as +15615550123. It has to be a number bought in your Twilio account."),
                 PublicPhotoBaseUrl,
             ],
-            PageUrl: "https://www.twilio.com"),
+            Site: "https://www.twilio.com"),
 
         new(
             Channel: "Email",
@@ -332,7 +332,7 @@ public static class DeliveryServices
                     DeliveryFieldKind.Text,
                     false),
             ],
-            PageUrl: "https://www.brevo.com"),
+            Site: "https://www.brevo.com"),
 
         new(
             Channel: "Email",
@@ -386,7 +386,7 @@ public static class DeliveryServices
                     DeliveryFieldKind.Toggle,
                     false),
             ],
-            PageUrl: ""),
+            Site: ""),
 
         new(
             Channel: "Email",
@@ -417,7 +417,7 @@ public static class DeliveryServices
                     DeliveryFieldKind.Text,
                     false),
             ],
-            PageUrl: "https://www.twilio.com/en-us/sendgrid"),
+            Site: "https://www.twilio.com/en-us/sendgrid"),
 
         new(
             Channel: "Qr",
@@ -437,7 +437,7 @@ public static class DeliveryServices
                     DeliveryFieldKind.Text,
                     false),
             ],
-            PageUrl: ""),
+            Site: ""),
 
         new(
             Channel: "Qr",
@@ -458,6 +458,6 @@ public static class DeliveryServices
                     "Upload preset",
                     "The name of an upload preset with Signing mode set to Unsigned."),
             ],
-            PageUrl: "https://cloudinary.com"),
+            Site: "https://cloudinary.com"),
     ];
 }

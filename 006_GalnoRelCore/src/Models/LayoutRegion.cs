@@ -58,6 +58,9 @@ public sealed class LayoutRegion
         Height = 1.0,
     };
 
+    /// <summary>A copy, so editing it leaves this region alone.</summary>
+    public LayoutRegion Clone() => new() { X = X, Y = Y, Width = Width, Height = Height, Rotation = Rotation };
+
     /// <summary>
     /// True when this region covers the full canvas (used to detect full-screen live view).
     /// </summary>

@@ -3,16 +3,6 @@ using System.Text.Json.Serialization;
 namespace GalnoRel.Core.Models;
 
 /// <summary>
-/// What a prompted number means to the booth. Print counts and custom values
-/// need different behavior even when they look like the same keypad screen.
-/// </summary>
-public enum NumberMeaning
-{
-    PrintCount,
-    Custom
-}
-
-/// <summary>
 /// A prompt value that chooses its own screen.
 /// </summary>
 public sealed record NumberRoute(int Value, string ScreenId);

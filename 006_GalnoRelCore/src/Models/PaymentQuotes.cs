@@ -20,13 +20,13 @@ public sealed record PaymentQuote(
 public static class PaymentQuotes
 {
     /// <summary>
-    /// With prints off, every mode but Off reads as DigitalOnly. With prints on, the scheduled mode
+    /// With prints off, every mode but Closed reads as DigitalOnly. With prints on, the scheduled mode
     /// is kept.
     /// </summary>
     public static BoothMode Effective(Profile profile, BoothMode scheduled) =>
         profile.PrintOptions.Enabled
             ? scheduled
-            : scheduled == BoothMode.Off ? BoothMode.Off : BoothMode.DigitalOnly;
+            : scheduled == BoothMode.Closed ? BoothMode.Closed : BoothMode.DigitalOnly;
 
     /// <summary>
     /// What <paramref name="action"/> would charge in this booth's current state. <paramref name="mode"/> is the

@@ -27,5 +27,5 @@ public static class PhotoLoop
     }
 
     internal static bool RunsEachPhoto(BoothAction action) =>
-        action.Type is ActionType.Countdown or ActionType.TriggerCapture || action.EachPhoto;
+        action.Type is ActionType.StartCountdown or ActionType.TriggerCapture || action.EachPhoto;
 }

@@ -92,21 +92,21 @@ public sealed record RuleFacts
     /// The defaults for Mode, InternetUp and PrinterReady are what a rule sees when those facts are
     /// not filled in.
     /// </summary>
-    public BoothMode Mode { get; init; } = BoothMode.PrintAndDigital;
-    public DateTime Now { get; init; }
-    public string? EventName { get; init; }
-    public bool InternetUp { get; init; } = true;
+    public BoothMode Mode { get; set; } = BoothMode.PrintAndDigital;
+    public DateTime Now { get; set; }
+    public string? EventName { get; set; }
+    public bool InternetUp { get; set; } = true;
     /// <summary>Where recording stands right now.</summary>
-    public RecordingState Recording { get; init; } = RecordingState.Idle;
+    public RecordingState Recording { get; set; } = RecordingState.None;
     /// <summary>How many times a slot has already been retaken.</summary>
-    public int RetakesUsed { get; init; }
+    public int RetakesUsed { get; set; }
     /// <summary>How many prints a session has already gone through.</summary>
-    public int PrintsThisSession { get; init; }
+    public int PrintsThisSession { get; set; }
     /// <summary>The guest's number for the ticket; null when no number is in play.</summary>
-    public int? GuestNumberToday { get; init; }
+    public int? GuestNumberToday { get; set; }
     /// <summary>Paper remaining on the printer the session goes through, when the printer can say;
     /// null when it is not measured.</summary>
-    public Func<decimal?> PaperLeft { get; init; } = () => null;
+    public Func<decimal?> PaperLeft { get; set; } = () => null;
     /// <summary>Whether the printer the session goes through can print right now.</summary>
-    public bool PrinterReady { get; init; } = true;
+    public bool PrinterReady { get; set; } = true;
 }

@@ -185,7 +185,7 @@ public static class RuleWarnings
                             $"A rule in {where} checks \"{check.Name}\", but nothing saves a value by that name, so that line is never true. " +
                             "Save it with a \"Save a value\" step, a number picker or a form question, or fix the name.");
 
-                    if (check.Subject is CheckSubject.CaptureMode or CheckSubject.Design or CheckSubject.Language or CheckSubject.Event
+                    if (check.Subject is CheckSubject.SessionKind or CheckSubject.StripDesign or CheckSubject.Event
                         && check.Op is CheckOp.Is or CheckOp.IsNot or CheckOp.IsOneOf
                         && RuleText.Choices(check.Subject, profile) is { } choices)
                     {

@@ -1,27 +1,5 @@
 namespace GalnoRel.Core.Models;
 
-/// <summary>
-/// What a guest is looking at, named for what it is rather than for the JSON that holds
-/// it. A <see cref="Screen"/> keeps its hotspots, its live view region, its strip preview
-/// region and its form region apart because a button is data the booth acts on, while the
-/// other three are placed onto the screen, and every place that draws one of those four has
-/// to handle all four. An element is the thing itself with its place in the screen's
-/// stacking order and its on-screen test attached, so the booth, the designer's tree and
-/// the properties panel read the same list instead of walking four members each.
-/// </summary>
-public sealed record ScreenElement(
-    ScreenElementKind Kind,
-    string Name,
-    string Detail,
-    LayoutRegion? Region,
-    bool Hidden,
-    Hotspot? Button,
-    ScreenAsset? Asset,
-    ScreenText? Text,
-    ScreenOverlay? Overlay,
-    PhotoPane? Pane,
-    ShowWhen ShowWhen);
-
 public static class ScreenElements
 {
     /// <summary>

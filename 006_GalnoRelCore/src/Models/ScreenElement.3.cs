@@ -3,17 +3,6 @@ namespace GalnoRel.Core.Models;
 // ScreenElement.cs - the kinds of things a screen is made of, and the kinds
 // of screens.
 
-public enum ScreenElementKind
-{
-  /// <summary>
-  /// Members number from 0 in order, so new kinds belong at the end to keep existing values
-  /// unchanged.
-  /// </summary>
-  Button, LiveView, PhotoStrip, PhotoReview, PastSessions, DesignAsset, Form,
-  Text, Overlay, Countdown, AnimationPreview, QrCode, NumberPicker,
-  SessionVideo,
-}
-
 /// <summary>What kind of label a form field asks the guest to fill in.</summary>
 public enum FormFieldKind { Text, Email, Phone, Number, Choice, YesNo }
 

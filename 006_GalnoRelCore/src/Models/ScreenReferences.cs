@@ -66,26 +66,26 @@ public static class ScreenReferences
 
             // A screen's enter actions run once, on its way in, so there is no
             // button to name.
-            if (screen.OnEnterActions.Any(a => a.Type == ActionType.Go && Is(a.Target)))
+            if (screen.OnEnterActions.Any(a => a.Type == ActionType.GoToScreen && Is(a.Target)))
             {
                 found.Add(new ScreenReference(named, $"'{named}' goes to it when it opens"));
             }
 
             // One entry is added per button, however many Go actions the button has.
-            foreach (var hotspot in screen.Hotspots.Where(h => h.Actions.Any(a => a.Type == ActionType.Go && Is(a.Target))))
+            foreach (var hotspot in screen.Hotspots.Where(h => h.Actions.Any(a => a.Type == ActionType.GoToScreen && Is(a.Target))))
             {
                 var button = string.IsNullOrWhiteSpace(hotspot.Label) ? hotspot.Id : hotspot.Label;
                 found.Add(new ScreenReference(named, $"Button '{button}' on '{named}' goes to it"));
             }
 
             if (screen.Form is { } form
-                && form.OnSubmitActions.Any(a => a.Type == ActionType.Go && Is(a.Target)))
+                && form.OnSubmitActions.Any(a => a.Type == ActionType.GoToScreen && Is(a.Target)))
             {
                 found.Add(new ScreenReference(named, $"The form on '{named}' goes to it when answered"));
             }
 
             // One entry is added per key, however many Go actions the key has.
-            foreach (var bind in screen.Keybinds.Where(k => k.Actions.Any(a => a.Type == ActionType.Go && Is(a.Target))))
+            foreach (var bind in screen.Keybinds.Where(k => k.Actions.Any(a => a.Type == ActionType.GoToScreen && Is(a.Target))))
             {
                 found.Add(new ScreenReference(named, $"The {KeyName(bind)} key on '{named}' goes to it"));
             }
@@ -99,7 +99,7 @@ public static class ScreenReferences
         }
 
         // Profile-wide keybinds and answers.
-        foreach (var bind in profile.Keybinds.Where(k => k.Actions.Any(a => a.Type == ActionType.Go && Is(a.Target))))
+        foreach (var bind in profile.Keybinds.Where(k => k.Actions.Any(a => a.Type == ActionType.GoToScreen && Is(a.Target))))
         {
             found.Add(new ScreenReference("Keybinds", $"The {KeyName(bind)} key for every screen goes to it"));
         }
@@ -315,7 +315,7 @@ public static class ScreenReferences
 
         // Snapshot the matches first, because removing from the list while enumerating it would
         // throw.
-        foreach (var action in actions.Where(a => a.Type == ActionType.Go && Is(a.Target)).ToList())
+        foreach (var action in actions.Where(a => a.Type == ActionType.GoToScreen && Is(a.Target)).ToList())
         {
             if (target is null)
             {

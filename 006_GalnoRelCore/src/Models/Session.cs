@@ -13,8 +13,6 @@ public enum VideoShape { Landscape, Vertical }
 
 public enum FilterTone { Color, BlackAndWhite, Sepia }
 
-public enum StripPresetKind { Strip, SinglePhoto, Collage }
-
 public enum DesignQuality { Fast, Sharp, Exact }
 
 public enum DesignFitLevel { Exact, Acceptable, Wrong }

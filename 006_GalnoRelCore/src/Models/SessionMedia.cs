@@ -46,7 +46,7 @@ public static class SessionMedia
     /// What kind a fresh box on a screen should be.
     ///
     /// On the countdown screen that is one photo. Elsewhere the strip and the animation are offered in the
-    /// order the booth's default capture mode suggests, each only where the screen can still take it, and
+    /// order animation then strip, each only where the screen can still take it, and
     /// one photo where neither can.
     /// </summary>
     public static ScreenElementKind DefaultFor(Profile profile, Screen screen)
@@ -60,11 +60,8 @@ public static class SessionMedia
             return ScreenElementKind.PhotoReview;
         }
 
-        // Only AnimationWithStrip puts the strip first. Every other mode tries the animation
-        // first.
-        var defaultOrder = profile.CaptureModes.EffectiveDefault == CaptureMode.AnimationWithStrip
-            ? new[] { ScreenElementKind.PhotoStrip, ScreenElementKind.AnimationPreview }
-            : new[] { ScreenElementKind.AnimationPreview, ScreenElementKind.PhotoStrip };
+        // No capture mode of this version puts the strip first, so the animation is tried first.
+        var defaultOrder = new[] { ScreenElementKind.AnimationPreview, ScreenElementKind.PhotoStrip };
         // A strip is refused only when the screen already shows one. The animation is refused
         // whenever CanAdd says so. PhotoReview is the fallback when both are refused.
         return defaultOrder.FirstOrDefault(
@@ -373,8 +370,8 @@ public static class SessionMedia
     /// <summary>Whether a rule is about when a session is running at all, which nothing dragged into a screen inherits by accident.</summary>
     private static bool IsSessionKindRule(ShowWhen when)
     {
-        return when is ShowWhen.SessionCountdown or ShowWhen.Capture or ShowWhen.FirstPhoto or ShowWhen.MidSession
-            or ShowWhen.PostSharing or ShowWhen.PostPrinting;
+        // This version's conditions name no stage of a session, so none is one.
+        return false;
     }
 
     /// <summary>The stack key a session element sits under, which is the key `ScreenElements.Build` names it by.</summary>
