@@ -60,7 +60,7 @@ public sealed class GdiBackgroundReplacer : IBackgroundReplacer
             // converted to 24bpp here.
             using var front = source.Clone(new Rectangle(0, 0, source.Width, source.Height), PixelFormat.Format24bppRgb);
 
-            byte[]? mask = settings.Mode == BackgroundReplacementMode.Person
+            byte[]? mask = settings.Mode == BackgroundReplacementMode.Ai
                 ? PersonMask(front)
                 : KeyAndDespill(front, new ChromaKey(settings));
             // A null mask means the model is missing or its output did not fit, and the original

@@ -395,7 +395,7 @@ namespace GalnoRel.App.Studio
                 var provider = new WindowsPrintProvider(
                     name: string.IsNullOrWhiteSpace(printer) ? null : printer,
                     copies: 1,
-                    useMainPrintCommand: false,
+                    duplex: false,
                     sharpenAmount: _profile.PrintOptions.SharpenAmount,
                     stripLayout: () => _profile.StripLayout,
                     assets: path => GalnoRel.Core.ProfileLoader.ResolveAsset(_profile, path));
