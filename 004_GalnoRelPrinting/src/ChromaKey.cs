@@ -14,7 +14,10 @@ public sealed class ChromaKey
     /// <summary>How far above them it must stand to be gone completely.</summary>
     const float Full = 0.25f;
 
-    public ChromaKey(BackgroundReplacement settings) => ArgumentNullException.ThrowIfNull(settings);
+    /// <remarks>The settings name no key colour, so the key is always chroma green.</remarks>
+    public ChromaKey(BackgroundReplacement settings)
+    {
+    }
 
     /// <summary>1 keeps the pixel, 0 replaces it with the background.</summary>
     public float Keep(float r, float g, float b)

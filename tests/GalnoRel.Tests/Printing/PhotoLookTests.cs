@@ -121,4 +121,29 @@ public class PhotoLookTests
         Assert.Equal(3, plain.GetFrameCount(new FrameDimension(plain.FrameDimensionsList[0])));
         Assert.Equal(400, plain.Width);
     }
+
+    [Fact]
+    public void A_green_screen_gives_way_to_the_background_and_the_guest_stays()
+    {
+        var folder = Pictures.TempFolder();
+        var background = Path.Combine(folder, "beach.png");
+        File.WriteAllBytes(background, Pictures.Solid(Color.Blue, format: ImageFormat.Png));
+        byte[] shot;
+        using (var bitmap = new Bitmap(200, 100))
+        {
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.FromArgb(30, 200, 40));
+                g.FillRectangle(Brushes.Red, 70, 20, 60, 60);
+            }
+            using var stream = new MemoryStream();
+            bitmap.Save(stream, ImageFormat.Png);
+            shot = stream.ToArray();
+        }
+
+        var settings = new BackgroundReplacement { Mode = BackgroundReplacementMode.Chroma, Softness = 0 };
+        using var result = Pictures.Open(new GdiBackgroundReplacer().Apply(shot, settings, background));
+        Pictures.Near(Color.Blue, Pictures.At(result, 0.1, 0.5), 20);
+        Pictures.Near(Color.Red, Pictures.At(result, 0.5, 0.5), 20);
+    }
 }
