@@ -16,8 +16,9 @@ public sealed class MessagingSettings
     /// <summary>The text message; {link} is where the link goes.</summary>
     public string SmsMessage { get; set; } = "";
 
-    /// <summary>The country a phone number is read in when typed without one, as its ISO code.</summary>
-    public string? PhoneCountry { get; set; } = "US";
+    /// <summary>The country a phone number is read in when typed without one, as its ISO code. Null
+    /// for <see cref="CountryCodes.DefaultIso"/>.</summary>
+    public string? PhoneCountry { get; set; }
 
     /// <summary>Whether the notice below is shown on the keyboard a guest types details on.</summary>
     public bool GuestNoticeEnabled { get; set; }
