@@ -12,8 +12,11 @@ namespace GalnoRel.Ai;
 /// </summary>
 public sealed class BflImageProvider : IAiPhotoTransformer
 {
+    private const string Root = "https://api.bfl.ai/v1/";
+
     private readonly string _apiKey;
     private readonly string _defaultModel;
+    private readonly string _root = Root;
 
     public string Service => "Bfl";
 
@@ -29,10 +32,16 @@ public sealed class BflImageProvider : IAiPhotoTransformer
         _defaultModel = string.IsNullOrWhiteSpace(defaultModel) ? "flux-kontext-pro" : defaultModel.Trim();
     }
 
+    /// <summary>Submits to <paramref name="root"/> instead of Black Forest Labs; the tests' stand-in.</summary>
+    internal BflImageProvider(string apiKey, string? defaultModel, string root) : this(apiKey, defaultModel)
+    {
+        _root = root;
+    }
+
     /// <summary>
     /// Slashes are trimmed, so "/flux-kontext-pro/" gives ".../v1/flux-kontext-pro".
     /// </summary>
-    public static string Endpoint(string model) => "https://api.bfl.ai/v1/" + model.Trim('/');
+    public static string Endpoint(string model, string root = Root) => root + model.Trim('/');
 
     public static string BuildBody(string prompt, byte[] jpeg,
         IReadOnlyList<byte[]>? references = null)
@@ -69,7 +78,7 @@ public sealed class BflImageProvider : IAiPhotoTransformer
 
         try
         {
-            using var submit = new HttpRequestMessage(HttpMethod.Post, Endpoint(model));
+            using var submit = new HttpRequestMessage(HttpMethod.Post, Endpoint(model, _root));
             submit.Headers.Add("x-key", _apiKey);
             submit.Content = new StringContent(BuildBody(request.Prompt,
                 AiImagePrep.PrepareForSend(jpeg), AiImagePrep.References(request)), Encoding.UTF8, "application/json");

@@ -13,8 +13,11 @@ namespace GalnoRel.Ai;
 /// </summary>
 public sealed class FalImageProvider : IAiPhotoTransformer
 {
+    private const string Root = "https://queue.fal.run/";
+
     private readonly string _apiKey;
     private readonly string _defaultModel;
+    private readonly string _root = Root;
 
     public string Service => "Fal";
 
@@ -30,7 +33,13 @@ public sealed class FalImageProvider : IAiPhotoTransformer
             : defaultModel.Trim().Trim('/');
     }
 
-    public static string SubmitEndpoint(string model) => "https://queue.fal.run/" + model.Trim('/');
+    /// <summary>Submits to <paramref name="root"/> instead of fal.ai; the tests' stand-in.</summary>
+    internal FalImageProvider(string apiKey, string? defaultModel, string root) : this(apiKey, defaultModel)
+    {
+        _root = root;
+    }
+
+    public static string SubmitEndpoint(string model, string root = Root) => root + model.Trim('/');
 
     public static string BuildBody(string prompt, byte[] jpeg,
         IReadOnlyList<byte[]>? references = null)
@@ -66,7 +75,7 @@ public sealed class FalImageProvider : IAiPhotoTransformer
 
         try
         {
-            using var submit = new HttpRequestMessage(HttpMethod.Post, SubmitEndpoint(model));
+            using var submit = new HttpRequestMessage(HttpMethod.Post, SubmitEndpoint(model, _root));
             submit.Headers.Add("Authorization", "Key " + _apiKey);
             submit.Content = new StringContent(BuildBody(request.Prompt,
                 AiImagePrep.PrepareForSend(jpeg), AiImagePrep.References(request)), Encoding.UTF8, "application/json");
