@@ -88,9 +88,10 @@ public sealed class GeminiImageProvider : IAiPhotoTransformer
             var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                var reason = $"Google Gemini ({(int)response.StatusCode}): {AiHttp.Shorten(body)}";
-                return AiHttp.LooksLikeRefusal(body) ? AiResult.Refused(reason, watch.Elapsed)
-                    : AiResult.Failed(reason, watch.Elapsed);
+                // A content block comes back as 200 with the reason inside; an error status is a
+                // failure (a bad key, no quota, an unknown model).
+                return AiResult.Failed($"Google Gemini ({(int)response.StatusCode}): {AiHttp.Shorten(body)}",
+                    watch.Elapsed);
             }
 
             var (image, blocked, text) = ParseResponse(body);

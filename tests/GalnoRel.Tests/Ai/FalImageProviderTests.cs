@@ -7,14 +7,14 @@ namespace GalnoRel.Tests.Ai;
 
 public class FalImageProviderTests
 {
-    /// <summary>A queue that completes at once; <paramref name="result"/> gets the stand-in's address.</summary>
-    private static (StandInServer, FalImageProvider) Queue(Func<string, string> result)
+    /// <summary>A queue whose first status is final; <paramref name="result"/> gets the stand-in's address.</summary>
+    private static (StandInServer, FalImageProvider) Queue(Func<string, string> result, string status = "COMPLETED")
     {
         var root = "";
         var server = new StandInServer(r => r.PathAndQuery switch
         {
             "/fal-ai/nano-banana/edit" => new(200, $"{{\"status_url\":\"{root}/status\",\"response_url\":\"{root}/response\"}}"),
-            "/status" => new(200, "{\"status\":\"COMPLETED\"}"),
+            "/status" => new(200, $"{{\"status\":\"{status}\"}}"),
             "/response" => new(200, result(root)),
             _ => new(200, "", "image/png") { Bytes = TestPhotos.Png() },
         });
@@ -41,15 +41,17 @@ public class FalImageProviderTests
         Assert.Equal(AiHttp.DataUri(photo), urls[0].GetString());
     }
 
-    [Fact]
-    public async Task AnNsfwFlagIsARefusalEvenWithAnImage()
+    [Theory]
+    [InlineData("COMPLETED", AiOutcome.Refused)]
+    [InlineData("FAILED", AiOutcome.Failed)]
+    public async Task AnNsfwFlagIsARefusalEvenWithAnImage_AndAFailedJobAFailure(string status, AiOutcome expected)
     {
-        var (server, provider) = Queue(_ => "{\"images\":[{\"url\":\"data:image/png;base64,AAAA\"}],\"has_nsfw_concepts\":[true]}");
+        var (server, provider) = Queue(_ => "{\"images\":[{\"url\":\"data:image/png;base64,AAAA\"}],\"has_nsfw_concepts\":[true]}", status);
         using var _ = server;
 
         var result = await provider.TransformAsync(TestPhotos.Jpeg(), new AiRequest("comic"));
 
-        Assert.Equal(AiOutcome.Refused, result.Outcome);
+        Assert.Equal(expected, result.Outcome);
         Assert.Null(result.Jpeg);
     }
 }
