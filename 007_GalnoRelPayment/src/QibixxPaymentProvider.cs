@@ -1878,6 +1878,73 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
     }
 
     /// <summary>
+    /// Opens the bridge's port unless it is open already; a set <see cref="Wire"/> stands in
+    /// for it. A port that will not open is kept for the readiness check and thrown as an
+    /// InvalidOperationException, the type every caller catches.
+    /// </summary>
+    private void ConnectCore()
+    {
+        if (Wire is null && !_port.IsOpen)
+        {
+            try
+            {
+                _port.Open();
+            }
+            catch (Exception ex)
+            {
+                _lastBusError = ex.Message;
+                throw new InvalidOperationException($"The card reader's MDB bridge on {_portName} could not be opened: {ex.Message}", ex);
+            }
+        }
+        _portOpen = true;
+        _lastBusError = null;
+    }
+
+    /// <summary>
+    /// Writes one command line to the bridge, at least <see cref="CommandGap"/> after the one
+    /// before. The command counts as unanswered until the bridge sends any line back.
+    /// </summary>
+    private void Send(string command)
+    {
+        lock (_writeLock)
+        {
+            var wire = Wire;
+            if (wire is null && !_port.IsOpen)
+            {
+                throw new InvalidOperationException($"The card reader's MDB bridge on {_portName} is not connected.");
+            }
+            var wait = _lastWriteUtc + CommandGap - DateTime.UtcNow;
+            if (wait > TimeSpan.Zero)
+            {
+                Thread.Sleep(wait);
+            }
+            // Marked before writing, so an answer that comes straight back clears it. The time of
+            // the oldest unanswered command is kept.
+            Interlocked.CompareExchange(ref _unansweredSinceTicks, DateTime.UtcNow.Ticks, 0);
+            Trace?.Invoke("> " + command);
+            try
+            {
+                if (wire is not null)
+                {
+                    wire(command);
+                }
+                else
+                {
+                    _port.WriteLine(command);
+                }
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or TimeoutException)
+            {
+                throw new InvalidOperationException($"The card reader's MDB bridge on {_portName} has gone: {ex.Message}", ex);
+            }
+            finally
+            {
+                _lastWriteUtc = DateTime.UtcNow;
+            }
+        }
+    }
+
+    /// <summary>
     /// Sends <paramref name="command"/> and returns the first line that starts with the
     /// same letter, or null when none arrives within <paramref name="timeout"/>.
     /// </summary>

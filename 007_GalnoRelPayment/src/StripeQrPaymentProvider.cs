@@ -419,8 +419,8 @@ public sealed class StripeQrPaymentProvider : IPaymentProvider, IPaymentProgress
             // Read-only: it charges nothing.
             var (status, body) = await SendRawAsync(HttpMethod.Get, "payment_intents?limit=1", null, null, ct);
             result = status == HttpStatusCode.OK
-                ? DeviceReadiness.Ok()
-                : DeviceReadiness.Blocked($"Stripe answered {(int)status}: {StripeError(body)} Check the key.");
+                ? DeviceReadiness.Ready
+                : DeviceReadiness.NotReady($"Stripe answered {(int)status}: {StripeError(body)} Check the key.");
         }
         catch (OperationCanceledException)
         {
@@ -430,7 +430,7 @@ public sealed class StripeQrPaymentProvider : IPaymentProvider, IPaymentProgress
         }
         catch (Exception ex)
         {
-            result = DeviceReadiness.Blocked("Checkout could not reach Stripe (" + ex.Message + "). Check the internet and the key.");
+            result = DeviceReadiness.NotReady("Checkout could not reach Stripe (" + ex.Message + "). Check the internet and the key.");
         }
 
         lock (_gate) _lastReadiness = (DateTime.UtcNow, result);
