@@ -3,10 +3,10 @@ using GalnoRel.Core.Abstractions;
 namespace GalnoRel.Payment;
 
 /// <summary>
-/// Payment provider for a card reader on an MDB board of the booth's own ("mdb board"). The
-/// board speaks the bridge's serial protocol, so the sale runs through a
-/// <see cref="QibixxPaymentProvider"/> of its own: one connection for this booth, not the
-/// process-wide one, closed when the provider is disposed.
+/// Payment provider "mdb board": a card reader behind an MDB board that speaks the bridge's
+/// serial protocol. The sale runs through a <see cref="QibixxPaymentProvider"/> of its own, not
+/// the process-wide one, with the profile's settings as they are; disposing this provider
+/// stands the reader down and closes the board's port.
 /// </summary>
 public sealed class MdbBoardPaymentProvider : IPaymentProvider, IPaymentProgress, IDisposable
 {
