@@ -5,7 +5,7 @@ namespace GalnoRel.Payment;
 
 /// <summary>
 /// Test mode's payment terminal: no card and no money. Once the delay has passed the simulated
-/// guest has paid, and the session is approved or declined as the Testing page says. A Qibixx
+/// guest has paid, and the session is approved or declined as its approves flag says. A Qibixx
 /// or Nayax terminal reports the card first, the way an MDB reader opens its session, and holds
 /// an approved sale only as long as the real one does.
 /// </summary>
