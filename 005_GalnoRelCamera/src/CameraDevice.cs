@@ -39,12 +39,16 @@ public static class CameraDevices
 {
     /// <summary>Settings keys.</summary>
     public const string MonikerKey = "DeviceMoniker";
+    /// <summary>The key a device is chosen by: its moniker.</summary>
+    public const string DeviceKey = MonikerKey;
     public const string NameKey = "DeviceName";
     public const string IndexKey = "DeviceIndex";
     public const string WidthKey = "CaptureWidth";
     public const string HeightKey = "CaptureHeight";
     /// <summary>The rate a camera is asked for, in frames per second.</summary>
     public const string FrameRateKey = "CaptureFrameRate";
+    /// <summary>A size picked as one value, width and height joined by "x" ("1920x1080"); it goes before <see cref="WidthKey"/> and <see cref="HeightKey"/>.</summary>
+    public const string ResolutionKey = "CaptureResolution";
 
     /// <summary>
     /// The largest frame <see cref="PreferredResolution"/> picks when no size
@@ -226,9 +230,11 @@ public static class CameraDevices
 
         // Both width and height must parse; a stored size the camera no longer names is ignored
         // and the automatic pick applies.
+        var picked = settings is not null && settings.TryGetValue(ResolutionKey, out var sizeText) ? sizeText.Split('x') : null;
         if (settings is not null
-            && settings.TryGetValue(WidthKey, out var widthText) && int.TryParse(widthText, out var width)
-            && settings.TryGetValue(HeightKey, out var heightText) && int.TryParse(heightText, out var height))
+            && (picked is [var widthText, var heightText]
+                || (settings.TryGetValue(WidthKey, out widthText) && settings.TryGetValue(HeightKey, out heightText)))
+            && int.TryParse(widthText, out var width) && int.TryParse(heightText, out var height))
         {
             var remembered = available.FirstOrDefault(resolution => resolution.Width == width && resolution.Height == height);
             if (remembered is not null)
@@ -313,6 +319,14 @@ public static class CameraDevices
     {
         ArgumentNullException.ThrowIfNull(settings);
         // Presence only: the values are not parsed here, so a pinned size may still be unusable.
-        return settings.ContainsKey(WidthKey) && settings.ContainsKey(HeightKey);
+        return settings.ContainsKey(ResolutionKey) || (settings.ContainsKey(WidthKey) && settings.ContainsKey(HeightKey));
     }
+
+    /// <summary>Whether two monikers name the same device; device paths ignore case.</summary>
+    public static bool SameIdentity(string first, string second) =>
+        string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Whether two formats have the same frame size, whatever their rates.</summary>
+    public static bool SameSize(CameraResolution? first, CameraResolution? second) =>
+        first is not null && second is not null && first.Width == second.Width && first.Height == second.Height;
 }

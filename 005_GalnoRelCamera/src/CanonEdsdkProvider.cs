@@ -172,7 +172,7 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
 
         // Pictures go to this PC rather than to the camera's card.
         uint saveToHost = 2;
-        Check(EdsSetPropertyData(_camera, kEdsPropIDSaveTo, 0, 4, ref saveToHost),
+        Check(EdsSetPropertyData(_camera, kEdsPropID_SaveTo, 0, 4, ref saveToHost),
             "tell the camera to send pictures to this PC");
 
         // The reported free space is far larger than any photo, so the camera never judges this PC
@@ -279,7 +279,7 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
         Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
 
         uint outputToPc = 2;
-        var result = EdsSetPropertyData(_camera, kEdsPropIDEvfOutputDevice, 0, 4, ref outputToPc);
+        var result = EdsSetPropertyData(_camera, kEdsPropID_Evf_OutputDevice, 0, 4, ref outputToPc);
         if (result != EDS_ERR_OK)
             LiveViewUnavailable = Describe(result);
 
@@ -292,7 +292,7 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
     {
         _liveViewRunning = false;
         uint off = 0;
-        EdsSetPropertyData(_camera, kEdsPropIDEvfOutputDevice, 0, 4, ref off);
+        EdsSetPropertyData(_camera, kEdsPropID_Evf_OutputDevice, 0, 4, ref off);
     }
 
     // Requests to switch live view on or off are queued onto the SDK thread rather than
@@ -523,10 +523,10 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
         // Only the press result decides success.
         var shutterResult = EdsSendCommand(_camera,
             EdsdkNative.kEdsCameraCommand_PressShutterButton,
-            EdsdkNative.kEdsCameraCommand_ShutterButton_Completely_NonAF);
+            (int)EdsdkNative.kEdsCameraCommand_ShutterButton_Completely_NonAF);
         _ = EdsSendCommand(_camera,
             EdsdkNative.kEdsCameraCommand_PressShutterButton,
-            EdsdkNative.kEdsCameraCommand_ShutterButton_OFF);
+            (int)EdsdkNative.kEdsCameraCommand_ShutterButton_OFF);
 
         Check(shutterResult, "fire the shutter");
     }
@@ -627,7 +627,7 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
             _cameraSaidGoodbye = true;
 
         // The camera's auto power-off is counting down: ask it to wait longer.
-        if (theEvent == EdsdkNative.kEdsStateEvent_ShutDownTimerUpdate)
+        if (theEvent == EdsdkNative.kEdsStateEvent_WillSoonShutDown)
             QueueShutdownExtension();
 
         return EDS_ERR_OK;
@@ -742,7 +742,7 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
                 // The same code that Describe reports as "the camera was not found".
                 if (_camera == nint.Zero) return 0x80u;   // device not found
                 uint outputDevice = 0;
-                return EdsGetPropertyDataUInt32(_camera, kEdsPropIDEvfOutputDevice, 0, 4, ref outputDevice);
+                return EdsGetPropertyDataUInt32(_camera, kEdsPropID_Evf_OutputDevice, 0, 4, ref outputDevice);
             }).WaitAsync(StaleFrameThreshold, ct).ConfigureAwait(false);
         }
         catch (TimeoutException)
@@ -843,7 +843,7 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
                 uint off = 0;
                 // Live view output is switched off while the session is still open, before the
                 // session closes.
-                EdsSetPropertyData(_camera, kEdsPropIDEvfOutputDevice, 0, 4, ref off);
+                EdsSetPropertyData(_camera, kEdsPropID_Evf_OutputDevice, 0, 4, ref off);
             }
             catch (Exception)
             {

@@ -204,22 +204,22 @@ internal static class EdsdkShootingControls
         new Definition(
             IsoId, 0x0402, "ISO",
             "The sensor's sensitivity. Raise it for a dim venue; every step up adds grain, which shows on skin in a print more than it does on screen.",
-            CameraControlGroup.Shooting, EdsdkValues.Iso),
+            CameraControlGroup.Exposure, EdsdkValues.Iso),
         new Definition(
             ApertureId, 0x0405, "Aperture",
             "How wide the lens opens. Wider (a smaller f-number) is brighter but throws more of the group out of focus - in a booth where people stand in rows, f/5.6 to f/8 keeps everyone sharp.",
-            CameraControlGroup.Shooting, EdsdkValues.Aperture),
+            CameraControlGroup.Exposure, EdsdkValues.Aperture),
         new Definition(
             ShutterId, 0x0406, "Shutter speed",
             "How long the shutter stays open. Anything slower than about 1/125 will blur a guest who moves, and they always move.",
-            CameraControlGroup.Shooting, EdsdkValues.Shutter),
+            CameraControlGroup.Exposure, EdsdkValues.Shutter),
         new Definition(
             ExposureCompId, 0x0407, "Exposure compensation",
             "Nudges the camera's own metering brighter or darker. The quickest fix when every photo comes out slightly too dark.",
-            CameraControlGroup.Shooting, EdsdkValues.ExposureComp),
+            CameraControlGroup.Exposure, EdsdkValues.ExposureComp),
         new Definition(
             WhiteBalanceId, 0x0106, "White balance",
             "What the camera treats as white. Venue lighting is rarely neutral, and a fixed setting is steadier than auto, which can shift between shots in the same session.",
-            CameraControlGroup.Capture, EdsdkValues.WhiteBalance),
+            CameraControlGroup.Image, EdsdkValues.WhiteBalance),
     ];
 }

@@ -20,6 +20,14 @@ internal sealed class EdsdkThread : IDisposable
     private readonly BlockingCollection<Job> _work = new(new ConcurrentQueue<Job>());
     private volatile bool _stopping;
 
+    private static readonly Lazy<EdsdkThread> SharedThread = new(() => new EdsdkThread());
+
+    /// <summary>
+    /// The one thread every Canon connection in the process shares: the SDK is started once per
+    /// process, on this thread, and stays with it. Made on first use.
+    /// </summary>
+    public static EdsdkThread Shared => SharedThread.Value;
+
     public EdsdkThread()
     {
         _thread = new Thread(Run) { IsBackground = true, Name = "EDSDK" };

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using GalnoRel.Core;
 using GalnoRel.Core.Abstractions;
 
 namespace GalnoRel.Camera.Nikon;
@@ -72,6 +73,8 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
     /// </summary>
     private long _lastFrameTicks;
     private volatile bool _cameraRemoved;
+    private readonly LiveViewSwitch? _liveViewSwitch;
+    private volatile bool _liveViewRunning;
 
     private byte[]? _fileBuffer;            // accumulated by the FileData callback
     private uint _fileTotal;
@@ -102,12 +105,17 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
     public string DeviceName { get; private set; } = "";
     public string ModuleName { get; private set; } = "";
 
-    public NikonCameraProvider(IReadOnlyDictionary<string, string>? deviceSettings = null, int previewFps = 15)
+    public NikonCameraProvider(IReadOnlyDictionary<string, string>? deviceSettings = null, int previewFps = 15,
+        bool liveViewOnlyWhenNeeded = false)
     {
         _deviceSettings = deviceSettings ?? new Dictionary<string, string>();
         // previewFps is clamped to 1..30 so the division never hits zero, e.g. 15 fps gives 66 ms
         // and 0 gives 1000 ms.
         _minFrameIntervalMs = 1000 / Math.Clamp(previewFps, 1, 30);
+        if (liveViewOnlyWhenNeeded)
+        {
+            _liveViewSwitch = new LiveViewSwitch(QueueLiveView, null, null);
+        }
     }
 
     // --- Connection -----------------------------------------------------
@@ -129,12 +137,12 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
 
     private async Task ConnectCoreAsync(CancellationToken ct)
     {
-        var modules = NikonLibrary.Modules(_deviceSettings);
+        var modules = NikonSdk.Modules(_deviceSettings);
         if (modules.Count == 0)
         {
             // Thrown before Disconnect, so an existing connection survives when no modules are
             // found at all.
-            throw new InvalidOperationException(NikonLibrary.MissingMessage(_deviceSettings));
+            throw new InvalidOperationException(NikonSdk.MissingMessage(_deviceSettings));
         }
 
         // Drops any previous module and camera before trying new ones, so a failed connect leaves
@@ -296,7 +304,12 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
             camera.TrySetUnsigned(CapCaptureDestination, 1);
         }
 
-        StartLiveView(camera);
+        // Without a LiveViewSwitch, live view always starts. With one, it starts only if the
+        // switch is already on.
+        if (_liveViewSwitch?.IsOn ?? true)
+        {
+            StartLiveView(camera);
+        }
     }
 
     private void StartLiveView(NikonMaidObject camera)
@@ -337,7 +350,61 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
             camera.Async();
             Thread.Sleep(50);
         }
+
+        // A fresh start time, so the readiness check does not count the time live view was off.
+        Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
+        _liveViewRunning = true;
     }
+
+    private void StopLiveView(NikonMaidObject camera)
+    {
+        _liveViewRunning = false;
+        camera.TrySetUnsigned(CapLiveViewOn, LiveViewOff);
+    }
+
+    // Requests to switch live view on or off are queued onto the module thread rather than
+    // waited for, so the caller is never blocked behind a capture in progress.
+    private void QueueLiveView(bool on)
+    {
+        var module = _module;
+        if (module == null)
+        {
+            return;
+        }
+
+        module.InvokeAsync(() =>
+        {
+            // Checked when the queued work runs, because a disconnect may have closed the camera
+            // in between.
+            if (_camera is not { } camera)
+            {
+                return;
+            }
+
+            if (on)
+            {
+                StartLiveView(camera);
+            }
+            else
+            {
+                StopLiveView(camera);
+            }
+        }).ContinueWith(t => t.Exception, TaskContinuationOptions.ExecuteSynchronously);
+    }
+
+    public bool LiveViewWanted
+    {
+        get => _liveViewSwitch?.Wanted ?? true;
+        set
+        {
+            if (_liveViewSwitch is { } liveViewSwitch)
+            {
+                liveViewSwitch.Wanted = value;
+            }
+        }
+    }
+
+    public void WarmUpLiveView() => _liveViewSwitch?.WarmUp();
 
     // serialized on the module worker thread by Async(); never add blocking work here.
     private void OnCameraEvent(uint evt, IntPtr data)
@@ -376,7 +443,7 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
     {
         var module = _module;
         var camera = _camera;
-        if (module == null || camera == null || LiveViewUnavailable != null || _cameraRemoved)
+        if (module == null || camera == null || LiveViewUnavailable != null || !_liveViewRunning || _cameraRemoved)
         {
             return;
         }
@@ -713,7 +780,7 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
             return Task.FromResult(DeviceReadiness.NotReady("The camera was unplugged or switched off"));
         }
 
-        if (LiveViewUnavailable == null)
+        if (LiveViewUnavailable == null && _liveViewRunning)
         {
             // Checked only when live view is running; cameras without live view never go stale.
             var staleMs = Environment.TickCount64 - Interlocked.Read(ref _lastFrameTicks);
@@ -774,10 +841,12 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
         DeviceName = "";
         ModuleName = "";
         LiveViewUnavailable = null;
+        _liveViewRunning = false;
     }
 
     public void Dispose()
     {
         Disconnect();
+        _liveViewSwitch?.Dispose();
     }
 }

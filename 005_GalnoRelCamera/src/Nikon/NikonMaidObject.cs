@@ -43,7 +43,7 @@ internal sealed unsafe partial class NikonMaidObject
         _eventProc = OnEvent;
         _dataProc = OnData;
         _progressProc = static (_, _, _, _, _) => { };
-        _uiRequestProc = static (_, _) => NikonMaidNative.Nkmaid_Ok;
+        _uiRequestProc = static (_, _) => NikonMaidNative.kNkMAIDResult_NoError;
     }
 
     public void Open()
@@ -53,7 +53,7 @@ internal sealed unsafe partial class NikonMaidObject
         var parent = _parent is null
             ? 0
             : (nint)_parent.Record;
-        Call(parent, NikonMaidNative.NkMAIDCommand_Open, Id, NikonMaidNative.NkMAIDDataType_ObjectPtr, (nint)Record);
+        Call(parent, NikonMaidNative.kNkMAIDCommand_Open, Id, NikonMaidNative.kNkMAIDDataType_ObjectPtr, (nint)Record);
         // Capabilities are read before callbacks are installed because Install only sets a
         // callback whose capability reports the needed operation bit.
         RefreshCaps();
@@ -71,7 +71,7 @@ internal sealed unsafe partial class NikonMaidObject
         // closed keeps its memory rather than risking a double release.
         try
         {
-            CallSelf(NikonMaidNative.NkMAIDCommand_Close, 0, NikonMaidNative.NkMAIDDataType_Null, 0);
+            CallSelf(NikonMaidNative.kNkMAIDCommand_Close, 0, NikonMaidNative.kNkMAIDDataType_Null, 0);
         }
         catch (Exception)
         {
@@ -94,12 +94,12 @@ internal sealed unsafe partial class NikonMaidObject
     public void Async()
     {
         // Issued without pumping, unlike the other calls made through CallSelf.
-        CallSelf(NikonMaidNative.NkMAIDCommand_Async, 0, NikonMaidNative.NkMAIDDataType_Null, 0, pump: false);
+        CallSelf(NikonMaidNative.kNkMAIDCommand_Async, 0, NikonMaidNative.kNkMAIDDataType_Null, 0, pump: false);
     }
 
     public void EnumChildren()
     {
-        CallSelf(13u, 0, NikonMaidNative.NkMAIDDataType_Null, 0);
+        CallSelf(13u, 0, NikonMaidNative.kNkMAIDDataType_Null, 0);
     }
 
     public bool Supports(uint capability) => _caps.ContainsKey(capability);
@@ -122,15 +122,15 @@ internal sealed unsafe partial class NikonMaidObject
             uint count = 0;
             // The count may be zero, giving an empty array that still goes through the second
             // call.
-            CallSelf(3u, 0, NikonMaidNative.NkMAIDDataType_UnsignedPtr, (nint)(&count));
+            CallSelf(3u, 0, NikonMaidNative.kNkMAIDDataType_UnsignedPtr, (nint)(&count));
             var capabilities = new NikonMaidNative.NkMAIDCapInfo[count];
             int status;
             fixed (NikonMaidNative.NkMAIDCapInfo* capabilitiesPointer = capabilities)
             {
-                status = CallSelf(4u, count, NikonMaidNative.NkMAIDDataType_CapInfoPtr, (nint)capabilitiesPointer, throwOnError: false);
+                status = CallSelf(4u, count, NikonMaidNative.kNkMAIDDataType_CapInfoPtr, (nint)capabilitiesPointer, throwOnError: false);
             }
 
-            if (status == NikonMaidNative.Nkmaid_ErrSizeChanged)
+            if (status == NikonMaidNative.kNkMAIDResult_BufferSize)
             {
                 continue;
             }
@@ -148,10 +148,10 @@ internal sealed unsafe partial class NikonMaidObject
 
     private void InstallCallbacks()
     {
-        Install(NikonMaidNative.NkMAIDCapability_Event, Marshal.GetFunctionPointerForDelegate(_eventProc));
-        Install(NikonMaidNative.NkMAIDCapability_Data, Marshal.GetFunctionPointerForDelegate(_dataProc));
-        Install(NikonMaidNative.NkMAIDCapability_Progress, Marshal.GetFunctionPointerForDelegate(_progressProc));
-        Install(NikonMaidNative.NkMAIDCapability_UIRequest, Marshal.GetFunctionPointerForDelegate(_uiRequestProc));
+        Install(NikonMaidNative.kNkMAIDCapability_EventProc, Marshal.GetFunctionPointerForDelegate(_eventProc));
+        Install(NikonMaidNative.kNkMAIDCapability_DataProc, Marshal.GetFunctionPointerForDelegate(_dataProc));
+        Install(NikonMaidNative.kNkMAIDCapability_ProgressProc, Marshal.GetFunctionPointerForDelegate(_progressProc));
+        Install(NikonMaidNative.kNkMAIDCapability_UIRequestProc, Marshal.GetFunctionPointerForDelegate(_uiRequestProc));
     }
 
     private void Install(uint capability, nint proc)
@@ -168,48 +168,48 @@ internal sealed unsafe partial class NikonMaidObject
             pProc = proc,
             refProc = Record->refClient
         };
-        CallSelf(NikonMaidNative.NkMAIDCommand_Set, capability, NikonMaidNative.NkMAIDDataType_CallbackPtr, (nint)(&callback), throwOnError: false);
+        CallSelf(NikonMaidNative.kNkMAIDCommand_CapSet, capability, NikonMaidNative.kNkMAIDDataType_CallbackPtr, (nint)(&callback), throwOnError: false);
     }
 
     public uint? TryGetUnsigned(uint capability)
     {
-        if (!Supports(capability, NikonMaidNative.NkMAIDOperation_Get))
+        if (!Supports(capability, NikonMaidNative.kNkMAIDCapOperation_Get))
         {
             return null;
         }
 
         uint value = 0;
-        var status = CallSelf(NikonMaidNative.NkMAIDCommand_Get, capability, NikonMaidNative.NkMAIDDataType_UnsignedPtr, (nint)(&value), throwOnError: false);
+        var status = CallSelf(NikonMaidNative.kNkMAIDCommand_CapGet, capability, NikonMaidNative.kNkMAIDDataType_UnsignedPtr, (nint)(&value), throwOnError: false);
         // Negative status means failure; zero and positive codes count as success.
         return status < 0 ? null : value;
     }
 
     public int TrySetUnsigned(uint capability, uint value) =>
-        CallSelf(NikonMaidNative.NkMAIDCommand_Set, capability, 3u, unchecked((nint)(int)value), throwOnError: false);
+        CallSelf(NikonMaidNative.kNkMAIDCommand_CapSet, capability, 3u, unchecked((nint)(int)value), throwOnError: false);
 
     public string? TryGetString(uint capability)
     {
-        if (!Supports(capability, NikonMaidNative.NkMAIDOperation_Get))
+        if (!Supports(capability, NikonMaidNative.kNkMAIDCapOperation_Get))
         {
             return null;
         }
 
         NikonMaidNative.NkMAIDString value = default;
-        var status = CallSelf(NikonMaidNative.NkMAIDCommand_Get, capability, NikonMaidNative.NkMAIDDataType_StringPtr, (nint)(&value), throwOnError: false);
+        var status = CallSelf(NikonMaidNative.kNkMAIDCommand_CapGet, capability, NikonMaidNative.kNkMAIDDataType_StringPtr, (nint)(&value), throwOnError: false);
         return status < 0 ? null : value.Value;
     }
 
     public void Start(uint capability)
     {
-        CallSelf(NikonMaidNative.NkMAIDCommand_Start, capability, NikonMaidNative.NkMAIDDataType_Null, 0);
+        CallSelf(NikonMaidNative.kNkMAIDCommand_CapStart, capability, NikonMaidNative.kNkMAIDDataType_Null, 0);
     }
 
     public int TryStart(uint capability) =>
-        CallSelf(NikonMaidNative.NkMAIDCommand_Start, capability, NikonMaidNative.NkMAIDDataType_Null, 0, throwOnError: false);
+        CallSelf(NikonMaidNative.kNkMAIDCommand_CapStart, capability, NikonMaidNative.kNkMAIDDataType_Null, 0, throwOnError: false);
 
     public (NikonMaidNative.NkMAIDEnum info, byte[] data)? TryGetEnum(uint capability)
     {
-        if (!Supports(capability, NikonMaidNative.NkMAIDOperation_Get))
+        if (!Supports(capability, NikonMaidNative.kNkMAIDCapOperation_Get))
         {
             return null;
         }
@@ -220,7 +220,7 @@ internal sealed unsafe partial class NikonMaidObject
         for (var retry = 0; retry < 4; retry++)
         {
             NikonMaidNative.NkMAIDEnum info = default;
-            if (CallSelf(NikonMaidNative.NkMAIDCommand_Get, capability, NikonMaidNative.NkMAIDDataType_EnumPtr, (nint)(&info), throwOnError: false) < 0)
+            if (CallSelf(NikonMaidNative.kNkMAIDCommand_CapGet, capability, NikonMaidNative.kNkMAIDDataType_EnumPtr, (nint)(&info), throwOnError: false) < 0)
             {
                 return null;
             }
@@ -238,8 +238,8 @@ internal sealed unsafe partial class NikonMaidObject
                 // The pointer is only valid inside this fixed block, so the native call that fills
                 // it must stay inside too.
                 info.pData = (nint)dataPointer;
-                var status = CallSelf(NikonMaidNative.NkMAIDCommand_GetArray, capability, NikonMaidNative.NkMAIDDataType_EnumPtr, (nint)(&info), throwOnError: false);
-                if (status == NikonMaidNative.Nkmaid_ErrSizeChanged)
+                var status = CallSelf(NikonMaidNative.kNkMAIDCommand_CapGetArray, capability, NikonMaidNative.kNkMAIDDataType_EnumPtr, (nint)(&info), throwOnError: false);
+                if (status == NikonMaidNative.kNkMAIDResult_BufferSize)
                 {
                     continue;
                 }
@@ -261,7 +261,7 @@ internal sealed unsafe partial class NikonMaidObject
         var current = TryGetEnum(capability);
         if (current is null)
         {
-            return NikonMaidNative.Nkmaid_ErrNotSupported;
+            return NikonMaidNative.kNkMAIDResult_NotSupported;
         }
 
         var info = current.Value.info;
@@ -269,12 +269,12 @@ internal sealed unsafe partial class NikonMaidObject
         // The element buffer from the read is no longer pinned, so its pointer is cleared before
         // the Set.
         info.pData = 0;
-        return CallSelf(NikonMaidNative.NkMAIDCommand_Set, capability, NikonMaidNative.NkMAIDDataType_EnumPtr, (nint)(&info), throwOnError: false);
+        return CallSelf(NikonMaidNative.kNkMAIDCommand_CapSet, capability, NikonMaidNative.kNkMAIDDataType_EnumPtr, (nint)(&info), throwOnError: false);
     }
 
     public byte[]? TryGetArray(uint capability)
     {
-        if (!Supports(capability, NikonMaidNative.NkMAIDOperation_GetArray))
+        if (!Supports(capability, NikonMaidNative.kNkMAIDCapOperation_GetArray))
         {
             return null;
         }
@@ -282,7 +282,7 @@ internal sealed unsafe partial class NikonMaidObject
         for (var retry = 0; retry < 4; retry++)
         {
             NikonMaidNative.NkMAIDArray info = default;
-            if (CallSelf(NikonMaidNative.NkMAIDCommand_Get, capability, NikonMaidNative.NkMAIDDataType_ArrayPtr, (nint)(&info), throwOnError: false) < 0)
+            if (CallSelf(NikonMaidNative.kNkMAIDCommand_CapGet, capability, NikonMaidNative.kNkMAIDDataType_ArrayPtr, (nint)(&info), throwOnError: false) < 0)
             {
                 return null;
             }
@@ -296,8 +296,8 @@ internal sealed unsafe partial class NikonMaidObject
             fixed (byte* dataPointer = data)
             {
                 info.pData = (nint)dataPointer;
-                var status = CallSelf(NikonMaidNative.NkMAIDCommand_GetArray, capability, NikonMaidNative.NkMAIDDataType_ArrayPtr, (nint)(&info), throwOnError: false);
-                if (status == NikonMaidNative.Nkmaid_ErrSizeChanged)
+                var status = CallSelf(NikonMaidNative.kNkMAIDCommand_CapGetArray, capability, NikonMaidNative.kNkMAIDDataType_ArrayPtr, (nint)(&info), throwOnError: false);
+                if (status == NikonMaidNative.kNkMAIDResult_BufferSize)
                 {
                     continue;
                 }
@@ -316,7 +316,7 @@ internal sealed unsafe partial class NikonMaidObject
 
     public IReadOnlyList<uint> ChildIds()
     {
-        var enumValue = TryGetEnum(NikonMaidNative.NkMAIDCapability_ChildList);
+        var enumValue = TryGetEnum(NikonMaidNative.kNkMAIDCapability_Children);
         if (enumValue is null)
         {
             return [];
@@ -359,7 +359,7 @@ internal sealed unsafe partial class NikonMaidObject
     private void OnEvent(nint refClient, uint ulEvent, nint data)
     {
         // Caps are refreshed before subscribers run so they see the new capability table.
-        if (ulEvent == NikonMaidNative.NkMAIDEvent_CapChanged)
+        if (ulEvent == NikonMaidNative.kNkMAIDEvent_CapChange)
         {
             try
             {

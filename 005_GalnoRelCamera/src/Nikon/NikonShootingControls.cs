@@ -9,8 +9,8 @@ namespace GalnoRel.Camera.Nikon;
 /// </summary>
 /// <remarks>
 /// Which aperture and shutter values exist depends on the mode dial, so they are read live from
-/// <see cref="NikonMaidNative.NkMAIDCapability_AvOrFNumber"/> and
-/// <see cref="NikonMaidNative.NkMAIDCapability_TvOrShutterSpeed"/> each time the panel opens rather
+/// <see cref="NikonMaidNative.kNkMAIDCapability_Aperture"/> and
+/// <see cref="NikonMaidNative.kNkMAIDCapability_ShutterSpeed"/> each time the panel opens rather
 /// than from a fixed table - the same body reports a different list in A mode than in M.
 /// </remarks>
 internal static class NikonShootingControls
@@ -25,18 +25,18 @@ internal static class NikonShootingControls
 
     private static readonly Definition[] Definitions =
     [
-        new(IsoId, NikonMaidNative.NkMAIDCapability_IsoSensitivity,
+        new(IsoId, NikonMaidNative.kNkMAIDCapability_Sensitivity,
             "ISO", "The sensor's sensitivity. Higher is brighter and grainier.", CameraControlGroup.Exposure),
-        new(ApertureId, NikonMaidNative.NkMAIDCapability_AvOrFNumber,
+        new(ApertureId, NikonMaidNative.kNkMAIDCapability_Aperture,
             "Aperture", "How wide the lens opens. f/5.6 to f/8 keeps a group sharp. Only settable in A and M modes.",
             CameraControlGroup.Exposure),
-        new(ShutterId, NikonMaidNative.NkMAIDCapability_TvOrShutterSpeed,
+        new(ShutterId, NikonMaidNative.kNkMAIDCapability_ShutterSpeed,
             "Shutter speed", "How long the sensor is exposed. 1/125 or faster stops people moving. Only settable in S and M modes.",
             CameraControlGroup.Exposure),
-        new(WhiteBalanceId, NikonMaidNative.NkMAIDCapability_WhiteBalance,
+        new(WhiteBalanceId, NikonMaidNative.kNkMAIDCapability_WBMode,
             "White balance", "What the camera treats as white. Auto suits most rooms; Flash when a strobe lights the guests.",
             CameraControlGroup.Image),
-        new(ExposureCompId, NikonMaidNative.NkMAIDCapability_ExposureComp,
+        new(ExposureCompId, NikonMaidNative.kNkMAIDCapability_ExposureComp,
             "Exposure compensation", "Nudges the camera's own exposure brighter or darker, in stops.", CameraControlGroup.Exposure),
     ];
 
@@ -80,8 +80,8 @@ internal static class NikonShootingControls
             result.Add(new CameraControl(
                 definition.Id, definition.Name, definition.Detail, definition.Group,
                 Minimum: 0, Maximum: 0, Step: 0,
-                Current: (int)Math.Min(descriptor.ulValue, (uint)(labels.Count - 1)),
-                Supported: false,
+                Default: (int)Math.Min(descriptor.ulValue, (uint)(labels.Count - 1)),
+                SupportsAuto: false,
                 Options: options));
         }
 
@@ -99,7 +99,7 @@ internal static class NikonShootingControls
         var info = camera.TryGetEnum(definition.Capability);
         return info is null
             ? null
-            : new CameraControlReading((int)info.Value.info.ulValue, Supported: false);
+            : new CameraControlReading((int)info.Value.info.ulValue, Auto: false);
     }
 
     /// <summary>Sets the body's value by index into its own enumeration.</summary>

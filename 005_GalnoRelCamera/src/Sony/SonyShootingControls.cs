@@ -48,7 +48,7 @@ internal static class SonyShootingControls
         new(WhiteBalanceId, SonyShimNative.PropWhiteBalance, "White balance",
             "What the camera treats as white. Auto suits most rooms; Flash when a "
             + "strobe lights the guests.",
-            CameraControlGroup.Levels, SonyValues.WhiteBalance),
+            CameraControlGroup.Image, SonyValues.WhiteBalance),
         new(ExposureCompId, SonyShimNative.PropExposureComp, "Exposure compensation",
             "Nudges the camera's own exposure brighter or darker, in stops.",
             CameraControlGroup.Exposure, SonyValues.ExposureComp),
@@ -108,8 +108,8 @@ internal static class SonyShootingControls
             // A current value missing from the list shows as the first option instead of -1.
             int reading = Math.Max(0, table.Raw.IndexOf(current));
             found.Add(new CameraControl(d.Id, d.Name, d.Detail, d.Group,
-                Minimum: 0, Maximum: 0, Step: 0, Value: reading,
-                Supported: false, Options: options));
+                Minimum: 0, Maximum: 0, Step: 0, Default: reading,
+                SupportsAuto: false, Options: options));
         }
 
         return found;

@@ -1,10 +1,10 @@
-namespace GalnoRel.Camera.Nikon;
+namespace GalnoRel.Camera;
 
 /// <summary>
 /// Finds the Nikon MAID SDK modules: next to the executable (<c>nikon\</c>), in the executable's
 /// folder, or at an SdkPath from device settings.
 /// </summary>
-internal static class NikonLibrary
+public static class NikonSdk
 {
     public const string PathKey = "SdkPath";
     /// <summary>
