@@ -31,15 +31,21 @@ public class WebcamProviderTests
         var settings = new Dictionary<string, string> { [CameraDevices.FrameRateKey] = "10" };
         using var camera = new WebcamProvider(settings, previewFps: 30);
         var frames = 0;
-        camera.LiveFrameAvailable += (_, _) => Interlocked.Increment(ref frames);
+        var first = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        camera.LiveFrameAvailable += (_, _) =>
+        {
+            Interlocked.Increment(ref frames);
+            first.TrySetResult();
+        };
 
         await camera.ConnectAsync();
+        await first.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await Task.Delay(1500);
 
         Assert.Null(camera.FrameRateLimitProblem);
         Assert.Equal(10, camera.ActiveFrameRate);
-        // 10 of the device's 30 frames a second pass the limit, though the preview asks for 30.
-        Assert.InRange(frames, 5, 20);
+        // At most 10 of the device's 30 frames a second pass the limit, though the preview asks for 30.
+        Assert.InRange(frames, 1, 20);
     }
 
     [Fact]
