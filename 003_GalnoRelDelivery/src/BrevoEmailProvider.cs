@@ -32,6 +32,9 @@ public sealed class BrevoEmailProvider : IDeliveryProvider
 
     public string Channel => "Email";
 
+    /// <summary>The service's address; tests point it at a stand-in.</summary>
+    internal string BaseUrl { get; init; } = "https://api.brevo.com";
+
     public BrevoEmailProvider(string apiKey, string fromEmail, string? fromName = null, PhotoLinks? links = null, MessagingSettings? messaging = null)
     {
         // Both values are required so a misconfigured provider fails when it is built, not on the
@@ -63,7 +66,7 @@ public sealed class BrevoEmailProvider : IDeliveryProvider
             ? BuildLinkPayload(recipient, await _links.ForAsync(imageData, ct))
             : BuildAttachedPayload(recipient, imageData);
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.brevo.com/v3/smtp/email");
+        using var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/v3/smtp/email");
         // Brevo takes the key in its own "api-key" header rather than an Authorization header.
         request.Headers.Add("api-key", _apiKey);
         request.Content = new StringContent(payload, Encoding.UTF8, "application/json");

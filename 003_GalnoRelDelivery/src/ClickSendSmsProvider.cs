@@ -42,6 +42,9 @@ public sealed class ClickSendSmsProvider : IDeliveryProvider
 
     public string Channel => "Sms";
 
+    /// <summary>The service's address; tests point it at a stand-in.</summary>
+    internal string BaseUrl { get; init; } = "https://rest.clicksend.com";
+
     public ClickSendSmsProvider(string username, string apiKey, string? from, PhotoLinks links, GalnoRel.Core.Models.MessagingSettings? messaging = null)
     {
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(apiKey))
@@ -151,7 +154,7 @@ public sealed class ClickSendSmsProvider : IDeliveryProvider
             var mms = new ClickSendMmsRequest<ClickSendMmsMessage>(
                 MediaFile: link.MediaUrl,
                 Messages: new[] { new ClickSendMmsMessage(recipient, _from, "Your photos", MmsBody(_message, link)) });
-            return ("https://rest.clicksend.com/v3/mms/send", JsonSerializer.Serialize(mms, Json));
+            return (BaseUrl + "/v3/mms/send", JsonSerializer.Serialize(mms, Json));
         }
 
         // With a view page, the operator's text is used, plus a wifi hint when the page only opens
@@ -166,7 +169,7 @@ public sealed class ClickSendSmsProvider : IDeliveryProvider
         {
             new ClickSendSmsMessage(recipient, _from, body)
         });
-        return ("https://rest.clicksend.com/v3/sms/send", JsonSerializer.Serialize(req, Json));
+        return (BaseUrl + "/v3/sms/send", JsonSerializer.Serialize(req, Json));
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ internal static class EmailPayloads
         // The message goes through StyledText.Html rather than Escape, so the operator's
         // formatting is rendered as HTML.
         return "<div style=\"font-family:Segoe UI,Arial,sans-serif;text-align:center;color:#17202a\">"
-            + $"<p style=\"font-size:16px\">{StyledText.Html(message)}</p>"
+            + $"<p style=\"font-size:16px\">{StyledText.Html(message, null)}</p>"
             + $"<p><a href=\"{url}\" style=\"display:inline-block;background:#1f9fca;color:#fff;padding:12px 26px;border-radius:999px;text-decoration:none;font-weight:bold\">View &amp; download</a></p>"
             + $"{preview}"
             + $"<p style=\"font-size:12px;color:#667\">{url}</p>"
@@ -68,7 +68,7 @@ internal static class EmailPayloads
         GalnoRel.Core.MediaFormat.Of(imageData) switch
         {
             GalnoRel.Core.MediaKind.Gif => ("photos.gif", "image/gif"),
-            GalnoRel.Core.MediaKind.Video => ("video.mp4", "video/mp4"),
+            GalnoRel.Core.MediaKind.Mp4 => ("video.mp4", "video/mp4"),
             _ => ("photo.jpg", "image/jpeg")
         };
 

@@ -33,11 +33,17 @@ public sealed class LocalPhotoServer : IDisposable
     public event EventHandler<Exception>? Faulted;
 
     public LocalPhotoServer(int port = 8787, string? storageRoot = null)
+        : this(port, storageRoot, bindAddress: null)
+    {
+    }
+
+    /// <summary>Serves on <paramref name="bindAddress"/> rather than the LAN address it would pick, so tests stay on loopback.</summary>
+    internal LocalPhotoServer(int port, string? storageRoot, string? bindAddress)
     {
         // Hyper-V/Docker/ZeroTier adapters commonly show up first even though no
         // phone can reach them. Prefer the adapter that currently owns the box's
         // default route – that is the same wifi/LAN the guests are joined to.
-        string ip = GetLocalIPv4() ?? "127.0.0.1";
+        string ip = bindAddress ?? GetLocalIPv4() ?? "127.0.0.1";
         // The listener binds only the chosen LAN address; with no usable adapter it falls back to
         // loopback, which no phone can reach.
         _listener = new TcpListener(IPAddress.Parse(ip), port);

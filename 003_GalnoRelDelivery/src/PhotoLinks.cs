@@ -44,8 +44,11 @@ public sealed class CloudinaryPhotoHost
         _uploadPreset = uploadPreset.Trim();
     }
 
-    public string UploadEndpoint => "https://api.cloudinary.com/v1_1/" + _cloudName + "/image/upload";
-    public string VideoUploadEndpoint => "https://api.cloudinary.com/v1_1/" + _cloudName + "/video/upload";
+    /// <summary>The service's address; tests point it at a stand-in.</summary>
+    internal string BaseUrl { get; init; } = "https://api.cloudinary.com";
+
+    public string UploadEndpoint => BaseUrl + "/v1_1/" + _cloudName + "/image/upload";
+    public string VideoUploadEndpoint => BaseUrl + "/v1_1/" + _cloudName + "/video/upload";
 
     /// <summary>Uploads a still, an animated GIF or an MP4 clip and returns its
     /// secure URL. MP4 clips go to the video endpoint.</summary>
@@ -54,13 +57,13 @@ public sealed class CloudinaryPhotoHost
         ArgumentNullException.ThrowIfNull(imageData);
 
         var kind = MediaFormat.IsMp4(imageData)
-            ? MediaKind.GuestVideo
-            : (animated ? MediaKind.AnimatedGif : MediaKind.StillImage);
+            ? MediaKind.Mp4
+            : (animated ? MediaKind.Gif : MediaKind.Jpeg);
 
         using var form = new MultipartFormDataContent();
         var file = new ByteArrayContent(imageData);
         file.Headers.ContentType = new MediaTypeHeaderValue(MediaFormat.ContentType(kind));
-        form.Add(file, "file", (kind == MediaKind.GuestVideo ? "video" : "photos") + MediaFormat.Extension(kind));
+        form.Add(file, "file", (kind == MediaKind.Mp4 ? "video" : "photos") + MediaFormat.Extension(kind));
         form.Add(new StringContent(_uploadPreset), "upload_preset");
 
         // Videos are large and encode server-side - give them more headroom than a still.
@@ -69,7 +72,7 @@ public sealed class CloudinaryPhotoHost
         {
             // Example: a 3 MB file (3,145,728 bytes) gets 90 + 96 = 186 seconds.
             timeout.CancelAfter(Recipients.UploadTimeout(imageData.Length));
-            var endpoint = kind == MediaKind.GuestVideo ? VideoUploadEndpoint : UploadEndpoint;
+            var endpoint = kind == MediaKind.Mp4 ? VideoUploadEndpoint : UploadEndpoint;
             using HttpResponseMessage response = await Http.PostAsync(endpoint, form, timeout.Token);
             // The body read uses only the caller's token, so the upload deadline no longer applies
             // once the response has arrived.

@@ -34,6 +34,9 @@ public sealed class SendGridEmailProvider : IDeliveryProvider
 
     public string Channel => "Email";
 
+    /// <summary>The service's address; tests point it at a stand-in.</summary>
+    internal string BaseUrl { get; init; } = "https://api.sendgrid.com";
+
     public SendGridEmailProvider(string apiKey, string fromEmail, string? fromName = null, PhotoLinks? links = null, MessagingSettings? messaging = null)
     {
         // Both values are required so a misconfigured provider fails when it is built, not on the
@@ -65,7 +68,7 @@ public sealed class SendGridEmailProvider : IDeliveryProvider
             ? BuildLinkPayload(recipient, await _links.ForAsync(imageData, ct))
             : BuildAttachedPayload(recipient, imageData);
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.sendgrid.com/v3/mail/send");
+        using var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/v3/mail/send");
         // SendGrid expects the API key as a Bearer token.
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiKey);
         request.Content = new StringContent(payload, Encoding.UTF8, "application/json");

@@ -22,6 +22,9 @@ public sealed class SmsDeliveryProvider : IDeliveryProvider
 
     public string Channel => "Sms";
 
+    /// <summary>The service's address; tests point it at a stand-in.</summary>
+    internal string BaseUrl { get; init; } = "https://api.twilio.com";
+
     /// <summary>The LAN-only form: which server is "this computer" depends on where the booth runs.</summary>
     public SmsDeliveryProvider(string accountSid, string authToken, string fromNumber,
         LocalPhotoServer? photoServer = null, string? publicBaseUrl = null)
@@ -33,7 +36,7 @@ public sealed class SmsDeliveryProvider : IDeliveryProvider
         _fromNumber = fromNumber;
         // This form takes no message template, so _message stays null and the default wording is
         // used.
-        _links = new PhotoLinks(photoServer, publicBaseUrl);
+        _links = new PhotoLinks(photoServer, publicBaseUrl, null);
     }
 
     /// <summary>The deployable form: one way of making booth photos reachable for every channel.</summary>
@@ -60,7 +63,7 @@ public sealed class SmsDeliveryProvider : IDeliveryProvider
         foreach (var (name, value) in BuildMessage(await _links.ForAsync(imageData, ct), _message)) fields[name] = value;
 
         using var request = new HttpRequestMessage(HttpMethod.Post,
-            $"https://api.twilio.com/2010-04-01/Accounts/{_accountSid}/Messages.json");
+            $"{BaseUrl}/2010-04-01/Accounts/{_accountSid}/Messages.json");
         // Twilio uses HTTP Basic auth, with the account SID as the user and the auth token as the
         // password.
         var credentials = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{_accountSid}:{_authToken}"));

@@ -7,7 +7,7 @@ namespace GalnoRel.Delivery;
 public static class SupportSender
 {
     /// <summary>Sends by the route the settings name:
-    /// <see cref="SupportRoute.Email"/> over SMTP (<see cref="SupportMailer"/>), or
+    /// <see cref="SupportRoute.Smtp"/> over SMTP (<see cref="SupportMailer"/>), or
     /// <see cref="SupportRoute.Service"/> by HTTPS POST (<see cref="SupportService"/>).
     /// </summary>
     public static Task<SupportSendResult> SendAsync(
@@ -16,10 +16,10 @@ public static class SupportSender
         // Null arguments throw here, before any route is chosen.
         ArgumentNullException.ThrowIfNull(report);
         ArgumentNullException.ThrowIfNull(settings);
-        // Any Route other than Email or Service ends in a failure result instead of an exception.
+        // Any Route other than Smtp or Service ends in a failure result instead of an exception.
         return settings.Route switch
         {
-            SupportRoute.Email => SupportMailer.SendAsync(report, settings, ct),
+            SupportRoute.Smtp => SupportMailer.SendAsync(report, settings, ct),
             SupportRoute.Service => SupportService.SendAsync(report, settings, ct),
             _ => Task.FromResult(SupportSendResult.Failed(
                 "This copy of GalnoRel has not been given anywhere to send reports, so the report cannot be sent from here.")),

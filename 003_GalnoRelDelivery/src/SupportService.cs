@@ -21,8 +21,9 @@ public static class SupportService
     /// <summary>
     /// One client is shared by all sends. When its Timeout expires, it throws an
     /// OperationCanceledException while ct is still uncanceled, and that case is handled below.
+    /// Settable so that tests can route the HTTPS address to a stand-in.
     /// </summary>
-    private static readonly HttpClient Http = new()
+    internal static HttpClient Http { get; set; } = new()
     {
         Timeout = TimeSpan.FromMilliseconds(TimeoutMilliseconds),
     };

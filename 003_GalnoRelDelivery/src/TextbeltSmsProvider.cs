@@ -16,6 +16,9 @@ public sealed class TextbeltSmsProvider : IDeliveryProvider
 
     public string Channel => "Sms";
 
+    /// <summary>The service's address; tests point it at a stand-in.</summary>
+    internal string BaseUrl { get; init; } = "https://textbelt.com";
+
     public TextbeltSmsProvider(string key, PhotoLinks links, GalnoRel.Core.Models.MessagingSettings? messaging = null)
     {
         if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("Textbelt needs a key.", nameof(key));
@@ -38,7 +41,7 @@ public sealed class TextbeltSmsProvider : IDeliveryProvider
             ["message"] = BuildMessage(link, _message),
             ["key"] = _key,
         });
-        using var response = await Http.PostAsync("https://textbelt.com/text", content, ct);
+        using var response = await Http.PostAsync(BaseUrl + "/text", content, ct);
         // Textbelt can answer HTTP 200 and still not send, so the JSON "success" flag decides.
         string body = await response.Content.ReadAsStringAsync(ct);
         response.EnsureSuccessStatusCode();

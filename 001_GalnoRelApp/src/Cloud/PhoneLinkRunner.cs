@@ -404,7 +404,7 @@ public sealed partial class PhoneLinkRunner : IDisposable
             foreach (var (phone, target) in phones.SelectMany(
                 p => p.Targets.Select(t => (phone: p, target: t))))
             {
-                // Only PermanentlyWrong loops again, and only once, with a freshly fetched
+                // Only BadProviderToken loops again, and only once, with a freshly fetched
                 // provider token. Every other outcome moves on to the next target.
                 for (var attempt = 0; attempt < 2; attempt++)
                 {
@@ -415,9 +415,9 @@ public sealed partial class PhoneLinkRunner : IDisposable
                     var outcome = await Delivery.Apns.ApnsClient.SendAsync(
                         provider, target.Token, target.Sandbox, "com.alnevel.boothmonitor",
                         payload, _cts.Token);
-                    if (outcome == Delivery.Apns.ApnsOutcome.PermanentlyWrong) continue;
-                    if (outcome == Delivery.Apns.ApnsOutcome.TokenNoLongerValid) ForgetToken(phone.Id, target.Token);
-                    else if (outcome == Delivery.Apns.ApnsOutcome.TransientLocalFailure)
+                    if (outcome == Delivery.Apns.ApnsOutcome.BadProviderToken) continue;
+                    if (outcome == Delivery.Apns.ApnsOutcome.BadToken) ForgetToken(phone.Id, target.Token);
+                    else if (outcome == Delivery.Apns.ApnsOutcome.Failed)
                         _log("PhoneApp", "notification to " + phone.Name + " did not send: " +
                             Delivery.Apns.ApnsClient.LastError);
                     break;

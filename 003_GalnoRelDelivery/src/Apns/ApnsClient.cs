@@ -33,16 +33,28 @@ public static class ApnsClient
 		DefaultVersionPolicy = HttpVersionPolicy.RequestVersionExact,
 	};
 
+	/// <summary>Why the latest send did not go out, in a line for the log; null after one that did.</summary>
+	public static string? LastError { get; private set; }
+
 	/// <summary>Send <paramref name="payloadJson"/> to one device. The (signed, reusable) provider <paramref name="providerToken"/> authorises it; <paramref name="sandbox"/> picks APNs' sandbox host for a phone running a development build.</summary>
-	public static async Task<ApnsOutcome> SendAsync(string providerToken, string deviceToken, bool sandbox, string topic, string payloadJson, CancellationToken ct = default)
+	public static Task<ApnsOutcome> SendAsync(string providerToken, string deviceToken, bool sandbox, string topic, string payloadJson, CancellationToken ct = default)
 	{
 		// A device token only works against the host of the environment that issued it. The wrong
 		// choice here comes back as a bad token.
 		string host = sandbox ? "api.sandbox.push.apple.com" : "api.push.apple.com";
+		return SendAsync("https://" + host, providerToken, deviceToken, topic, payloadJson, ct);
+	}
+
+	/// <summary>The same send to <paramref name="origin"/> rather than Apple's host, so tests answer it from a stand-in.</summary>
+	internal static async Task<ApnsOutcome> SendAsync(string origin, string providerToken, string deviceToken, string topic, string payloadJson, CancellationToken ct = default)
+	{
 		try
 		{
-			using var request = new HttpRequestMessage(HttpMethod.Post, $"https://{host}/3/device/{deviceToken}")
+			using var request = new HttpRequestMessage(HttpMethod.Post, $"{origin}/3/device/{deviceToken}")
 			{
+				// A message built by hand does not take the client's defaults, so it asks for HTTP/2 itself.
+				Version = Http.DefaultRequestVersion,
+				VersionPolicy = Http.DefaultVersionPolicy,
 				Content = new StringContent(payloadJson, Encoding.UTF8, "application/json"),
 			};
 			request.Headers.TryAddWithoutValidation("authorization", $"bearer {providerToken}");
@@ -55,10 +67,14 @@ public static class ApnsClient
 			request.Headers.TryAddWithoutValidation("apns-expiration", DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture));
 			using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
 			if (response.IsSuccessStatusCode)
+			{
+				LastError = null;
 				return ApnsOutcome.Sent;
+			}
 			// The rejection reason is in the JSON body, for example {"reason":"BadDeviceToken"}.
 			// The body is matched as plain text rather than parsed.
 			string reason = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+			LastError = $"APNs answered {(int)response.StatusCode} {reason}".Trim();
 			// A 410 or a token-specific reason is checked before 403, so a device fault is never
 			// reported as a provider-token fault.
 			if (response.StatusCode == HttpStatusCode.Gone || reason.Contains("BadDeviceToken", StringComparison.Ordinal) || reason.Contains("DeviceTokenNotForTopic", StringComparison.Ordinal))
@@ -70,6 +86,7 @@ public static class ApnsClient
 		catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException)
 		{
 			//~ No answer at all (no route, a dropped connection, the deadline above).
+			LastError = ex.Message;
 			return ApnsOutcome.Failed;
 		}
 	}

@@ -21,7 +21,14 @@ public sealed class R2Storage : ICloudStorage
 	/// carry no body and share this hash.
 	/// </summary>
 	private static readonly string EmptyBodyHash = AwsV4Signer.Sha256Hex([]);
-	private readonly string _host, _bucket, _accessKeyId, _secretAccessKey;
+	private readonly string _scheme, _host, _bucket, _accessKeyId, _secretAccessKey;
+
+	/// <summary>
+	/// How far this machine's clock is from R2's, read from the Date of the latest answer; positive
+	/// when the booth is ahead. R2 refuses requests signed too far from its own time. Null until R2
+	/// has answered.
+	/// </summary>
+	public static TimeSpan? ClockSkew { get; private set; }
 
 	internal const string RetentionRuleId = "galnorel-retention";
 	// The deadline scales with the payload so that a large upload still has time;
@@ -39,7 +46,10 @@ public sealed class R2Storage : ICloudStorage
 		timeout.CancelAfter(TimeoutFor(bytes));
 		try
 		{
-			return await Http.SendAsync(request, timeout.Token);
+			var response = await Http.SendAsync(request, timeout.Token);
+			if (response.Headers.Date is { } theirs)
+				ClockSkew = DateTimeOffset.UtcNow - theirs;
+			return response;
 		}
 		catch (OperationCanceledException) when (!ct.IsCancellationRequested)
 		{
@@ -51,6 +61,12 @@ public sealed class R2Storage : ICloudStorage
 	}
 
 	public R2Storage(string accountId, string bucket, string accessKeyId, string secretAccessKey)
+		: this(accountId, bucket, accessKeyId, secretAccessKey, origin: null)
+	{
+	}
+
+	/// <summary>The same storage at <paramref name="origin"/> (scheme, host and port) instead of the account's R2 endpoint, so tests answer it from a stand-in.</summary>
+	internal R2Storage(string accountId, string bucket, string accessKeyId, string secretAccessKey, Uri? origin)
 	{
 		if (string.IsNullOrWhiteSpace(accountId) || string.IsNullOrWhiteSpace(bucket) ||
 			string.IsNullOrWhiteSpace(accessKeyId) || string.IsNullOrWhiteSpace(secretAccessKey))
@@ -58,7 +74,8 @@ public sealed class R2Storage : ICloudStorage
 
 		// Trimming matters because the trimmed values are what get signed; stray whitespace would
 		// produce a signature that does not match the request.
-		_host = accountId.Trim() + ".r2.cloudflarestorage.com";
+		_scheme = origin?.Scheme ?? "https";
+		_host = origin?.Authority ?? accountId.Trim() + ".r2.cloudflarestorage.com";
 		_bucket = bucket.Trim();
 		_accessKeyId = accessKeyId.Trim();
 		_secretAccessKey = secretAccessKey.Trim();
@@ -82,7 +99,7 @@ public sealed class R2Storage : ICloudStorage
 		ArgumentException.ThrowIfNullOrWhiteSpace(key);
 		ArgumentNullException.ThrowIfNull(content);
 
-		using var request = new HttpRequestMessage(HttpMethod.Put, $"https://{_host}/{_bucket}/{key}");
+		using var request = new HttpRequestMessage(HttpMethod.Put, $"{_scheme}://{_host}/{_bucket}/{key}");
 		request.Content = new ByteArrayContent(content);
 		if (ParseContentType(contentType) is { } parsed)
 			request.Content.Headers.ContentType = parsed;
@@ -100,7 +117,7 @@ public sealed class R2Storage : ICloudStorage
 	{
 		ArgumentException.ThrowIfNullOrWhiteSpace(key);
 
-		using var request = new HttpRequestMessage(HttpMethod.Get, $"https://{_host}/{_bucket}/{key}");
+		using var request = new HttpRequestMessage(HttpMethod.Get, $"{_scheme}://{_host}/{_bucket}/{key}");
 		Sign(request, "/" + _bucket + "/" + key, new Dictionary<string, string>(), []);
 
 		using var response = await SendAsync(request, 0, ct);
@@ -123,7 +140,7 @@ public sealed class R2Storage : ICloudStorage
 		// The lifecycle API replaces the whole configuration, so we read first and rewrite
 		// only our own rule — otherwise setting retention would delete any other rules.
 		string? existing;
-		using (var get = new HttpRequestMessage(HttpMethod.Get, $"https://{_host}/{_bucket}?lifecycle="))
+		using (var get = new HttpRequestMessage(HttpMethod.Get, $"{_scheme}://{_host}/{_bucket}?lifecycle="))
 		{
 			Sign(get, "/" + _bucket, query, []);
 			// Stays null on 404, which MergeRetentionRule treats as starting a fresh
@@ -144,7 +161,7 @@ public sealed class R2Storage : ICloudStorage
 		// No rules at all now: clearing retention means deleting the configuration outright.
 		if (merged is null)
 		{
-			using var delete = new HttpRequestMessage(HttpMethod.Delete, $"https://{_host}/{_bucket}?lifecycle=");
+			using var delete = new HttpRequestMessage(HttpMethod.Delete, $"{_scheme}://{_host}/{_bucket}?lifecycle=");
 			Sign(delete, "/" + _bucket, query, []);
 			using var deleteResponse = await SendAsync(delete, 0, ct);
 			// Already gone counts as success — clearing twice must not raise.
@@ -155,7 +172,7 @@ public sealed class R2Storage : ICloudStorage
 
 		var body = Encoding.UTF8.GetBytes(merged);
 
-		using var request = new HttpRequestMessage(HttpMethod.Put, $"https://{_host}/{_bucket}?lifecycle=");
+		using var request = new HttpRequestMessage(HttpMethod.Put, $"{_scheme}://{_host}/{_bucket}?lifecycle=");
 		request.Content = new ByteArrayContent(body);
 		request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/xml");
 		// Content-MD5 is sent with the lifecycle PUT, and it is computed over the same bytes that
@@ -226,7 +243,7 @@ public sealed class R2Storage : ICloudStorage
 		var query = new Dictionary<string, string> { ["list-type"] = "2", ["max-keys"] = "0" };
 		try
 		{
-			using var request = new HttpRequestMessage(HttpMethod.Get, $"https://{_host}/{_bucket}?list-type=2&max-keys=0");
+			using var request = new HttpRequestMessage(HttpMethod.Get, $"{_scheme}://{_host}/{_bucket}?list-type=2&max-keys=0");
 			Sign(request, "/" + _bucket, query, []);
 			using var response = await SendAsync(request, 0, ct);
 			// Any 2xx counts as working; failures become a message instead of an exception.
