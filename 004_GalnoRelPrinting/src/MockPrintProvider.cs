@@ -16,6 +16,8 @@ public sealed class MockPrintProvider : IPrintProvider
     private readonly bool _savePrintsToDisk;
     private readonly string _folder;
     private readonly bool _simulateFault;
+    /// <summary>Jobs so far, so two jobs in the same millisecond keep their own files.</summary>
+    private int _jobs;
 
     /// <param name="folder">where saved prints go; null is the test-print folder under LocalAppData</param>
     /// <param name="simulateFault">every print and readiness check reports a printer out of paper</param>
@@ -36,19 +38,23 @@ public sealed class MockPrintProvider : IPrintProvider
     public Task PrintAsync(IReadOnlyList<byte[]> photos, PrintJob job, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        if (_simulateFault) throw new InvalidOperationException("The test printer is out of paper (simulated).");
+        var layout = _stripLayout();
+        // Composing takes as long as it would for a real printer, so it runs off the caller's thread too.
+        return Task.Run(() =>
+        {
+            if (_simulateFault) throw new InvalidOperationException("The test printer is out of paper (simulated).");
 
-        using var sheet = SessionImageComposer.ComposeSheet(_stripLayout(), _assets, _sharpenAmount, photos, job.Tokens);
-        var jpeg = JpegEncoder.Encode(sheet);
-        if (!_savePrintsToDisk) return Task.CompletedTask;
+            using var sheet = SessionImageComposer.ComposeSheet(layout, _assets, _sharpenAmount, photos, job.Tokens);
+            if (!_savePrintsToDisk) return;
 
-        Directory.CreateDirectory(_folder);
-        // One file a copy, so the folder counts what would have come out of the printer.
-        var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
-        var printer = string.IsNullOrWhiteSpace(job.PrinterId) ? "" : "-" + job.PrinterId;
-        for (var copy = 1; copy <= job.SafeCopies; copy++)
-            File.WriteAllBytes(Path.Combine(_folder, $"print-{stamp}{printer}-{copy}.jpg"), jpeg);
-        return Task.CompletedTask;
+            var jpeg = JpegEncoder.Encode(sheet);
+            Directory.CreateDirectory(_folder);
+            // One file a copy, so the folder counts what would have come out of the printer.
+            var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + "-" + Interlocked.Increment(ref _jobs);
+            var printer = string.IsNullOrWhiteSpace(job.PrinterId) ? "" : "-" + job.PrinterId;
+            for (var copy = 1; copy <= job.SafeCopies; copy++)
+                File.WriteAllBytes(Path.Combine(_folder, $"print-{stamp}{printer}-{copy}.jpg"), jpeg);
+        }, ct);
     }
 
     public Task<DeviceReadiness> CheckReadinessAsync(CancellationToken ct = default)

@@ -35,7 +35,7 @@ public static class PhotoFilters
     public static IReadOnlyList<PhotoFilter> All { get; } = BuiltIn.Select(b => b.Filter).ToList();
 
     /// <summary>The built-in look with this id, or null.</summary>
-    public static PhotoFilter? Find(string id)
+    public static PhotoFilter? Find(string? id)
         => All.FirstOrDefault(f => string.Equals(f.Id, id, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>

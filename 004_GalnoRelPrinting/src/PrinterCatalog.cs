@@ -63,8 +63,9 @@ public static class PrinterCatalog
     /// The paper sizes the printer's driver offers, in inches. Read once and kept; a printer that
     /// does not answer gives an empty list, which is not kept, so the next call asks again.
     /// </summary>
-    public static IReadOnlyList<PrintMedia> MediaFor(string name)
+    public static IReadOnlyList<PrintMedia> MediaFor(string? name)
     {
+        if (string.IsNullOrWhiteSpace(name)) return [];
         if (Media.TryGetValue(name, out var known)) return known;
         try
         {
