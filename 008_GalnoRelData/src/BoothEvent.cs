@@ -3,6 +3,10 @@ namespace GalnoRel.Data;
 /// <summary>One row of the local booth event log.</summary>
 public sealed class BoothEvent
 {
+    /// <summary>Event type names the kiosk writes by <c>nameof</c>; other call sites pass the same names as text.</summary>
+    public const string PaymentBypassed = nameof(PaymentBypassed), RemoteCommand = nameof(RemoteCommand),
+        DeviceFault = nameof(DeviceFault), DeviceRecovered = nameof(DeviceRecovered), PaymentTimedOut = nameof(PaymentTimedOut);
+
     public long Id { get; set; }
 
     public required string ProfileId { get; set; }

@@ -1,4 +1,7 @@
 using System.Globalization;
+using System.Text.Json;
+using GalnoRel.Core.Cloud;
+using GalnoRel.Core.Models;
 using Microsoft.Data.Sqlite;
 
 namespace GalnoRel.Data;
@@ -129,6 +132,10 @@ public sealed class EventLogger
             // Logging must never break the booth flow.
         }
     }
+
+    /// <summary>The kiosk names the session argument by the code it passes.</summary>
+    public void Log(string profileId, string eventType, string? detail, string? sessionCode) =>
+        Log(profileId, eventType, detail, null, sessionCode);
 
     /// <summary>Culture-independent decimal text, so old rows stay readable everywhere.</summary>
     private static string? FormatAmount(decimal? amount) =>
@@ -406,6 +413,81 @@ public sealed class EventLogger
         }
 
         return results;
+    }
+
+    /// <summary>
+    /// Sessions of one profile started since <paramref name="sinceUtc"/> whose guest said yes to
+    /// reposting, newest first, at most <paramref name="limit"/>.
+    /// </summary>
+    public List<SessionRecord> GetRepostSessions(string profileId, DateTime sinceUtc, int limit) =>
+        [.. GetSessionsSince(sinceUtc, profileId).Where(s => RepostCheckbox.SaidYes(AnswersOf(s.Answers))).Take(limit)];
+
+    /// <summary>The stored answers by question; none (null) when there are none or the text is not an answers object.</summary>
+    private static Dictionary<string, string>? AnswersOf(string? stored)
+    {
+        try
+        {
+            return stored is null ? null : JsonSerializer.Deserialize<Dictionary<string, string>>(stored);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Blanks the guest's name, email and phone in the answers, and the delivery recipient, of every
+    /// session started from <paramref name="fromUtc"/> up to but not including <paramref name="toUtc"/>,
+    /// optionally of one profile or one session code. Returns how many sessions held details to blank.
+    /// </summary>
+    public int BlankGuestDetails(DateTime fromUtc, DateTime toUtc, string? profileId = null, string? code = null)
+    {
+        using var connection = new SqliteConnection(_connectionString);
+        connection.Open();
+        using var transaction = connection.BeginTransaction();
+        var blanked = new List<(string Id, string? Answers)>();
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "SELECT Id, Answers, DeliveryRecipient FROM Sessions WHERE StartedUtc >= $from AND StartedUtc < $to"
+                + (profileId is null ? "" : " AND ProfileId = $profile")
+                + (code is null ? "" : " AND Code = $code")
+                + ";";
+            command.Parameters.AddWithValue("$from", fromUtc.ToUniversalTime().ToString("O"));
+            command.Parameters.AddWithValue("$to", toUtc.ToUniversalTime().ToString("O"));
+            if (profileId is not null)
+            {
+                command.Parameters.AddWithValue("$profile", profileId);
+            }
+
+            if (code is not null)
+            {
+                command.Parameters.AddWithValue("$code", code);
+            }
+
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                var answers = reader.IsDBNull(1) ? null : reader.GetString(1);
+                var blank = GuestList.Blank(answers);
+                // A session with no contact or name in its answers and no recipient is left as it is.
+                if (blank is not null || !reader.IsDBNull(2))
+                {
+                    blanked.Add((reader.GetString(0), blank ?? answers));
+                }
+            }
+        }
+
+        foreach (var (id, answers) in blanked)
+        {
+            using var update = connection.CreateCommand();
+            update.CommandText = "UPDATE Sessions SET Answers = $answers, DeliveryRecipient = NULL WHERE Id = $id;";
+            update.Parameters.AddWithValue("$answers", (object?)answers ?? DBNull.Value);
+            update.Parameters.AddWithValue("$id", id);
+            update.ExecuteNonQuery();
+        }
+
+        transaction.Commit();
+        return blanked.Count;
     }
 
     /// <summary>Look up a session by the short code shown to customers. Case-insensitive.</summary>
