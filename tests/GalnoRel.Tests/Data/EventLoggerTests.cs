@@ -1,5 +1,6 @@
 using GalnoRel.Core;
 using GalnoRel.Data;
+using GalnoRel.Tests.Support;
 using Microsoft.Data.Sqlite;
 
 namespace GalnoRel.Tests.Data;
@@ -7,13 +8,13 @@ namespace GalnoRel.Tests.Data;
 /// <summary>The booth's event log and session records, on a SQLite file in a temporary folder.</summary>
 public sealed class EventLoggerTests : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "galnorel-data-" + Guid.NewGuid().ToString("N"));
-    private string DbPath => Path.Combine(_folder, "events.db");
+    private readonly TempFolder _folder = new();
+    private string DbPath => _folder.Combine("events.db");
 
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, recursive: true);
+        _folder.Dispose();
     }
 
     private static SessionRecord Started(EventLogger log, string profile, DateTime startedUtc, string? answers = null, string? recipient = null)
@@ -159,7 +160,6 @@ public sealed class EventLoggerTests : IDisposable
     [Fact]
     public void A_file_of_the_older_schema_is_upgraded_in_place()
     {
-        Directory.CreateDirectory(_folder);
         using (var connection = new SqliteConnection($"Data Source={DbPath}"))
         {
             connection.Open();
