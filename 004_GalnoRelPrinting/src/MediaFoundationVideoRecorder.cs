@@ -36,13 +36,26 @@ public sealed class MediaFoundationVideoRecorder : IVideoRecorder
 
     readonly ICameraProvider _camera;
     readonly Action<string>? _log;
+    readonly MicrophoneCapture.Opener _openMicrophone;
+    readonly WriterOpener _openWriter;
     int _busy;
 
+    /// <summary>How the encoding code is opened: an <see cref="Mp4Writer"/>, or a test's stand-in.</summary>
+    internal delegate Mp4Writer WriterOpener(string path, int width, int height, int fps, int bitRate, (int, int)? audio);
+
     public MediaFoundationVideoRecorder(ICameraProvider camera, Action<string>? log = null)
+        : this(camera, log, MicrophoneCapture.TryStart, (path, width, height, fps, bitRate, audio) => new Mp4Writer(path, width, height, fps, bitRate, audio))
+    {
+    }
+
+    /// <summary>The tests hand in stand-ins for the sound card and Windows' encoder.</summary>
+    internal MediaFoundationVideoRecorder(ICameraProvider camera, Action<string>? log, MicrophoneCapture.Opener openMicrophone, WriterOpener openWriter)
     {
         ArgumentNullException.ThrowIfNull(camera);
         _camera = camera;
         _log = log;
+        _openMicrophone = openMicrophone;
+        _openWriter = openWriter;
     }
 
     /// <summary>
@@ -122,7 +135,7 @@ public sealed class MediaFoundationVideoRecorder : IVideoRecorder
 
             if (request.RecordSound)
             {
-                microphone = MicrophoneCapture.TryStart(request.Microphone, pcm =>
+                microphone = _openMicrophone(request.Microphone, pcm =>
                 {
                     if (!Volatile.Read(in recording)) return;        // before recording, or finishing
                     // Timed by the amount of sound taken so far, on the same axis as the pictures.
@@ -349,7 +362,7 @@ public sealed class MediaFoundationVideoRecorder : IVideoRecorder
                         // The size of the first picture decides the file. Nothing is written before
                         // it, so there is nothing to cut off the start or leave blank.
                         treatment = FrameTreatment.For(picture, maxWidth, request.Framing, request.Adjustments, filterId, request.Watermark, request.Shape, request.CustomFilters);
-                        writer = new Mp4Writer(
+                        writer = _openWriter(
                             request.OutputPath, treatment.Width, treatment.Height,
                             fps, BitRate(treatment.Width, treatment.Height, fps),
                             audio: withSound ? (48000, 1) : null);
@@ -396,7 +409,7 @@ public sealed class MediaFoundationVideoRecorder : IVideoRecorder
                 request.OutputPath, poster,
                 Duration: TimeSpan.FromTicks(Math.Max(lastTicks + frameTicks, frameTicks)),
                 Width: treatment!.Width, Height: treatment.Height, FrameCount: written,
-                HasAudio: writer.HasAudio && wroteSound);
+                HasSound: writer.HasAudio && wroteSound);
         }
         finally
         {

@@ -84,7 +84,7 @@ public static class PhotoFilters
     }
 
     /// <summary>A made look by its id first, then a built-in one; null for none or the original.</summary>
-    private static CustomFilter? LookFor(string? id, IReadOnlyList<CustomFilter>? customFilters)
+    internal static CustomFilter? LookFor(string? id, IReadOnlyList<CustomFilter>? customFilters)
     {
         if (string.IsNullOrWhiteSpace(id) || Profile.IsOriginalFilter(id)) return null;
         return customFilters?.FirstOrDefault(f => string.Equals(f.Id, id, StringComparison.OrdinalIgnoreCase))
