@@ -5,7 +5,8 @@ using NAudio.Wave;
 namespace GalnoRel.Printing.Audio;
 
 /// <summary>
-/// Plays a sound file on the booth's chosen speaker, once or over and over. One sound at a time: a
+/// Plays a sound file on the booth's chosen speaker, once or over and over; Windows' own decoders
+/// read it, so any sound file Windows plays will do. One sound at a time: a
 /// new one takes the place of the one playing. The speaker is asked for at every sound, so a
 /// change in the settings is heard at the next one.
 /// </summary>
@@ -17,7 +18,7 @@ public sealed class WaveOutPlayer : ISoundPlayer, IDisposable
     readonly Func<string?> _speaker;
     readonly object _gate = new();
     IWavePlayer? _output;
-    AudioFileReader? _file;
+    MediaFoundationReader? _file;
 
     public WaveOutPlayer(Func<string?> speaker) => _speaker = speaker;
 
@@ -28,7 +29,7 @@ public sealed class WaveOutPlayer : ISoundPlayer, IDisposable
         lock (_gate)
         {
             StopPlaying();
-            var file = new AudioFileReader(path);
+            var file = new MediaFoundationReader(path);
             try
             {
                 var output = new WasapiOut(Speakers.Find(_speaker()), AudioClientShareMode.Shared, true, Latency);
@@ -63,7 +64,7 @@ public sealed class WaveOutPlayer : ISoundPlayer, IDisposable
     }
 
     /// <summary>Starts the file again from the top each time it runs out.</summary>
-    sealed class Looping(AudioFileReader file) : IWaveProvider
+    sealed class Looping(MediaFoundationReader file) : IWaveProvider
     {
         public WaveFormat WaveFormat => file.WaveFormat;
 
