@@ -61,14 +61,16 @@ public class BoothRunTests
     [Fact]
     public async Task A_paid_session_in_test_mode_is_counted_down_taken_composed_printed_linked_and_archived()
     {
-        var folder = Pictures.TempFolder();
+        using var temp = new TempFolder();
+        var folder = temp.Path;
         var profile = BoothProfile();
         var testing = new TestingSettings { Enabled = true, PaymentDelayMs = 50 };
 
         // No licence key exists, and the licence server stand-in refuses everything: the booth is in trial.
         using var licenceServer = new StandInServer(_ => new StandInReply(403, "{\"error\":\"refused\"}"));
         var licence = new LicenseService(new NoIdentity(), new LicenseClient(licenceServer.BaseUrl),
-            tokenPath: Path.Combine(folder, "licence.token"), refreshStatePath: Path.Combine(folder, "refresh.json"));
+            tokenPath: Path.Combine(folder, "licence.token"), refreshStatePath: Path.Combine(folder, "refresh.json"),
+            witness: new ClockWitness(Path.Combine(folder, "clock.json")));
         Assert.True(licence.State.IsWatermarked);
 
         // The providers Testing mode selects, as the kiosk makes them.

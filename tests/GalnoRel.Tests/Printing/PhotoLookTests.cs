@@ -3,6 +3,8 @@ using System.Drawing.Imaging;
 using GalnoRel.Core.Models;
 using GalnoRel.Printing;
 
+using GalnoRel.Tests.Support;
+
 namespace GalnoRel.Tests.Printing;
 
 public class PhotoLookTests
@@ -125,7 +127,8 @@ public class PhotoLookTests
     [Fact]
     public void A_green_screen_gives_way_to_the_background_and_the_guest_stays()
     {
-        var folder = Pictures.TempFolder();
+        using var temp = new TempFolder();
+        var folder = temp.Path;
         var background = Path.Combine(folder, "beach.png");
         File.WriteAllBytes(background, Pictures.Solid(Color.Blue, format: ImageFormat.Png));
         byte[] shot;

@@ -26,11 +26,4 @@ internal static class Pictures
         Assert.True(Math.Abs(expected.R - actual.R) <= tolerance && Math.Abs(expected.G - actual.G) <= tolerance
             && Math.Abs(expected.B - actual.B) <= tolerance, $"expected about {expected}, got {actual}");
     }
-
-    public static string TempFolder()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "galnorel-printing-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
 }

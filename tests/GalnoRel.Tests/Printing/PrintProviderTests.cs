@@ -3,6 +3,8 @@ using GalnoRel.Core.Abstractions;
 using GalnoRel.Core.Models;
 using GalnoRel.Printing;
 
+using GalnoRel.Tests.Support;
+
 namespace GalnoRel.Tests.Printing;
 
 public class PrintProviderTests
@@ -20,7 +22,8 @@ public class PrintProviderTests
     [Fact]
     public async Task The_test_printer_saves_each_copy_of_the_sheet_or_acts_out_no_paper()
     {
-        var folder = Pictures.TempFolder();
+        using var temp = new TempFolder();
+        var folder = temp.Path;
         var printer = new MockPrintProvider(Layout, _ => null, 0, savePrintsToDisk: true, folder, simulateFault: false);
         await printer.PrintAsync(Photos, new PrintJob(2, null));
         var saved = Directory.GetFiles(folder, "*.jpg");
@@ -42,7 +45,8 @@ public class PrintProviderTests
     [Fact]
     public async Task Several_printers_each_take_the_jobs_that_name_them_and_answer_for_themselves()
     {
-        var root = Pictures.TempFolder();
+        using var temp = new TempFolder();
+        var root = temp.Path;
         var set = new PrinterSet
         {
             DefaultPrinterId = "photo",

@@ -3,6 +3,8 @@ using System.Drawing.Imaging;
 using GalnoRel.Core.Models;
 using GalnoRel.Printing;
 
+using GalnoRel.Tests.Support;
+
 namespace GalnoRel.Tests.Printing;
 
 public class StripCompositionTests
@@ -65,7 +67,8 @@ public class StripCompositionTests
     [Fact]
     public void Artwork_an_overlay_swap_and_the_sheet_follow_the_layout()
     {
-        var folder = Pictures.TempFolder();
+        using var temp = new TempFolder();
+        var folder = temp.Path;
         File.WriteAllBytes(Path.Combine(folder, "frame.png"), Pictures.Solid(Color.Green, format: ImageFormat.Png));
         File.WriteAllBytes(Path.Combine(folder, "swap.png"), Pictures.Solid(Color.Magenta, format: ImageFormat.Png));
         var layout = Layout();
