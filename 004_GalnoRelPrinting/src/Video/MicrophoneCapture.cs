@@ -43,8 +43,9 @@ public sealed class MicrophoneCapture : IDisposable
     {
         try
         {
-            var number = string.IsNullOrWhiteSpace(name) ? -1 : DeviceNames().ToList().IndexOf(name);
-            var device = new WaveInEvent { DeviceNumber = number < 0 ? DefaultDevice : number, WaveFormat = Format, BufferMilliseconds = 100 };
+            var names = DeviceNames();
+            var number = Enumerable.Range(0, names.Count).FirstOrDefault(i => names[i] == name, DefaultDevice);
+            var device = new WaveInEvent { DeviceNumber = number, WaveFormat = Format, BufferMilliseconds = 100 };
             return TryStart(device, pcm, out error);
         }
         catch (Exception ex)

@@ -148,5 +148,11 @@ public class PhotoLookTests
         using var result = Pictures.Open(new GdiBackgroundReplacer().Apply(shot, settings, background));
         Pictures.Near(Color.Blue, Pictures.At(result, 0.1, 0.5), 20);
         Pictures.Near(Color.Red, Pictures.At(result, 0.5, 0.5), 20);
+
+        // The person matte's model (models/modnet.onnx) is not installed: the photo prints as taken.
+        var person = new BackgroundReplacement { Mode = BackgroundReplacementMode.Ai };
+        var replacer = new GdiBackgroundReplacer(Path.Combine(folder, "modnet.onnx"));
+        Assert.False(replacer.ModelInstalled);
+        Assert.Same(shot, replacer.Apply(shot, person, background));
     }
 }
