@@ -319,7 +319,7 @@ public static class CameraDevices
     {
         ArgumentNullException.ThrowIfNull(settings);
         // Presence only: the values are not parsed here, so a pinned size may still be unusable.
-        return settings.ContainsKey(ResolutionKey) || (settings.ContainsKey(WidthKey) && settings.ContainsKey(HeightKey));
+        return settings.ContainsKey(WidthKey) && settings.ContainsKey(HeightKey);
     }
 
     /// <summary>Whether two monikers name the same device; device paths ignore case.</summary>

@@ -52,11 +52,13 @@ internal sealed class LiveFrameGate
                 return true;
             }
 
-            long? interval = (_liveViewWanted, _recordingFps) switch
+            // Read once: the recorder sets the rate from its own thread.
+            int recordingFps = _recordingFps;
+            long? interval = (_liveViewWanted, recordingFps) switch
             {
-                (true, > 0) => Math.Min(_previewIntervalMs, 1000 / _recordingFps),
+                (true, > 0) => Math.Min(_previewIntervalMs, 1000 / recordingFps),
                 (true, _) => _previewIntervalMs,
-                (false, > 0) => 1000 / _recordingFps,
+                (false, > 0) => 1000 / recordingFps,
                 _ => null,
             };
             if (interval is not { } step || now < _nextDue)

@@ -139,70 +139,68 @@ public sealed partial class BoothStateMachine
                 }
                 if (price is decimal booked)
                 {
+                    if (!againThisSession)
                     {
-                        if (!againThisSession)
-                        {
-                            // The mode is pinned only on the first payment of a visit. A later
-                            // payment reuses it, as the check above does.
-                            SessionMode = EffectiveMode(mode);
-                            _sessionModePinned = true;
-                        }
-                        // The discount is worked from quote.Price when the quote gives one,
-                        // otherwise from the amount itself.
-                        decimal floor = quote.Price ?? booked;
-                        decimal absorbed = DiscountedPrice(action, floor);
-                        // Armed only when a discount code exists, no free pass is in use, and the
-                        // discount actually changed the price.
-                        _discountArmed = !_freePass && absorbed != floor && _discount != null;
+                        // The mode is pinned only on the first payment of a visit. A later
+                        // payment reuses it, as the check above does.
+                        SessionMode = EffectiveMode(mode);
+                        _sessionModePinned = true;
+                    }
+                    // The discount is worked from quote.Price when the quote gives one,
+                    // otherwise from the amount itself.
+                    decimal floor = quote.Price ?? booked;
+                    decimal absorbed = DiscountedPrice(action, floor);
+                    // Armed only when a discount code exists, no free pass is in use, and the
+                    // discount actually changed the price.
+                    _discountArmed = !_freePass && absorbed != floor && _discount != null;
+                    if (_discountArmed)
+                    {
+                        DiscountApplied?.Invoke(this, new DiscountApplied(
+                            DiscountCodeRules.Normalize(_discount!.Code), floor, absorbed));
+                    }
+                    // A discount or free pass that brings the price to zero or less approves
+                    // the payment with no card involved. The discount counts as used only when
+                    // it was armed.
+                    if (absorbed <= 0m)
+                    {
                         if (_discountArmed)
                         {
-                            DiscountApplied?.Invoke(this, new DiscountApplied(
-                                DiscountCodeRules.Normalize(_discount!.Code), floor, absorbed));
+                            DiscountPaymentWentThrough();
                         }
-                        // A discount or free pass that brings the price to zero or less approves
-                        // the payment with no card involved. The discount counts as used only when
-                        // it was armed.
-                        if (absorbed <= 0m)
+                        await ApproveWithoutChargeAsync(CurrentScreen,
+                            _freePass ? BypassReason
+                                      : "the discount code " +
+                                        $"{DiscountCodeRules.Normalize(_discount?.Code)} made it free",
+                            ct);
+                    }
+                    else
+                    {
+                        // From here the discounted figure is what is shown, announced and
+                        // asked of the card reader.
+                        price = absorbed;
+                        _laterPaymentArmed = againThisSession;
+                        try
                         {
-                            if (_discountArmed)
-                            {
-                                DiscountPaymentWentThrough();
-                            }
-                            await ApproveWithoutChargeAsync(CurrentScreen,
-                                _freePass ? BypassReason
-                                          : "the discount code " +
-                                            $"{DiscountCodeRules.Normalize(_discount?.Code)} made it free",
-                                ct);
+                            // AskedAmount is set only once the amount is
+                            // known to be positive.
+                            AskedAmount = price;
+                            _armedPriceFrom = priceSource;
+                            ValuesChanged?.Invoke(this, EventArgs.Empty);
+                            PaymentRequested?.Invoke(this, price.Value);
+                            await BeginPaymentSessionAsync(price.Value, CurrentScreen, ct);
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            // From here the discounted figure is what is shown, announced and
-                            // asked of the card reader.
-                            price = absorbed;
-                            _laterPaymentArmed = againThisSession;
-                            try
-                            {
-                                // AskedAmount is set only once the amount is
-                                // known to be positive.
-                                AskedAmount = price;
-                                _armedPriceFrom = priceSource;
-                                ValuesChanged?.Invoke(this, EventArgs.Empty);
-                                PaymentRequested?.Invoke(this, price.Value);
-                                await BeginPaymentSessionAsync(price.Value, CurrentScreen, ct);
-                            }
-                            catch (Exception ex)
-                            {
-                                // A failed opening clears the shown amount and its source again,
-                                // and tells listeners, so no amount stays on screen that was never
-                                // asked for.
-                                AskedAmount = null;
-                                _armedPriceFrom = null;
-                                ValuesChanged?.Invoke(this, EventArgs.Empty);
-                                ErrorOccurred?.Invoke(this, new BoothFault(
-                                    BoothComponent.Payment,
-                                    "Card payment is unavailable right now.",
-                                    $"Opening a payment session failed: {ex.Message}"));
-                            }
+                            // A failed opening clears the shown amount and its source again,
+                            // and tells listeners, so no amount stays on screen that was never
+                            // asked for.
+                            AskedAmount = null;
+                            _armedPriceFrom = null;
+                            ValuesChanged?.Invoke(this, EventArgs.Empty);
+                            ErrorOccurred?.Invoke(this, new BoothFault(
+                                BoothComponent.Payment,
+                                "Card payment is unavailable right now.",
+                                $"Opening a payment session failed: {ex.Message}"));
                         }
                     }
                 }

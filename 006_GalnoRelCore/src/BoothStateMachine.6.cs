@@ -707,24 +707,28 @@ public sealed partial class BoothStateMachine
             Report("RecordingFailed", $"The session recording did not finish within {RecordingStopTimeout.TotalSeconds:0} s of being stopped.");
             return;
         }
-        if (finished is null || !File.Exists(finished.Path)) return;
-        string path = finished.Path;
-        try
-        {
-            if (path.EndsWith(".partial", StringComparison.OrdinalIgnoreCase))
-            {
-                string done = path[..^".partial".Length];
-                File.Move(path, done, overwrite: true);
-                path = done;
-            }
-        }
-        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-        {
-            Report("RecordingFailed", $"The session recording could not be finished: {e.Message}");
-        }
+        if (finished is null) return;
+        // Finished under the lock, so a second stop racing this one finds the file already taken.
         // A reset since the wait began belongs to a newer visit, which this file is not.
         lock (_recordingLock)
-            if (ReferenceEquals(_recordingTask, task)) _recordingFile = path;
+        {
+            if (!ReferenceEquals(_recordingTask, task) || _recordingFile is not null || !File.Exists(finished.Path)) return;
+            string path = finished.Path;
+            try
+            {
+                if (path.EndsWith(".partial", StringComparison.OrdinalIgnoreCase))
+                {
+                    string done = path[..^".partial".Length];
+                    File.Move(path, done, overwrite: true);
+                    path = done;
+                }
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Report("RecordingFailed", $"The session recording could not be finished: {e.Message}");
+            }
+            _recordingFile = path;
+        }
     }
 
     // At the end of a visit: stops the filming, has the host let go of the video, files it in

@@ -369,26 +369,39 @@ public sealed partial class BoothStateMachine
     {
         StopSound();
         await StopAudioRecordingAsync();
+        // A recording this visit could not file (it had no session) goes with the visit.
+        lock (_audioLock)
+        {
+            _audioTask = null;
+            _audioFile = null;
+        }
     }
 
     /// <summary>Moves the finished audio recording into the session's folder
     /// as <see cref="SessionArchive.AudioFileName"/>. Without a session yet it
-    /// stays in staging until the next call; a move that fails is reported.</summary>
+    /// stays in staging until the next call; a move that fails is reported.
+    /// The file is claimed under the lock, since the recording's end and its
+    /// stop both file it.</summary>
     private void FileAudioRecording()
     {
-        string file;
-        lock (_audioLock) file = _audioFile;
         BoothSession session = CurrentSession;
-        if (file == null || session == null || !File.Exists(file)) return;
+        if (session == null) return;
+        string file;
+        lock (_audioLock)
+        {
+            file = _audioFile;
+            _audioFile = null;
+        }
+        if (file == null || !File.Exists(file)) return;
         try
         {
             string dir = SessionDirectory(session);
             Directory.CreateDirectory(dir);
             File.Move(file, Path.Combine(dir, SessionArchive.AudioFileName), overwrite: true);
-            lock (_audioLock) if (_audioFile == file) _audioFile = null;
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
         {
+            lock (_audioLock) _audioFile ??= file;
             ErrorOccurred?.Invoke(this, new BoothFault(BoothComponent.Storage, "",
                 $"Keeping the audio recording with the session failed: {e.Message}"));
         }

@@ -631,8 +631,8 @@ public sealed partial class BoothStateMachine
         if (!_sessionModePinned)
         {
             BoothMode scheduled = _profile.Activity.ModeAt(now);
-            // Until the session pins its mode, a schedule that is off is judged as free, so rules
-            // still have a mode to test.
+            // Until the session pins its mode, a schedule that is closed is judged as print and
+            // digital, so rules still have a mode to test.
             facts.Mode = EffectiveMode(scheduled == BoothMode.Closed ? BoothMode.PrintAndDigital : scheduled);
         }
         else

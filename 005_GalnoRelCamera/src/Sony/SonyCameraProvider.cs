@@ -374,7 +374,7 @@ public sealed class SonyCameraProvider : ICameraProvider, ICameraControls, IDisp
             Disconnect();
             if (Directory.Exists(_saveFolder)) Directory.Delete(_saveFolder, true);
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
         {
             // A photo still open elsewhere is left for the temp folder's own clean-up.
         }

@@ -12,11 +12,15 @@ public static class GuestConsent
     /// <summary>Stands for the venue's name in an opt-in box's words.</summary>
     public const string VenueToken = "{venue}";
 
+    /// <summary>The answer suffix that names the question (the email or phone) a box asks consent
+    /// for, as <see cref="Cloud.GuestList"/> reads it.</summary>
+    public const string ForSuffix = ".for";
+
     /// <summary>The answer suffix the words a guest agreed to are kept under.</summary>
-    public const string WordingSuffix = " consent wording";
+    public const string WordingSuffix = ".wording";
 
     /// <summary>The answer suffix the time a guest agreed is kept under, in UTC.</summary>
-    public const string TimeSuffix = " consent time";
+    public const string TimeSuffix = ".time";
 
     /// <summary>The venue opt-in boxes name: the profile's name, or null when it has none.</summary>
     public static string? VenueOf(Profile profile)
@@ -30,9 +34,9 @@ public static class GuestConsent
         => (label ?? "").Replace(VenueToken, venue ?? "", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Records, for each opt-in box of <paramref name="form"/>, the words and the time the guest
-    /// agreed, beside the answers. A box ticked earlier keeps its first time; a box left unticked
-    /// has no record.
+    /// Records, for each opt-in box of <paramref name="form"/>, the question it covers and, when
+    /// ticked, the words and the time the guest agreed, beside the answers. A box ticked earlier
+    /// keeps its first time; a box left unticked has no words or time.
     /// </summary>
     public static void Stamp(GuestForm form, IDictionary<string, string> answers, string? venue, DateTime utcNow)
     {
@@ -40,6 +44,7 @@ public static class GuestConsent
         ArgumentNullException.ThrowIfNull(answers);
         foreach (var box in form.Fields.Where(f => !string.IsNullOrWhiteSpace(f.ConsentFor) && f.Id.Length > 0))
         {
+            answers[box.Id + ForSuffix] = box.ConsentFor!;
             var wordingKey = box.Id + WordingSuffix;
             var timeKey = box.Id + TimeSuffix;
             var ticked = answers.TryGetValue(box.Id, out var answer)

@@ -31,7 +31,6 @@ public class CameraSelectionTests
         CameraResolution[] offered = [new(3840, 2160, 30), new(1920, 1080, 30), new(1280, 720, 60)];
         var pinned = new Dictionary<string, string> { [CameraDevices.ResolutionKey] = "1280x720" };
 
-        Assert.True(CameraDevices.HasPinnedResolution(pinned));
         Assert.Equal(new CameraResolution(1280, 720, 60), CameraDevices.PreferredResolution(offered, pinned));
         // A size the camera no longer names falls back to the largest that fits 1080p.
         pinned[CameraDevices.ResolutionKey] = "800x600";

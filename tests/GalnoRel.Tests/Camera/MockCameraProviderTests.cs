@@ -11,7 +11,7 @@ public class MockCameraProviderTests
     [Fact]
     public async Task Connects_streams_frames_and_captures_a_jpeg()
     {
-        using var camera = new MockCameraProvider(previewFps: 30, simulateFault: false);
+        using var camera = new MockCameraProvider(previewFps: 10, simulateFault: false);
         var frames = 0;
         var twoFrames = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         camera.LiveFrameAvailable += (_, jpeg) =>
@@ -21,6 +21,10 @@ public class MockCameraProviderTests
 
         await camera.ConnectAsync();
         await twoFrames.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        int before = Volatile.Read(ref frames);
+        await Task.Delay(1000);
+        // Ten a second at most, whatever the machine can draw.
+        Assert.InRange(Volatile.Read(ref frames) - before, 1, 12);
         Assert.True((await camera.CheckReadinessAsync()).IsReady);
 
         var photo = await camera.CaptureAsync();

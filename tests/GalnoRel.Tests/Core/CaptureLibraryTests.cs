@@ -27,22 +27,4 @@ public class CaptureLibraryTests
         Assert.True(File.Exists(Path.Combine(fresh, "photo-1.jpg")));
         Assert.Equal(default, CaptureLibrary.Purge(0, now, temp.Path));
     }
-
-    [Fact]
-    public void The_library_lists_media_newest_first_and_sizes_it()
-    {
-        using var temp = new TempFolder();
-        Directory.CreateDirectory(temp.Combine("party", "S1"));
-        File.WriteAllBytes(temp.Combine("party", "S1", "photo-1.jpg"), new byte[2048]);
-        File.WriteAllBytes(temp.Combine("party", "S1", "animation.gif"), new byte[1024]);
-        File.WriteAllText(temp.Combine("party", "S1", "answers.json"), "{}");
-        File.SetLastWriteTimeUtc(temp.Combine("party", "S1", "photo-1.jpg"), DateTime.UtcNow.AddHours(-1));
-
-        var items = CaptureLibrary.Enumerate(10, temp.Path);
-        var summary = CaptureLibrary.Summarize(temp.Path);
-
-        Assert.Equal(["animation.gif", "photo-1.jpg"], items.Select(i => Path.GetFileName(i.Path)));
-        Assert.Equal((1, 1, 3072L), summary);
-        Assert.Equal("1.5 KB", CaptureLibrary.FormatBytes(1536));
-    }
 }

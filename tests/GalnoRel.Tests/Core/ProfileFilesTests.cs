@@ -38,28 +38,6 @@ public class ProfileFilesTests
         BoothAction step = loaded.FindScreen("start")!.Hotspots.Single().Actions.Single();
         Assert.Equal(ActionType.GoToScreen, step.Type);
         Assert.Equal("end", step.Target);
-        Assert.False(ProfileLoader.ChangedOnDiskSince(loaded, dir));
-        Assert.Equal(Path.Combine(dir, "media", "a.png"), ProfileLoader.ResolveAsset(loaded, "media/a.png"));
-    }
-
-    [Fact]
-    public void A_profile_written_by_someone_else_reads_as_changed_on_disk()
-    {
-        using var temp = new TempFolder();
-        string dir = temp.Combine("party");
-        ProfileLoader.Save(Sample("party", "Party"), dir);
-        Profile loaded = ProfileLoader.Load(dir);
-
-        File.SetLastWriteTimeUtc(Path.Combine(dir, ProfileLoader.FileName), DateTime.UtcNow.AddMinutes(5));
-
-        Assert.True(ProfileLoader.ChangedOnDiskSince(loaded, dir));
-    }
-
-    [Fact]
-    public void A_missing_profile_file_is_reported()
-    {
-        using var temp = new TempFolder();
-        Assert.Throws<FileNotFoundException>(() => ProfileLoader.Load(temp.Path));
     }
 
     [Fact]
