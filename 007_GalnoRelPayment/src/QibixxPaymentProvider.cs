@@ -1889,6 +1889,8 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
             try
             {
                 _port.Open();
+                // A port opened afresh reaches a bridge that has not been brought into service on it.
+                _inService = false;
             }
             catch (Exception ex)
             {

@@ -103,14 +103,18 @@ public sealed class R2PhotoHost
 			files.Add(key);
 		}
 
-		var manifest = new SessionManifest
-		{
-			Code = code,
-			WhenUtc = DateTime.UtcNow,
-			Profile = _profileName,
-			Photos = photos.Count,
-			Files = files,
-		};
+		// A session already uploaded keeps everything its manifest lists; this send adds to it.
+		SessionManifest? earlier = await EarlierManifestAsync(code, ct);
+		var manifest = earlier is null
+			? new SessionManifest
+			{
+				Code = code,
+				WhenUtc = DateTime.UtcNow,
+				Profile = _profileName,
+				Photos = photos.Count,
+				Files = files,
+			}
+			: earlier with { Photos = Math.Max(earlier.Photos, photos.Count), Files = [.. earlier.Files.Union(files)] };
 		await _storage.PutAsync(CloudPaths.Manifest(code), Encoding.UTF8.GetBytes(CloudJson.Serialize(manifest)),
 			"application/json", Brief, ct);
 		await _storage.PutAsync(CloudPaths.GalleryPage(code),
@@ -122,5 +126,20 @@ public sealed class R2PhotoHost
 			await _storage.PutAsync(shortKey, Encoding.UTF8.GetBytes(CloudPaths.RedirectPage(gallery)),
 				"text/html; charset=utf-8", Brief, ct);
 		return mediaKey;
+	}
+
+	/// <summary>The manifest the session already has in the bucket, or null when it has none or it does not read.</summary>
+	private async Task<SessionManifest?> EarlierManifestAsync(string code, CancellationToken ct)
+	{
+		byte[]? json = await _storage.GetAsync(CloudPaths.Manifest(code), ct);
+		if (json is null) return null;
+		try
+		{
+			return System.Text.Json.JsonSerializer.Deserialize<SessionManifest>(json, CloudJson.Options);
+		}
+		catch (System.Text.Json.JsonException)
+		{
+			return null;
+		}
 	}
 }

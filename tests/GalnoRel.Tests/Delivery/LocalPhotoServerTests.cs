@@ -12,7 +12,8 @@ public sealed class LocalPhotoServerTests
     [Fact]
     public async Task Serves_a_published_photo_with_ranges_and_refuses_paths_outside_its_folder()
     {
-        string root = Directory.CreateTempSubdirectory("galnorel-served-").FullName;
+        using var temp = new TempFolder();
+        string root = temp.Path;
         File.WriteAllText(Path.Combine(root, "secret.txt"), "not for guests");
         int port = StandInServer.FreePort();
         using (var server = new LocalPhotoServer(port, root, "127.0.0.1"))
@@ -32,7 +33,6 @@ public sealed class LocalPhotoServerTests
             Assert.Equal(photo[100..200], await response.Content.ReadAsByteArrayAsync());
             Assert.StartsWith("HTTP/1.1 404", await RawGetAsync(port, "/photos/../secret.txt"));
         }
-        Directory.Delete(root, recursive: true);
     }
 
     /// <summary>A request sent as typed: HttpClient would tidy the dots out of the path.</summary>

@@ -1,3 +1,4 @@
+using GalnoRel.Core.Cloud;
 using System.Text;
 using GalnoRel.Core.Models;
 using GalnoRel.Delivery;
@@ -45,5 +46,26 @@ public sealed class PhotoLinksTests
         Assert.Contains("\"Photos\": 2", Encoding.UTF8.GetString(bucket.Objects["/bucket/s/ABCD2345/session.json"]));
         Assert.Contains("/bucket/s/ABCD2345/index.html", bucket.Objects.Keys);
         Assert.Contains("https://photos.test/s/ABCD2345/index.html", Encoding.UTF8.GetString(bucket.Objects["/bucket/p/ABCD2345"]));
+    }
+
+    [Fact]
+    public async Task A_send_after_the_session_upload_keeps_what_the_gallery_already_holds()
+    {
+        using var bucket = new R2BucketStandIn();
+        bucket.Objects["/bucket/s/ABCD2345/session.json"] = Encoding.UTF8.GetBytes(CloudJson.Serialize(new SessionManifest
+        {
+            Code = "ABCD2345",
+            Photos = 3,
+            Files = ["s/ABCD2345/strip.jpg", "s/ABCD2345/IMG_1.jpg", "s/ABCD2345/recording.mp4"],
+        }));
+        var host = new R2PhotoHost(bucket.Storage(), "https://photos.test/", () => "ABCD2345", "Wedding",
+            new MicrositeSettings(), null, enabled: true, () => []);
+
+        await new PhotoLinks(null, null, null, host).ForAsync(Jpeg);
+
+        string manifest = Encoding.UTF8.GetString(bucket.Objects["/bucket/s/ABCD2345/session.json"]);
+        Assert.Contains("\"Photos\": 3", manifest);
+        Assert.Contains("s/ABCD2345/recording.mp4", manifest);
+        Assert.Contains("src=\"recording.mp4\"", Encoding.UTF8.GetString(bucket.Objects["/bucket/s/ABCD2345/index.html"]));
     }
 }

@@ -1,7 +1,7 @@
 using GalnoRel.Core.Cloud;
 using GalnoRel.Core.Models;
 
-namespace GalnoRel.Tests.Delivery;
+namespace GalnoRel.Tests.Core;
 
 public sealed class GalleryPageTests
 {
@@ -32,7 +32,7 @@ public sealed class GalleryPageTests
             AllowDownload = false,
             Blocks =
             [
-                new MicrositeBlock { Kind = "heading", Text = "<Thanks>" },
+                new MicrositeBlock { Kind = "heading", Text = "[b]<Thanks>[/b]" },
                 new MicrositeBlock { Kind = "gallery" },
                 new MicrositeBlock { Kind = "button", Text = "Book us", Url = "https://example.com/book", Primary = true },
                 new MicrositeBlock { Kind = "button", Text = "Sneaky", Url = "javascript:alert(1)" },
@@ -42,6 +42,7 @@ public sealed class GalleryPageTests
         string page = GalleryPage.Build(Session, "Wedding", settings);
 
         Assert.Contains("<title>Ana &amp; Ben</title>", page);
+        Assert.Contains("<h1><span style=\"font-weight:700\">&lt;Thanks&gt;</span></h1>", page);
         Assert.True(page.IndexOf("&lt;Thanks&gt;") < page.IndexOf("src=\"strip.jpg\"")
             && page.IndexOf("src=\"strip.jpg\"") < page.IndexOf("Book us"));
         Assert.DoesNotContain("IMG_1.jpg", page);
