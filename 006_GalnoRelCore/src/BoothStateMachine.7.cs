@@ -391,6 +391,8 @@ public sealed partial class BoothStateMachine
         {
             file = _audioFile;
             _audioFile = null;
+            // The finished recording is let go with its file, so neither caller hands it out again.
+            if (_audioTask is { IsCompleted: true }) _audioTask = null;
         }
         if (file == null || !File.Exists(file)) return;
         try

@@ -59,7 +59,7 @@ public sealed class PhotoLinksTests
             Files = ["s/ABCD2345/strip.jpg", "s/ABCD2345/IMG_1.jpg", "s/ABCD2345/recording.mp4"],
         }));
         var host = new R2PhotoHost(bucket.Storage(), "https://photos.test/", () => "ABCD2345", "Wedding",
-            new MicrositeSettings(), null, enabled: true, () => []);
+            new MicrositeSettings(), "", enabled: true, () => []);
 
         await new PhotoLinks(null, null, null, host).ForAsync(Jpeg);
 
