@@ -121,7 +121,7 @@ public partial class DashboardPanel : UserControl
     {
         InitializeComponent();
         _profile = profile;
-        Admin.WheelScrollsPage.Attach(PageScroller);
+        WheelScrollsPage.Attach(PageScroller);
         foreach (var (label, _) in Kinds)
         {
             // The order of Kinds sets the button order.

@@ -1,3 +1,7 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -259,7 +263,7 @@ internal sealed class SecondScreenWindow : Window
             {
                 FontFamily = AppFonts.Resolve(_profile, text.FontFamily),
                 FontWeight = text.Bold ? FontWeights.Bold : FontWeights.Normal,
-                Foreground = ColorPickerWindow.BrushFrom(text.Color, fallbackToKey: false) ?? Brushes.White,
+                Foreground = ColorPickerWindow.BrushFrom(text.Color, allowAlpha: false) ?? Brushes.White,
                 TextAlignment = text.Align switch
                 {
                     Core.Models.TextAlign.Left => TextAlignment.Left,

@@ -1,3 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Data;
 using GalnoRel.Core;
 
 namespace GalnoRel.App.Kiosk;

@@ -1,0 +1,114 @@
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using System.Windows.Threading;
+using GalnoRel.Core.Licensing;
+
+namespace GalnoRel.App;
+
+/// <summary>
+/// The program: the services every window shares (the licence, the plugins, the internet
+/// monitor, the log) and the restart that hands the kiosk over to a new process.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>The argument a restarted process gets: open the kiosk on the folder that follows it.</summary>
+    public const string KioskArgument = "--kiosk";
+
+    private static readonly string DataFolder = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoRel");
+
+    private static readonly object LogGate = new();
+    private static LicenseService? _license;
+    private static PluginLicenseService? _plugins;
+    private static InternetMonitor? _internet;
+
+    /// <summary>The booth's product licence, read from this machine's hardware.</summary>
+    public static LicenseService License => _license ??= new LicenseService(new MachineIdentityReader());
+
+    /// <summary>The plugin licences, judged against the same machine fingerprint.</summary>
+    public static PluginLicenseService Plugins => _plugins ??= new PluginLicenseService(() => License.Fingerprint);
+
+    /// <summary>Session recording and the rest of the JalleDor features need their plugin.</summary>
+    public static bool SessionRecordingUnlocked => Plugins.IsUnlocked(PluginCatalog.SessionRecording);
+
+    /// <summary>Watches whether the internet answers, for the screens that skip themselves offline.</summary>
+    public static InternetMonitor Internet => _internet ??= new InternetMonitor();
+
+    /// <summary>Test mode's simulated outage wins; otherwise what the monitor last heard.</summary>
+    public static bool InternetDown(GalnoRel.Core.TestingSettings testing) =>
+        testing.Enabled && testing.SimulateInternetDown || Internet.IsDown;
+
+    /// <summary>The file every handled error is written to.</summary>
+    public static string LogPath => Path.Combine(DataFolder, "galnorel.log");
+
+    /// <summary>Where an error nothing handled is written before the booth reports it.</summary>
+    public static string CrashLogPath => Path.Combine(DataFolder, "crash.log");
+
+    /// <summary>
+    /// Writes an error that was caught and dealt with, with where it happened. Never throws:
+    /// a log that can't be written must not become a second failure.
+    /// </summary>
+    public static void LogHandled(Exception exception, string context) =>
+        Append(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{context}] {exception}");
+
+    private static void Append(string path, string text)
+    {
+        try
+        {
+            lock (LogGate)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.AppendAllText(path, text + Environment.NewLine);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Trace.WriteLine(text);
+        }
+    }
+
+    public App()
+    {
+        DispatcherUnhandledException += OnUnexpectedError;
+    }
+
+    /// <summary>
+    /// An error nothing caught: written to the crash log, and the kiosk, when it is open, goes
+    /// out of service with a message rather than the program closing under a guest.
+    /// </summary>
+    private void OnUnexpectedError(object sender, DispatcherUnhandledExceptionEventArgs e)
+    {
+        Append(CrashLogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {e.Exception}");
+        if (Windows.OfType<MainWindow>().FirstOrDefault() is { } kiosk)
+        {
+            kiosk.ReportUnexpectedError(e.Exception, CrashLogPath);
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>
+    /// Starts a new process on the kiosk of <paramref name="directory"/> and closes this one.
+    /// False, and nothing happens, when the booth has already restarted too often lately.
+    /// </summary>
+    public bool RestartOnProfile(Window window, string directory) => Restart(window, directory);
+
+    /// <summary>Restarts the kiosk on the profile it runs, as a command asked.</summary>
+    public bool RestartOnRequest(Window window) =>
+        Restart(window, (window as MainWindow)?.ProfileDirectory);
+
+    private bool Restart(Window window, string? directory)
+    {
+        if (!new RestartLimit(Path.Combine(DataFolder, "restarts.txt")).TryTake(DateTime.UtcNow)) return false;
+        var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+        if (!string.IsNullOrEmpty(directory))
+        {
+            start.ArgumentList.Add(KioskArgument);
+            start.ArgumentList.Add(directory);
+        }
+        Process.Start(start);
+        window.Close();
+        Shutdown();
+        return true;
+    }
+}
