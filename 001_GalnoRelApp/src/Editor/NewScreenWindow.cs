@@ -74,7 +74,7 @@ public partial class NewScreenWindow : Window
         // Setting the index raises SelectionChanged, which sets the trigger row, the After list
         // and its note for the first template.
         TemplateList.SelectedIndex = 0;
-        foreach (var trigger in Enum.GetValues<ScreenTrigger>().Where(t => t != ScreenTrigger.Always))
+        foreach (var trigger in Enum.GetValues<ScreenTrigger>().Where(t => t != ScreenTrigger.Normal))
             TriggerCombo.Items.Add(new ComboBoxItem
             {
                 Content = TriggerLabel(trigger),
@@ -105,10 +105,10 @@ public partial class NewScreenWindow : Window
     private static string TriggerLabel(ScreenTrigger trigger) => trigger switch
     {
         ScreenTrigger.BoothClosed => "The booth is closed",
-        ScreenTrigger.CameraUnreachable => "The camera cannot be reached",
-        ScreenTrigger.PrinterUnreachable => "The printer cannot be reached",
-        ScreenTrigger.AwaitingCard => "Waiting for a card",
-        ScreenTrigger.CardDeclined => "A card is declined",
+        ScreenTrigger.CameraDisconnected => "The camera cannot be reached",
+        ScreenTrigger.PrinterDisconnected => "The printer cannot be reached",
+        ScreenTrigger.WaitingForPayment => "Waiting for a card",
+        ScreenTrigger.PaymentDeclined => "A card is declined",
         ScreenTrigger.PrintFailed => "A print did not come out",
         _ => trigger.ToString()
     };
@@ -181,26 +181,26 @@ public partial class NewScreenWindow : Window
                 // The three buttons sit side by side at 0.10, 0.39 and 0.68, each 0.22 wide,
                 // leaving 0.07 between them.
                 screen.Hotspots.Add(Button("photos", "Photos", 0.10, 0.62, 0.22, 0.16,
-                    new BoothAction { Type = ActionType.SetIntervalMode, Target = "Stills" }, Go(null)));
+                    new BoothAction { Type = ActionType.SelectCaptureMode, Target = "Stills" }, Go(null)));
                 screen.Hotspots.Add(Button("gif", "GIF", 0.39, 0.62, 0.22, 0.16,
-                    new BoothAction { Type = ActionType.SetIntervalMode, Target = "Gif" }, Go(null)));
+                    new BoothAction { Type = ActionType.SelectCaptureMode, Target = "Gif" }, Go(null)));
                 screen.Hotspots.Add(Button("boomerang", "Boomerang", 0.68, 0.62, 0.22, 0.16,
-                    new BoothAction { Type = ActionType.SetIntervalMode, Target = "Boomerang" }, Go(null)));
+                    new BoothAction { Type = ActionType.SelectCaptureMode, Target = "Boomerang" }, Go(null)));
                 break;
             case "capture":
                 screen.ShowLiveView = true;
                 screen.LiveViewRegion = null;
                 screen.DesignAboveLiveView = true;
                 screen.CountdownRegion = ScreenElements.DefaultRegionFor(ScreenElementKind.Countdown);
-                // Arm the camera as the screen appears.
-                screen.OnEnterActions.Add(new BoothAction { Type = ActionType.SetSilent });
-                screen.OnEnterActions.Add(new BoothAction { Type = ActionType.EnterCaptureMode });
+                // Count down and take the photos as the screen appears.
+                screen.OnEnterActions.Add(new BoothAction { Type = ActionType.StartCountdown });
+                screen.OnEnterActions.Add(new BoothAction { Type = ActionType.TriggerCapture });
                 break;
             case "review":
                 screen.ShowStripPreview = true;
                 screen.StripPreviewRegion = new LayoutRegion { X = 0.38, Y = 0.06, Width = 0.24, Height = 0.62 };
                 screen.Hotspots.Add(Button("retake", "Take them again", 0.14, 0.76, 0.30, 0.14,
-                    new BoothAction { Type = ActionType.ShootStill, Target = "1" }, Go(null)));
+                    new BoothAction { Type = ActionType.RetakePhotos, Target = "all" }, Go(null)));
                 screen.Hotspots.Add(Button("continue", "Looks good", 0.56, 0.76, 0.30, 0.14, Go(null)));
                 break;
             case "send":
@@ -209,11 +209,11 @@ public partial class NewScreenWindow : Window
                 screen.ShowQrCode = true;
                 screen.QrRegion = new LayoutRegion { X = 0.66, Y = 0.14, Width = 0.22, Height = 0.38 };
                 screen.Hotspots.Add(Button("sendSms", "Text me", 0.32, 0.22, 0.28, 0.13,
-                    new BoothAction { Type = ActionType.SendDeliveryChannel, Target = "Sms" }));
+                    new BoothAction { Type = ActionType.TriggerDelivery, Target = "Sms" }));
                 screen.Hotspots.Add(Button("sendEmail", "Email me", 0.32, 0.40, 0.28, 0.13,
-                    new BoothAction { Type = ActionType.SendDeliveryChannel, Target = "Email" }));
+                    new BoothAction { Type = ActionType.TriggerDelivery, Target = "Email" }));
                 screen.Hotspots.Add(Button("done", "Done", 0.36, 0.78, 0.28, 0.13,
-                    new BoothAction { Type = ActionType.Abort }, new BoothAction { Type = ActionType.ResetSession }));
+                    new BoothAction { Type = ActionType.ReturnToIdle }));
                 // Nobody pressing Done: after a minute the start screen takes over.
                 screen.AutoAdvanceScreenId = string.IsNullOrWhiteSpace(backTo) ? null : backTo;
                 screen.AutoAdvanceDelayMs = 60000;
@@ -239,15 +239,15 @@ public partial class NewScreenWindow : Window
                 screen.ShowSessionVideo = true;
                 screen.SessionVideoRegion = new LayoutRegion { X = 0.06, Y = 0.08, Width = 0.40, Height = 0.80 };
                 screen.Hotspots.Add(Button("buy", "Buy the session video", 0.56, 0.38, 0.34, 0.16,
-                    new BoothAction { Type = ActionType.SellSessionVideo, Amount = 2.00m }));
+                    new BoothAction { Type = ActionType.BeginPaymentSession, Amount = 2.00m }));
                 // The key is "button:" plus the hotspot id, so renaming the "buy" hotspot detaches
                 // this condition.
-                screen.ElementConditions["button:buy"] = ShowWhen.SessionVideoSellable;
+                screen.ElementConditions["button:buy"] = ShowWhen.HasRecordingOnly;
                 screen.Hotspots.Add(Button("nothanks", "No thanks", 0.56, 0.62, 0.34, 0.12, Go(null)));
                 screen.SkipWhenOffline = true;
                 break;
             case "videobought":
-                screen.OnEnterActions.Add(new BoothAction { Type = ActionType.UploadSessionVideoToGuestPage });
+                screen.OnEnterActions.Add(new BoothAction { Type = ActionType.UploadSessionVideo });
                 screen.Hotspots.Add(Button("continue", "Continue", 0.36, 0.76, 0.28, 0.13, Go(null)));
                 break;
             case "customcode":
@@ -259,9 +259,9 @@ public partial class NewScreenWindow : Window
             case "interruption":
                 // Without a trigger picked, the screen shows on a declined card.
                 screen.ShowsWhen = TriggerCombo.SelectedItem is ComboBoxItem it
-                    && it.Tag is ScreenTrigger t ? t : ScreenTrigger.CardDeclined;
+                    && it.Tag is ScreenTrigger t ? t : ScreenTrigger.PaymentDeclined;
                 screen.Hotspots.Add(Button("back", "Back to the start", 0.30, 0.72, 0.40, 0.15,
-                    new BoothAction { Type = ActionType.ResetSession }));
+                    new BoothAction { Type = ActionType.ReturnToIdle }));
                 break;
         }
 

@@ -25,7 +25,7 @@ public partial class ProfileEditorWindow
         // The checklist is used only when the subject has choices. An "is any of" check without
         // choices gets the plain text box, and the list is typed there. The checklist always edits
         // Value, never Value2.
-        if (choices != null && choices.Count > 0 && check.Op == CheckOp.IsAnyOf)
+        if (choices != null && choices.Count > 0 && check.Op == CheckOp.IsOneOf)
         {
             // The stored value is a comma list. Entries are trimmed, blanks are dropped, and
             // matching ignores case.
@@ -52,11 +52,10 @@ public partial class ProfileEditorWindow
                     // The value is rebuilt in the order the choices are listed, not the order of
                     // clicks. With choices A, B, C, ticking C and then A stores "A, C".
                     check.Value = string.Join(", ", choices.Select(c => c.Item1).Where(picked.Contains));
-                    // The model still takes the value while loading. Only the edit mark and the
-                    // refresh are held back.
-                    if (_loading) return;
+                    // The model still takes the value while loading. Only the edit mark is held
+                    // back; the panel's own follower redraws what the value changed.
+                    if (!IsLoaded) return;
                     MarkEdited();
-                    Refresh?.Invoke();
                 }
             }
             return holder;
@@ -87,9 +86,8 @@ public partial class ProfileEditorWindow
                 var value = (string)item.Tag;
                 if (second) check.Value2 = value;
                 else check.Value = value;
-                if (_loading) return;
+                if (!IsLoaded) return;
                 MarkEdited();
-                Refresh?.Invoke();
             };
             return combo;
         }
@@ -101,9 +99,8 @@ public partial class ProfileEditorWindow
         {
             if (second) check.Value2 = text.Text;
             else check.Value = text.Text;
-            if (_loading) return;
+            if (!IsLoaded) return;
             MarkEdited();
-            Refresh?.Invoke();
         };
         return text;
     }
@@ -171,7 +168,7 @@ public partial class ProfileEditorWindow
             link.Click += (_, _) =>
             {
                 // A fresh rule starts closed. The rebuild shows it folded under the step.
-                action.When = NewRule();
+                action.When = NewRule(action.EachPhoto);
                 MarkEdited();
                 rebuild();
             };
@@ -283,6 +280,123 @@ public partial class ProfileEditorWindow
     }
 
     /// <summary>
+    /// A wide "+ Add step" button: the new step goes in where insertAt says at the time of the
+    /// click, and opens so its settings show straight away.
+    /// </summary>
+    private FrameworkElement FlowAddButton(string text, List<BoothAction> list, Action rebuild,
+        Func<int> insertAt, Func<BoothAction> createStep, Thickness margin)
+    {
+        var button = new Button
+        {
+            Style = (Style)FlowStyles["Flow.AddButton"],
+            Content = FlowText_(text, 12, FlowSecondary),
+            Margin = margin,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+            Padding = new Thickness(12, 0, 12, 0),
+        };
+        AutomationProperties.SetName(button, text.TrimStart('+', ' '));
+        button.Click += (_, _) =>
+        {
+            var step = createStep();
+            list.Insert(Math.Clamp(insertAt(), 0, list.Count), step);
+            _flowOpen.Add(step);
+            MarkEdited();
+            rebuild();
+        };
+        return button;
+    }
+
+    /// <summary>
+    /// One step on the rail: a header row with its kind, what it does and its rule, that opens
+    /// to the step's own settings. The settings are built the first time the card opens, and
+    /// the header is redrawn through refreshers after every edit.
+    /// </summary>
+    private FrameworkElement FlowStepCard(Screen screen, List<BoothAction> list, int index, Action rebuild,
+        int lo, int hi, List<Action> refreshers)
+    {
+        var action = list[index];
+        var name = FlowText_("", 13, FlowText, bold: true);
+        var detail = FlowText_("", 11.5, FlowSecondary);
+        var chipText = FlowText_("", 11, FlowChipInk);
+        var chip = new Border
+        {
+            Background = FlowChipGround, CornerRadius = new CornerRadius(8), Padding = new Thickness(6, 1, 6, 2),
+            Margin = new Thickness(0, 3, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, Child = chipText,
+        };
+        var words = new StackPanel { Margin = new Thickness(8, 0, 8, 0), Children = { name, detail, chip } };
+        var icon = ActionGroupIcon(action.Type);
+        var chevron = new TextBlock
+        {
+            FontFamily = Glyphs, FontSize = 10, Foreground = FlowMuted, VerticalAlignment = VerticalAlignment.Center,
+        };
+        var row = new Grid();
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(words, 1);
+        Grid.SetColumn(chevron, 2);
+        row.Children.Add(icon);
+        row.Children.Add(words);
+        row.Children.Add(chevron);
+        var header = new Button
+        {
+            Style = (Style)FlowStyles["Flow.RowButton"],
+            Content = row,
+            Padding = new Thickness(10, 8, 10, 8),
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
+        var stack = new StackPanel { Children = { header } };
+        var card = new Border
+        {
+            Background = FlowSurface, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8),
+            Margin = new Thickness(0, 0, 0, 6), Child = stack,
+        };
+        Border? sheet = null;
+
+        void Refresh()
+        {
+            name.Text = ActionCatalog.NameOf(action.Type);
+            detail.Text = _profile is null ? "" : ActionSummary.Detail(action, _profile, screen);
+            chip.Visibility = action.When is null ? Visibility.Collapsed : Visibility.Visible;
+            chipText.Text = action.When is null ? "" : "only if: " + RuleText.Short(action.When, _profile);
+            chip.ToolTip = action.When is null ? null : "Only if " + RuleText.Describe(action.When, _profile);
+            var open = _flowOpen.Contains(action);
+            chevron.Text = open ? "\uE70E" : "\uE70D";
+            card.BorderBrush = open ? FlowLineOpen : FlowLine;
+            // Steps that would not run under what is pretended are dimmed; the position is read
+            // now, not when the card was made.
+            var runs = PretendRuns(list, list.IndexOf(action));
+            card.Opacity = runs ? 1.0 : 0.45;
+            AutomationProperties.SetHelpText(header, _pretendOn ? (runs ? "runs" : "skipped") : "");
+            AutomationProperties.SetName(header, name.Text + ": " + detail.Text);
+            AutomationProperties.SetItemStatus(header, open ? "open" : "closed");
+        }
+
+        void Sync()
+        {
+            var open = _flowOpen.Contains(action);
+            // Built on first open only; later toggles hide or show it, so its controls keep their
+            // state.
+            if (open && sheet is null)
+            {
+                sheet = InCard(BuildActionEditorBody(action, list, index, rebuild, lo, hi));
+                stack.Children.Add(sheet);
+            }
+            if (sheet is not null) sheet.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+            Refresh();
+        }
+
+        header.Click += (_, _) =>
+        {
+            if (!_flowOpen.Remove(action)) _flowOpen.Add(action);
+            Sync();
+        };
+        Sync();
+        refreshers.Add(Refresh);
+        return card;
+    }
+
+    /// <summary>
     /// A two-way block, drawn as its own box so the structure reads at a
     /// glance: a header (which If this is, moving and removing it), then
     /// for each branch its test with the steps it runs indented under a
@@ -380,7 +494,7 @@ public partial class ProfileEditorWindow
             // A branch runs from its head up to the next head, or to the block's end for the last
             // one. For example, heads at 3 and 7 with end 10 give bodies 3..6 and 7..9.
             var bodyEnd = b + 1 < block.Heads.Count ? block.Heads[b + 1] : end;
-            var isOtherwise = branchHead.Type == ActionType.Else;
+            var isOtherwise = branchHead.Type == ActionType.Otherwise;
             teaching |= isOtherwise;
 
             var caption = b == 0 ? "IF" : isOtherwise ? "OTHERWISE" : "OTHERWISE IF";
@@ -450,8 +564,7 @@ public partial class ProfileEditorWindow
                 void FoldTest()
                 {
                     sentence.Inlines.Clear();
-                    foreach (var run in RuleText.InlineRuns(when, _profile))
-                        sentence.Inlines.Add(run);
+                    sentence.Inlines.Add(new Run(RuleText.Describe(when, _profile)));
                     var open = _flowOpen.Contains(when);
                     chevron.Text = open ? "" : "";
                     // The editor is built only while open. Its callback keeps the rule open across

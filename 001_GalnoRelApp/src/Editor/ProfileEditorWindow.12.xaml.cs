@@ -3,13 +3,7 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using GalnoRel.App.Studio;
 using GalnoRel.Core;
-using GalnoRel.Core.AI;
-using GalnoRel.Core.Cameras;
-using GalnoRel.Core.Data.Managing;
-using GalnoRel.Core.Data.Profiles;
 using GalnoRel.Core.Models;
-using GalnoRel.Core.Payment;
-using GalnoRel.Core.Workshop;
 
 namespace GalnoRel.App.Editor;
 
@@ -392,40 +386,6 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         capNote.Visibility = over ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    /// <summary>One screen picker per answer, for where that answer leads.</summary>
-    private void RebuildNumberRoutes(NumberPrompt prompt, StackPanel routesHost)
-    {
-        void AddNote(string text) => routesHost.Children.Add(new TextBlock { Text = text, FontSize = 11, Foreground = System.Windows.Media.Brushes.Gray, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) });
-
-        routesHost.Children.Clear();
-        var offered = prompt.Offered().Take(14).ToList();
-        // This uses the same 13-answer limit as the offered note. Past it, no per-answer routes
-        // are shown.
-        if (offered.Count > 13)
-        {
-            AddNote("Too many answers to route one by one. Narrow the range or raise the step to 13 answers or fewer.");
-            return;
-        }
-        foreach (var answer in offered)
-        {
-            int thisValue = answer;
-            var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 2) };
-            row.Children.Add(new TextBlock { Text = thisValue.ToString(), Width = 28, VerticalAlignment = VerticalAlignment.Center, Foreground = System.Windows.Media.Brushes.Gray, FontSize = 12 });
-            var combo = ScreenPickerCombo(prompt.RouteFor(thisValue), _selectedScreen?.Id);
-            combo.Width = 200;
-            combo.SelectionChanged += (_, _) =>
-            {
-                var target = SelectedTag(combo);
-                // Each answer has at most one route. Picking the blank item just removes it.
-                prompt.Routes.RemoveAll(r => r.Value == thisValue);
-                if (!string.IsNullOrWhiteSpace(target)) { prompt.Routes.Add(new NumberRoute(thisValue, target)); }
-                MarkEdited();
-            };
-            row.Children.Add(combo);
-            routesHost.Children.Add(row);
-        }
-        AddNote("Leave one blank and that answer carries on through the rest of the button.");
-    }
     #endregion
 
     #region Number picker look

@@ -9,11 +9,9 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using GalnoRel.App.Controls;
 using GalnoRel.App.Studio;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
-using GalnoRel.Data.Services;
 using GalnoRel.Payment;
 using MediaColor = System.Windows.Media.Color;
 using MediaColorConverter = System.Windows.Media.ColorConverter;
@@ -95,12 +93,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         {
             // Only the placeholder has no string tag, so it never inserts anything.
             if (combo.SelectedItem is not ComboBoxItem { Tag: string name }) return;
-            // Caret not selection: never overwrite what the user had selected.
-            var at = target.SelectionStart;
-            target.Text = target.Text.Insert(at, "{" + name + "}");
-            // The caret lands just after the inserted name and its two braces. With the caret at 5
-            // and the name prints, {prints} fills 5 to 12 and the caret moves to 13.
-            target.Select(at + name.Length + 2, 0);
+            // Goes in where the caret is, or at the end when the box was never clicked, and never
+            // over what the user had selected.
+            target.Insert("{" + name + "}");
             // Going back to the placeholder lets the same value be picked again, since picking it
             // again still raises SelectionChanged. That reset raises the handler once more, and
             // the null-tag check above makes it return early.
@@ -183,7 +178,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         var fromValue = SessionValueCatalog.CleanName(action.Target);
         // A stored name that no catalog entry matches still gets its own item. That keeps the
         // saved choice visible, with a note on why it is not used.
-        if (fromValue.Length > 0 && !catalog.Any(v => v.Matches(fromValue)))
+        if (fromValue.Length > 0 && !catalog.Any(v => v.IsNumber && v.CanPrice && string.Equals(v.Name, fromValue, StringComparison.OrdinalIgnoreCase)))
         {
             var v = SessionValueCatalog.Find(catalog, fromValue);
             var note = v is null ? "nothing saves this yet"
@@ -224,11 +219,11 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         unit.Items.Add(new ComboBoxItem
         {
             Content = "Sheets through the printer",
-            Tag = PrintCountUnit.Slots
+            Tag = PrintCountUnit.Sheets
         });
-        // First throws unless action.Unit is one of the two units listed above.
+        // First throws unless action.PrintUnit is one of the two units listed above.
         unit.SelectedItem = unit.Items.Cast<ComboBoxItem>()
-            .First(it => (PrintCountUnit)it.Tag == action.Unit);
+            .First(it => (PrintCountUnit)it.Tag == action.PrintUnit);
         AutomationProperties.SetName(unit, "Print amount unit");
         panel.Children.Add(unit);
 
@@ -237,27 +232,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         void refresh()
         {
-            // The old subscription is dropped before a new one is made, so repeated refreshes
-            // leave at most one Watched handler.
-            if (numberWatch is not null)
-            {
-                numberWatch.Delta -= Watched;
-                numberWatch = null;
-            }
-            if (fromValue.Length > 0)
-            {
-                var v = SessionValueCatalog.Find(ownerFor(action).SessionValues, fromValue);
-                // Keep watching a value that is empty right now: the name
-                // may already exist (say from Choose from a list) before the
-                // first press fills it.
-                if (v is not null && v?.IsNumber is true or null) (numberWatch = v)!.Delta += Watched;
-            }
-            unit.Visibility = action.Type == GalnoRel.Core.Models.Actions.ActionTypes.SetPrintAmount
-                && action.Unit == PrintCountUnit.Slots
-                ? Visibility.Visible : Visibility.Collapsed;
-            math.Text = action.Type == GalnoRel.Core.Models.Actions.ActionTypes.CountPrint
-                ? "Introduce counts with \"Count up\" and \"Count down\", then use {number} in a text."
-                : "Whatever this is set to replaces the number everywhere after, until the next time it is set.";
+            // The unit counts only for a typed number: a saved value is always prints.
+            unit.Visibility = fromValue.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+            math.Text = "Whatever this is set to replaces the number everywhere after, until the next time it is set.";
         }
         refresh();
         source.SelectionChanged += (_, _) =>
@@ -276,9 +253,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 {
                     number.Text = "";
                     action.Value = null;
-                    action.Unit = PrintCountUnit.Prints;
+                    action.PrintUnit = PrintCountUnit.Prints;
                     // Setting this raises the unit list's own SelectionChanged, which writes
-                    // action.Unit again.
+                    // action.PrintUnit again.
                     unit.SelectedItem = unit.Items.Cast<ComboBoxItem>()
                         .First(it => (PrintCountUnit)it.Tag == PrintCountUnit.Prints);
                 }
@@ -290,7 +267,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         unit.SelectionChanged += (_, _) =>
         {
             if (unit.SelectedItem is ComboBoxItem { Tag: PrintCountUnit chosen })
-            { action.Unit = chosen; if (IsLoaded) refresh(); }
+            { action.PrintUnit = chosen; if (IsLoaded) refresh(); }
         };
         return panel;
     }
@@ -366,13 +343,21 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         unit.Items.Add(new ComboBoxItem
         {
             Content = "Sheets through the printer",
-            Tag = PrintCountUnit.Slots
+            Tag = PrintCountUnit.Sheets
         });
         unit.SelectedItem = unit.Items.Cast<ComboBoxItem>()
-            .First(it => (PrintCountUnit)it.Tag == action.Unit);
+            .First(it => (PrintCountUnit)it.Tag == action.PrintUnit);
         AutomationProperties.SetName(unit, "Print count unit");
         panel.Children.Add(unitLabel);
         panel.Children.Add(unit);
+        // The unit counts only for a number the step gives; the usual number brings its own.
+        void howManyRefresh() => unitLabel.Visibility = unit.Visibility = selectedTag.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+        // Stored as empty for the usual number, the {name} placeholder, or the typed number.
+        void howManyStore()
+        {
+            action.Value = selectedTag == "\u0001typed" ? number.Text.Trim() : selectedTag.Length == 0 ? null : selectedTag;
+            howManyRefresh();
+        }
         howManyRefresh();
 
         panel.Children.Add(Note("The usual number is what a prints picker or Set print amount chose, else \"Copies per print\". Every print is capped by \"Maximum copies allowed\" and \"Maximum prints per session\" under Printers."));
@@ -388,7 +373,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         {
             howManyRefresh();
             if (IsLoaded && unit.SelectedItem is ComboBoxItem { Tag: PrintCountUnit picked })
-                action.Unit = picked;
+                action.PrintUnit = picked;
         };
         return panel;
     }
@@ -421,6 +406,21 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         var body = new StackPanel();
         panel.Children.Add(body);
         var stashed = action.Price;
+        // Each source keeps only its own field, so the order of priority above reads it back.
+        void render(string tag)
+        {
+            body.Children.Clear();
+            if (tag != "value") action.Price = null;
+            if (tag != "custom") action.PriceId = null;
+            if (tag is not "own") action.Amount = null;
+            switch (tag)
+            {
+                case "page": RenderPagePrice(body); break;
+                case "own": RenderOwnAmount(body, action); break;
+                case "custom": RenderCustomPrice(body, action); break;
+                case "value": RenderValuePrice(body, action.Price ??= stashed ?? new PriceRule()); break;
+            }
+        }
         render(current);
         source.SelectionChanged += (_, _) =>
         {
@@ -507,6 +507,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         body.Children.Add(row);
         var note = Note("");
         body.Children.Add(note);
+        decimal? Typed() => SessionValueNumbers.TryParse(box.Text, out var amount) && amount > 0m ? amount : null;
+        void refresh() => note.Text = Typed() is { } amount ? $"Charges ${SessionValueNumbers.Money(amount)}." : "Type the amount, like 5.00.";
+        void store() { action.Amount = Typed(); MarkEdited(); }
         refresh();
         box.TextChanged += delegate { refresh(); if (IsLoaded) store(); };
     }

@@ -9,6 +9,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using GalnoRel.App.Studio;
@@ -181,7 +182,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         switch (tag)
         {
             case Hotspot hotspot:
-                RemoveElement(screen, ScreenElementKind.Hotspot, hotspot);
+                RemoveElement(screen, ScreenElementKind.Button, hotspot);
                 break;
             case ScreenAsset asset:
                 RemoveAsset(screen, asset);
@@ -207,6 +208,18 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
     private void FocusCanvas() => CanvasScroller.Focus();
 
+    // The panel's two lines follow the header and the selection: which screen, and what on it is
+    // selected.
+    private void UpdateControlPanelContext()
+    {
+        ControlPanelContext.Text = _selectedScreen is { } screen
+            ? (string.IsNullOrWhiteSpace(screen.Name) ? screen.Id : screen.Name).ToUpperInvariant()
+            : "";
+        ControlPanelTitle.Text = string.IsNullOrWhiteSpace(SelectionLabel.Text) || SelectionLabel.Text == "Nothing selected"
+            ? "This screen"
+            : SelectionLabel.Text;
+    }
+
     // Keys typed into an editing control belong to that control, not to the canvas.
     private bool KeysBelongToFocusedControl()
     {
@@ -228,23 +241,27 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     private void RenderValuePrice(StackPanel body, PriceRule rule)
     {
         body.Children.Add(Label("Priced from the saved value"));
-        var catalog = ValueCatalog();
         var preview = Note("");
-        body.Children.Add(ValueNamePicker(rule.ValueName, catalog.Where(v => v.CanPrice).Select(v => v.Name),
-            v => { rule.ValueName = v; Describe(); },
+        body.Children.Add(ValueNamePicker(rule.ValueName, ValueCatalog().Where(v => v.CanPrice).Select(v => v.Name),
+            v =>
+            {
+                // A name that cleans to the one already saved is no edit.
+                if (SessionValueCatalog.CleanName(rule.ValueName) == SessionValueCatalog.CleanName(v)) return;
+                rule.ValueName = v ?? "";
+                MarkEdited();
+                Describe();
+            },
             "Pick or type the value, like price or prints."));
         body.Children.Add(Label("How it becomes a price"));
         var mode = new ComboBox { Width = 260, HorizontalAlignment = HorizontalAlignment.Left };
-        mode.Items.Add(new ComboBoxItem { Content = "Charge it as the amount", Tag = PriceMode.Value });
-        mode.Items.Add(new ComboBoxItem { Content = "A price for each one", Tag = PriceMode.ValueEach });
-        mode.Items.Add(new ComboBoxItem { Content = "Look it up in a price list", Tag = PriceMode.ValueLookup });
-        // ValueMap is offered only when the rule already holds it. That way the combo can show the
-        // current mode without offering it for new rules.
-        if (rule.Mode == PriceMode.ValueMap)
-            mode.Items.Add(new ComboBoxItem { Content = "(set by a newer version, pick one)", Tag = PriceMode.ValueMap });
-        // rule.Mode must be one of the modes added above, because First throws when no item
-        // matches.
-        mode.SelectedItem = mode.Items.Cast<ComboBoxItem>().First(i => (PriceMode)i.Tag == rule.Mode);
+        mode.Items.Add(new ComboBoxItem { Content = "Charge it as the amount", Tag = PriceMode.ChargeTheValue });
+        mode.Items.Add(new ComboBoxItem { Content = "A price for each one", Tag = PriceMode.PerUnit });
+        mode.Items.Add(new ComboBoxItem { Content = "Look it up in a price list", Tag = PriceMode.PriceList });
+        // A mode this version does not know is offered only when the rule already holds it, so
+        // the combo can show the current mode without offering it for new rules.
+        if (rule.Mode == PriceMode.Unknown)
+            mode.Items.Add(new ComboBoxItem { Content = "(set by a newer version, pick one)", Tag = PriceMode.Unknown });
+        mode.SelectedItem = mode.Items.Cast<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, rule.Mode));
         AutomationProperties.SetName(mode, "Price mode");
         body.Children.Add(mode);
         var modeBody = new StackPanel();
@@ -256,37 +273,80 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         // does not write to the rule or rebuild it twice.
         mode.SelectionChanged += (_, _) =>
         {
-            if (mode.SelectedItem is ComboBoxItem { Tag: PriceMode picked }) rule.Mode = picked;
+            if (mode.SelectedItem is not ComboBoxItem { Tag: PriceMode picked } || picked == rule.Mode) return;
+            rule.Mode = picked;
+            // A fresh price list starts with a row for every value the buttons save. Rows from an
+            // earlier visit to the list are kept.
+            if (picked == PriceMode.PriceList && rule.Rows.Count == 0 && Known() is { } info)
+                rule.Rows.AddRange(info.KnownValues.Select(v => new PriceRow { Value = v }));
+            MarkEdited();
             Refresh();
             Describe();
         };
+
+        SessionValueInfo? Known() => SessionValueCatalog.Find(ValueCatalog(), rule.ValueName);
 
         void Refresh()
         {
             // The fields are rebuilt from the rule each time, so they always match the mode that
             // was just picked.
             modeBody.Children.Clear();
-            modeBody.Children.Add(Label("Currency symbol"));
-            modeBody.Children.Add(Edit(rule.Currency, v => rule.Currency = v));
-            modeBody.Children.Add(Label("Decimal places (0 for none, usually 2)"));
-            // Decimals are clamped to 0..4 and text that does not parse falls back to 2. For
-            // example, "7" gives 4, "-1" gives 0 and "abc" gives 2.
-            modeBody.Children.Add(Edit(rule.Decimals.ToString(), v => rule.Decimals = int.TryParse(v, out var d) ? Math.Clamp(d, 0, 4) : 2));
-            modeBody.Children.Add(Note("The amount is written in minor units, so 4.50 is entered as 450. With 0 decimal places it is the same."));
-            if (rule.Mode is PriceMode.ValueEach or PriceMode.ValueLookup)
-                StudioControls.AddActionRows(modeBody, Label, () => rule.EachPrice, v => rule.EachPrice = v, AddActions,
-                    "Summed over the stock of sessions from the last 24 hours whose own question wrote this value, so printing two sets at a time adds up to twice one set. Map tables of named values go in project settings or a values file, not here.");
-            else StudioControls.AddActions(modeBody, Label, "Can be empty", () => rule.UnitActions, v => rule.UnitActions = v,
-                () => AddActions(rule.UnitActions, null), "duplicate the charge, for a flat unit rate, once extra is charged");
-            AddPending();
+            switch (rule.Mode)
+            {
+                case PriceMode.ChargeTheValue:
+                    modeBody.Children.Add(Note("The value is the price: a button that saved price = 8.00 is charged $8.00."));
+                    break;
+                case PriceMode.PerUnit:
+                    var line = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
+                    line.Children.Add(new TextBlock { Text = "$  ", VerticalAlignment = VerticalAlignment.Center });
+                    var unit = new TextBox { Text = rule.UnitPrice > 0m ? SessionValueNumbers.Money(rule.UnitPrice) : "", Width = 100 };
+                    AutomationProperties.SetName(unit, "Price for each one");
+                    unit.TextChanged += (_, _) =>
+                    {
+                        // Text that does not parse, or a negative amount, is stored as 0.
+                        rule.UnitPrice = SessionValueNumbers.TryParse(unit.Text, out var amount) && amount >= 0m ? amount : 0m;
+                        MarkEdited();
+                        Describe();
+                    };
+                    line.Children.Add(unit);
+                    line.Children.Add(new TextBlock { Text = "  for each one", VerticalAlignment = VerticalAlignment.Center });
+                    modeBody.Children.Add(line);
+                    break;
+                case PriceMode.PriceList:
+                    RenderPriceList(modeBody, rule, Known, Describe);
+                    break;
+                default:
+                    modeBody.Children.Add(Note("This price was set up by a newer version of GalnoRel. Pick how it should work here."));
+                    break;
+            }
         }
 
         void Describe()
         {
-            preview.Text = ValueCapped()
-                ? DescribePrice(QuestionDebitInfo.Describe(rule),
-                    "With the cap set to \"custom\", the value can be used for " + string.Join(", ", ValueCapOps().Select(KindName)) + " only.")
-                : "The cap reads count, total, or the name of another value, not a custom value.";
+            var name = SessionValueCatalog.CleanName(rule.ValueName);
+            var info = Known();
+            preview.Foreground = Brushes.Gray;
+            if (name.Length == 0) { preview.Text = "Pick the value this price comes from."; return; }
+            if (info is null)
+            {
+                preview.Text = $"Nothing saves {{{name}}} yet, so the booth refuses to charge. Give the buttons before this screen a \"Save a value\" named {name}.";
+                preview.Foreground = (Brush)ThemeResources.Res(this, "Brush.Danger");
+                return;
+            }
+            if (!info.CanPrice)
+            {
+                preview.Text = "Guests type {" + name + "} themselves, so the booth will not price from it. Save it with a button, a number picker or a choice question.";
+                preview.Foreground = (Brush)ThemeResources.Res(this, "Brush.Danger");
+                return;
+            }
+            if (info.KnownValues.Count == 0) { preview.Text = $"{{{name}}} is saved by {string.Join("; ", info.SetBy)}."; return; }
+            // Each known value is priced as if a guest had just saved it; twelve examples at most.
+            string Priced(string value) => PriceRules.Resolve(rule, _ => value).Amount is { } amount
+                ? value + " → $" + SessionValueNumbers.Money(amount) : value + " → can't charge";
+            var uncharged = info.KnownValues.Any(value => PriceRules.Resolve(rule, _ => value).Amount is null);
+            preview.Text = string.Join("  ·  ", info.KnownValues.Take(12).Select(Priced))
+                + (uncharged ? ". A guest who picks a value the booth cannot charge is not asked for money. Fix it before the event." : ".");
+            if (uncharged) preview.Foreground = (Brush)ThemeResources.Res(this, "Brush.Danger");
         }
     }
 
@@ -296,59 +356,66 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         host.Children.Add(rows);
         Populate();
 
-        // Rows are rebuilt from the list each time, so after a removal every row's index matches
-        // its position again.
+        // Rows are rebuilt from the list each time; every box has already copied its text into
+        // its row, so a full redraw loses nothing.
         void Populate()
         {
             rows.Children.Clear();
-            if (rule.Prices.Count == 0)
-                rows.Children.Add(Note("No rows, so the value adds nothing to the price."));
-            for (var i = 0; i < rule.Prices.Count; i++)
+            if (rule.Rows.Count == 0)
+                rows.Children.Add(Note("No prices yet. Add a row for each value a button saves."));
+            foreach (var priceRow in rule.Rows)
             {
-                // Each row gets its own copy of the index. The for loop's variable is shared
-                // across iterations, so closures that used it would all see the final count.
-                var index = i;
-                var row = new Grid { Margin = new Thickness(0, 0, 0, 6) };
-                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
-                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                var name = Edit(rule.Prices[index].Key, v => rule.Prices[index].Key = v);
-                Grid.SetColumn(name, 0);
-                var actions = Actions(rule.Prices[index].Actions, null, null);
-                Grid.SetColumn(actions, 1);
-                var remove = new Button { Content = "Remove", Margin = new Thickness(6, 0, 0, 0) };
+                var row = priceRow;
+                var grid = new Grid { Margin = new Thickness(0, 0, 0, 3) };
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 48 });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 56 });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                var value = new TextBox { Text = row.Value };
+                AutomationProperties.SetName(value, "Price list value");
+                var costs = new TextBlock { Text = " costs $ ", VerticalAlignment = VerticalAlignment.Center };
+                var price = new TextBox { Text = row.Price > 0m ? SessionValueNumbers.Money(row.Price) : "" };
+                AutomationProperties.SetName(price, "Price list price");
+                var remove = new Button { Content = "✕", Padding = new Thickness(6, 1, 6, 1), Margin = new Thickness(6, 0, 0, 0), ToolTip = "Remove this row", VerticalAlignment = VerticalAlignment.Center };
                 AutomationProperties.SetName(remove, "Remove this row");
-                remove.Click += (_, _) => { rule.Prices.RemoveAt(index); Populate(); describe(); };
-                Grid.SetColumn(remove, 2);
-                row.Children.Add(name);
-                row.Children.Add(actions);
-                row.Children.Add(remove);
-                rows.Children.Add(row);
+                Grid.SetColumn(costs, 1);
+                Grid.SetColumn(price, 2);
+                Grid.SetColumn(remove, 3);
+                grid.Children.Add(value);
+                grid.Children.Add(costs);
+                grid.Children.Add(price);
+                grid.Children.Add(remove);
+                rows.Children.Add(grid);
+                // Wired after the boxes hold their saved text, so drawing the list is no edit.
+                value.TextChanged += (_, _) => { row.Value = value.Text.Trim(); MarkEdited(); describe(); };
+                price.TextChanged += (_, _) =>
+                {
+                    row.Price = SessionValueNumbers.TryParse(price.Text, out var amount) && amount >= 0m ? amount : 0m;
+                    MarkEdited();
+                    describe();
+                };
+                remove.Click += (_, _) => { rule.Rows.Remove(row); MarkEdited(); Populate(); describe(); };
             }
         }
 
         var footer = new WrapPanel { Margin = new Thickness(0, 2, 0, 0) };
         var add = new Button { Content = "+ Add a row", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 0, 6, 4) };
-        add.Click += (_, _) => { rule.Prices.Add(new AmountRule()); Populate(); describe(); };
+        add.Click += (_, _) => { rule.Rows.Add(new PriceRow()); MarkEdited(); Populate(); describe(); };
         footer.Children.Add(add);
         var recover = new Button { Content = "Add the values the buttons save", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 0, 6, 4) };
-        // For each price the buttons save, a missing key gets a new debit row. An existing row
-        // that only debits gets one more debit appended. Rows with other effects are left
-        // untouched. With duplicate keys only the first is matched.
+        // Values that already have a row are skipped, so repeated clicks add nothing twice.
         recover.Click += (_, _) =>
         {
-            var info = known();
-            if (info is null) return;
-            foreach (var price in info.Prices)
+            var missing = (known()?.KnownValues ?? Array.Empty<string>()).Where(v => PriceRules.FindRow(rule.Rows, v) is null).ToList();
+            if (missing.Count == 0)
             {
-                var existing = rule.Prices.FirstOrDefault(r => r.Key == price.ButtonValue);
-                if (existing is null)
-                    rule.Prices.Add(new AmountRule { Key = price.ButtonValue,
-                        Actions = { new BoothAction { Type = ActionType.RaiseDigitalDebit, Amount = price.Amount, Currency = price.Currency } } });
-                else if (existing.Effects.All(e => e.EffectType == EffectKind.Debit)) existing.Actions.Add(
-                    new BoothAction { Type = ActionType.RaiseDigitalDebit, Amount = price.Amount, Currency = price.Currency });
+                StatusText.Text = "Every value the buttons save already has a row.";
+                return;
             }
-            Populate(); describe();
+            rule.Rows.AddRange(missing.Select(v => new PriceRow { Value = v }));
+            MarkEdited();
+            Populate();
+            describe();
         };
         footer.Children.Add(recover);
         host.Children.Add(footer);
@@ -370,7 +437,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     }
 
     private int _pretendPhoto = 1;
-    private BoothMode _pretendMode = BoothMode.Prints;
+    private BoothMode _pretendMode = BoothMode.PrintAndDigital;
     private bool _pretendInternet = true;
     private string _pretendTime = "20:00";
     private readonly Dictionary<string, string> _pretendValues = new(StringComparer.OrdinalIgnoreCase);

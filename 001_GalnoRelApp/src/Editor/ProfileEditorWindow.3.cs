@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using GalnoRel.Core;
 using GalnoRel.Core.Models;
 
 namespace GalnoRel.App.Editor;
@@ -17,21 +18,17 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         ScreenElements.StoreRegion(screen, kind, RegionOf(bounds), full);
     }
 
+    /// <summary>A box's bounds, fractions of the screen, as the region the model stores.</summary>
+    static LayoutRegion RegionOf(Rect bounds) =>
+        new() { X = bounds.X, Y = bounds.Y, Width = bounds.Width, Height = bounds.Height };
+
     internal static System.Windows.Media.Color ElementColour(ScreenElementKind kind) => kind switch
     {
-        ScreenElementKind.Header       => System.Windows.Media.Color.FromRgb(18, 183, 106),
-        ScreenElementKind.FooterText   => System.Windows.Media.Color.FromRgb(247, 144, 9),
-        ScreenElementKind.Logo         => System.Windows.Media.Color.FromRgb(217, 45, 105),
-        ScreenElementKind.TemplatePreview => System.Windows.Media.Color.FromRgb(126, 106, 245),
-        ScreenElementKind.Viewfinder   => System.Windows.Media.Color.FromRgb(240, 180, 40),
+        ScreenElementKind.Text         => System.Windows.Media.Color.FromRgb(18, 183, 106),
+        ScreenElementKind.DesignAsset  => System.Windows.Media.Color.FromRgb(217, 45, 105),
+        ScreenElementKind.PhotoStrip   => System.Windows.Media.Color.FromRgb(126, 106, 245),
+        ScreenElementKind.LiveView     => System.Windows.Media.Color.FromRgb(240, 180, 40),
         ScreenElementKind.Countdown    => System.Windows.Media.Color.FromRgb(40, 190, 200),
-        ScreenElementKind.KeyboardZone => System.Windows.Media.Color.FromRgb(236, 72, 153),
-        ScreenElementKind.CodeInput    => System.Windows.Media.Color.FromRgb(20, 160, 130),
-        ScreenElementKind.ChosenCode   => System.Windows.Media.Color.FromRgb(245, 158, 11),
-        ScreenElementKind.PlayerList   => System.Windows.Media.Color.FromRgb(217, 70, 239),
-        ScreenElementKind.StartButton  => System.Windows.Media.Color.FromRgb(30, 41, 59),
-        ScreenElementKind.Channel      => System.Windows.Media.Color.FromRgb(124, 58, 158),
-        ScreenElementKind.Timer        => System.Windows.Media.Color.FromRgb(220, 38, 38),
         _                              => System.Windows.Media.Color.FromRgb(60, 160, 255),
     };
 
@@ -65,7 +62,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             ScreenAsset a when a != null => "Design asset: " + a.Name,
             ScreenText t when t != null => "Text: " + t.Name,
             ScreenOverlay o when o != null => "Asset overlay: " + o.DisplayName,
-            ScreenElementKind k => ScreenElements.Describe(k).Label,
+            ScreenElementKind k => ScreenElements.Describe(k).Name,
             PhotoPane p when p != null => p.IsStrip ? p.Describe() : "Photo: " + p.Describe(),
             _ => "Nothing selected",
         };
@@ -83,8 +80,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         var box = new EditableBox(HotspotCanvas, CanvasHost.Width, CanvasHost.Height,
             new Rect(hotspot.X, hotspot.Y, hotspot.Width, hotspot.Height),
             // A hidden permanent button reads as dark, with a lighter outline.
-            hotspot.Hidden ? System.Windows.Media.Color.FromRgb(110, 110, 118) : ElementColour(ScreenElementKind.Custom),
-            hotspot.Hidden ? System.Windows.Media.Color.FromRgb(150, 150, 158) : ElementColour(ScreenElementKind.Custom),
+            hotspot.Hidden ? System.Windows.Media.Color.FromRgb(110, 110, 118) : ElementColour(ScreenElementKind.Button),
+            hotspot.Hidden ? System.Windows.Media.Color.FromRgb(150, 150, 158) : ElementColour(ScreenElementKind.Button),
             HotspotBoxLabel(hotspot), resizable: true) { Tag = hotspot };
         box.Changed += bounds =>
         {
@@ -140,7 +137,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             _dragPassedThreshold = true;
             _draftRect = new System.Windows.Shapes.Rectangle
             {
-                Stroke = new System.Windows.Media.SolidColorBrush(ElementColour(ScreenElementKind.Custom)), StrokeThickness = 2,
+                Stroke = new System.Windows.Media.SolidColorBrush(ElementColour(ScreenElementKind.Button)), StrokeThickness = 2,
                 StrokeDashArray = [4, 2],
                 Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 60, 160, 255)),
             };
@@ -181,7 +178,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             Id = NextHotspotId(screen), X = left / cw, Y = top / ch, Width = width / cw, Height = height / ch,
         };
         // Every newly drawn button starts with a single Capture step.
-        hotspot.Actions.Add(new BoothAction { Type = ActionType.Capture });
+        hotspot.Actions.Add(new BoothAction { Type = ActionType.TriggerCapture });
         // The hotspot joins the screen before its visual, and the visual before SelectHotspot.
         // SelectHotspot finds the box by searching _boxes, so selecting first would leave
         // _selectedBox null and the centring and sizing tools disabled.
@@ -260,7 +257,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     {
         // Only a screen whose on-enter steps start a paid online session gets a notice; any other
         // screen gets null.
-        if (_profile == null || !screen.OnEnterActions.Any(a => a.Type == ActionType.STARTONLINEPAID)) return null;
+        if (_profile == null || !screen.OnEnterActions.Any(a => a.Type == ActionType.StartCountdown)) return null;
         var modes = _profile.CaptureModes;
         var overrides = modes.Overrides(_profile.Session).ToList();
         if (overrides.Count == 0)
@@ -275,7 +272,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 "To send one kind somewhere else after its last shot, set its destination in the " +
                 "\"Start the countdown\" step above or under Session.");
         }
-        var parts = overrides.Select(o => $"{CaptureModes.NameOf(o.Kind)} goes to {AfterPaidText(o.Screen)}");
+        var parts = overrides.Select(o => $"{CaptureModes.NameOf(o.Kind)} goes to {ScreenDisplayName(o.TargetScreenId)}");
         var kindNames = overrides.Select(o => CaptureModes.NameOf(o.Kind)).ToList();
         // One kind reads "X sessions do" and two read "X and Y sessions do". More kinds are joined
         // the same way with "and".
@@ -327,7 +324,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         // A screen counts as taking codes if any button, on-enter, keybind or form-submit step
         // asks for a discount code. A screen without a form contributes an empty list.
         var taking = screens.Where(s => s.Hotspots.SelectMany(h => h.Actions).Concat(s.OnEnterActions).Concat(s.Keybinds.SelectMany(k => k.Actions))
-                .Concat(s.Form?.OnSubmitActions ?? new List<BoothAction>()).Any(a => a.Type == ActionType.ASKFORDISCOUNTCODE)).ToList();
+                .Concat(s.Form?.OnSubmitActions ?? new List<BoothAction>()).Any(a => a.Type == ActionType.AskForDiscountCode)).ToList();
         foreach (var screen in taking)
             combo.Items.Add(new ComboBoxItem
             {
@@ -367,13 +364,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         var name = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         void RefreshName()
         {
-            // Naming a recording reads better than "Sound"; an unnamed one falls back to the file
-            // name, and a deleted one says so rather than playing silence under a stale label.
-            var sound = _profile?.Sounds.Find(s => string.Equals(s.Id, action.SoundId, StringComparison.Ordinal));
-            // An unnamed sound shows its file name in both places. A sound removed from the
-            // profile reads "Choose a sound".
-            name.Text = sound == null ? "Choose a sound"
-                : (string.IsNullOrWhiteSpace(sound.Name) ? sound.FileName : sound.Name) + "  —  currently " + sound.FileName;
+            // A sound whose file has gone says so rather than playing silence under a stale label.
+            var file = _profile is null ? "" : ProfileLoader.ResolveAsset(_profile, action.Target);
+            name.Text = string.IsNullOrWhiteSpace(action.Target) ? "Choose a sound"
+                : System.IO.Path.GetFileName(action.Target) + (System.IO.File.Exists(file) ? "" : "  —  missing from the profile");
         }
         RefreshName();
         panel.Children.Add(name);
@@ -384,22 +378,29 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         };
         choose.Click += (_, _) =>
         {
-            if (_profile == null) return;
-            // Passes the current sound's index so the picker can start on it. The index is -1 when
-            // no sound is set or its id is gone. A cancelled pick leaves the step untouched.
-            if (SoundPicker.Pick(_profile.Sounds, this, action.SoundId is { } id
-                    ? _profile.Sounds.FindIndex(s => string.Equals(s.Id, id, StringComparison.Ordinal))
-                    : -1) is not { } chosen) return;
-            action.SoundId = chosen.Id;
+            if (_profile == null || _profileDirectory == null) return;
+            // A cancelled pick leaves the step untouched.
+            var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Choose a sound", Filter = "Sounds|*.wav;*.mp3;*.wma;*.m4a|All files|*.*" };
+            if (dialog.ShowDialog(this) != true) return;
+            try { action.Target = ProfileAssets.CopyInto(_profileDirectory, "sounds", dialog.FileName); }
+            catch (Exception ex) { MessageBox.Show(this, $"Could not add that sound: {ex.Message}", "Add failed"); return; }
             MarkEdited();
             RefreshName();
             // Hearing it is the whole point of choosing one, and nobody thinks to test a sound
             // against a booth that may not be standing here. Played through the same player the
-            // step uses, at the profile's volume, on whichever speaker Sound says. Stop it first so
-            // a second audition does not overlap the first.
-            _machineState?.CurrentSound?.Stop();
-            _machineState?.CurrentSound = SoundPlayback.Play(ResolveSoundFile(profileRoot, chosen.Id, chosen.FileName),
-                _profile.Sound.Played(action.SoundVolume), false);
+            // step uses, on whichever speaker Sound says. Stop it first so a second audition does
+            // not overlap the first.
+            try
+            {
+                _audition?.Stop();
+                if (_audition is null)
+                {
+                    var player = _audition = new GalnoRel.Printing.Audio.WaveOutPlayer(() => _profile.Audio.Speaker);
+                    Closed += (_, _) => player.Dispose();
+                }
+                _audition.Play(ProfileLoader.ResolveAsset(_profile, action.Target), false);
+            }
+            catch (Exception ex) { StatusText.Text = "The sound could not be played here: " + ex.Message; }
         };
         panel.Children.Add(choose);
         var loop = new CheckBox
@@ -414,4 +415,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         panel.Children.Add(Note("Plays through the speaker chosen under Sound. A loop stops at a Stop the sound step, another Play a sound, or the end of the visit."));
         return panel;
     }
+
+    /// <summary>The player a chosen sound is tried on, kept so the next try stops this one.</summary>
+    private GalnoRel.Printing.Audio.WaveOutPlayer? _audition;
 }

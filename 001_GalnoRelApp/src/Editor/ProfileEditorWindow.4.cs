@@ -82,17 +82,16 @@ public partial class ProfileEditorWindow : IColorPickerHost
     {
         ScreenElementKind.Button => "▣",
         ScreenElementKind.LiveView => "◉",
-        ScreenElementKind.StripPreview => "▮",
+        ScreenElementKind.PhotoStrip => "▮",
         ScreenElementKind.AnimationPreview => "▶",
         ScreenElementKind.SessionVideo => "●",
-        ScreenElementKind.PhotoBar => "▢",
-        ScreenElementKind.SessionBrowser => "▦",
+        ScreenElementKind.PhotoReview => "▢",
+        ScreenElementKind.PastSessions => "▦",
         ScreenElementKind.DesignAsset => "✦",
-        ScreenElementKind.Scanner => "◧",
         ScreenElementKind.Text => "T",
-        ScreenElementKind.GuestForm => "≡",
+        ScreenElementKind.Form => "≡",
         ScreenElementKind.QrCode => "▩",
-        ScreenElementKind.Clock => "3",
+        ScreenElementKind.Countdown => "3",
         ScreenElementKind.NumberPicker => "#",
         _ => "•"
     };
@@ -135,7 +134,7 @@ public partial class ProfileEditorWindow : IColorPickerHost
                 screen.LiveViewRegion = region;
                 break;
 
-            case ScreenElementKind.StripPreview:
+            case ScreenElementKind.PhotoStrip:
             {
                 // The first strip box is the screen's own strip preview; every one added
                 // after that is an extra PhotoPane placed beside the last strip.
@@ -185,7 +184,7 @@ public partial class ProfileEditorWindow : IColorPickerHost
                 break;
             }
 
-            case ScreenElementKind.PhotoBar:
+            case ScreenElementKind.PhotoReview:
             {
                 // One box per frame of the profile's default capture mode; each new box
                 // shows the next photo that no box shows yet.
@@ -199,8 +198,8 @@ public partial class ProfileEditorWindow : IColorPickerHost
                 break;
             }
 
-            case ScreenElementKind.SessionBrowser:
-                screen.SessionBrowser = SessionBrowserMode.GalleryGrid;
+            case ScreenElementKind.PastSessions:
+                screen.SessionBrowser = SessionBrowserMode.Gallery;
                 screen.SessionBrowserRegion = region;
                 break;
 
@@ -226,10 +225,6 @@ public partial class ProfileEditorWindow : IColorPickerHost
                 AddDesignAssetFromFile(screen);
                 return;
 
-            case ScreenElementKind.Scanner:
-                AddDesignAssetFromFile(screen);
-                return;
-
             case ScreenElementKind.Text:
             {
                 ScreenText text = new()
@@ -247,7 +242,7 @@ public partial class ProfileEditorWindow : IColorPickerHost
                 return;
             }
 
-            case ScreenElementKind.Clock:
+            case ScreenElementKind.Countdown:
                 screen.CountdownRegion = region;
                 break;
 
@@ -263,7 +258,7 @@ public partial class ProfileEditorWindow : IColorPickerHost
                 screen.SessionVideoRegion = region;
                 break;
 
-            case ScreenElementKind.GuestForm:
+            case ScreenElementKind.Form:
                 // This replaces any existing form with one required name field.
                 screen.Form = new GuestForm
                 {
@@ -276,7 +271,7 @@ public partial class ProfileEditorWindow : IColorPickerHost
         MarkEdited();
         RenderCanvasForScreen(screen);
         // Select the newly added widget so it can be edited right away.
-        if (kind == ScreenElementKind.PhotoBar && screen.PhotoPanes.Count > 0)
+        if (kind == ScreenElementKind.PhotoReview && screen.PhotoPanes.Count > 0)
         {
             // The new photo box is always the last pane.
             SelectPhotoPaneBox(screen, screen.PhotoPanes[^1]);
@@ -317,6 +312,66 @@ public partial class ProfileEditorWindow : IColorPickerHost
         else
         {
             AddOverlayFile(screen, dialog.FileName);
+        }
+    }
+
+    /// <summary>How wide the screen is for its height, as the canvas is drawn.</summary>
+    private double ScreenAspect => CanvasHost.Width / Math.Max(1, CanvasHost.Height);
+
+    /// <summary>
+    /// A GIF or video can only play as an asset overlay, so it is added as one: copied into the
+    /// profile, up when the screen opens, over the whole screen until it is dragged smaller.
+    /// </summary>
+    private void AddOverlayFile(Screen screen, string fileName)
+    {
+        if (_profileDirectory is null)
+        {
+            return;
+        }
+
+        try
+        {
+            string path = ProfileAssets.CopyInto(_profileDirectory, "assets", fileName);
+            string name = System.IO.Path.GetFileNameWithoutExtension(fileName);
+            ScreenOverlay overlay = new()
+            {
+                Id = DesignAssets.NextOverlayId(screen, name),
+                Name = name,
+                Path = path,
+            };
+            screen.Overlays.Add(overlay);
+            // A screen opens with one asset overlay, so the first one added is that one.
+            screen.DefaultOverlayId ??= overlay.Id;
+            MarkEdited();
+            RenderCanvasForScreen(screen);
+            SelectOverlay(screen, overlay);
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show(this, $"Could not add that file: {ex.Message}", "Add failed");
+        }
+    }
+
+    /// <summary>A picture the profile names, from the cache, or null when it is missing or unreadable.</summary>
+    private BitmapImage? LoadArtwork(string path)
+    {
+        if (_profile is null)
+        {
+            return null;
+        }
+
+        string file = ProfileLoader.ResolveAsset(_profile, path);
+        if (file.Length > 0 && !System.IO.Path.IsPathRooted(file) && _profileDirectory is not null)
+        {
+            file = System.IO.Path.Combine(_profileDirectory, file);
+        }
+        try
+        {
+            return System.IO.File.Exists(file) ? _artwork.Load(file) : null;
+        }
+        catch (Exception)
+        {
+            return null;
         }
     }
 
@@ -443,10 +498,11 @@ public partial class ProfileEditorWindow : IColorPickerHost
             text.Text,
             value => { text.Text = value; MarkEdited(); RenderCanvasForScreen(screen); },
             "Words",
-            multiline: true,
+            multiLine: true,
+            background: null,
+            ink: text.Color,
             profile: _profile,
-            defaultBrushHex: text.Color,
-            fontFamily: text.FontFamily);
+            font: text.FontFamily);
         panel.Children.Add(styledText);
         panel.Children.Add(BuildInsertValuePicker(styledText));
         panel.Children.Add(Note($"Anything in {{braces}} is filled in at the booth, like \"You picked {{prints}} prints for ${{price}}\"."));
@@ -571,7 +627,7 @@ public partial class ProfileEditorWindow : IColorPickerHost
         {
             // Photo boxes are panes removed through their own selection, so this path never
             // removes them.
-            StatusText.Text = kind == ScreenElementKind.PhotoBar ? "Select the photo box itself to remove it." : "That is already off this screen.";
+            StatusText.Text = kind == ScreenElementKind.PhotoReview ? "Select the photo box itself to remove it." : "That is already off this screen.";
             return;
         }
         // The undo label falls back to the button's Id when its label is blank.
@@ -595,23 +651,23 @@ public partial class ProfileEditorWindow : IColorPickerHost
                 screen.LiveViewRegion = null;
                 break;
 
-            case ScreenElementKind.StripPreview:
+            case ScreenElementKind.PhotoStrip:
                 screen.ShowStripPreview = false;
                 screen.StripPreviewRegion = null;
                 screen.StripPreviewDesign = null;
                 break;
 
-            case ScreenElementKind.SessionBrowser:
+            case ScreenElementKind.PastSessions:
                 screen.SessionBrowser = SessionBrowserMode.None;
                 screen.SessionBrowserRegion = null;
                 break;
 
-            case ScreenElementKind.GuestForm:
+            case ScreenElementKind.Form:
                 screen.Form = null;
                 screen.FormRegion = null;
                 break;
 
-            case ScreenElementKind.Clock:
+            case ScreenElementKind.Countdown:
                 screen.CountdownRegion = null;
                 break;
 

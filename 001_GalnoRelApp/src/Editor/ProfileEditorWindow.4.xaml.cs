@@ -164,7 +164,7 @@ namespace GalnoRel.App.Editor;
 	        {
 	            var on = screen.SkipWhenOffline;
 	            targetPanel.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
-	            var to = ProfileCompiler.ResolveScreenId(profile, (string?)(target.SelectedItem as ComboBoxItem)?.Tag);
+	            var to = profile is null ? null : ScreenGraph.OfflineSkipTargetOf(profile, screen);
 	            note.Text = on && to is not null
 	                ? $"It goes to '{to}' when offline, because the escape route is what it leads to."
 	                : "It stops at itself when offline and no escape route is set, because skipping would take the guest somewhere that needs the same connection.";
@@ -175,10 +175,10 @@ namespace GalnoRel.App.Editor;
 
 	        // The handlers are attached after IsChecked is set from the screen, so the starting
 	        // value does not count as an edit.
-	        check.Checked += (_, _) => { Refresh(); MarkEdited(); };
-	        check.Unchecked += (_, _) => { Refresh(); MarkEdited(); };
-	        // While _selectionLoading is above zero, selection changes are not counted as edits.
-	        target.SelectionChanged += (_, _) => { if (_selectionLoading == 0) { Refresh(); MarkEdited(); } };
+	        check.Checked += (_, _) => { screen.SkipWhenOffline = true; Refresh(); MarkEdited(); };
+	        check.Unchecked += (_, _) => { screen.SkipWhenOffline = false; Refresh(); MarkEdited(); };
+	        // While the window is still loading, selection changes are not counted as edits.
+	        target.SelectionChanged += (_, _) => { if (IsLoaded) { screen.OfflineScreenId = SelectedTag(target); Refresh(); MarkEdited(); } };
 	        Refresh();
 	        return panel;
 	    }
@@ -299,6 +299,7 @@ namespace GalnoRel.App.Editor;
 	    private FrameworkElement BuildRecordAudioEditor(BoothAction action)
 	    {
 	        var panel = new StackPanel();
+	        void SetAction(BoothAction step, int length) { step.Seconds = length; MarkEdited(); }
 
 	        // Seconds of zero or less means recording runs until a stop step, so the two radio
 	        // buttons follow the sign of Seconds.
@@ -323,12 +324,12 @@ namespace GalnoRel.App.Editor;
 	            // Typing while "until stop" is ticked must not turn the step back into a timed
 	            // one.
 	            if (timed.IsChecked != true) return;
-	            var value = GridMath.Snapped(seconds.Text, 5, int.MaxValue);
+	            var value = int.TryParse(seconds.Text.Trim(), out var typed) ? Math.Max(5, typed).ToString() : "";
 	            // An empty result leaves Seconds as it is. Equal values are skipped so no
 	            // redundant edit is recorded.
 	            if (value.Length > 0 && action.Seconds != int.Parse(value)) SetAction(action, int.Parse(value));
 	        };
-	        seconds.LostFocus += (_, _) => OfferSnappedText(seconds);
+	        seconds.LostFocus += (_, _) => { if (timed.IsChecked == true) seconds.Text = action.Seconds.ToString(); };
 
 	        // Both radio buttons share this parent, which WPF uses to group them, so ticking one
 	        // unticks the other.
@@ -383,14 +384,14 @@ namespace GalnoRel.App.Editor;
 
 	        CheckBox Cue(string key, string label)
 	        {
-	            var check = new CheckBox { Content = label, IsChecked = screen.ShowDuring.Contains(key), Margin = new Thickness(0, 4, 0, 0) };
+	            var check = new CheckBox { Content = label, IsChecked = screen.SecondScreenFollows.Contains(key), Margin = new Thickness(0, 4, 0, 0) };
 	            check.Checked += (_, _) =>
 	            {
 	                // The guard keeps the key from being listed twice. Only a real addition counts
 	                // as an edit.
-	                if (!screen.ShowDuring.Contains(key))
+	                if (!screen.SecondScreenFollows.Contains(key))
 	                {
-	                    screen.ShowDuring.Add(key);
+	                    screen.SecondScreenFollows.Add(key);
 	                    MarkEdited();
 	                }
 	                DescribeCue();
@@ -398,7 +399,7 @@ namespace GalnoRel.App.Editor;
 	            check.Unchecked += (_, _) =>
 	            {
 	                // Remove returns false when the key was absent, and then no edit is counted.
-	                if (screen.ShowDuring.Remove(key)) MarkEdited();
+	                if (screen.SecondScreenFollows.Remove(key)) MarkEdited();
 	                DescribeCue();
 	            };
 	            return check;
@@ -406,10 +407,10 @@ namespace GalnoRel.App.Editor;
 
 	        void DescribeCue()
 	        {
-	            var idle = screen.ShowDuring.Count == 0;
+	            var idle = screen.SecondScreenFollows.Count == 0;
 	            // Two second-screen designs with nothing ticked both claim idle. The warning
 	            // appears on whichever one is being edited.
-	            var anotherIdle = idle && profile.Screens.Any(other => other.SecondScreen && !ReferenceEquals(other, screen) && other.ShowDuring.Count == 0);
+	            var anotherIdle = idle && profile.Screens.Any(other => other.SecondScreen && !ReferenceEquals(other, screen) && other.SecondScreenFollows.Count == 0);
 	            status.Text = !idle
 	                ? "Shown while the guest is on any of the ticked moments."
 	                : anotherIdle
@@ -418,7 +419,7 @@ namespace GalnoRel.App.Editor;
 	            status.Foreground = anotherIdle ? Brushes.IndianRed : Brushes.Gray;
 	        }
 
-	        // This key sits in the same ShowDuring list as the screen ids below.
+	        // This key sits in the same SecondScreenFollows list as the screen ids below.
 	        card.Children.Add(Cue("@paying", "While a card is being asked for (any screen)"));
 	        card.Children.Add(Label("While the guest is on"));
 	        // Second-screen designs are not offered as moments, since those are guest screens
@@ -466,6 +467,42 @@ namespace GalnoRel.App.Editor;
 	        _cardHost = flowTab;
 	        BuildFlowSection(screen);
 	        _cardHost = null;
+	    }
+
+	    /// <summary>
+	    /// The tab strip of a screen's panel. The selected tab's header reads bold, and the tab is
+	    /// remembered for the screen, so a rebuild, or OpenOnFlowTab, opens on it.
+	    /// </summary>
+	    private TabControl PanelTabs((string Title, UIElement Content)[] tabs)
+	    {
+	        var screenId = _selectedScreen?.Id ?? "";
+	        var control = new TabControl { Margin = new Thickness(0, 4, 0, 0) };
+	        foreach (var (title, content) in tabs)
+	        {
+	            control.Items.Add(new TabItem { Header = new TextBlock { Text = title, FontSize = 13 }, Content = content });
+	        }
+	        void Restyle()
+	        {
+	            foreach (TabItem tab in control.Items)
+	            {
+	                if (tab.Header is TextBlock label)
+	                {
+	                    label.Foreground = tab.IsSelected ? FlowText : FlowSecondary;
+	                    label.FontWeight = tab.IsSelected ? FontWeights.SemiBold : FontWeights.Normal;
+	                    System.Windows.Automation.AutomationProperties.SetName(tab, label.Text);
+	                }
+	            }
+	        }
+	        control.SelectedIndex = _panelTab.Screen == screenId ? Math.Clamp(_panelTab.Tab, 0, tabs.Length - 1) : 0;
+	        Restyle();
+	        control.SelectionChanged += (_, e) =>
+	        {
+	            // Selectors inside a tab raise SelectionChanged too; only the tab strip's own counts.
+	            if (e.OriginalSource != control) return;
+	            Restyle();
+	            _panelTab = (screenId, control.SelectedIndex);
+	        };
+	        return control;
 	    }
 
 	    /// <summary>A screen the booth builds itself: nothing to add or lay out, only where it is set up.</summary>
@@ -554,19 +591,16 @@ namespace GalnoRel.App.Editor;
 	                + (PluginGates.SessionRecording ? ", or the session recording" : "")
 	                + ". Pick which on the box's own panel. The box shows it at the shape the booth will.",
 	            "▶",
-	            ElementColour(ScreenElementKind.SessionMedia),
+	            ElementColour(ScreenElementKind.AnimationPreview),
 	            _profile is not null && !screen.SecondScreen,
 	            screen.SecondScreen ? "The second screen shows its design, pictures, words and the camera only." : null,
 	            () => AddElement(screen, SessionMedia.DefaultFor(_profile, screen)),
 	            "Add the Session media widget"));
 	        foreach (var kind in new[]
 	        {
-	            ScreenElementKind.Image,
-	            ScreenElementKind.Shape,
-	            ScreenElementKind.Camera,
-	            ScreenElementKind.Video,
+	            ScreenElementKind.DesignAsset,
+	            ScreenElementKind.LiveView,
 	            ScreenElementKind.Countdown,
-	            ScreenElementKind.Slideshow,
 	            ScreenElementKind.QrCode,
 	        })
 	        {

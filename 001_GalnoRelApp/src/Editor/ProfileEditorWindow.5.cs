@@ -110,8 +110,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             // be picked.
             ToolTipService.SetShowOnDisabled(always, true);
             combo.Items.Add(always);
-            combo.Items.Add(new ComboBoxItem { Content = "Asset overlay, up when the screen opens", Tag = DesignAssetShows.StartsOpen });
-            combo.Items.Add(new ComboBoxItem { Content = "Asset overlay, when a button shows it", Tag = DesignAssetShows.OnlyWhenAStepShowsIt });
+            combo.Items.Add(new ComboBoxItem { Content = "Asset overlay, up when the screen opens", Tag = DesignAssetShows.WhenScreenOpens });
+            combo.Items.Add(new ComboBoxItem { Content = "Asset overlay, when a button shows it", Tag = DesignAssetShows.WhenAButtonShowsIt });
             // First throws if no item carries the current value, so every DesignAssetShows value
             // must have an item here. The selection is set before the handler is attached so that
             // it does not trigger a change.
@@ -127,7 +127,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             panel.Children.Add(Note(current switch
             {
                 DesignAssetShows.Always => "On the screen the whole time, under the buttons.",
-                DesignAssetShows.StartsOpen => "Up when the screen opens. A button's \"Show an asset overlay\" step swaps it for another or hides it. One asset overlay shows at a time.",
+                DesignAssetShows.WhenScreenOpens => "Up when the screen opens. A button's \"Show an asset overlay\" step swaps it for another or hides it. One asset overlay shows at a time.",
                 _ => $"Shows when a button here runs \"Show an asset overlay\" and picks \"{overlay!.DisplayName}\". One asset overlay shows at a time."
             }));
             return panel;
@@ -165,7 +165,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 return;
             }
 
-            if (shows == DesignAssetShows.StartsOpen)
+            if (shows == DesignAssetShows.WhenScreenOpens)
             {
                 // A screen holds one default overlay id, so choosing "up when the screen opens"
                 // displaces whichever overlay opened before.
@@ -178,6 +178,68 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             MarkEdited();
             RenderCanvasForScreen(screen);
             SelectOverlay(screen, overlay);
+        }
+
+        /// <summary>
+        /// After a redraw, lights up the box of what was selected again, without rebuilding the
+        /// panel, so a field being typed in keeps its focus.
+        /// </summary>
+        private void ReselectAfterPreview(object? tag)
+        {
+            _selectedBox = tag is null ? null : _boxes.FirstOrDefault(b => Equals(b.Tag, tag));
+            foreach (var b in _boxes) b.Highlight(ReferenceEquals(b, _selectedBox));
+            RefreshSelectionTools();
+        }
+
+        private void SelectOverlay(Screen screen, ScreenOverlay overlay)
+        {
+            _selectedHotspot = null;
+            _selectedBox = _boxes.FirstOrDefault(b => ReferenceEquals(b.Tag, overlay));
+            foreach (var box in _boxes) box.Highlight(ReferenceEquals(box, _selectedBox));
+            RefreshSelectionTools();
+            ShowOverlayProperties(screen, overlay);
+        }
+
+        private void ShowOverlayProperties(Screen screen, ScreenOverlay overlay)
+        {
+            PropertiesPanel.Children.Clear();
+            BuildAddSection(screen);
+            BuildElementList(screen);
+
+            var card = (Panel)Card("Asset overlay", "Selected. Drag its box on the screen to move or resize it.");
+            card.Children.Add(BuildDesignAssetShows(screen, null, overlay));
+            card.Children.Add(Label("Name"));
+            var name = new TextBox { Text = overlay.Name };
+            // A step picks the overlay by its id, so renaming changes only what the lists show.
+            name.TextChanged += (_, _) => { overlay.Name = name.Text; MarkEdited(); };
+            name.LostFocus += (_, _) => { RenderCanvasForScreen(screen); SelectOverlay(screen, overlay); };
+            card.Children.Add(name);
+            card.Children.Add(Label("File"));
+            card.Children.Add(new TextBox { Text = overlay.Path, IsReadOnly = true });
+            card.Children.Add(BuildShowWhenPicker(screen, "overlay:" + overlay.Id, () => SelectOverlay(screen, overlay)));
+
+            var hidden = new CheckBox { Content = "Hide this asset overlay", IsChecked = overlay.Hidden, Margin = new Thickness(0, 14, 0, 0) };
+            hidden.Checked += (_, _) => { overlay.Hidden = true; MarkEdited(); RenderCanvasForScreen(screen); SelectOverlay(screen, overlay); };
+            hidden.Unchecked += (_, _) => { overlay.Hidden = false; MarkEdited(); RenderCanvasForScreen(screen); SelectOverlay(screen, overlay); };
+            card.Children.Add(hidden);
+
+            var remove = new Button { Content = "Remove from this screen", Margin = new Thickness(0, 16, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(12, 6, 12, 6) };
+            remove.Click += (_, _) => RemoveOverlay(screen, overlay);
+            card.Children.Add(remove);
+            FoldScreenSections(screen);
+        }
+
+        private void RemoveOverlay(Screen screen, ScreenOverlay overlay)
+        {
+            // The snapshot comes first, so undo brings back the overlay, its layer and its place
+            // as the one the screen opens with.
+            SnapshotForUndo("remove asset overlay");
+            DesignAssets.RemoveOverlay(screen, overlay);
+            MarkEdited();
+            _selectedBox = null;
+            _selectedHotspot = null;
+            RenderCanvasForScreen(screen);
+            ShowScreenProperties(screen);
         }
 
         /// <summary>Moves a picture one place in the order they are drawn, which is everything sent back on screen.</summary>
@@ -203,7 +265,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             body.Children.Add(Label("Title"));
             // Redrawing the canvas replaces its elements, so the previous selection is restored by
             // id afterwards.
-            body.Children.Add(new StyledTextBox(form.Title, v => { form.Title = v; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); }, "Title", palette: false, form.BackgroundColor, form.TextColor, _profile));
+            body.Children.Add(new StyledTextBox(form.Title, v => { form.Title = v; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); }, "Title", false, form.BackgroundColor, form.TextColor, _profile));
 
             body.Children.Add(new TextBlock { Text = "Questions", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 14, 0, 2) });
             body.Children.Add(Note("Guests tap a question to answer it. Text and email open the on-screen keyboard, a choice steps through its options and yes/no flips."));
@@ -219,8 +281,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             body.Children.Add(list);
 
             var usesAButton = new CheckBox { Content = "Let a button on the screen submit it", IsChecked = form.UseAScreenButton, Margin = new Thickness(0, 10, 0, 2) };
-            usesAButton.Checked += (_, _) => { form.UseAScreenButton = true; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); };
-            usesAButton.Unchecked += (_, _) => { form.UseAScreenButton = false; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); };
+            usesAButton.Checked += (_, _) => { form.UseAScreenButton = true; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); };
+            usesAButton.Unchecked += (_, _) => { form.UseAScreenButton = false; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); };
             body.Children.Add(usesAButton);
             if (form.UseAScreenButton)
             {
@@ -230,22 +292,22 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             {
                 body.Children.Add(Label("Button that saves the answers"));
                 var submitLabel = new TextBox { Text = form.SubmitLabel };
-                submitLabel.TextChanged += (_, _) => { form.SubmitLabel = submitLabel.Text; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); };
+                submitLabel.TextChanged += (_, _) => { form.SubmitLabel = submitLabel.Text; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); };
                 body.Children.Add(submitLabel);
             }
 
             body.Children.Add(new TextBlock { Text = "How it looks", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 14, 0, 2) });
             body.Children.Add(Note("The box on the screen shows the form as the guest sees it."));
             body.Children.Add(Label("Font"));
-            body.Children.Add(FontPicker.Create(_profile, form.FontFamily, family => { form.FontFamily = family; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); }));
+            body.Children.Add(FontPicker.Create(_profile, form.FontFamily, family => { form.FontFamily = family; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); }));
             body.Children.Add(Label("Panel color"));
-            body.Children.Add(ColorField.Create(form.BackgroundColor, value => { form.BackgroundColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); }));
+            body.Children.Add(ColorField.Create(form.BackgroundColor, value => { form.BackgroundColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); }));
             body.Children.Add(Label("Question boxes"));
-            body.Children.Add(ColorField.Create(form.FieldColor, value => { form.FieldColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); }));
+            body.Children.Add(ColorField.Create(form.FieldColor, value => { form.FieldColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); }));
             body.Children.Add(Label("Text color"));
-            body.Children.Add(ColorField.Create(form.TextColor, value => { form.TextColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); }));
+            body.Children.Add(ColorField.Create(form.TextColor, value => { form.TextColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); }));
             body.Children.Add(Label("Button color"));
-            body.Children.Add(ColorField.Create(form.ButtonColor, value => { form.ButtonColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(Selection?.Id); }));
+            body.Children.Add(ColorField.Create(form.ButtonColor, value => { form.ButtonColor = value; MarkEdited(); RenderCanvasForScreen(screen); ReselectAfterPreview(ScreenElementKind.Form); }));
             body.Children.Add(Label("Corner rounding"));
             var cornerRow = new StackPanel { Orientation = Orientation.Horizontal };
             // The stored radius is clamped to the slider's 0 to 48 range. Snapping keeps the value
@@ -306,12 +368,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             var idNote = Note("");
             void RefreshIdNote()
             {
-                // Only a Register form can share a field across screens. Every other kind always
-                // gets the per-person note.
-                var shared = form.Kind == FormKind.Register && DesignTokens.IsFormFieldToken(Token(field));
-                idNote.Text = shared
-                    ? $"{{{field.Id}}} — shared by every screen using this guest list"
-                    : $"{{{field.Id}}} — name per person? People 1, 2, 3";
+                // The answer is saved under the question's id, which stays as it is when the
+                // question is renamed.
+                idNote.Text = $"{{{field.Id}}} — saved with the session's photos";
             }
             nameBox.TextChanged += (_, _) => { field.Label = nameBox.Text; RefreshIdNote(); MarkEdited(); changed?.Invoke(); };
             top.Children.Add(nameBox);
@@ -350,7 +409,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             choices.Children.Add(choicesBox);
             stack.Children.Add(choices);
 
-            var consent = new StackPanel { Visibility = field.Kind == FormFieldKind.Consent ? Visibility.Visible : Visibility.Collapsed, Margin = new Thickness(0, 6, 0, 0) };
+            var consent = new StackPanel { Visibility = field.Kind == FormFieldKind.YesNo ? Visibility.Visible : Visibility.Collapsed, Margin = new Thickness(0, 6, 0, 0) };
             consent.Children.Add(Label("Opt-in box for"));
             var consentCombo = new ComboBox { Width = 260, HorizontalAlignment = HorizontalAlignment.Left };
             // The empty tag stands for "not an opt-in box". It is stored as null.
@@ -386,13 +445,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             {
                 if (kind.SelectedItem is not ComboBoxItem { Tag: FormFieldKind chosen } || chosen == field.Kind) return;
                 field.Kind = chosen;
-                // Only the things it toggles, so a question that is not a name keeps an id somebody chose.
-                field.ApplyStandardFor(form.Kind);
-                // The note is refreshed after the standard settings are applied, so it reflects
-                // whatever they changed on the field.
                 RefreshIdNote();
                 choices.Visibility = field.Kind == FormFieldKind.Choice ? Visibility.Visible : Visibility.Collapsed;
-                consent.Visibility = field.Kind == FormFieldKind.Consent ? Visibility.Visible : Visibility.Collapsed;
+                consent.Visibility = field.Kind == FormFieldKind.YesNo ? Visibility.Visible : Visibility.Collapsed;
                 MarkEdited();
                 changed?.Invoke();
             };

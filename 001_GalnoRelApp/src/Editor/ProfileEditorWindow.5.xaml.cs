@@ -14,7 +14,6 @@ using System.Windows.Input;
 using GalnoRel.App;
 using GalnoRel.Ai;
 using GalnoRel.Core;
-using GalnoRel.Core.Data;
 using GalnoRel.Core.Models;
 using GalnoRel.Data;
 using GalnoRel.Printing;
@@ -22,6 +21,7 @@ using Application = System.Windows.Application;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
+using CaptureMode = GalnoRel.Core.Models.CaptureMode;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 using TextBox = System.Windows.Controls.TextBox;
@@ -36,9 +36,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         card.Children.Add(Label("Name"));
         TextBox nameBox = new TextBox { Text = screen.Name };
-        // Trims only the stored name, not the box text. Clears _railBuilt before RenderRail so the
-        // rail is rebuilt and shows the new name.
-        nameBox.TextChanged += (_, _) => { screen.Name = nameBox.Text.Trim(); _railBuilt = false; RenderRail(); RenderCanvas(); MarkEdited(); };
+        // Trims only the stored name, not the box text. The screens list is refreshed so it shows
+        // the new name.
+        nameBox.TextChanged += (_, _) => { screen.Name = nameBox.Text.Trim(); RefreshScreensList(); RenderCanvasForScreen(screen); MarkEdited(); };
         card.Children.Add(nameBox);
 
         card.Children.Add(Label("Design image"));
@@ -46,7 +46,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         Button browseBg = new Button { Content = "Browse...", Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
         TextBox bgBox = new TextBox { Text = screen.BackgroundImage };
         // PickLocalFile gives null when nothing is chosen, and then the design stays as it is.
-        browseBg.Click += (_, _) => { string? picked = PickLocalFile("Choose the screen's design image", ImageFilter); if (picked is not null) ApplyDeviceBackground(screen, picked); };
+        browseBg.Click += (_, _) => { string? picked = PickLocalFile("Choose the screen's design image", ScreenMedia.FileDialogFilter); if (picked is not null) ApplyDeviceBackground(screen, picked); };
         // Applies the typed path every time the box loses focus, even if the text did not change.
         bgBox.LostFocus += (_, _) => ApplyDeviceBackground(screen, bgBox.Text.Trim());
         DockPanel.SetDock(browseBg, Dock.Right);
@@ -66,17 +66,17 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         else
         {
             CheckBox skipBox = new CheckBox { Content = "Hide this screen", IsChecked = screen.Hidden, Margin = new Thickness(0, 14, 0, 0) };
-            TextBlock skipNote = Note();
-            skipBox.Checked += (_, _) => { screen.Hidden = true; MarkEdited(); DescribeSkip(screen, skipNote); RenderRail(); RenderCanvas(); PreviewChanged(); };
-            skipBox.Unchecked += (_, _) => { screen.Hidden = false; MarkEdited(); DescribeSkip(screen, skipNote); RenderRail(); RenderCanvas(); PreviewChanged(); };
+            TextBlock skipNote = Note("");
+            skipBox.Checked += (_, _) => { screen.Hidden = true; MarkEdited(); DescribeSkip(screen, skipNote); RefreshScreensList(); RenderCanvasForScreen(screen); };
+            skipBox.Unchecked += (_, _) => { screen.Hidden = false; MarkEdited(); DescribeSkip(screen, skipNote); RefreshScreensList(); RenderCanvasForScreen(screen); };
             DescribeSkip(screen, skipNote);
             card.Children.Add(skipBox);
             card.Children.Add(skipNote);
 
             // A screen that only one thing needs — the chooser before a print — is marked rather than moved.
             CheckBox printOnly = new CheckBox { Content = "Only part of the flow when a print is coming", IsChecked = screen.PrintOnly, Margin = new Thickness(0, 10, 0, 0) };
-            printOnly.Checked += (_, _) => { screen.PrintOnly = true; MarkEdited(); RenderRail(); RenderCanvas(); PreviewChanged(); };
-            printOnly.Unchecked += (_, _) => { screen.PrintOnly = false; MarkEdited(); RenderRail(); RenderCanvas(); PreviewChanged(); };
+            printOnly.Checked += (_, _) => { screen.PrintOnly = true; MarkEdited(); RefreshScreensList(); RenderCanvasForScreen(screen); };
+            printOnly.Unchecked += (_, _) => { screen.PrintOnly = false; MarkEdited(); RefreshScreensList(); RenderCanvasForScreen(screen); };
             card.Children.Add(printOnly);
             card.Children.Add(Note("Skips this screen when the session is digital-only, for a print-style chooser or a \"your prints are coming\" screen. A session is digital-only when prints are off under Printers or the event is."));
 
@@ -99,7 +99,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         _triggerChecks = [];
         StackPanel triggerPanel = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
         // None is left out because "all unchecked" already means a normal screen.
-        foreach (ScreenTrigger trigger in Enum.GetValues<ScreenTrigger>().Where(t => t != ScreenTrigger.None))
+        foreach (ScreenTrigger trigger in Enum.GetValues<ScreenTrigger>().Where(t => t != ScreenTrigger.Normal))
         {
             CheckBox box = new CheckBox { Content = TriggerChoice(trigger), IsChecked = screen.ShowsFor(trigger), Margin = new Thickness(0, 3, 0, 3) };
             _triggerChecks.Add((trigger, box));
@@ -115,12 +115,12 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             Margin = new Thickness(0, 8, 0, 0),
             Visibility = screen.IsInterruption ? Visibility.Visible : Visibility.Collapsed
         };
-        _detailCheck.Checked += (_, _) => { screen.ShowStatusDetail = true; MarkEdited(); ValidateOpeningScreen(); PreviewChanged(); };
-        _detailCheck.Unchecked += (_, _) => { screen.ShowStatusDetail = false; MarkEdited(); ValidateOpeningScreen(); PreviewChanged(); };
+        _detailCheck.Checked += (_, _) => { screen.ShowStatusDetail = true; MarkEdited(); };
+        _detailCheck.Unchecked += (_, _) => { screen.ShowStatusDetail = false; MarkEdited(); };
 
         // RefreshTriggerChecks runs before any Checked or Unchecked handler is attached, so
         // setting the boxes at startup never reaches SetTrigger.
-        _triggerNote = Note();
+        _triggerNote = Note("");
         RefreshTriggerChecks();
         // The handlers below ignore changes while _updatingChecks is set. Clearing it here lets
         // the user's own clicks through.
@@ -141,6 +141,65 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             // back.
             card.Children.Add(BuildWarningRow(screen, warning));
         }
+    }
+
+    // The "Shown when" boxes of the screen on show, the note on what they mean, and the booth's
+    // own line about why. Rebuilt with the card.
+    private List<(ScreenTrigger Trigger, CheckBox Box)> _triggerChecks = [];
+    private CheckBox _detailCheck = new();
+    private TextBlock _triggerNote = new();
+    private bool _updatingChecks;
+
+    // Ticks the boxes from the screen's triggers with their handlers held off, and explains each.
+    private void RefreshTriggerChecks()
+    {
+        if (_selectedScreen is not { } screen) return;
+        _updatingChecks = true;
+        try
+        {
+            foreach (var (trigger, box) in _triggerChecks) box.IsChecked = screen.ShowsFor(trigger);
+        }
+        finally { _updatingChecks = false; }
+        _triggerNote.Text = string.Join("\n", screen.Triggers.Select(TriggerExplanation));
+        _triggerNote.Visibility = screen.IsInterruption ? Visibility.Visible : Visibility.Collapsed;
+        _detailCheck.Visibility = screen.IsInterruption ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    // A box was ticked or cleared: the screen is shown for that trigger, or no longer.
+    private void SetTrigger(Screen screen, ScreenTrigger trigger)
+    {
+        var triggers = screen.Triggers.ToList();
+        if (!triggers.Remove(trigger)) triggers.Add(trigger);
+        screen.SetTriggers(triggers);
+        MarkEdited();
+        RefreshTriggerChecks();
+        RefreshScreensList();
+    }
+
+    // A file chosen on this PC, or null when the dialog is cancelled.
+    private string? PickLocalFile(string title, string filter)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Title = title, Filter = filter };
+        return dialog.ShowDialog(this) == true ? dialog.FileName : null;
+    }
+
+    // Sets the screen's design. A file from elsewhere on the PC is copied into the profile first;
+    // a path as the profile stores it is taken as it is.
+    private void ApplyDeviceBackground(Screen screen, string path)
+    {
+        try
+        {
+            screen.BackgroundImage = System.IO.Path.IsPathRooted(path) && _profileDirectory is not null
+                ? ProfileAssets.CopyInto(_profileDirectory, "screens", path)
+                : path;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, $"Could not use that design: {ex.Message}", "Design");
+            return;
+        }
+        MarkEdited();
+        RenderCanvasForScreen(screen);
     }
 
     // Whether the waiting-for-payment screen covers this screen while the reader waits.
@@ -274,14 +333,14 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             };
 
             StackPanel sequence = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
-            TextBlock advice = Note();
+            TextBlock advice = Note("");
             advice.Foreground = ThemeResources.Res(this, "Brush.WarningText");
 
             // Each kind gets its own closure over kind and mode. It is handed to BuildModeEditor
             // as redraw, so every edit refreshes the title, steps and advice.
             void refreshBox()
             {
-                title.Text = kind == SessionKind.Photos
+                title.Text = kind == SessionKind.Stills
                     ? "Offered with the capture-mode buttons, and with a photo on click and collect"
                     : "Offered with the \"pick " + CaptureModes.NameOf(kind) + "\" button";
                 sequence.Children.Clear();
@@ -289,9 +348,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 {
                     TextWrapping = TextWrapping.Wrap,
                     FontWeight = FontWeights.SemiBold,
-                    Text = SessionDescriptions.Steps(look, mode, kind: kind)
+                    Text = CaptureSequence.Summary(mode, kind, look)
                 });
-                advice.Text = SessionDescriptions.CountdownAdvice(look, mode, kind: kind);
+                // The strip's photo count is a floor only while the strip layout is on.
+                advice.Text = CaptureSequence.Advice(mode, kind, _profile.StripLayout.Enabled ? _profile.StripLayout.RequiredPhotoCount : 0) ?? "";
             }
 
             stack.Children.Add(title);
@@ -315,7 +375,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     private FrameworkElement BuildModeEditor(SessionKind kind, CaptureModeSettings mode, Action redraw)
     {
         StackPanel panel = new StackPanel();
-        bool photos = kind == SessionKind.Photos;
+        bool photos = kind == SessionKind.Stills;
 
         // Video kinds return from this branch. None of the shot, preview or playback settings
         // below apply to them.
@@ -339,9 +399,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             {
                 if (afterVideo.SelectedItem is ComboBoxItem chosen)
                 {
-                    // An empty Tag means no screen and is stored as null. The Tag must be a
-                    // string, or the cast throws.
-                    mode.AfterCaptureScreenId = ((string)chosen.Tag).Length == 0 ? null : (string)chosen.Tag;
+                    // The "(none)" entry carries no tag and is stored as null.
+                    mode.AfterCaptureScreenId = SelectedTag(afterVideo);
                     MarkEdited();
                     redraw();
                 }
@@ -357,10 +416,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         panel.Children.Add(Label("How the shots are taken"));
         ComboBox capture = new ComboBox();
-        capture.Items.Add(new ComboBoxItem { Content = "Count down before every shot", Tag = CaptureMode.SeparateShots });
-        capture.Items.Add(new ComboBoxItem { Content = "One countdown, then a burst of frames", Tag = CaptureMode.BurstAfterCountdown });
+        capture.Items.Add(new ComboBoxItem { Content = "Count down before every shot", Tag = CaptureMode.CountdownEachShot });
+        capture.Items.Add(new ComboBoxItem { Content = "One countdown, then a burst of frames", Tag = CaptureMode.OneCountdownThenBurst });
         // Set before the SelectionChanged handler is attached, so nothing is written back here. A
-        // mode not in this list, VideoBurst among them, shows the first item while
+        // mode not in this list shows the first item while
         // mode.CaptureMode stays unchanged.
         capture.SelectedItem = capture.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (CaptureMode)i.Tag == mode.CaptureMode) ?? capture.Items.Cast<ComboBoxItem>().First();
         panel.Children.Add(capture);
@@ -370,9 +429,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         // Only one of these two shows, the one matching the mode.
         TextBlock intervalLabel = Label("Countdown between shots (seconds)");
-        StackPanel intervalBox = SecondsBox(mode.DelayBetweenMs, v => { mode.DelayBetweenMs = v; MarkEdited(); redraw(); });
+        TextBox intervalBox = SecondsBox(mode.DelayBetweenMs, v => { mode.DelayBetweenMs = v; MarkEdited(); redraw(); });
         TextBlock burstLabel = Label("Gap between burst frames (seconds)");
-        StackPanel burstBox = SecondsBox(mode.BurstIntervalMs, v => { mode.BurstIntervalMs = v; MarkEdited(); redraw(); });
+        TextBox burstBox = SecondsBox(mode.BurstIntervalMs, v => { mode.BurstIntervalMs = v; MarkEdited(); redraw(); });
         panel.Children.Add(intervalLabel);
         panel.Children.Add(intervalBox);
         panel.Children.Add(burstLabel);
@@ -380,8 +439,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         void showTiming()
         {
-            // VideoBurst counts as burst here even though the list does not offer it.
-            bool burst = mode.CaptureMode is CaptureMode.BurstAfterCountdown or CaptureMode.VideoBurst;
+            bool burst = mode.CaptureMode == CaptureMode.OneCountdownThenBurst;
             intervalLabel.Visibility = burst ? Visibility.Collapsed : Visibility.Visible;
             intervalBox.Visibility = burst ? Visibility.Collapsed : Visibility.Visible;
             burstLabel.Visibility = burst ? Visibility.Visible : Visibility.Collapsed;
@@ -433,7 +491,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             {
                 // Same rule as the video picker: an empty Tag is stored as null, which leaves this
                 // screen's own "Move on by itself" in effect.
-                mode.AfterCaptureScreenId = ((string)chosen.Tag).Length == 0 ? null : (string)chosen.Tag;
+                mode.AfterCaptureScreenId = SelectedTag(after);
                 MarkEdited();
                 redraw();
             }

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using GalnoRel.App.Studio;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
 namespace GalnoRel.App.Editor
@@ -97,7 +98,7 @@ namespace GalnoRel.App.Editor
             if (paramEditor != null) body.Children.Add(paramEditor);
             // A Jump with no condition gets no "only if" row. Once a condition exists, the row is
             // shown so it can still be edited.
-            if (action.Type != ActionType.Jump || action.When != null)
+            if (action.Type != ActionType.GoToScreen || action.When != null)
                 body.Children.Add(BuildOnlyIfRow(action, rebuild));
             return body;
         }
@@ -106,6 +107,48 @@ namespace GalnoRel.App.Editor
         {
             // With no screen selected, nothing is redrawn.
             if (_selectedScreen is { } screen) RenderCanvasForScreen(screen);
+        }
+
+        /// <summary>
+        /// Whether the step type picker offers a type: plugin-gated types only with their plugin,
+        /// and no block marker inside a branch.
+        /// </summary>
+        private static bool IncludeInCatalog(ActionType type, bool inBranch) =>
+            !(inBranch && StepBlocks.IsMarker(type)) && PluginGates.Offers(type, ActionType.Unsupported);
+
+        /// <summary>
+        /// Gives a step another type. Every setting of the old type is cleared and the wait goes
+        /// back to one second, so nothing carries over; a step that asks for a number brings the
+        /// number picker back if it was dismissed.
+        /// </summary>
+        private void ChangeActionType(List<BoothAction> owningList, int index, ActionType type)
+        {
+            var action = owningList[index];
+            action.Type = type;
+            action.Target = null;
+            action.Value = null;
+            action.Amount = null;
+            action.Price = null;
+            action.PriceId = null;
+            action.Number = null;
+            action.PrintUnit = default;
+            action.Send = default;
+            action.WaitMs = 1000;
+            if (type is ActionType.AskForNumber or ActionType.ChoosePrintCount && _selectedScreen is { } screen)
+                ScreenElements.Undismiss(screen, ScreenElementKind.NumberPicker);
+            RedrawSelectedScreen();
+        }
+
+        /// <summary>A label over its control; a narrow control keeps to the left at a fixed width.</summary>
+        private static void AddLabeled(Panel panel, string label, FrameworkElement control, bool wide)
+        {
+            panel.Children.Add(FieldLabel(label));
+            if (!wide)
+            {
+                control.Width = 200;
+                control.HorizontalAlignment = HorizontalAlignment.Left;
+            }
+            panel.Children.Add(control);
         }
 
         private Button BuildMoveButton(List<BoothAction> owningList, int index, bool up, Action rebuild,
@@ -219,7 +262,7 @@ namespace GalnoRel.App.Editor
             void RefreshCap()
             {
                 if (prompt.Meaning != NumberMeaning.PrintCount) { capNote.Text = ""; return; }
-                var unit = Session.FormatCount(1) + (prompt.Step == 0.5 ? " a photo" : "");
+                var unit = $"{Math.Max(1, _profile?.PrintOptions.MaxCopies ?? 1)} copies";
                 capNote.Text = $"Up to {unit}, limited by the photos the session takes and the print settings, not in these numbers.";
             }
             panel.Children.Add(capNote);
@@ -254,8 +297,43 @@ namespace GalnoRel.App.Editor
 
             panel.Children.Add(FieldLabel("Send particular answers to their own screen"));
             panel.Children.Add(routesHost);
-            RebuildNumberRoutes();
+            RebuildNumberRoutes(prompt, routesHost);
             return panel;
+        }
+
+        /// <summary>One screen picker per answer, for where that answer leads.</summary>
+        private void RebuildNumberRoutes(NumberPrompt prompt, StackPanel routesHost)
+        {
+            void AddNote(string text) => routesHost.Children.Add(new TextBlock { Text = text, FontSize = 11, Foreground = System.Windows.Media.Brushes.Gray, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) });
+
+            routesHost.Children.Clear();
+            var offered = prompt.Offered().Take(14).ToList();
+            // This uses the same 13-answer limit as the offered note. Past it, no per-answer routes
+            // are shown.
+            if (offered.Count > 13)
+            {
+                AddNote("Too many answers to route one by one. Narrow the range or raise the step to 13 answers or fewer.");
+                return;
+            }
+            foreach (var answer in offered)
+            {
+                int thisValue = answer;
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 2) };
+                row.Children.Add(new TextBlock { Text = thisValue.ToString(), Width = 28, VerticalAlignment = VerticalAlignment.Center, Foreground = System.Windows.Media.Brushes.Gray, FontSize = 12 });
+                var combo = ScreenPickerCombo(prompt.RouteFor(thisValue), _selectedScreen?.Id);
+                combo.Width = 200;
+                combo.SelectionChanged += (_, _) =>
+                {
+                    var target = SelectedTag(combo);
+                    // Each answer has at most one route. Picking the blank item just removes it.
+                    prompt.Routes.RemoveAll(r => r.Value == thisValue);
+                    if (!string.IsNullOrWhiteSpace(target)) { prompt.Routes.Add(new NumberRoute(thisValue, target)); }
+                    MarkEdited();
+                };
+                row.Children.Add(combo);
+                routesHost.Children.Add(row);
+            }
+            AddNote("Leave one blank and that answer carries on through the rest of the button.");
         }
 
         /// <summary>
@@ -328,7 +406,7 @@ namespace GalnoRel.App.Editor
             // replacing it.
             ownColors.Checked += (_, _) =>
             {
-                screen.NumberPickerStyle ??= new NumberPickerStyle();
+                screen.NumberPickerStyle ??= new NumberPickerLook();
                 MarkEdited();
                 Refresh();
             };

@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using QRCoder;
-using GalnoRel.App.Operator;
-using GalnoRel.App.OperatorPages;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
 using GalnoRel.Data;
@@ -19,7 +17,7 @@ namespace GalnoRel.App.Editor;
 /// <summary>
 /// Edits the current profile with the operator's own controls.
 /// </summary>
-public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
+public partial class ProfileEditorWindow : Window, IColorPickerHost
 {
     /// <summary>
     /// Builds the look card for the countdown number.
@@ -50,7 +48,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
         var style = new ComboBox();
         style.Items.Add(new ComboBoxItem { Content = "Plain numbers", Tag = CountdownStyle.Plain });
         style.Items.Add(new ComboBoxItem { Content = "Number in a circle", Tag = CountdownStyle.Circle });
-        style.Items.Add(new ComboBoxItem { Content = "Numbers that pop", Tag = CountdownStyle.Pop });
+        style.Items.Add(new ComboBoxItem { Content = "Numbers that pop", Tag = CountdownStyle.Pulse });
         // A stored style with no matching item falls back to the first one, "Plain numbers".
         style.SelectedItem = style.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (CountdownStyle)i.Tag == look.CountdownStyle)
                              ?? style.Items.Cast<ComboBoxItem>().First();
@@ -65,7 +63,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
             _profile,
             look.CountdownFont,
             name => { look.CountdownFont = name; changed?.Invoke(); MarkEdited(); },
-            labelWidth: 240));
+            width: 240));
 
         body.Children.Add(Label("Size"));
         var sizeRow = new StackPanel { Orientation = Orientation.Horizontal };
@@ -82,7 +80,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
         body.Children.Add(sizeRow);
 
         body.Children.Add(Label("Color"));
-        body.Children.Add(ColorField.Create(look.CountdownColor, value => { look.CountdownColor = value; changed?.Invoke(); MarkEdited(); }, null, allowClear: false));
+        body.Children.Add(ColorField.Create(look.CountdownColor, value => { look.CountdownColor = value; changed?.Invoke(); MarkEdited(); }, null));
 
         body.Children.Add(Label("Panel behind it"));
         var panelRow = new StackPanel { Orientation = Orientation.Horizontal };
@@ -94,7 +92,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
         var panelColour = ColorField.Create(
             look.CountdownBackground.StartsWith("#00", StringComparison.Ordinal) ? "#101828" : look.CountdownBackground,
             value => { look.CountdownBackground = value; changed?.Invoke(); MarkEdited(); },
-            null, allowClear: false);
+            null);
         // IsChecked was set before the handlers were attached, so this sets the starting state by
         // hand.
         panelColour.IsEnabled = noPanel.IsChecked != true;
@@ -178,7 +176,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
         var customRule = new ComboBoxItem { Content = "Custom rule…", Tag = "rule" };
         picker.Items.Add(customRule);
         picker.SelectedItem = screen.ElementRules.TryGetValue(key, out var savedRule)
-            && savedRule.Checks is [{ Subject: CheckSubject.FlowPathIs }]
+            && savedRule.Checks is [{ Subject: CheckSubject.Value }]
             ? savedValue
             : screen.ElementRules.ContainsKey(key)
                 ? customRule
@@ -200,18 +198,18 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
             }
             else if (Equals(item.Tag, "value"))
             {
-                // Replaces any existing rule with a single FlowPathIs check.
-                screen.ElementRules[key] = new Rule { Checks = [new RuleCheck(CheckSubject.FlowPathIs, RuleOperator.Is, "", "standard")] };
+                // Replaces any existing rule with a single saved-value check.
+                screen.ElementRules[key] = Rule.Of(CheckSubject.Value, CheckOp.Is, "", "");
             }
             else
             {
                 // Picking a kind drops the rule and the previous condition, then stores the new
                 // kind.
                 screen.ElementRules.Remove(key);
-                screen.Conditions.Remove(key);
+                screen.ElementConditions.Remove(key);
                 if ((ShowWhen)item.Tag != ShowWhen.Always)
                 {
-                    screen.Conditions[key] = (ShowWhen)item.Tag;
+                    screen.ElementConditions[key] = (ShowWhen)item.Tag;
                 }
             }
             MarkEdited();
@@ -225,7 +223,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
             stack.Children.Add(new Border
             {
                 Margin = new Thickness(0, 8, 0, 0),
-                Child = BuildRuleEditor(rule, allowCount: true, changed: () => MarkEdited()),
+                Child = BuildRuleEditor(rule, true, () => { screen.ElementRules.Remove(key); MarkEdited(); reselect(); }),
             });
             // Choosing a rule leaves screen.Conditions as it was, so an earlier kind still applies
             // alongside the rule and is named here.
@@ -245,8 +243,8 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
         ScreenTrigger.BoothClosed => "The booth is closed",
         ScreenTrigger.CameraDisconnected => "The camera is disconnected",
         ScreenTrigger.PrinterDisconnected => "The printer is disconnected",
-        ScreenTrigger.WaitingForCard => "Waiting for a card",
-        ScreenTrigger.CardDeclined => "The card was declined",
+        ScreenTrigger.WaitingForPayment => "Waiting for a card",
+        ScreenTrigger.PaymentDeclined => "The card was declined",
         ScreenTrigger.PrintFailed => "A print did not come out",
         _ => "Normal",
     };
@@ -270,8 +268,8 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
     {
         ScreenTrigger.BoothClosed => "Closed: shown by itself whenever the trading hours say the booth is closed, instead of the plain \"Closed\" panel. Its buttons still work, so it can offer the gallery.",
         ScreenTrigger.CameraDisconnected => "Camera: shown by itself while the camera cannot be reached, instead of the out-of-service panel.",
-        ScreenTrigger.WaitingForCard => "Card: shown from the moment the reader is armed until the card is read, instead of the booth's own \"tap your card\" panel. Write the amount on it with {price}.",
-        ScreenTrigger.CardDeclined => "Declined: shown by itself when a card is refused. Give it a button back to the start screen.",
+        ScreenTrigger.WaitingForPayment => "Card: shown from the moment the reader is armed until the card is read, instead of the booth's own \"tap your card\" panel. Write the amount on it with {price}.",
+        ScreenTrigger.PaymentDeclined => "Declined: shown by itself when a card is refused. Give it a button back to the start screen.",
         ScreenTrigger.PrintFailed => "Print failed: shown when a print was sent and did not come out, with a guest waiting. Give it a button that sends the photo by text or email, and one back to the start.",
         _ => "Printer: shown by itself while the printer cannot be reached or is out of paper, instead of the out-of-service panel. The booth checks between guests.",
     };
@@ -281,14 +279,97 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
         ScreenTrigger.BoothClosed => "Interruption: the booth is closed",
         ScreenTrigger.CameraDisconnected => "Interruption: the camera is disconnected",
         ScreenTrigger.PrinterDisconnected => "Interruption: the printer is disconnected",
-        ScreenTrigger.WaitingForCard => "Interruption: waiting for a card",
-        ScreenTrigger.CardDeclined => "Interruption: the card was declined",
+        ScreenTrigger.WaitingForPayment => "Interruption: waiting for a card",
+        ScreenTrigger.PaymentDeclined => "Interruption: the card was declined",
         ScreenTrigger.PrintFailed => "Interruption: a print did not come out",
         _ => "Something leads to it (normal)",
     };
 
     private System.Windows.FrameworkElement Fold(string header, System.Windows.UIElement content, bool expanded) =>
         FoldRow(header, content, expanded);
+
+    /// <summary>
+    /// A card that folds its body open and closed from its header button, the chevron and the
+    /// edge showing which way it is.
+    /// </summary>
+    private System.Windows.FrameworkElement FoldRow(string header, System.Windows.UIElement content, bool expanded)
+    {
+        var open = expanded;
+        var chevron = new TextBlock { FontFamily = Glyphs, FontSize = 10, Foreground = FlowMuted, VerticalAlignment = VerticalAlignment.Center };
+        var title = FlowText_(header, 12.5, FlowText, bold: true);
+        var row = new DockPanel { LastChildFill = true };
+        DockPanel.SetDock(chevron, Dock.Right);
+        row.Children.Add(chevron);
+        row.Children.Add(title);
+        var button = new Button
+        {
+            Style = (Style)FlowStyles["Flow.RowButton"], Content = row,
+            Padding = new Thickness(10, 8, 10, 8), HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
+        var body = new Border { Padding = new Thickness(10, 0, 10, 10), Child = content };
+        var card = new Border
+        {
+            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 8, 0, 0),
+            Child = new StackPanel { Children = { button, body } },
+        };
+        void Refresh()
+        {
+            body.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+            chevron.Text = open ? "\uE70E" : "\uE70D";
+            card.BorderBrush = open ? FlowLineOpen : FlowLine;
+            AutomationProperties.SetName(button, header);
+            AutomationProperties.SetItemStatus(button, open ? "open" : "closed");
+        }
+        button.Click += (_, _) => { open = !open; Refresh(); };
+        Refresh();
+        return card;
+    }
+
+    /// <summary>
+    /// A picture drawn in place of the numbers: choose one or go back to numbers, and with one,
+    /// its height and whether the numbers are drawn over it. It is copied into the profile's
+    /// assets folder, so it moves with the profile.
+    /// </summary>
+    private void BuildCountdownArtworkFields(StackPanel body, SessionSettings look, Action changed)
+    {
+        body.Children.Add(Label("Picture instead of the numbers"));
+        var fields = new StackPanel();
+        body.Children.Add(fields);
+        void Draw()
+        {
+            fields.Children.Clear();
+            fields.Children.Add(Note(look.HasCountdownImage ? look.CountdownImage : "None. The booth counts in numbers."));
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
+            var pick = new Button { Content = "Choose a picture...", Padding = new Thickness(10, 4, 10, 4) };
+            pick.Click += (_, _) =>
+            {
+                if (_profileDirectory is null) return;
+                var picked = PickLocalFile("Choose countdown artwork", "Pictures and GIFs|*.gif;*.png;*.jpg;*.jpeg;*.webp|All files|*.*");
+                if (picked is null) return;
+                try { look.CountdownImage = ProfileAssets.CopyInto(_profileDirectory, "assets", picked); }
+                catch (Exception ex) { MessageBox.Show(this, "Could not copy that picture into the profile: " + ex.Message, "Countdown picture"); return; }
+                changed();
+                Draw();
+            };
+            buttons.Children.Add(pick);
+            if (look.HasCountdownImage)
+            {
+                var clear = new Button { Content = "Back to numbers", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(8, 0, 0, 0) };
+                clear.Click += (_, _) => { look.CountdownImage = ""; changed(); Draw(); };
+                buttons.Children.Add(clear);
+            }
+            fields.Children.Add(buttons);
+            // Height and drawing over it only matter with a picture.
+            if (!look.HasCountdownImage) return;
+            fields.Children.Add(Label("Picture height (px)"));
+            fields.Children.Add(IntBox(look.CountdownImageHeight, 60, 1600, v => { look.CountdownImageHeight = SessionSettings.SafeCountdownImageHeight(v); changed(); }));
+            var over = new CheckBox { Content = "Draw the numbers over it", IsChecked = look.CountdownNumbersOverImage, Margin = new Thickness(0, 8, 0, 0) };
+            over.Checked += (_, _) => { look.CountdownNumbersOverImage = true; changed(); };
+            over.Unchecked += (_, _) => { look.CountdownNumbersOverImage = false; changed(); };
+            fields.Children.Add(over);
+        }
+        Draw();
+    }
 
     /// <summary>
     /// Fills the right-hand panel with an element's own settings, shown only
@@ -317,19 +398,17 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
             case ScreenElementKind.PastSessions:
                 BuildPastSessionsSettings(screen, body);
                 break;
-            case ScreenElementKind.LastSession:
+            case ScreenElementKind.PhotoStrip:
                 body.Children.Add(Note("The finished strip from this session. Blank until the guest has taken their photos."));
-                // Both delegates dereference LastSessionView each time they run, so it must stay
-                // set while this panel is open.
-                body.Children.Add(BuildRotationControl(() => screen.LastSessionView!.LayoutRegion.Rotation, value => screen.LastSessionView!.LayoutRegion.Rotation = value));
+                body.Children.Add(BuildRotationControl(() => screen.StripPreviewRotation, value => screen.StripPreviewRotation = value));
                 break;
-            case ScreenElementKind.GuestForm:
+            case ScreenElementKind.Form:
                 if (screen.Form is { } guestForm)
                 {
                     BuildFormSettings(screen, guestForm, body);
                 }
                 break;
-            case ScreenElementKind.Qr:
+            case ScreenElementKind.QrCode:
                 body.Children.Add(Note(screen.ShowQrCode
                     ? "The QR code appears here by itself as the screen opens, once the guest has photos. The box shows a stand-in. Size it for how far away guests stand."
                     : "Where the QR code appears when a button sends by QR. The box shows a stand-in. Size it for how far away guests stand."));
@@ -350,8 +429,8 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
                         popupWords.Content = null;
                         return;
                     }
-                    var words = new TextBox { Text = popup.Text, MinWidth = 220 };
-                    words.TextChanged += (_, _) => { popup.Text = words.Text; MarkEdited(); };
+                    var words = new TextBox { Text = popup.Title, MinWidth = 220 };
+                    words.TextChanged += (_, _) => { popup.Title = words.Text; MarkEdited(); };
                     popupWords.Content = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -361,7 +440,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
                 }
                 // Checking creates a fresh pop-up, so a question typed before unchecking is not
                 // brought back.
-                popupBox.Checked += (_, _) => { screen.QrPopup = new ScreenQrPopup(); refreshPopupWords(); MarkEdited(); };
+                popupBox.Checked += (_, _) => { screen.QrPopup = new NumberPrompt(); refreshPopupWords(); MarkEdited(); };
                 popupBox.Unchecked += (_, _) => { screen.QrPopup = null; refreshPopupWords(); MarkEdited(); };
                 refreshPopupWords();
                 body.Children.Add(popupBox);
@@ -376,18 +455,18 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
             case ScreenElementKind.NumberPicker:
                 BuildNumberPickerSettings(screen, body);
                 break;
-            case ScreenElementKind.CountdownNumber:
+            case ScreenElementKind.Countdown:
                 body.Children.Add(Note("Drag the box to where the design leaves room. Timing is under the \"Start the countdown\" step on the Flow tab."));
                 // No changed callback is passed here, so edits only mark the profile as edited.
                 BuildCountdownLook(body);
                 break;
-            case ScreenElementKind.LastPhoto:
+            case ScreenElementKind.PhotoReview:
                 body.Children.Add(Note("Plays each shot back here for a moment after it is taken. Set how long with \"Show each shot for\" under Session. Without this box the review fills the whole screen."));
                 break;
-            case ScreenElementKind.RecentMedia:
+            case ScreenElementKind.AnimationPreview:
                 body.Children.Add(Note("Plays the GIF, boomerang or video the guest just made. A photo session gets a GIF made from its photos. A clip is heard once, then loops silently."));
                 break;
-            case ScreenElementKind.VisitRecording:
+            case ScreenElementKind.SessionVideo:
                 body.Children.Add(Note("Plays this visit's recording, heard once then looped silently. Only works on a screen after \"Stop session recording\". A visit with no recording leaves the box empty."));
                 break;
         }
@@ -408,23 +487,7 @@ public partial class ProfileEditorWindow : Window, Operator.IColorPickerHost
             HorizontalAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(12, 6, 12, 6),
         };
-        remove.Click += (_, _) =>
-        {
-            screen.Elements.RemoveAll(existing => existing.Kind == kind);
-            screen.RemovedDefaults.Remove(kind);
-            NormalizeScreenLayers(screen);
-            screen.ElementOrder.Remove(kind);
-            screen.ElementLabels.Remove(ScreenLayers.KeyOf(new ScreenElement(kind, "", "", null, false, null, null, null, null, null, ShowWhen.Always)));
-            screen.ConditionRules.Remove(kind);
-            screen.Conditions.Remove(ScreenLayers.KeyOf(new ScreenElement(kind, "", "", null, false, null, null, null, null, null, ShowWhen.Always)));
-            screen.ArrangementFinished = true;
-            // Cleared before the rebuilds so the properties panel doesn't redraw the removed
-            // element.
-            Selected = null;
-            MarkEdited();
-            RebuildCanvas();
-            RebuildProperties();
-        };
+        remove.Click += (_, _) => RemoveElement(screen, kind, null);
         body.Children.Add(remove);
         FoldScreenSections(screen);
     }

@@ -71,18 +71,18 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         body.Children.Add(Label("What a tap does"));
 
         var pick = new ComboBox();
-        pick.Items.Add(new ComboBoxItem { Content = "Look at it", Tag = SessionBrowserMode.Display });
+        pick.Items.Add(new ComboBoxItem { Content = "Look at it", Tag = SessionBrowserMode.Gallery });
         pick.Items.Add(new ComboBoxItem { Content = "Print it again", Tag = SessionBrowserMode.Reprint });
 
         // The guest gallery takes this over so the booth cannot make strips nobody comes to collect.
-        if (screen.SessionBrowser == SessionBrowserMode.AllSessions)
+        if (screen.SessionBrowser == SessionBrowserMode.GuestGallery)
         {
             // Only listed when the screen is already a gallery, and disabled, so it shows the
             // current mode but can never be picked from here.
             pick.Items.Add(new ComboBoxItem
             {
                 Content = "The ready-made guest gallery",
-                Tag = SessionBrowserMode.AllSessions,
+                Tag = SessionBrowserMode.GuestGallery,
                 IsEnabled = false,
                 Opacity = 0.45,
                 ToolTip = "This screen is built by the booth. Everything on it is set under Guest gallery.",
@@ -97,7 +97,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             // Any item without a mode tag is saved as Display.
             screen.SessionBrowser = pick.SelectedItem is ComboBoxItem { Tag: SessionBrowserMode mode }
                 ? mode
-                : SessionBrowserMode.Display;
+                : SessionBrowserMode.Gallery;
             MarkEdited();
 
             // Rebuilds the panel so the reprint warning below shows or hides for the new mode, but
@@ -311,7 +311,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             HorizontalAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(12, 6, 12, 6),
         };
-        delete.Click += (_, _) => RemoveElement(screen, ScreenElementKind.HotspotButton, hotspot);
+        delete.Click += (_, _) => RemoveElement(screen, ScreenElementKind.Button, hotspot);
         card.Children.Add(delete);
 
         // Buttons are set aside as a group, so whichever one is selected leaves Buttons showing and
@@ -336,49 +336,19 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             // are on screen.
             refresh.Clear();
 
-            // The top of the column always names every group that has something in it, so the
-            // publish check's notice and a stranded action's hint have something to send the admin to.
-            panel.Children.Add(ActionCatalog.Contents(actions, () => panel.Children[0]));
-
-            // The stranded-action notice and the Go to a screen hint repeat exactly what the contents
-            // line already says, so only the ordering notice is left here.
+            // Only the ordering notices sit above the steps.
             if (BuildCountdownNotice(actions, owner, chainKey, Rebuild) is { } notice)
             {
                 panel.Children.Add(notice);
             }
-            RestoreOrderingNotice(actions, owner);
             if (BuildOrderTip(actions, Rebuild) is { } tip)
             {
                 panel.Children.Add(tip);
             }
 
-            // A header takes no part in adding or removing, and the check for an incomplete email
-            // combination must not count one as a gap. Set once, here, where the headers are known.
-            ApplyActionSectionHeaders(actions);
-
-            for (var i = 0; i < actions.Count; i++)
-            {
-                var rowUnderEdit = actions[i];
-
-                // Copied per pass so each card's callbacks keep their own row. Capturing i itself
-                // would leave every closure seeing actions.Count once the loop ends.
-                var position = i;
-                var (section, card) = ActionCard.Build(actions[i], new ActionFrame
-                {
-                    Owner = owner,
-                    CanMoveUp = i > 0,
-                    CanMoveDown = i < actions.Count - 1,
-                    AddBeneath = kind => AddBeneath(actions, position, kind),
-                    MoveUp = () => { var a = actions[position]; actions[position] = actions[position - 1]; actions[position - 1] = a; MarkEdited(); ShowPropertiesSoon(Rebuild); },
-                    MoveDown = () => { var a = actions[position]; actions[position] = actions[position + 1]; actions[position + 1] = a; MarkEdited(); ShowPropertiesSoon(Rebuild); },
-                    RemoveMe = () => Remove(actions, position),
-                    Redrew = newDraw => { actions[position].Draw = newDraw; MarkEdited(); },
-                    Stayed = () => MarkEdited(),
-                }, refresh);
-
-                section.Children.Add(card);
-                panel.Children.Add(section);
-            }
+            // Each step is a card that opens to its settings, the same cards the Flow tab draws;
+            // its refresher lands in refresh, so only rows on screen are redrawn.
+            AddSteps(panel, owner!, actions, 0, actions.Count, Rebuild, 0, actions.Count - 1, refresh);
 
             if (actions.Count == 0)
             {
@@ -391,35 +361,20 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 });
             }
 
-            panel.Children.Add(HeightAdder(refresh));
+            panel.Children.Add(FlowAddRow("+ Add step", actions, Rebuild, () => actions.Count, () => new BoothAction(), false, new Thickness(0, 2, 0, 0)));
         }
 
-        // Runs for edits anywhere in the panel. Retyping only happens when the actions belong to a
-        // screen.
-        FollowEdits(panel, () =>
-        {
-            // Retype what the preview's word-wrap settled on, so it shows once instead of twice:
-            // one copy here, kept on the action and published with the screen, and one baked into the
-            // drawing, which is what guests were told a wrapped action would not have. Ticks on every
-            // keystroke the centring box is open, so it is loose about fitting and the action's own
-            // width, which changes once the retyping has finished, becomes the truth for saving.
-            if (owner is not null)
-            {
-                foreach (var action in actions)
-                {
-                    // Only these three types are retyped from the preview.
-                    if (action.Type is ActionType.Print or ActionType.Email or ActionType.ShowText)
-                    {
-                        RetypeToMatchPreview(owner, action);
-                    }
-                }
-            }
-
-            RefreshActionStatus(refresh);
-        });
+        // Runs for edits anywhere in the panel: every card's header is redrawn from its step.
+        FollowEdits(panel, () => RefreshActionStatus(refresh));
 
         Rebuild();
         return panel;
+    }
+
+    /// <summary>Redraws what the cards of a chain show, over a copy, since a refresher may rebuild the chain.</summary>
+    private static void RefreshActionStatus(List<Action> refresh)
+    {
+        foreach (var update in refresh.ToList()) update();
     }
 
     FrameworkElement? BuildCountdownNotice(
@@ -430,7 +385,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             return null;
         }
 
-        var countdown = actions.FindIndex(a => a.Type == ActionType.Countdown);
+        var countdown = actions.FindIndex(a => a.Type == ActionType.StartCountdown);
 
         var key = chainKey is null ? null : ActionRunOrder.CountdownNoticeKey(chainKey);
         // Disregarding needs both a screen and a key. Without either, the notice always shows and
@@ -470,7 +425,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         take.Click += (_, _) =>
         {
             // Goes in right after the first countdown, as found when this notice was built.
-            actions.Insert(countdown + 1, new BoothAction { Type = ActionType.TakePhoto });
+            actions.Insert(countdown + 1, new BoothAction { Type = ActionType.TriggerCapture });
             MarkEdited();
             rebuild();
             StatusText.Text = "Added \"Take the photo\" after the countdown. Press Save to keep it.";

@@ -5,10 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using GalnoRel.Core;
-using GalnoRel.Core.Localization;
 using GalnoRel.Core.Models;
-using GalnoRel.Data.Repositories;
-using GalnoRel.Theming;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
@@ -19,10 +16,6 @@ namespace GalnoRel.App.Editor;
 /// </summary>
 public partial class ProfileEditorWindow : Window, IColorPickerHost
 {
-    Profile? _profile;
-
-    Screen? _selectedScreen;
-
     /// <summary>
     /// The editor for a Retake step the guest can choose. A menu button pointing
     /// at a capture screen lets them pick which photo to retake (with more than
@@ -131,8 +124,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     /// </summary>
     string? CaptureScreenDestination()
     {
-        // The capture screen is the first screen whose on-enter actions begin a session.
-        var capture = _profile?.Screens.FirstOrDefault(s => s.OnEnterActions.Any(a => a.Type == ActionType.BeginSession));
+        // The capture screen is the first screen whose on-enter actions take the photos.
+        var capture = _profile?.Screens.FirstOrDefault(s => s.OnEnterActions.Any(a => a.Type == ActionType.TriggerCapture));
         if (capture == null) return null;
 
         // capture is non-null only when _profile is set.

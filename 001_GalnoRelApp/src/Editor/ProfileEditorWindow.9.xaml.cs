@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 using GalnoRel.App.Studio;
-using GalnoRel.Core.Layout;
 using GalnoRel.Core.Models;
 
 namespace GalnoRel.App.Editor;
@@ -20,29 +19,29 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     {
         switch (action.Type)
         {
-            case ActionType.RetakeSession:
+            case ActionType.RetakePhotos:
                 return BuildRetakeEditor(action);
 
-            case ActionType.NumberAsk:
+            case ActionType.AskForNumber:
                 return BuildNumberEditor(action, rebuild);
 
-            case ActionType.YesNoAsk:
+            case ActionType.AskToConfirm:
                 {
                     // The words on the two buttons, like Do you want to retake, so the question reads in plain speech.
                     BoothAction ya = action;
                     // The ??= gives a yes/no step that has no prompt a new one whose cancel word
                     // is "No". That happens as soon as the editor is opened, before anything is
                     // edited.
-                    return BuildPopupWordsEditor(ya.Number ??= new NumberPrompt { CancelText = "No" }, "Are you sure?", "Yes", "No", promptOnly: true);
+                    return BuildPopupWordsEditor(ya.Number ??= new NumberPrompt { CancelText = "No" }, "Are you sure?", "Yes", "No", withTimeout: true);
                 }
 
-            case ActionType.SaveGuestValue:
+            case ActionType.SaveValue:
                 return BuildSaveValueEditor(action);
 
             case ActionType.SetPrintAmount:
                 return BuildSetPrintAmountEditor(action);
 
-            case ActionType.ApplyDiscountCode:
+            case ActionType.AskForDiscountCode:
                 {
                     StackPanel panel = new() { Children = { Note("Pops the keyboard for a code. A valid code is kept for the visit and taken off a payment that accepts codes from this screen. An invalid code, or Cancel, stops the button here.") } };
 
@@ -50,7 +49,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     // A screen is listed when its payment takes codes from the selected screen.
                     // Its name is shown, or its id when the name is blank.
                     List<string> names = (_profile?.Screens ?? new List<Screen>())
-                        .Where(s => s.Payment != null && string.Equals(s.Payment.Checkout.DiscountScreenId, here, StringComparison.Ordinal))
+                        .Where(s => s.Hotspots.SelectMany(h => h.Actions).Concat(s.OnEnterActions).Concat(s.Keybinds.SelectMany(k => k.Actions))
+                            .Any(a => a.Type == ActionType.BeginPaymentSession && string.Equals(a.DiscountScreen, here, StringComparison.Ordinal)))
                         .Select(s => string.IsNullOrWhiteSpace(s.Name) ? s.Id : s.Name)
                         .ToList();
                     TextBlock takenOff = names.Count > 0
@@ -71,10 +71,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             case ActionType.RecordAudio:
                 return BuildRecordAudioEditor(action);
 
-            case ActionType.StopRecordAudio:
+            case ActionType.StopAudioRecording:
                 return Note("Stops the audio recording and keeps it as audio.wav with the session's photos.");
 
-            case ActionType.Pause:
+            case ActionType.Wait:
                 {
                     StackPanel bar = new();
                     StackPanel row = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
@@ -105,18 +105,18 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     // passed in that case.
                     ComboBox combo = ScreenPickerCombo(action.Target, InEveryScreenKey(action) ? null : _selectedScreen?.Id);
                     // Clearing the choice stores "" rather than null.
-                    combo.SelectionChanged += (_, _) => action.Target = ((Screen?)combo.SelectedItem)?.Id ?? "";
+                    combo.SelectionChanged += (_, _) => action.Target = SelectedTag(combo) ?? "";
                     return combo;
                 }
 
-            case ActionType.SetFilter:
+            case ActionType.SelectFilter:
                 {
                     ComboBox combo = FilterPickerCombo(action.Target);
-                    combo.SelectionChanged += (_, _) => action.Target = ((FilterDefinition?)combo.SelectedItem)?.Id ?? "";
+                    combo.SelectionChanged += (_, _) => action.Target = SelectedTag(combo) ?? "";
                     return combo;
                 }
 
-            case ActionType.SetAiFilter:
+            case ActionType.SelectAiFilter:
                 {
                     StackPanel panel = new();
                     List<AiFilter> filters = _profile?.AiFilters ?? new List<AiFilter>();
@@ -148,7 +148,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     return panel;
                 }
 
-            case ActionType.PickPrintDesign:
+            case ActionType.SelectStripDesign:
                 {
                     StackPanel block = new();
                     List<string> designs = _profile?.StripDesigns.Keys.OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToList() ?? new List<string>();
@@ -176,7 +176,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     return block;
                 }
 
-            case ActionType.SendDigitally:
+            case ActionType.TriggerDelivery:
                 {
                     StackPanel block = new();
                     // Every channel the editor knows, with the ones that are
@@ -227,7 +227,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     return block;
                 }
 
-            case ActionType.Payment:
+            case ActionType.BeginPaymentSession:
                 {
                     // The amount rows, then where each result goes, then the
                     // codes box.
@@ -244,12 +244,12 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                         ComboBox approved = ScreenPickerCombo(paying.OnPaymentApprovedScreenId, paying.Id);
                         // A cleared choice stores null here, where the pickers that write Target
                         // store "".
-                        approved.SelectionChanged += (_, _) => paying.OnPaymentApprovedScreenId = ((Screen?)approved.SelectedItem)?.Id;
+                        approved.SelectionChanged += (_, _) => paying.OnPaymentApprovedScreenId = SelectedTag(approved);
                         block.Children.Add(approved);
 
                         block.Children.Add(Label("If it is declined, go to"));
                         ComboBox declined = ScreenPickerCombo(paying.OnPaymentDeclinedScreenId, paying.Id);
-                        declined.SelectionChanged += (_, _) => paying.OnPaymentDeclinedScreenId = ((Screen?)declined.SelectedItem)?.Id;
+                        declined.SelectionChanged += (_, _) => paying.OnPaymentDeclinedScreenId = SelectedTag(declined);
                         block.Children.Add(declined);
 
                         block.Children.Add(WaitingScreenCheck(paying));
@@ -260,7 +260,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     return block;
                 }
 
-            case ActionType.SelectOverlay:
+            case ActionType.ShowOverlay:
                 {
                     // This returns before any picker is built, so the step's Target is left as it
                     // is.
@@ -288,13 +288,13 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     return panel;
                 }
 
-            case ActionType.Countdown:
+            case ActionType.StartCountdown:
                 return BuildCountdownActionPanel();
 
-            case ActionType.Capture:
+            case ActionType.TriggerCapture:
                 return Note("Takes the shot, or the whole burst for a kind set to burst. The loop repeats until the session has all its shots.");
 
-            case ActionType.SetSessionKind:
+            case ActionType.SelectCaptureMode:
                 {
                     CaptureModes modes = _profile?.CaptureModes ?? new CaptureModes();
                     ComboBox combo = new ComboBox();
@@ -314,10 +314,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     return new StackPanel { Children = { combo, Note("Makes this a photo, GIF, boomerang or video session. The capture screen then follows that kind's settings. Usually followed by \"Go to a screen\" to the capture screen.") } };
                 }
 
-            case ActionType.AskPrintAmount:
+            case ActionType.ChoosePrintCount:
                 return Note("Shows a plus/minus panel for how many prints, up to \"Maximum copies allowed\" under Printers, then prints that many. Canceling stops the rest of the button.");
 
-            case ActionType.Print:
+            case ActionType.TriggerPrint:
                 {
                     // One box and one Set, for every print button on this screen.
                     StackPanel printArea = new();
@@ -333,4 +333,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         // Reached only for step types that have no case above.
         return null;
     }
+
+    /// <summary>A number typed in the current culture, kept within min and max; fallback when it does not parse.</summary>
+    private static double ReadDouble(string text, double fallback, double min, double max) =>
+        double.TryParse(text.Trim(), out var value) && double.IsFinite(value) ? Math.Clamp(value, min, max) : fallback;
 }

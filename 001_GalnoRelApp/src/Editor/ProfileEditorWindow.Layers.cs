@@ -16,10 +16,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     // not just tidy the stack.
     private static bool WouldRemoveSomething(Screen screen, ScreenElementKind kind, Hotspot? hotspot) => kind switch
     {
-        ScreenElementKind.Hotspot => hotspot != null && screen.Hotspots.Contains(hotspot),
+        ScreenElementKind.Button => hotspot != null && screen.Hotspots.Contains(hotspot),
         ScreenElementKind.LiveView => screen.ShowLiveView || screen.LiveViewRegion != null,
-        ScreenElementKind.StripPreview => screen.ShowStripPreview || screen.StripPreviewRegion != null,
-        ScreenElementKind.SessionBrowser => screen.SessionBrowser != SessionBrowserMode.Off || screen.SessionBrowserRegion != null,
+        ScreenElementKind.PhotoStrip => screen.ShowStripPreview || screen.StripPreviewRegion != null,
+        ScreenElementKind.PastSessions => screen.SessionBrowser != SessionBrowserMode.None || screen.SessionBrowserRegion != null,
         ScreenElementKind.Form => screen.Form != null || screen.FormRegion != null,
         ScreenElementKind.Countdown => screen.CountdownRegion != null,
         ScreenElementKind.QrCode => ScreenElements.DrawsQrBox(screen) || screen.QrRegion != null,
@@ -183,7 +183,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             // This fallback chain must stay the same as the one in the selection check below,
             // since both name the element by the tag its canvas box carries; the kind comes last
             // and stands for built-in widgets.
-            RemoveByTag(screen, (object?)element.Hotspot ?? element.Asset ?? element.Text ?? element.Overlay ?? element.PhotoPane ?? element.Kind);
+            RemoveByTag(screen, (object?)element.Hotspot ?? element.Asset ?? element.Text ?? element.Overlay ?? (object?)element.PhotoPane ?? element.Kind);
         };
         buttons.Children.Add(remove);
 
@@ -198,7 +198,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         // Only the row whose element owns the selected canvas box is tinted, so the list has to be
         // rebuilt after a selection change.
-        var selected = _selectedBox != null && Equals(_selectedBox.Tag, (object?)element.Hotspot ?? element.Asset ?? element.Text ?? element.Overlay ?? element.PhotoPane ?? element.Kind);
+        var selected = _selectedBox != null && Equals(_selectedBox.Tag, (object?)element.Hotspot ?? element.Asset ?? element.Text ?? element.Overlay ?? (object?)element.PhotoPane ?? element.Kind);
         var row = new Border
         {
             Child = grid,
@@ -361,7 +361,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             "Session media",
             (pane.IsStrip ? "" : "One photo: ") + pane.Describe()
             + ". Selected. Drag its box on the screen to move or resize it.");
-        card.Children.Add(BuildSessionMediaChoice(screen, pane.IsStrip ? ScreenElementKind.StripPreview : ScreenElementKind.PhotoView, pane));
+        card.Children.Add(BuildSessionMediaChoice(screen, pane.IsStrip ? ScreenElementKind.PhotoStrip : ScreenElementKind.PhotoReview, pane));
         if (!pane.IsStrip)
         {
             BuildWhichPhotoChoice(screen, pane, card);
@@ -421,6 +421,63 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         body.Children.Add(Note(
             "\"The last photo taken\" plays each shot back as it is taken. A photo number holds that one photo, so you can put one box per photo with a Retake photos button over each. \"Every photo\" fits them all in this box."));
     }
+
+    /// <summary>
+    /// What a session media box plays: the strip, the GIF or clip, one photo, or the recording.
+    /// Picking another kind swaps the box in place, keeping its spot and its layer.
+    /// </summary>
+    private FrameworkElement BuildSessionMediaChoice(Screen screen, ScreenElementKind kind, PhotoPane? reselect)
+    {
+        var panel = new StackPanel();
+        panel.Children.Add(Label("Shows"));
+        var combo = new System.Windows.Controls.ComboBox();
+        foreach (var choice in SessionMedia.Kinds)
+        {
+            // The recording is offered with its plugin, or when the box already shows it.
+            if (choice == ScreenElementKind.SessionVideo && !PluginGates.SessionRecording && kind != choice) continue;
+            var can = choice == kind || _profile is null || ScreenElements.CanAdd(_profile, screen, choice);
+            combo.Items.Add(new System.Windows.Controls.ComboBoxItem
+            {
+                Content = SessionMedia.ChoiceName(choice),
+                Tag = choice,
+                IsEnabled = can,
+                ToolTip = can || _profile is null ? null : ScreenElements.WhyCannotAdd(_profile, screen, choice),
+            });
+        }
+        combo.SelectedItem = combo.Items.Cast<System.Windows.Controls.ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, kind));
+        AutomationProperties.SetName(combo, "What this box shows");
+        combo.SelectionChanged += (_, _) =>
+        {
+            if (combo.SelectedItem is not System.Windows.Controls.ComboBoxItem { Tag: ScreenElementKind to } || to == kind) return;
+            var region = reselect?.Region ?? ScreenElements.StoredRegion(screen, kind) ?? ScreenElements.DefaultRegionFor(kind);
+            SnapshotForUndo("change what a box shows");
+            var design = _profile is null ? "" : SessionMedia.NextStripDesign(_profile, screen);
+            var pane = SessionMedia.Swap(screen, kind, reselect, to, region, design);
+            MarkEdited();
+            RenderCanvasForScreen(screen);
+            if (pane is not null) SelectPhotoPaneBox(screen, pane);
+            else SelectElementBox(screen, to);
+        };
+        panel.Children.Add(combo);
+        return panel;
+    }
+
+    /// <summary>
+    /// One undo step for a run of changes to the same thing: the first change takes the snapshot,
+    /// and the ones after it keep that snapshot rather than clearing it.
+    /// </summary>
+    private void SnapshotForUndoCoalesced(object target)
+    {
+        if (_undoCoalescedOn is { } last && ReferenceEquals(last.Target, target) && ReferenceEquals(last.Snapshot, _undoSnapshot))
+        {
+            _undoAwaitingRemoval = true;
+            return;
+        }
+        SnapshotForUndo("change which photo a box shows");
+        _undoCoalescedOn = (target, _undoSnapshot!);
+    }
+
+    private (object Target, Profile Snapshot)? _undoCoalescedOn;
 
     private void SelectElementBox(Screen screen, ScreenElementKind kind)
     {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -107,11 +108,9 @@ public partial class ProfileEditorWindow
             // The overlays this screen shows.
             foreach (var asset in screen.Overlays) AddOverlayVisual(screen, asset);
 
+            // The exit button is not among the elements; it is added below on its own.
             foreach (var element in PluginGates.Shown(ScreenElements.Of(screen)))
             {
-                // The exit button is added below on its own, so it is not drawn twice.
-                if (element.Kind == ScreenElementKind.ExitButton) continue;
-
                 AddElementVisual(screen, element);
             }
 
@@ -126,6 +125,13 @@ public partial class ProfileEditorWindow
         // Fitted again once layout has run. Before that the scroller may have no size and
         // ZoomToFit does nothing. A hand zoom made in between is kept.
         Dispatcher.BeginInvoke(() => { if (!_zoomedByHand) ZoomToFit(); }, DispatcherPriority.Loaded);
+    }
+
+    // The countdown artwork on the canvas plays while its screen is shown, and stops with it.
+    private void StopCountdownPreview()
+    {
+        _countdownPreviewGif?.Dispose();
+        _countdownPreviewGif = null;
     }
 
     // -- Zoom and pan --
@@ -363,7 +369,7 @@ public partial class ProfileEditorWindow
                 ScreenAsset a => $"asset:{a.Id}",
                 ScreenText t => $"text:{t.Id}",
                 ScreenOverlay o => $"overlay:{o.Id}",
-                ScreenElementKind k => ScreenLayers.KeyOf(ScreenElements.Of(screen).FirstOrDefault(e => e.Kind == k) ?? new ScreenElement(k, "")),
+                ScreenElementKind k => ScreenLayers.KeyOf(ScreenElements.Of(screen).FirstOrDefault(e => e.Kind == k) ?? new ScreenElement(k, "", "", null)),
                 _ => null,
             };
 
@@ -379,16 +385,16 @@ public partial class ProfileEditorWindow
 
             var when = ScreenConditions.Of(screen, id);
 
-            // Any pick not listed, the recording picks among them, uses Stills, Digital and no AI.
+            // Any pick not listed, the recording picks among them, uses Stills, a printing night and no AI.
             var (kind, mode, hasAi) = pick switch
             {
-                "stills" => (SessionKind.Stills, BoothMode.Digital, false),
-                "gif" => (SessionKind.Gif, BoothMode.Digital, false),
-                "boomerang" => (SessionKind.Boomerang, BoothMode.Digital, false),
-                "video" => (SessionKind.Video, BoothMode.Digital, false),
-                "digital" => (SessionKind.Stills, BoothMode.Online, false),
-                "ai" => (SessionKind.Stills, BoothMode.Digital, true),
-                _ => (SessionKind.Stills, BoothMode.Digital, false),
+                "stills" => (SessionKind.Stills, BoothMode.PrintAndDigital, false),
+                "gif" => (SessionKind.Gif, BoothMode.PrintAndDigital, false),
+                "boomerang" => (SessionKind.Boomerang, BoothMode.PrintAndDigital, false),
+                "video" => (SessionKind.Video, BoothMode.PrintAndDigital, false),
+                "digital" => (SessionKind.Stills, BoothMode.DigitalOnly, false),
+                "ai" => (SessionKind.Stills, BoothMode.PrintAndDigital, true),
+                _ => (SessionKind.Stills, BoothMode.PrintAndDigital, false),
             };
 
             // Only the three recording picks set a recording state; every other pick uses None.

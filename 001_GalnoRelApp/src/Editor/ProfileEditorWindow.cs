@@ -366,7 +366,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         // Declared before Fill so the local function can capture it. It is assigned before the
         // first Fill call below.
         System.Windows.Controls.StackPanel body = null!;
-        FollowEdits(card, () => Fill());
+        // An edit redraws the step summaries; a change of shape rebuilds through Fill.
+        FollowEdits(card, () => RefreshActionStatus(_flowRefresh));
         stack.Children.Add(BuildFlowHeader(screen));
         body = new System.Windows.Controls.StackPanel();
         stack.Children.Add(body);
@@ -375,9 +376,12 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         void Fill()
         {
             body.Children.Clear();
+            _flowRefresh.Clear();
             // Fill itself is the rebuild callback, so step edits re-create only the body and leave
             // the header as it was.
             BuildFlowSteps(screen, body, Fill);
+            // The screen's own keys come after its steps.
+            body.Children.Add(BuildKeybinds(screen, Fill));
         }
     }
 
@@ -394,7 +398,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 // Only the first Session section is counted. For example, a screen at index 2 of 5
                 // reads "STEP 3 OF 5".
                 var steps = ScreenGraph.Sections(profile)
-                    .FirstOrDefault(s => s.Kind == ScreenSectionKind.Session)?.Screens.ToList();
+                    .FirstOrDefault(s => s.Kind == ScreenSectionKind.Flow)?.Screens.ToList();
                 if (steps is not null && steps.Contains(screen))
                 {
                     label = $"STEP {steps.IndexOf(screen) + 1} OF {steps.Count}";
@@ -501,13 +505,13 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             // the add row still shows. insertAt reads Count at click time, so new steps are
             // appended.
             host.Children.Add(FlowSection("AFTER THE LAST PHOTO", "once", screen, actions, run.Last + 1, actions.Count,
-                rebuild, "+ Add step", () => actions.Count, () => new BoothAction { Type = ActionType.ShowMessage }));
+                rebuild, "+ Add step", () => actions.Count, () => new BoothAction { Type = ActionType.GoToScreen }));
         }
         else
         {
             // Without a photo loop, every action belongs to a single once-group.
             host.Children.Add(FlowSection("WHEN THE SCREEN OPENS", "once", screen, actions, 0, actions.Count,
-                rebuild, "+ Add step", () => actions.Count, () => new BoothAction { Type = ActionType.ShowMessage }));
+                rebuild, "+ Add step", () => actions.Count, () => new BoothAction { Type = ActionType.GoToScreen }));
         }
 
         if (BuildCountdownNotice(actions, screen, "on-enter", rebuild) is { } notice)
@@ -527,6 +531,41 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 host.Children.Add(FlowWarningRow(screen, warning, rebuild));
             }
         }
+    }
+
+    /// <summary>
+    /// The steps that run again for every photo, in a box of their own so the loop reads as one
+    /// thing. Steps added here are marked to run for each photo.
+    /// </summary>
+    private FrameworkElement FlowLoopBox(Screen screen, List<BoothAction> actions, (int First, int Last) run, Action rebuild)
+    {
+        var stack = new System.Windows.Controls.StackPanel();
+        var heading = new DockPanel { Margin = new Thickness(0, 0, 0, 6), LastChildFill = false };
+        heading.Children.Add(new TextBlock
+        {
+            Text = "\uE72C", FontFamily = Glyphs, FontSize = 12, Foreground = FlowAccentInk,
+            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0),
+        });
+        heading.Children.Add(FlowText_("FOR EVERY PHOTO", 11.5, FlowAccentInk, bold: true));
+        var tag = FlowText_("repeats", 11, FlowMuted, caps: true);
+        tag.SetValue(DockPanel.DockProperty, Dock.Right);
+        heading.Children.Add(tag);
+        stack.Children.Add(heading);
+
+        AddSteps(stack, screen, actions, run.First, run.Last + 1, rebuild, run.First, run.Last, _flowRefresh);
+        stack.Children.Add(FlowAddRow("+ Add a step for every photo", actions, rebuild, () => run.Last + 1,
+            () => new BoothAction { Type = ActionType.Wait, EachPhoto = true }, true, new Thickness(0, 2, 0, 0)));
+
+        return new Border
+        {
+            Background = FlowLoopGround,
+            BorderBrush = FlowLoopLine,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(12),
+            Padding = new Thickness(12, 10, 12, 10),
+            Margin = new Thickness(0, 0, 0, 14),
+            Child = stack,
+        };
     }
 
     /// <summary>

@@ -33,10 +33,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     };
 
     // Text wherever this window puts some, in whichever family it is drawing with now.
-    private static TextBlock FlowText_(string text, double size, Brush ink, bool bold = false, bool mono = false) =>
+    private static TextBlock FlowText_(string text, double size, Brush ink, bool bold = false, bool mono = false, bool caps = false) =>
         new()
         {
-            Text = text, FontSize = size, Foreground = ink,
+            Text = caps ? text.ToUpperInvariant() : text, FontSize = size, Foreground = ink,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
             FontFamily = mono ? Mono : (FontFamily)Application.Current.FindResource("Font.Ui"),
             TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center,
@@ -223,6 +223,30 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         var bar = new WrapPanel();
         AutomationProperties.SetName(bar, "Pretend");
+        // One labelled box in the bar.
+        void AddPretend(string label, FrameworkElement control)
+        {
+            var field = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 16, 2), VerticalAlignment = VerticalAlignment.Center };
+            field.Children.Add(new TextBlock { Text = label, Style = (Style)FindResource("ToolLabel"), VerticalAlignment = VerticalAlignment.Center });
+            AutomationProperties.SetName(control, "Pretend " + label.ToLowerInvariant());
+            field.Children.Add(control);
+            bar.Children.Add(field);
+        }
+        // A pick list of the choices, starting on the current one; a pick is kept and rejudged.
+        ComboBox Options<T>(IEnumerable<(T Value, string Label)> options, T current, Action<T> set)
+        {
+            var combo = new ComboBox { FontSize = 12, Padding = new Thickness(6, 2, 6, 2), MinWidth = 70 };
+            foreach (var (value, label) in options)
+                combo.Items.Add(new ComboBoxItem { Content = label, Tag = value });
+            combo.SelectedItem = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, current));
+            combo.SelectionChanged += (_, _) =>
+            {
+                if (combo.SelectedItem is ComboBoxItem { Tag: T v }) { set(v); AfterPretendChanged(); }
+            };
+            return combo;
+        }
+        var profile = _profile;
+        CaptureModeSettings Settings(SessionKind kind) => profile.CaptureModes.Resolve(kind, profile.Session);
         bar.Children.Add(new TextBlock
         {
             Text = "PRETEND", FontSize = 11, FontWeight = FontWeights.SemiBold,
@@ -240,7 +264,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         AddPretend("Session", Options(
             CaptureModes.AllKinds.Select(k => (k, RuleText.KindName(k))), _pretendKind, k => _pretendKind = k));
         AddPretend("Tonight", Options(
-            new[] { (BoothMode.Printing, "printing"), (BoothMode.DigitalOnly, "digital-only") },
+            new[] { (BoothMode.PrintAndDigital, "printing"), (BoothMode.DigitalOnly, "digital-only") },
             _pretendMode, m => _pretendMode = m));
         var paid = new CheckBox { Content = "Paid", IsChecked = _pretendPaid, VerticalAlignment = VerticalAlignment.Center };
         // Click fires only on the user's action, so setting IsChecked in the initializer does not
@@ -337,6 +361,15 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     {
         var host = new StackPanel();
         AutomationProperties.SetName(host, "Rule");
+        // The words of a link-like button, and the button itself.
+        TextBlock Picked(string text) => FlowText_(text, 12, FlowAccentInk);
+        System.Windows.Controls.Button Button(UIElement content, string name, RoutedEventHandler click)
+        {
+            var button = new System.Windows.Controls.Button { Content = content, Style = (Style)FlowStyles["Flow.RowButton"], Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(0, 0, 8, 0) };
+            AutomationProperties.SetName(button, name);
+            button.Click += click;
+            return button;
+        }
         void Redraw()
         {
             host.Children.Clear();
@@ -347,13 +380,139 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             host.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0),
                 Children =
                 {
-                    Button(Picked("+ Add a check"), "Add a check", (_, _) => { rule.Checks.Add(NewCheck(rule.DefaultSubject)); Redraw(); }),
+                    Button(Picked("+ Add a check"), "Add a check", (_, _) => { rule.Checks.Add(NewCheck(rule.Checks.LastOrDefault()?.Subject ?? CheckSubject.SessionKind)); Redraw(); }),
                     Button(Picked("Remove the rule"), "Remove the rule", (_, _) => { if (canEmpty) emptied(); }),
                 },
             });
         }
         Redraw();
         return host;
+    }
+
+    // One row of the rule editor. Without a check it is the rule's own row: the all/any choice,
+    // which only means something with two checks or more. With one it is that check's card:
+    // what it looks at, how it compares, and the value.
+    private FrameworkElement RuleRow(Rule rule, RuleCheck? check, int index, Action redraw)
+    {
+        if (check is null)
+        {
+            var line = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
+            if (rule.Checks.Count < 2) return line;
+            line.Children.Add(FlowText_("Run when", 12, FlowSectionInk));
+            var all = new ComboBox { Margin = new Thickness(6, 0, 6, 0), MinWidth = 70 };
+            all.Items.Add(new ComboBoxItem { Content = "all", Tag = RuleMatch.All });
+            all.Items.Add(new ComboBoxItem { Content = "any", Tag = RuleMatch.Any });
+            all.SelectedIndex = rule.Match == RuleMatch.Any ? 1 : 0;
+            AutomationProperties.SetName(all, "All or any");
+            all.SelectionChanged += (_, _) =>
+            {
+                if (all.SelectedItem is ComboBoxItem { Tag: RuleMatch match } && match != rule.Match)
+                {
+                    rule.Match = match;
+                    MarkEdited();
+                }
+            };
+            line.Children.Add(all);
+            line.Children.Add(FlowText_("of these are true", 12, FlowSectionInk));
+            return line;
+        }
+
+        var body = new StackPanel();
+        var card = new Border
+        {
+            Background = FlowSurface, BorderBrush = FlowLine, BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 6, 6, 8),
+            Margin = new Thickness(0, 0, 0, 6), Child = body,
+        };
+        AutomationProperties.SetName(card, $"Check {index + 1}: " + RuleText.Describe(check, _profile));
+
+        var top = new Grid();
+        top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var subject = SubjectPicker(check);
+        subject.SelectionChanged += (_, _) =>
+        {
+            if (subject.SelectedItem is not ComboBoxItem { Tag: CheckSubject picked } || picked == check.Subject) return;
+            // The old comparison and value may not fit the new subject, so both start over.
+            check.Subject = picked;
+            check.Op = RuleChecker.OpsFor(picked)[0];
+            check.Value = RuleText.DefaultValue(picked, _profile);
+            check.Value2 = null;
+            // Only a saved-value check keeps a name.
+            if (picked != CheckSubject.Value) check.Name = null;
+            MarkEdited();
+            Dispatcher.BeginInvoke(redraw, DispatcherPriority.Background);
+        };
+        top.Children.Add(subject);
+        // The last check goes with the whole rule, under "Remove the rule".
+        var remove = new System.Windows.Controls.Button
+        {
+            Content = "✕", Width = 26, Padding = new Thickness(0), Margin = new Thickness(6, 0, 0, 0),
+            IsEnabled = rule.Checks.Count > 1, ToolTip = "Remove this check",
+        };
+        AutomationProperties.SetName(remove, "Remove this check");
+        remove.Click += (_, _) => { rule.Checks.Remove(check); MarkEdited(); redraw(); };
+        Grid.SetColumn(remove, 1);
+        top.Children.Add(remove);
+        body.Children.Add(top);
+
+        if (check.Subject == CheckSubject.Value)
+        {
+            var names = new ComboBox { IsEditable = true, IsTextSearchEnabled = false, Margin = new Thickness(0, 6, 0, 0), Text = check.Name ?? "" };
+            foreach (var value in ValueCatalog()) names.Items.Add(value.Name);
+            AutomationProperties.SetName(names, "Which saved value");
+            names.ToolTip = "The name a \"Save a value\" step, number picker or form question saves under";
+            void CommitName()
+            {
+                var name = names.Text?.Trim() ?? "";
+                if (SessionValueCatalog.CleanName(name) == SessionValueCatalog.CleanName(check.Name)) return;
+                check.Name = name.Length == 0 ? null : name;
+                MarkEdited();
+            }
+            names.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => CommitName()));
+            // The box still holds the old text while SelectionChanged runs.
+            names.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(CommitName));
+            body.Children.Add(names);
+        }
+
+        var compare = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+        compare.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        compare.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var ops = new ComboBox { MinWidth = 96 };
+        foreach (var op in RuleChecker.OpsFor(check.Subject))
+            ops.Items.Add(new ComboBoxItem { Content = RuleText.OpName(check.Subject, op), Tag = op });
+        ops.SelectedItem = ops.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, check.Op)) ?? ops.Items[0];
+        AutomationProperties.SetName(ops, "Compare");
+        ops.SelectionChanged += (_, _) =>
+        {
+            if (ops.SelectedItem is not ComboBoxItem { Tag: CheckOp op } || op == check.Op) return;
+            // Redrawn only when the value area changes shape, so the controls otherwise keep focus.
+            var reshape = RuleText.NeedsNoValue(op) != RuleText.NeedsNoValue(check.Op)
+                || (op == CheckOp.Between) != (check.Op == CheckOp.Between)
+                || (op == CheckOp.IsOneOf) != (check.Op == CheckOp.IsOneOf);
+            check.Op = op;
+            if (op == CheckOp.Between && string.IsNullOrWhiteSpace(check.Value2))
+                check.Value2 = check.Subject == CheckSubject.TimeOfDay ? "19:00" : check.Value;
+            MarkEdited();
+            if (reshape) Dispatcher.BeginInvoke(redraw, DispatcherPriority.Background);
+        };
+        compare.Children.Add(ops);
+        if (!RuleText.NeedsNoValue(check.Op))
+        {
+            var value = new StackPanel { Margin = new Thickness(6, 0, 0, 0) };
+            value.Children.Add(ValueEditor(check, false));
+            if (check.Op == CheckOp.Between)
+            {
+                value.Children.Add(FlowText_("and", 11.5, FlowSecondary));
+                value.Children.Add(ValueEditor(check, true));
+            }
+            if (check.Subject == CheckSubject.TimeOfDay)
+                value.Children.Add(FlowText_("Like 17:00 or 5:00 pm. Between can run past midnight.", 11, FlowSecondary));
+            Grid.SetColumn(value, 1);
+            compare.Children.Add(value);
+        }
+        body.Children.Add(compare);
+        return card;
     }
 
     // A new check on the subject, with its first comparison and its default value.
@@ -371,7 +530,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         Checks =
         {
             eachPhoto ? NewCheck(CheckSubject.PhotoNumber)
-                : new RuleCheck { Subject = CheckSubject.ProjectType, Op = CheckOp.Is, Value = "Gif" },
+                : new RuleCheck { Subject = CheckSubject.SessionKind, Op = CheckOp.Is, Value = "Gif" },
         },
     };
 

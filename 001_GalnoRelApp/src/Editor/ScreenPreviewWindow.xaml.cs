@@ -125,7 +125,7 @@ public partial class ScreenPreviewWindow : Window
                     BackgroundVideo.Visibility = Visibility.Visible;
                     BackgroundVideo.Play();
                     break;
-                case ScreenMediaKind.Gif:
+                case ScreenMediaKind.AnimatedGif:
                     // One player for the design, reused if this runs again.
                     _designGif ??= new AnimatedGifPlayer(BackgroundGifImage);
                     BackgroundGifImage.Visibility = Visibility.Visible;
@@ -203,7 +203,7 @@ public partial class ScreenPreviewWindow : Window
         }
 
         // Their own past visits, drawn the way the booth runs them.
-        if (screen.SessionBrowser != SessionBrowserMode.Off)
+        if (screen.SessionBrowser != SessionBrowserMode.None)
         {
             AddRegion(screen.SessionBrowserRegion, "Past sessions", "A grid of previous visits");
         }
@@ -234,12 +234,12 @@ public partial class ScreenPreviewWindow : Window
             opened = _profile.Camera.Provider.ToLowerInvariant() switch
             {
                 "canonedsdk" => new CanonEdsdkProvider(_profile.Camera.Settings,
-                    _profile.LiveView.PreviewFps, autoConnect: false),
+                    _profile.LiveView.PreviewFps),
                 // Sony and Nikon run through their vendors' SDKs.
                 "sonycrsdk" => new Camera.Sony.SonyCameraProvider(_profile.Camera.Settings,
                     _profile.LiveView.PreviewFps),
                 "nikonsdk" => new Camera.Nikon.NikonCameraProvider(_profile.Camera.Settings,
-                    _profile.LiveView.PreviewFps, autoConnect: false),
+                    _profile.LiveView.PreviewFps),
                 _ => new WebcamProvider(_profile.Camera.Settings,
                     _profile.LiveView.PreviewFps, _profile.LiveView.JpegQuality),
             };
@@ -386,7 +386,7 @@ public partial class ScreenPreviewWindow : Window
         if (now - _lastFrameTicks < 66) return;
         _lastFrameTicks = now;
 
-        _liveFrames?.Offer(jpeg);
+        _liveFrames?.Offer(jpeg, 0);
     }
 
     /// A frame that made it through. Still only when whatever is
@@ -506,7 +506,7 @@ public partial class ScreenPreviewWindow : Window
         try
         {
             // A kind other than GIF or still image shows nothing, both having been cleared above.
-            if (ScreenMedia.KindOf(overlay.Path) == ScreenMediaKind.Gif)
+            if (ScreenMedia.KindOf(overlay.Path) == ScreenMediaKind.AnimatedGif)
             {
                 _overlayGif ??= new AnimatedGifPlayer(OverlayGifImage);
                 OverlayGifImage.Opacity = optionOpacity;
@@ -652,7 +652,7 @@ public partial class ScreenPreviewWindow : Window
         // window: a value saved by one button changes what a rule decides on a later click.
         RuleFacts facts = new()
         {
-            Kind = SessionKind.Standard,
+            Kind = SessionKind.Stills,
             Now = DateTime.Now,
             ValueOf = name => _previewValues.TryGetValue(name, out string? value) ? value : null,
         };
@@ -672,7 +672,7 @@ public partial class ScreenPreviewWindow : Window
 
             switch (action.Type)
             {
-                case ActionType.ShowAssetOverlay:
+                case ActionType.ShowOverlay:
                 {
                     ScreenOverlay? shown = _screen.Overlays
                         .FirstOrDefault(o => string.Equals(o.Id, action.Target, StringComparison.Ordinal));
@@ -701,7 +701,7 @@ public partial class ScreenPreviewWindow : Window
                     break;
                 }
 
-                case ActionType.SaveSessionValue:
+                case ActionType.SaveValue:
                 {
                     string name = SessionValueCatalog.CleanName(action.Target);
                     if (name.Length == 0)
@@ -718,7 +718,7 @@ public partial class ScreenPreviewWindow : Window
                     break;
                 }
 
-                case ActionType.SetPrintCount:
+                case ActionType.SetPrintAmount:
                 {
                     string name = SessionValueCatalog.CleanName(action.Target);
                     string how = action.PrintUnit == PrintCountUnit.Sheets ? "sheets" : "prints";
@@ -732,7 +732,7 @@ public partial class ScreenPreviewWindow : Window
                     break;
                 }
 
-                case ActionType.SetFilter:
+                case ActionType.SelectFilter:
                     ApplyFilter(action.Target);
                     // The filter is kept even with no camera, so a camera that connects later
                     // shows it on its frames.
@@ -780,12 +780,12 @@ public partial class ScreenPreviewWindow : Window
                 Toast("This button leads to " + ScreenName(action.Target), done);
                 break;
 
-            case ActionType.EndSession:
+            case ActionType.ReturnToIdle:
                 Toast("This button ends the visit and goes back to " + ScreenName(_profile.StartScreenId),
                     (done == null ? "" : done + " ") + "Everything the guest picked is cleared.");
                 break;
 
-            case ActionType.StartCaptureSequence:
+            case ActionType.TriggerCapture:
                 Toast("This button takes the photo", then + "the booth would fire the shutter here.");
                 break;
 
@@ -793,11 +793,11 @@ public partial class ScreenPreviewWindow : Window
                 Toast("This button starts the countdown", then + "the guest would see the numbers count down to the shot.");
                 break;
 
-            case ActionType.PrintResult:
+            case ActionType.TriggerPrint:
                 Toast("This button prints", then + "the session would go to the printer.");
                 break;
 
-            case ActionType.SendDelivery:
+            case ActionType.TriggerDelivery:
                 if (action.Send == DeliveryContent.SessionVideo)
                     Toast("This button sends the session video by " + Describe(action.Target),
                         then + "the recording would stop if it is still running, and go to the guest.");
@@ -806,12 +806,12 @@ public partial class ScreenPreviewWindow : Window
                         then + "the booth would ask the guest for their details first.");
                 break;
 
-            case ActionType.StartSessionRecording:
+            case ActionType.StartRecording:
                 Toast("This button starts the session recording",
                     then + "the video would run across screens until a Stop, its limit, or the end of the visit.");
                 break;
 
-            case ActionType.StopSessionRecording:
+            case ActionType.StopRecording:
                 Toast("This button stops the session recording",
                     then + "the video would be kept, ready to upload or send.");
                 break;
@@ -821,24 +821,24 @@ public partial class ScreenPreviewWindow : Window
                     then + "the video would go on the guest's cloud page with their photos.");
                 break;
 
-            case ActionType.AskNumber:
+            case ActionType.AskForNumber:
                 Toast("This button asks the guest for a number",
                     then + (action.Number is { } prompt
                         ? $"{prompt.TitleOrDefault()} ({prompt.SafeRange().Item1} to {prompt.SafeRange().Item2})."
                         : "The picker has not been set up yet."));
                 break;
 
-            case ActionType.AskHowManyPrints:
+            case ActionType.ChoosePrintCount:
                 Toast("This button asks how many prints", then + "then prints that many.");
                 break;
 
-            case ActionType.AskConfirm:
+            case ActionType.AskToConfirm:
                 Toast("This button asks the guest to confirm",
                     then + "\"" + (action.Number ?? new NumberPrompt { Confirm = true }).TitleOrDefault()
                          + "\" with Yes and No. No stops the rest of the steps.");
                 break;
 
-            case ActionType.TakePaymentFromList:
+            case ActionType.BeginPaymentSession:
             {
                 PriceRule? rule = action.Price;
                 if (rule is not null)
@@ -888,27 +888,27 @@ public partial class ScreenPreviewWindow : Window
                 break;
             }
 
-            case ActionType.ConfirmPayment:
+            case ActionType.ConfirmVend:
                 Toast("This button takes the money", then + "the approved session would be charged.");
                 break;
 
-            case ActionType.CancelPaymentSession:
+            case ActionType.CloseSession:
                 Toast("This button closes the payment session", then + "the reader would be told the visit is over.");
                 break;
 
-            case ActionType.PrintCurrentPhoto:
+            case ActionType.SelectStripDesign:
                 Toast(string.IsNullOrWhiteSpace(action.Target)
                         ? "This button prints the default print"
                         : "This button prints with the " + action.Target + " design",
                     then + "the strip is composed at the end of the session, so there is nothing to show yet.");
                 break;
 
-            case ActionType.ApplyAiFilter:
+            case ActionType.SelectAiFilter:
                 Toast("This button picks the AI look " + AiFilterName(action.Target),
                     then + "photos go to the AI service after they are taken.");
                 break;
 
-            case ActionType.SetSessionKind:
+            case ActionType.SelectCaptureMode:
                 Toast("This button makes it a " + Describe(action.Target) + " session",
                     then + "it decides how the shots are taken and where the guest goes afterwards.");
                 break;
@@ -938,11 +938,11 @@ public partial class ScreenPreviewWindow : Window
                     then + (action.Seconds > 0 ? $"the microphone would record for {action.Seconds} seconds." : "the microphone would record until stopped."));
                 break;
 
-            case ActionType.StopRecording:
+            case ActionType.StopAudioRecording:
                 Toast("This button stops recording audio", done);
                 break;
 
-            case ActionType.Delay:
+            case ActionType.Wait:
                 // WaitMs of 1500 shows as "1.5", 2000 as "2", 1234 as "1.23".
                 Toast($"This button waits {action.WaitMs / 1000.0:0.##} seconds",
                     then + "the rest of the button carries on after the pause.");

@@ -226,6 +226,14 @@ public static class StepBlocks
         new BoothAction { Type = ActionType.EndIf,     EachPhoto = eachPhoto },
     ];
 
+    /// <summary>A further test for a block, to go in before its End If.</summary>
+    public static List<BoothAction> NewOtherwiseIf(Rule? when, bool eachPhoto) =>
+        [new BoothAction { Type = ActionType.OtherwiseIf, When = when, EachPhoto = eachPhoto }];
+
+    /// <summary>The branch a block takes when none of its tests is true, to go in before its End If.</summary>
+    public static List<BoothAction> NewOtherwise(bool eachPhoto) =>
+        [new BoothAction { Type = ActionType.Otherwise, EachPhoto = eachPhoto }];
+
     /// <summary>
     /// End is the End If's index. Steps(b) runs from one past head b to one before the next head or
     /// End: with Heads {0, 2} and End 4, branch 0 is (1, 1) and branch 1 is (3, 3). An empty branch
