@@ -634,8 +634,10 @@ public partial class ProfileEditorWindow
         AutomationProperties.SetName(addBranch, "+ Otherwise if (" + label + ")");
         addBranch.Click += (_, _) =>
         {
-            // The new test is inserted at the block's end.
-            list.InsertRange(end, StepBlocks.NewOtherwiseIf(NewRule(eachPhoto), eachPhoto));
+            // The new test goes in before the Otherwise, or at the block's end when there is none:
+            // after an Otherwise it would never be tried.
+            list.InsertRange(block.Heads.FirstOrDefault(h => list[h].Type == ActionType.Otherwise, end),
+                StepBlocks.NewOtherwiseIf(NewRule(eachPhoto), eachPhoto));
             MarkEdited();
             rebuild();
         };

@@ -116,7 +116,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         panel.Children.Add(Label("Save under the name"));
         panel.Children.Add(ValueNamePicker(action.Target,
             ValueCatalog().Select(v => v.Name),
-            v => action.Target = v,
+            v => { action.Target = v; MarkEdited(); },
             "Give it a name, like prints or price. Without one it saves nothing."));
         panel.Children.Add(Label("The value"));
         var value = new TextBox
@@ -145,7 +145,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         refresh();
         panel.Children.Add(valueNote);
         // The note always updates, but the action is only written once the window is loaded.
-        value.TextChanged += delegate { refresh(); if (IsLoaded) action.Value = value.Text; };
+        value.TextChanged += delegate { refresh(); if (IsLoaded) { action.Value = value.Text; MarkEdited(); } };
         panel.Children.Add(Note("Kept until the visit ends. Three buttons reading 2, 4 and 6 can each save prints and price. One pay screen then charges the price, Set print amount prints that many, and a text shows {prints}."));
         return panel;
     }
@@ -261,13 +261,13 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 }
             }
             // fromValue always follows the pick, but the action's target only changes once loaded.
-            if (IsLoaded) { action.Target = fromValue; refresh(); }
+            if (IsLoaded) { action.Target = fromValue; refresh(); MarkEdited(); }
         };
-        number.TextChanged += delegate { refresh(); if (IsLoaded) action.Value = number.Text; };
+        number.TextChanged += delegate { refresh(); if (IsLoaded) { action.Value = number.Text; MarkEdited(); } };
         unit.SelectionChanged += (_, _) =>
         {
             if (unit.SelectedItem is ComboBoxItem { Tag: PrintCountUnit chosen })
-            { action.PrintUnit = chosen; if (IsLoaded) refresh(); }
+            { action.PrintUnit = chosen; if (IsLoaded) { refresh(); MarkEdited(); } }
         };
         return panel;
     }
@@ -357,6 +357,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         {
             action.Value = selectedTag == "\u0001typed" ? number.Text.Trim() : selectedTag.Length == 0 ? null : selectedTag;
             howManyRefresh();
+            MarkEdited();
         }
         howManyRefresh();
 
@@ -373,7 +374,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         {
             howManyRefresh();
             if (IsLoaded && unit.SelectedItem is ComboBoxItem { Tag: PrintCountUnit picked })
+            {
                 action.PrintUnit = picked;
+                MarkEdited();
+            }
         };
         return panel;
     }
@@ -428,6 +432,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             if (!IsLoaded || source.SelectedItem is not ComboBoxItem { Tag: string tag }) return;
             current = tag;
             render(tag);
+            MarkEdited();
         };
         return panel;
     }
@@ -473,6 +478,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             if (!IsLoaded || pick.SelectedItem is not ComboBoxItem { Tag: string id } || id == "")
                 return;
             action.PriceId = id;
+            MarkEdited();
         };
         body.Children.Add(pick);
         body.Children.Add(Note(prices.Count == 0

@@ -91,7 +91,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     // The seconds are rounded to whole milliseconds. For example, 2.3456 becomes
                     // 2346 ms. The bounds passed are 0 and 60 seconds, and the current value is
                     // the fallback, so at most 60000 ms is stored.
-                    seconds.TextChanged += (_, _) => action.WaitMs = (int)Math.Round(ReadDouble(seconds.Text, action.WaitMs / 1000.0, 0, 60) * 1000);
+                    seconds.TextChanged += (_, _) => { action.WaitMs = (int)Math.Round(ReadDouble(seconds.Text, action.WaitMs / 1000.0, 0, 60) * 1000); MarkEdited(); };
                     row.Children.Add(seconds);
                     row.Children.Add(new TextBlock { Text = "seconds, then carry on", VerticalAlignment = VerticalAlignment.Center });
                     bar.Children.Add(row);
@@ -105,14 +105,14 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     // passed in that case.
                     ComboBox combo = ScreenPickerCombo(action.Target, InEveryScreenKey(action) ? null : _selectedScreen?.Id);
                     // Clearing the choice stores "" rather than null.
-                    combo.SelectionChanged += (_, _) => action.Target = SelectedTag(combo) ?? "";
+                    combo.SelectionChanged += (_, _) => { action.Target = SelectedTag(combo) ?? ""; MarkEdited(); };
                     return combo;
                 }
 
             case ActionType.SelectFilter:
                 {
                     ComboBox combo = FilterPickerCombo(action.Target);
-                    combo.SelectionChanged += (_, _) => action.Target = SelectedTag(combo) ?? "";
+                    combo.SelectionChanged += (_, _) => { action.Target = SelectedTag(combo) ?? ""; MarkEdited(); };
                     return combo;
                 }
 
@@ -140,7 +140,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     // Every handler here is attached only after the starting text or selection is
                     // set, so building the editor never writes to the action. Only a change the
                     // host makes does.
-                    combo.SelectionChanged += (_, _) => action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
+                    combo.SelectionChanged += (_, _) => { action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? ""; MarkEdited(); };
                     panel.Children.Add(combo);
                     Profile? ai = _profile;
                     if (ai != null && !ai.Ai.Enabled)
@@ -168,7 +168,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     // saved design.
                     combo.SelectedItem = combo.Items.Cast<ComboBoxItem>().FirstOrDefault(i => string.Equals(i.Tag as string, action.Target, StringComparison.Ordinal))
                         ?? combo.Items.Cast<ComboBoxItem>().First();
-                    combo.SelectionChanged += (_, _) => action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
+                    combo.SelectionChanged += (_, _) => { action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? ""; MarkEdited(); };
                     block.Children.Add(combo);
                     block.Children.Add(Note(designs.Count == 0
                         ? "Only the default print so far. Add another design under Photo Strip to offer guests a choice."
@@ -209,7 +209,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                         && !combo.Items.Cast<ComboBoxItem>().Any(i => string.Equals(i.Tag as string, action.Target, StringComparison.OrdinalIgnoreCase)))
                         combo.Items.Add(new ComboBoxItem { Content = $"{action.Target}  ·  not a channel this build knows", Tag = action.Target });
                     combo.SelectedItem = combo.Items.Cast<ComboBoxItem>().FirstOrDefault(i => string.Equals(i.Tag as string, action.Target, StringComparison.OrdinalIgnoreCase));
-                    combo.SelectionChanged += (_, _) => action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
+                    combo.SelectionChanged += (_, _) => { action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? ""; MarkEdited(); };
                     block.Children.Add(combo);
 
                     block.Children.Add(Label("What to send"));
@@ -222,7 +222,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                         what.Items.Add(new ComboBoxItem { Content = "The session video", Tag = DeliveryContent.SessionVideo, ToolTip = "The visit's session recording, stopped first if still running. Needs Session Recording turned on." });
                     what.SelectedItem = what.Items.Cast<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, action.Send));
                     // With nothing picked, Photos is stored.
-                    what.SelectionChanged += (_, _) => action.Send = (what.SelectedItem as ComboBoxItem)?.Tag is DeliveryContent d ? d : DeliveryContent.Photos;
+                    what.SelectionChanged += (_, _) => { action.Send = (what.SelectedItem as ComboBoxItem)?.Tag is DeliveryContent d ? d : DeliveryContent.Photos; MarkEdited(); };
                     block.Children.Add(what);
                     return block;
                 }
@@ -244,12 +244,12 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                         ComboBox approved = ScreenPickerCombo(paying.OnPaymentApprovedScreenId, paying.Id);
                         // A cleared choice stores null here, where the pickers that write Target
                         // store "".
-                        approved.SelectionChanged += (_, _) => paying.OnPaymentApprovedScreenId = SelectedTag(approved);
+                        approved.SelectionChanged += (_, _) => { paying.OnPaymentApprovedScreenId = SelectedTag(approved); MarkEdited(); };
                         block.Children.Add(approved);
 
                         block.Children.Add(Label("If it is declined, go to"));
                         ComboBox declined = ScreenPickerCombo(paying.OnPaymentDeclinedScreenId, paying.Id);
-                        declined.SelectionChanged += (_, _) => paying.OnPaymentDeclinedScreenId = SelectedTag(declined);
+                        declined.SelectionChanged += (_, _) => { paying.OnPaymentDeclinedScreenId = SelectedTag(declined); MarkEdited(); };
                         block.Children.Add(declined);
 
                         block.Children.Add(WaitingScreenCheck(paying));
@@ -278,7 +278,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     if (!string.IsNullOrWhiteSpace(action.Target) && overlays.All(o => !string.Equals(o.Id, action.Target, StringComparison.Ordinal)))
                         combo.Items.Add(new ComboBoxItem { Content = $"{action.Target}  ·  not on this screen", Tag = action.Target, ToolTip = "This button asks for an asset overlay this screen no longer has. Add it back, or pick another here." });
                     combo.SelectedItem = combo.Items.Cast<ComboBoxItem>().FirstOrDefault(i => string.Equals(i.Tag as string, action.Target, StringComparison.Ordinal));
-                    combo.SelectionChanged += (_, _) => action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
+                    combo.SelectionChanged += (_, _) => { action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? ""; MarkEdited(); };
 
                     StackPanel panel = new();
                     panel.Children.Add(Label("Select asset overlay"));
@@ -310,7 +310,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     if (!string.IsNullOrWhiteSpace(action.Target) && !CaptureModes.AllKinds.Any(k => k.ToString() == action.Target))
                         combo.Items.Add(new ComboBoxItem { Content = $"{action.Target}  ·  not a kind this build knows", Tag = action.Target });
                     combo.SelectedItem = combo.Items.Cast<ComboBoxItem>().FirstOrDefault(i => string.Equals(i.Tag as string, action.Target, StringComparison.Ordinal));
-                    combo.SelectionChanged += (_, _) => action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
+                    combo.SelectionChanged += (_, _) => { action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? ""; MarkEdited(); };
                     return new StackPanel { Children = { combo, Note("Makes this a photo, GIF, boomerang or video session. The capture screen then follows that kind's settings. Usually followed by \"Go to a screen\" to the capture screen.") } };
                 }
 
