@@ -155,8 +155,8 @@ public partial class SettingsPanel
     {
         // Integer division truncates, so 1080*16/9 is exactly 1920 and 720*16/9 is 1280, but sizes
         // not divisible by 9 round down.
-        int w = rec.Shape == VideoShape.Portrait ? rec.Size : rec.Size * 16 / 9;
-        int h = rec.Shape == VideoShape.Portrait ? rec.Size * 16 / 9 : rec.Size;
+        int w = rec.Shape == VideoShape.Vertical ? rec.Size : rec.Size * 16 / 9;
+        int h = rec.Shape == VideoShape.Vertical ? rec.Size * 16 / 9 : rec.Size;
         // Bits per second, at 0.1 bit per pixel, held between 1 and 8 Mbit/s before the /8 turns
         // it into bytes. The long cast keeps w*h*fps from overflowing int. Example: portrait, Size
         // 1080, 30 fps gives 1080x1920, 6,220,800 bit/s, 777,600 B/s, about 44 MB a minute.

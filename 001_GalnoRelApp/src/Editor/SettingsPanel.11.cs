@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using GalnoRel.App.Studio;
 using GalnoRel.Core.Models;
-using GalnoRel.Payment.Serial;
 using GalnoRel.Printing;
 
 namespace GalnoRel.App.Editor;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using GalnoRel.App.Layout;
 using GalnoRel.Core.Models;
 
 namespace GalnoRel.App.Editor;

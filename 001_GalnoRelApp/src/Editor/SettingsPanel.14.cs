@@ -14,7 +14,6 @@ using GalnoRel.App.Studio;
 using GalnoRel.Camera;
 using GalnoRel.Core;
 using GalnoRel.Core.Cloud;
-using GalnoRel.Core.Ftp;
 using GalnoRel.Core.Models;
 using GalnoRel.Delivery;
 using GalnoRel.Payment;
@@ -74,7 +73,7 @@ public partial class SettingsPanel : UserControl
                     window.StartScreenImage = before.StartScreenImage;
                 };
             },
-            remove: () =>
+            onRemove: () =>
             {
                 schedule.Windows.Remove(window);
                 ProfileEdited?.Invoke(this, EventArgs.Empty);
@@ -82,7 +81,7 @@ public partial class SettingsPanel : UserControl
                 // Removal and copying only change the profile in memory until it is saved.
                 SetStatus("Removed the event. Press Save to keep it.");
             },
-            duplicate: () =>
+            onDuplicate: () =>
             {
                 // Same look and privilege settings, shifted a week, so a
                 // recurring gathering does not start from a blank row.
@@ -262,7 +261,7 @@ public partial class SettingsPanel : UserControl
 
         row.Children.Add(date);
         row.Children.Add(time);
-        Place(body, row, wide: false);
+        Place(body, row, fullWidth: false);
     }
 
     // Flash, remote and standby: saved now, not wired up yet. Folded away so

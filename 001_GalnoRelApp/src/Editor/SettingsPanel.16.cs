@@ -183,7 +183,7 @@ public partial class SettingsPanel : UserControl
 		}
 		tryButton.IsEnabled = true;
 		double seconds = (DateTime.UtcNow - started).TotalSeconds;
-		if (result.Outcome == AiOutcome.Success && result.Jpeg != null)
+		if (result.Outcome == AiOutcome.Done && result.Jpeg != null)
 		{
 			after.Source = LoadThumb(result.Jpeg);
 			status.Text = $"Done in {seconds:0.#} s. Right-click the result to save it.";

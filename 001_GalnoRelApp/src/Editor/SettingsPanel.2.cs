@@ -125,10 +125,10 @@ public partial class SettingsPanel : UserControl
             "The code the phone keyboard starts on. Guests can pick another on the keyboard. Numbers are texted in full international form, like +15615550123.");
         // Each message edit is written to the profile and then redrawn in the preview.
         AddTextField(left, "Text message", messaging.SmsMessage, v => { messaging.SmsMessage = v; UpdateMessagePreviews(); },
-            "Put {link} where the gallery link should go. If you leave it out, the link is added at the end.", big: true, height: 320);
+            "Put {link} where the gallery link should go. If you leave it out, the link is added at the end.", wide: true);
         // Email: the subject and the styled message. The link and a preview are added below
         // the message, so the message itself needs no {link}.
-        AddTextField(left, "Email subject", messaging.EmailSubject, v => { messaging.EmailSubject = v; UpdateMessagePreviews(); }, big: true, height: 120);
+        AddTextField(left, "Email subject", messaging.EmailSubject, v => { messaging.EmailSubject = v; UpdateMessagePreviews(); }, wide: true);
         // The email message field uses a white background and dark text.
         AddStyledTextField(left, "Email message", messaging.EmailMessage, v => { messaging.EmailMessage = v; UpdateMessagePreviews(); },
             "The line above the \"View & download\" button. The link and a preview are added below it, so {link} is not needed.", "#FFFFFF", "#17202A");
@@ -164,7 +164,7 @@ public partial class SettingsPanel : UserControl
         AddScreenField(g, "Bypass from the idle screen goes to", pay.BypassScreenId ?? "",
             v => pay.BypassScreenId = v.Length == 0 ? null : v,
             "Pick a screen before payment, like choosing a filter, to let the guest choose first. Their payment then goes through free.",
-            emptyHint: "(the screen after payment)");
+            emptyLabel: "(the screen after payment)");
     }
 
     // Codes a guest can type on an Ask for a discount code step. The codes live in the profile.

@@ -167,7 +167,7 @@ public partial class SettingsPanel : UserControl
         /// <summary>
         /// Any value other than positions[1] places the checkbox above.
         /// </summary>
-        public void SetPlacement(string value) => repost.Placement = value == positions[1] ? RepostPlacement.Below : RepostPlacement.Above;
+        public void SetPlacement(string value) => repost.Placement = value == positions[1] ? RepostPlacement.Bottom : RepostPlacement.Top;
 
         public void ChooseImage(object sender, RoutedEventArgs e)
         {

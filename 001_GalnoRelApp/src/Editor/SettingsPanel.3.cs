@@ -207,7 +207,7 @@ public partial class SettingsPanel : UserControl
         var onCount = PhotoFilters.All.Count(f => _profile.Filters.ContainsKey(f.Id)) + _profile.CustomFilters.Count(f => _profile.Filters.ContainsKey(f.Id));
         var pickers = _profile.Screens
             .SelectMany(s => s.Hotspots.Select(h => (Screen: s, Hotspot: h)))
-            .Where(b => b.Hotspot.Actions.Any(a => a.Type == ActionType.PickFilter))
+            .Where(b => b.Hotspot.Actions.Any(a => a.Type == ActionType.SelectFilter))
             .ToList();
         // A screen with no name is shown by its Id. Distinct lists a screen once even if several
         // of its buttons pick a filter. For example, 3 buttons on 2 screens read "used by 3

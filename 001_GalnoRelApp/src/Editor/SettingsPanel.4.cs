@@ -83,7 +83,7 @@ public partial class SettingsPanel : UserControl, IComponentConnector
         // Each button counts once, however many matching actions it has. Ids match ignoring case,
         // and a screen without a name is shown by its id.
         var usedOn = buttons
-            .Where(b => b.Item2.Actions.Any(a => a.Type == ActionType.ApplyFilter
+            .Where(b => b.Item2.Actions.Any(a => a.Type == ActionType.SelectFilter
                                                  && string.Equals(a.Target, id, StringComparison.OrdinalIgnoreCase)))
             .Select(b => (Screen: string.IsNullOrWhiteSpace(b.Item1.Name) ? b.Item1.Id : b.Item1.Name,
                 Button: b.Item2.Id))

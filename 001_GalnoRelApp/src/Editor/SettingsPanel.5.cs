@@ -14,7 +14,6 @@ using GalnoRel.Core;
 using GalnoRel.Core.Models;
 using GalnoRel.Data;
 using GalnoRel.Printing;
-using GalnoRel.Support;
 
 namespace GalnoRel.App.Editor;
 

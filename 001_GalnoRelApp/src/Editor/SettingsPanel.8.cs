@@ -59,7 +59,7 @@ public partial class SettingsPanel : UserControl
                 : "Turn the gallery on to preview it.",
         };
         preview.Click += (_, _) => OpenGuestGalleryPreview();
-        Place(header, preview, wide: true);
+        Place(header, preview, fullWidth: true);
 
         // Marks where the cards after the header begin. GreyOut greys only those, so the on/off
         // toggle above stays usable.
@@ -69,7 +69,7 @@ public partial class SettingsPanel : UserControl
         AddTextField(names, "Screen name", g.Title, v => g.Title = v,
             "Shown in Studio and at the top of the gallery.");
         AddStyledTextField(names, "When there is nothing yet", g.EmptyMessage, v => g.EmptyMessage = v,
-            background: g.Background, text: g.TextColor);
+            background: g.Background, ink: g.TextColor);
 
         var which = AddGrid(AddCard("Which photos", "Whose photos the gallery shows."));
         AddCheckField(which, "Only the event that is running", g.CurrentEventOnly, v => g.CurrentEventOnly = v,

@@ -6,19 +6,14 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using GalnoRel.App.Ai;
 using GalnoRel.App.Studio;
 using GalnoRel.Camera;
-using GalnoRel.Camera.Capture;
-using GalnoRel.Camera.Tethering;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
 using GalnoRel.Data;
 using GalnoRel.Delivery;
 using GalnoRel.Payment;
-using GalnoRel.Payment.Sumup;
 using GalnoRel.Printing;
-using GalnoRel.Printing.Codes;
 
 namespace GalnoRel.App.Editor;
 
@@ -32,12 +27,12 @@ public partial class SettingsPanel : UserControl
         CaptureModeSettings mode)
     {
         string name = CaptureModes.NameOf(kind);
-        bool strip = kind == SessionKind.Strip;
+        bool strip = kind == SessionKind.Stills;
         body.Children.Add(new TextBlock
         {
             Text = kind switch
             {
-                SessionKind.AnimatedGif => "Frames that loop. Best as a quick "
+                SessionKind.Gif => "Frames that loop. Best as a quick "
                     + "burst after one countdown.",
                 SessionKind.Boomerang => "Frames that play forward, then back. "
                     + "A burst of 6 to 10 frames a fifth of a second apart "
@@ -88,12 +83,12 @@ public partial class SettingsPanel : UserControl
             // with "One" and the other label must not.
             AddComboField(grid, "How the shots are taken",
                 ["Count down before every shot", "One countdown, then a burst"],
-                mode.CaptureMode == Core.Models.CaptureMode.Burst
+                mode.CaptureMode == Core.Models.CaptureMode.OneCountdownThenBurst
                     ? "One countdown, then a burst"
                     : "Count down before every shot",
                 v => mode.CaptureMode = v.StartsWith("One", StringComparison.Ordinal)
-                    ? Core.Models.CaptureMode.Burst
-                    : Core.Models.CaptureMode.Normal,
+                    ? Core.Models.CaptureMode.OneCountdownThenBurst
+                    : Core.Models.CaptureMode.CountdownEachShot,
                 "A countdown before every shot gives posed photos. One "
                 + "countdown then a burst captures motion, which suits a GIF "
                 + "or boomerang.");
@@ -102,7 +97,7 @@ public partial class SettingsPanel : UserControl
                 "Long enough for a group to arrange itself, around 3 seconds.",
                 ProfileLimits.CountdownSeconds);
             // A burst has no countdown between its frames, so this field is hidden for it.
-            if (mode.CaptureMode != Core.Models.CaptureMode.Burst)
+            if (mode.CaptureMode != Core.Models.CaptureMode.OneCountdownThenBurst)
             {
                 AddSecondsField(grid, "Countdown between shots",
                     mode.DelayBetweenMs, v => mode.DelayBetweenMs = v,
@@ -129,7 +124,7 @@ public partial class SettingsPanel : UserControl
                     v => mode.FlashColor = v,
                     "White is brightest. A warmer white flatters skin under "
                     + "tungsten light.");
-                if (mode.CaptureMode == Core.Models.CaptureMode.Burst)
+                if (mode.CaptureMode == Core.Models.CaptureMode.OneCountdownThenBurst)
                 {
                     // Floored at 1 so a zero or negative frame count never reads as "0 times".
                     AddHint(grid, "This is a burst, so the screen flashes once "
@@ -163,7 +158,7 @@ public partial class SettingsPanel : UserControl
 
             // A strip in normal mode gets no advanced section. A burst adds the frame gap, and an
             // animation adds the scale-down width.
-            bool burst = mode.CaptureMode == Core.Models.CaptureMode.Burst;
+            bool burst = mode.CaptureMode == Core.Models.CaptureMode.OneCountdownThenBurst;
             if (burst || !strip)
             {
                 var extra = AddGrid(AddAdvanced(body));
@@ -222,7 +217,7 @@ public partial class SettingsPanel : UserControl
             // Redraws so the last chip names the new target.
             RedrawSessionRun();
         };
-        Place(end, picker, wide: true);
+        Place(end, picker, fullWidth: true);
 
         // The whole sequence, so a designer sees what a guest will
         // experience and why the booth would pause. It changes as the
@@ -623,8 +618,8 @@ public partial class SettingsPanel : UserControl
             buttons.Children.Add(clear);
         }
 
-        Place(body, buttons, wide: true);
-        Place(body, file, wide: true);
+        Place(body, buttons, fullWidth: true);
+        Place(body, file, fullWidth: true);
         // Height and overlay settings only matter with artwork, so they are shown only then.
         if (!s.HasCountdownImage) return;
 

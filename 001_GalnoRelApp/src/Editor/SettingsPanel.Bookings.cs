@@ -13,23 +13,16 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Wpf;
 using GalnoRel.App.Admin;
-using GalnoRel.App.Helpers;
 using GalnoRel.App.Kiosk;
 using GalnoRel.App.Studio;
 using GalnoRel.Data;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
 using GalnoRel.Delivery;
-using GalnoRel.Delivery.CloudStorage;
-using GalnoRel.Delivery.Vps;
 using GalnoRel.Payment;
-using GalnoRel.Payment.Cards;
 using GalnoRel.Printing;
 using GalnoRel.Core.Abstractions;
-using GalnoRel.Camera.Canon;
-using GalnoRel.Camera.Providers;
 using GalnoRel.Camera.Sony;
-using WinForms = System.Windows.Forms;
 
 
 namespace GalnoRel.App.Editor;
@@ -232,7 +225,7 @@ public partial class SettingsPanel : UserControl
             {
                 AddTextField(grid, "Closed headline", a.ClosedHeadline, v => a.ClosedHeadline = v,
                     "The large text guests see when the booth is closed. " +
-                    "The next opening time is added underneath.", multiline: true);
+                    "The next opening time is added underneath.", wide: true);
             }
         }
 

@@ -10,13 +10,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using GalnoRel.Ai;
 using GalnoRel.Camera;
-using GalnoRel.Camera.Plugin;
 using GalnoRel.Core;
-using GalnoRel.Core.Interfaces;
 using GalnoRel.Core.Models;
 using GalnoRel.Data;
 using GalnoRel.Delivery;
-using GalnoRel.Delivery.WooCommerce;
 using GalnoRel.Payment;
 using GalnoRel.Printing;
 using Microsoft.Win32;
@@ -120,7 +117,7 @@ public partial class SettingsPanel : UserControl
                 case DeliveryFieldKind.Secret: AddSecretField(body, field.Label, value, next => channel.Settings[key] = next, field.Info); break;
                 // Anything but "false" (any case) reads as ticked, so a missing value with no
                 // default shows as on. The box writes back only "true" or "false".
-                case DeliveryFieldKind.Check: AddCheckField(body, field.Label, !string.Equals(value, "false", StringComparison.OrdinalIgnoreCase), next => channel.Settings[key] = next ? "true" : "false", field.Info); break;
+                case DeliveryFieldKind.Toggle: AddCheckField(body, field.Label, !string.Equals(value, "false", StringComparison.OrdinalIgnoreCase), next => channel.Settings[key] = next ? "true" : "false", field.Info); break;
                 default: AddTextField(body, field.Label, value, next => channel.Settings[key] = next, field.Info, compact); break;
             }
         }

@@ -35,7 +35,7 @@ public partial class SettingsPanel
         bool charging = _profile.Screens
             .SelectMany(sc => sc.Hotspots.Where(h => !h.Hidden).SelectMany(h => h.Actions))
             .Concat(_profile.Screens.SelectMany(sc => sc.OnEnterActions))
-            .Any(a => a.Type == ActionType.Payment);
+            .Any(a => a.Type == ActionType.BeginPaymentSession);
         // The check above counts on-enter actions and visible buttons only. Hidden buttons,
         // keybinds and form submits are not counted, unlike StepsCharging.
         AddHint(g, charging
@@ -82,10 +82,10 @@ public partial class SettingsPanel
             if (screen.Form is { } form) actions.Add(form.OnSubmitActions);
             // A screen with no name is listed by its Id.
             var name = string.IsNullOrWhiteSpace(screen.Name) ? screen.Id : screen.Name;
-            if (actions.SelectMany(a => a).Any(a => a.Type == ActionType.Payment && a.PriceId == price.Id)) steps.Add(name);
+            if (actions.SelectMany(a => a).Any(a => a.Type == ActionType.BeginPaymentSession && a.PriceId == price.Id)) steps.Add(name);
         }
         // Keybinds for every screen are reported once, under a fixed label, not per screen.
-        if (_profile.Keybinds.SelectMany(k => k.Actions).Any(a => a.Type == ActionType.Payment && a.PriceId == price.Id))
+        if (_profile.Keybinds.SelectMany(k => k.Actions).Any(a => a.Type == ActionType.BeginPaymentSession && a.PriceId == price.Id))
             steps.Add("a key for every screen");
         return steps;
     }
@@ -159,13 +159,13 @@ public partial class SettingsPanel
         var p = AddCard("Taking payment", "When the guest is charged, and how long the reader is live.");
         var g = AddGrid(p);
         AddComboField(g, "Card reader is live", new[] { "Only while a screen is asking for payment", "Whenever the booth is running" },
-            options.ReaderAvailable == ReaderAvailability.Always ? "Whenever the booth is running" : "Only while a screen is asking for payment",
-            v => options.ReaderAvailable = v == "Whenever the booth is running" ? ReaderAvailability.Always : ReaderAvailability.WhileAsking,
+            options.ReaderAvailable == ReaderAvailability.WheneverTheBoothIsRunning ? "Whenever the booth is running" : "Only while a screen is asking for payment",
+            v => options.ReaderAvailable = v == "Whenever the booth is running" ? ReaderAvailability.WheneverTheBoothIsRunning : ReaderAvailability.OnlyWhileAskingForPayment,
             "Only while asking: the terminal shows \"out of order\" except while a screen asks for money, so nothing invites a tap the booth cannot honor. Waking the bus takes a few seconds each time. Whenever running: taps register instantly, but the reader looks available on every screen, and stays that way if the booth stops.");
         g = AddGrid(AddAdvanced(p));
         AddComboField(g, "Charge the card", new[] { "When the session finishes", "As soon as the card is approved" },
-            options.ChargeOn == ChargeMoment.Approval ? "As soon as the card is approved" : "When the session finishes",
-            v => options.ChargeOn = v == "As soon as the card is approved" ? ChargeMoment.Approval : ChargeMoment.SessionEnd,
+            options.ChargeOn == ChargeMoment.AsSoonAsItIsApproved ? "As soon as the card is approved" : "When the session finishes",
+            v => options.ChargeOn = v == "As soon as the card is approved" ? ChargeMoment.AsSoonAsItIsApproved : ChargeMoment.WhenTheSessionFinishes,
             "At the end: a session that fails part way costs the guest nothing and needs no refund. On approval: the money is taken before the photos, so nobody gets a free strip, but a failure afterwards is refunded by hand. On approval also clears the terminal's own \"select a product\" prompt about a second after the tap. At the end leaves it up until the hold below runs out.");
         AddIntField(g, "Give up waiting for a card after", options.TapTimeoutSeconds,
             v => options.TapTimeoutSeconds = v <= 0 ? 0 : Math.Max(minimum, v),
@@ -176,7 +176,7 @@ public partial class SettingsPanel
         if (timeout > 0 && timeout < minimum)
             AddHint(g, $"Set to {options.TapTimeoutSeconds} s. The booth raises it to the {minimum} s minimum.");
         // Chosen from ChargeOn as it stood when this card was built.
-        if (options.ChargeOn == ChargeMoment.SessionEnd)
+        if (options.ChargeOn == ChargeMoment.WhenTheSessionFinishes)
         {
             AddIntField(g, "Charge a held sale after at most", options.SaleHoldSeconds, v => options.SaleHoldSeconds = v,
                 "A terminal holds an approved sale only so long. A Nayax ships set to 40 s (its \"Vend Result Timeout\"). The booth charges at this many seconds whether or not the session has finished. To charge on the Done button instead, raise the reader's own timeout first (Nayax Core, the machine's MDB attributes), then set this a few seconds below it.",
@@ -187,7 +187,7 @@ public partial class SettingsPanel
                 ? $"Longer than a Nayax's default 40 s hold. Only safe if the reader's own vend timeout is above {options.SaleHoldSeconds + 5} s."
                 : "Within a Nayax's default 40 s hold. A longer session is charged before it ends.");
         }
-        if (options.ChargeOn == ChargeMoment.Approval)
+        if (options.ChargeOn == ChargeMoment.AsSoonAsItIsApproved)
             AddNotice(g, Muted, "Confirm Vend no longer charges the card.",
                 "The charge happens the moment the reader approves. Any Confirm Vend action on a later screen is harmless. The card is charged once per session.");
     }
@@ -200,7 +200,7 @@ public partial class SettingsPanel
         _profile.Screens
             .SelectMany(sc => sc.Hotspots.Select(h => (sc, h)))
             .SelectMany(x => x.h.Actions
-                .Where(a => a.Type == ActionType.Deliver && !string.IsNullOrEmpty(a.Target))
+                .Where(a => a.Type == ActionType.TriggerDelivery && !string.IsNullOrEmpty(a.Target))
                 .Select(a => a.Target)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Select(c => (x.sc, x.h, c)))

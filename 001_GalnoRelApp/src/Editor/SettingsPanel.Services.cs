@@ -130,8 +130,8 @@ public partial class SettingsPanel
         // The enum is mapped by exact label text. Only the AfterSession label gives AfterSession,
         // and any other string gives WhenIdle. A reworded label must change in all three places.
         AddComboField(keepForm, "Upload", ["Only while the booth is idle (kinder to the PC)", "As soon as each session ends (link works sooner)"],
-            c.Timing == CloudUploadTiming.AfterSession ? "As soon as each session ends (link works sooner)" : "Only while the booth is idle (kinder to the PC)",
-            v => c.Timing = v == "As soon as each session ends (link works sooner)" ? CloudUploadTiming.AfterSession : CloudUploadTiming.WhenIdle,
+            c.Timing == CloudUploadTiming.WhenSessionEnds ? "As soon as each session ends (link works sooner)" : "Only while the booth is idle (kinder to the PC)",
+            v => c.Timing = v == "As soon as each session ends (link works sooner)" ? CloudUploadTiming.WhenSessionEnds : CloudUploadTiming.WhenIdle,
             "While idle never slows the live view, but a guest who opens their link at once may briefly see \"still uploading\". As each session ends gives them a working link before they leave.");
         // Only photos and animation feed the estimate. The strip and the other choices do not
         // change the size shown.
@@ -279,7 +279,7 @@ public partial class SettingsPanel
                     // per iteration, and writes through current.Edit(ai).
                     AddSecretField(accountCard, field.Label, current2, v => current.Edit(ai).Set(field, v), field.Info);
                     break;
-                case AiFieldKind.Picker:
+                case AiFieldKind.Model:
                     BuildModelPicker(accountCard, ai, current, field, current2);
                     break;
                 case AiFieldKind.Choice:

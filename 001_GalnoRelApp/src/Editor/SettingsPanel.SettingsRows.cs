@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using GalnoRel.App.Editor.Controls;
 using GalnoRel.App.Kiosk;
 using GalnoRel.App.Studio;
 using GalnoRel.Core;
@@ -100,6 +99,41 @@ public partial class SettingsPanel
 
     private void AddHint(Panel body, string text) =>
         Place(body, new TextBlock { Text = text, Style = (Style)ThemeResources.Res(this, "Text.Hint") }, fullWidth: true);
+
+    /// <summary>
+    /// A tinted box with a bold headline and a line of detail. Warning is amber, Info is the
+    /// accent, and Muted is a plain grey aside.
+    /// </summary>
+    private void AddNotice(Panel body, string kind, string headline, string detail)
+    {
+        (string fill, string edge, string ink) = kind switch
+        {
+            Warning => ("Brush.WarningSoft", "Brush.Warning", "Brush.WarningText"),
+            "Info" => ("Brush.AccentSoft", "Brush.Accent", "Brush.TextPrimary"),
+            _ => ("Brush.CardMuted", "Brush.Border", "Brush.TextSecondary"),
+        };
+        StackPanel text = new();
+        text.Children.Add(new TextBlock
+        {
+            Text = headline, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap,
+            Foreground = (Brush)ThemeResources.Res(this, ink),
+        });
+        // An empty detail leaves the headline on its own.
+        if (!string.IsNullOrEmpty(detail))
+            text.Children.Add(new TextBlock
+            {
+                Text = detail, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0),
+                Foreground = (Brush)ThemeResources.Res(this, ink),
+            });
+        Place(body, new Border
+        {
+            Child = text,
+            Background = (Brush)ThemeResources.Res(this, fill),
+            BorderBrush = (Brush)ThemeResources.Res(this, edge),
+            BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
+            Padding = new Thickness(10, 6, 10, 6), Margin = new Thickness(0, 8, 0, 4),
+        }, fullWidth: true);
+    }
 
     // A button that opens the step-by-step setup guide with the given id.
     private void AddGuideButton(Panel body, string guideId)
@@ -313,7 +347,7 @@ public partial class SettingsPanel
     {
         onChange = Counted(onChange);
         AddLabel(body, label, info);
-        Place(body, new StyledTextBox(value, onChange, label, background: background, ink: ink, profile: _profile), fullWidth: true);
+        Place(body, new StyledTextBox(value, onChange, label, multiLine: false, background: background, ink: ink, profile: _profile), fullWidth: true);
     }
 
     // A plain styled single-line text field. Optional normalize runs when the field loses
@@ -568,7 +602,7 @@ public partial class SettingsPanel
     {
         onChange = Counted(onChange);
         AddLabel(body, label, info);
-        Place(body, ColorField.Create(value, onChange, alpha: alpha), fullWidth: false);
+        Place(body, ColorField.Create(value, onChange, allowAlpha: alpha), fullWidth: false);
     }
 
     // The brush for a stored colour, or null to draw nothing. A badge with no

@@ -24,7 +24,7 @@ public partial class SettingsPanel
         var media = PrinterMediaForPage(_profile.Printers.NameFor(null));
         // FrameCount is clamped to at least 1, so a mode reporting 0 frames reads as "takes 1
         // photo" and a one-photo design does not get the "Wants" warning.
-        int sessionPhotos = Math.Max(1, _profile.CaptureModes.Resolve(SessionKind.Photo, _profile.Session).FrameCount);
+        int sessionPhotos = Math.Max(1, _profile.CaptureModes.Resolve(SessionKind.Stills, _profile.Session).FrameCount);
 
         var assigned = StripDesignCatalog.Names(_profile);
         var head = new DockPanel();

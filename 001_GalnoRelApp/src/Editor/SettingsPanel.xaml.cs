@@ -148,5 +148,4 @@ public partial class SettingsPanel : UserControl
 
     private sealed record IntegrationSource(string Name, string Directory);
 
-    private sealed record StatusAction(string Label, bool Primary, Action<Button> Click);
 }
