@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using GalnoRel.Core;
+using GalnoRel.Core.Abstractions;
 using GalnoRel.Core.Cloud;
 using GalnoRel.Core.Models;
 using GalnoRel.Delivery.S3;
@@ -51,7 +52,7 @@ public partial class SettingsPanel
         AddR2FindSteps(setupGuide, !keysHidden);
         var setupForm = AddGrid(setupGuide);
         AddTextField(setupForm, "Account ID", c.AccountId, v => c.AccountId = v.Trim(),
-            "Where to find it: dash.cloudflare.com, then R2 Object Storage in the left menu. It is on the right of the R2 overview page under Account details: 32 letters and digits. It is also the part before \".r2.cloudflarestorage.com\" in the S3 endpoint shown after you create a token.", fullWidth: true);
+            "Where to find it: dash.cloudflare.com, then R2 Object Storage in the left menu. It is on the right of the R2 overview page under Account details: 32 letters and digits. It is also the part before \".r2.cloudflarestorage.com\" in the S3 endpoint shown after you create a token.", wide: true);
         AddTextField(setupForm, "Bucket name", c.Bucket, v => c.Bucket = v.Trim(),
             "Exactly as it appears in the R2 bucket list (like galnorel-photos). Photos are written under s/<code>/ inside it.");
         AddTextField(setupForm, "Access Key ID", c.AccessKeyId, v => c.AccessKeyId = v.Trim(),
@@ -59,11 +60,11 @@ public partial class SettingsPanel
         AddSecretField(setupForm, "Secret Access Key", c.SecretAccessKey, v => c.SecretAccessKey = v,
             "Where to find it: on the same page as the Access Key ID, right after you create the API token. A 64-character code. Cloudflare shows it only once, so copy it before leaving the page. If you missed it, delete the token and create a new one. It is stripped out when you export the profile.");
         AddTextField(setupForm, "Public address", c.PublicBaseUrl, v => c.PublicBaseUrl = v.Trim(),
-            "A custom domain on Cloudflare, or the bucket's r2.dev address for trying it out. Without one, uploads still happen but guests get no link.", fullWidth: true);
+            "A custom domain on Cloudflare, or the bucket's r2.dev address for trying it out. Without one, uploads still happen but guests get no link.", wide: true);
         // Outer whitespace is trimmed first, then slashes, so " /nsu/{code}/ " is stored as
         // "nsu/{code}".
         AddTextField(AddGrid(AddAdvanced(setupGuide)), "Guest link", c.LinkPattern, v => c.LinkPattern = v.Trim().Trim('/'),
-            "What comes after the public address, with {code} where the session code goes. \"{code}\" gives link.example/5WX9RVAN and \"nsu/{code}\" gives link.example/nsu/5WX9RVAN. Leave it empty for the full link.", fullWidth: true, 0, null, false);
+            "What comes after the public address, with {code} where the session code goes. \"{code}\" gives link.example/5WX9RVAN and \"nsu/{code}\" gives link.example/nsu/5WX9RVAN. Leave it empty for the full link.", wide: true, 0, null, false);
 
         // R2Storage.FromSettings can throw, which is reported as a failed connection. It can also
         // return null, which is taken to mean a required value is still blank.
@@ -192,12 +193,12 @@ public partial class SettingsPanel
             new[] { ("Pick a service", true), ("Account and key", ai.HasConnection),
                     ("Test", _aiTestPassed), ("Switch on", ai.Enabled), ("Make filters under Filters / AI", _profile.AiFilters.Count > 0) },
             null);
-        // Turning AI on or off sets every filter that has an Ai to the same value. Turning it on
+        // Turning AI on or off sets every AI filter to the same value. Turning it on
         // therefore also enables filters that were switched off one by one.
         AddCheckField(usage, "Transform photos with AI", ai.Enabled, v =>
         {
             ai.Enabled = v;
-            foreach (var f in _profile.AiFilters.Where(f => f.Ai is not null))
+            foreach (var f in _profile.AiFilters)
                 f.Enabled = v;
             RefreshCurrentCategory();
         }, "Off: no photo leaves the booth, whatever the screens offer. Filters are made under Filters / AI.");
@@ -214,15 +215,14 @@ public partial class SettingsPanel
         picker.SelectionChanged += (_, _) =>
         {
             // Re-picking the current service does nothing, so its typed settings are not rebuilt.
-            if (picker.SelectedItem is ComboBoxItem {Tag: string id} && id != ai.ServiceId)
+            if (picker.SelectedItem is ComboBoxItem {Tag: string id} && id != ai.Service)
             {
                 // Replace the settings wholesale (an AiService edits ai.Settings in place), then
                 // restore any value the guest had already typed that this service also uses.
                 var carried = ai.Settings;
-                // ServiceId must change before Resolve so Resolve returns the new service.
-                ai.ServiceId = id;
+                // Service must change before Resolve so Resolve returns the new service.
+                ai.Service = id;
                 var fresh = AiServices.Resolve(ai);
-                // The new dictionary is in place before Edit runs, so values are written into it.
                 // Keys the new service lacks are dropped.
                 ai.Settings = new Dictionary<string, string>();
                 foreach (var field in fresh.Fields)
@@ -230,7 +230,7 @@ public partial class SettingsPanel
                     // The default applies only when the key is absent. A carried empty string
                     // stays empty and is then skipped.
                     var value = carried.GetValueOrDefault(field.Key) ?? field.Default;
-                    if (!string.IsNullOrEmpty(value)) fresh.Edit(ai).Set(field, value);
+                    if (!string.IsNullOrEmpty(value)) ai.Settings[field.Key] = value;
                 }
                 RefreshCurrentCategory();
             }
@@ -276,17 +276,17 @@ public partial class SettingsPanel
             {
                 case AiFieldKind.Secret:
                     // Each setter captures its own loop field, since a foreach variable is fresh
-                    // per iteration, and writes through current.Edit(ai).
-                    AddSecretField(accountCard, field.Label, current2, v => current.Edit(ai).Set(field, v), field.Info);
+                    // per iteration, and writes the answer under the field's key.
+                    AddSecretField(accountCard, field.Label, current2, v => ai.Settings[field.Key] = v, field.Info);
                     break;
                 case AiFieldKind.Model:
                     BuildModelPicker(accountCard, ai, current, field, current2);
                     break;
                 case AiFieldKind.Choice:
-                    AddComboField(accountCard, field.Label, field.Options?.ToArray() ?? [], current2, v => current.Edit(ai).Set(field, v), field.Info);
+                    AddComboField(accountCard, field.Label, field.Options?.ToArray() ?? [], current2, v => ai.Settings[field.Key] = v, field.Info);
                     break;
                 default:
-                    AddTextField(accountCard, field.Label, current2, v => current.Edit(ai).Set(field, v), field.Info);
+                    AddTextField(accountCard, field.Label, current2, v => ai.Settings[field.Key] = v, field.Info);
                     break;
             }
         }
@@ -306,8 +306,78 @@ public partial class SettingsPanel
         AddCheckField(extra, "If a photo fails, try once more", ai.RetryOnFailure, v => ai.RetryOnFailure = v,
             "Retries after a dropped connection or a busy service. A refused picture is not retried.");
         AddTextField(extra, "Keep-faces sentence", ai.KeepFacesClause, v => ai.KeepFacesClause = v,
-            "Added to the end of a filter's prompt when the filter asks to keep faces. Change it if your model ignores it.", fullWidth: true, 0, null, false);
+            "Added to the end of a filter's prompt when the filter asks to keep faces. Change it if your model ignores it.", wide: true, 0, null, false);
         BuildAiUsage();
+    }
+
+    /// <summary>
+    /// The service's models with their prices, in a box that also takes a model typed by hand,
+    /// which is sent as typed.
+    /// </summary>
+    private void BuildModelPicker(Panel body, AiSettings ai, AiService service, AiField field, string current)
+    {
+        Action<string> onChange = Counted<string>(v => ai.Settings[field.Key] = v);
+        AddLabel(body, field.Label, field.Info);
+        var picker = new ComboBox { IsEditable = true, Width = TextFieldWidth, HorizontalAlignment = HorizontalAlignment.Left };
+        foreach (var model in service.Models)
+            picker.Items.Add(new ComboBoxItem { Content = model.Id, ToolTip = model.Name + " · " + model.Cost });
+        picker.Text = current;
+        // A pick from the list and a typed name both land in Text.
+        picker.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent,
+            new TextChangedEventHandler((_, _) => onChange(picker.Text.Trim())));
+        Place(body, picker);
+    }
+
+    /// <summary>
+    /// Sends one small picture through the chosen service with the key as typed, and says on the
+    /// line beside the button whether it came back.
+    /// </summary>
+    private async void TestAiClicked(object sender, RoutedEventArgs e)
+    {
+        var button = (Button)sender;
+        var result = ((Panel)button.Parent).Children.OfType<TextBlock>().Last();
+        var ai = _profile.Ai;
+        var service = GalnoRel.Ai.AiProviders.Create(ai);
+        if (service is null || !ai.HasConnection)
+        {
+            result.Text = "Fill in the key first.";
+            result.Foreground = (Brush)ThemeResources.Res(this, "Brush.WarningText");
+            return;
+        }
+        button.IsEnabled = false;
+        result.Foreground = (Brush)ThemeResources.Res(this, "Brush.TextSecondary");
+        result.Text = "Sending a small test picture…";
+        var start = DateTime.UtcNow;
+        AiResult answer;
+        try
+        {
+            // At least 10 seconds, even when the booth's own limit is shorter.
+            using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(10, ai.TimeoutSeconds)));
+            answer = await service.TransformAsync(TestCardJpeg(),
+                new AiRequest("Make this picture a little brighter. Change nothing else.", AiServices.ModelFor(ai, null)), limit.Token);
+        }
+        catch (OperationCanceledException) { answer = AiResult.Failed("No answer within the time limit", DateTime.UtcNow - start); }
+        catch (Exception ex) { answer = AiResult.Failed(ex.Message, DateTime.UtcNow - start); }
+        button.IsEnabled = true;
+        var seconds = (DateTime.UtcNow - start).TotalSeconds;
+        result.Text = answer.Outcome switch
+        {
+            AiOutcome.Done => $"Connected. A picture came back in {seconds:0.#} s.",
+            AiOutcome.Refused => "The key works, but the service declined the test picture: " + answer.Reason,
+            _ => "Could not connect: " + answer.Reason,
+        };
+        result.Foreground = (Brush)ThemeResources.Res(this, answer.Outcome switch
+        {
+            AiOutcome.Done => "Brush.Accent",
+            AiOutcome.Refused => "Brush.WarningText",
+            _ => "Brush.Danger",
+        });
+        // The first success ticks the Test step; a later failure leaves it ticked.
+        if (answer.Outcome == AiOutcome.Done && !_aiTestPassed)
+        {
+            _aiTestPassed = true;
+            RefreshCurrentCategory();
+        }
     }
 
     /// <summary>
@@ -386,7 +456,7 @@ public partial class SettingsPanel
         AddGuideButton(ntfy, "ntfy");
         // Each typed topic is passed through NtfyNotifier.NormalizeTopic before it is stored.
         AddTextField(ntfy, "ntfy topic", m.AlertTopic, v => m.AlertTopic = v,
-            "Install the free ntfy app, subscribe to a long made-up topic name, and type the same name here (like my-booth-4f9c2, not the ntfy.sh address). Anyone who knows the name can read the alerts. Leave blank to send nothing.", fullWidth: true,
+            "Install the free ntfy app, subscribe to a long made-up topic name, and type the same name here (like my-booth-4f9c2, not the ntfy.sh address). Anyone who knows the name can read the alerts. Leave blank to send nothing.", wide: true,
             normalize: GalnoRel.Delivery.Ntfy.NtfyNotifier.NormalizeTopic);
         var (alertTest, alertResult) = AddTestRow(ntfy, "Send a test alert");
         alertTest.Click += async (_, _) =>
@@ -412,5 +482,13 @@ public partial class SettingsPanel
         };
         AddHint(ntfy, "No account needed. A missed alert never stops the booth. Which alerts go out is set below.");
         BuildAlertList(m);
+    }
+
+    /// <summary>Every alert the booth can send, each with its own switch and words.</summary>
+    private void BuildAlertList(MonitoringSettings m)
+    {
+        var card = AddCard("Which alerts go out", "Each one has its own switch and its own words. The phone app gets the same ones.");
+        var booth = GalnoRel.Core.Cloud.BoothIdentity.Load().Name;
+        foreach (var kind in AlertKinds.All) AddAlertRule(card, m, kind, booth);
     }
 }

@@ -372,6 +372,14 @@ public partial class SettingsPanel
         }
         block.Children.Add(head);
 
+        // The kind's rule, made on the first edit with the state and words the booth already uses.
+        AlertRule Rule()
+        {
+            if (!m.Alerts.TryGetValue(kind.Id, out var rule))
+                m.Alerts[kind.Id] = rule = new AlertRule { Enabled = AlertKinds.IsOn(m, kind.Id), Message = AlertKinds.MessageFor(m, kind.Id) };
+            return rule;
+        }
+
         TextBox box = new()
         {
             Text = AlertKinds.MessageFor(m, kind.Id),
@@ -381,11 +389,10 @@ public partial class SettingsPanel
                 ? "{booth} is this booth's name, {detail} what went wrong, {time} the time it happened."
                 : "{booth} is this booth's name, {time} the time it happened.",
         };
-        Action<string> onMessage = Counted(text =>
+        Action<string> onMessage = Counted<string>(text =>
         {
             // This is keyed by kind id, so each alert keeps its own message.
-            m.Notifications.AlertMessages[kind.Id] = text;
-            Changed();
+            Rule().Message = text;
         });
         // This handler is attached before the preview's, and handlers run in the order added, so
         // the model already holds the new text when the preview reads it back.
@@ -407,13 +414,12 @@ public partial class SettingsPanel
         showPreview();
         block.Children.Add(preview);
 
-        Action<bool> onEnabled = Counted(checkedNow =>
+        Action<bool> onEnabled = Counted<bool>(checkedNow =>
         {
             // The switch is written into the model, and the box is disabled so its message cannot
             // be edited while the alert is off.
-            m.Notifications.AlertsOn[kind.Id] = checkedNow;
+            Rule().Enabled = checkedNow;
             box.IsEnabled = checkedNow;
-            Changed();
         });
         on.Checked += (_, _) => onEnabled(true);
         on.Unchecked += (_, _) => onEnabled(false);
