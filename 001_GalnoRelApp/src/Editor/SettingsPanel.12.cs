@@ -416,6 +416,21 @@ namespace GalnoRel.App.Editor
                 : _stickyWidth;
         }
 
+        /// <summary>
+        /// The scroll offset that brings the element to the top of the page, just below a sticky
+        /// card docked above it. An element a rebuild has taken off the page gives the offset the
+        /// page stands at, so the rebuilt page stays where it was.
+        /// </summary>
+        private double UnderTheSticky(FrameworkElement element)
+        {
+            if (!element.IsDescendantOf(PageScroller)) return PageScroller.VerticalOffset;
+            return element.TransformToAncestor(PageScroller).Transform(new Point()).Y + PageScroller.VerticalOffset;
+        }
+
+        /// <summary>Scrolls the page once the rebuilt page has been laid out.</summary>
+        private void ScrollShelfTo(double offset) =>
+            Dispatcher.BeginInvoke(new Action(() => PageScroller.ScrollToVerticalOffset(offset)), DispatcherPriority.Loaded);
+
         // A FieldGrid places the row as a half; a plain panel gets the row whole.
         private static void PlaceRow(Panel body, UIElement row)
         {
@@ -595,41 +610,12 @@ namespace GalnoRel.App.Editor
                 Background = (Brush)ThemeResources.Res(this, "Brush.CardMuted"),
             };
             var clear = new Button { Content = "Remove", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-
-            void Show()
-            {
-                thumb.Child = ProfilePicture.Render(_profileDirectory, _profile.Name, 62);
-                // Remove works only while a picture file is set.
-                clear.IsEnabled = _profile.LogoFileName is not null;
-            }
-
+            // The editor copies a chosen picture into the profile and draws it on the thumb.
+            var editor = new BoothPictureEditor(this, thumb, clear);
             var choose = new Button { Content = "Choose picture...", VerticalAlignment = VerticalAlignment.Center };
-            choose.Click += (_, _) =>
-            {
-                var dialog = new Microsoft.Win32.OpenFileDialog
-                {
-                    Title = "Choose a profile picture", Filter = "Images|*.png;*.jpg;*.jpeg|All files|*.*", Multiselect = false,
-                };
-                if (dialog.ShowDialog() != true) return;
-                try
-                {
-                    // When the file cannot be read, the throw happens before the assignment, so
-                    // the old picture stays.
-                    _profile.LogoFileName = Core.ProfileLogo.Copy(_profileDirectory, dialog.FileName)
-                                            ?? throw new Core.PersistenceException("That file could not be read as an image.");
-                    Show();
-                    ProfileEdited?.Invoke(this, EventArgs.Empty);
-                }
-                catch (Exception ex) { ShowError("Could not use that picture: " + ex.Message, "Profile picture"); }
-            };
-            clear.Click += (_, _) =>
-            {
-                Core.ProfileLogo.Clear(_profileDirectory);
-                _profile.LogoFileName = null;
-                Show();
-                ProfileEdited?.Invoke(this, EventArgs.Empty);
-            };
-            Show();
+            choose.Click += editor.Choose;
+            clear.Click += editor.Clear;
+            editor.Refresh();
 
             panel.Children.Add(thumb); panel.Children.Add(choose); panel.Children.Add(clear);
             card.Children.Add(panel);

@@ -121,7 +121,7 @@ public partial class SettingsPanel : UserControl
         AddComboField(left, "Country code for phone numbers",
             CountryCodes.All.Select(c => c.Label).ToArray(),
             CountryCodes.Find(messaging.PhoneCountry).Label,
-            v => { messaging.PhoneCountry = CountryCodes.LabelToCode(v); },
+            v => { messaging.PhoneCountry = CountryCodes.FromLabel(v)?.Iso ?? ""; },
             "The code the phone keyboard starts on. Guests can pick another on the keyboard. Numbers are texted in full international form, like +15615550123.");
         // Each message edit is written to the profile and then redrawn in the preview.
         AddTextField(left, "Text message", messaging.SmsMessage, v => { messaging.SmsMessage = v; UpdateMessagePreviews(); },

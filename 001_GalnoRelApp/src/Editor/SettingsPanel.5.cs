@@ -68,32 +68,7 @@ public partial class SettingsPanel : UserControl
         Button addButton = new() { Content = "+ Add a key", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(8, 0, 0, 0) };
         addButton.Click += (_, _) =>
         {
-            // Blocked until the profile has a folder, because a key's sounds are stored there.
-            if (string.IsNullOrWhiteSpace(_profile.ProfileFolder))
-            {
-                ShowHint("Save the profile first, then add a key. Its sounds live in the profile's folder.");
-                return;
-            }
-
-            // Empty is "pick a key" (the cue a button uses too), so there is nothing to resolve to
-            // and the command stays greyed out until one is pressed.
-            var bind = new Keybind();
-            bind.Actions.Add(new BoothAction { Type = "ai.repeat", Settings = { ["GenerationId"] = "" } });
-            // A screen tag means the key works only there. A null tag, meaning Every screen, puts
-            // it in the profile's list.
-            if (((ComboBoxItem?)pick.SelectedItem)?.Tag is Screen only && !only.Keybinds.Contains(bind))
-            {
-                only.Keybinds.Add(bind);
-            }
-            else if (!_profile.Keybinds.Contains(bind))
-            {
-                _profile.Keybinds.Add(bind);
-            }
-
-            // Raising the edit before the rebuild also queues the live-preview redraw when one is
-            // hooked.
-            ProfileEdited?.Invoke(this, EventArgs.Empty);
-            RefreshCurrentCategory();
+            AddKeybind(pick);
             ScrollShelfTo(UnderTheSticky(pick));
         };
         addRow.Children.Add(pick);

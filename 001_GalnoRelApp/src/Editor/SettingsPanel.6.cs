@@ -286,7 +286,7 @@ namespace GalnoRel.App.Editor
             MicrositeSettings s = this._profile.Microsite;
 
             StackPanel choice = AddCard("Guest microsite", "The page a guest opens from their link. Off: guests get the built-in gallery.");
-            FieldGrid toggle = this.AddGrid(choice);
+            FieldGrid toggle = AddGrid(choice);
             // This is the only field here that redraws the category when it changes.
             this.AddCheckField(toggle, "Use my custom microsite", s.UseCustom, value => { s.UseCustom = value; this.RefreshCurrentCategory(); }, "Serves the page you build below. Off: the built-in gallery.");
             Button preview = new Button { Content = "Preview in browser", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
@@ -298,7 +298,7 @@ namespace GalnoRel.App.Editor
             this.AddTextField(toggle, "Browser tab name", s.Title, value => s.Title = value, "The name in the guest's browser tab and when they share the link. The words on the page are the blocks below.");
             AddHint(choice, "Preview in browser opens the same page as the phone on the right, full size.");
 
-            FieldGrid design = this.AddGrid(AddCard("Theme", "Colors and branding for the page."));
+            FieldGrid design = AddGrid(AddCard("Theme", "Colors and branding for the page."));
             this.AddColorField(design, "Background", s.BackgroundColor, value => s.BackgroundColor = value);
             this.AddColorField(design, "Card", s.CardColor, value => s.CardColor = value);
             this.AddColorField(design, "Text", s.TextColor, value => s.TextColor = value);
@@ -323,7 +323,7 @@ namespace GalnoRel.App.Editor
             // Added after the rows so the add control always sits at the bottom of the list.
             this.BuildAddMicrositeBlock(content, s);
 
-            FieldGrid photos = this.AddGrid(AddCard("Photos", "Which of the session's pictures appear. Only what Cloud uploads can show."));
+            FieldGrid photos = AddGrid(AddCard("Photos", "Which of the session's pictures appear. Only what Cloud uploads can show."));
             this.AddCheckField(photos, "The photo strip", s.ShowStrip, value => s.ShowStrip = value);
             this.AddCheckField(photos, "The individual photos", s.ShowPhotos, value => s.ShowPhotos = value);
             this.AddCheckField(photos, "The GIF / boomerang", s.ShowAnimation, value => s.ShowAnimation = value);

@@ -644,7 +644,7 @@ public partial class SettingsPanel : UserControl
                 Style = (Style)ThemeResources.Res(this, "Text.Hint"),
                 Foreground = (Brush)ThemeResources.Res(this, "Brush.Danger"),
                 TextWrapping = TextWrapping.Wrap
-            }, wide: true);
+            }, fullWidth: true);
         }
 
         // Each entered height goes through SafeCountdownImageHeight before it is stored.

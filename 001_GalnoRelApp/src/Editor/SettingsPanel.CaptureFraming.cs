@@ -67,7 +67,7 @@ public partial class SettingsPanel
                 Child = thumb,
                 Margin = new Thickness(0, 0, 10, 0),
             };
-            var clip = square.Clip(6);
+            var clip = Rounded.Clip(square, 6);
             // The 10 px gap moves to the wrapping square, so the thumb itself sits flush inside
             // the clip.
             thumb.Margin = new Thickness(0);

@@ -123,7 +123,7 @@ public partial class SettingsPanel
             var charging = StepsCharging(price);
             // The question is asked only when some step charges this price. With none, the price
             // is removed straight away. Steps that still name its Id are left as they are.
-            if (charging.Count > 0 && WpfHelpers.Ask($"{string.Join(", ", charging)} charge this price.\nRemove it anyway? Those steps will charge nothing.", "Custom prices") != System.Windows.MessageBoxResult.Yes) return;
+            if (charging.Count > 0 && MessageBox.Show(Window.GetWindow(this), $"{string.Join(", ", charging)} charge this price.\nRemove it anyway? Those steps will charge nothing.", "Custom prices", MessageBoxButton.YesNo, MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes) return;
             _profile.PaymentOptions.CustomPrices.Remove(price);
             list.Children.Remove(row);
             ProfileEdited?.Invoke(this, EventArgs.Empty);

@@ -164,7 +164,7 @@ public partial class SettingsPanel
             // only shows the hint.
             if (int.TryParse(percentBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var at))
             {
-                storePercent(ProfileLimits.SwapPercent.Clamp(at));
+                storePercent((int)ProfileLimits.SwapPercent.Clamp(at));
                 read?.Invoke();
             }
             else
