@@ -265,6 +265,148 @@ public partial class SettingsPanel
         return card;
     }
 
+    /// <summary>The buttons whose steps pick this AI look, with the screen each is on.</summary>
+    private IEnumerable<(Screen Screen, Hotspot Hotspot)> AiFilterButtonsFor(string id) =>
+        _profile.Screens
+            .SelectMany(s => s.Hotspots.Select(h => (Screen: s, Hotspot: h)))
+            .Where(b => b.Hotspot.Actions.Any(a => a.Type == ActionType.SelectAiFilter
+                                                   && string.Equals(a.Target, id, StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>The strip designs that apply this AI look to their photos, the default print included.</summary>
+    private IEnumerable<string> DesignsLinkedTo(string id)
+    {
+        if (string.Equals(_profile.StripLayout.AiFilterId, id, StringComparison.OrdinalIgnoreCase)) yield return "Default print";
+        foreach (var (name, layout) in _profile.StripDesigns)
+            if (string.Equals(layout.AiFilterId, id, StringComparison.OrdinalIgnoreCase)) yield return name;
+    }
+
+    /// <summary>The name, or the name with the first free number after it: "Look", "Look 2", "Look 3".</summary>
+    private string UniqueAiFilterName(string name)
+    {
+        var taken = _profile.AiFilters.Select(f => f.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (!taken.Contains(name)) return name;
+        int n = 2;
+        while (taken.Contains($"{name} {n}")) n++;
+        return $"{name} {n}";
+    }
+
+    /// <summary>The id, or the id with the first free number after it, so two looks never share one.</summary>
+    private string UniqueAiFilterId(string id)
+    {
+        var taken = _profile.AiFilters.Select(f => f.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (!taken.Contains(id)) return id;
+        int n = 2;
+        while (taken.Contains($"{id}-{n}")) n++;
+        return $"{id}-{n}";
+    }
+
+    /// <summary>
+    /// Shows a picture of the profile's on the image, or hides the image when there is none or
+    /// it cannot be read.
+    /// </summary>
+    private void TryShowImage(Image image, string? path)
+    {
+        image.Visibility = Visibility.Collapsed;
+        if (string.IsNullOrWhiteSpace(path)) return;
+        var full = ProfileLoader.ResolveAsset(_profile, path);
+        if (!File.Exists(full)) return;
+        try
+        {
+            image.Source = LoadThumb(File.ReadAllBytes(full));
+            image.Visibility = Visibility.Visible;
+        }
+        catch (Exception) { /* not a picture: it stays hidden */ }
+    }
+
+    /// <summary>A picture from its bytes, decoded small and frozen so any thread can draw it.</summary>
+    private static System.Windows.Media.ImageSource LoadThumb(byte[] bytes)
+    {
+        var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+        bitmap.BeginInit();
+        bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        bitmap.DecodePixelWidth = 480;
+        bitmap.StreamSource = new MemoryStream(bytes);
+        bitmap.EndInit();
+        bitmap.Freeze();
+        return bitmap;
+    }
+
+    /// <summary>
+    /// The open AI look's fields: its name and words, the guest's own words, the model, the
+    /// sample and reference pictures, and a try on a photo of your own.
+    /// </summary>
+    private void BuildAiFilterEditor(StackPanel body, AiFilter filter)
+    {
+        var grid = AddGrid(body);
+        AddTextField(grid, "Name", filter.Name, v => filter.Name = v.Trim(), "What the guest sees on the button and what the designs list.");
+        AddTextField(grid, "Description", filter.Description, v => filter.Description = v.Trim(), "One short line under the name.");
+        AddCheckField(grid, "On", filter.Enabled, v => filter.Enabled = v, "Off: buttons and designs that give it hand over the plain photo.");
+
+        AddLabel(body, "Prompt", "What the service is asked to do with the photo. Tokens such as {name} are filled in from the guest's answers.");
+        var onPrompt = Counted<string>(v => filter.Prompt = v);
+        var prompt = new TextBox { Text = filter.Prompt, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90 };
+        prompt.TextChanged += (_, _) => onPrompt(prompt.Text);
+        Place(body, prompt, fullWidth: true);
+
+        var more = AddGrid(body);
+        AddCheckField(more, "Keep faces", filter.KeepFaces, v => filter.KeepFaces = v, "Adds the keep-faces sentence from AI Setup to the prompt.");
+        // The first option stands for no guest field and is stored as null.
+        var fields = new List<string> { "(no guest words)" };
+        fields.AddRange(_profile.Screens.Where(s => s.Form is not null).SelectMany(s => s.Form!.Fields).Select(f => f.Id).Distinct());
+        AddComboField(more, "Guest's own words from", fields.ToArray(), filter.GuestPromptFieldId ?? fields[0],
+            v => filter.GuestPromptFieldId = v == fields[0] ? null : v, "A form answer quoted into the prompt, so a guest can ask for their own look.");
+        // The first option clears the override, so the look follows the model under AI Setup.
+        var service = AiServices.Resolve(_profile.Ai);
+        var models = new List<string> { "The model under AI Setup" };
+        models.AddRange(service.Models.Select(m => m.Name + "  -  " + m.Cost));
+        var chosen = service.Models.FirstOrDefault(m => string.Equals(m.Id, filter.ModelOverride, StringComparison.OrdinalIgnoreCase));
+        AddComboField(more, "Model", models.ToArray(), chosen is null ? models[0] : chosen.Name + "  -  " + chosen.Cost,
+            v => filter.ModelOverride = v == models[0] ? null : service.Models.FirstOrDefault(m => m.Name + "  -  " + m.Cost == v)?.Id ?? filter.ModelOverride,
+            "A look can use a cheaper or better model than the rest of the booth.");
+
+        AddLabel(body, "Sample", "A photo this look made, shown on its card.");
+        var sampleThumb = new Image { Width = 96, Height = 64, Stretch = System.Windows.Media.Stretch.Uniform, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 8, 0) };
+        TryShowImage(sampleThumb, filter.SampleImage);
+        var chooseSample = new Button { Content = "Choose…", Padding = new Thickness(8, 3, 8, 3), Margin = new Thickness(0, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
+        var clearSample = new Button { Content = "Clear", Padding = new Thickness(8, 3, 8, 3), VerticalAlignment = VerticalAlignment.Center };
+        chooseSample.Click += (_, _) =>
+        {
+            var picked = MediaPicker.Pick(Window.GetWindow(this), _profile, _profileDirectory, "Choose a sample picture", "Images|*.png;*.jpg;*.jpeg;*.webp|All files|*.*");
+            if (picked is null) return;
+            try
+            {
+                filter.SampleImage = ProfileAssets.CopyInto(_profileDirectory, "assets", picked);
+                TryShowImage(sampleThumb, filter.SampleImage);
+                ProfileEdited?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception ex) { SetStatus("Could not copy the picture: " + ex.Message); }
+        };
+        clearSample.Click += (_, _) =>
+        {
+            filter.SampleImage = null;
+            sampleThumb.Visibility = Visibility.Collapsed;
+            ProfileEdited?.Invoke(this, EventArgs.Empty);
+        };
+        Place(body, new StackPanel { Orientation = Orientation.Horizontal, Children = { sampleThumb, chooseSample, clearSample } }, fullWidth: true);
+
+        AddLabel(body, "Reference pictures", $"Sent along with the photo, up to {AiFilter.MaxReferences}. Say in the prompt what each one is for.");
+        var refs = new WrapPanel();
+        FillReferenceImages(filter, refs);
+        Place(body, refs, fullWidth: true);
+
+        // The try shows the chosen photo and what came back side by side.
+        var tryButton = new Button { Content = "Try it on a photo…", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        var status = new TextBlock { Style = (Style)ThemeResources.Res(this, "Text.Hint"), TextWrapping = TextWrapping.Wrap };
+        var before = new Image { Height = 160, Margin = new Thickness(0, 0, 8, 0) };
+        var after = new Image { Height = 160 };
+        var pair = new StackPanel { Orientation = Orientation.Horizontal, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0), Children = { before, after } };
+        tryButton.Click += (_, _) => TryFilter(filter, tryButton, pair, before, after, status);
+        Place(body, tryButton, fullWidth: true);
+        Place(body, status, fullWidth: true);
+        Place(body, pair, fullWidth: true);
+        AddHint(body, "A try is charged by the service as one photo.");
+    }
+
     private void BuildFramingCard()
     {
         var framing = _profile.Framing;

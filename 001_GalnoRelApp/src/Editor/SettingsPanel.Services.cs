@@ -316,15 +316,18 @@ public partial class SettingsPanel
     /// </summary>
     private void BuildModelPicker(Panel body, AiSettings ai, AiService service, AiField field, string current)
     {
-        Action<string> onChange = Counted<string>(v => ai.Settings[field.Key] = v);
         AddLabel(body, field.Label, field.Info);
         var picker = new ComboBox { IsEditable = true, Width = TextFieldWidth, HorizontalAlignment = HorizontalAlignment.Left };
         foreach (var model in service.Models)
-            picker.Items.Add(new ComboBoxItem { Content = model.Id, ToolTip = model.Name + " · " + model.Cost });
-        picker.Text = current;
-        // A pick from the list and a typed name both land in Text.
-        picker.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent,
-            new TextChangedEventHandler((_, _) => onChange(picker.Text.Trim())));
+            picker.Items.Add(new ComboBoxItem { Content = model.Name + "  -  " + model.Cost, Tag = model.Id });
+        picker.SelectedItem = picker.Items.Cast<ComboBoxItem>().FirstOrDefault(i => string.Equals((string)i.Tag!, current, StringComparison.OrdinalIgnoreCase));
+        // A model the list lacks shows as typed.
+        if (picker.SelectedItem is null) picker.Text = current;
+        HookAiFieldCombo(ai, field, picker);
+        picker.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) =>
+        {
+            if (!_building) ProfileEdited?.Invoke(this, EventArgs.Empty);
+        }));
         Place(body, picker);
     }
 
