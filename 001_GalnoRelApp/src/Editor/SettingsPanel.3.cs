@@ -30,13 +30,6 @@ public partial class SettingsPanel : UserControl
         };
         AutomationProperties.SetName(text, "Code");
         text.ToolTip = "The code a guest types. Letters and digits; upper or lower case both work.";
-        // Only a notice while typing; code.Code changes on LostFocus, after the text goes through
-        // SafeCode.
-        text.TextChanged += delegate
-        {
-            CodeEdited();
-        };
-        text.LostFocus += delegate { SetText(text, Save.DiscountCodes.SafeCode(text.Text), code.Code, v => code.Code = v); SaveDiscounts(); };
         Grid.SetColumn(text, 0);
         grid.Children.Add(text);
 
@@ -47,7 +40,7 @@ public partial class SettingsPanel : UserControl
         kind.Items.Add("Dollars");
         // Dollars is chosen only when Percent is 0 and Amount is above 0; a code with neither set
         // opens as Percent. This is set before SelectionChanged is wired below, so loading a row
-        // never runs DiscountKindChanged.
+        // never rewrites the discount.
         kind.SelectedIndex = code.Percent > 0 || code.Amount <= 0 ? 0 : 1;
         AutomationProperties.SetName(kind, "Takes off");
         Grid.SetColumn(kind, 1);
@@ -77,31 +70,11 @@ public partial class SettingsPanel : UserControl
         Grid.SetColumn(value, 2);
         grid.Children.Add(value);
 
-        kind.SelectionChanged += delegate
-        {
-            prefix.Text = kind.SelectedIndex == 0 ? "" : "$";
-            suffix.Text = kind.SelectedIndex == 0 ? "% off" : "off";
-            DiscountKindChanged(kind, prefix, suffix);
-        };
-        figure.TextChanged += delegate { DiscountValueEdited(kind, figure); };
-        figure.LostFocus += delegate { DiscountValueCommitted(kind, figure, code); };
-
         var enabled = new CheckBox { Content = "On", IsChecked = code.Enabled, VerticalAlignment = VerticalAlignment.Center };
-        enabled.Checked += delegate { code.Enabled = true; SaveDiscounts(); CodesRevised(); };
-        enabled.Unchecked += delegate { code.Enabled = false; SaveDiscounts(); CodesRevised(); };
         Grid.SetColumn(enabled, 3);
         grid.Children.Add(enabled);
 
         var remove = new Button { Content = "Remove", Padding = new Thickness(10, 3, 10, 3), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
-        remove.Click += delegate
-        {
-            list.Children.Remove(entry);
-            // The code leaves the settings list before SaveDiscounts, so the saved list no longer
-            // holds it.
-            options.DiscountCodes.Remove(code);
-            uses.CountUsesFor(code.Code, 0);
-            SaveDiscounts(); CodesRevised();
-        };
         Grid.SetColumn(remove, 4);
         grid.Children.Add(remove);
 
@@ -141,54 +114,31 @@ public partial class SettingsPanel : UserControl
         var capText = new TextBlock { Text = "uses at most", VerticalAlignment = VerticalAlignment.Center };
         capText.ToolTip = cap.ToolTip = "How many sessions this code may ever discount on this booth. Leave it blank for no limit.";
 
-        // How long the code lasts is at most one of two things at once: a last day, or a number of days from its first use.
-        // Choosing one clears the other, because a code is asked the question either way and never needs both.
-        void LifeChanged()
+        // The row's editor reads every box back into the code and reports the edit. Its handlers
+        // are wired after the boxes are filled, so loading a row edits nothing.
+        var editor = new DiscountCodeEditor
         {
-            endsOn.Visibility = lasts.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
-            days.Visibility = daysText.Visibility = lasts.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
-        }
-        lasts.SelectionChanged += delegate
-        {
-            LifeChanged();
-            // Every branch stores at most one of EndsOn and LastsDays, so a saved code never
-            // carries both.
-            if (lasts.SelectedIndex == 0) { code.EndsOn = null; code.LastsDays = null; WriteDates(code, entry, life, used); SaveDiscounts(); CodesRevised(); }
-            else if (lasts.SelectedIndex == 1) { code.LastsDays = null; code.EndsOn = DateOnly.FromDateTime(endsOn.SelectedDate ?? DateTime.Today.AddDays(30)); WriteDates(code, entry, life, used); SaveDiscounts(); CodesRevised(); }
-            else { code.EndsOn = null; code.LastsDays = (int.TryParse(days.Text, out int d) && d > 0 ? d : 30); WriteDates(code, entry, life, used); SaveDiscounts(); CodesRevised(); }
+            Panel = this, Code = code, Uses = uses, Options = options, List = list, Entry = entry, Text = text, Used = used,
+            Kind = kind, Value = figure, Prefix = prefix, Suffix = suffix, EndsOn = endsOn, Lasts = lasts, Days = days,
+            DaysText = daysText, Cap = cap,
         };
-        endsOn.SelectedDateChanged += delegate
-        {
-            // Dates picked while another option is chosen stay in the picker only, and are read
-            // again if the operator switches to "Ends on a date".
-            if (lasts.SelectedIndex == 1) { code.EndsOn = DateOnly.FromDateTime(endsOn.SelectedDate ?? DateTime.Today.AddDays(30)); WriteDates(code, entry, life, used); SaveDiscounts(); CodesRevised(); }
-        };
-        days.TextChanged += delegate
-        {
-            // Partial or invalid text ("", "0", "-") changes nothing here; the stored value stays
-            // until a valid one is typed.
-            if (lasts.SelectedIndex == 2 && int.TryParse(days.Text, out int d) && d > 0) { code.LastsDays = d; WriteDates(code, entry, life, used); SaveDiscounts(); CodesRevised(); }
-        };
-        // On leaving, any text that was not stored is replaced by the stored length, or 30 if none
-        // is stored, so the box never shows a figure the code does not have.
-        days.LostFocus += delegate { if (lasts.SelectedIndex != 2 || !int.TryParse(days.Text, out int d) || d < 1) days.Text = (code.LastsDays ?? 30).ToString(System.Globalization.CultureInfo.InvariantCulture); };
-        cap.TextChanged += delegate
-        {
-            // A blank box means no cap. Text that is not a positive whole number leaves MaxUses as
-            // it was, and LostFocus puts the stored value back.
-            if (string.IsNullOrWhiteSpace(cap.Text)) { code.MaxUses = null; WriteDates(code, entry, life, used); SaveDiscounts(); CodesRevised(); }
-            else if (int.TryParse(cap.Text, out int n) && n > 0) { code.MaxUses = n; WriteDates(code, entry, life, used); SaveDiscounts(); CodesRevised(); uses.CountUsesFor(code.Code, 0); }
-        };
-        cap.LostFocus += delegate
-        {
-            // A blank box is a valid "no limit", so it is kept as typed.
-            if (string.IsNullOrWhiteSpace(cap.Text)) return;
-            if (!int.TryParse(cap.Text, out int n) || n < 1) cap.Text = code.MaxUses?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
-        };
-
+        text.TextChanged += editor.CodeChanged;
+        text.LostFocus += editor.CodeLostFocus;
+        kind.SelectionChanged += editor.KindChanged;
+        figure.TextChanged += editor.ValueChanged;
+        figure.LostFocus += editor.ValueLostFocus;
+        enabled.Checked += editor.Enable;
+        enabled.Unchecked += editor.Disable;
+        remove.Click += editor.Remove;
+        lasts.SelectionChanged += editor.LastsChanged;
+        endsOn.SelectedDateChanged += editor.EndsOnChanged;
+        days.TextChanged += editor.DaysChanged;
+        days.LostFocus += editor.DaysLostFocus;
+        cap.TextChanged += editor.CapChanged;
+        cap.LostFocus += editor.CapLostFocus;
         // The lasts index was set before its handler was wired, so this call is needed to match
         // the initial visibility to the loaded choice.
-        LifeChanged();
+        editor.ShowLimits();
         foreach (FrameworkElement part in new FrameworkElement[] { lasts, endsOn, days, daysText, cap, capText, used })
             life.Children.Add(part);
         entry.Children.Add(life);

@@ -319,7 +319,9 @@ public partial class SettingsPanel
         AddLabel(body, field.Label, field.Info);
         var picker = new ComboBox { IsEditable = true, Width = TextFieldWidth, HorizontalAlignment = HorizontalAlignment.Left };
         foreach (var model in service.Models)
-            picker.Items.Add(new ComboBoxItem { Content = model.Name + "  -  " + model.Cost, Tag = model.Id });
+            // The box shows the id it stores, so a pick and a typed name read the same; the
+            // name and price are on the tip.
+            picker.Items.Add(new ComboBoxItem { Content = model.Id, Tag = model.Id, ToolTip = model.Name + " · " + model.Cost });
         picker.SelectedItem = picker.Items.Cast<ComboBoxItem>().FirstOrDefault(i => string.Equals((string)i.Tag!, current, StringComparison.OrdinalIgnoreCase));
         // A model the list lacks shows as typed.
         if (picker.SelectedItem is null) picker.Text = current;
