@@ -154,6 +154,55 @@ public partial class SettingsPanel : UserControl
         BuildRepostFields(left, messaging);
     }
 
+    // The previews beside the message fields: the text bubble, the email's subject and its
+    // line, and the sample link they show.
+    private TextBlock bubbleText, subjectText, messageText;
+    private string sampleLink;
+
+    /// <summary>Redraws the previews from the messages as they stand.</summary>
+    private void UpdateMessagePreviews() =>
+        new MessagingPreview(this, _profile.Messaging, sampleLink, bubbleText, subjectText, messageText).Refresh();
+
+    /// <summary>The delivery channel of a provider ("Sms", "Email", "Qr"), or null when the booth has none.</summary>
+    private ProviderConfig? FindChannel(string provider) =>
+        _profile.DeliveryChannels.FirstOrDefault(c => string.Equals(c.Provider, provider, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// The checkbox on the phone keyboard that asks whether the photos may be reposted: its
+    /// words, picture, sizes and colours, and a preview on the keyboard itself.
+    /// </summary>
+    private void BuildRepostFields(Panel body, MessagingSettings messaging)
+    {
+        // A booth without one gets it stored the moment it is switched on.
+        var repost = messaging.Repost ?? new RepostCheckbox();
+        string[] positions = { "Above the number", "Below the number" };
+        var thumb = new Image { Width = 64, Height = 64, Stretch = Stretch.Uniform, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 8, 0) };
+        var editor = new RepostCheckboxEditor(this, repost, messaging, positions, thumb);
+        AddCheckField(body, "Ask whether the photos may be reposted", repost.Enabled, v =>
+        {
+            messaging.Repost = repost;
+            editor.SetEnabled(v);
+        }, "A checkbox on the phone and email keyboard. The answer is kept with the session's form answers.");
+        if (!repost.Enabled) return;
+        AddStyledTextField(body, "Words beside the box", repost.Label, editor.SetLabel);
+        var grid = AddGrid(body);
+        AddComboField(grid, "Where", positions, repost.Placement == RepostPlacement.Bottom ? positions[1] : positions[0], editor.SetPlacement);
+        AddIntField(grid, "Text size", repost.TextSize, editor.SetTextSize, unit: "px");
+        AddIntField(grid, "Picture size", repost.ImageSize, editor.SetImageSize, unit: "px");
+        AddColorField(grid, "Text colour", repost.TextColor, editor.SetTextColor, "Empty for the keyboard's own.");
+        AddColorField(grid, "Ticked box colour", repost.CheckColor, editor.SetCheckColor, "Empty for green.");
+        AddLabel(body, "Picture beside the box");
+        TryShowImage(thumb, repost.Image);
+        var choose = new Button { Content = "Choose…", Padding = new Thickness(8, 3, 8, 3), Margin = new Thickness(0, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
+        var clear = new Button { Content = "Clear", Padding = new Thickness(8, 3, 8, 3), VerticalAlignment = VerticalAlignment.Center };
+        choose.Click += editor.ChooseImage;
+        clear.Click += editor.ClearImage;
+        Place(body, new StackPanel { Orientation = Orientation.Horizontal, Children = { thumb, choose, clear } }, fullWidth: true);
+        var preview = new Button { Content = "Preview on the keyboard", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        preview.Click += editor.Preview;
+        Place(body, preview, fullWidth: true);
+    }
+
     // Where the monitor page's Bypass payment takes the guest when it is sent while the
     // booth is idle.
     private void BuildBypassPayment()
