@@ -39,20 +39,7 @@ public partial class SettingsPanel : UserControl
             // An empty selection falls back to the service already in use, so the handler never
             // writes a null id.
             var id = ((picker.SelectedItem as ComboBoxItem)?.Tag as string) ?? current.Id;
-            // The two Webhook rows stay relayed, whatever the toggle - so do not erase their relay:
-            // carry it onto the old WooCommerce Stripe row when switching back, and when arriving.
-            if ((id == "stripe") != (channel.Provider == "stripe_hosted") && (id == "stripe" ? channel.Settings.TryGetValue(ProviderSettingKeys.StripeRelayUrl, out var mine) : channel.Settings.TryGetValue(ProviderSettingKeys.WoocommerceRelayUrl, out mine)))
-            {
-                var other = id == "stripe"
-                    ? channel.Settings.FirstOrDefault(pair => pair.Key.EndsWith("PushSubscriptionId", StringComparison.Ordinal)).Value
-                    : channel.Settings.FirstOrDefault(pair => pair.Key.EndsWith("RelaySigningSecret", StringComparison.Ordinal)).Value;
-                channel.DeliveryServiceId = DeliveryServices.DefaultFor(id);
-                // The null-forgiving is sound: this branch only runs when the TryGetValue above
-                // found a relay URL.
-                channel.Settings[id == "stripe" ? ProviderSettingKeys.StripeRelayUrl : ProviderSettingKeys.WoocommerceRelayUrl] = mine!;
-                if (other != null) channel.Settings[id == "stripe" ? ProviderSettingKeys.StripeRelayPushId : ProviderSettingKeys.WoocommerceRelayPushId] = other;
-            }
-            channel.DeliveryServiceId = DeliveryServices.DefaultFor(id);
+            DeliveryServices.Choose(channel, options.First(o => o.Id == id));
             ProfileEdited?.Invoke(this, EventArgs.Empty);
             // current, the cost list and the fields below were all captured when this editor was
             // built; nothing here updates them in place.
@@ -170,8 +157,8 @@ public partial class SettingsPanel : UserControl
         // The notice tells the operator that the first rule of each pair wins. That is the rule
         // shown first in each bullet.
         var pairs = string.Join(Environment.NewLine, conflicting.Select(pair =>
-            $"• {pair.First.Describe()} ({Stance(pair.First)}) and {pair.Second.Describe()} ({Stance(pair.Second)})" +
-            $". The booth follows the first, so those hours are {Stance(pair.First)}."));
+            $"• {pair.First.Describe()} ({PrintingMode(pair.First)}) and {pair.Second.Describe()} ({PrintingMode(pair.Second)})" +
+            $". The booth follows the first, so those hours are {PrintingMode(pair.First)}."));
         AddNotice(card, Warning,
             conflicting.Count == 1 ? "Two sets of hours overlap and disagree about printing." : $"{conflicting.Count} pairs of hours overlap and disagree about printing.",
             "The booth follows the first rule in this list that covers the moment, in the order below." +
