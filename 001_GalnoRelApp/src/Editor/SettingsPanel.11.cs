@@ -140,24 +140,8 @@ public partial class SettingsPanel
         };
         CategoryPanel.Children.Add(slot);
 
-        // Both values are captured before the worker starts. The check below compares against the
-        // captured generation, so a probe that finishes after the page was rebuilt is dropped.
-        var generation = _pageGeneration;
-        var profile = _profile;
-        _ = Task.Run(() =>
-        {
-            var reading = DeviceStatus.Check(profile, device);
-            // The probe runs off the UI thread, so the card can only be swapped in through the
-            // dispatcher.
-            _ = Dispatcher.InvokeAsync(() =>
-            {
-                if (generation != _pageGeneration)
-                {
-                    return; // The operator has moved on; this PC's old answer is no longer wanted.
-                }
-                slot.Content = DeviceCard(device, reading);
-            });
-        });
+        // The reading is taken off the UI thread and lands only on the page it was asked for.
+        LoadDeviceCard(device, slot);
     }
 
     /// <summary>Turns one device reading into its card, with the step the operator can take next.</summary>
