@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static ICameraProvider? CreateCameraProvider(Profile profile, TestingSettings testing)
+    internal static ICameraProvider? CreateCameraProvider(Profile profile, TestingSettings testing)
     {
         // Test mode's mocked camera takes precedence over whatever the profile asks for, so
         // nobody needs to edit the profile to run the whole flow without hardware.
