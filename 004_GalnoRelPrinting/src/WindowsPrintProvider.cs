@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Printing;
+using GalnoRel.Core;
 using GalnoRel.Core.Abstractions;
 using GalnoRel.Core.Models;
 
@@ -34,6 +35,12 @@ public sealed class WindowsPrintProvider : IPrintProvider
         _stripLayout = stripLayout;
         _assets = assets;
     }
+
+    /// <summary>
+    /// Where the picture is moved on the paper; null takes the position saved for this printer
+    /// on this PC.
+    /// </summary>
+    public PrinterNudge? Nudge { get; init; }
 
     public Task PrintAsync(IReadOnlyList<byte[]> photos, CancellationToken ct = default)
         => PrintAsync(photos, new PrintJob(_copies, null), ct);
@@ -70,6 +77,7 @@ public sealed class WindowsPrintProvider : IPrintProvider
         document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
         // No "Printing page 1" window over the booth.
         document.PrintController = new StandardPrintController();
+        var nudge = Nudge ?? PrinterCalibration.Load().For(document.PrinterSettings.PrinterName);
         document.PrintPage += (_, e) =>
         {
             // The page in hundredths of an inch; the origin sits at the printable corner, so the
@@ -80,6 +88,9 @@ public sealed class WindowsPrintProvider : IPrintProvider
             var h = sheet.Height * scale;
             var x = (page.Width - w) / 2f - e.PageSettings.HardMarginX;
             var y = (page.Height - h) / 2f - e.PageSettings.HardMarginY;
+            // The saved position, in inches, moves the picture where a printer cuts off centre.
+            x += (float)(nudge.RightInches * 100);
+            y += (float)(nudge.DownInches * 100);
             e.Graphics!.DrawImage(sheet, x, y, w, h);
             e.HasMorePages = false;
         };

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -8,6 +9,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using GalnoRel.Core;
+using GalnoRel.Core.Abstractions;
 using GalnoRel.Core.Models;
 using GalnoRel.Printing;
 
@@ -213,14 +215,10 @@ public partial class SettingsPanel
             TextWrapping = TextWrapping.Wrap,
         };
         Refresh();
-        // Runs at build time and again after every accepted percent edit. A null stock means the
-        // printer is set to Other size.
+        // Runs at build time and again after every accepted percent edit.
         void Refresh()
         {
-            var stock = counter.StockFor(from.PrinterName);
-            reading.Text = stock is null
-                ? $"{from.DisplayName} is on Other size, so there is no count to go by."
-                : $"{from.DisplayName} holds {roll.Remaining(stock)} of its roll, {roll.PercentLeft(stock)}% left.";
+            reading.Text = $"{from.DisplayName} holds {roll.Remaining} of its roll, {(1 - roll.FractionUsed) * 100:0}% left.";
         }
         read = Refresh;
         card.Children.Add(reading);
@@ -545,5 +543,118 @@ public partial class SettingsPanel
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 6),
         });
+    }
+
+    /// <summary>A button that reads the installed printers again, for one added since the page opened.</summary>
+    private void AddRefreshPrintersButton(Panel body)
+    {
+        var refresh = new Button { Content = "Refresh the list", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        refresh.Click += (_, _) => RefreshCurrentCategory();
+        Place(body, refresh, fullWidth: true);
+    }
+
+    /// <summary>Two ids or Windows names for the same printer, ignoring case; blanks name none.</summary>
+    private static bool SamePrinter(string? a, string? b) =>
+        !string.IsNullOrWhiteSpace(a) && string.Equals(a.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A menu of the printers in use for the swap sentence. Picking the one it was built with stores nothing.</summary>
+    private ComboBox SwapPrinterPicker(string id, string spokenAs, Action<string> pick)
+    {
+        var combo = new ComboBox { MinWidth = 170, Margin = new Thickness(0, 0, 8, 6), VerticalAlignment = VerticalAlignment.Center };
+        // Selected while the items are added, before the handler, so building never calls pick.
+        foreach (var printer in _profile.Printers.Active)
+            combo.Items.Add(new ComboBoxItem { Content = printer.DisplayName, Tag = printer.Id, IsSelected = SamePrinter(printer.Id, id) });
+        System.Windows.Automation.AutomationProperties.SetName(combo, spokenAs);
+        var counted = Counted(pick);
+        combo.SelectionChanged += (_, _) =>
+        {
+            if (combo.SelectedItem is not ComboBoxItem { Tag: string chosen } || SamePrinter(chosen, id)) return;
+            counted(chosen);
+        };
+        return combo;
+    }
+
+    /// <summary>
+    /// How much paper this printer's roll has left, counted on this PC: the size of a full roll,
+    /// and the button pressed when a new one goes in.
+    /// </summary>
+    private void BuildPaperGauge(StackPanel body, BoothPrinter printer)
+    {
+        var counter = _media ??= MediaCounter.Load();
+        var name = printer.PrinterName ?? "";
+        var roll = counter.Peek(name);
+        var grid = AddGrid(body);
+        // A size typed but not yet loaded survives a rebuild of the page.
+        int size = _pendingRollSize.TryGetValue(name, out var typed) ? typed : roll?.RollSize ?? 0;
+        AddIntField(grid, "Prints on a full roll", size, v => _pendingRollSize[name] = v,
+            "Kept on this PC. Takes effect when you press New roll loaded.", "prints", ProfileLimits.RollSize, counted: false);
+        if (roll is { IsConfigured: true })
+        {
+            var gauge = new ProgressBar { Height = 8, Minimum = 0, Maximum = 1, Value = 1 - roll.FractionUsed, Margin = new Thickness(0, 8, 0, 4) };
+            Place(body, gauge, fullWidth: true);
+            AddHint(body, roll.Describe());
+        }
+        else AddHint(body, "No paper count yet, so the booth cannot warn when the roll runs low.");
+        var loaded = new Button { Content = "New roll loaded", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        loaded.Click += (_, _) =>
+        {
+            int full = _pendingRollSize.TryGetValue(name, out var t) ? t : roll?.RollSize ?? 0;
+            if (full <= 0) { SetStatus("Type how many prints a full roll makes first."); return; }
+            counter.For(name).Reload(full);
+            counter.MirrorDefault(_profile.Printers.Default?.PrinterName);
+            counter.SaveQuietly();
+            _pendingRollSize.Remove(name);
+            SetStatus($"{printer.DisplayName}: a full roll of {full} prints.");
+            RefreshCurrentCategory();
+        };
+        Place(body, loaded, fullWidth: true);
+    }
+
+    /// <summary>Prints one sheet of the default print with stand-in pictures on this printer. Uses real paper.</summary>
+    private async Task PrintTestSheetAsync(BoothPrinter printer, Button button)
+    {
+        button.IsEnabled = false;
+        SetStatus($"Printing a test sheet on {printer.DisplayName}…");
+        try
+        {
+            await SendTestSheetAsync(printer, null);
+            SetStatus("Sent. Check what comes out and where it is cut.");
+        }
+        catch (Exception ex) { SetStatus("The test sheet did not print: " + ex.Message); }
+        finally { button.IsEnabled = true; }
+    }
+
+    /// <summary>
+    /// The test sheet itself, through the booth's own printing, with the picture moved by
+    /// <paramref name="nudge"/> or, without one, by what is saved for this printer.
+    /// </summary>
+    private Task SendTestSheetAsync(BoothPrinter printer, PrinterNudge? nudge)
+    {
+        var provider = new WindowsPrintProvider(
+            string.IsNullOrWhiteSpace(printer.PrinterName) ? null : printer.PrinterName,
+            1, false, _profile.PrintOptions.SharpenAmount,
+            () => _profile.StripLayout, path => ProfileLoader.ResolveAsset(_profile, path)) { Nudge = nudge };
+        // Every slot gets the stand-in scene; a layout with no slots still gets one picture.
+        var photos = Enumerable.Repeat(StandInScene(), Math.Max(1, _profile.StripLayout.Slots.Count)).ToList();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        return provider.PrintAsync(photos, PrintJob.Single, timeout.Token);
+    }
+
+    /// <summary>The default print's sheet with its slots grey, for judging where the paper is cut.</summary>
+    private byte[] StripPreviewForMargins() =>
+        StripPreviewRenderer.RenderSheet(_profile.StripLayout, path => ProfileLoader.ResolveAsset(_profile, path), null, null);
+
+    /// <summary>What prints on a printer by name: the designs and the Print buttons that name it.</summary>
+    private List<string> ThingsPrintingTo(string printerId)
+    {
+        var things = new List<string>();
+        if (SamePrinter(_profile.StripLayout.PrinterId, printerId)) things.Add("The default print");
+        foreach (var (name, layout) in _profile.StripDesigns)
+            if (SamePrinter(layout.PrinterId, printerId)) things.Add($"The design '{name}'");
+        foreach (var screen in _profile.Screens)
+            foreach (var hotspot in screen.Hotspots)
+                if (hotspot.Actions.Any(a => a.Type == ActionType.TriggerPrint && SamePrinter(a.Target, printerId)))
+                    things.Add($"The button '{hotspot.Id}' on {ScreenTitle(screen)}");
+        return things;
     }
 }

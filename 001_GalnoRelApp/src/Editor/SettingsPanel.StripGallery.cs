@@ -378,8 +378,8 @@ public partial class SettingsPanel
         {
             return peeked;
         }
-        int generation = _pageGeneration;
-        FetchPrinterMedia(printerName, generation);
+        // Read in the background; the page is rebuilt when the sizes differ from these.
+        _ = RefreshPrinterMediaAsync(printerName, known && known2, peeked);
         return peeked;
     }
 
@@ -444,7 +444,7 @@ public partial class SettingsPanel
         // first drawn while the stamp is unchanged.
         var tokens = TextTokens.Sample(_profile, DateTime.Now, null, PluginGates.JalleDor);
         string profileFolder = _profile.SourceDirectory;
-        RenderThumbnail(host, copy, tokens, profileFolder, stamp, cacheKey);
+        _ = LoadStripThumbnailAsync(copy, profileFolder, tokens, cacheKey, stamp, host);
         return host;
     }
 
