@@ -119,8 +119,8 @@ public partial class SettingsPanel : UserControl
         AddTextField(panel, "Event name", window.Name, value => window.Name = value);
         AddTextField(panel, "Client", window.Client,
             value => window.Client = value, "Who booked it. A note for you. The booth does nothing with it.");
-        AddWhenField(panel, "Starts", () => window.Start, value => window.Start = value);
-        AddWhenField(panel, "Ends", () => window.End, value => window.End = value);
+        AddWhenField(panel, "Starts", () => window.Start, value => { window.Start = value; RefreshWindowEditor(); });
+        AddWhenField(panel, "Ends", () => window.End, value => { window.End = value; RefreshWindowEditor(); });
         panel.Children.Add(problem);
 
         // The look this gathering wears while it runs: a strip design and,
@@ -207,6 +207,20 @@ public partial class SettingsPanel : UserControl
             "phones, but nothing prints. Only applies when this event sets trading hours.");
 
         RefreshWindowEditor();
+
+        // Says what is wrong with the event's times, if anything: an end before the start, or an
+        // overlap with another event.
+        void RefreshWindowEditor()
+        {
+            var list = new List<string>();
+            if (!window.IsValid)
+                list.Add("This event ends before it starts, so the booth never opens for it.");
+            // Overlaps are only checked for a valid event.
+            if (window.IsValid && schedule.Windows.Any(other => other != window && window.OverlapsWith(other)))
+                list.Add("This overlaps another event. The earlier one wins, so the other one's printing setting is ignored.");
+            problem.Text = string.Join(" ", list);
+            problem.Visibility = list.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+        }
     }
 
     // Two fields, one moment: a date beside an editable time list in
@@ -482,9 +496,9 @@ public partial class SettingsPanel : UserControl
         {
             (s.Blocks[index], s.Blocks[index - 1]) = (s.Blocks[index - 1], s.Blocks[index]);
             ProfileEdited?.Invoke(this, EventArgs.Empty);
-            // Every row captured its index when built, so the whole panel is rebuilt after a move
+            // Every row captured its index when built, so the whole page is rebuilt after a move
             // to renumber them.
-            BuildMicrositePanel();
+            RefreshCurrentCategory();
         };
         var down = new Button
         {
@@ -500,7 +514,7 @@ public partial class SettingsPanel : UserControl
         {
             (s.Blocks[index], s.Blocks[index + 1]) = (s.Blocks[index + 1], s.Blocks[index]);
             ProfileEdited?.Invoke(this, EventArgs.Empty);
-            BuildMicrositePanel();
+            RefreshCurrentCategory();
         };
         var remove = new Button { Content = "Remove", Margin = new Thickness(8, 0, 0, 0) };
         remove.Click += (_, _) =>
@@ -509,7 +523,7 @@ public partial class SettingsPanel : UserControl
             // until the rebuild below.
             s.Blocks.RemoveAt(index);
             ProfileEdited?.Invoke(this, EventArgs.Empty);
-            BuildMicrositePanel();
+            RefreshCurrentCategory();
         };
         row.Children.Add(up);
         row.Children.Add(down);
@@ -565,7 +579,7 @@ public partial class SettingsPanel : UserControl
             // An item without a string tag falls back to a text block.
             s.Blocks.Add(MicrositeBlockDefaults.For(item.Tag as string ?? "text"));
             ProfileEdited?.Invoke(this, EventArgs.Empty);
-            BuildMicrositePanel();
+            RefreshCurrentCategory();
         };
         row.Children.Add(combo);
         row.Children.Add(add);
@@ -629,5 +643,23 @@ public partial class SettingsPanel : UserControl
         string page = Path.Combine(dir, "index.html");
         File.WriteAllText(page, GalleryPage.Build(manifest, _profile.Name, s));
         return page;
+    }
+
+    // A grey card with its label in the middle, standing in for a session's file in the preview.
+    // The extension picks the format, so the GIF stand-in is a real GIF.
+    private static void WritePlaceholderImage(string file, int width, int height, string label)
+    {
+        using var bitmap = new System.Drawing.Bitmap(width, height);
+        using (var g = System.Drawing.Graphics.FromImage(bitmap))
+        {
+            g.Clear(System.Drawing.Color.FromArgb(120, 130, 150));
+            using var font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, System.Math.Max(12, width / 12f), System.Drawing.FontStyle.Bold);
+            using var centred = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center, LineAlignment = System.Drawing.StringAlignment.Center };
+            g.DrawString(label, font, System.Drawing.Brushes.White, new System.Drawing.RectangleF(0, 0, width, height), centred);
+        }
+        var format = Path.GetExtension(file).Equals(".gif", StringComparison.OrdinalIgnoreCase)
+            ? System.Drawing.Imaging.ImageFormat.Gif
+            : System.Drawing.Imaging.ImageFormat.Jpeg;
+        bitmap.Save(file, format);
     }
 }

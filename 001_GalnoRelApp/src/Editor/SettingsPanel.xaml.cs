@@ -34,7 +34,7 @@ public partial class SettingsPanel : UserControl
         ("Email", "Email"),
     };
 
-    private static readonly (string, string)[] MicrositeBlockKinds =
+    private static readonly (string Kind, string Name)[] MicrositeBlockKinds =
     {
         ("heading", "Heading"),
         ("text", "Text"),
