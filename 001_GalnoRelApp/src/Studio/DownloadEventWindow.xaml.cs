@@ -145,16 +145,16 @@ public partial class DownloadEventWindow : Window
     private void BuildIncludes()
     {
         var choices = new ExportChoices();
-        AddKind(ExportKind.Strips, "Photo strips", choices.Strips, "The finished strips guests took home.");
-        AddKind(ExportKind.Originals, "Original photos", choices.Originals, "Each photo as the camera took it, full size.");
-        AddKind(ExportKind.AiPhotos, "AI versions", choices.AiPhotos, "The AI-styled photos from sessions that used an AI look.");
-        AddKind(ExportKind.StripsBeforeAi, "Strips before the AI", choices.StripsBeforeAi, "The strip before the AI changed it.");
-        AddKind(ExportKind.Animations, "GIFs and boomerangs", choices.Animations, null);
-        AddKind(ExportKind.Videos, "Videos", choices.Videos, "Video session clips. The largest files.");
-        AddKind(ExportKind.VideoCovers, "Video cover images", choices.VideoCovers, "A still from each video.");
+        AddKind(ExportKind.Strip, "Photo strips", choices.Strips, "The finished strips guests took home.");
+        AddKind(ExportKind.Photo, "Original photos", choices.Originals, "Each photo as the camera took it, full size.");
+        AddKind(ExportKind.AiPhoto, "AI versions", choices.AiPhotos, "The AI-styled photos from sessions that used an AI look.");
+        AddKind(ExportKind.StripBeforeAi, "Strips before the AI", choices.StripsBeforeAi, "The strip before the AI changed it.");
+        AddKind(ExportKind.Animation, "GIFs and boomerangs", choices.Animations, null);
+        AddKind(ExportKind.Video, "Videos", choices.Videos, "Video session clips. The largest files.");
+        AddKind(ExportKind.VideoCover, "Video cover images", choices.VideoCovers, "A still from each video.");
         if (PluginGates.SessionRecording)
         {
-            AddKind(ExportKind.SessionVideos, "Session videos", choices.SessionVideos, "The video of each visit, sent or not. Large files.");
+            AddKind(ExportKind.SessionVideo, "Session videos", choices.SessionVideos, "The video of each visit, sent or not. Large files.");
         }
         AddKind(ExportKind.Audio, "Audio recordings", choices.Audio, "What Record audio steps recorded.");
 
@@ -193,14 +193,14 @@ public partial class DownloadEventWindow : Window
 
     private ExportChoices Choices() => new()
     {
-        Strips = On(ExportKind.Strips),
-        Originals = On(ExportKind.Originals),
-        AiPhotos = On(ExportKind.AiPhotos),
-        StripsBeforeAi = On(ExportKind.StripsBeforeAi),
-        Animations = On(ExportKind.Animations),
-        Videos = On(ExportKind.Videos),
-        VideoCovers = On(ExportKind.VideoCovers),
-        SessionVideos = On(ExportKind.SessionVideos),
+        Strips = On(ExportKind.Strip),
+        Originals = On(ExportKind.Photo),
+        AiPhotos = On(ExportKind.AiPhoto),
+        StripsBeforeAi = On(ExportKind.StripBeforeAi),
+        Animations = On(ExportKind.Animation),
+        Videos = On(ExportKind.Video),
+        VideoCovers = On(ExportKind.VideoCover),
+        SessionVideos = On(ExportKind.SessionVideo),
         Audio = On(ExportKind.Audio),
         Answers = _answersBox.IsChecked == true,
         Layout = BySessionRadio.IsChecked == true ? ExportLayout.BySession : ExportLayout.ByType,

@@ -68,7 +68,7 @@ public sealed class IosDevicesControl : UserControl
 
 		// Issues the operator has acknowledged do not block publishing.
 		var issues = PluginGates.Issues(_profile)
-			.Where(i => i.Level == StudioIssueLevel.Blocking && !_profile.AcknowledgedIssues.Contains(i.Key))
+			.Where(i => i.Level == StudioIssueLevel.Serious && !_profile.AcknowledgedIssues.Contains(i.Key))
 			.ToList();
 		if (issues.Count > 0)
 		{

@@ -71,8 +71,8 @@ public partial class LicenseControl : UserControl
             DetailsGrid.Visibility = Visibility.Collapsed;
         }
 
-        // Shown for every status except Unlicensed, Expired and Revoked included.
-        DeactivateCard.Visibility = state.Status == LicenseStatus.Unlicensed ? Visibility.Collapsed : Visibility.Visible;
+        // Shown for every status except Trial, Expired and Revoked included.
+        DeactivateCard.Visibility = state.Status == LicenseStatus.Trial ? Visibility.Collapsed : Visibility.Visible;
         DeactivateButton.IsEnabled = !_busy;
         FingerprintText.Text = _license.Fingerprint;
 
@@ -98,11 +98,11 @@ public partial class LicenseControl : UserControl
 
     private void ApplyBadge(LicenseStatus status)
     {
-        // Any status not listed, Unlicensed included, shows as TRIAL.
+        // Any status not listed, Trial included, shows as TRIAL.
         var (word, key) = status switch
         {
-            LicenseStatus.Active => ("LICENSED", "Badge.Success"),
-            LicenseStatus.RenewalDue => ("RENEWAL DUE", "Badge.Warning"),
+            LicenseStatus.Licensed => ("LICENSED", "Badge.Success"),
+            LicenseStatus.Grace => ("RENEWAL DUE", "Badge.Warning"),
             LicenseStatus.Expired => ("EXPIRED", "Badge.Danger"),
             LicenseStatus.Revoked => ("REVOKED", "Badge.Danger"),
             _ => ("TRIAL", "Badge.Accent"),
@@ -114,8 +114,8 @@ public partial class LicenseControl : UserControl
 
     private static string Describe(LicenseState state) => state.Status switch
     {
-        LicenseStatus.Active => "This booth is licensed. " + state.Reason,
-        LicenseStatus.RenewalDue => "The license has expired, but the booth still runs normally. " + state.Reason + " Renew before the grace period ends.",
+        LicenseStatus.Licensed => "This booth is licensed. " + state.Reason,
+        LicenseStatus.Grace => "The license has expired, but the booth still runs normally. " + state.Reason + " Renew before the grace period ends.",
         LicenseStatus.Expired => state.Reason + " New sessions are watermarked again. A renewed key takes effect right away.",
         LicenseStatus.Revoked => "This license was revoked. " + state.Reason + " New sessions are watermarked until a different key is activated.",
         _ => "This booth is running in trial mode. " + state.Reason,

@@ -38,8 +38,8 @@ public partial class PluginsControl : UserControl
     /// </summary>
     internal static string StatusWord(PluginLicense plugin) => plugin.Status switch
     {
-        LicenseStatus.Active => "active",
-        LicenseStatus.RenewalDue => "renewal due",
+        LicenseStatus.Licensed => "active",
+        LicenseStatus.Grace => "renewal due",
         LicenseStatus.Expired => "expired",
         LicenseStatus.Revoked => "revoked",
         _ => "not active",

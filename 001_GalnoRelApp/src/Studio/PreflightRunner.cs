@@ -1,3 +1,4 @@
+using System.IO;
 using GalnoRel.Camera;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
@@ -34,19 +35,19 @@ internal static class PreflightRunner
         var testing = TestingSettings.Load();
 
         return Preflight.Check(profile, new PreflightContext(
-            MockCameraActive: testing.AnyMockActive,
-            MockSummary: testing.ActiveSummary,
+            TestModeActive: testing.AnyMockActive,
+            TestModeSummary: testing.ActiveSummary,
             Watermarked: App.License.State.IsWatermarked,
-            FreeBytes: FreeSpaceForCaptures(),
+            FreeDiskBytes: FreeSpaceForCaptures(),
             Now: DateTime.Now,
             CameraProblem: DescribeCameraProblem(profile),
-            InstalledMedia: StockedMedia(profile),
-            ChosenPrinter: ChosenPrinterName(profile),
-            Printers: PrinterMedia(profile),
-            RecordingAllowed: !PluginGates.SessionRecording,
+            AvailableMedia: StockedMedia(profile),
+            PrinterName: ChosenPrinterName(profile),
+            PrinterMedia: PrinterMedia(profile),
+            SessionRecordingLocked: !PluginGates.SessionRecording,
             BackupCameraProblem: PluginGates.JalleDor ? DescribeBackupCameraProblem(profile, testing) : null,
             InternetDown: InternetDownForPreflight(profile, testing),
-            MicrophonePresent: Microphones.Names().Count > 0));
+            HasMicrophone: Microphones.Names().Count > 0));
     }
 
     /// <summary>Does this design need a line at all, and is one actually up? Only screens that are shown

@@ -17,7 +17,7 @@ public partial class PreflightWindow : Window
         InitializeComponent();
         SnapshotHook.Attach(this);
 
-        var blockers = findings.Count(f => f.Severity == PreflightSeverity.Blocking);
+        var blockers = findings.Count(f => f.Severity == PreflightSeverity.Serious);
         SubtitleText.Text = blockers > 0
             ? $"{blockers} of these will change what guests see. You can still open the booth."
             : "Worth a look before you open. You can still open the booth.";
@@ -43,7 +43,7 @@ public partial class PreflightWindow : Window
     {
         var (border, fill) = finding.Severity switch
         {
-            PreflightSeverity.Blocking => ("Brush.Danger", "Brush.DangerSoft"),
+            PreflightSeverity.Serious => ("Brush.Danger", "Brush.DangerSoft"),
             PreflightSeverity.Warning => ("Brush.Warning", "Brush.WarningSoft"),
             _ => ("Brush.BorderStrong", "Brush.Card"),
         };

@@ -27,7 +27,7 @@ internal static class SettingLinks
             "Photo Strip", "Filters / AI", "Look & feel", "Microsite", "Display & Booth", "Camera & Live View",
             "Sound", "Printers", "Hardware check", "Monitoring", "Testing", "License", "Updates", "Security", "Plugins" }
         .Concat(StudioPages
-            .All(advanced: true)
+            .All(jalleDor: true)
             .Select(p => p.Label))
         .Distinct(StringComparer.OrdinalIgnoreCase)
         .ToArray();
@@ -52,7 +52,7 @@ internal static class SettingLinks
 
         // "Hardware check" now belongs to Testing, "This booth" to Settings, and
         // a note that has not been re-worded still says where they used to live.
-        var page = StudioPages.All(advanced: true)
+        var page = StudioPages.All(jalleDor: true)
             .FirstOrDefault(p => p.Label.Equals(pageName, StringComparison.OrdinalIgnoreCase));
         // A name that is not a rail label is used as the key exactly as Pages spells it.
         if (page is null)

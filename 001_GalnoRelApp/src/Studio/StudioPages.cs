@@ -48,7 +48,7 @@ internal static class StudioPages
                     new("All screens", "What guests see, in order", "Screens"),
                     new("Guest gallery", "A screen of every strip taken", "Guest gallery"),
                     new("Look & feel", "Touch keyboard and number picker", "Look & feel"),
-                    new("Keybinds", "Keys and cabinet buttons", "Keybinds", Power: true),
+                    new("Keybinds", "Keys and cabinet buttons", "Keybinds", Advanced: true),
                     new(
                         "Screen size",
                         "Resolution, design size, enclosure",
@@ -99,7 +99,7 @@ internal static class StudioPages
                         "Skip payment from the idle screen",
                         "Payment",
                         "Bypass",
-                        Power: true
+                        Advanced: true
                     ),
                 ]),
             new(
@@ -184,7 +184,7 @@ internal static class StudioPages
                     [
                         new("Printer", "Which one, and the paper in it", "Print", "Printer"),
                         new("Copies & reprints", "Copies, duplex, confirm, reprints", "Print", "Copies & reprints"),
-                        new("Printer swap", "A second printer when paper runs low", "Print", "Printer swap", Power: true),
+                        new("Printer swap", "A second printer when paper runs low", "Print", "Printer swap", Advanced: true),
                     ]
                 ),
                 new(
@@ -210,14 +210,14 @@ internal static class StudioPages
                             "For phones without the app",
                             "Monitoring",
                             "Phone alerts",
-                            Power: true
+                            Advanced: true
                         ),
                         new(
                             "Live web page",
                             "Optional: a page for your site",
                             "Monitoring",
                             "Live web page",
-                            Power: true
+                            Advanced: true
                         ),
                         new("Accessories", "Flash, remote shutter, standby", "Monitoring", "Accessories"),
                         new("Hardware check", "Test photo, test print, report", "Hardware check"),
@@ -232,9 +232,9 @@ internal static class StudioPages
                         new("License", "Key, trial, plugins", "License"),
                         new("Updates", "Version and self-update", "Updates"),
                         new("Testing", "Stand-in camera, printer, reader", "Testing"),
-                        new("Experimental", "Features being tried out", "Experimental", Power: true),
+                        new("Experimental", "Features being tried out", "Experimental", Advanced: true),
                     ],
-                    StartAtBottom: true
+                    ThisPc: true
                 ),
             ]
         );
@@ -305,7 +305,7 @@ internal static class StudioPages
                     + "and the iPad or iPhone the designs are made for.",
                 _ => page.Subtitle,
             };
-            // Only Tabs and Subtitle change; Label and Category stay as built.
+            // Only Tabs and Subtitle change; Label and Group stay as built.
             iosPages.Add(page with { Tabs = tabs, Subtitle = subtitle });
             // Devices goes right after Delivery, matched by the unchanged label; if no page is
             // labelled Delivery there is no Devices page, and IosPublishPage cannot be found.
@@ -315,7 +315,7 @@ internal static class StudioPages
                 iosPages.Add(
                     new(
                         Label: "Devices",
-                        Category: Booth,
+                        Group: Booth,
                         Subtitle:
                             "Publish this booth to your cloud storage, and the iPads and iPhones that run it.",
                         Tabs:

@@ -202,7 +202,7 @@ public partial class TestingControl : UserControl
     private static readonly (MockPaymentVendor Vendor, string Name, string Hint)[] Vendors =
     [
         (MockPaymentVendor.Generic, "Generic terminal", "A plain card reader."),
-        (MockPaymentVendor.StubQibixx,
+        (MockPaymentVendor.Qibixx,
             "Qibixx bridge (Nayax or any MDB reader)",
             "Stands in for a Nayax or other MDB reader on a Qibixx bridge. Simulates the session, approval and vend confirmation.")
     ];
