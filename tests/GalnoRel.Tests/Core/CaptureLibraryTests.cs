@@ -27,4 +27,21 @@ public class CaptureLibraryTests
         Assert.True(File.Exists(Path.Combine(fresh, "photo-1.jpg")));
         Assert.Equal(default, CaptureLibrary.Purge(0, now, temp.Path));
     }
+
+    [Fact]
+    public void The_summary_counts_photos_and_animations_and_weighs_every_shown_file()
+    {
+        using var temp = new TempFolder();
+        string session = temp.Combine("party", "ABCD1234");
+        Directory.CreateDirectory(session);
+        File.WriteAllBytes(Path.Combine(session, "session.jpg"), new byte[100]);
+        File.WriteAllBytes(Path.Combine(session, "session.1.png"), new byte[20]);
+        File.WriteAllBytes(Path.Combine(session, "session.gif"), new byte[300]);
+        File.WriteAllBytes(Path.Combine(session, "session.mp4"), new byte[4000]);
+        File.WriteAllText(Path.Combine(session, "answers.json"), "{}");
+
+        Assert.Equal((2, 1, 4420L), CaptureLibrary.Summarize(temp.Path));
+        Assert.Equal("4.3 KB", CaptureLibrary.FormatBytes(4420));
+        Assert.Equal((0, 0, 0L), CaptureLibrary.Summarize(temp.Combine("nothing here")));
+    }
 }

@@ -39,4 +39,30 @@ public class PreflightTests
         Assert.DoesNotContain(Preflight.Check(sound, Context()), f => f.Severity == PreflightSeverity.Serious);
         Assert.Contains(Preflight.Check(sound, Context(watermarked: true)), f => f.Headline.Contains("unlicensed", StringComparison.OrdinalIgnoreCase));
     }
+
+    [Fact]
+    public void What_the_machine_reports_becomes_findings_with_the_serious_ones_first()
+    {
+        Profile booth = Booth();
+        booth.Screens[0].OfflineScreenId = null;
+        booth.Screens[1].OnEnterActions.Add(new BoothAction { Type = ActionType.RecordAudio });
+        var context = Context() with
+        {
+            FreeDiskBytes = 500L << 20,
+            HasMicrophone = false,
+            TestModeActive = true,
+            TestModeSummary = "camera, printer",
+            CameraProblem = "No camera is plugged into this PC.",
+        };
+
+        // The profile's own findings (it has no admin password) are left aside.
+        var findings = Preflight.Check(booth, context).Where(f => !f.Headline.Contains("admin password")).ToList();
+
+        Assert.Equal(
+            ["Test mode is still on", "The camera is not ready", "A screen records audio but this PC has no microphone", "This machine is low on disk space"],
+            findings.Select(f => f.Headline));
+        Assert.Equal([PreflightSeverity.Serious, PreflightSeverity.Serious, PreflightSeverity.Warning, PreflightSeverity.Warning], findings.Select(f => f.Severity));
+        Assert.Contains("camera, printer", findings[0].Detail);
+        Assert.StartsWith("About 500 MB free", findings[3].Detail);
+    }
 }
