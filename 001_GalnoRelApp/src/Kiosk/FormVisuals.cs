@@ -154,7 +154,7 @@ internal sealed class FormVisuals
 
     /// <summary>A checkbox that records consent for something.</summary>
     public static bool IsConsentBox(FormField field) =>
-        field.Kind == FormFieldKind.Checkbox && !string.IsNullOrWhiteSpace(field.ConsentFor);
+        field.Kind == FormFieldKind.YesNo && !string.IsNullOrWhiteSpace(field.ConsentFor);
 
     /// <summary>
     /// The tick box carries the shop's own wording as its label, laid out as a browser lays one out: the
@@ -250,7 +250,7 @@ internal sealed class FormVisuals
     public static string PlaceholderFor(FormField field) => field.Kind switch
     {
         FormFieldKind.Choice => field.Options.Count == 0 ? "No options" : "Tap to choose",
-        FormFieldKind.Checkbox => "Tap for yes or no",
+        FormFieldKind.YesNo => "Tap for yes or no",
         FormFieldKind.Email => "Tap to type an email",
         FormFieldKind.Phone => "Tap to type a number",
         FormFieldKind.Number => "Tap to type a number",

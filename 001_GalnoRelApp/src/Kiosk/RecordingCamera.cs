@@ -64,7 +64,7 @@ internal static class RecordingCamera
             StringComparer.OrdinalIgnoreCase);
         // For example, a vertical recording at 720 captures 1280x720, while a vertical recording
         // at 1080 captures 1920x1080.
-        bool wide = rec.Shape == VideoShape.Horizontal || rec.Size > 720;
+        bool wide = rec.Shape == VideoShape.Landscape || rec.Size > 720;
         settings["CaptureWidth"] = wide ? "1920" : "1280";
         settings["CaptureHeight"] = wide ? "1080" : "720";
         return settings;

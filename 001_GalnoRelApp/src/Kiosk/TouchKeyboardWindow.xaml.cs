@@ -551,7 +551,7 @@ namespace GalnoRel.App.Kiosk
             // If neither a label nor an image shows, the toggle stays collapsed and RepostAgreed
             // stays null.
             if (RepostText.Visibility != Visibility.Visible && RepostImage.Visibility != Visibility.Visible) return this;
-            if (box.Placement == RepostPlacement.AboveField)
+            if (box.Placement == RepostPlacement.Top)
             {
                 // move it above the entry box rather than below
                 KeyboardRoot.Children.Remove(RepostToggle);

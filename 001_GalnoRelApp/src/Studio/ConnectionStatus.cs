@@ -37,6 +37,9 @@ public static class ConnectionStatus
                 new ConnectionReading("Printer", ConnectionState.Disconnected, detail)];
     }
 
+    /// <summary>What the App's internet monitor last heard; the tests, which can't start the WPF App, answer it themselves.</summary>
+    internal static Func<bool> InternetIsDown = () => App.Internet.IsDown;
+
     public static IReadOnlyList<ConnectionReading> Read(Profile profile)
     {
         ArgumentNullException.ThrowIfNull(profile);
@@ -354,7 +357,7 @@ public static class ConnectionStatus
             var needsInternet = profile.Screens.Any(s => s.SkipWhenOffline && !s.Hidden);
             // The internet is only reported as down when a visible screen skips itself offline.
             // Otherwise an adapter that is up reads as Connected even without internet.
-            return needsInternet && App.Internet.IsDown
+            return needsInternet && InternetIsDown()
                 ? new ConnectionReading("Internet", ConnectionState.Degraded, $"{adapter.Name} is connected but has no internet")
                 : new ConnectionReading("Internet", ConnectionState.Connected, adapter.Name);
         }

@@ -16,10 +16,13 @@ static class PluginGates
     public const string JalleDorLabel = "JalleDor Features";
 
     /// <summary>Session recording is unlocked by its plugin.</summary>
-    public static bool SessionRecording => App.SessionRecordingUnlocked;
+    public static bool SessionRecording => Unlocked();
 
     /// <summary>The JalleDor page is unlocked by its plugin.</summary>
-    public static bool JalleDor => App.SessionRecordingUnlocked;
+    public static bool JalleDor => Unlocked();
+
+    /// <summary>Asks the App's plugin licences; the tests, which can't start the WPF App, answer it themselves.</summary>
+    internal static Func<bool> Unlocked = () => App.SessionRecordingUnlocked;
 
     /// <summary>Whether the iOS builder is offered: what the installer chose, unless the experimental settings say otherwise.</summary>
     public static bool IosBuilder
@@ -69,12 +72,12 @@ static class PluginGates
     /// </summary>
     static readonly HashSet<ActionType> RecordingActions = new()
     {
-        ActionType.StartSessionRecording, ActionType.StopSessionRecording, ActionType.ResumeSessionRecording,
+        ActionType.StartRecording, ActionType.StopRecording, ActionType.UploadSessionVideo,
     };
 
     static readonly HashSet<ShowWhen> RecordingShowWhens = new()
     {
-        ShowWhen.RecordingSession, ShowWhen.RecordingPaused, ShowWhen.SessionRecorded,
+        ShowWhen.RecordingOnly, ShowWhen.HasRecordingOnly, ShowWhen.VideoSentOnly,
     };
 
     /// <summary>
@@ -82,7 +85,7 @@ static class PluginGates
     /// elements are left out; everything else is drawn as it is.
     /// </summary>
     public static IReadOnlyList<ScreenElement> Shown(IReadOnlyList<ScreenElement> elements)
-        => SessionRecording ? elements : elements.Where(e => e.Kind != ScreenElementKind.RecordingStatus).ToList();
+        => SessionRecording ? elements : elements.Where(e => e.Kind != ScreenElementKind.SessionVideo).ToList();
 
     /// <summary>The builder's own warnings, adjusted for what this booth is licensed to do.</summary>
     public static IReadOnlyList<StudioIssue> Issues(Profile profile)
@@ -98,7 +101,7 @@ static class PluginGates
         // Recording issues are dropped by category or by code prefix, compared case-sensitively.
         // The License issue is added once, after the filter, so the filter never removes it.
         if (SessionRecordingFlow.UsesRecording(profile))
-            trimmed.Add(new("License", StudioIssueLevel.NeedsAttention,
+            trimmed.Add(new("License", StudioIssueLevel.Warning,
                 "This profile uses Session recording but this booth has no JalleDor Features key",
                 "Its recording buttons do nothing here. Enter a JalleDor Features plugin key under Plugins.",
                 "plugin-missing-session-recording"));
