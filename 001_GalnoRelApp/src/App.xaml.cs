@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
+using GalnoRel.Core;
 using GalnoRel.Core.Licensing;
 
 namespace GalnoRel.App;
@@ -68,9 +70,55 @@ public partial class App : Application
         }
     }
 
+    /// <summary>Held for the whole run: one GalnoRel at a time on this PC.</summary>
+    private Mutex? _oneInstance;
+
     public App()
     {
         DispatcherUnhandledException += OnUnexpectedError;
+    }
+
+    /// <summary>
+    /// One instance at a time. A process started by a restart opens the kiosk on the folder it is
+    /// handed, once the one before has closed; otherwise the kiosk opens on the remembered profile
+    /// when "always start in kiosk" is on and Shift is not held, and the launcher opens when not.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        string? restartedOn = e.Args.Length == 2 && e.Args[0] == KioskArgument ? e.Args[1] : null;
+        _oneInstance = new Mutex(false, @"Local\GalnoRel.Booth");
+        if (!TakeInstance(_oneInstance, restartedOn is null ? TimeSpan.Zero : TimeSpan.FromSeconds(30)))
+        {
+            _oneInstance = null;
+            Shutdown();
+            return;
+        }
+
+        Window first;
+        var settings = LauncherSettings.Load();
+        var profiles = ProfileStorage.ListProfileDirectories(ProfileStorage.ResolveProfilesRoot(AppContext.BaseDirectory));
+        if (restartedOn is not null)
+            first = new MainWindow(restartedOn);
+        else if (settings.AlwaysStartInKiosk && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) &&
+                 settings.ResolveStartupProfile(profiles) is { } directory)
+            first = new MainWindow(directory);
+        else
+            first = new LauncherWindow();
+        first.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _oneInstance?.ReleaseMutex();
+        base.OnExit(e);
+    }
+
+    /// <summary>Waits up to <paramref name="wait"/> for the instance before this one to let go.</summary>
+    private static bool TakeInstance(Mutex mutex, TimeSpan wait)
+    {
+        try { return mutex.WaitOne(wait); }
+        catch (AbandonedMutexException) { return true; } // the one before ended without letting go: ours now
     }
 
     /// <summary>
