@@ -291,7 +291,7 @@ public partial class LauncherWindow : Window
     {
         var directory = SelectedProfileDirectory;
         if (directory == null) return;
-        if (!LauncherAllows(LauncherAction.AddProfiles, "copy this profile to iOS")) return;
+        if (!LauncherAllows(LauncherAction.CreateProfile, "copy this profile to iOS")) return;
         Profile windowsProfile;
         try
         {
@@ -424,7 +424,7 @@ public partial class LauncherWindow : Window
     /// </summary>
     private void NewProfile_Click(object sender, RoutedEventArgs e)
     {
-        if (!LauncherAllows(LauncherAction.AddProfiles, "create a profile")) return;
+        if (!LauncherAllows(LauncherAction.CreateProfile, "create a profile")) return;
 
         if (_ios)
         {
@@ -468,7 +468,7 @@ public partial class LauncherWindow : Window
     {
         var directory = SelectedProfileDirectory;
         if (directory == null) return;
-        if (!LauncherAllows(LauncherAction.AddProfiles, "duplicate this profile")) return;
+        if (!LauncherAllows(LauncherAction.CreateProfile, "duplicate this profile")) return;
         Profile profile;
         try
         {
@@ -518,7 +518,7 @@ public partial class LauncherWindow : Window
     {
         var directory = SelectedProfileDirectory;
         if (directory == null) return;
-        if (!LauncherAllows(LauncherAction.EditProfiles, "rename this profile")) return;
+        if (!LauncherAllows(LauncherAction.ManageProfile, "rename this profile")) return;
         var name = AskForName("Rename profile", DescribeProfile(directory));
         if (name == null) return;
 
@@ -540,7 +540,7 @@ public partial class LauncherWindow : Window
     {
         var directory = SelectedProfileDirectory;
         if (directory == null) return;
-        if (!LauncherAllows(LauncherAction.EditProfiles, "delete this profile")) return;
+        if (!LauncherAllows(LauncherAction.ManageProfile, "delete this profile")) return;
         var name = DescribeProfile(directory);
 
         var confirm = new TextPromptWindow("Delete profile",
@@ -578,7 +578,7 @@ public partial class LauncherWindow : Window
     {
         var directory = SelectedProfileDirectory;
         if (directory == null) return;
-        if (!LauncherAllows(LauncherAction.EditProfiles, "export this profile")) return;
+        if (!LauncherAllows(LauncherAction.ManageProfile, "export this profile")) return;
         var name = DescribeProfile(directory);
         Profile profile;
         try
@@ -625,7 +625,7 @@ public partial class LauncherWindow : Window
     /// </summary>
     private void ImportProfile_Click(object sender, RoutedEventArgs e)
     {
-        if (!LauncherAllows(LauncherAction.AddProfiles, "import a profile")) return;
+        if (!LauncherAllows(LauncherAction.CreateProfile, "import a profile")) return;
 
         var dialog = new Microsoft.Win32.OpenFileDialog
         {

@@ -347,7 +347,7 @@ public partial class StudioWindow
     {
         var launcherLock = LauncherLock.Load();
         // When the launcher lock protects export, the password is asked before anything else.
-        if (launcherLock.Protects(LauncherAction.ExportProfile))
+        if (launcherLock.Protects(LauncherAction.ManageProfile))
         {
             var keyboard = new TouchKeyboardWindow("Enter the launcher password to export this profile", TouchKeyboardMode.Password) { Owner = this };
             if (keyboard.ShowDialog() != true) return;
