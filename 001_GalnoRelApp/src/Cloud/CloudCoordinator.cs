@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 
+using System.IO;
+
 using System.Security.Cryptography;
 
 using System.Text.Json;
@@ -85,9 +87,12 @@ public sealed partial class CloudCoordinator : IDisposable {
     /// <summary>The server remote commands are read from, if any.</summary>
     public string? RemoteServer => RemoteControl.ServerFor(_profile.Monitor, _profile.Cloud.MonitorKey, _isLicensed());
 
-    private static string RemoteStatePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "GalnoRel", "remote-state.json");
+    /// <summary>Where this device keeps its own cloud bookkeeping; tests point it at a folder of
+    /// their own.</summary>
+    internal static string DataFolder { get; set; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoRel");
+
+    private static string RemoteStatePath => Path.Combine(DataFolder, "remote-state.json");
 
     /// <summary>The bookkeeping the remote listener keeps on disk: which topic it's been
     /// listening on, where in its stream it got to, and the commands it's already obeyed.</summary>
@@ -178,14 +183,14 @@ public sealed partial class CloudCoordinator : IDisposable {
         // licensed.
         _log = log ?? ((_, _) => { });
         _isLicensed = isLicensed ?? (() => true);
-        _queue = new CloudUploadQueue(profile.Id);
+        _queue = new CloudUploadQueue(profile.Id, Path.Combine(DataFolder, "upload-queue"));
         // A local folder stands in for the cloud when testing; R2 otherwise.
         _storage = LocalFolderStorage.FromTesting(testing ?? TestingSettings.Load())
             ?? R2Storage.FromSettings(profile.Cloud);
         if (_storage is not null) {
             _uploader = new CloudUploader(_storage, _queue,
-                onLog: m => _log("CloudUpload", m),
-                idleDelayMs: 150);
+                log: m => _log("CloudUpload", m),
+                throttleMs: 150);
         }
         _ntfy = NtfyNotifier.FromTopic(profile.Monitoring.AlertTopic);
         // The retention rule is applied once, in the background, and only when uploads are active.
@@ -293,7 +298,7 @@ public sealed partial class CloudCoordinator : IDisposable {
             // small page redirecting to the gallery's own address.
             string? shortLink = CloudPaths.ShortLinkKey(settings.LinkPattern, facts.Code);
             if (shortLink is not null) {
-                string? target = CloudPaths.GuestLink(settings.PublicBaseUrl, facts.Code, languageTag: null);
+                string? target = CloudPaths.GuestLink(settings.PublicBaseUrl, facts.Code);
                 if (target is not null) {
                     string file = Path.Combine(archived.Directory, "short-link.html");
                     File.WriteAllText(file, CloudPaths.RedirectPage(target));
@@ -307,7 +312,7 @@ public sealed partial class CloudCoordinator : IDisposable {
             _log("CloudQueued", $"{facts.Code}: {entries.Count} files");
 
             // Other timings leave the job queued for OnIdle or a later Pump.
-            if (settings.Timing == CloudUploadTiming.AsSoonAsCaptured)
+            if (settings.Timing == CloudUploadTiming.WhenSessionEnds)
                 Pump();
         }
         catch (Exception e) {
@@ -315,9 +320,9 @@ public sealed partial class CloudCoordinator : IDisposable {
         }
     }
 
-    /// <summary>Called by the app when the booth is idle, for ThroughTheDay.</summary>
+    /// <summary>Called by the app when the booth is idle, for WhenIdle.</summary>
     public void OnIdle() {
-        if (Active && _profile.Cloud.Timing == CloudUploadTiming.ThroughTheDay) Pump();
+        if (Active && _profile.Cloud.Timing == CloudUploadTiming.WhenIdle) Pump();
     }
 
     public void Pump() {
@@ -496,8 +501,21 @@ public sealed partial class CloudCoordinator : IDisposable {
 
     /// <summary>The record a device keeps of its own last fault, in its app data: where a
     /// restart reads it.</summary>
-    private static string OpenFaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoRel", "open-fault.txt");
+    private static string OpenFaultPath => Path.Combine(DataFolder, "open-fault.txt");
+
+    /// <summary>Keeps the record: a device fault opens it, the device's recovery closes it, so a
+    /// restart after a fault reports the recovery once. A record that can't be written is only
+    /// the next start's loss.</summary>
+    private static void RememberFault(string kindId) {
+        try {
+            if (kindId == "device-fault") {
+                Directory.CreateDirectory(DataFolder);
+                File.WriteAllText(OpenFaultPath, DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
+            }
+            else if (kindId == "device-recovered") File.Delete(OpenFaultPath);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* best effort */ }
+    }
 
     /// <summary>Run once after the device has been checked: a fault the device left a
     /// record of comes through here as a recovery.</summary>
@@ -573,7 +591,7 @@ public sealed partial class CloudCoordinator : IDisposable {
     /// Blanks this booth's monitoring files, for when a booth's published monitor files
     /// should no longer show anything.
     /// </summary>
-    public async Task BlankMonitorFilesAsync(bool history, string? contactsFile, IEnumerable<string> templateFiles) {
+    public async Task BlankMonitorFilesAsync(bool history, string? contactsFile = null, IEnumerable<string>? templateFiles = null) {
         if (!Monitoring || _storage is null) return;
         try {
             await MonitorPublisher.BlankMonitorFilesAsync(_storage, _profile.Cloud.MonitorKey, _booth.Id, history, contactsFile, templateFiles, _cts.Token);
@@ -606,11 +624,11 @@ public sealed partial class CloudCoordinator : IDisposable {
             var owner = phones.Phones.Where(p => p.ViewKey is not null && p.Perms is not null
                 && p.ViewKey != _profile.Cloud.MonitorKey);
             foreach (var phone in owner) {
-                // The empty with makes a copy before GuestFile is set on it.
-                var copy = status.ForPerms(phone.Perms!) with {};
                 string? sealKey = phone.SealKey;
-                copy.GuestFile = sealKey is not null && phone.May("guests")
-                    ? GuestList.FileName(phone.Id, sealKey) : null;
+                var copy = status.ForPerms(phone.Perms!) with {
+                    GuestFile = sealKey is not null && phone.May("guests")
+                        ? GuestList.FileName(phone.Id, sealKey) : null
+                };
                 var phoneStatus = copy;
                 // A phone allowed to see what's free also gets the payment panel, without
                 // its discount codes where its own copy had none.

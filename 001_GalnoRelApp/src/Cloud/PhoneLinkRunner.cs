@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using GalnoRel.Core;
@@ -60,6 +61,10 @@ public sealed partial class PhoneLinkRunner : IDisposable
 
     /// <summary>A checked command from a synced phone, with the phone that sent it.</summary>
     public event Action<RemoteCommand, PairedPhone>? CommandArrived;
+
+    /// <summary>Carries out a command the app let through <see cref="DeliverAsync"/>: set by the app,
+    /// which owns what each command does.</summary>
+    public Func<PairedPhone, RemoteCommand, Task>? Run { get; set; }
 
     public PhoneLinkRunner(string boothId, Func<bool> allowed, Func<(string BoothId, string MonitorNumber, string Key)?> pluginKey,
         Action<string, string> log, string? path = null, Func<string>? monitorKey = null,
@@ -200,6 +205,73 @@ public sealed partial class PhoneLinkRunner : IDisposable
     /// a number already into the server's free sessions needs no second pass through it.</summary>
     private sealed record StreamState(string Topic, string Since, List<string>? Done = null);
 
+    /// <summary>Guards the state file between the stream and deliveries.</summary>
+    private readonly object _stateGate = new();
+
+    /// <summary>Where the stream on this topic resumes: the saved mark when it was saved for this
+    /// topic, else now, so what earlier runs left on a new topic is not replayed.</summary>
+    private string SinceFor(string topic)
+    {
+        lock (_stateGate)
+            return LoadState() is { } state && state.Topic == topic ? state.Since
+                : DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Moves the resume point past one message. The record of what was delivered is kept
+    /// while the topic stays the same.</summary>
+    private void SaveState(string topic, string since)
+    {
+        lock (_stateGate)
+            WriteState(new StreamState(topic, since, LoadState() is { } old && old.Topic == topic ? old.Done : null));
+    }
+
+    /// <summary>Adds a command to the record of those delivered. False when it is there already.</summary>
+    private bool MarkDelivered(RemoteCommand command)
+    {
+        lock (_stateGate)
+        {
+            // With no state saved yet there is no stream to have met it on before.
+            if (LoadState() is not { } state) return true;
+            var done = state.Done ?? [];
+            if (done.Contains(command.Id)) return false;
+            // The last two hundred are plenty: an older one is past RemoteControl.MaxAge anyway.
+            WriteState(state with { Done = [.. done.TakeLast(199), command.Id] });
+            return true;
+        }
+    }
+
+    private StreamState? LoadState()
+    {
+        try { return File.Exists(StatePath) ? JsonSerializer.Deserialize<StreamState>(File.ReadAllText(StatePath)) : null; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return null; }
+    }
+
+    private void WriteState(StreamState state)
+    {
+        // A mark that can't be saved is kept nowhere: the next start resumes from the last one saved.
+        try { Directory.CreateDirectory(Path.GetDirectoryName(StatePath)!); File.WriteAllText(StatePath, JsonSerializer.Serialize(state)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// Hands a command the app has let through to <see cref="Run"/>, once: a command already
+    /// delivered, met again on the stream, is not carried out a second time.
+    /// </summary>
+    public async Task DeliverAsync(RemoteCommand command, PairedPhone phone)
+    {
+        if (!MarkDelivered(command)) return;
+        if (Run is { } run) await run(phone, command);
+    }
+
+    /// <summary>Carries out one of the phone link's own commands (<see cref="PhoneLink.PhoneCommands"/>).</summary>
+    public (bool Ok, string Message) Apply(RemoteCommand command, PairedPhone phone) => command.Command switch
+    {
+        "seal-key" => SetSealKey(command, phone),
+        "grant" or "revoke" => GrantOrRevoke(command, phone),
+        "phone-alerts" => SetAlerts(command, phone),
+        _ => (false, "Unknown command."),
+    };
+
     /// <summary>One message off the stream, checked and if it all stands up handed to the app.</summary>
     private void Take(string id, string body, string topic)
     {
@@ -272,6 +344,41 @@ public sealed partial class PhoneLinkRunner : IDisposable
         // gets this answer.
         if (!found) return (false, "This phone is not synced to the booth any more.");
         return (true, "Guest list key saved.");
+    }
+
+    /// <summary>
+    /// Where this phone is pushed and what, from its app: the install's token (an empty one turns
+    /// that install off), a token it used before, whether the phone's other installs keep theirs,
+    /// and the groups it wants (none at all is the defaults).
+    /// </summary>
+    private (bool Ok, string Message) SetAlerts(RemoteCommand command, PairedPhone phone)
+    {
+        var request = PhoneLink.ParseAlerts(command.Args);
+        if (request == null) return (false, "Notifications not changed. The request could not be read.");
+        var found = false;
+        try
+        {
+            PhoneLinkSettings.Update(settings =>
+            {
+                var target = settings.Phones.FirstOrDefault(p => p.Id == phone.Id);
+                if (target == null) return;
+                found = true;
+                var targets = request.Keeps
+                    ? target.Targets.Where(t => t.Token != request.Token && t.Token != request.Remove).ToList()
+                    : new List<PushTarget>();
+                if (!string.IsNullOrEmpty(request.Token)) targets.Add(new PushTarget(request.Token, request.Sandbox));
+                target.PushTargets = targets;
+                // The list now holds every target, so the single-token field would only bring one back.
+                target.PushToken = null;
+                target.Alerts = request.Alerts;
+            }, _path);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return (false, "Not saved. See the booth's log.");
+        }
+        if (!found) return (false, "This phone is not synced to the booth any more.");
+        return (true, string.IsNullOrEmpty(request.Token) ? "Notifications off on this phone." : "Notifications on.");
     }
 
     /// <summary>
