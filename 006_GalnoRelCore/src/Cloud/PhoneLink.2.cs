@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using GalnoRel.Core.Models;
 
 namespace GalnoRel.Core.Cloud;
 

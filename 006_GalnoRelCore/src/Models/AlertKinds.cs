@@ -1,6 +1,4 @@
-using GalnoRel.Core.Models;
-
-namespace GalnoRel.Core.Cloud;
+namespace GalnoRel.Core.Models;
 
 /// <summary>
 /// Every staff alert the booth raises, with the owner's switch and wording for each from

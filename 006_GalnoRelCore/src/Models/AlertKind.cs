@@ -1,7 +1,9 @@
-namespace GalnoRel.Core.Cloud;
+using GalnoRel.Core.Cloud;
+
+namespace GalnoRel.Core.Models;
 
 /// <summary>One kind of staff alert the booth can raise.</summary>
-/// <param name="Id">What the booth raises it by, and the key of its <see cref="Models.AlertRule"/>.</param>
+/// <param name="Id">What the booth raises it by, and the key of its <see cref="AlertRule"/>.</param>
 /// <param name="Title">The alert's heading, after the booth's name.</param>
 /// <param name="Message">The wording used until the owner writes their own: {booth} is the booth's
 /// name, {detail} what went wrong.</param>
