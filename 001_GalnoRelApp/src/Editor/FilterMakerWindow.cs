@@ -378,7 +378,7 @@ internal sealed class FilterMakerWindow : Window
             return;
         }
         // A filter still picked by a step or checked by a rule stays until those point elsewhere.
-        bool UsesFilter(BoothAction a) => a.Type == ActionType.GoToFilter && string.Equals(a.Target, _selected.Id, StringComparison.OrdinalIgnoreCase);
+        bool UsesFilter(BoothAction a) => a.Type == ActionType.SelectFilter && string.Equals(a.Target, _selected.Id, StringComparison.OrdinalIgnoreCase);
         // This looks at on-enter steps, hotspots, per-screen keys and form submits. A screen with
         // no name is listed by its Id.
         var onScreens = _profile.Screens.Where(s => s.OnEnterActions.Any(UsesFilter) || s.Hotspots.Any(h => h.Actions.Any(UsesFilter)) || s.Keybinds.Any(k => k.Actions.Any(UsesFilter)) || s.Form?.OnSubmitActions.Any(UsesFilter) == true).Select(s => string.IsNullOrWhiteSpace(s.Name) ? s.Id : s.Name).ToList();

@@ -46,7 +46,7 @@ internal static class StripDesignCatalog
                      .Where(w => string.Equals(w.StripDesign, from, StringComparison.Ordinal)))
             w.StripDesign = to;
 
-        // Only SetStrip actions whose target matches ordinally are moved, so a target differing
+        // Only SelectStripDesign actions whose target matches ordinally are moved, so a target differing
         // only in case keeps its old name.
         foreach (var a in ActionsPicking(profile, from))
             a.Target = to;
@@ -164,7 +164,7 @@ internal static class StripDesignCatalog
     public static List<string> ButtonsFor(Profile profile, string designName)
         => ActionListsOf(profile)
             .Where(x => x.Actions.Any(a =>
-                a.Type == ActionType.SetStrip && Names(a.Target, designName)))
+                a.Type == ActionType.SelectStripDesign && Names(a.Target, designName)))
             .Select(x => x.Description)
             .ToList();
 
@@ -198,7 +198,7 @@ internal static class StripDesignCatalog
     private static List<BoothAction> ActionsPicking(Profile profile, string designName)
         => ActionListsOf(profile)
             .SelectMany(x => x.Actions)
-            .Where(a => a.Type == ActionType.SetStrip
+            .Where(a => a.Type == ActionType.SelectStripDesign
                 && string.Equals(a.Target, designName, StringComparison.Ordinal))
             .ToList();
 

@@ -47,7 +47,7 @@ public partial class StripDesignerWindow
             row.DragOver += (_, e) =>
             {
                 // Photos cannot change sides, so the bands refuse them.
-                e.Effects = e.Data.GetDataPresent(LayerDragFormat) && _draggedLayer is { } dragged && dragged.Kind != StripItemKind.Slot
+                e.Effects = e.Data.GetDataPresent(LayerDragFormat) && _draggedLayer is { } dragged && dragged.Kind != StripItemKind.Photo
                     ? DragDropEffects.Move : DragDropEffects.None;
                 e.Handled = true;
             };
@@ -55,7 +55,7 @@ public partial class StripDesignerWindow
             {
                 // The same checks are repeated here because a Drop can still arrive when DragOver
                 // refused the drag.
-                if (!e.Data.GetDataPresent(LayerDragFormat) || _draggedLayer is not { } item || item.Kind == StripItemKind.Slot)
+                if (!e.Data.GetDataPresent(LayerDragFormat) || _draggedLayer is not { } item || item.Kind == StripItemKind.Photo)
                 {
                     return;
                 }
@@ -354,13 +354,13 @@ public partial class StripDesignerWindow
 
         // Dropped onto a text or image on the other side of the photos, it
         // takes the target's side.
-        if (dragged.Kind != StripItemKind.Slot && target.Kind != StripItemKind.Slot && dragged.AbovePhotos != target.AbovePhotos)
+        if (dragged.Kind != StripItemKind.Photo && target.Kind != StripItemKind.Photo && dragged.AbovePhotos != target.AbovePhotos)
         {
             dragged.AbovePhotos = target.AbovePhotos;
             moved = true;
         }
         // Dragged from under the photos onto a photo itself, it moves over them.
-        else if (dragged.Kind != StripItemKind.Slot && target.Kind == StripItemKind.Slot && !dragged.AbovePhotos)
+        else if (dragged.Kind != StripItemKind.Photo && target.Kind == StripItemKind.Photo && !dragged.AbovePhotos)
         {
             dragged.AbovePhotos = true;
             moved = true;

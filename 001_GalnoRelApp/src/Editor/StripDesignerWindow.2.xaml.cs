@@ -366,7 +366,7 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
             menu.Items.Add(MenuItemFor("Bring forward", "]", (_, _) => NudgeLayer(1)));
             menu.Items.Add(MenuItemFor("Send back", "[", (_, _) => NudgeLayer(-1)));
             // Photo slots have no over/under band choice.
-            if (hit.Kind != StripItemKind.Slot)
+            if (hit.Kind != StripItemKind.Photo)
             {
                 menu.Items.Add(MenuItemFor(hit.AbovePhotos ? "Put under the photos" : "Put over the photos", "", (_, _) => MoveToBand(hit, !hit.AbovePhotos)));
             }

@@ -147,7 +147,7 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
             // ordinal, so it is case-sensitive.
             var buttons = _profile.Screens
                 .SelectMany(s => s.Hotspots)
-                .Where(h => h.Actions.Any(a => a.Type == ActionType.ChoosePrintStyle
+                .Where(h => h.Actions.Any(a => a.Type == ActionType.SelectStripDesign
                                                && string.Equals(a.Target, _designName, StringComparison.Ordinal)))
                 .Select(h => "'" + h.Id + "'")
                 .ToList();
@@ -527,6 +527,9 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
         RefreshLayerHighlights();
         RefreshProperties();
     }
+
+    /// <summary>One item, several, or none: none puts the strip's own settings in the panel.</summary>
+    private void Select(params StripItem[] items) => Select((IEnumerable<StripItem>)items);
 
     private void SelectAll() => Select(VisibleItems());
 

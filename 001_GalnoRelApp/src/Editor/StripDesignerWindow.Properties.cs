@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using GalnoRel.App.Studio;
 using GalnoRel.Core;
@@ -25,6 +26,7 @@ public partial class StripDesignerWindow
         _textContentBox = new TextBox { Text = text.Text, FontSize = 12.5, Padding = new Thickness(9, 6, 9, 6), AcceptsReturn = false };
         _textContentBox.GotKeyboardFocus += (_, _) => RecordTextPending();
         _textContentBox.TextChanged += (_, _) => _textSnapshotPending = true;
+        _textContentBox.LostKeyboardFocus += (box, _) => { if (box == _textContentBox) RecordTextPending(); };
         PropertiesPanel.Children.Add(_textContentBox);
 
         var chips = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
@@ -38,10 +40,10 @@ public partial class StripDesignerWindow
         _printsAs = Hint("Prints as: " + StyledText.Plain(text.Text, SampleTokens));
         PropertiesPanel.Children.Add(_printsAs);
 
-        var font = FontPicker.Create(_profile, text.FontFamily, name => { text.FontFamily = name; Changed("Font: " + name); }, 150);
+        var font = FontPicker.Create(_profile, text.FontFamily, name => { text.FontFamily = name; RefreshTextVisual(text); Changed("Font: " + name); }, 150);
         var bold = new CheckBox { Content = "Bold", IsChecked = text.Bold, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        bold.Checked += (_, _) => { text.Bold = true; Changed("Bold"); };
-        bold.Unchecked += (_, _) => { text.Bold = false; Changed("Regular"); };
+        bold.Checked += (_, _) => { text.Bold = true; RefreshTextVisual(text); Changed("Bold"); };
+        bold.Unchecked += (_, _) => { text.Bold = false; RefreshTextVisual(text); Changed("Regular"); };
         PropertiesPanel.Children.Add(Row("Font", Inline(font, bold)));
 
         var size = new Slider { Minimum = 0.01, Maximum = 0.15, Value = Math.Clamp(text.FontSize, 0.01, 0.15), Width = 150, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
@@ -62,7 +64,42 @@ public partial class StripDesignerWindow
         PropertiesPanel.Children.Add(Row("Size", Inline(size, WithUnit(sizeBox, "pt")),
             "Type height as a fraction of the strip, shown in points."));
 
-        var colorField = ColorField.Create(text.Color, value => { text.Color = value; Changed("Text colour: " + value); });
+        // A walk of the slider is one undo step, as AutoSlider_Changed does it; a typed size or a
+        // key step is a step of its own.
+        void EditSize(Action change)
+        {
+            if (_syncingPanel)
+                return;
+            if (!sizeSnapshot || Mouse.LeftButton != MouseButtonState.Pressed)
+            {
+                Snapshot();
+                sizeSnapshot = Mouse.LeftButton == MouseButtonState.Pressed;
+            }
+            change();
+            RefreshSize();
+            RefreshTextVisual(text);
+            Changed(null);
+        }
+
+        // The slider and the box show the stored size, the box in points: 0.028 of a 6 in strip is 12 pt.
+        void RefreshSize()
+        {
+            var previous = _syncingPanel;
+            _syncingPanel = true;
+            try
+            {
+                SetIfIdle(sizeBox, text.FontSize * _layout.StripHeightInches * 72, "0");
+                size.Value = Math.Clamp(text.FontSize, 0.01, 0.15);
+            }
+            finally
+            {
+                _syncingPanel = previous;
+            }
+        }
+
+        void CloseSizeWalk() => sizeSnapshot = false;
+
+        var colorField = ColorField.Create(text.Color, value => { text.Color = value; RefreshTextVisual(text); Changed("Text colour: " + value); });
         PropertiesPanel.Children.Add(Row("Color", colorField));
 
         var aligns = new StackPanel { Orientation = Orientation.Horizontal };
@@ -70,7 +107,7 @@ public partial class StripDesignerWindow
         {
             var target = align;
             var toggle = new ToggleButton { Content = target.ToString(), IsChecked = text.Align == target, Style = (Style)FindResource("Toggle"), Tag = target };
-            toggle.Click += (_, _) => { text.Align = target; Changed("Aligned " + target); };
+            toggle.Click += (_, _) => { text.Align = target; RefreshTextVisual(text); Changed("Aligned " + target); };
             aligns.Children.Add(toggle);
         }
         PropertiesPanel.Children.Add(Row("Align", aligns));
@@ -117,6 +154,32 @@ public partial class StripDesignerWindow
             _textContentBox.CaretIndex = at + token.Length;
         };
         return chip;
+    }
+
+    /// <summary>
+    /// Puts what was typed into the text item, as one undo step however many keys it took. The box
+    /// marks its text pending as it changes; leaving the box, or coming back to it after a token
+    /// chip, records it.
+    /// </summary>
+    private void RecordTextPending()
+    {
+        if (!_textSnapshotPending || _textContentBox is null || _panelFor is not StripText text)
+        {
+            return;
+        }
+        _textSnapshotPending = false;
+        if (_textContentBox.Text == text.Text)
+        {
+            return;
+        }
+        Snapshot();
+        text.Text = _textContentBox.Text;
+        RefreshTextVisual(text);
+        if (_printsAs is not null)
+        {
+            _printsAs.Text = "Prints as: " + StyledText.Plain(text.Text, SampleTokens);
+        }
+        Changed("Text changed");
     }
 
     void IColorPickerHost.ColorPickerOpening()
@@ -422,7 +485,7 @@ public partial class StripDesignerWindow
     private int SessionPhotoCount
     {
         // A capture mode reporting zero frames still counts as one photo.
-        get => Math.Max(1, _profile.CaptureModes.Resolve(SessionKind.PhotoStrip, _profile.Session).FrameCount);
+        get => Math.Max(1, _profile.CaptureModes.Resolve(SessionKind.Stills, _profile.Session).FrameCount);
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using GalnoRel.App.Camera;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
 
@@ -549,6 +548,22 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
         change(item);
         PositionVisual(item);
         AfterGeometryChange();
+    }
+
+    /// <summary>Turns the selected item to an angle, from the slider or the degree box.</summary>
+    private void SetRotation(double degrees, bool snapshot = true)
+    {
+        var item = Primary;
+        if (item == null)
+            return;
+        // The slider takes its one snapshot when a drag starts, so its steps pass false.
+        if (snapshot)
+            Snapshot();
+        item.Rotation = Wrap(degrees);
+        PositionVisual(item);
+        RefreshCanvasSelection();
+        RefreshPropertyValues();
+        Changed($"Turned {item.Name} to {item.Rotation:0}°");
     }
 
     private void AddCommonActions(StripItem item)

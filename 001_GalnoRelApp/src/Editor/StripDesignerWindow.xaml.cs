@@ -28,6 +28,11 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
     private const double MinSize = 0.02;
     private const double HandleSize = 9;
     private const double RotationReach = 22;
+    /// <summary>The eight resize handles, named by the edges they pull, and the rotation ring.</summary>
+    private static readonly string[] HandleIds = ["nw", "n", "ne", "w", "e", "sw", "s", "se", "rot"];
+    /// <summary>What the snap step list offers; the second is the default.</summary>
+    private static readonly (string, double Inches)[] SnapSteps =
+        [("1/16 in", 1.0 / 16), ("1/8 in", 1.0 / 8), ("1/4 in", 1.0 / 4), ("1/2 in", 1.0 / 2)];
 
     private Gesture _gesture;
     private Point _pressAt;
@@ -70,8 +75,20 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
     private StripItem? _draggedLayer;
 
     // ---- wiring ----
-    private IReadOnlyDictionary<string, string> SampleTokens =>
-        _sampleTokens ??= GalnoRel.Core.Services.Theme.SampleTokens(_profile);
+    // The canvas's own inks: selection, badges, the cut between copies, the ghost copies, the grid
+    // and the stand-in for a photo.
+    private static readonly Brush Accent = Frozen(Color.FromRgb(37, 99, 235));
+    private static readonly Brush BadgeInk = Frozen(Color.FromArgb(200, 16, 24, 40));
+    private static readonly Brush CutStroke = Frozen(Color.FromRgb(225, 29, 72));
+    private static readonly Brush GhostStroke = Frozen(Color.FromRgb(152, 162, 179));
+    private static readonly Brush GridDot = Frozen(Color.FromArgb(120, 100, 116, 139));
+    private static readonly Brush PaperGhost = Frozen(Color.FromArgb(40, 255, 255, 255));
+    private static readonly Brush SlotFill = Frozen(Color.FromArgb(56, 96, 165, 250));
+    private static readonly Brush SlotIcon = Frozen(Color.FromArgb(150, 96, 165, 250));
+    private static readonly Dictionary<StripItemKind, SolidColorBrush> KindBrushes = new();
+
+    /// <summary>A camera, body and lens, drawn in a photo slot.</summary>
+    private static readonly Geometry CameraGlyph = Geometry.Parse("F0 M2,7 H7 L9,4 H15 L17,7 H22 V20 H2 Z M12,9 A4.5,4.5 0 1 0 12,18 A4.5,4.5 0 1 0 12,9 Z");
 
     private double CanvasW => StripCanvas.Width;
     private double CanvasH => StripCanvas.Height;
