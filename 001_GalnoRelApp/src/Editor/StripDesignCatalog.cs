@@ -42,6 +42,15 @@ internal static class StripDesignCatalog
         if (string.Equals(profile.StripLayoutDesignName, from, StringComparison.Ordinal))
             profile.StripLayoutDesignName = to;
 
+        // Which strip shows on a screen: its print preview and its strip panes.
+        foreach (var screen in profile.Screens)
+        {
+            if (string.Equals(screen.StripPreviewDesign, from, StringComparison.Ordinal))
+                screen.StripPreviewDesign = to;
+            foreach (var pane in screen.PhotoPanes.Where(p => string.Equals(p.StripDesign, from, StringComparison.Ordinal)))
+                pane.StripDesign = to;
+        }
+
         foreach (var w in profile.Activity.Windows
                      .Where(w => string.Equals(w.StripDesign, from, StringComparison.Ordinal)))
             w.StripDesign = to;

@@ -216,6 +216,7 @@ public sealed class StripLayout
         Texts = copy.Texts;
         AutoLayout = copy.AutoLayout;
         AiFilterId = copy.AiFilterId;
+        PrinterId = copy.PrinterId;
         OverlaySwap = copy.OverlaySwap;
     }
 }
