@@ -355,12 +355,13 @@ public partial class SettingsPanel
         StackPanel head = new() { Orientation = Orientation.Horizontal };
         CheckBox on = new()
         {
-            Content = kind.Label,
+            Content = kind.Title,
             IsChecked = AlertKinds.IsOn(m, kind.Id),
             VerticalAlignment = VerticalAlignment.Center,
         };
         head.Children.Add(on);
-        head.Children.Add(InfoIcon(kind.Info));
+        // A kind that says what went wrong shows an example of it.
+        if (kind.Sample is not null) head.Children.Add(InfoIcon("For example: " + kind.Sample));
         if (kind.Urgent)
         {
             head.Children.Add(new TextBlock
@@ -385,9 +386,9 @@ public partial class SettingsPanel
             Text = AlertKinds.MessageFor(m, kind.Id),
             Margin = new Thickness(24, 4, 0, 0), TextWrapping = TextWrapping.Wrap, AcceptsReturn = false,
             MaxLength = 300, IsEnabled = on.IsChecked == true, Opacity = on.IsChecked == true ? 1 : 0.55,
-            ToolTip = kind.HasDetail
-                ? "{booth} is this booth's name, {detail} what went wrong, {time} the time it happened."
-                : "{booth} is this booth's name, {time} the time it happened.",
+            ToolTip = kind.Sample is not null
+                ? "{booth} is this booth's name, {detail} what went wrong."
+                : "{booth} is this booth's name.",
         };
         Action<string> onMessage = Counted<string>(text =>
         {
@@ -405,11 +406,9 @@ public partial class SettingsPanel
             Style = (Style)ThemeResources.Res(this, "Text.Hint"),
             Margin = new Thickness(24, 3, 0, 0), TextWrapping = TextWrapping.Wrap,
         };
-        // The preview reads the stored message rather than the box. It fills detail with a sample
-        // only for kinds that have one, and takes the time afresh on each refresh.
-        void showPreview() => preview.Text = "\"" + kind.Message(AlertKinds.MessageFor(m, kind.Id), boothName,
-                                                                 detail: kind.HasDetail ? "the mains supply just went off" : null,
-                                                                 at: DateTime.Now) + "\"";
+        // The preview reads the stored message rather than the box. It fills detail with the
+        // kind's own sample, for kinds that have one.
+        void showPreview() => preview.Text = "\"" + AlertKinds.Render(AlertKinds.MessageFor(m, kind.Id), boothName, kind.Sample) + "\"";
         box.TextChanged += (_, _) => showPreview();
         showPreview();
         block.Children.Add(preview);
