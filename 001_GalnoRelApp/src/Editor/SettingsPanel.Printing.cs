@@ -640,9 +640,10 @@ public partial class SettingsPanel
         return provider.PrintAsync(photos, PrintJob.Single, timeout.Token);
     }
 
-    /// <summary>The default print's sheet with its slots grey, for judging where the paper is cut.</summary>
+    /// <summary>One strip of the default print with its slots grey, for judging where the paper is cut.</summary>
     private byte[] StripPreviewForMargins() =>
-        StripPreviewRenderer.RenderSheet(_profile.StripLayout, path => ProfileLoader.ResolveAsset(_profile, path), null, null);
+        StripPreviewRenderer.RenderStripThumbnail(_profile.StripLayout, path => ProfileLoader.ResolveAsset(_profile, path),
+            TextTokens.Sample(_profile, DateTime.Now, null, GalnoRel.App.Studio.PluginGates.JalleDor), 640);
 
     /// <summary>What prints on a printer by name: the designs and the Print buttons that name it.</summary>
     private List<string> ThingsPrintingTo(string printerId)
