@@ -5,17 +5,13 @@ using System.Windows.Threading;
 using GalnoRel.Ai;
 using GalnoRel.App.Kiosk;
 using GalnoRel.Camera;
-using GalnoRel.Canvas;
-using GalnoRel.Capture;
 using GalnoRel.Core;
 using GalnoRel.Core.Abstractions;
 using GalnoRel.Core.Cloud;
 using GalnoRel.Core.Models;
 using GalnoRel.Data;
-using GalnoRel.Imaging;
 using GalnoRel.Payment;
 using GalnoRel.Printing;
-using GalnoRel.Uploads;
 
 namespace GalnoRel.App;
 

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using GalnoRel.App.Kiosk;
-using GalnoRel.App.Display;
 using GalnoRel.App.Editor;
 using GalnoRel.Core;
 using GalnoRel.Core.Abstractions;
@@ -28,8 +27,6 @@ using GalnoRel.Ai;
 using GalnoRel.App.Cloud;
 using GalnoRel.App.CustomCode;
 using GalnoRel.App.Updates;
-using GalnoRel.App.WebTools;
-using GalnoRel.App.Monitor;
 using GalnoRel.Core.Cloud;
 using GalnoRel.Core.Updates;
 using Cursors = System.Windows.Input.Cursors;
@@ -180,9 +177,9 @@ public partial class MainWindow
         // Phone commands run here, not on the machine's own thread.
         _phones = new PhoneLinkRunner(_cloud.BoothId, () => _cloud.Monitoring, PhonePluginKey,
             (evt, detail) => _eventLogger.Log(_profile.Id, evt, detail),
-            key: () => _profile.Cloud.MonitorKey,
+            monitorKey: () => _profile.Cloud.MonitorKey,
             boothName: () => BoothIdentity.Load().Name is { Length: > 0 } name ? name : _profile.Name,
-            openingHours: OpeningHours);
+            openHours: OpeningHours);
         // A phone command is delivered only when PhonePluginAsync returns true, and both steps run
         // on the UI thread.
         _phones.CommandArrived += (command, phone) =>

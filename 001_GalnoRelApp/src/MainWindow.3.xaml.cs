@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         // they are and ReaderAvailable overrides any differently cased key.
         Dictionary<string, string> settings = new(profile.Payment.Settings, StringComparer.OrdinalIgnoreCase)
         {
-            ["ReaderAvailable"] = profile.PaymentOptions.ReaderAvailable == ReaderAvailability.Always
+            ["ReaderAvailable"] = profile.PaymentOptions.ReaderAvailable == ReaderAvailability.WheneverTheBoothIsRunning
                 ? "always"
                 : "session",
         };
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
             : Visibility.Visible;
         WaitingAmount.Text = amount > 0 ? amount.ToString("C") : "";
         // A background colour that gives no brush keeps the overlay's current background.
-        WaitingOverlay.Background = BrushFromHex(payment.WaitingBackground) ?? WaitingOverlay.Background;
+        WaitingOverlay.Background = ColorPickerWindow.BrushFrom(payment.WaitingBackground) ?? WaitingOverlay.Background;
         Brush foreground = ColorPickerWindow.BrushFrom(payment.WaitingTextColor) ?? Brushes.White;
         WaitingHeadline.Foreground = foreground;
         WaitingDetail.Foreground = foreground;
@@ -590,7 +590,7 @@ public partial class MainWindow : Window
     private string GuestNoticeFor(TouchKeyboardMode mode)
     {
         var notice = _profile.Messaging.ShowsGuestNotice
-            && mode is TouchKeyboardMode.FullKeyboard or TouchKeyboardMode.NumericPad;
+            && mode is TouchKeyboardMode.Text or TouchKeyboardMode.Numeric;
         // The notice is trimmed. Any other keyboard mode gets an empty string.
         return notice ? _profile.Messaging.GuestNotice.Trim() : "";
     }

@@ -64,7 +64,7 @@ public partial class MainWindow
             // is still on the same screen.
             Screen glow = _stateMachine.CurrentScreen;
             int chip = _stateMachine.Visit;
-            TouchKeyboardWindow panel = GuestKeyboard(phone ? "Enter your phone number" : "Enter your email address", phone ? TouchKeyboardMode.PhoneNumber : TouchKeyboardMode.Email);
+            TouchKeyboardWindow panel = GuestKeyboard(phone ? "Enter your phone number" : "Enter your email address", phone ? TouchKeyboardMode.Numeric : TouchKeyboardMode.Email);
             if (phone)
             {
                 panel.WithPhoneCountry(_profile.Messaging.PhoneCountry).WithRepostCheckbox(_profile.Messaging.Repost);
@@ -128,9 +128,8 @@ public partial class MainWindow
             // other case passes 0.
             int limit = prompt.TimeoutSeconds > 0
                 ? prompt.TimeoutSeconds
-                : (prompt.Confirm && _stateMachine.CurrentScreen.IdleConfig?.Enabled == true
-                   && StatusScreenFor(ScreenTrigger.Idle) is { } quiet
-                    ? _stateMachine.CurrentScreen.IdleConfig!.SecondsOrDefault
+                : (prompt.Confirm && _stateMachine.CurrentScreen.IdleTimeoutSeconds is > 0 and var idle
+                    ? idle
                     : 0);
             BeginTimedPopup(limit, prompt.Confirm ? "Print X?" : "Pick X?", prompt.Confirm ? "Cancel" : "Done");
             // RunContinuationsAsynchronously keeps the code after the await (the finally that
@@ -333,7 +332,7 @@ public partial class MainWindow
             Minimum = 1,
             Maximum = Math.Max(1, maximum),
             Start = suggested,
-            Meaning = NumberMeaning.Copies,
+            Meaning = NumberMeaning.PrintCount,
             TimeoutSeconds = Math.Max(30, _profile.PrintOptions.ConfirmTimeoutSeconds)
         }, ct);
     }
@@ -478,7 +477,7 @@ public partial class MainWindow
                 _closedForSchedule = wantClosed;
                 if (wantClosed)
                 {
-                    Screen? fine = StatusScreenFor(ScreenTrigger.Closed);
+                    Screen? fine = StatusScreenFor(ScreenTrigger.BoothClosed);
                     if (fine is not null)
                     {
                         await _stateMachine.ShowStatusAsync(fine, hours.DescribeClosed(instant));
@@ -546,14 +545,14 @@ public partial class MainWindow
         // Deferred actions run in order: pause, then out of service, then the fault screen. Each
         // is cleared before it runs, and each uses the fault detail as it stands now, so a fault
         // cleared during the session triggers nothing.
-        ApplyPendingRemoteChanges(reloadInk: true);
+        ApplyPendingRemoteChanges(visitEnding: true);
         _monitorFilesDue = true;
         if (_pauseDeferred)
         {
             _pauseDeferred = false;
             if (_remotePaused)
             {
-                GuardedAsync(() => EnterOutOfServiceAsync(PausedDetail, inkDrop: false), "Pausing after the session");
+                GuardedAsync(() => EnterOutOfServiceAsync(PausedDetail, alert: false), "Pausing after the session");
             }
         }
 
@@ -563,7 +562,7 @@ public partial class MainWindow
             string? grounded = _activeFaultDetail;
             if (grounded is not null)
             {
-                GuardedAsync(() => EnterOutOfServiceAsync(grounded, inkDrop: true), "Going out of service after the session");
+                GuardedAsync(() => EnterOutOfServiceAsync(grounded, alert: true), "Going out of service after the session");
             }
         }
 

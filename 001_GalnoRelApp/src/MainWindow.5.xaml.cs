@@ -1,6 +1,7 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -8,21 +9,16 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using GalnoRel.Core;
 using GalnoRel.Core.Cloud;
-using GalnoRel.Core.Compositing;
 using GalnoRel.Core.Licensing;
 using GalnoRel.Core.Models;
 using GalnoRel.Camera;
 using GalnoRel.Delivery;
-using GalnoRel.Delivery.Email;
 using GalnoRel.Delivery.S3;
 using GalnoRel.Printing;
 using GalnoRel.Payment;
 using GalnoRel.Data;
-using GalnoRel.App.Capture;
 using GalnoRel.App.Cloud;
-using GalnoRel.App.Delivery;
 using GalnoRel.App.Kiosk;
-using GalnoRel.App.Printing;
 using IOPath = System.IO.Path;
 
 namespace GalnoRel.App;
@@ -160,7 +156,7 @@ public partial class MainWindow : Window
         await _commandGate.WaitAsync();
         try
         {
-            return await RunPageCommandsAsync();
+            return await PollRemoteCommandsAsync();
         }
         finally
         {
@@ -256,26 +252,6 @@ public partial class MainWindow : Window
         return stored is not null
             ? (stored.Payload.LicenseId, stored.Payload.InstanceId, App.License.Fingerprint)
             : null;
-    }
-
-    private async Task RunPhoneCommandAsync(RemoteCommand command, PairedPhone phone)
-    {
-        var doneOutput = App.Debug.Output("monitor-page.log");
-        doneOutput.Write($"processing {command.Command}{(command.Args is { } pa ? " " + pa : "")} from {phone.Label}");
-        try
-        {
-            // The phone gets an answer for this sequence number whether the command works or
-            // throws.
-            var (ok, reply) = await RunRemoteCommandAsync(command);
-            doneOutput.Write($"done, ok={ok}: {reply}");
-            await phone.CompleteAsync(command.Sequence, ok, reply);
-        }
-        catch (Exception ex)
-        {
-            doneOutput.Write($"FAILED {ex}");
-            App.LogHandled(ex, $"Monitor command {command.Command}");
-            await phone.CompleteAsync(command.Sequence, false, "That did not work. See the booth's log.");
-        }
     }
 
     // Pushes the last health status now. With no status yet it is owed; while the monitor page
@@ -380,10 +356,10 @@ public partial class MainWindow : Window
         // One strip per overlay design, for the monitor page's overlay picker. Empty when nothing
         // would read it: no phones, and no strip swapping from the monitor page.
         var strips = (PhonesOn || (_sessionRecordingUnlocked && _profile.JalleDor.RemoteStrips && _cloud.RemoteServer is not null))
-            ? OverlaySwaps.Designs(_profile).Select(design => (design.Slot.FileName, design.Strip)).ToList()
+            ? OverlaySwaps.Designs(_profile).Select(design => (design.Name, OverlaySwaps.LayoutOf(_profile, design.Name))).ToList()
             : [];
-        var tokens = TextTokens.Sample(_profile, DateTime.Now, screen: null, qr: false);
-        Func<string, string?> resolve = key => Substitution.Resolve(key, tokens);
+        var tokens = TextTokens.Sample(_profile, DateTime.Now, screen: null, showPremiumText: false);
+        Func<string, string?> resolve = ResolveAsset;
 
         // The contacts key counts only while it was made for this PIN, monitor key and booth.
         (string Pin, string Key, string Id, byte[] Plain, string Settings)? keyed =
@@ -398,22 +374,12 @@ public partial class MainWindow : Window
         // Exceptions in the upload are written to the log and never reach the caller.
         _ = Task.Run(async () =>
         {
-            var output = App.Debug.Output("monitor-files.log");
             try
             {
-                var files = await S3Monitor.LoadAsync(boothId, cloud, profilesRoot);
-                output.Write($"file changes now {files.Revision}");
-                // The sent list is copied before the revision is added, so the loaded state is
-                // left as it was.
-                var sentWire = MonitorFiles.UpsertRevision([.. state.Sent], files.Revision);
-                output.Write($"sent already on this device: {state.Sent.Count}");
-                await S3Monitor.PublishMonitorFilesAsync(boothId, cloud, profilesRoot, pin, formContacts, strips, tokens, keyed?.Settings);
-                output.Write("store: ok");
-                var sentStamp = sentWire.Count > 0 ? S3Monitor.ManifestCopyStamp(sentWire) : null;
-                SaveMonitorFilesState(new MonitorFilesState(monitorKey, state.Revision, sentWire, state.Verified));
-                if (sentWire.Count > 0) { _contactsSent = sentStamp; output.Write($"sent list now {sentWire.Count} files"); }
+                await PublishMonitorHistory(profileId, cloud, monitor, pin, boothId, monitorKey, profilesRoot,
+                    formContacts, strips, tokens, resolve, keyed, sentBefore, state);
             }
-            catch (Exception ex) { output.Write($"FAILED {ex}"); App.LogHandled(ex, "Monitor files"); }
+            catch (Exception ex) { App.LogHandled(ex, "Monitor files"); }
             finally { Dispatcher.Invoke(() => _monitorFilesBusy = false); }
         });
     }

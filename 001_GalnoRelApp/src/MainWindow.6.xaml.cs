@@ -481,7 +481,7 @@ public partial class MainWindow : Window
                 // Back to the informative screen after a fault only when that is
                 // where the booth should be: a scheduled close is still in force.
                 if (_closedForSchedule
-                    && StatusScreenFor(ScreenTrigger.NoLongerAccepting) is { } closedScreen)
+                    && StatusScreenFor(ScreenTrigger.BoothClosed) is { } closedScreen)
                     await _stateMachine.ShowStatusAsync(closedScreen, _profile.Activity.DescribeClosed(DateTime.Now));
                 else await _stateMachine.ClearStatusAsync();
             }

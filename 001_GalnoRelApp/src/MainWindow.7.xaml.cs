@@ -362,11 +362,6 @@ namespace GalnoRel.App
             }));
         }
 
-        private void OnPaymentLinkReady(string url)
-        {
-            base.Dispatcher.BeginInvoke(new Action(() => OnPaymentLinkReady(url)));
-        }
-
         /// <summary>
         /// Logging runs on the UI thread like every other LogEvent call.
         /// </summary>

@@ -17,13 +17,34 @@ namespace GalnoRel.App;
 
 public partial class MainWindow : Window
 {
-    private async Task PublishMonitorHistory()
+    /// <summary>
+    /// The background half of <see cref="PublishMonitorFiles"/>: the history, the guest list,
+    /// the phones' own files and the strip templates, from what was read on the UI thread.
+    /// </summary>
+    private async Task PublishMonitorHistory(string profileId, CloudSettings cloud, MonitorSettings monitor, string pin,
+        string boothId, string monitorKey, string? profilesRoot, List<(string Id, string)> formContacts,
+        List<(string, StripLayout)> strips, IReadOnlyDictionary<string, string> tokens, Func<string, string?> resolve,
+        (string, string, string, byte[], string)? keyed, string? sentBefore, MonitorFilesState state)
     {
         bool history = false, failed = false;
         ContactsInfo? contactsUpload = null;
         var templates = new Dictionary<string, (string, string)>();
         string? sent = sentBefore;
         DateTime now = DateTime.UtcNow;
+        var wanted = new List<string>();
+
+        // One of the phones' files, kept on the list of files a phone reads once it is up.
+        async Task PublishPhoneFileAsync(string? alias, string file, Func<byte[]> content)
+        {
+            if (await _cloud.PutMonitorFileAsync(file, content(), "application/json", alias))
+                wanted.Add((alias ?? "") + "|" + file);
+            else failed = true;
+        }
+
+        // A phone's guest list, sealed to the key only that phone holds.
+        Task PublishGuestListAsync(string? alias, PairedPhone phone, List<GuestRow> rows) =>
+            PublishPhoneFileAsync(alias, GuestList.FileName(phone.Id, phone.SealKey!),
+                () => Encoding.UTF8.GetBytes(GuestList.Seal(GuestList.Plain(boothId, now, rows), phone.SealKey!, boothId)));
 
         try
         {
@@ -63,7 +84,7 @@ public partial class MainWindow : Window
                 failed |= !indexOk;
             }
             else
-                await _cloud.BlankMonitorFilesAsync(true);
+                await _cloud.BlankMonitorFilesAsync(true, null, []);
         }
         catch (Exception e) { App.LogHandled(e, "Monitor history"); failed = true; }
 
@@ -110,7 +131,7 @@ public partial class MainWindow : Window
 
                     if (!string.IsNullOrWhiteSpace(r.DeliveryRecipient))
                         entries.Add(new GuestContact(r.Code, r.StartedUtc,
-                            Identifier(r.DeliveryRecipient, mask), "Photos sent to" + ok, displayName));
+                            ContactForLog(r.DeliveryRecipient, mask), "Photos sent to" + ok, displayName));
 
                     foreach (var (id, what) in formContacts)
                     {
@@ -119,7 +140,7 @@ public partial class MainWindow : Window
                         // listed above, so it is skipped.
                         if (value is { Length: > 0 } && !string.Equals(value, r.DeliveryRecipient,
                             StringComparison.OrdinalIgnoreCase))
-                            entries.Add(new GuestContact(r.Code, r.StartedUtc, Identifier(value, mask), what,
+                            entries.Add(new GuestContact(r.Code, r.StartedUtc, ContactForLog(value, mask), what,
                                 displayName));
                     }
                 }
@@ -148,7 +169,7 @@ public partial class MainWindow : Window
             // list is blanked then too.
             if (stale is not null && stale != name)
             {
-                await _cloud.BlankMonitorFilesAsync(false, contactsFile: stale);
+                await _cloud.BlankMonitorFilesAsync(false, stale, []);
                 state = state with { ContactsFile = null };
             }
 
@@ -162,7 +183,6 @@ public partial class MainWindow : Window
         try
         {
             const string monthsFile = "history/months.json";
-            var wanted = new List<string>();
             var cfg = PhoneLinkSettings.TryLoad();
             if (cfg?.Serves(monitorKey) == true && cfg.Phones.Count > 0)
             {
@@ -248,7 +268,7 @@ public partial class MainWindow : Window
 
             // Designs no longer in strips are blanked, and only the current set is recorded.
             var stale = state.Templates.Where(f => !offered.Contains(f)).ToList();
-            if (stale.Count > 0) await _cloud.BlankMonitorFilesAsync(false, templates: stale);
+            if (stale.Count > 0) await _cloud.BlankMonitorFilesAsync(false, null, stale);
             state = state with { Templates = [.. offered] };
         }
         catch (Exception e) { App.LogHandled(e, "Monitor templates"); failed = true; }
@@ -258,11 +278,13 @@ public partial class MainWindow : Window
         // The window's fields are set together in one dispatcher call, from this run's results.
         Dispatcher.BeginInvoke(() =>
         {
-            monitorHistorySent = history;
-            monitorContacts = contactsUpload;
-            monitorContactsSent = sent;
-            monitorFilesFailed = failed;
-            monitorTemplatesSent = templates;
+            _monitorHistorySent = history;
+            _monitorContacts = contactsUpload;
+            _contactsSent = sent;
+            _monitorFilesFailed = failed;
+            _templates = templates.ToDictionary(t => t.Key, t => t.Value.Item1);
+            _templateDrawnFrom = templates.ToDictionary(t => t.Key, t => t.Value.Item2);
+            _contactsKey = keyed;
         });
     }
 }

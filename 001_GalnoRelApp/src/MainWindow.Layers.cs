@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -43,7 +44,7 @@ public partial class MainWindow
                     OverlayVideo.Visibility = Visibility.Visible;
                     OverlayVideo.Play();
                     break;
-                case ScreenMediaKind.Gif:
+                case ScreenMediaKind.AnimatedGif:
                     // A GIF is decoded by AnimatedGifPlayer rather than handed to MediaElement.
                     _overlayGifPlayer ??= CreateOverlayGifPlayer();
                     OverlayGifImage.Opacity = opacity;
@@ -264,8 +265,8 @@ public partial class MainWindow
                 Foreground = ColorPickerWindow.BrushFrom(text.Color, false) ?? Brushes.White,
                 TextAlignment = text.Align switch
                 {
-                    TextAlign.Start => TextAlignment.Left,
-                    TextAlign.End => TextAlignment.Right,
+                    TextAlign.Left => TextAlignment.Left,
+                    TextAlign.Right => TextAlignment.Right,
                     _ => TextAlignment.Center,
                 },
                 TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis,

@@ -57,7 +57,7 @@ public partial class MainWindow
                     _formDraft[field.Id] = field.Options[(index + 1) % field.Options.Count];
                 }
                 break;
-            case FormFieldKind.Checkbox:
+            case FormFieldKind.YesNo:
                 // Any value other than "Yes", including none, becomes "Yes".
                 _formDraft[field.Id] = _formDraft.TryGetValue(field.Id, out var currentChecked) && currentChecked == "Yes" ? "No" : "Yes";
                 break;
@@ -206,7 +206,7 @@ public partial class MainWindow
         InlinePickerValue.Text = value.ToString();
         // Minus stays usable above the range's low end, Plus below the highest offered value. With
         // low 1 and highest 6, a value of 1 disables Minus only.
-        InlinePickerMinus.IsEnabled = value > offered.SafeRange().Low;
+        InlinePickerMinus.IsEnabled = value > offered.SafeRange().Min;
         InlinePickerPlus.IsEnabled = value < offered.HighestOffered();
     }
 }

@@ -50,7 +50,7 @@ public partial class MainWindow
 			ClearDynamicLayers();
 
 			// A screen shown for status changes keeps the waiting overlay and card wait up.
-			if (!screen.ShowsFor(ScreenTrigger.StatusChange))
+			if (!screen.IsInterruption)
 			{
 				WaitingOverlay.Visibility = Visibility.Collapsed;
 				if (!_stateMachine.IsAskingForPayment)
@@ -87,7 +87,7 @@ public partial class MainWindow
 			PhotoReviewBorder.Visibility = Visibility.Collapsed;
 
 			// Countdown panel: what it reads and how fast it ticks follow the screen.
-			bool countsDown = screen.CountsDown() && Shows(screen, "countdown");
+			bool countsDown = ScreenElements.CountsDown(screen) && Shows(screen, "countdown");
 			if (countsDown)
 				StyleCountdown(screen);
 			else
@@ -171,25 +171,6 @@ public partial class MainWindow
 		}
 
 		/// <summary>
-		/// False when a button's called actions cannot be executed.
-		/// </summary>
-		private bool HasChannelFor(Hotspot hotspot)
-		{
-			var actions = hotspot.Actions;
-			var cameFromCaspio = actions
-				.Select((action, index) => (action, index))
-				.Where(x => x.action.Type == ActionType.CaspioCall && !string.IsNullOrEmpty(x.action.Target))
-				.ToList();
-			if (cameFromCaspio.Count == 0)
-				return true;
-
-			// Every call must be allowed to run and at least one must succeed. A button with no
-			// call that has a target always passes.
-			return cameFromCaspio.All(x => ActionMayRun(x.action, x.index))
-				&& cameFromCaspio.Any(x => ActionSucceeds(x.action, x.index));
-		}
-
-		/// <summary>
 		/// The screen's own condition for the element, then the rule the designer set on it.
 		/// </summary>
 		private bool Shows(Screen screen, string key)
@@ -225,8 +206,7 @@ public partial class MainWindow
 			}
 			// Mid-flow: a redraw would replace what is under way.
 			if (_stateMachine.IsAskingForPayment || _panelsOpen > 0 || _chainsRunning > 0
-				|| screen.CountsDown()
-				|| screen.OnEnterActions.Any(a => a.Type == ActionType.AnimatedGif))
+				|| ScreenElements.CountsDown(screen))
 			{
 				return;
 			}
@@ -371,9 +351,9 @@ public partial class MainWindow
 			// Both calls pass the same default capture, normal mode and no pending AI, so only the
 			// recording state differs and a change in the verdict comes from the recording alone.
 			if (screen.ElementConditions.Values
-					.Where(w => w is ShowWhen.Recording or ShowWhen.NotRecording or ShowWhen.WithRecording)
-					.Any(w => ScreenConditions.Applies(w, default, BoothMode.Normal, false, now)
-						!= ScreenConditions.Applies(w, default, BoothMode.Normal, false, _renderedRecording)))
+					.Where(w => w is ShowWhen.RecordingOnly or ShowWhen.HasRecordingOnly)
+					.Any(w => ScreenConditions.Applies(w, default, BoothMode.PrintAndDigital, false, now)
+						!= ScreenConditions.Applies(w, default, BoothMode.PrintAndDigital, false, _renderedRecording)))
 			{
 				// With a draft in the form this falls through to the rule check, which also leaves
 				// the form alone.
@@ -459,10 +439,10 @@ public partial class MainWindow
 				return;
 
 			bool useInMovingPicture = ScreenConditions.Of(screen, "animation")
-				is ShowWhen.Recording or ShowWhen.NotRecording or ShowWhen.WithRecording;
+				is ShowWhen.RecordingOnly or ShowWhen.HasRecordingOnly;
 			// A photo strip session also shows the finished recording, not only a recording-bound
 			// preview.
-			if ((useInMovingPicture || _stateMachine.SelectedCapture == SessionKind.PhotoStrip)
+			if ((useInMovingPicture || _stateMachine.SelectedCapture == SessionKind.Stills)
 				&& _stateMachine.FinishedSessionRecordingPath is { } continuousPath)
 			{
 				// With the session video widget playing the recording, the preview shows nothing for a

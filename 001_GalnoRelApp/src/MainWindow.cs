@@ -150,7 +150,7 @@ public partial class MainWindow
                     BackgroundVideo.Visibility = Visibility.Visible;
                     BackgroundVideo.Play();
                     break;
-                case ScreenMediaKind.GifAnimation:
+                case ScreenMediaKind.AnimatedGif:
                     // A still or animation has no opening delay to cover, so the held frame is
                     // dropped.
                     _heldFrame = null;
@@ -402,8 +402,8 @@ public partial class MainWindow
         // bare layout is drawn instead. Once there are photos, the composer draws onto the
         // reduced-dpi clone.
         var memoryBitmap = LoadImageFromBytes(reviewed.Count == 0
-            ? StripPreviewRenderer.RenderStripThumbnail(canvasLayout, ResolveImage, _stateMachine.PrintTokens, 1200)
-            : new SessionImageComposer(() => forScreen, ResolveImage, _profile.PrintOptions.SharpenAmount,
+            ? StripPreviewRenderer.RenderStripThumbnail(canvasLayout, ResolveAsset, _stateMachine.PrintTokens, 1200)
+            : new SessionImageComposer(() => forScreen, ResolveAsset, _profile.PrintOptions.SharpenAmount,
                 () => TrialWatermarkText).Compose(reviewed, _stateMachine.PrintTokens));
         _stripBoxImages[key] = memoryBitmap;
         return memoryBitmap;
@@ -422,12 +422,12 @@ public partial class MainWindow
         SessionBrowserPanel.Visibility = Visibility.Collapsed;
         HideSessionViewer();
 
-        if (screen.SessionBrowser == SessionBrowserMode.Off
+        if (screen.SessionBrowser == SessionBrowserMode.None
             || !Shows(screen, "sessions")) return;
 
         _sessionBrowserRegion = screen.SessionBrowserRegion ?? LayoutRegion.Full();
         SessionBrowserPanel.Visibility = Visibility.Visible;
-        var showcase = screen.SessionBrowser == SessionBrowserMode.Showcase;
+        var showcase = screen.SessionBrowser == SessionBrowserMode.GuestGallery;
         var gallery = _profile.GuestGallery;
         if (showcase)
         {
@@ -440,7 +440,7 @@ public partial class MainWindow
             SessionBrowserPanel.Background = BrushFromHex("#E60B0E14", "#E60B0E14");
             SessionBrowserEmpty.Foreground = BrushFromHex("#C7CCDA", "#C7CCDA");
         }
-        var reprinting = screen.SessionBrowser == SessionBrowserMode.Reprints;
+        var reprinting = screen.SessionBrowser == SessionBrowserMode.Reprint;
 
         // With reprints turned off, the message is shown in place of any tiles.
         if (reprinting && !_profile.PrintOptions.AllowReprints)
@@ -730,7 +730,7 @@ public partial class MainWindow
         {
             var isText = channel.Equals("Sms", StringComparison.OrdinalIgnoreCase);
             var keyboard = GuestKeyboard(isText ? "Enter your phone number" : "Enter your email address",
-                isText ? TouchKeyboardMode.Phone : TouchKeyboardMode.Email);
+                isText ? TouchKeyboardMode.Numeric : TouchKeyboardMode.Email);
             if (isText)
             {
                 keyboard.WithPhoneCountry(_profile.Messaging.PhoneCountry);

@@ -192,9 +192,9 @@ public partial class MainWindow : Window
         // second is refused rather than queued.
         switch (_pendingProfile.Offer(pending, GuestInBooth))
         {
-            case IdleGate.Deferred:
+            case IdleGate.Held:
                 return (true, "Switches to " + name + " when the guest finishes.");
-            case IdleGate.Busy:
+            case IdleGate.AlreadyWaiting:
                 return (false,
                     "Profile not switched. A switch is already waiting for the guest to finish. Send this one after it.");
             // Any other gate answer means nobody is in the booth, so the switch happens at once.
@@ -654,7 +654,7 @@ public partial class MainWindow : Window
         // Only a screen with AI-conditional elements is rebuilt. Any other keeps its layers and
         // has just the image and texts refreshed.
         if (screen.ElementConditions.Values.Any(w =>
-                w is ShowWhen.AiProcessing or ShowWhen.AiFinished))
+                w is ShowWhen.AiPendingOnly or ShowWhen.AiDoneOnly))
         {
             // Rebuild the screen so its conditional elements follow the new state.
             RenderScreen(screen);
@@ -727,7 +727,7 @@ public partial class MainWindow : Window
         // Any outcome other than Succeeded or Refused is logged as a failure.
         string kind = report.Outcome switch
         {
-            AiOutcome.Succeeded => "AiGenerated",
+            AiOutcome.Done => "AiGenerated",
             AiOutcome.Refused => "AiRefused",
             _ => "AiFailed"
         };
@@ -741,7 +741,7 @@ public partial class MainWindow : Window
         _eventLogger.Log(_profile.Id, kind, detail, report.EstimatedCost, report.SessionCode);
 
         // A refusal alerts too, since anything short of success does.
-        if (report.Outcome != AiOutcome.Succeeded)
+        if (report.Outcome != AiOutcome.Done)
             _cloud.Alert("ai-failed",
                 string.IsNullOrEmpty(report.Reason) ? report.Service : report.Service + ": " + report.Reason);
     }
