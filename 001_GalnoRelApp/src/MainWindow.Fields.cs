@@ -65,7 +65,6 @@ public partial class MainWindow
     private DispatcherTimer? _aiTicker;
     private DispatcherTimer? _recTicker;
     private DispatcherTimer? _flashTimer;
-    private DispatcherTimer? _reviewTimer;
 
     // ---- The guest's activity and the open panels -----------------------------------------------
     private DateTime _lastActivityAt = DateTime.UtcNow;
@@ -151,8 +150,6 @@ public partial class MainWindow
     private string? _clockProblem;
     private string? _statusFaultText;
     private DateTime? _statusFaultSinceUtc;
-    private string? _lastError;
-    private DateTime? _lastErrorUtc;
 
     // ---- The monitor page, the phones and remote commands --------------------------------------
     private readonly SemaphoreSlim _commandGate = new(1, 1);

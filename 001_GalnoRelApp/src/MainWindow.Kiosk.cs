@@ -149,7 +149,13 @@ public partial class MainWindow
         if (screen.CustomCode is not null && _stateMachine.CustomCodeAllowed)
         {
             _customCode ??= new CustomCodeView(_profile, _stateMachine, CustomCodeLayer,
-                message => _eventLogger.Log(_profile.Id, "CustomCode", message, sessionCode: SessionCodeOrNull));
+                message => _eventLogger.Log(_profile.Id, "CustomCode", message, sessionCode: SessionCodeOrNull),
+                agreed => RecordRepostAnswer(agreed, _stateMachine.Visit),
+                () =>
+                {
+                    _screenWantsLiveView = Volatile.Read(ref _liveViewShown) != 0 || _customCode is { WantsFrames: true };
+                    ApplyLiveViewWanted();
+                });
             _customCode.Show(screen);
             return;
         }
