@@ -12,14 +12,11 @@ using System.Diagnostics;
 using System.IO;
 using System;
 using GalnoRel.Core;
-using GalnoRel.Core.AI;
-using GalnoRel.Core.Kiosk;
 using GalnoRel.Core.Models;
 using GalnoRel.Core.Security;
 using GalnoRel.Core.Licensing;
 using GalnoRel.Core.Updates;
 using GalnoRel.Core.Cloud;
-using GalnoRel.Core.Camera.Phone;
 using GalnoRel.Ai;
 using GalnoRel.Camera;
 using GalnoRel.Payment;
@@ -27,7 +24,6 @@ using GalnoRel.Printing;
 using GalnoRel.App.Kiosk;
 using GalnoRel.App.Admin;
 using GalnoRel.App.Editor;
-using GalnoRel.App.Kiosk.StatusSounds;
 using GalnoRel.App.Studio;
 
 namespace GalnoRel.App.Studio;
@@ -351,7 +347,7 @@ public partial class StudioWindow
     {
         var launcherLock = LauncherLock.Load();
         // When the launcher lock protects export, the password is asked before anything else.
-        if (launcherLock.Protects(LauncherAction.ExportProfile))
+        if (launcherLock.Protects(LauncherAction.ManageProfile))
         {
             var keyboard = new TouchKeyboardWindow("Enter the launcher password to export this profile", TouchKeyboardMode.Password) { Owner = this };
             if (keyboard.ShowDialog() != true) return;
