@@ -114,6 +114,7 @@ public partial class MainWindow
             RollSize = roll is { IsConfigured: true } ? roll.RollSize : null,
             CurrentSession = session?.Code,
             SessionStartedUtc = session?.StartedUtc,
+            Events = _cloud.Events.Recent,
             LastSessionUtc = _eventLogger.GetRecentSessions(1).FirstOrDefault()?.StartedUtc,
             Today = today,
             Month = TotalsSince(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), reposts: false),
