@@ -108,7 +108,7 @@ public partial class MainWindow
             ClockProblem = CurrentClockProblem(),
             LastError = detail,
             LastErrorUtc = FaultSince(detail),
-            OutOfService = !ready && (OutOfServiceOverlay.Visibility == Visibility.Visible || _deviceStatusShown),
+            OutOfService = OutOfServiceOverlay.Visibility == Visibility.Visible || (!ready && _deviceStatusShown),
             PrintsToday = today?.Prints,
             PrintsRemaining = roll is { IsConfigured: true } ? roll.Remaining : null,
             RollSize = roll is { IsConfigured: true } ? roll.RollSize : null,

@@ -310,14 +310,14 @@ public partial class MainWindow
             return;
         }
         var screen = _stateMachine.CurrentScreen;
-        // A code made for a screen the guest has left is not shown on the next one.
-        if (_qrExpectedScreen is not null && !ReferenceEquals(_qrExpectedScreen, screen)) return;
         if (!Shows(screen, "qr")) return;
         if (screen.QrPopup is { } popup)
         {
             ShowQrPopup(popup, code);
             return;
         }
+        // A code made for a screen the guest has left is not put on one with no place for it.
+        if (!ReferenceEquals(_qrExpectedScreen, screen) && !ScreenElements.DrawsQrBox(screen)) return;
         QrCodeImage.Source = code;
         PlaceQrCode();
         QrCodeBorder.Visibility = Visibility.Visible;
