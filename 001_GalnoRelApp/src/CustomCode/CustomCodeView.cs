@@ -62,6 +62,8 @@ internal sealed class CustomCodeView : IDisposable
     /// <summary>Opens <paramref name="screen"/>'s page. A page that can't open moves the guest on.</summary>
     public async void Show(Screen screen)
     {
+        // A redraw of the screen already up (its rules changed) leaves the page as it is.
+        if (ReferenceEquals(_screen, screen) && _view is not null) return;
         _screen = screen;
         WantsFrames = false;
         _host.Visibility = Visibility.Visible;
