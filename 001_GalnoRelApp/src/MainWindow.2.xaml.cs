@@ -188,6 +188,7 @@ public partial class MainWindow
                 if (await PhonePluginAsync(command, phone)) await _phones.DeliverAsync(command, phone);
             }));
         _cloud.PhonePush = _phones.Push;
+        _phones.Run = RunPhoneCommandAsync;
         Loaded += (_, _) => _phones.EnsureRunning();
 
         Loaded += (_, _) => SettleProfileSwitch();

@@ -140,19 +140,15 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// A paired phone's command runs only on a booth that carries the phone link: its own
-    /// licence or the Session Recording plugin. True once it has run, so the runner delivers
-    /// the answer.
+    /// A paired phone's command is let through only on a booth that carries the phone app: its
+    /// own licence, or the Session Recording plugin. The runner then delivers it to
+    /// <see cref="RunPhoneCommandAsync"/>.
     /// </summary>
-    private async Task<bool> PhonePluginAsync(RemoteCommand command, PairedPhone phone)
+    private Task<bool> PhonePluginAsync(RemoteCommand command, PairedPhone phone)
     {
-        if (PhonePluginKey() is null)
-        {
-            _eventLogger.Log(_profile.Id, "RemoteCommand",
-                $"{command.Command} from {phone.Name}: refused - this booth has no licence or plugin for the phone app");
-            return false;
-        }
-        await RunPhoneCommandAsync(phone, command);
-        return true;
+        if (PhonePluginKey() is not null) return Task.FromResult(true);
+        _eventLogger.Log(_profile.Id, "RemoteCommand",
+            $"{command.Command} from {phone.Name}: refused - this booth has no licence or plugin for the phone app");
+        return Task.FromResult(false);
     }
 }
