@@ -278,7 +278,7 @@ internal sealed class CustomCodeView : IDisposable
             "pay" => new
             {
                 approved = _booth.PaymentsThisVisit > paidBefore,
-                amount = _profile.PaymentOptions.FindCustomPrice(Text(args, "priceId"))?.Amount ?? 0m,
+                amount = _profile.PaymentOptions.FindCustomPrice(Text(args, "priceId") ?? "")?.Amount ?? 0m,
             },
             _ => null,
         };
