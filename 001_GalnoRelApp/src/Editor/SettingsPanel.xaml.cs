@@ -34,7 +34,7 @@ public partial class SettingsPanel : UserControl
         ("Email", "Email"),
     };
 
-    private static readonly (string, string)[] MicrositeBlockKinds =
+    private static readonly (string Kind, string Name)[] MicrositeBlockKinds =
     {
         ("heading", "Heading"),
         ("text", "Text"),
@@ -148,5 +148,4 @@ public partial class SettingsPanel : UserControl
 
     private sealed record IntegrationSource(string Name, string Directory);
 
-    private sealed record StatusAction(string Label, bool Primary, Action<Button> Click);
 }

@@ -42,11 +42,20 @@ internal static class StripDesignCatalog
         if (string.Equals(profile.StripLayoutDesignName, from, StringComparison.Ordinal))
             profile.StripLayoutDesignName = to;
 
+        // Which strip shows on a screen: its print preview and its strip panes.
+        foreach (var screen in profile.Screens)
+        {
+            if (string.Equals(screen.StripPreviewDesign, from, StringComparison.Ordinal))
+                screen.StripPreviewDesign = to;
+            foreach (var pane in screen.PhotoPanes.Where(p => string.Equals(p.StripDesign, from, StringComparison.Ordinal)))
+                pane.StripDesign = to;
+        }
+
         foreach (var w in profile.Activity.Windows
                      .Where(w => string.Equals(w.StripDesign, from, StringComparison.Ordinal)))
             w.StripDesign = to;
 
-        // Only SetStrip actions whose target matches ordinally are moved, so a target differing
+        // Only SelectStripDesign actions whose target matches ordinally are moved, so a target differing
         // only in case keeps its old name.
         foreach (var a in ActionsPicking(profile, from))
             a.Target = to;
@@ -164,7 +173,7 @@ internal static class StripDesignCatalog
     public static List<string> ButtonsFor(Profile profile, string designName)
         => ActionListsOf(profile)
             .Where(x => x.Actions.Any(a =>
-                a.Type == ActionType.SetStrip && Names(a.Target, designName)))
+                a.Type == ActionType.SelectStripDesign && Names(a.Target, designName)))
             .Select(x => x.Description)
             .ToList();
 
@@ -198,7 +207,7 @@ internal static class StripDesignCatalog
     private static List<BoothAction> ActionsPicking(Profile profile, string designName)
         => ActionListsOf(profile)
             .SelectMany(x => x.Actions)
-            .Where(a => a.Type == ActionType.SetStrip
+            .Where(a => a.Type == ActionType.SelectStripDesign
                 && string.Equals(a.Target, designName, StringComparison.Ordinal))
             .ToList();
 
