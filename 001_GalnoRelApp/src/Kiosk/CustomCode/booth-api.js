@@ -3,9 +3,10 @@
 // A Custom Code page works the booth only through window.booth. Every call returns a Promise.
 // On the booth each call is posted to the program as { id, cmd, args }, and the program answers
 // { id, ok: true, result } or { id, ok: false, error }; while the live view is on it also posts
-// { liveFrame: "data:image/jpeg;base64,..." }. In Studio's "Try it" (window.__vbPretend) the
-// calls are answered here from window.__vbPretendInfo, so nothing is printed, charged or sent,
-// and every call is reported back as { boothLog: { time, cmd, args, outcome, detail } }.
+// { frame: "data:image/jpeg;base64,..." }. A page error is reported by the host's own listener.
+// In Studio's "Try it" (window.__vbPretend) the calls are answered here from
+// window.__vbPretendInfo, so nothing is printed, charged or sent, and every call is reported
+// back as { boothLog: { time, cmd, args, outcome, detail } }.
 (function () {
   'use strict';
   if (window.booth) return; // loaded by the page and by the host: once is enough
@@ -38,15 +39,13 @@
     host.addEventListener('message', function (e) {
       var m = e.data;
       if (!m) return;
-      if (m.liveFrame !== undefined) { if (liveImage) liveImage.src = m.liveFrame; return; }
+      if (m.frame !== undefined) { if (liveImage) liveImage.src = m.frame; return; }
       var waiting = pending[m.id];
       if (!waiting) return;
       delete pending[m.id];
       if (m.ok) waiting.resolve(m.result);
       else waiting.reject(new Error(m.error || 'The booth could not do that'));
     });
-    // A page that breaks is reported, so the booth can leave it.
-    window.addEventListener('error', function (e) { host.postMessage({ id: 0, cmd: 'pageError', args: { message: e.message } }); });
   }
 
   // ---- the pretend booth in Studio ----------------------------------------------------------
