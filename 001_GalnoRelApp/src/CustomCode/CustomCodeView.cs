@@ -2,6 +2,7 @@ using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using GalnoRel.App.Kiosk;
 using GalnoRel.Core;
 using GalnoRel.Core.CustomCode;
 using GalnoRel.Core.Models;
@@ -27,7 +28,7 @@ namespace GalnoRel.App.CustomCode;
 /// </summary>
 internal sealed class CustomCodeView : IDisposable
 {
-    private const string Origin = "https://booth.example/";
+    private const string Origin = CustomCodeHost.Origin;
 
     private readonly Profile _profile;
     private readonly BoothStateMachine _booth;
@@ -160,44 +161,15 @@ internal sealed class CustomCodeView : IDisposable
     /// <summary>The API script the editor's preview uses too, from the program's own resources.</summary>
     private static string ApiScript()
     {
-        var assembly = typeof(CustomCodeView).Assembly;
-        var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("booth-api.js", StringComparison.OrdinalIgnoreCase));
-        if (name is null) return "";
-        using var reader = new StreamReader(assembly.GetManifestResourceStream(name)!);
+        using var reader = new StreamReader(CustomCodeHost.Resource("CustomCode.booth-api.js"));
         return reader.ReadToEnd();
     }
 
     /// <summary>A file of the page's, from the code folder or the media library; 404 for anything else.</summary>
     private CoreWebView2WebResourceResponse Serve(CoreWebView2Environment environment, string uri)
     {
-        var relative = Uri.UnescapeDataString(new Uri(uri).AbsolutePath.TrimStart('/'));
         var root = _profile.SourceDirectory ?? "";
-        var (folder, name) = relative.StartsWith("media/", StringComparison.OrdinalIgnoreCase)
-            ? (Path.Combine(root, "media"), relative[6..])
-            : (Path.Combine(root, "code"), relative);
-        var path = Path.GetFullPath(Path.Combine(folder, name.Replace('/', Path.DirectorySeparatorChar)));
-        // Nothing outside the two folders, however the path is written.
-        if (!path.StartsWith(Path.GetFullPath(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-            || !File.Exists(path))
-            return environment.CreateWebResourceResponse(null, 404, "Not Found", "");
-        var type = Path.GetExtension(path).ToLowerInvariant() switch
-        {
-            ".html" or ".htm" => "text/html; charset=utf-8",
-            ".js" => "text/javascript; charset=utf-8",
-            ".css" => "text/css; charset=utf-8",
-            ".json" => "application/json",
-            ".png" => "image/png",
-            ".jpg" or ".jpeg" => "image/jpeg",
-            ".gif" => "image/gif",
-            ".webp" => "image/webp",
-            ".svg" => "image/svg+xml",
-            ".mp4" => "video/mp4",
-            ".webm" => "video/webm",
-            ".woff2" => "font/woff2",
-            _ => "application/octet-stream",
-        };
-        return environment.CreateWebResourceResponse(new MemoryStream(File.ReadAllBytes(path)), 200, "OK",
-            "Content-Type: " + type);
+        return CustomCodeHost.Serve(environment, uri, Path.Combine(root, "code"), Path.Combine(root, "media"));
     }
 
     /// <summary>One message from the page.</summary>
