@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using GalnoRel.Core;
+using GalnoRel.Core.Cloud;
 using GalnoRel.Core.Licensing;
 
 namespace GalnoRel.App;
@@ -80,7 +81,8 @@ public partial class App : Application
 
     /// <summary>
     /// One instance at a time. A process started by a restart opens the kiosk on the folder it is
-    /// handed, once the one before has closed; otherwise the kiosk opens on the remembered profile
+    /// handed, once the one before has closed, or goes back to the profile a switch came from
+    /// when that folder won't open; otherwise the kiosk opens on the remembered profile
     /// when "always start in kiosk" is on and Shift is not held, and the launcher opens when not.
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)
@@ -95,17 +97,28 @@ public partial class App : Application
             return;
         }
 
-        Window first;
         var settings = LauncherSettings.Load();
         var profiles = ProfileStorage.ListProfileDirectories(ProfileStorage.ResolveProfilesRoot(AppContext.BaseDirectory));
-        if (restartedOn is not null)
-            first = new MainWindow(restartedOn);
-        else if (settings.AlwaysStartInKiosk && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) &&
-                 settings.ResolveStartupProfile(profiles) is { } directory)
-            first = new MainWindow(directory);
-        else
-            first = new LauncherWindow();
-        first.Show();
+        string? kiosk = restartedOn ??
+            (settings.AlwaysStartInKiosk && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? settings.ResolveStartupProfile(profiles) : null);
+        Window? first = null;
+        if (kiosk is not null)
+        {
+            try
+            {
+                first = new MainWindow(kiosk);
+            }
+            catch (Exception ex)
+            {
+                LogHandled(ex, "Start kiosk");
+                // A switched-to profile that won't open goes back to the one it came from, which
+                // then tells the phone why; anything else comes up in the launcher.
+                if (restartedOn is not null &&
+                    ProfileSwitchJournal.RollBack(ProfileSwitchJournal.DefaultPath, restartedOn, ex.Message) is { } back &&
+                    Restart(null, back)) return;
+            }
+        }
+        (first ?? new LauncherWindow()).Show();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -145,7 +158,7 @@ public partial class App : Application
     public bool RestartOnRequest(Window window) =>
         Restart(window, (window as MainWindow)?.ProfileDirectory);
 
-    private bool Restart(Window window, string? directory)
+    private bool Restart(Window? window, string? directory)
     {
         if (!new RestartLimit(Path.Combine(DataFolder, "restarts.txt")).TryTake(DateTime.UtcNow)) return false;
         var start = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
@@ -155,7 +168,7 @@ public partial class App : Application
             start.ArgumentList.Add(directory);
         }
         Process.Start(start);
-        window.Close();
+        window?.Close();
         Shutdown();
         return true;
     }

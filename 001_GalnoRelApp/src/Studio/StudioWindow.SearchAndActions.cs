@@ -475,13 +475,14 @@ public partial class StudioWindow
         _settingsPanel.CloseLiveCamera();
         // A failed save starts neither the demo nor the booth.
         if (!_settingsPanel.Save()) return;
+        // The save has succeeded, so the count is cleared, whether or not pre-flight lets the
+        // booth open.
+        _unsavedChanges = 0;
+        RefreshUnsavedBadge();
 
         // An iOS profile runs as a demo beside the editor, which stays open.
         if (_profile.IsIos)
         {
-            // The save has succeeded, so the count is cleared.
-            _unsavedChanges = 0;
-            RefreshUnsavedBadge();
             try
             {
                 MainWindow.Demo(_profileDirectory).Show();
@@ -497,8 +498,6 @@ public partial class StudioWindow
         // Pre-flight runs only for a real booth, after saving.
         if (!ConfirmedReadyToOpen()) return;
 
-        _unsavedChanges = 0;
-        RefreshUnsavedBadge();
         MainWindow booth;
         try
         {
