@@ -24,7 +24,7 @@ public partial class SettingsPanel
         var media = PrinterMediaForPage(_profile.Printers.NameFor(null));
         // FrameCount is clamped to at least 1, so a mode reporting 0 frames reads as "takes 1
         // photo" and a one-photo design does not get the "Wants" warning.
-        int sessionPhotos = Math.Max(1, _profile.CaptureModes.Resolve(SessionKind.Photo, _profile.Session).FrameCount);
+        int sessionPhotos = Math.Max(1, _profile.CaptureModes.Resolve(SessionKind.Stills, _profile.Session).FrameCount);
 
         var assigned = StripDesignCatalog.Names(_profile);
         var head = new DockPanel();
@@ -378,8 +378,8 @@ public partial class SettingsPanel
         {
             return peeked;
         }
-        int generation = _pageGeneration;
-        FetchPrinterMedia(printerName, generation);
+        // Read in the background; the page is rebuilt when the sizes differ from these.
+        _ = RefreshPrinterMediaAsync(printerName, known && known2, peeked);
         return peeked;
     }
 
@@ -444,7 +444,7 @@ public partial class SettingsPanel
         // first drawn while the stamp is unchanged.
         var tokens = TextTokens.Sample(_profile, DateTime.Now, null, PluginGates.JalleDor);
         string profileFolder = _profile.SourceDirectory;
-        RenderThumbnail(host, copy, tokens, profileFolder, stamp, cacheKey);
+        _ = LoadStripThumbnailAsync(copy, profileFolder, tokens, cacheKey, stamp, host);
         return host;
     }
 
