@@ -75,10 +75,14 @@ public partial class LauncherWindow : Window
             MessageBox.Show(this, "Open Studio and go to Updates.", "Updates");
             return;
         }
+        // The way into Studio asks for the same passwords as Open Studio.
+        if (!LauncherAllows(LauncherAction.OpenStudio, "open Studio")) return;
 
         try
         {
-            var editor = new StudioWindow(ProfileLoader.Load(directory), directory);
+            var profile = ProfileLoader.Load(directory);
+            if (!IsStudioUnlocked(profile)) return;
+            var editor = new StudioWindow(profile, directory);
             editor.Show();
             editor.GoTo("Updates");
             Close();
