@@ -74,6 +74,9 @@ public partial class App : Application
     /// <summary>Held for the whole run: one GalnoRel at a time on this PC.</summary>
     private Mutex? _oneInstance;
 
+    /// <summary>Asks the licences to check in with their server whenever a check-in is due.</summary>
+    private Timer? _licenceCheckIn;
+
     public App()
     {
         DispatcherUnhandledException += OnUnexpectedError;
@@ -97,6 +100,7 @@ public partial class App : Application
             return;
         }
 
+        _licenceCheckIn = new Timer(_ => _ = CheckInAsync(), null, TimeSpan.Zero, TimeSpan.FromHours(1));
         var settings = LauncherSettings.Load();
         var profiles = ProfileStorage.ListProfileDirectories(ProfileStorage.ResolveProfilesRoot(AppContext.BaseDirectory));
         string? kiosk = restartedOn ??
@@ -121,8 +125,23 @@ public partial class App : Application
         (first ?? new LauncherWindow()).Show();
     }
 
+    /// <summary>The licence and the plugins each decide whether a check-in is due; a failed one waits for the next hour.</summary>
+    private static async Task CheckInAsync()
+    {
+        try
+        {
+            await License.RefreshIfDueAsync();
+            await Plugins.RefreshIfDueAsync();
+        }
+        catch (Exception ex)
+        {
+            LogHandled(ex, "Licence check-in");
+        }
+    }
+
     protected override void OnExit(ExitEventArgs e)
     {
+        _licenceCheckIn?.Dispose();
         _oneInstance?.ReleaseMutex();
         base.OnExit(e);
     }
