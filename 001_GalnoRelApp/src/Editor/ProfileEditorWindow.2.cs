@@ -178,7 +178,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         var fromValue = SessionValueCatalog.CleanName(action.Target);
         // A stored name that no catalog entry matches still gets its own item. That keeps the
         // saved choice visible, with a note on why it is not used.
-        if (fromValue.Length > 0 && !catalog.Any(v => v.IsNumber && v.CanPrice && string.Equals(v.Name, fromValue, StringComparison.OrdinalIgnoreCase)))
+        if (fromValue.Length > 0 && SessionValueCatalog.Find(catalog, fromValue) is not { IsNumber: true, CanPrice: true })
         {
             var v = SessionValueCatalog.Find(catalog, fromValue);
             var note = v is null ? "nothing saves this yet"
