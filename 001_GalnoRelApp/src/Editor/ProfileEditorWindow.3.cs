@@ -255,8 +255,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     static TextBlock Label(string text) => new() { Text = text, Margin = new Thickness(0, 10, 0, 4), FontSize = 12, FontWeight = FontWeights.Medium, Foreground = FlowSectionInk, TextWrapping = TextWrapping.Wrap };
     UIElement BuildRouteOverrideNotice(Screen screen)
     {
-        // Only a screen whose on-enter steps start a paid online session gets a notice; any other
-        // screen gets null.
+        // Only a screen whose on-enter steps start the countdown gets a notice; any other screen
+        // gets null.
         if (_profile == null || !screen.OnEnterActions.Any(a => a.Type == ActionType.StartCountdown)) return null;
         var modes = _profile.CaptureModes;
         var overrides = modes.Overrides(_profile.Session).ToList();

@@ -397,7 +397,7 @@ public partial class ScreenPreviewWindow : Window
         // screen's filter-strength setting act on the picture itself.
         if (_liveImage is null || !IsLoaded) return;
 
-        // The filter picked by a SetFilter button, or none.
+        // The filter picked by a SelectFilter button, or none.
         BitmapSource shown = _liveFilter is null ? bitmap : _liveFilter.Apply(bitmap);
         // Skips reassigning when the filter hands back the picture already showing.
         if (!ReferenceEquals(_liveImage.Source, shown)) _liveImage.Source = shown;

@@ -143,7 +143,7 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
         }
         else
         {
-            // Lists the hotspots whose ChoosePrintStyle action names this design. The match is
+            // Lists the hotspots whose SelectStripDesign action names this design. The match is
             // ordinal, so it is case-sensitive.
             var buttons = _profile.Screens
                 .SelectMany(s => s.Hotspots)
