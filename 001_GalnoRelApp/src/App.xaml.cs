@@ -22,21 +22,25 @@ public partial class App : Application
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoRel");
 
     private static readonly object LogGate = new();
+
+    // Published once, whichever thread asks first: the hourly check-in and the connection
+    // readings reach these off the UI thread, and a second instance would miss the windows'
+    // subscriptions to the first.
     private static LicenseService? _license;
     private static PluginLicenseService? _plugins;
     private static InternetMonitor? _internet;
 
     /// <summary>The booth's product licence, read from this machine's hardware.</summary>
-    public static LicenseService License => _license ??= new LicenseService(new MachineIdentityReader());
+    public static LicenseService License => LazyInitializer.EnsureInitialized(ref _license, () => new LicenseService(new MachineIdentityReader()));
 
     /// <summary>The plugin licences, judged against the same machine fingerprint.</summary>
-    public static PluginLicenseService Plugins => _plugins ??= new PluginLicenseService(() => License.Fingerprint);
+    public static PluginLicenseService Plugins => LazyInitializer.EnsureInitialized(ref _plugins, () => new PluginLicenseService(() => License.Fingerprint));
 
     /// <summary>Session recording and the rest of the JalleDor features need their plugin.</summary>
     public static bool SessionRecordingUnlocked => Plugins.IsUnlocked(PluginCatalog.SessionRecording);
 
     /// <summary>Watches whether the internet answers, for the screens that skip themselves offline.</summary>
-    public static InternetMonitor Internet => _internet ??= new InternetMonitor();
+    public static InternetMonitor Internet => LazyInitializer.EnsureInitialized(ref _internet, () => new InternetMonitor());
 
     /// <summary>Test mode's simulated outage wins; otherwise what the monitor last heard.</summary>
     public static bool InternetDown(GalnoRel.Core.TestingSettings testing) =>
