@@ -105,8 +105,10 @@ public partial class App : Application
         }
 
         _licenceCheckIn = new Timer(_ => _ = CheckInAsync(), null, TimeSpan.Zero, TimeSpan.FromHours(1));
-        var settings = LauncherSettings.Load();
+        // Resolving the root may move the profiles out of an install folder and repoint the saved
+        // settings on disk, so the settings are read after it.
         var profiles = ProfileStorage.ListProfileDirectories(ProfileStorage.ResolveProfilesRoot(AppContext.BaseDirectory));
+        var settings = LauncherSettings.Load();
         string? kiosk = restartedOn ??
             (settings.AlwaysStartInKiosk && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? settings.ResolveStartupProfile(profiles) : null);
         Window? first = null;
