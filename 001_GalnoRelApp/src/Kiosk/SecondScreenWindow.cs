@@ -36,7 +36,7 @@ internal sealed class SecondScreenWindow : Window
     private Screen? _shown;
     private IReadOnlyDictionary<string, string> _tokens = new Dictionary<string, string>();
 
-    /// <param name="bounds">The screen it covers, in device (physical) pixels.</param>
+    /// <param name="bounds">The screen it covers, in WPF units, as the window places itself.</param>
     /// <param name="mirror">Whether the live view is mirrored horizontally.</param>
     public SecondScreenWindow(Profile profile, Rect bounds, bool mirror,
         Func<Screen, string, bool> shows)
@@ -371,8 +371,8 @@ internal sealed class SecondScreenWindow : Window
     // -- Where to put it ------------------------------------------------------
 
     /// <summary>
-    /// Where the room's screen is, on this PC: the monitor that preference names, in its own
-    /// pixels, or <c>null</c> when there is no second one to put it on. It is never the one
+    /// Where the room's screen is, on this PC: the monitor that preference names, in WPF
+    /// units, or <c>null</c> when there is no second one to put it on. It is never the one
     /// the booth is on, so the booth is not drawn over.
     /// When <c>null</c>, the reason is given, so that the settings window can say it.
     /// </summary>
