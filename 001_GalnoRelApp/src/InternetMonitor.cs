@@ -21,14 +21,14 @@ public sealed class InternetMonitor : IDisposable
     private readonly Timer _timer;
     private int _down = -1;
 
-    public InternetMonitor() : this(new Uri(DefaultProbe), Interval)
+    public InternetMonitor() : this(new Uri(DefaultProbe), TimeSpan.Zero, Interval)
     {
     }
 
-    internal InternetMonitor(Uri probe, TimeSpan interval)
+    internal InternetMonitor(Uri probe, TimeSpan firstCheck, TimeSpan interval)
     {
         _probe = probe;
-        _timer = new Timer(_ => AnswersNow(WatchTimeout), null, TimeSpan.Zero, interval);
+        _timer = new Timer(_ => AnswersNow(WatchTimeout), null, firstCheck, interval);
     }
 
     /// <summary>Raised off the UI thread when the line changes: true = down.</summary>

@@ -50,7 +50,7 @@ public class AppServicesTests
     {
         var up = true;
         using var server = new StandInServer(_ => new StandInReply(up ? 200 : 503, "Microsoft Connect Test", "text/plain"));
-        using var monitor = new InternetMonitor(new Uri(server.BaseUrl + "/connecttest.txt"), Timeout.InfiniteTimeSpan);
+        using var monitor = new InternetMonitor(new Uri(server.BaseUrl + "/connecttest.txt"), Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         var changes = new List<bool>();
         monitor.Changed += (_, down) => changes.Add(down);
 
@@ -74,7 +74,7 @@ public class AppServicesTests
         listener.Start(); // accepts the connection but never answers
         try
         {
-            using var monitor = new InternetMonitor(new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/"), Timeout.InfiniteTimeSpan);
+            using var monitor = new InternetMonitor(new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/"), Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             Assert.False(monitor.AnswersNow(TimeSpan.FromMilliseconds(300)));
             Assert.True(monitor.IsDown);
         }
