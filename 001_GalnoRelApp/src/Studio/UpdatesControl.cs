@@ -136,9 +136,9 @@ public sealed class UpdatesControl : UserControl
                 ShowResult("GalnoRel is up to date.", null);
             else
             {
-                // Here the operator asked, so a skip or a later does not hide the update; a
-                // metered connection still does, unless it is allowed.
-                var gate = UpdateGate.CanOffer(update, _settings,
+                // Here the operator asked, so a skip or a later does not hide the update: the gate
+                // is asked without them. A metered connection still does, unless it is allowed.
+                var gate = UpdateGate.CanOffer(update, new UpdateSettings { AllowMetered = _settings.AllowMetered },
                     new BoothMoment(false, false, MeteredConnection.IsMetered()), DateTime.UtcNow);
                 var offered = gate.Allowed || _settings.IsSkipped(update.Version) || _settings.IsSnoozed(DateTime.UtcNow);
                 ShowResult($"GalnoRel {update.Version} is {(update.Mandatory ? "a required update" : "available")}. " +
