@@ -576,13 +576,13 @@ public partial class MainWindow : Window
         HideUpdateBanner();
     }
 
-    private static string SafeFingerprint()
+    internal static string SafeFingerprint()
     {
         try { return App.License.Fingerprint; }
         catch (Exception) { return ""; }
     }
 
-    private static string SafeLicenceKey()
+    internal static string SafeLicenceKey()
     {
         try
         {

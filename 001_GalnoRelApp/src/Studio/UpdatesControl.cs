@@ -126,7 +126,7 @@ public sealed class UpdatesControl : UserControl
         try
         {
             var result = await UpdateClient.CheckAsync(_settings, CurrentVersion,
-                UpdateAnnouncer.SafeFingerprint(), UpdateAnnouncer.SafeLicenceKey());
+                MainWindow.SafeFingerprint(), MainWindow.SafeLicenceKey());
             _settings.RecordCheck(DateTime.UtcNow);
             _settings.SaveQuietly();
             _offered = result.Update;
@@ -140,7 +140,7 @@ public sealed class UpdatesControl : UserControl
                 // is asked without them. A metered connection still does, unless it is allowed.
                 var gate = UpdateGate.CanOffer(update, new UpdateSettings { AllowMetered = _settings.AllowMetered },
                     new BoothMoment(false, false, MeteredConnection.IsMetered()), DateTime.UtcNow);
-                var offered = gate.Allowed || _settings.IsSkipped(update.Version) || _settings.IsSnoozed(DateTime.UtcNow);
+                var offered = gate.Allowed;
                 ShowResult($"GalnoRel {update.Version} is {(update.Mandatory ? "a required update" : "available")}. " +
                            $"The download is {update.SizeText}." + (offered ? "" : " " + gate.Reason), update.Notes);
                 _install.Visibility = offered ? Visibility.Visible : Visibility.Collapsed;

@@ -22,7 +22,7 @@ public static class UpdateAnnouncer
         if (!settings.ShouldCheckOnLaunch() && !settings.ShouldCheck(DateTime.UtcNow)) return false;
 
         var result = await UpdateClient.CheckAsync(settings, UpdatesControl.CurrentVersion,
-            SafeFingerprint(), SafeLicenceKey());
+            MainWindow.SafeFingerprint(), MainWindow.SafeLicenceKey());
         // A failed check still counts as the day's check, as it does on the booth.
         settings.RecordCheck(DateTime.UtcNow);
         settings.SaveQuietly();
@@ -41,19 +41,5 @@ public static class UpdateAnnouncer
         settings.RemindLater(DateTime.UtcNow);
         settings.SaveQuietly();
         return false;
-    }
-
-    /// <summary>This machine's licence fingerprint, or "" when the licence can't be read.</summary>
-    internal static string SafeFingerprint()
-    {
-        try { return App.License.Fingerprint; }
-        catch (Exception) { return ""; }
-    }
-
-    /// <summary>The licence id the update service knows the booth by, or "" for none.</summary>
-    internal static string SafeLicenceKey()
-    {
-        try { return App.License.State.License?.LicenseId ?? ""; }
-        catch (Exception) { return ""; }
     }
 }
