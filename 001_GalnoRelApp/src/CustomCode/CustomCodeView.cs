@@ -104,7 +104,7 @@ internal sealed class CustomCodeView : IDisposable
         var now = Environment.TickCount64;
         if (now - Interlocked.Read(ref _lastFrameAt) < 80 || Interlocked.CompareExchange(ref _framePending, 1, 0) != 0) return;
         Interlocked.Exchange(ref _lastFrameAt, now);
-        var frame = "data:image/jpeg;base64," + Convert.ToBase64String(jpeg);
+        var frame = DataUrl(jpeg);
         _host.Dispatcher.BeginInvoke(new Action(() =>
         {
             Interlocked.Exchange(ref _framePending, 0);
