@@ -84,7 +84,7 @@ public partial class MainWindow : Window
                 failed |= !indexOk;
             }
             else
-                await _cloud.BlankMonitorFilesAsync(true, null, []);
+                await _cloud.BlankMonitorFilesAsync(true);
         }
         catch (Exception e) { App.LogHandled(e, "Monitor history"); failed = true; }
 
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
             // list is blanked then too.
             if (stale is not null && stale != name)
             {
-                await _cloud.BlankMonitorFilesAsync(false, stale, []);
+                await _cloud.BlankMonitorFilesAsync(false, contactsFile: stale);
                 state = state with { ContactsFile = null };
             }
 
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
 
             // Designs no longer in strips are blanked, and only the current set is recorded.
             var stale = state.Templates.Where(f => !offered.Contains(f)).ToList();
-            if (stale.Count > 0) await _cloud.BlankMonitorFilesAsync(false, null, stale);
+            if (stale.Count > 0) await _cloud.BlankMonitorFilesAsync(false, templateFiles: stale);
             state = state with { Templates = [.. offered] };
         }
         catch (Exception e) { App.LogHandled(e, "Monitor templates"); failed = true; }
