@@ -124,8 +124,7 @@ public partial class MainWindow
             RefreshNumberPicker();
             NumberPickerScrim.Visibility = Visibility.Visible;
             // An explicit timeout wins. Otherwise a confirm prompt borrows the screen's idle
-            // seconds, but only when idle is enabled and a status screen for Idle exists. Every
-            // other case passes 0.
+            // seconds, but only when the screen has an idle timeout. Every other case passes 0.
             int limit = prompt.TimeoutSeconds > 0
                 ? prompt.TimeoutSeconds
                 : (prompt.Confirm && _stateMachine.CurrentScreen.IdleTimeoutSeconds is > 0 and var idle
