@@ -378,8 +378,11 @@ public partial class SettingsPanel
         {
             return peeked;
         }
-        // Read in the background; the page is rebuilt when the sizes differ from these.
-        _ = RefreshPrinterMediaAsync(printerName, known && known2, peeked);
+        // Read in the background; the page is rebuilt when the sizes differ from these. The page
+        // is drawn with them either way, so they count as known: a printer that gives no sizes
+        // (none named, or one that does not answer) would otherwise rebuild the page, and be read
+        // again, without end.
+        _ = RefreshPrinterMediaAsync(printerName, true, peeked);
         return peeked;
     }
 
