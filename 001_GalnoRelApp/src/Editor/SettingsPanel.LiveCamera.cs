@@ -326,9 +326,9 @@ public partial class SettingsPanel
         if (provider is "canonedsdk" or "nikonsdk")
             AddCheckField(grid, "Only while a screen shows it", live.OnlyWhenNeeded, v => live.OnlyWhenNeeded = v,
                 "Rests the camera's sensor between guests. The picture takes a moment to come back.");
-        AddIntField(grid, "Frames a second", live.PreviewFps, v => live.PreviewFps = v, "Fewer spare the PC; 24 looks smooth.", "fps", ProfileLimits.VideoFps);
+        AddIntField(grid, "Frames a second", live.PreviewFps, v => live.PreviewFps = v, "Fewer spare the PC; 24 looks smooth.", "fps", ProfileLimits.PreviewFps);
         if (provider == "webcam")
-            AddIntField(grid, "Picture quality", live.JpegQuality, v => live.JpegQuality = v, "Lower sends smaller frames.", "of 100", new NumberRange(30, 100, "of 100"));
+            AddIntField(grid, "Picture quality", live.JpegQuality, v => live.JpegQuality = v, "Lower sends smaller frames.", "of 100", ProfileLimits.JpegQuality);
     }
 
     /// <summary>A button that lists the attached cameras again, for one plugged in since the page opened.</summary>
