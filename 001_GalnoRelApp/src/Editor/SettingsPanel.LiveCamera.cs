@@ -210,7 +210,7 @@ public partial class SettingsPanel
     private void BuildCameraControls(string provider)
     {
         var tuning = _profile.CameraTuning;
-        var card = AddCard("Camera controls", "Set on the camera itself, and again each time the booth opens it.");
+        var card = AddCard("Camera settings", "Set on the camera itself, and again each time the booth opens it.");
         if (_liveCamera is not ICameraControls camera || _liveControls.Count == 0)
         {
             AddHint(card, _liveCamera == null
@@ -276,7 +276,7 @@ public partial class SettingsPanel
             row.Children.Add(slider);
             Place(grid, row, fullWidth: true);
         }
-        AddCheckField(card, "Set these again when the camera comes back", tuning.ReapplyOnReconnect, v => tuning.ReapplyOnReconnect = v,
+        AddCheckField(card, "Re-apply these if the camera reconnects", tuning.ReapplyOnReconnect, v => tuning.ReapplyOnReconnect = v,
             "A camera that was unplugged or switched off forgets them.");
     }
 
@@ -284,7 +284,7 @@ public partial class SettingsPanel
     private void BuildImageAdjustments()
     {
         var look = _profile.CameraTuning.Adjustments;
-        var card = AddCard("Look", "Drawn on every photo the booth takes, after the camera. The preview above shows it.");
+        var card = AddCard("Photo adjustments", "Drawn on every photo the booth takes, after the camera. The preview above shows it.");
         var grid = AddGrid(card);
         void Slider(string label, int value, int min, Action<int> set)
         {
@@ -320,15 +320,15 @@ public partial class SettingsPanel
         var live = _profile.LiveView;
         var card = AddCard("Live view", "The moving picture guests pose to. A change takes effect when the camera is next opened.");
         var grid = AddGrid(card);
-        AddCheckField(grid, "Show the live view", live.Enabled, v => live.Enabled = v, "Off: the screens show no moving picture.");
-        AddCheckField(grid, "Mirror it", live.Mirror, v => live.Mirror = v, "Guests expect a mirror. The photo itself is never flipped.");
+        AddCheckField(grid, "Enable live view", live.Enabled, v => live.Enabled = v, "Off: the screens show no moving picture.");
+        AddCheckField(grid, "Mirror the preview", live.Mirror, v => live.Mirror = v, "Guests expect a mirror. The photo itself is never flipped.");
         // Only a tethered camera can stop its live view between guests.
         if (provider is "canonedsdk" or "nikonsdk")
-            AddCheckField(grid, "Only while a screen shows it", live.OnlyWhenNeeded, v => live.OnlyWhenNeeded = v,
+            AddCheckField(grid, "Live view only when the booth needs it", live.OnlyWhenNeeded, v => live.OnlyWhenNeeded = v,
                 "Rests the camera's sensor between guests. The picture takes a moment to come back.");
-        AddIntField(grid, "Frames a second", live.PreviewFps, v => live.PreviewFps = v, "Fewer spare the PC; 24 looks smooth.", "fps", ProfileLimits.PreviewFps);
+        AddIntField(grid, "Preview frame rate", live.PreviewFps, v => live.PreviewFps = v, "Fewer spare the PC; 24 looks smooth.", "fps", ProfileLimits.PreviewFps);
         if (provider == "webcam")
-            AddIntField(grid, "Picture quality", live.JpegQuality, v => live.JpegQuality = v, "Lower sends smaller frames.", "of 100", ProfileLimits.JpegQuality);
+            AddIntField(grid, "JPEG quality", live.JpegQuality, v => live.JpegQuality = v, "Lower sends smaller frames.", "of 100", ProfileLimits.JpegQuality);
     }
 
     /// <summary>A button that lists the attached cameras again, for one plugged in since the page opened.</summary>

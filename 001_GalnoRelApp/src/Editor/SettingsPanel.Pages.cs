@@ -67,7 +67,7 @@ public partial class SettingsPanel
         if (offered.Count > 1)
         {
             var choice = AddGrid(AddCard("Without a choice", "A \"Pick photos, GIF, boomerang or video\" button lets the guest choose. Without one, the booth makes this."));
-            AddComboField(choice, "Sessions are", offered.Select(CaptureModes.NameOf).ToArray(), CaptureModes.NameOf(modes.EffectiveDefault),
+            AddComboField(choice, "Default kind", offered.Select(CaptureModes.NameOf).ToArray(), CaptureModes.NameOf(modes.EffectiveDefault),
                 v => modes.Default = offered.First(k => CaptureModes.NameOf(k) == v));
         }
 
@@ -99,7 +99,7 @@ public partial class SettingsPanel
             var rec = _profile.SessionRecording;
             var card = AddCard("Session recording",
                 "Records the whole visit, from the first tap to the goodbye, as one video kept with the session's photos.");
-            AddCheckField(card, "Record every visit", rec.Enabled, v => { rec.Enabled = v; RefreshCurrentCategory(); },
+            AddCheckField(card, "Record the visit", rec.Enabled, v => { rec.Enabled = v; RefreshCurrentCategory(); },
                 "Off: nothing is recorded, and the steps that send the recording have nothing to send.");
             if (rec.Enabled)
             {
@@ -110,7 +110,7 @@ public partial class SettingsPanel
                     v => { rec.Size = int.Parse(v, System.Globalization.CultureInfo.InvariantCulture); RefreshCurrentCategory(); },
                     "The short side, in pixels.");
                 AddIntField(grid, "Frames a second", rec.FramesPerSecond, v => rec.FramesPerSecond = v, null, "fps", ProfileLimits.VideoFps, RefreshCurrentCategory);
-                AddIntField(grid, "Longest visit", rec.MaxMinutes, v => rec.MaxMinutes = v,
+                AddIntField(grid, "Longest recording", rec.MaxMinutes, v => rec.MaxMinutes = v,
                     "A visit longer than this stops recording, and the booth carries on.", "min", ProfileLimits.RecordingMinutes, RefreshCurrentCategory);
                 AddCheckField(grid, "Record sound", rec.RecordSound, v => { rec.RecordSound = v; RefreshCurrentCategory(); });
                 if (rec.RecordSound)
@@ -120,12 +120,12 @@ public partial class SettingsPanel
                     AddComboField(grid, "Microphone", microphones.ToArray(),
                         string.IsNullOrWhiteSpace(rec.Microphone) ? DefaultMicrophoneChoice : rec.Microphone,
                         v => rec.Microphone = v == DefaultMicrophoneChoice ? "" : v);
-                    AddCheckField(grid, "Guests get the sound too", rec.IncludeAudioForGuests, v => rec.IncludeAudioForGuests = v,
+                    AddCheckField(grid, "Include sound in the guest's video", rec.IncludeAudioForGuests, v => rec.IncludeAudioForGuests = v,
                         "Off: the copy a guest is sent is silent. The kept copy has the sound.");
                 }
-                AddCheckField(grid, "Show a red dot while recording", rec.ShowRecDot, v => rec.ShowRecDot = v);
-                AddCheckField(grid, "The video follows the chosen filter", rec.FollowFilter, v => rec.FollowFilter = v);
-                AddCheckField(grid, "Delete a recording nobody was sent", rec.DeleteIfNeverSent, v => { rec.DeleteIfNeverSent = v; RefreshCurrentCategory(); });
+                AddCheckField(grid, "Show a REC dot while recording", rec.ShowRecDot, v => rec.ShowRecDot = v);
+                AddCheckField(grid, "Follow the guest's filter", rec.FollowFilter, v => rec.FollowFilter = v);
+                AddCheckField(grid, "Delete videos that were never uploaded or sent", rec.DeleteIfNeverSent, v => { rec.DeleteIfNeverSent = v; RefreshCurrentCategory(); });
                 AddHint(card, CostLine(rec));
                 AddHint(card, DeliveryStatus());
                 BuildRecordingCameraCard(rec);
@@ -143,10 +143,10 @@ public partial class SettingsPanel
         var d = _profile.Display;
         var size = AddCard("The booth's screen", "The designs are made for this size. The preview uses the diagonal to show them at real size.");
         var grid = AddGrid(size);
-        AddIntField(grid, "Width", d.ResolutionWidth, v => d.ResolutionWidth = v, null, "px", ProfileLimits.ResolutionPixels, RefreshCurrentCategory);
-        AddIntField(grid, "Height", d.ResolutionHeight, v => d.ResolutionHeight = v, null, "px", ProfileLimits.ResolutionPixels, RefreshCurrentCategory);
+        AddIntField(grid, "Resolution width", d.ResolutionWidth, v => d.ResolutionWidth = v, null, "px", ProfileLimits.ResolutionPixels, RefreshCurrentCategory);
+        AddIntField(grid, "Resolution height", d.ResolutionHeight, v => d.ResolutionHeight = v, null, "px", ProfileLimits.ResolutionPixels, RefreshCurrentCategory);
         AddDoubleField(grid, "Diagonal", d.DiagonalInches, v => d.DiagonalInches = v, "Measured corner to corner on the panel.", "in", ProfileLimits.DiagonalInches, RefreshCurrentCategory);
-        AddDoubleField(grid, "Enclosure border", d.SurroundInches, v => d.SurroundInches = v, "The frame around the panel on each side.", "in", ProfileLimits.SurroundInches, RefreshCurrentCategory);
+        AddDoubleField(grid, "Surround per side", d.SurroundInches, v => d.SurroundInches = v, "The frame around the panel on each side.", "in", ProfileLimits.SurroundInches, RefreshCurrentCategory);
         AddComboField(grid, "Design quality", Enum.GetNames<DesignQuality>(), d.Quality.ToString(), v => d.Quality = Enum.Parse<DesignQuality>(v),
             "Fast draws quickest. Exact is pixel for pixel, for a screen made at exactly this size.");
         AddHint(size, $"{d.ResolutionWidth}x{d.ResolutionHeight}, {d.AspectRatio}, {(d.IsPortrait ? "portrait" : "landscape")}."
@@ -208,7 +208,7 @@ public partial class SettingsPanel
         var payment = _profile.Payment;
         var options = _profile.PaymentOptions;
         var card = AddCard("Reader", "The terminal that takes the money. Test mode's stand-in reader is switched on under Testing.");
-        AddCheckField(card, "Take payment", options.Enabled, v => { options.Enabled = v; RefreshCurrentCategory(); },
+        AddCheckField(card, "This booth charges for a session", options.Enabled, v => { options.Enabled = v; RefreshCurrentCategory(); },
             "Off: a button that asks for payment lets the guest through free.");
         var grid = AddGrid(card);
         var current = PaymentReaders.FirstOrDefault(r => string.Equals(r.Provider, payment.Provider, StringComparison.OrdinalIgnoreCase));
@@ -247,7 +247,7 @@ public partial class SettingsPanel
             "The bridge's USB cable shows up as a COM port. Unplug it and look again to see which one it is.");
         if (ports.Count == 0) AddHint(grid, "This PC has no serial port now. Plug the bridge in, then press Find reader above.");
         string[] makes = { "Most card readers", "Castles" };
-        AddComboField(grid, "Card reader make", makes,
+        AddComboField(grid, "Card reader", makes,
             string.Equals(payment.Settings.GetValueOrDefault(QibixxPaymentProvider.ReaderKey, ""), "castles", StringComparison.OrdinalIgnoreCase) ? makes[1] : makes[0],
             v => payment.Settings[QibixxPaymentProvider.ReaderKey] = v == makes[1] ? "castles" : "",
             $"A Castles reader waits up to {CastlesCardWaitSeconds} s for the card after it wakes.");
@@ -307,7 +307,7 @@ public partial class SettingsPanel
     {
         var security = _profile.Security;
         var card = AddCard("Admin password", "Asked for before the booth can be left or its settings opened. Stored only as a hash.");
-        AddCheckField(card, "Ask for a password", security.UsePassword, v => { security.UsePassword = v; RefreshCurrentCategory(); },
+        AddCheckField(card, "Use an admin password on this profile", security.UsePassword, v => { security.UsePassword = v; RefreshCurrentCategory(); },
             "Off: anyone at the booth can leave it or open Studio.");
         if (security.UsePassword)
         {
@@ -327,16 +327,16 @@ public partial class SettingsPanel
                 RefreshCurrentCategory();
             };
             Place(grid, box);
-            AddCheckField(grid, "To leave the booth", security.RequirePasswordToExit, v => security.RequirePasswordToExit = v,
+            AddCheckField(grid, "Require the password to leave kiosk mode", security.RequirePasswordToExit, v => security.RequirePasswordToExit = v,
                 "The exit button, or its spot, asks for the password.");
-            AddCheckField(grid, "To open Studio", security.RequirePasswordForStudio, v => security.RequirePasswordForStudio = v,
+            AddCheckField(grid, "Require the password to open Studio", security.RequirePasswordForStudio, v => security.RequirePasswordForStudio = v,
                 "Asked when this profile is opened from the list of profiles.");
             if (!security.HasPassword)
                 AddNotice(card, Warning, "No password is set yet.", "Until one is, nothing is asked for.");
         }
 
         var exit = AddCard("Exit button", "The red button in the corner of the guest screens.");
-        AddCheckField(exit, "Show the exit button", security.ShowExitButton, v => security.ShowExitButton = v,
+        AddCheckField(exit, "Show the red exit button on the screens", security.ShowExitButton, v => security.ShowExitButton = v,
             "Hidden, its spot in the corner still works for an attendant who knows it.");
     }
 }
