@@ -553,9 +553,12 @@ public partial class SettingsPanel
         Place(body, refresh, fullWidth: true);
     }
 
-    /// <summary>Two ids or Windows names for the same printer, ignoring case; blanks name none.</summary>
+    /// <summary>
+    /// Two ids or Windows names for the same printer, ignoring case. A blank Windows name is the
+    /// system default, so two blanks are one printer, as PrinterSet.SwapFor counts them.
+    /// </summary>
     private static bool SamePrinter(string? a, string? b) =>
-        !string.IsNullOrWhiteSpace(a) && string.Equals(a.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
+        string.Equals(a?.Trim() ?? "", b?.Trim() ?? "", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>A menu of the printers in use for the swap sentence. Picking the one it was built with stores nothing.</summary>
     private ComboBox SwapPrinterPicker(string id, string spokenAs, Action<string> pick)
