@@ -155,7 +155,8 @@ public partial class SettingsPanel
         var monitors = BoothMonitors.All();
         var card = AddCard("Monitors", "Which monitor the booth opens on. Kept on this PC, not in the profile.");
         var picker = new ComboBox { MinWidth = 240, HorizontalAlignment = HorizontalAlignment.Left };
-        string current = EditorPreferences.Load().BoothMonitor;
+        var saved = EditorPreferences.Load();
+        string current = saved.BoothMonitor;
         picker.Items.Add(new ComboBoxItem { Content = "The main monitor", Tag = "" });
         for (int i = 0; i < monitors.Count; i++)
             picker.Items.Add(new ComboBoxItem { Content = BoothMonitors.Describe(monitors[i], i + 1), Tag = monitors[i].DeviceName });
@@ -172,7 +173,7 @@ public partial class SettingsPanel
         };
         AddLabel(card, "Open the booth on");
         Place(card, picker);
-        var real = new CheckBox { Content = "Show the booth at the panel's real size on this PC", IsChecked = EditorPreferences.Load().ShowAtPanelSize, Margin = new Thickness(0, 8, 0, 4) };
+        var real = new CheckBox { Content = "Show the booth at the panel's real size on this PC", IsChecked = saved.ShowAtPanelSize, Margin = new Thickness(0, 8, 0, 4) };
         real.Checked += (_, _) => SetShowAtPanelSize(true);
         real.Unchecked += (_, _) => SetShowAtPanelSize(false);
         Place(card, real, fullWidth: true);
