@@ -178,20 +178,20 @@ public partial class SettingsPanel : UserControl
         string[] positions = { "Above the number", "Below the number" };
         var thumb = new Image { Width = 64, Height = 64, Stretch = Stretch.Uniform, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 8, 0) };
         var editor = new RepostCheckboxEditor(this, repost, messaging, positions, thumb);
-        AddCheckField(body, "Ask whether the photos may be reposted", repost.Enabled, v =>
+        AddCheckField(body, "Show a repost checkbox when a guest types their number", repost.Enabled, v =>
         {
             messaging.Repost = repost;
             editor.SetEnabled(v);
         }, "A checkbox on the phone and email keyboard. The answer is kept with the session's form answers.");
         if (!repost.Enabled) return;
-        AddStyledTextField(body, "Words beside the box", repost.Label, editor.SetLabel);
+        AddStyledTextField(body, "Repost checkbox text", repost.Label, editor.SetLabel);
         var grid = AddGrid(body);
-        AddComboField(grid, "Where", positions, repost.Placement == RepostPlacement.Bottom ? positions[1] : positions[0], editor.SetPlacement);
-        AddIntField(grid, "Text size", repost.TextSize, editor.SetTextSize, unit: "px");
-        AddIntField(grid, "Picture size", repost.ImageSize, editor.SetImageSize, unit: "px");
-        AddColorField(grid, "Text colour", repost.TextColor, editor.SetTextColor, "Empty for the keyboard's own.");
-        AddColorField(grid, "Ticked box colour", repost.CheckColor, editor.SetCheckColor, "Empty for green.");
-        AddLabel(body, "Picture beside the box");
+        AddComboField(grid, "Repost checkbox position", positions, repost.Placement == RepostPlacement.Bottom ? positions[1] : positions[0], editor.SetPlacement);
+        AddIntField(grid, "Repost text size", repost.TextSize, editor.SetTextSize, unit: "px");
+        AddIntField(grid, "Repost picture size", repost.ImageSize, editor.SetImageSize, unit: "px");
+        AddColorField(grid, "Repost text color", repost.TextColor, editor.SetTextColor, "Empty for the keyboard's own.");
+        AddColorField(grid, "Checkbox color", repost.CheckColor, editor.SetCheckColor, "Empty for green.");
+        AddLabel(body, "Repost picture");
         TryShowImage(thumb, repost.Image);
         var choose = new Button { Content = "Choose…", Padding = new Thickness(8, 3, 8, 3), Margin = new Thickness(0, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
         var clear = new Button { Content = "Clear", Padding = new Thickness(8, 3, 8, 3), VerticalAlignment = VerticalAlignment.Center };

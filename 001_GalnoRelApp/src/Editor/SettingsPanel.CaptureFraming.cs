@@ -349,7 +349,7 @@ public partial class SettingsPanel
         Place(body, prompt, fullWidth: true);
 
         var more = AddGrid(body);
-        AddCheckField(more, "Keep faces", filter.KeepFaces, v => filter.KeepFaces = v, "Adds the keep-faces sentence from AI Setup to the prompt.");
+        AddCheckField(more, "Keep the guest's face recognizable", filter.KeepFaces, v => filter.KeepFaces = v, "Adds the keep-faces sentence from AI Setup to the prompt.");
         // The first option stands for no guest field and is stored as null.
         var fields = new List<string> { "(no guest words)" };
         fields.AddRange(_profile.Screens.Where(s => s.Form is not null).SelectMany(s => s.Form!.Fields).Select(f => f.Id).Distinct());
@@ -389,13 +389,13 @@ public partial class SettingsPanel
         };
         Place(body, new StackPanel { Orientation = Orientation.Horizontal, Children = { sampleThumb, chooseSample, clearSample } }, fullWidth: true);
 
-        AddLabel(body, "Reference pictures", $"Sent along with the photo, up to {AiFilter.MaxReferences}. Say in the prompt what each one is for.");
+        AddLabel(body, "Reference pictures (optional)", $"Sent along with the photo, up to {AiFilter.MaxReferences}. Say in the prompt what each one is for.");
         var refs = new WrapPanel();
         FillReferenceImages(filter, refs);
         Place(body, refs, fullWidth: true);
 
         // The try shows the chosen photo and what came back side by side.
-        var tryButton = new Button { Content = "Try it on a photo…", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        var tryButton = new Button { Content = "Try on a photo...", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         var status = new TextBlock { Style = (Style)ThemeResources.Res(this, "Text.Hint"), TextWrapping = TextWrapping.Wrap };
         var before = new Image { Height = 160, Margin = new Thickness(0, 0, 8, 0) };
         var after = new Image { Height = 160 };
