@@ -108,6 +108,8 @@ public partial class SettingsPanel
             }
             var printer = new BoothPrinter { Id = roster.NextId(pick), PrinterName = pick, Enabled = true };
             roster.Printers.Add(printer);
+            // The kiosk, reprints and the preflight print only through the Windows route.
+            _profile.Print.Provider = "windows";
             // Repaired after the add, as after every change to the roster here, before the page is
             // rebuilt to show the new box.
             roster.Repair();
@@ -452,7 +454,7 @@ public partial class SettingsPanel
             .FirstOrDefault(item => string.Equals(item.Tag as string, chosen, StringComparison.OrdinalIgnoreCase))
             ?? picker.Items.Cast<ComboBoxItem>().First();
 
-        var onChange = Counted<string>(v => printer.PrinterName = v);
+        var onChange = Counted<string>(v => { printer.PrinterName = v; _profile.Print.Provider = "windows"; });
         picker.SelectionChanged += (_, _) =>
         {
             // Every row carries a string Tag, so choosing one always stores a name, the empty one

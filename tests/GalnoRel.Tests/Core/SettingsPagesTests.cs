@@ -40,6 +40,23 @@ public class SettingsPagesTests
     }
 
     [Fact]
+    public void A_printer_added_under_Printers_is_one_the_booth_can_reach()
+    {
+        using var temp = new TempFolder();
+        var profile = new Profile { Screens = { new Screen { Id = "print", OnEnterActions = { new BoothAction { Type = ActionType.TriggerPrint } } } } };
+        var context = new PreflightContext(TestModeActive: false, TestModeSummary: null, Watermarked: false, FreeDiskBytes: 50L << 30, Now: DateTime.Now);
+        bool unreachable(Profile p) => Preflight.Check(p, context).Any(f => f.Headline == "The printer cannot be reached");
+
+        // "+ Add a printer" puts the first installed printer on the roster and the print route on Windows.
+        profile.Printers.Printers.Add(new BoothPrinter { Id = profile.Printers.NextId("DNP DS620"), PrinterName = "DNP DS620" });
+        Assert.True(unreachable(profile));
+        profile.Print.Provider = "windows";
+        profile.Printers.Repair();
+
+        Assert.False(unreachable(SavedAndLoaded(profile, temp)));
+    }
+
+    [Fact]
     public void The_password_set_under_Security_guards_the_exit_and_Studio_and_nothing_guards_without_it()
     {
         using var temp = new TempFolder();
