@@ -320,9 +320,10 @@ public sealed partial class CloudCoordinator : IDisposable {
         }
     }
 
-    /// <summary>Called by the app when the booth is idle, for WhenIdle.</summary>
+    /// <summary>Called by the app when the booth is idle: the queue drains whatever the timing,
+    /// since a session end queues its files while the session still counts as under way.</summary>
     public void OnIdle() {
-        if (Active && _profile.Cloud.Timing == CloudUploadTiming.WhenIdle) Pump();
+        if (Active) Pump();
     }
 
     public void Pump() {

@@ -50,6 +50,26 @@ public sealed class CloudCoordinatorTests : IDisposable
     }
 
     [Fact]
+    public async Task A_session_queued_at_its_end_goes_up_once_the_booth_is_back_at_the_start()
+    {
+        string cloud = _folder.Combine("cloud"), session = Directory.CreateDirectory(_folder.Combine("session")).FullName;
+        File.WriteAllBytes(Path.Combine(session, "strip.jpg"), [7, 8, 9]);
+        var profile = new Profile { Cloud = { Enabled = true, Timing = CloudUploadTiming.WhenSessionEnds } };
+        using var coordinator = new CloudCoordinator(profile, _booth, (_, _) => { }, () => true,
+            new TestingSettings { Enabled = true, MockCloudFolder = cloud });
+
+        // The kiosk queues the session from SessionEnded, while the session still counts as under way,
+        coordinator.SessionActive = true;
+        coordinator.EnqueueSession(new ArchivedSession("EFGH2345", DateTime.UtcNow, session, Path.Combine(session, "strip.jpg"), []),
+            new SessionFacts { Code = "EFGH2345", WhenUtc = DateTime.UtcNow, HasStrip = true });
+        // then the start screen clears it and tells the cloud the booth is idle.
+        coordinator.SessionActive = false;
+        coordinator.OnIdle();
+
+        await Until(() => File.Exists(Path.Combine(cloud, "s", "EFGH2345", "strip.jpg")));
+    }
+
+    [Fact]
     public async Task A_fault_alert_goes_out_once_within_its_repeat_time_and_its_recovery_after_a_restart()
     {
         using var ntfy = new StandInServer(_ => new StandInReply(200, "{}"));
