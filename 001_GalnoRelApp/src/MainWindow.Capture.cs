@@ -187,6 +187,9 @@ public partial class MainWindow
             if (!Shows(screen, "review")) return;
             PhotoReviewImage.Source = LoadImageFromBytes(photo);
             PlaceInLayers(PhotoReviewBorder, screen.PhotoReviewRegion ?? ScreenElements.DefaultRegionFor(ScreenElementKind.PhotoReview));
+            // The screen's layer order names no review (its review panes are "photo:" keys), so
+            // the shot is put above every layer while it shows, not under the live view.
+            Panel.SetZIndex(PhotoReviewBorder, int.MaxValue);
             PhotoReviewBorder.Visibility = Visibility.Visible;
         });
         try
