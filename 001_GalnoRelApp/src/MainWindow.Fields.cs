@@ -201,8 +201,14 @@ public partial class MainWindow
     /// <summary>How tall a past session's tile is in the plain gallery and the reprint list.</summary>
     private const double SessionTileHeight = 220;
 
-    /// <summary>How designs are scaled to the screen: smooth, since they are seen up close.</summary>
-    private const BitmapScalingMode DesignScaling = BitmapScalingMode.HighQuality;
+    /// <summary>How designs are scaled to the screen, as the profile's design quality says: Fast
+    /// quickest, Sharp smooth (they are seen up close), Exact pixel for pixel.</summary>
+    private BitmapScalingMode DesignScaling => _profile.Display.Quality switch
+    {
+        DesignQuality.Fast => BitmapScalingMode.LowQuality,
+        DesignQuality.Exact => BitmapScalingMode.NearestNeighbor,
+        _ => BitmapScalingMode.HighQuality,
+    };
 
     /// <summary>A guest is in the booth while a session is under way; changes from afar wait for them.</summary>
     private bool GuestInBooth => _stateMachine.CurrentSession is not null;
