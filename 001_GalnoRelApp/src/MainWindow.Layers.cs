@@ -20,7 +20,7 @@ public partial class MainWindow
         StopOverlayMedia();
         // A null overlayId means no overlay. Ids match by ordinal comparison.
         var item = overlayId == null ? null : screen.Overlays.FirstOrDefault(o => string.Equals(o.Id, overlayId, StringComparison.Ordinal));
-        if (item == null || item.Hidden || string.IsNullOrWhiteSpace(item.Path)) return;
+        if (item == null || item.Hidden || string.IsNullOrWhiteSpace(item.Path) || !Shows(screen, "overlay:" + item.Id)) return;
         try
         {
             var resolved = ProfileLoader.ResolveAsset(_profile, item.Path);
