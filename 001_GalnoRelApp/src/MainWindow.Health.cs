@@ -33,6 +33,7 @@ public partial class MainWindow
             trigger = ScreenTrigger.CameraDisconnected;
             if (_profile.Monitoring.AutoReconnectCamera)
             {
+                _eventLogger.Log(_profile.Id, "CameraReconnectAttempt", cameraDown.Message);
                 try { await _cameraProvider!.ReconnectAsync(); }
                 catch (Exception ex) { _eventLogger.Log(_profile.Id, "CameraReconnectFailed", ex.Message); }
             }
