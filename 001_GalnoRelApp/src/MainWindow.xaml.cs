@@ -558,6 +558,8 @@ public partial class MainWindow : Window
         _updateSettings.RemindLater(DateTime.UtcNow, 24);
         _updateSettings.SaveQuietly();
         HideUpdateBanner();
+        // Answered: the held update is offered again once the reminder is due.
+        _updateOfferShown = false;
     }
 
     private async void UpdateIgnore_Click(object sender, RoutedEventArgs e)
@@ -574,6 +576,9 @@ public partial class MainWindow : Window
             _updateSettings.SaveQuietly();
         }
         HideUpdateBanner();
+        // Answered, and the skipped update is dropped, so the next check asks the service.
+        _updateOfferShown = false;
+        _offeredUpdate = null;
     }
 
     internal static string SafeFingerprint()
