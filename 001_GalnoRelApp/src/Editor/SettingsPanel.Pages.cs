@@ -8,6 +8,7 @@ using GalnoRel.App.Kiosk;
 using GalnoRel.App.Studio;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
+using GalnoRel.Data;
 using GalnoRel.Payment;
 
 namespace GalnoRel.App.Editor;
@@ -72,6 +73,10 @@ public partial class SettingsPanel
         }
 
         BuildCountdownArtworkField(AddCard("Countdown", "What the guest watches before each shot."), _profile.Session);
+
+        AddIntField(AddGrid(AddCard("Between guests")), "Return to the start after", _profile.Session.InactivityTimeoutSeconds,
+            v => _profile.Session.InactivityTimeoutSeconds = v, "With nothing tapped for this long, the booth goes back to its start screen. A screen's own timer goes first.",
+            "s (0 = never)", ProfileLimits.InactivitySeconds);
     }
 
     /// <summary>
@@ -226,8 +231,10 @@ public partial class SettingsPanel
                 "A restricted key (rk_live_ or rk_test_) with write access to Checkout Sessions only. Never the secret key.");
             AddTextField(grid, "Currency", payment.Settings.GetValueOrDefault(StripeQrPaymentProvider.CurrencyKey, ""),
                 v => payment.Settings[StripeQrPaymentProvider.CurrencyKey] = v.Trim(), "Three letters, like usd. Empty is usd.");
-            AddTextField(grid, "Item name", payment.Settings.GetValueOrDefault(StripeQrPaymentProvider.ItemNameKey, ""),
+            AddTextField(grid, "On the Stripe page", payment.Settings.GetValueOrDefault(StripeQrPaymentProvider.ItemNameKey, ""),
                 v => payment.Settings[StripeQrPaymentProvider.ItemNameKey] = v, "What the guest's receipt says. Empty is \"" + StripeQrPaymentProvider.DefaultItemName + "\".");
+            AddTextField(grid, "After paying, open", payment.Settings.GetValueOrDefault(StripeQrPaymentProvider.AfterPayingUrlKey, ""),
+                v => payment.Settings[StripeQrPaymentProvider.AfterPayingUrlKey] = v.Trim(), "The page the guest's phone shows once Stripe has the card, like https://example.com/thanks. Empty is a placeholder page.");
             var (test, result) = AddTestRow(card, "Test the key");
             test.Click += (_, _) =>
             {
@@ -258,6 +265,22 @@ public partial class SettingsPanel
             v => payment.Settings[QibixxPaymentProvider.MdbLevelKey] = v == levels[0] ? "" : v,
             "Only when the reader's maker asks for one.");
         AddSiteLink(card, PaymentTutorial);
+
+        // A bill acceptor on the same MDB bus pays towards the price as cash.
+        var cash = AddGrid(AddCard("Cash", "A bill acceptor on the same MDB bus. The bills count towards the price."));
+        AddCheckField(cash, "Take bills", string.Equals(payment.Settings.GetValueOrDefault(QibixxPaymentProvider.BillsKey, ""), "on", StringComparison.OrdinalIgnoreCase),
+            v => payment.Settings[QibixxPaymentProvider.BillsKey] = v ? "on" : "off");
+        AddIntField(cash, "Largest bill", int.TryParse(payment.Settings.GetValueOrDefault(QibixxPaymentProvider.LargestBillKey, "20"), out var largest) ? largest : 20,
+            v => payment.Settings[QibixxPaymentProvider.LargestBillKey] = v.ToString(System.Globalization.CultureInfo.InvariantCulture), "Larger bills are refused. Zero or less is 20.");
+        string[] overpay = { "Give it back", "Keep it" };
+        AddComboField(cash, "Bill over the price", overpay,
+            string.Equals(payment.Settings.GetValueOrDefault(QibixxPaymentProvider.OverpayKey, ""), "keep", StringComparison.OrdinalIgnoreCase) ? overpay[1] : overpay[0],
+            v => payment.Settings[QibixxPaymentProvider.OverpayKey] = v == overpay[1] ? "keep" : "give-back", "Keep it: the booth gives no change.");
+        var bridge = AddGrid(AddCard(string.Equals(payment.Provider, "Qibixx", StringComparison.OrdinalIgnoreCase) ? "Bridge details" : "Board details"));
+        AddTextField(bridge, "Product number", payment.Settings.GetValueOrDefault(QibixxPaymentProvider.ProductKey, "1"),
+            v => payment.Settings[QibixxPaymentProvider.ProductKey] = v.Trim(), "Sent with each sale. Empty is 1.");
+        AddTextField(bridge, "Master mode", payment.Settings.GetValueOrDefault(QibixxPaymentProvider.ModeKey, "2"),
+            v => payment.Settings[QibixxPaymentProvider.ModeKey] = v.Trim(), "The mode the bridge is put in when the booth connects. Empty is 2.");
     }
 
     /// <summary>How guests get their photos: the messages, each channel's service, and the buttons that use them.</summary>
@@ -298,6 +321,19 @@ public partial class SettingsPanel
         }
         AddCopyFromProfile(AddCard("From another profile"), new[] { ProfileIntegrations.Sms, ProfileIntegrations.Email, ProfileIntegrations.Qr }, "text, email or QR delivery");
         BuildDeliveryButtons();
+
+        var guests = AddCard("Guest data", "The names, emails and phone numbers guests typed, as the booth's log keeps them on this PC. The photos stay.");
+        AddIntField(AddGrid(guests), "Delete guest details after", _profile.GuestData.DeleteAfterMonths, v => _profile.GuestData.DeleteAfterMonths = v,
+            "Older details are deleted each time the booth starts.", "months (0 = never)", ProfileLimits.GuestDataMonths);
+        var wipe = new Button { Content = "Delete from this PC", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        wipe.Click += (_, _) =>
+        {
+            if (MessageBox.Show(Window.GetWindow(this), "Delete the details guests typed from this profile's sessions in the booth's log on this PC? This cannot be undone.", "Guest data",
+                    MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+            try { SetStatus($"Deleted guest details from {new EventLogger().BlankGuestDetails(DateTime.MinValue, DateTime.MaxValue, profileId: _profile.Id)} sessions."); }
+            catch (Exception ex) { App.LogHandled(ex, "Delete guest data"); SetStatus("Could not delete guest details: " + ex.Message); }
+        };
+        Place(guests, wipe, fullWidth: true);
     }
 
     /// <summary>
