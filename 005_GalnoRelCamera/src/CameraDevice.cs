@@ -47,8 +47,6 @@ public static class CameraDevices
     public const string HeightKey = "CaptureHeight";
     /// <summary>The rate a camera is asked for, in frames per second.</summary>
     public const string FrameRateKey = "CaptureFrameRate";
-    /// <summary>A size picked as one value, width and height joined by "x" ("1920x1080"); it goes before <see cref="WidthKey"/> and <see cref="HeightKey"/>.</summary>
-    public const string ResolutionKey = "CaptureResolution";
 
     /// <summary>
     /// The largest frame <see cref="PreferredResolution"/> picks when no size
@@ -230,11 +228,9 @@ public static class CameraDevices
 
         // Both width and height must parse; a stored size the camera no longer names is ignored
         // and the automatic pick applies.
-        var picked = settings is not null && settings.TryGetValue(ResolutionKey, out var sizeText) ? sizeText.Split('x') : null;
         if (settings is not null
-            && (picked is [var widthText, var heightText]
-                || (settings.TryGetValue(WidthKey, out widthText) && settings.TryGetValue(HeightKey, out heightText)))
-            && int.TryParse(widthText, out var width) && int.TryParse(heightText, out var height))
+            && settings.TryGetValue(WidthKey, out var widthText) && int.TryParse(widthText, out var width)
+            && settings.TryGetValue(HeightKey, out var heightText) && int.TryParse(heightText, out var height))
         {
             var remembered = available.FirstOrDefault(resolution => resolution.Width == width && resolution.Height == height);
             if (remembered is not null)

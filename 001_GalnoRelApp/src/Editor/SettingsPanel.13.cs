@@ -292,7 +292,7 @@ public partial class SettingsPanel : UserControl
             // The moniker, not the display name, is what identifies the device in the profile.
             _profile.Camera.Settings[Camera.CameraDevices.DeviceKey] = device.Moniker;
             // A resolution belongs to one body, so it does not follow the profile across a camera swap.
-            _profile.Camera.Settings.Remove(Camera.CameraDevices.ResolutionKey);
+            Camera.CameraDevices.RememberResolution(_profile.Camera.Settings, null);
             RefreshCurrentCategory();
         };
         body.Children.Add(picker);
@@ -363,11 +363,10 @@ public partial class SettingsPanel : UserControl
             if (picker.SelectedItem is not ComboBoxItem { Tag: Camera.CameraResolution format })
             {
                 // Automatic: drop any earlier choice rather than leaving a stale size behind.
-                _profile.Camera.Settings.Remove(Camera.CameraDevices.ResolutionKey);
+                Camera.CameraDevices.RememberResolution(_profile.Camera.Settings, null);
                 return;
             }
-            // Stored as width and height joined by "x", for example "1920x1080".
-            _profile.Camera.Settings[Camera.CameraDevices.ResolutionKey] = $"{format.Width}x{format.Height}";
+            Camera.CameraDevices.RememberResolution(_profile.Camera.Settings, format);
             RefreshCurrentCategory();
         };
         body.Children.Add(picker);

@@ -26,15 +26,19 @@ public class CameraSelectionTests
     }
 
     [Fact]
-    public void The_size_picked_in_the_studio_is_the_one_run_while_the_camera_still_offers_it()
+    public void The_size_picked_in_the_studio_is_pinned_and_run_while_the_camera_still_offers_it_and_Automatic_clears_it()
     {
         CameraResolution[] offered = [new(3840, 2160, 30), new(1920, 1080, 30), new(1280, 720, 60)];
-        var pinned = new Dictionary<string, string> { [CameraDevices.ResolutionKey] = "1280x720" };
+        var pinned = new Dictionary<string, string>();
 
+        CameraDevices.RememberResolution(pinned, offered[2]);
+        Assert.True(CameraDevices.HasPinnedResolution(pinned));
         Assert.Equal(new CameraResolution(1280, 720, 60), CameraDevices.PreferredResolution(offered, pinned));
         // A size the camera no longer names falls back to the largest that fits 1080p.
-        pinned[CameraDevices.ResolutionKey] = "800x600";
+        CameraDevices.RememberResolution(pinned, new CameraResolution(800, 600, 30));
         Assert.Equal(new CameraResolution(1920, 1080, 30), CameraDevices.PreferredResolution(offered, pinned));
+        CameraDevices.RememberResolution(pinned, null);
+        Assert.False(CameraDevices.HasPinnedResolution(pinned));
         // Nothing fits: the camera's own smallest.
         Assert.Equal(new CameraResolution(3840, 2160, 30), CameraDevices.PreferredResolution([new(3840, 2160, 30), new(4096, 2160, 30)]));
     }
