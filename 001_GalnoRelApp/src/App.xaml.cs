@@ -105,6 +105,12 @@ public partial class App : Application
         }
 
         _licenceCheckIn = new Timer(_ => _ = CheckInAsync(), null, TimeSpan.Zero, TimeSpan.FromHours(1));
+        // The Storage page's "delete automatically": old captures go once a start, off the UI thread.
+        Task.Run(() =>
+        {
+            try { StorageSettings.Load().PurgeIfDue(DateTime.UtcNow); }
+            catch (Exception ex) { LogHandled(ex, "Storage purge"); }
+        });
         // Resolving the root may move the profiles out of an install folder and repoint the saved
         // settings on disk, so the settings are read after it.
         var profiles = ProfileStorage.ListProfileDirectories(ProfileStorage.ResolveProfilesRoot(AppContext.BaseDirectory));
