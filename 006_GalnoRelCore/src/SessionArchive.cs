@@ -162,8 +162,14 @@ public static class SessionArchive
             foreach (var folder in Directory.EnumerateDirectories(profileRoot))
             {
                 // A folder that vanishes or can't be read between listing and stat is skipped
-                // rather than failing the whole scan.
-                try { sessions.Add((folder, Directory.GetLastWriteTimeUtc(folder))); }
+                // rather than failing the whole scan. With "a folder per date" a yyyy-MM-dd folder
+                // holds that day's session folders.
+                try
+                {
+                    var dated = DateTime.TryParseExact(Path.GetFileName(folder), "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out _);
+                    foreach (var session in dated ? Directory.GetDirectories(folder) : [folder])
+                        sessions.Add((session, Directory.GetLastWriteTimeUtc(session)));
+                }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             }
             // All three fields are set together under the lock, so a listing is never paired with
