@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using GalnoRel.Core;
 using GalnoRel.Core.Models;
 
 namespace GalnoRel.App.Studio;
@@ -104,6 +105,18 @@ public sealed class ScreensGalleryControl : UserControl
         tile.SetResourceReference(StyleProperty, "Card.Interactive");
         // A double click anywhere on the tile is the same as its first button.
         tile.MouseLeftButtonDown += (_, e) => { if (e.ClickCount == 2) open(); };
+        // A picture dropped on a screen of the profile's own becomes its design, copied into the
+        // profile as the screen editor copies one.
+        tile.AllowDrop = !screen.PreConfigured;
+        tile.Drop += (_, e) =>
+        {
+            if (e.Data.GetData(DataFormats.FileDrop) is not string[] { Length: > 0 } files
+                || !ScreenMedia.IsSupported(files[0]) || ScreenMedia.KindOf(files[0]) != ScreenMediaKind.Image) return;
+            try { screen.BackgroundImage = ProfileAssets.CopyInto(_profileDirectory, "screens", files[0]); }
+            catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), $"Could not use that design: {ex.Message}", "Design"); return; }
+            ProfileChanged?.Invoke(this, $"'{name}' has a new design.");
+            Refresh();
+        };
         return tile;
     }
 
