@@ -452,9 +452,10 @@ public partial class ProfileEditorWindow
             ToolTip = "Remove this If and every step in it. Undo puts it back.",
         };
         AutomationProperties.SetName(remove, "Remove " + label);
-        // start and end are captured when the block is drawn, so they hold only until the next
-        // rebuild. Every handler that changes the list must rebuild right after.
-        remove.Click += (_, _) => { list.RemoveRange(start, end - start); MarkEdited(); rebuild(); };
+        // start is captured when the block is drawn, so it holds only until the next rebuild.
+        // Every handler that changes the list must rebuild right after. The block goes through
+        // its End If, clamped to the list.
+        remove.Click += (_, _) => { list.RemoveRange(start, StepBlocks.UnitAt(list, start).Last - start + 1); MarkEdited(); rebuild(); };
         controls.Children.Add(remove);
         DockPanel.SetDock(controls, Dock.Right);
         header.Children.Add(controls);
