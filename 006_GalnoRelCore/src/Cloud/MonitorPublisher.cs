@@ -7,8 +7,8 @@ using GalnoRel.Core.Models;
 namespace GalnoRel.Core.Cloud;
 
 /// <summary>
-/// The booth's own monitor page (<see cref="CloudPaths.MonitorPage"/>), and the monitor files that
-/// are blanked when they should show nothing any more.
+/// The booth's own monitor page (<see cref="CloudPaths.MonitorPage"/>), the fleet page beside the
+/// shared index, and the monitor files that are blanked when they should show nothing any more.
 /// The page reads <c>status.json</c> beside it every push interval and shows it, with the history
 /// files when the status offers them; while the booth names a command server in its status it also
 /// holds the control panel, which posts the remote commands on the PIN's topic
@@ -20,13 +20,20 @@ public static class MonitorPublisher
 {
     private const string CacheControl = "public, max-age=30";
 
-    /// <summary>Uploads this booth's monitor page. Nothing is published without a monitor key.</summary>
+    /// <summary>
+    /// Uploads this booth's monitor page, merges the booth into the key's index and uploads the
+    /// fleet page that lists it. Nothing is published without a monitor key.
+    /// </summary>
     public static async Task PublishAsync(ICloudStorage storage, Profile profile, BoothIdentity booth, CancellationToken ct = default)
     {
         string key = profile.Cloud.MonitorKey;
         if (key.Length == 0) return;
         await storage.PutAsync(CloudPaths.MonitorPage(key, booth.Id),
             Encoding.UTF8.GetBytes(MonitorPage(booth, key, profile.Monitor)), "text/html; charset=utf-8", CacheControl, ct);
+        var index = BoothIndex.Merge(await storage.GetAsync(CloudPaths.Index(key), ct), booth.Id, booth.Name, DateTime.UtcNow);
+        await storage.PutAsync(CloudPaths.Index(key), index.ToJsonBytes(), "application/json", CacheControl, ct);
+        await storage.PutAsync(CloudPaths.FleetPage(key),
+            Encoding.UTF8.GetBytes(FleetPage(profile.Monitor)), "text/html; charset=utf-8", CacheControl, ct);
     }
 
     /// <summary>
@@ -71,7 +78,7 @@ public static class MonitorPublisher
     private static readonly byte[] BlankPixel = Convert.FromBase64String(
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
 
-    /// <summary>What a page starts with: the title and the viewer's theme, with the style left open.</summary>
+    /// <summary>What both pages start with: the title and the viewer's theme, with the style left open.</summary>
     private static string Head(string title, MonitorSettings show)
     {
         var (background, card, ink, muted) = show.IsDark
@@ -83,6 +90,32 @@ public static class MonitorPublisher
             $"main{{max-width:720px;margin:0 auto;padding:16px}}section{{background:{card};border-radius:12px;padding:12px 16px;margin:12px 0}}" +
             $"h1{{margin:8px 0 0}}.muted{{color:{muted}}}.row{{display:flex;justify-content:space-between;gap:12px;padding:3px 0}}" +
             ".bad{color:#c0392b;font-weight:bold}a{color:inherit}";
+    }
+
+    /// <summary>
+    /// The page with a row per booth in the key's index, each read from that booth's own status
+    /// and linking to its page, most recently seen first; a booth with no report for
+    /// <see cref="RemoteControl.GoneMinutes"/> is marked missing.
+    /// </summary>
+    private static string FleetPage(MonitorSettings show)
+    {
+        string fleetJson = JsonSerializer.Serialize(new { index = CloudPaths.IndexFile, status = CloudPaths.StatusFile,
+            page = CloudPaths.MonitorPageFile, gone = RemoteControl.GoneMinutes });
+        return Head("All my booths", show) + "</style></head><body><main><h1>All my booths</h1>" +
+            "<p id=\"when\" class=\"muted\">Reading the booths…</p><section id=\"list\"></section></main><script>" +
+            "const F=" + fleetJson + ";" +
+            """
+            const $=id=>document.getElementById(id),get=async f=>{try{const r=await fetch(f+'?t='+Date.now(),{cache:'no-store'});return r.ok?await r.json():null;}catch(e){return null;}};
+            async function load(){const i=await get(F.index),rows=await Promise.all(((i&&i.Booths)||[]).map(async b=>{const s=await get(b.Id+'/'+F.status);
+            return {b,s,at:s?Date.parse(s.UpdatedUtc):NaN};}));rows.sort((x,y)=>(isNaN(y.at)?0:y.at)-(isNaN(x.at)?0:x.at));const list=$('list');list.replaceChildren();
+            for(const {b,s,at} of rows){const age=(Date.now()-at)/60000,gone=!(age<=F.gone),r=document.createElement('div'),a=document.createElement('a'),v=document.createElement('span');
+            r.className='row';a.href=b.Id+'/'+F.page;a.textContent=(s&&s.Name)||b.Name;
+            v.textContent=gone?'Missing'+(isNaN(age)?', no report yet':', no report for '+Math.round(age)+' min'):(s.OutOfService?'Out of service':s.Paused?'Paused':'Running')+', updated '+Math.max(0,Math.round(age))+' min ago';
+            if(gone||s.OutOfService||s.Paused)v.className='bad';r.append(a,v);list.append(r);}
+            $('when').textContent=rows.length?rows.length+' booths. A row opens that booth\'s page.':'No booth has published here yet.';setTimeout(load,60000);}
+            load();
+            </script></body></html>
+            """;
     }
 
     /// <summary>The page, with the booth's id, name and key and the viewer's theme written in.</summary>

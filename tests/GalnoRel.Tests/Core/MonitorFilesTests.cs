@@ -1,5 +1,6 @@
 using GalnoRel.Core.Cloud;
 using GalnoRel.Core.Models;
+using GalnoRel.Tests.Delivery;
 using GalnoRel.Tests.Support;
 
 namespace GalnoRel.Tests.Core;
@@ -29,6 +30,22 @@ public sealed class MonitorFilesTests
         Assert.StartsWith("\u0089PNG", File.ReadAllText(storage.PathFor(CloudPaths.MonitorFile(MonitorKey, "b-1", "template-a.png")), System.Text.Encoding.Latin1));
         Assert.Contains("\"BoothId\": \"b-1\"", Read("status.json"));
         Assert.DoesNotContain("Tom", Read("status.json"));
+    }
+
+    [Fact]
+    public async Task Two_booths_publishing_under_one_key_share_the_index_and_the_fleet_page()
+    {
+        using var bucket = new R2BucketStandIn();
+        var storage = bucket.Storage();
+        var profile = new Profile { Cloud = { MonitorLinkKey = MonitorKey } };
+
+        await MonitorPublisher.PublishAsync(storage, profile, new BoothIdentity { Id = "b-1", Name = "Lobby" });
+        await MonitorPublisher.PublishAsync(storage, profile, new BoothIdentity { Id = "b-2", Name = "Garden" });
+
+        var index = BoothIndex.Parse(await storage.GetAsync(CloudPaths.Index(MonitorKey)));
+        Assert.Equal(["Lobby", "Garden"], index.Booths.Select(b => b.Name));
+        Assert.Contains("All my booths", System.Text.Encoding.UTF8.GetString((await storage.GetAsync(CloudPaths.FleetPage(MonitorKey)))!));
+        Assert.NotNull(await storage.GetAsync(CloudPaths.MonitorPage(MonitorKey, "b-2")));
     }
 
     [Fact]
