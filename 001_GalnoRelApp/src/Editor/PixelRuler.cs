@@ -34,7 +34,7 @@ internal sealed class PixelRuler : FrameworkElement
 
     private double _length;   // photo extent along the axis, in image pixels
     private double _scale = 1;    // screen px per image px
-    private double _offset;   // screen coordinate of image pixel 0
+    private double _offset;   // how far image pixel 0 lies before the ruler's start (the scroll offset)
 
     public void Set(double lengthPixels, double scale, double offset)
     {
@@ -113,7 +113,7 @@ internal sealed class PixelRuler : FrameworkElement
                 {
                     // Rotation makes left-edge labels read bottom to top beside their tick.
                     dc.PushTransform(new RotateTransform(-90, 2, coordinate - 2));
-                    dc.DrawText(label, new Point(2 - label.Width, coordinate - 2 - label.Height));
+                    dc.DrawText(label, new Point(2, coordinate - 2));
                     dc.Pop();
                 }
             }
