@@ -70,7 +70,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 sheetBody = new StackPanel();
                 buildSheet!(sheetBody);
                 sheet = InCard(sheetBody);
-                row.Children.Add(sheet);
+                parent.Children.Insert(parent.Children.IndexOf(header) + 1, sheet);
             }
             // Closing only hides the sheet, so its controls and their state survive reopening.
             if (sheet != null) sheet.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
