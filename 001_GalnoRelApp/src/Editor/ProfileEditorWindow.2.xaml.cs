@@ -26,8 +26,14 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         // Watching the Text property catches every change to these two labels, whichever code path
         // sets them, so the control panel context never lags behind the selection or the header.
         var textProp = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
-        textProp.AddValueChanged(SelectionLabel, (_, _) => UpdateControlPanelContext());
-        textProp.AddValueChanged(HeaderTitle, (_, _) => UpdateControlPanelContext());
+        EventHandler onLabelText = (_, _) => UpdateControlPanelContext();
+        textProp.AddValueChanged(SelectionLabel, onLabelText);
+        textProp.AddValueChanged(HeaderTitle, onLabelText);
+        Closed += (_, _) =>
+        {
+            textProp.RemoveValueChanged(SelectionLabel, onLabelText);
+            textProp.RemoveValueChanged(HeaderTitle, onLabelText);
+        };
         SnapshotHook.Attach(this);
         foreach (var (label, tag) in new[] {("Everything", "all"), ("Photo session", "stills"),
             ("GIF session", "gif"), ("Boomerang session", "boomerang"), ("Video session", "video"),
@@ -546,6 +552,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     private void SaveProfileButton_Click(object? sender, RoutedEventArgs e)
     {
         if (_profile is null || _profileDirectory is null) return;
+        if (ProfileLoader.ChangedOnDiskSince(_profile, _profileDirectory)
+            && MessageBox.Show(this, "This profile changed on disk since it was opened. Replace the file on disk with the copy open here?",
+                "Profile changed on disk", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            return;
         try
         {
             ProfileLoader.Save(_profile, _profileDirectory);
