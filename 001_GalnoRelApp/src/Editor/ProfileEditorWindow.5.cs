@@ -429,6 +429,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 field.ConsentFor = id.Length == 0 ? null : id;
                 // An opt-in box tied to a question cannot be made required, because the guest
                 // decides whether to tick it.
+                if (!string.IsNullOrEmpty(field.ConsentFor)) required.IsChecked = false;
                 required.IsEnabled = string.IsNullOrEmpty(field.ConsentFor);
                 MarkEdited();
                 changed?.Invoke();
