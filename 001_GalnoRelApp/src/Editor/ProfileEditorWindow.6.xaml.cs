@@ -167,6 +167,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         AutomationProperties.SetName(picker, "Show only when");
         var current = ScreenConditions.Of(screen, key);
 
+        picker.Items.Add(new ComboBoxItem { Content = "Always", Tag = ShowWhen.Always });
         foreach (var choice in Enum.GetValues<ShowWhen>().Where(c => c != ShowWhen.Always))
         {
             picker.Items.Add(new ComboBoxItem { Content = ScreenConditions.Describe(choice), Tag = choice });
