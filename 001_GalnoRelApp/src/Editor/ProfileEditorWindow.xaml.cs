@@ -294,7 +294,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             combo.Text = _pretendValues.TryGetValue(value.Name, out var t) ? t : "";
             // The empty item and an empty text both reach ValueOf as null, because it returns a
             // value only when it has characters.
-            combo.SelectionChanged += (_, _) => { _pretendValues[value.Name] = combo.Text; AfterPretendChanged(); };
+            combo.SelectionChanged += (_, _) => { _pretendValues[value.Name] = combo.SelectedItem as string ?? combo.Text; AfterPretendChanged(); };
             // Text typed without picking a known item is stored when focus leaves the box.
             combo.LostKeyboardFocus += (_, _) => { _pretendValues[value.Name] = combo.Text; AfterPretendChanged(); };
             AddPretend(value.Name, combo);

@@ -268,7 +268,8 @@ public partial class SettingsPanel : UserControl
             // Keeps the date and replaces only the time of day.
             onChange(when.Date + clock.TimeOfDay);
         }
-        time.SelectionChanged += (_, _) => CommitTime();
+        // The box still holds the old text while SelectionChanged runs.
+        time.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(CommitTime));
         // Typed text has no selection, so it commits on focus loss. A picked item may commit twice
         // with the same value.
         time.LostFocus += (_, _) => CommitTime();

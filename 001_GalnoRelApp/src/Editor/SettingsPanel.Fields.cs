@@ -238,7 +238,8 @@ public partial class SettingsPanel : UserControl
         picker.Text = DateTime.Today.Add(value).ToString("h:mm tt");
         // 96 entries, 12:00 AM to 11:45 PM, written in the current culture.
         for (var minutes = 0; minutes < 24 * 60; minutes += 15) picker.Items.Add(DateTime.Today.AddMinutes(minutes).ToString("h:mm tt"));
-        picker.SelectionChanged += (_, _) => Commit();
+        // The box still holds the old text while SelectionChanged runs.
+        picker.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(Commit));
         picker.LostFocus += (_, _) => Commit();
         return picker;
 
