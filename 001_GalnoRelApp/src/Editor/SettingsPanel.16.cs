@@ -236,12 +236,12 @@ public partial class SettingsPanel : UserControl
 				onChange(picked);
 			}
 		};
-		// Typed text is stored unless it equals the selected item's tag, which the selection
-		// handler has already stored.
+		// Typed text is stored unless it equals the selected item's shown text, whose tag the
+		// selection handler has already stored.
 		combo.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) =>
 		{
 			if (combo.SelectedItem == null
-				|| !string.Equals(combo.Text, (combo.SelectedItem as ComboBoxItem)?.Tag as string, StringComparison.Ordinal))
+				|| !string.Equals(combo.Text, (combo.SelectedItem as ComboBoxItem)?.Content?.ToString(), StringComparison.Ordinal))
 			{
 				onChange(combo.Text);
 			}
