@@ -149,7 +149,9 @@ public partial class SettingsPanel
         applyButton.Click += async (_, _) =>
         {
             // A null here means a required value is blank, so nothing is sent.
-            var r2 = R2Storage.FromSettings(c);
+            R2Storage? r2;
+            try { r2 = R2Storage.FromSettings(c); }
+            catch (Exception ex) { applyResult.Text = "Could not connect: " + ex.Message; applyResult.Foreground = (Brush)ThemeResources.Res(this, "Brush.Danger"); return; }
             if (r2 is null) { applyResult.Text = "Connect the bucket above first."; applyResult.Foreground = (Brush)ThemeResources.Res(this, "Brush.WarningText"); return; }
             applyButton.IsEnabled = false;
             applyResult.Foreground = (Brush)ThemeResources.Res(this, "Brush.TextSecondary");
