@@ -19,8 +19,6 @@ public partial class SettingsPanel
 {
     private void BuildStripGallery()
     {
-        // Every build of the gallery clears StripLayoutDesignName.
-        _profile.StripLayoutDesignName = null;
         var media = PrinterMediaForPage(_profile.Printers.NameFor(null));
         // FrameCount is clamped to at least 1, so a mode reporting 0 frames reads as "takes 1
         // photo" and a one-photo design does not get the "Wants" warning.
