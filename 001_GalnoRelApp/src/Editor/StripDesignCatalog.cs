@@ -163,7 +163,7 @@ internal static class StripDesignCatalog
         // and a shown one with a disabled design stays shown. Unlike PromoteToDefault, the design
         // stays listed and references keep its name.
         profile.StripLayout.Enabled = wasEnabled || design.Enabled;
-        profile.StripLayoutDesignName = null;
+        profile.StripLayoutDesignName = name;
     }
 
     /// <summary>
