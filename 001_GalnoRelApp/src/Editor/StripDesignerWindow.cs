@@ -386,12 +386,15 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
 
         double Current()
         {
-            // The box shows the number followed by its unit, which neither parse accepts, so such
-            // text falls through to `last`, the last committed value. Typed text is read in the
-            // user's culture first, then invariant. If none of these parse, the value is 0.
-            var parsed = double.TryParse(box.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out double value)
+            // The box shows the number followed by its unit, so a trailing unit is dropped before
+            // parsing. Typed text is read in the user's culture first, then invariant, then `last`,
+            // the last committed value. If none of these parse, the value is 0.
+            string text = box.Text.Trim();
+            if (unit.Length > 0 && text.EndsWith(unit, StringComparison.Ordinal))
+                text = text[..^unit.Length].TrimEnd();
+            var parsed = double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value)
                 ? value
-                : double.TryParse(box.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
                     ? value
                     : double.TryParse(last, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
                         ? value
