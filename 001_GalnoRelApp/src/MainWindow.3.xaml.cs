@@ -362,6 +362,7 @@ public partial class MainWindow : Window
             await GuardedAsync(() => _stateMachine.DismissInterruptionAsync(), "Leaving the waiting-for-payment screen");
         }
         await GuardedAsync(() => _stateMachine.GiveUpOnCardAsync("the wait for a card ran out"), "Withdrawing the payment request");
+        _lastActivityAt = DateTime.UtcNow;
     }
 
     private IPrintProvider? CreatePrintProvider(Profile profile, TestingSettings testing)

@@ -564,6 +564,7 @@ public partial class MainWindow : Window
             // request is given up.
             if (atMachine) await GuardedAsync(() => _stateMachine.TimeOutToAsync(timeout.ScreenId), "Withdrawing the payment request");
             else await GuardedAsync(() => _stateMachine.GiveUpOnCardAsync("the booth reset itself"), "Withdrawing the payment request");
+            _lastActivityAt = DateTime.UtcNow;
             return;
         }
 
