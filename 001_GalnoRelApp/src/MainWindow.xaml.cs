@@ -465,7 +465,7 @@ public partial class MainWindow : Window
             ? "GalnoRel " + update.Version + " is a required update"
             : "GalnoRel " + update.Version + " is available";
 
-        string size = _readyInstallerPath.Length > 0
+        string size = ReadyInstallerFor(update).Length > 0
             ? "Already downloaded and checked. Installing takes a moment."
             : "The download is " + update.SizeText + ".";
 
@@ -485,6 +485,11 @@ public partial class MainWindow : Window
     {
         UpdateBanner.Visibility = Visibility.Collapsed;
     }
+
+    /// <summary>The installer already downloaded for this same version, or "" when there is none.</summary>
+    private string ReadyInstallerFor(AvailableUpdate update) =>
+        string.Equals(Path.GetFileName(_readyInstallerPath), "GalnoRel-" + update.Version + ".msi",
+            StringComparison.OrdinalIgnoreCase) ? _readyInstallerPath : "";
 
     private async void UpdateInstall_Click(object sender, RoutedEventArgs e)
     {
@@ -508,7 +513,7 @@ public partial class MainWindow : Window
         UpdateLaterButton.IsEnabled = false;
         UpdateIgnoreButton.IsEnabled = false;
 
-        string path = _readyInstallerPath;
+        string path = ReadyInstallerFor(update);
         if (path.Length == 0)
         {
             UpdateBannerStatus.Text = "Downloading " + update.SizeText + "...";
@@ -630,7 +635,8 @@ public partial class MainWindow : Window
         if (update is null)
             return (true, "Already on the latest version (" + current + "). Nothing to install.");
 
-        string path = _readyInstallerPath;
+        // Only an installer already downloaded for this same version is reused.
+        string path = ReadyInstallerFor(update);
         if (path.Length == 0)
         {
             string dest = Path.Combine(Path.GetTempPath(), "GalnoRel", "GalnoRel-" + update.Version + ".msi");
