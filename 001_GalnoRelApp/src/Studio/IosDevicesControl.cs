@@ -483,6 +483,11 @@ public sealed class IosDevicesControl : UserControl
 		{
 			body.Children.Add(Hint("Not published yet, so devices can't see this booth."));
 			var publishNow = Button("Publish now", primary: true);
+			// Same rule as the Publish tab: unacknowledged blocking issues keep the booth unpublished.
+			var blocked = PluginGates.Issues(_profile)
+				.Any(i => i.Level == StudioIssueLevel.Serious && !_profile.AcknowledgedIssues.Contains(i.Key));
+			publishNow.IsEnabled = !blocked;
+			if (blocked) body.Children.Add(Hint("Fix the issues shown on the Publish tab first."));
 			publishNow.Click += async (_, _) =>
 			{
 				publishNow.IsEnabled = false;
