@@ -178,7 +178,17 @@ public partial class StudioWindow
         // the page's label.
         grid.Children.Add(new TextBlock { Text = hit.Label ?? (hit.Page.Tabs.Length > 1 ? hit.Page.Tabs[hit.TabIndex].Name : hit.Page.Label), FontWeight = FontWeights.Medium, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
         // The hit rides in Tag for the selection and Enter handlers.
-        return new System.Windows.Controls.ListBoxItem { Content = grid, Tag = hit };
+        var item = new System.Windows.Controls.ListBoxItem { Content = grid, Tag = hit };
+        // Enter on a row reached with the arrow keys opens that row.
+        item.KeyDown += (_, args) =>
+        {
+            if (args.Key != Key.Enter) return;
+            OpenSearchHit(hit);
+            args.Handled = true;
+        };
+        // A click on the row the arrow keys already selected changes no selection, so it opens here.
+        item.MouseLeftButtonUp += (_, _) => { if (SearchPopup.IsOpen) OpenSearchHit(hit); };
+        return item;
     }
     private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
     {
@@ -226,6 +236,8 @@ public partial class StudioWindow
 
     private void SearchResults_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        // Arrow keys only move through the rows; Enter on a row opens it.
+        if (InputManager.Current.MostRecentInputDevice is KeyboardDevice) return;
         if (SearchResults.SelectedItem is System.Windows.Controls.ListBoxItem { Tag: SearchHit hit })
         {
             OpenSearchHit(hit);
