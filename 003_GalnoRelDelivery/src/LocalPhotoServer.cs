@@ -98,8 +98,10 @@ public sealed class LocalPhotoServer : IDisposable
                 // Listener died (network change, socket reset). Tell whoever is
                 // watching instead of going silently dead.
                 Faulted?.Invoke(this, ex);
-                // The loop carries on after a fault; if the listener stays broken, each further
-                // accept fails and raises Faulted again.
+                // The loop carries on after a short pause; if the listener stays broken, each
+                // further accept fails and raises Faulted again.
+                try { await Task.Delay(TimeSpan.FromSeconds(1), ct); }
+                catch (OperationCanceledException) { break; }
                 continue;
             }
 
