@@ -89,7 +89,7 @@ public sealed class NtfyNotifier
 			return null;
 		if (!Uri.TryCreate(EndpointFor(topic), UriKind.Absolute, out var destination) || destination.Scheme is not ("https" or "http"))
 			return "That is not a topic name or a server address.";
-		string name = destination.AbsolutePath.Trim('/');
+		string name = Uri.UnescapeDataString(destination.AbsolutePath).Trim('/');
 		if (name.Length == 0)
 			return "The topic name is missing - a server address on its own does not reach anything.";
 		// For example, a 65-character name is rejected here even if every character is allowed.
