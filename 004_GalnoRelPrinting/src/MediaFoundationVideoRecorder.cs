@@ -351,7 +351,9 @@ public sealed class MediaFoundationVideoRecorder : IVideoRecorder
                 try
                 {
                     using var stream = new MemoryStream(frame.Jpeg, writable: false);
-                    picture = new Bitmap(stream);
+                    // The copy no longer depends on the stream, which closes at the end of this block.
+                    using var loaded = new Bitmap(stream);
+                    picture = new Bitmap(loaded);
                 }
                 catch (Exception) { continue; }   // one bad picture must not end the recording
 
