@@ -151,8 +151,9 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
         // connection.
         Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
         Interlocked.Exchange(ref _pollInFlight, 0);
+        var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
         _liveViewTimer = new System.Threading.Timer(_ => PollLiveView(),
-            null, _minFrameIntervalMs, _minFrameIntervalMs);
+            null, interval, interval);
     }
 
     private void OpenCamera()
