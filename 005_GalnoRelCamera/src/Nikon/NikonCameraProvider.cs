@@ -175,7 +175,8 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
                 // Starts the staleness clock at connect time so readiness does not report a stale
                 // feed before the first frame.
                 Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
-                _liveViewTimer = new Timer(_ => PollLiveView(), null, _minFrameIntervalMs, _minFrameIntervalMs);
+                var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+                _liveViewTimer = new Timer(_ => PollLiveView(), null, interval, interval);
                 return;
             }
             catch (Exception ex)

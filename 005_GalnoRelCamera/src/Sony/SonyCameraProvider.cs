@@ -112,7 +112,8 @@ public sealed class SonyCameraProvider : ICameraProvider, ICameraControls, IDisp
         }
 
         Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
-        _liveViewTimer = new Timer(_ => PollLiveView(), null, _minFrameIntervalMs, _minFrameIntervalMs);
+        var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+        _liveViewTimer = new Timer(_ => PollLiveView(), null, interval, interval);
     }
 
     private void OpenCamera(nint found)
