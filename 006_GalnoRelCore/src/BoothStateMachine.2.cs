@@ -260,14 +260,23 @@ public sealed partial class BoothStateMachine
             // the new screen.
             int walk = CurrentWalk;
             var branches = new BranchWalk();
-            foreach (BoothAction action in submittedForm.OnSubmitActions)
+            try
             {
-                // Actions outside the branch that was taken are skipped, not run and not counted
-                // as a stop.
-                if (!branches.Admit(action, Holds)) continue;
-                _nextStepInBranch = branches.InBranch;
-                if (!await RunActionAsync(action, ct)) break;
-                if (walk != CurrentWalk) break;
+                foreach (BoothAction action in submittedForm.OnSubmitActions)
+                {
+                    // Actions outside the branch that was taken are skipped, not run and not counted
+                    // as a stop.
+                    if (!branches.Admit(action, Holds)) continue;
+                    _nextStepInBranch = branches.InBranch;
+                    if (!await RunActionAsync(action, ct)) break;
+                    if (walk != CurrentWalk) break;
+                }
+            }
+            finally
+            {
+                // Reset whether the submit actions break, throw or finish, so a later screen
+                // change still withdraws an armed payment.
+                _inPaymentChain = false;
             }
         }
     }
