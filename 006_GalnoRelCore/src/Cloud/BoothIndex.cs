@@ -34,7 +34,7 @@ public sealed record BoothIndex
         // nowUtc when there is none.
         var entry = new BoothIndexEntry(
             Id: boothId,
-            Name: string.IsNullOrWhiteSpace(boothName) ? boothId : boothName.Trim(),
+            Name: prior?.Name ?? (string.IsNullOrWhiteSpace(boothName) ? boothId : boothName.Trim()),
             FirstSeenUtc: prior?.FirstSeenUtc ?? nowUtc,
             LastSeenUtc: nowUtc);
 
