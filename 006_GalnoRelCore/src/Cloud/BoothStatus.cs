@@ -128,14 +128,14 @@ public sealed record BoothStatus
 
     /// <summary>
     /// A copy with every field the monitor settings don't show cleared; the money
-    /// fields of today's totals are kept only when revenue is shown, and the last
+    /// fields of today's and the month's totals are kept only when revenue is shown, and the last
     /// error is redacted.
     /// </summary>
     public BoothStatus Trimmed(MonitorSettings show)
     {
         // Throws on null settings instead of returning an untrimmed copy.
         ArgumentNullException.ThrowIfNull(show);
-        // Today is kept when prints or revenue is shown. Hidden counters become 0 rather than
+        // Today and Month are kept when prints or revenue is shown. Hidden counters become 0 rather than
         // null, and Revenue becomes null. So with ShowPrints on and ShowRevenue off, Paid and
         // Declines read 0 while Sessions, Prints and Reposts stay.
         BoothStatus b = this with
@@ -161,6 +161,17 @@ public sealed record BoothStatus
                     Revenue = show.ShowRevenue ? Today.Revenue : null,
                     Declines = show.ShowRevenue ? Today.Declines : 0,
                     Reposts = show.ShowPrints ? Today.Reposts : 0,
+                }
+                : null,
+            Month = Month is not null && (show.ShowPrints || show.ShowRevenue)
+                ? Month with
+                {
+                    Sessions = show.ShowPrints ? Month.Sessions : 0,
+                    Prints = show.ShowPrints ? Month.Prints : 0,
+                    Paid = show.ShowRevenue ? Month.Paid : 0,
+                    Revenue = show.ShowRevenue ? Month.Revenue : null,
+                    Declines = show.ShowRevenue ? Month.Declines : 0,
+                    Reposts = show.ShowPrints ? Month.Reposts : 0,
                 }
                 : null,
             PrintsRemaining = show.ShowPrints ? PrintsRemaining : null,
