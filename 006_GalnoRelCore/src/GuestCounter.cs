@@ -82,7 +82,7 @@ public sealed class GuestCounter
         if (_path == null) return;
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
             // Writing to the side and moving it over the old file, so a guest's number survives losing power while
             // it is being saved.
             var temp = _path + ".tmp";

@@ -84,7 +84,7 @@ public sealed class DiscountUses(string path)
             // count, and the next Count rewrites everything.
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
                 var tmp = _path + ".tmp";
                 File.WriteAllText(tmp, JsonSerializer.Serialize(_uses));
                 File.Move(tmp, _path, overwrite: true);
