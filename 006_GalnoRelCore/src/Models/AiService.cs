@@ -209,12 +209,18 @@ public static class AiServices
         ArgumentNullException.ThrowIfNull(service);
         // The service is set before its defaults are added, so it is named even when it asks
         // nothing with a default.
+        var previous = settings.Service;
         settings.Service = service.Id;
         // Fields without a default, such as the API key, are left unanswered so Missing still
         // reports them. TryAdd keeps any answer already present, even one given while another
-        // service was chosen.
+        // service was chosen, except a model the newly chosen service does not list.
         foreach (var field in service.Fields.Where(f => f.Default.Length > 0))
-            settings.Settings.TryAdd(field.Key, field.Default);
+            if (field.Kind == AiFieldKind.Model
+                && !string.Equals(previous, service.Id, StringComparison.OrdinalIgnoreCase)
+                && !service.Models.Any(m => string.Equals(m.Id, settings.Get(field.Key), StringComparison.OrdinalIgnoreCase)))
+                settings.Settings[field.Key] = field.Default;
+            else
+                settings.Settings.TryAdd(field.Key, field.Default);
     }
 
     /// <summary>The questions the service <paramref name="settings"/> names still needs answering for.</summary>
