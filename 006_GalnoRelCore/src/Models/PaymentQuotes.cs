@@ -258,7 +258,7 @@ public static class PaymentQuotes
                 {
                     if (For(ask, profile, mode, laterPayment, kind, key => SessionValueCatalog.CleanName(key) == named ? value : valueOf(key)).Price is { } charge)
                     {
-                        amounts.Add(charge);
+                        amounts.Add(adjust?.Invoke(ask, charge) ?? charge);
                     }
                 }
             }
