@@ -166,11 +166,12 @@ public static class ScreenWarnings
             var liveView = screen.LiveViewRegion ?? LayoutRegion.Full();
             if (liveView.IsFullScreen)
             {
-                // Only buttons with a size count, and one such button alone raises nothing.
-                if (hotspots.Count(h => h.Width > 0 && h.Height > 0) > 1)
+                // Only buttons with a size count, and one such button is enough to raise it.
+                var sized = hotspots.Count(h => h.Width > 0 && h.Height > 0);
+                if (sized > 0)
                 {
                     warnings.Add(new ScreenWarning(LiveViewFillsScreen,
-                        $"Full-screen live view hides the design, so the guest cannot see this screen's {hotspots.Count} buttons. " +
+                        $"Full-screen live view hides the design, so the guest cannot see {(sized == 1 ? "this screen's button" : $"this screen's {sized} buttons")}. " +
                         "Give live view a region, or check \"Draw the design on top of the camera\"."));
                 }
             }
