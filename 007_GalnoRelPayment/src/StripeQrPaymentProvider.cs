@@ -170,9 +170,21 @@ public sealed class StripeQrPaymentProvider : IPaymentProvider, IPaymentProgress
     public static bool IsTestKey(string? key) => key?.Trim().StartsWith("rk_test_", StringComparison.Ordinal) == true;
 
     /// <summary>
-    /// <paramref name="amount"/> in the currency's smallest unit, rounded with halves away from zero.
+    /// <paramref name="amount"/> in hundredths, the smallest unit of a two-decimal currency, rounded with halves away from zero.
     /// </summary>
     internal static long ToMinorUnits(decimal amount) => (long)Math.Round(amount * 100m, MidpointRounding.AwayFromZero);
+
+    /// <summary>Currencies that Stripe takes in whole units, with no minor unit.</summary>
+    private static readonly HashSet<string> ZeroDecimalCurrencies = new(StringComparer.Ordinal)
+    {
+        "bif", "clp", "djf", "gnf", "jpy", "kmf", "krw", "mga", "pyg", "rwf", "ugx", "vnd", "vuv", "xaf", "xof", "xpf",
+    };
+
+    /// <summary><paramref name="amount"/> in the unit Stripe expects for this provider's currency.</summary>
+    private long StripeAmount(decimal amount) =>
+        ZeroDecimalCurrencies.Contains(_currency)
+            ? (long)Math.Round(amount, MidpointRounding.AwayFromZero)
+            : ToMinorUnits(amount);
 
     // ------------------------------------------------------------------
     // IPaymentProvider
@@ -183,7 +195,7 @@ public sealed class StripeQrPaymentProvider : IPaymentProvider, IPaymentProgress
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
 
-        long cents = ToMinorUnits(amount);
+        long cents = StripeAmount(amount);
         // Amounts that round to zero or below are refused before anything is sent to Stripe.
         if (cents <= 0)
             throw new ArgumentOutOfRangeException(nameof(amount), amount, "A Stripe payment needs a price above zero.");
