@@ -67,6 +67,23 @@ public sealed class StripeQrPaymentProviderTests
     }
 
     [Fact]
+    public async Task A_zero_decimal_currency_is_charged_in_whole_units()
+    {
+        using var stripe = new StandInServer(_ => Json("""{"id":"cs_4","url":"https://checkout.example/cs_4"}"""));
+        using var checkout = new StripeQrPaymentProvider(new Dictionary<string, string>
+        {
+            [StripeQrPaymentProvider.SecretKeyKey] = "rk_test_booth",
+            [StripeQrPaymentProvider.CurrencyKey] = "JPY",
+        }, new ToStandIn(stripe.BaseUrl)) { PollInterval = TimeSpan.FromMinutes(5) };
+
+        await checkout.BeginSessionAsync(500m);
+
+        var create = Only(stripe, "POST", "/v1/checkout/sessions");
+        Assert.Contains("unit_amount%5D=500&", create.Text);
+        Assert.Contains("currency%5D=jpy", create.Text);
+    }
+
+    [Fact]
     public async Task A_checkout_that_expires_unpaid_is_declined()
     {
         using var stripe = new StandInServer(r => r.Method == "POST"
