@@ -1,5 +1,6 @@
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
+using GalnoRel.Payment;
 
 namespace GalnoRel.Tests.Core;
 
@@ -88,5 +89,25 @@ public class BoothWalkTests
         Assert.Equal("end", (await RunAsync(Walk(printOnly, prints: false))).Screen);
         Assert.Equal("end", (await RunAsync(Walk(new Screen { Id = "copies", PrintOnly = true, AutoAdvanceScreenId = "end" }))).Screen);
         Assert.Equal("copies", (await RunAsync(Walk(new Screen { Id = "copies", PrintOnly = true }))).Screen);
+    }
+
+    [Fact]
+    public async Task Leaving_a_form_whose_submit_asked_for_payment_withdraws_the_payment()
+    {
+        var form = new Screen
+        {
+            Id = "pay", Name = "Pay", OnPaymentApprovedScreenId = "end",
+            Form = new GuestForm { OnSubmitActions = [new BoothAction { Type = ActionType.BeginPaymentSession, Amount = 5m }] },
+            Hotspots = [new Hotspot { Id = "back", Actions = [new BoothAction { Type = ActionType.GoToScreen, Target = "offline" }] }],
+        };
+        var booth = new BoothStateMachine(Walk(form), new MockPaymentProvider(TimeSpan.FromMinutes(5), approves: true));
+        await booth.StartAsync();
+
+        await booth.SubmitFormAsync(new Dictionary<string, string>());
+        Assert.True(booth.IsAskingForPayment);
+        await booth.ActivateHotspotAsync("back");
+
+        Assert.Equal("offline", booth.CurrentScreen.Id);
+        Assert.False(booth.IsAskingForPayment);
     }
 }
