@@ -23,10 +23,12 @@ public class StripDesignCatalogTests
         screen.PhotoPanes.Add(new PhotoPane { StripDesign = "Party" });
         profile.Screens.Add(screen);
         profile.Activity.Windows.Add(new ActivityWindow { Name = "Wedding", StripDesign = "Party" });
+        StripDesignCatalog.MakeDefault(profile, "Party");
 
         StripDesignCatalog.Rename(profile, "Party", "Wedding print");
 
         Assert.Equal(["Wedding print"], StripDesignCatalog.Names(profile));
+        Assert.Equal("Wedding print", profile.StripLayoutDesignName);
         Assert.Equal(("Wedding print", "party"), (pick.Target, otherCase.Target));
         Assert.Equal("Wedding print,Gala", pick.When!.Checks[0].Value);
         Assert.Equal(("Wedding print", "Wedding print"), (screen.StripPreviewDesign, screen.PhotoPanes[0].StripDesign));
