@@ -49,6 +49,18 @@ public sealed class MonitorFilesTests
     }
 
     [Fact]
+    public void With_revenue_hidden_the_status_keeps_the_counts_but_not_the_money_of_today_and_the_month()
+    {
+        var totals = new DayTotals(DateTime.UtcNow.Date, Sessions: 12, Prints: 20, Paid: 10, Revenue: 50m, Declines: 2, Currency: "usd");
+        var status = new BoothStatus { BoothId = "b-1", Today = totals, Month = totals };
+
+        var trimmed = status.Trimmed(new MonitorSettings { ShowRevenue = false });
+
+        var counts = totals with { Paid = 0, Revenue = null, Declines = 0 };
+        Assert.Equal((counts, counts), (trimmed.Today, trimmed.Month));
+    }
+
+    [Fact]
     public void An_alert_reads_the_owners_wording_with_the_booth_and_the_detail_in_it()
     {
         var monitoring = new MonitoringSettings();
