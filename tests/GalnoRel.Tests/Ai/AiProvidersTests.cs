@@ -22,6 +22,17 @@ public class AiProvidersTests
     }
 
     [Fact]
+    public void Choose_AnotherServiceSwapsTheLastOnesModelForItsOwnDefault()
+    {
+        var settings = new AiSettings();
+        AiServices.Choose(settings, AiServices.Find("Gemini")!);
+
+        AiServices.Choose(settings, AiServices.Find("OpenAI")!);
+
+        Assert.Equal("gpt-image-2", AiServices.ModelFor(settings, null));
+    }
+
+    [Fact]
     public async Task TestMode_GivesTheMockEvenWithoutAKey_WhichAnswersOrRefuses()
     {
         var photo = TestPhotos.Jpeg();
