@@ -69,7 +69,7 @@ public partial class MainWindow : Window
                     failed |= !fileOk;
                 }
 
-                // Index entries hide prints and revenue the same way the day files do.
+                // Index entries hide prints and revenue; the day files hide revenue only.
                 var index = new HistoryIndex(cloud.RetentionDays,
                     days.Select(d => d.Item1 with
                     {

@@ -83,8 +83,9 @@ public static class StepBlocks
     public static IEnumerable<BoothAction> AlwaysAfter(IReadOnlyList<BoothAction> steps, int index) =>
         After(steps, index, certainOnly: true);
 
-    /// <summary>The actions that may run someday at the same place: every other branch's steps and
-    /// their own tails as well.</summary>
+    /// <summary>The actions that may still run after <paramref name="index"/> on the same pass: like
+    /// AlwaysAfter, but counting the steps under later Ifs and those with a When of their own. The
+    /// other branches of the block that holds index never follow it.</summary>
     public static IEnumerable<BoothAction> MayRunAfter(IReadOnlyList<BoothAction> steps, int index) =>
         After(steps, index, certainOnly: false);
 
