@@ -1,206 +1,378 @@
-using System.IO;
+using System.Buffers.Text;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using GalnoRel.Core.Models;
 
 namespace GalnoRel.Core.Cloud;
 
-/// <summary>One phone paired with the booth.</summary>
-public sealed class PairedPhone
+/// <summary>
+/// The phone link's shared rules: which pushes a phone hears unless it chose, which of them
+/// move money, which permission each command needs, and the url-safe base64 its keys travel in.
+///
+/// It is also the booth's half of the protocol a phone speaks to it, over a topic on the command
+/// server:
+/// <list type="bullet">
+/// <item>Pairing. The owner saves a pairing id and a PIN; <see cref="DeriveKey"/> turns the PIN
+/// into the key both sides know, and <see cref="PairTopic"/> the topic they meet on. The phone
+/// says hello with a nonce, the booth shows a number (or the secret in its QR code stands for
+/// it), and the phone joins with its public key and a proof that it knows the key, the nonce and
+/// the number (<see cref="CheckJoin"/>). The booth answers with the welcome, sealed under the same
+/// three (<see cref="SealWelcome"/>).</item>
+/// <item>Commands. A phone seals each command under the command key from its welcome
+/// (<see cref="OpenCommand"/>) and signs it with its own P-256 key (<see cref="Verify"/>).</item>
+/// </list>
+/// </summary>
+public static class PhoneLink
 {
-    public string Id { get; set; } = "";
-    public string Name { get; set; } = "";
+    /// <summary>What a phone is pushed when it has not chosen: every group the booth pushes.</summary>
+    public static readonly IReadOnlyList<string> DefaultAlerts =
+        ["problems", "sales", "declines", "codes", "sessions", "changes", "summary"];
 
-    /// <summary>The phone's public key.</summary>
-    public string PublicKey { get; set; } = "";
-    public DateTime PairedUtc { get; set; }
+    /// <summary>The groups that tell of money, which a phone hears only if it may see the sales.</summary>
+    public static readonly IReadOnlyList<string> MoneyGroups = ["sales", "declines", "codes", "summary"];
 
-    /// <summary>Where booth status gets pushed to, one entry per install of the app on this phone.</summary>
-    public List<PushTarget>? PushTargets { get; set; }
-
-    /// <summary>The single target used when <see cref="PushTargets"/> is empty, kept for settings
-    /// files written before the list.</summary>
-    public string? PushToken { get; set; }
-
-    /// <summary>Kept for the same reason.</summary>
-    public bool PushSandbox { get; set; }
-
-    /// <summary>What this phone is pushed. Null is the default groups.</summary>
-    public List<string>? Alerts { get; set; }
-
-    /// <summary>What this phone may do over the wire, from <see cref="PhonePerms.All"/>. Null is
-    /// treated as all of them.</summary>
-    public List<string>? Perms { get; set; }
-
-    /// <summary>The view key this phone's page is shown under.</summary>
-    public string? ViewKey { get; set; }
-
-    /// <summary>Who granted this phone.</summary>
-    public string? GrantedBy { get; set; }
-
-    /// <summary>This phone's own secret, when it has one.</summary>
-    public string? SealKey { get; set; }
-
-    /// <summary>Whether this phone is pushed the given group: it has a target to push to, wants the
-    /// group, may have alerts, and when the group moves money may also see the sales.</summary>
-    public bool Hears(string group)
-        => Targets.Count > 0 && Wants(group) && May(PhonePerms.Alerts)
-           && (!PhoneLink.MoneyGroups.Contains(group) || May(PhonePerms.Sales));
-
-    /// <summary>Whether this phone wants the given group pushed, falling back to the default groups.</summary>
-    public bool Wants(string group)
+    /// <summary>
+    /// The <see cref="PhonePerms"/> a command needs, or null for one no permission covers.
+    /// </summary>
+    public static string? PermFor(string command) => command switch
     {
-        // An empty list is not the same as null: it wants no groups at all, while null falls back
-        // to the defaults.
-        IEnumerable<string> wanted = Alerts is null ? PhoneLink.DefaultAlerts : Alerts;
-        return wanted.Contains(group, StringComparer.Ordinal);
+        RemoteControl.ResetPaper => PhonePerms.Paper,
+        RemoteControl.Pause or RemoteControl.Resume or RemoteControl.Restart
+            or RemoteControl.Refresh or RemoteControl.UpdateRestart => PhonePerms.Run,
+        RemoteProfiles.Switch or RemoteProfiles.Upload => PhonePerms.Run,
+        RemoteControl.SetPrices or RemoteControl.SetDiscounts or RemoteControl.BypassPayment => PhonePerms.Money,
+        RemoteControl.SwapOverlay => PhonePerms.Strips,
+        GuestList.DeleteCommand => PhonePerms.Guests,
+        _ => null,
+    };
+
+    /// <summary>Bytes from url-safe base64, padded or not.</summary>
+    /// <exception cref="FormatException">The text is not url-safe base64.</exception>
+    public static byte[] FromBase64Url(string text) => Base64Url.DecodeFromChars(text.Trim().TrimEnd('='));
+
+    /// <summary>Bytes as url-safe base64 without padding.</summary>
+    public static string ToBase64Url(byte[] bytes) => Base64Url.EncodeToString(bytes);
+
+    // Pairing.
+
+    /// <summary>How long one press of Pair a phone waits for a phone.</summary>
+    public static readonly TimeSpan SyncFor = TimeSpan.FromMinutes(10);
+
+    /// <summary>
+    /// Changing this changes every key derived from a PIN, so every phone would have to be told
+    /// the new count too.
+    /// </summary>
+    private const int Iterations = 200_000;
+
+    /// <summary>4 to 32 letters, digits or dashes: what a person can type on a phone.</summary>
+    public static bool PairIdIsUsable(string? pairId)
+        => pairId is { Length: >= 4 and <= 32 } && pairId.All(c => char.IsAsciiLetterOrDigit(c) || c == '-');
+
+    /// <summary>At least four characters, spaces around it aside.</summary>
+    public static bool PasswordIsUsable(string? password) => (password ?? "").Trim().Length >= 4;
+
+    /// <summary>The key both sides derive from the PIN: PBKDF2-SHA256 of the trimmed PIN, salted with
+    /// the lower-case pairing id, 32 bytes. Slow on purpose.</summary>
+    public static byte[] DeriveKey(string password, string pairId)
+        => Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password.Trim()),
+            Encoding.UTF8.GetBytes("galnorel-pair|" + pairId), Iterations, HashAlgorithmName.SHA256, 32);
+
+    /// <summary>Where a phone and the booth meet to pair: "vp-" and the lower-case base32 of the first
+    /// 16 bytes of HMAC-SHA256(key, "galnorel-pair-topic|" + pair id). Nobody without the PIN can
+    /// find it.</summary>
+    public static string PairTopic(byte[] key, string pairId)
+        => "vp-" + RemoteControl.Base32(Mac(key, "galnorel-pair-topic|" + pairId).AsSpan(0, 16));
+
+    /// <summary>What the QR code on the booth holds: the pairing id, the secret that stands for the
+    /// number, and the command server. The PIN is never in it.</summary>
+    public static string PairLink(string pairId, string secret, string server)
+        => "galnorel://pair?id=" + Uri.EscapeDataString(pairId) + "&secret=" + Uri.EscapeDataString(secret)
+           + "&server=" + Uri.EscapeDataString(server);
+
+    /// <summary>The six-digit number read from the booth's screen to the phone.</summary>
+    public static string NewCode() => RandomNumberGenerator.GetInt32(1_000_000).ToString("D6", CultureInfo.InvariantCulture);
+
+    /// <summary>A new secret for one QR code: 128 bits in lower-case base32.</summary>
+    public static string NewQrSecret() => RemoteControl.Base32(RandomNumberGenerator.GetBytes(16));
+
+    /// <summary>A new id for a paired phone.</summary>
+    public static string NewPhoneId() => "p-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(5)).ToLowerInvariant();
+
+    /// <summary>The id a phone granted by its key is given, the same every time for the same key.</summary>
+    public static string PhoneIdFor(string publicKey)
+        => "p-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("galnorel-phone|" + publicKey)).AsSpan(0, 5)).ToLowerInvariant();
+
+    /// <summary>A new topic for commands: "vc-" and 128 random bits in lower-case base32.</summary>
+    public static string NewTopic() => "vc-" + RemoteControl.Base32(RandomNumberGenerator.GetBytes(16));
+
+    /// <summary>A new key commands are sealed under: 32 random bytes in standard base64, as
+    /// <see cref="PhoneLinkSettings.CommandKeyBytes"/> reads it.</summary>
+    public static string NewCommandKey() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+
+    /// <summary>Camel-case names, nulls left out, names read in any case.</summary>
+    private static readonly JsonSerializerOptions Wire = new(JsonSerializerDefaults.Web)
+    {
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    };
+
+    /// <summary>One message off the pairing topic, or null when it is not one.</summary>
+    public static PairMessage? ParsePair(string? body)
+    {
+        try { return JsonSerializer.Deserialize<PairMessage>(body ?? "", Wire) is { Type: not null } message ? message : null; }
+        catch (JsonException) { return null; }
     }
 
-    /// <summary>Whether this phone may perform the named permission.</summary>
-    public bool May(string perm) => Perms is null || Perms.Contains(perm);
-
-    /// <summary>How many loads this phone is given for free each month. Null is none.</summary>
-    public int? FreePerMonth { get; set; }
-
-    /// <summary>Extra free loads given for fixed periods, beside <see cref="FreePerMonth"/>.</summary>
-    public List<FreePromo>? FreePromos { get; set; }
-
-    /// <summary>Record of the free loads used so far. Null until one is saved.</summary>
-    public List<string>? FreeUsed { get; set; }
-
-    /// <summary>Where status gets pushed to: <see cref="PushTargets"/> when it holds any, else the
-    /// single <see cref="PushToken"/> when there is one, else nothing.</summary>
-    [JsonIgnore]
-    public IReadOnlyList<PushTarget> Targets
-        => PushTargets is { Count: > 0 } targets ? targets
-           : PushToken is null ? [] : [new(PushToken, PushSandbox)];
-}
-
-/// <summary>What the phone link needs to know about this one booth.</summary>
-public sealed class PhoneLinkSettings
-{
-    /// <summary>The key derived from the password typed on the phone's connect screen.</summary>
-    public string PasswordKey { get; set; } = "";
-
-    /// <summary>This booth's identity on the link. Empty on a booth that has none set.</summary>
-    public string PairId { get; set; } = "";
-
-    public string Topic { get; set; } = "";
-    public string Server { get; set; } = "";
-
-    /// <summary>Base64 key for commands from the phone. Empty when none is set.</summary>
-    public string CommandKey { get; set; } = "";
-
-    /// <summary>The monitor key this device serves; empty serves every one.</summary>
-    public string MonitorKey { get; set; } = "";
+    /// <summary>A pairing message as the phone reads it.</summary>
+    public static string PairJson(PairMessage message) => JsonSerializer.Serialize(message, Wire);
 
     /// <summary>
-    /// Save writes this list in full, so a phone removed from it in memory is gone from the file on
-    /// the next save.
+    /// Whether a join proves the phone knows the key, this hello's nonce and the number:
+    /// its proof must be the url-safe base64 of HMAC-SHA256(key, "galnorel-join|" + pair id + "|" +
+    /// nonce + "|" + number + "|" + the phone's public key). The phone's key is inside it, so nobody
+    /// can swap their own key into somebody else's join.
     /// </summary>
-    public List<PairedPhone> Phones { get; set; } = new();
-
-    /// <summary>View keys a phone's grant was taken away from.</summary>
-    public List<string> DroppedViews { get; set; } = new();
-
-    /// <summary>Whether this device serves the given monitor key — an empty key serves every one of them.</summary>
-    public bool Serves(string monitorKey) => MonitorKey.Length == 0 || MonitorKey == monitorKey;
-
-    /// <summary>
-    /// This decodes again on every read, and throws FormatException when CommandKey is set but is
-    /// not valid Base64.
-    /// </summary>
-    [JsonIgnore] public byte[]? CommandKeyBytes => CommandKey.Length > 0 ? Convert.FromBase64String(CommandKey) : null;
-
-    /// <summary>The id that names the booth: <see cref="PairId"/>, or the given booth id when none
-    /// is set, in lower case.</summary>
-    public string PairIdOr(string boothId) => (PairId.Length > 0 ? PairId : boothId).ToLowerInvariant();
-
-    /// <summary>Whether a password has been set.</summary>
-    [JsonIgnore] public bool HasPassword => PasswordKey.Length > 0;
-
-    /// <summary>
-    /// The link only runs when there is at least one phone and both Topic and Server are set.
-    /// </summary>
-    [JsonIgnore] public bool On => Phones.Count > 0 && Topic.Length > 0 && Server.Length > 0;
-
-    public static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoRel", "phone-app.json");
-
-    /// <summary>
-    /// Unlike TryLoad, this gives empty settings when the file cannot be read. It suits reading
-    /// only; writes go through Update.
-    /// </summary>
-    public static PhoneLinkSettings Load(string? path = null) => TryLoad(path) ?? new();
-
-    /// <summary>Null if the settings file exists but cannot be read yet, rather than an empty set of settings.</summary>
-    public static PhoneLinkSettings? TryLoad(string? path = null)
+    public static bool CheckJoin(byte[] key, string pairId, string nonce, string code, string phoneKey, string? proof)
     {
-        path ??= DefaultPath;
-        // A missing file and a file holding a JSON null both give defaults. Only IO and access
-        // errors give null.
-        try { return !File.Exists(path) ? new() : JsonSerializer.Deserialize<PhoneLinkSettings>(File.ReadAllText(path)) ?? new(); }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
-        catch (JsonException) { return new(); }
+        if (string.IsNullOrEmpty(proof)) return false;
+        byte[] given;
+        try { given = FromBase64Url(proof); }
+        catch (FormatException) { return false; }
+        return CryptographicOperations.FixedTimeEquals(
+            Mac(key, "galnorel-join|" + pairId + "|" + nonce + "|" + code + "|" + phoneKey), given);
     }
 
-    /// <summary>Applies a change to the settings that are on disk now, under one lock, so writers
-    /// do not lose each other's changes.</summary>
-    /// <exception cref="IOException">the file was not readable first: writing over it would have
-    /// saved defaults in its place.</exception>
-    public static PhoneLinkSettings Update(Action<PhoneLinkSettings> change, string? path = null)
+    /// <summary>
+    /// The welcome as camel-case JSON, sealed with AES-256-GCM under HMAC-SHA256(key,
+    /// "galnorel-welcome|" + nonce + "|" + the number that matched): a fresh 12-byte nonce, the
+    /// ciphertext and the 16-byte tag, in url-safe base64. Only the phone that joined can open it.
+    /// </summary>
+    public static string SealWelcome(byte[] key, string nonce, string secret, PhoneWelcome welcome)
+        => ToBase64Url(Seal(JsonSerializer.SerializeToUtf8Bytes(welcome, Wire),
+            Mac(key, "galnorel-welcome|" + nonce + "|" + secret)));
+
+    // Commands.
+
+    /// <summary>The commands the phone link carries out itself rather than the booth.</summary>
+    public static readonly IReadOnlyList<string> PhoneCommands = ["seal-key", "grant", "revoke", "phone-alerts"];
+
+    /// <summary>Bytes sealed under the command key as <see cref="SealWelcome"/> seals: nonce,
+    /// ciphertext, tag. Null when they are not, or were changed on the way.</summary>
+    public static byte[]? OpenBytes(byte[] sealedBytes, byte[] key)
     {
-        ArgumentNullException.ThrowIfNull(change);
-        // The Local\ prefix makes this one lock shared by every process in the current session.
-        using var guard = new Mutex(false, @"Local\GalnoRel-phone-app");
-        // This starts as true because an AbandonedMutexException still hands the mutex to this
-        // thread, and it must then be released.
-        var held = true;
-        // After five seconds the change goes ahead without the lock. held is then false, so the
-        // mutex, which this thread does not own, is not released.
-        try { held = guard.WaitOne(TimeSpan.FromSeconds(5)); }
-        catch (AbandonedMutexException) { /* the last holder died without releasing it: the lock is ours now */ }
+        if (sealedBytes.Length < 28) return null;
+        var plain = new byte[sealedBytes.Length - 28];
         try
         {
-            // Throwing here keeps an unreadable file from being overwritten with defaults.
-            var current = TryLoad(path) ?? throw new IOException("The phone app settings could not be read.");
-            change(current);
-            current.Save(path);
-            return current;
+            using var gcm = new AesGcm(key, 16);
+            gcm.Decrypt(sealedBytes.AsSpan(0, 12), sealedBytes.AsSpan(12, plain.Length),
+                sealedBytes.AsSpan(12 + plain.Length), plain);
+            return plain;
         }
-        finally { if (held) guard.ReleaseMutex(); }
+        catch (Exception e) when (e is CryptographicException or ArgumentException) { return null; }
     }
 
-    public void Save(string? path = null)
+    /// <summary>A message off the command topic, opened: url-safe base64 of sealed UTF-8 text.
+    /// Null when it does not open with the key.</summary>
+    public static string? OpenCommand(string body, byte[] key)
     {
-        path ??= DefaultPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        // The file is written to a side file first, then moved over the real one in one step. A
-        // write that fails partway leaves the old settings whole, and readers never see half a
-        // file.
-        var tmp = path + ".new";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(tmp, path, overwrite: true);
+        byte[] sealedBytes;
+        try { sealedBytes = FromBase64Url(body); }
+        catch (FormatException) { return null; }
+        return OpenBytes(sealedBytes, key) is { } plain ? Encoding.UTF8.GetString(plain) : null;
     }
-}
-
-/// <summary>What a phone may be allowed to do over the wire.</summary>
-public static class PhonePerms
-{
-    public const string Sales = "sales";
-    public const string Photos = "photos";
-    public const string Money = "money";
-    public const string Paper = "paper";
-    public const string Run = "run";
-    public const string Strips = "strips";
-    public const string Alerts = "alerts";
-    public const string Free = "free";
-    public const string Guests = "guests";
-    public const string Export = "export";
-    public const string Statement = "statement";
-    public const string Breakdown = "breakdown";
 
     /// <summary>
-    /// A phone with null Perms may do everything in this list.
+    /// Decodes and vets one opened command: { id, booth, cmd, at (ms), args, phone, sig }, for this
+    /// booth, no older or newer than <see cref="RemoteControl.MaxAge"/>. Null if it is not ours.
+    /// The signature is checked against the phone by <see cref="Verify"/>.
     /// </summary>
-    public static readonly IReadOnlyList<string> All = new[] { Sales, Photos, Money, Paper, Run, Strips, Alerts, Free, Guests, Export, Statement, Breakdown };
+    public static PhoneCommand? ParseCommand(string plain, string boothId, DateTime nowUtc)
+    {
+        if (string.IsNullOrWhiteSpace(plain) || plain.Length > 8000) return null;
+        try
+        {
+            using var doc = JsonDocument.Parse(plain);
+            var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return null;
+            string? id = Str(root, "id"), booth = Str(root, "booth"), cmd = Str(root, "cmd"),
+                phone = Str(root, "phone"), sig = Str(root, "sig");
+            // The signed text joins fields with '|', so none of these may hold one.
+            if (string.IsNullOrWhiteSpace(id) || id.Length > 64 || id.Contains('|')
+                || !string.Equals(booth, boothId, StringComparison.Ordinal)
+                || string.IsNullOrWhiteSpace(cmd) || cmd.Contains('|')
+                || string.IsNullOrWhiteSpace(phone) || phone.Contains('|') || string.IsNullOrEmpty(sig))
+                return null;
+            if (!root.TryGetProperty("at", out var atEl) || !atEl.TryGetInt64(out long at)) return null;
+            var sentUtc = DateTimeOffset.FromUnixTimeMilliseconds(at).UtcDateTime;
+            if ((nowUtc - sentUtc).Duration() > RemoteControl.MaxAge) return null;
+            return new PhoneCommand(new RemoteCommand(id, boothId, cmd, sentUtc, Str(root, "args")), phone, sig);
+        }
+        catch (Exception e) when (e is JsonException or ArgumentOutOfRangeException or InvalidOperationException) { return null; }
+    }
+
+    /// <summary>
+    /// Whether the phone signed this command: ECDSA P-256 with SHA-256, the signature as 64 bytes r
+    /// then s in url-safe base64, over "galnorel-phone|" + phone id + "|" + id + "|" + booth + "|" +
+    /// command + "|" + sent, ms + "|" + args (a missing args is written as "").
+    /// </summary>
+    public static bool Verify(PairedPhone phone, PhoneCommand command)
+    {
+        if (command.PhoneId != phone.Id) return false;
+        try
+        {
+            using var key = SigningKey(phone.PublicKey);
+            return key is not null && key.VerifyData(Signed(command), FromBase64Url(command.Signature), HashAlgorithmName.SHA256);
+        }
+        catch (FormatException) { return false; }
+    }
+
+    /// <summary>What a grant asks for: { key, name, perms, viewKey, freePerMonth, promos }. Null
+    /// unless it names a phone key that can sign and a name.</summary>
+    public static GrantRequest? ParseGrant(string? args)
+    {
+        var grant = Read<GrantRequest>(args);
+        if (grant is null || string.IsNullOrWhiteSpace(grant.Name)) return null;
+        using var key = SigningKey(grant.Key);
+        return key is null ? null : grant with { Name = grant.Name.Trim() };
+    }
+
+    /// <summary>The id a revoke names: { id }. Null when there is none.</summary>
+    public static string? ParseRevoke(string? args)
+        => Read<JsonElement>(args) is { ValueKind: JsonValueKind.Object } root && Str(root, "id") is { Length: > 0 } id ? id : null;
+
+    /// <summary>What a phone asks to be pushed: { token, sandbox, alerts, remove, keeps, monitorKey }.
+    /// Null when it cannot be read.</summary>
+    public static AlertsRequest? ParseAlerts(string? args) => Read<AlertsRequest>(args);
+
+    /// <summary>Whether the phone may send this command: the phone link's own commands, which
+    /// check for themselves, one its permissions cover, or a free session it is given.</summary>
+    public static bool Allows(PairedPhone phone, string command)
+        => PhoneCommands.Contains(command) || (PermFor(command) is { } perm && phone.May(perm)) || CountsFree(phone, command);
+
+    // Free sessions.
+
+    /// <summary>The pool the monthly allowance is counted in; a period offer counts under its id.</summary>
+    private const string MonthPool = "month";
+
+    /// <summary>Whether this command spends one of the phone's free sessions: letting a guest
+    /// through without paying, from a phone that may give free sessions but not handle money.</summary>
+    public static bool CountsFree(PairedPhone phone, string command)
+        => command == RemoteControl.BypassPayment && !phone.May(PhonePerms.Money) && phone.May(PhonePerms.Free);
+
+    /// <summary>What the phone has left, with its month running on the given time zone's clock.</summary>
+    public static FreeStatus FreeFor(PairedPhone phone, DateTime nowUtc, TimeZoneInfo zone)
+    {
+        var (monthStart, resetsUtc) = MonthOf(nowUtc, zone);
+        var used = Used(phone);
+        int perMonth = Math.Max(0, phone.FreePerMonth ?? 0);
+        int monthLeft = Math.Max(0, perMonth - used.Count(u => u.Pool == MonthPool && u.Utc >= monthStart && u.Utc < resetsUtc));
+        var promos = RunningPromos(phone, used, nowUtc);
+        var (promo, promoLeft) = promos.FirstOrDefault(p => p.Left > 0);
+        return new FreeStatus(monthLeft + promos.Sum(p => p.Left), perMonth, monthLeft,
+            promo?.Name ?? "", promoLeft, promo?.ToUtc, resetsUtc);
+    }
+
+    /// <summary>The pool the next free session comes out of: the running offer that ends first,
+    /// while it has some left, then the month. Null when nothing is left.</summary>
+    public static string? FreePool(PairedPhone phone, DateTime nowUtc, TimeZoneInfo zone)
+    {
+        var used = Used(phone);
+        if (RunningPromos(phone, used, nowUtc).FirstOrDefault(p => p.Left > 0).Promo is { } promo) return promo.Id;
+        return FreeFor(phone, nowUtc, zone).MonthLeft > 0 ? MonthPool : null;
+    }
+
+    /// <summary>The month around the given instant on the zone's clock, as UTC edges: its first
+    /// instant, and the first of the next month.</summary>
+    private static (DateTime FromUtc, DateTime ToUtc) MonthOf(DateTime nowUtc, TimeZoneInfo zone)
+    {
+        var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(nowUtc, DateTimeKind.Utc), zone);
+        var first = new DateTime(local.Year, local.Month, 1, 0, 0, 0, DateTimeKind.Unspecified);
+        return (TimeZoneInfo.ConvertTimeToUtc(first, zone), TimeZoneInfo.ConvertTimeToUtc(first.AddMonths(1), zone));
+    }
+
+    /// <summary>The free sessions used, as "UTC time|pool" entries read back; an unreadable one is skipped.</summary>
+    private static List<(DateTime Utc, string Pool)> Used(PairedPhone phone)
+        => (phone.FreeUsed ?? [])
+            .Select(entry => (Cut: entry.IndexOf('|'), Entry: entry))
+            .Where(e => e.Cut > 0 && DateTime.TryParse(e.Entry[..e.Cut], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out _))
+            .Select(e => (DateTime.Parse(e.Entry[..e.Cut], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToUniversalTime(), e.Entry[(e.Cut + 1)..]))
+            .ToList();
+
+    /// <summary>The offers running now with what is left of each, the one that ends first first.</summary>
+    private static List<(FreePromo? Promo, int Left)> RunningPromos(PairedPhone phone, List<(DateTime Utc, string Pool)> used, DateTime nowUtc)
+        => (phone.FreePromos ?? [])
+            .Where(p => p.FromUtc <= nowUtc && nowUtc < p.ToUtc)
+            .OrderBy(p => p.ToUtc)
+            .Select(p => ((FreePromo?)p, Math.Max(0, p.Count - used.Count(u => u.Pool == p.Id && u.Utc >= p.FromUtc && u.Utc < p.ToUtc))))
+            .ToList();
+
+    // Pushes.
+
+    /// <summary>The push's group for an alert kind, or null for a kind phones are not pushed.</summary>
+    public static string? GroupOf(string alertKind) => AlertKinds.Find(alertKind)?.Group;
+
+    /// <summary>The notification as Apple reads it: title and body, threaded by booth, with the booth
+    /// and the group beside it for the app.</summary>
+    public static string PushPayload(string title, string body, string boothId, string group)
+        => new JsonObject
+        {
+            ["aps"] = new JsonObject
+            {
+                ["alert"] = new JsonObject { ["title"] = title, ["body"] = body },
+                ["sound"] = "default",
+                ["thread-id"] = boothId,
+            },
+            ["booth"] = boothId,
+            ["group"] = group,
+        }.ToJsonString();
+
+    // The crypto both halves share.
+
+    private static byte[] Mac(byte[] key, string text) => HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(text));
+
+    /// <summary>AES-256-GCM with a fresh nonce: nonce, ciphertext, tag.</summary>
+    private static byte[] Seal(byte[] plain, byte[] key)
+    {
+        var box = new byte[12 + plain.Length + 16];
+        RandomNumberGenerator.Fill(box.AsSpan(0, 12));
+        using var gcm = new AesGcm(key, 16);
+        gcm.Encrypt(box.AsSpan(0, 12), plain, box.AsSpan(12, plain.Length), box.AsSpan(12 + plain.Length));
+        return box;
+    }
+
+    /// <summary>A phone's P-256 key from 64 url-base64 bytes, X then Y, as <see cref="GuestList.SealKeyFrom"/>
+    /// reads a seal key; null when the text is not one.</summary>
+    private static ECDsa? SigningKey(string? base64Url)
+    {
+        try
+        {
+            byte[] raw = FromBase64Url(base64Url ?? "");
+            if (raw.Length != 64) return null;
+            return ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256,
+                Q = new ECPoint { X = raw[..32], Y = raw[32..] } });
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException) { return null; }
+    }
+
+    /// <summary>The text a phone signs for a command.</summary>
+    private static byte[] Signed(PhoneCommand command)
+    {
+        var c = command.Command;
+        long at = new DateTimeOffset(DateTime.SpecifyKind(c.SentUtc, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
+        return Encoding.UTF8.GetBytes("galnorel-phone|" + command.PhoneId + "|" + c.Id + "|" + c.BoothId + "|" + c.Command
+            + "|" + at.ToString(CultureInfo.InvariantCulture) + "|" + c.Args);
+    }
+
+    private static T? Read<T>(string? json)
+    {
+        try { return string.IsNullOrWhiteSpace(json) ? default : JsonSerializer.Deserialize<T>(json, Wire); }
+        catch (JsonException) { return default; }
+    }
+
+    private static string? Str(JsonElement root, string name) =>
+        root.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
 }
