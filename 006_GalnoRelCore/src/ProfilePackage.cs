@@ -37,8 +37,7 @@ public static class ProfilePackage
     /// <para>
     /// What is in the file is unchanged and deliberately zip: the .io browser
     /// build reads packages client-side with a zip library and no new machinery,
-    /// and the same bytes run unchanged under Wine for a Linux kiosk. See GitHub
-    /// #24.
+    /// and the same bytes run unchanged under Wine for a Linux kiosk.
     /// </para>
     /// </summary>
     public const string FileExtension = ".vbprofile";

@@ -10,7 +10,7 @@ internal static class SonyShimNative
     public const string Library = "vbsony.dll";
 
     /// <summary>Must equal the shim's VBSONY_ABI_VERSION exactly. Any value
-    /// below 2 predates CR-SONY and lacks the device-control exports.</summary>
+    /// below 2 is older and lacks the device-control exports.</summary>
     public const int ExpectedAbi = 2;
 
     /// <summary>
@@ -142,8 +142,8 @@ internal static class SonyShimNative
         int jpegOnlyToPc, out uint outApplied);
 
     /// <param name="cb">Must be attached or NULL. A detached live callback
-    /// makes the SDK refuse RemoteRelease under password 0 (CR-SONY
-    /// Finding 6) and the composition hangs — it is refused locally.</param>
+    /// makes the SDK refuse RemoteRelease under password 0 and the
+    /// composition hangs — it is refused locally.</param>
     /// <param name="autofocusFirst"><c>-1</c> policy default, <c>0</c> off,
     /// <c>1</c> on.</param>
     /// <param name="focusTimeoutMs">AF wait; <c>0</c> = the shim's default.</param>

@@ -2,7 +2,7 @@ using GalnoRel.Core.Abstractions;
 
 namespace GalnoRel.Camera.Sony;
 
-/// <summary>Sony's shooting-settings table (CR-SONY-CONTROLS). Every value is
+/// <summary>Sony's shooting-settings table. Every value is
 /// the SDK's OWN list for the connected body: the raw words stay in the choice
 /// array the shim handed over, and only <see cref="SonyValues"/> looks at their
 /// bits. Nothing here assumes a camera model or a value range.</summary>
