@@ -174,7 +174,7 @@ public partial class MainWindow
     private bool _monitorFilesFailed;
     private ContactsInfo? _monitorContacts;
     /// <summary>The guest list's key, made for one PIN, monitor key and booth, and its file name.</summary>
-    private (string Pin, string Key, string Id, byte[] Plain, string Settings)? _contactsKey;
+    private (string Pin, string MonitorKey, string BoothId, byte[] SealKey, string FileName)? _contactsKey;
     /// <summary>What the guest list last uploaded held, so an unchanged list isn't sent again.</summary>
     private string? _contactsSent;
     /// <summary>Each design's published template, by design name.</summary>

@@ -106,8 +106,8 @@ public partial class MainWindow : Window
                 {
                     _phones.RecordFree(phone.Id, bank);
                 }
-                bool sealsAchanged = done.ok && command.Command is "seal-key" or "delete-guests" or "grant" or "revoke";
-                if (sealsAchanged)
+                bool sealsChanged = done.ok && command.Command is "seal-key" or "delete-guests" or "grant" or "revoke";
+                if (sealsChanged)
                 {
                     _monitorFilesDue = true;
                 }

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     private async Task PublishMonitorHistory(string profileId, CloudSettings cloud, MonitorSettings monitor, string pin,
         string boothId, string monitorKey, string? profilesRoot, List<(string Id, string)> formContacts,
         List<(string, StripLayout)> strips, IReadOnlyDictionary<string, string> tokens, Func<string, string?> resolve,
-        (string, string, string, byte[], string)? keyed, string? sentBefore, MonitorFilesState state)
+        (string Pin, string MonitorKey, string BoothId, byte[] SealKey, string FileName)? keyed, string? sentBefore, MonitorFilesState state)
     {
         bool history = false, failed = false;
         ContactsInfo? contactsUpload = null;
@@ -102,14 +102,13 @@ public partial class MainWindow : Window
                     0, 600000);
             else
             {
-                // Keys are derived once and cached. Item4 is the sealing key and Item5 the file
-                // name.
+                // Keys are derived once and cached.
                 if (keyed is null)
                 {
                     var (key, file) = ContactsVault.Derive(pin, monitorKey, boothId);
                     keyed = (pin, monitorKey, boothId, key, file);
                 }
-                name = keyed.Value.Item5;
+                name = keyed.Value.FileName;
 
                 var settings = ContactSettingsByProfile(profilesRoot);
 
@@ -126,12 +125,12 @@ public partial class MainWindow : Window
                     else { allowed = cloud.UploadContacts; mask = cloud.MaskContacts; displayName = r.ProfileId; }
                     if (!allowed) continue;
 
-                    string ota = AnswerOf(r.Answers, "OK to repost");
-                    string ok = ota is { Length: > 0 } ? " · OK to repost: " + ota : "";
+                    string okToRepost = AnswerOf(r.Answers, "OK to repost");
+                    string repostNote = okToRepost is { Length: > 0 } ? " · OK to repost: " + okToRepost : "";
 
                     if (!string.IsNullOrWhiteSpace(r.DeliveryRecipient))
                         entries.Add(new GuestContact(r.Code, r.StartedUtc,
-                            ContactForLog(r.DeliveryRecipient, mask), "Photos sent to" + ok, displayName));
+                            ContactForLog(r.DeliveryRecipient, mask), "Photos sent to" + repostNote, displayName));
 
                     foreach (var (id, what) in formContacts)
                     {
@@ -148,13 +147,13 @@ public partial class MainWindow : Window
                 // The file name is part of the fingerprint, so a PIN change uploads the list under
                 // its new name even when the guests are the same. Comparing with the last sent
                 // fingerprint skips an upload when nothing changed.
-                string dJson = name + "|" + System.Text.Json.JsonSerializer.Serialize(entries);
-                bool contactsOk = dJson == sent ||
+                string fingerprint = name + "|" + System.Text.Json.JsonSerializer.Serialize(entries);
+                bool contactsOk = fingerprint == sent ||
                     await _cloud.PutMonitorFileAsync(name,
-                        Encoding.UTF8.GetBytes(ContactsVault.Seal(entries, keyed.Value.Item4)), "application/json");
+                        Encoding.UTF8.GetBytes(ContactsVault.Seal(entries, keyed.Value.SealKey)), "application/json");
                 // The fingerprint is kept only after a successful upload, so a failed run tries
                 // again next time.
-                if (contactsOk) sent = dJson;
+                if (contactsOk) sent = fingerprint;
                 failed |= !contactsOk;
                 contactsUpload = contactsOk
                     ? new ContactsInfo(true, null, entries.Count, 600000)

@@ -225,8 +225,8 @@ public partial class MainWindow : Window
             if (file == null) return (false, "Strip not swapped. The file could not be downloaded. Files last 3 hours. Send it again.");
             // A phone's file is opened with the command key before anything reads it. With no key
             // in the phone settings, the bytes are used as downloaded.
-            if (command.Device != null && _phones.Settings.CommandKeyBytes is { } movementKey &&
-                (file = PhoneLink.OpenBytes(file, movementKey)) == null)
+            if (command.Device != null && _phones.Settings.CommandKeyBytes is { } commandKey &&
+                (file = PhoneLink.OpenBytes(file, commandKey)) == null)
                 return (false, "Strip not swapped. The file wasn't sealed for this booth.");
             // The file itself must be what the signed request described.
             if (!string.Equals(Convert.ToHexString(SHA256.HashData(file)), request.Sha256, StringComparison.OrdinalIgnoreCase))

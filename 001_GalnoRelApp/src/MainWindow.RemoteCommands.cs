@@ -362,8 +362,8 @@ public partial class MainWindow : Window
         Func<string, string?> resolve = ResolveAsset;
 
         // The contacts key counts only while it was made for this PIN, monitor key and booth.
-        (string Pin, string Key, string Id, byte[] Plain, string Settings)? keyed =
-            _contactsKey is { } contactsKey && contactsKey.Item1 == pin && contactsKey.Item2 == monitorKey && contactsKey.Item3 == boothId
+        (string Pin, string MonitorKey, string BoothId, byte[] SealKey, string FileName)? keyed =
+            _contactsKey is { } contactsKey && contactsKey.Pin == pin && contactsKey.MonitorKey == monitorKey && contactsKey.BoothId == boothId
                 ? contactsKey
                 : null;
         var sentBefore = _contactsSent;

@@ -371,8 +371,8 @@ public partial class SettingsPanel
         // Both flags must be true to use the peeked media. Otherwise a fetch is started for the
         // current page generation and the page is built with whatever was peeked, which may be an
         // empty list.
-        bool known = PrinterCatalog.TryPeekMedia(printerName, out var peeked, out bool known2);
-        if (known && known2)
+        bool known = PrinterCatalog.TryPeekMedia(printerName, out var peeked, out bool complete);
+        if (known && complete)
         {
             return peeked;
         }

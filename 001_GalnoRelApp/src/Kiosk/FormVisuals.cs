@@ -45,7 +45,7 @@ internal sealed class FormVisuals
     {
         // Without either handler the panel only shows the form: it takes no hits, hides its scroll
         // bar and keeps the arrow cursor.
-        bool shop = onTap is not null || onSubmit is not null;
+        bool interactive = onTap is not null || onSubmit is not null;
         string family = string.IsNullOrWhiteSpace(form.FontFamily) ? "Segoe UI" : form.FontFamily;
         // A resolver that returns null falls back to the family by name, so a missing font never
         // leaves the text without one.
@@ -86,7 +86,7 @@ internal sealed class FormVisuals
             Padding = new Thickness(36, 14, 36, 14),
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 18, 0, 0),
-            Cursor = shop ? Cursors.Hand : Cursors.Arrow,
+            Cursor = interactive ? Cursors.Hand : Cursors.Arrow,
         };
         if (onSubmit is not null) submit.MouseLeftButtonUp += (_, _) => onSubmit();
         // Hidden but still added to the panel, so Submit always refers to a real element.
@@ -98,11 +98,11 @@ internal sealed class FormVisuals
             CornerRadius = new CornerRadius(corners),
             Padding = new Thickness(28, 24, 28, 24),
             Effect = new DropShadowEffect { BlurRadius = 30, ShadowDepth = 4, Opacity = 0.5, Color = Colors.Black },
-            IsHitTestVisible = shop,
+            IsHitTestVisible = interactive,
             Child = new ScrollViewer
             {
                 Content = body,
-                VerticalScrollBarVisibility = shop ? ScrollBarVisibility.Auto : ScrollBarVisibility.Hidden,
+                VerticalScrollBarVisibility = interactive ? ScrollBarVisibility.Auto : ScrollBarVisibility.Hidden,
             },
         };
         var visuals = new FormVisuals(form, panel, problem, submit, venue);
