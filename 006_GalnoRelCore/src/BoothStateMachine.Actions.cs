@@ -805,7 +805,7 @@ public sealed partial class BoothStateMachine
         CaptureModeSettings capture = CurrentCapture;
         // Clip length is kept within the profile limits, and the int cast then drops any fraction.
         // For example, 7.9 inside the limits records 7 seconds.
-        int seconds = (int)Math.Clamp((double)capture.ClipSeconds,
+        int seconds = (int)Math.Clamp(capture.ClipSeconds,
             ProfileLimits.ClipSeconds.Min, ProfileLimits.ClipSeconds.Max);
         TimeSpan length = TimeSpan.FromSeconds(seconds);
 

@@ -148,7 +148,7 @@ public sealed partial class BoothStateMachine
             (int Start, int End)? loop = PhotoLoop.Range(screen.OnEnterActions);
             // Each pass through a loop takes the next photo number. A screen without a loop has
             // none.
-            _passPhotoNumber = loop.HasValue ? NextPhotoNumber() : (int?)null;
+            _passPhotoNumber = loop.HasValue ? NextPhotoNumber() : null;
             int afterLoop = loop.HasValue ? loop.Value.End + 1 : screen.OnEnterActions.Count;
             // The ranges stop short of `afterLoop`. With seven actions and a loop over indices 2
             // to 4, the first pass runs 0 to 4, each further photo runs 2 to 4, and 5 to 6 run

@@ -674,7 +674,7 @@ public sealed partial class BoothStateMachine
         }
 
         // For example, 150 left on a roll of 600 gives 25%.
-        return (decimal)roll.Remaining * 100m / (decimal)roll.RollSize;
+        return roll.Remaining * 100m / roll.RollSize;
     }
 
     private bool Holds(Rule rule)

@@ -54,7 +54,7 @@ public sealed class FailoverCameraProvider : ICameraProvider, ICameraControls, I
 
     public CameraControlReading? Read(string id)
     {
-        return !_onBackup && _primary is ICameraControls controls ? controls.Read(id) : ((CameraControlReading?)null);
+        return !_onBackup && _primary is ICameraControls controls ? controls.Read(id) : null;
     }
 
     public bool Write(string id, CameraControlReading reading)
