@@ -15,7 +15,7 @@ public sealed record PhotoLink(string? ViewUrl, string? MediaUrl, bool OnVenueWi
 {
     /// <summary>Nothing to share - not on the online tier and no public
     /// base URL to build a LAN link from.</summary>
-    public static PhotoLink None { get; } = new((string?)null, null, false);
+    public static PhotoLink None { get; } = new(null, null, false);
 }
 
 /// <summary>
