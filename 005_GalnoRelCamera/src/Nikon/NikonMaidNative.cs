@@ -280,7 +280,7 @@ internal static class NikonMaidNative
             {
                 // Example: 3 elements of 2 bytes each give 6 bytes; wLogicalBits plays no part in
                 // the size.
-                return (int)ulElements * (int)wPhysicalBytes;
+                return (int)ulElements * wPhysicalBytes;
             }
         }
     }

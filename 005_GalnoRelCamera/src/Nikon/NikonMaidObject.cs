@@ -331,7 +331,7 @@ internal sealed unsafe partial class NikonMaidObject
         {
             var value = stride switch
             {
-                1 => (uint)data[offset],
+                1 => data[offset],
                 2 => BitConverter.ToUInt16(data, offset),
                 _ => BitConverter.ToUInt32(data, offset)
             };

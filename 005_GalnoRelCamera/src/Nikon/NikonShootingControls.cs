@@ -161,8 +161,8 @@ internal static class NikonShootingControls
         {
             var value = stride switch
             {
-                1 => (uint)data[offset],
-                2 => (uint)BitConverter.ToUInt16(data, offset),
+                1 => data[offset],
+                2 => BitConverter.ToUInt16(data, offset),
                 _ => BitConverter.ToUInt32(data, offset)
             };
             // Only white balance values are given names; unknown codes and every other control
