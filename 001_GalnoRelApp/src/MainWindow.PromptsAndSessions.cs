@@ -72,7 +72,7 @@ public partial class MainWindow
 
             if (!ShowPanel(panel) || string.IsNullOrWhiteSpace(panel.Result))
             {
-                return (string?)null;
+                return null;
             }
 
             // RepostAgreed is not a bool when no checkbox was shown. An answer is only recorded

@@ -90,7 +90,7 @@ internal static class ColorField
 		{
 			var brush = ColorPickerWindow.BrushFrom(colour, allowAlpha);
 			hex.BorderBrush = (Brush)System.Windows.Application.Current.FindResource(
-				brush is null ? (object)"Brush.Danger" : "Brush.BorderStrong");
+				brush is null ? "Brush.Danger" : "Brush.BorderStrong");
 			// An unreadable hex leaves the current colour, the swatch and the listener untouched;
 			// only the border shows the error.
 			if (brush is null) return;

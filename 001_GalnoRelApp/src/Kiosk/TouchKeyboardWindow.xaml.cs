@@ -514,13 +514,13 @@ namespace GalnoRel.App.Kiosk
             // keyboard's width.
             RepostToggle.MaxWidth = Math.Min(KeyboardRoot.MaxWidth, Math.Max(640, 640 * RepostText.FontSize / 22));
             _repostInk = string.IsNullOrWhiteSpace(box.TextColor)
-                ? (Brush)PromptText.Foreground
+                ? PromptText.Foreground
                 : Brush(box.TextColor, "#FFFFFF");
             RepostText.Foreground = _repostInk;
             _repostFill = Brush(box.CheckColor, "#22C55E");
             // Capture the XAML brushes before ShowRepostState first overwrites them, or unchecking
             // would have nothing to restore.
-            _repostEdge = (Brush)RepostPill.BorderBrush;
+            _repostEdge = RepostPill.BorderBrush;
             _repostEmpty = RepostBox.Background;
             // The box tracks the text size with a 56px floor: text at 22 gives 56 (corner ≈15,
             // mark ≈31, as in the XAML); text at 30 gives 75.
@@ -589,8 +589,8 @@ namespace GalnoRel.App.Kiosk
             bool on = RepostToggle.IsChecked == true;
             RepostMark.Visibility = on ? Visibility.Visible : Visibility.Hidden;
             RepostBox.Background = on ? _repostFill : _repostEmpty;
-            RepostBox.BorderBrush = on ? (Brush)_repostFill : _repostInk;   // ink brush when empty
-            RepostPill.BorderBrush = on ? (Brush)_repostFill : _repostEdge;
+            RepostBox.BorderBrush = on ? _repostFill : _repostInk;   // ink brush when empty
+            RepostPill.BorderBrush = on ? _repostFill : _repostEdge;
         }
 
         private Brush _repostFill = Brushes.Transparent, _repostInk = Brushes.White, _repostEdge = Brushes.Transparent, _repostEmpty = Brushes.Transparent;
