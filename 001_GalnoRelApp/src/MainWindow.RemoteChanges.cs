@@ -220,8 +220,7 @@ public partial class MainWindow : Window
                 return (false, "Strip not swapped. The file is not on this booth's command server.");
             // Capped at 15 × 1024 × 1024 = 15,728,640 bytes. A null result means nothing usable
             // arrived.
-            var downloaded = await GalnoRel.Delivery.Ntfy.NtfyNotifier.DownloadAsync(request.Url, 15 * 1024 * 1024);
-            file = downloaded;
+            file = await GalnoRel.Delivery.Ntfy.NtfyNotifier.DownloadAsync(request.Url, 15 * 1024 * 1024);
             if (file == null) return (false, "Strip not swapped. The file could not be downloaded. Files last 3 hours. Send it again.");
             // A phone's file is opened with the command key before anything reads it. With no key
             // in the phone settings, the bytes are used as downloaded.
@@ -269,7 +268,7 @@ public partial class MainWindow : Window
 
         var label = request.Design.Length == 0 ? "Default print" : $"'{request.Design}'";
         StripOverlaySwap? swap = null;
-        string? replaced = null;
+        string? replaced;
         try
         {
             if (file is not null)

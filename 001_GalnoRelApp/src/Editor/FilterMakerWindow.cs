@@ -507,8 +507,7 @@ internal sealed class FilterMakerWindow : Window
         {
             // Only Id and Name survive. The tone and every slider go back to a new CustomFilter's
             // values.
-            var clean = new CustomFilter { Id = f.Id, Name = f.Name };
-            _working = clean;
+            _working = new CustomFilter { Id = f.Id, Name = f.Name };
             BuildControls();
             Changed();
         };

@@ -95,8 +95,7 @@ namespace GalnoRel.App.Editor
             UniformGrid actions = new UniformGrid { Columns = 6, HorizontalAlignment = HorizontalAlignment.Center };
             actions.Children.Add(Key("@"));
             actions.Children.Add(Key("."));
-            Border space = Key("space");
-            actions.Children.Add(space);
+            actions.Children.Add(Key("space"));
             actions.Children.Add(Key(".com"));
             actions.Children.Add(Key("Clear"));
             actions.Children.Add(Key("Done"));

@@ -61,12 +61,11 @@ public partial class SettingsPanel : UserControl
         }
         Border Tile(double w, double h, string label)
         {
-            var b = new Border { Width = w, Height = h, Background = cardBrush,
+            return new Border { Width = w, Height = h, Background = cardBrush,
                 BorderBrush = ink, BorderThickness = new Thickness(0.5), Opacity = 0.9,
                 CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 0, 0, 6),
                 Child = new TextBlock { Text = label, FontSize = 8.5, Foreground = ink, Opacity = 0.6,
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
-            return b;
         }
         var stackP = new StackPanel { Margin = new Thickness(14, 18, 14, 18) };
         if (!m.UseCustom)

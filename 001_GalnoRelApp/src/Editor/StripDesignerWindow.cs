@@ -392,14 +392,13 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
             string text = box.Text.Trim();
             if (unit.Length > 0 && text.EndsWith(unit, StringComparison.Ordinal))
                 text = text[..^unit.Length].TrimEnd();
-            var parsed = double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value)
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value)
                 ? value
                 : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
                     ? value
                     : double.TryParse(last, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
                         ? value
                         : 0d;
-            return parsed;
         }
 
         void Adjust(double delta)

@@ -292,9 +292,8 @@ namespace GalnoRel.App.Kiosk
 
         private void AddKeyRow(UniformGrid row, string chars)
         {
-            foreach (var ch in chars)
+            foreach (var c in chars)
             {
-                var c = ch;
                 var key = new Button { Content = c.ToString(), Style = (Style)ThemeResources.Res(this, "KeyButton"), Focusable = false };
                 DressKey(key);
                 // Shift is read at tap time, not when the key is built.

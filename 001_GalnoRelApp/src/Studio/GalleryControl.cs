@@ -256,8 +256,7 @@ public partial class GalleryControl : UserControl
     private void View_Click(object sender, RoutedEventArgs e)
     {
         // A sender without a string Tag falls back to the sessions view.
-        var chosen = (sender as System.Windows.Controls.Primitives.ToggleButton)?.Tag as string ?? "sessions";
-        _view = chosen;
+        _view = (sender as System.Windows.Controls.Primitives.ToggleButton)?.Tag as string ?? "sessions";
         // Both toggles are set explicitly. A ToggleButton flips itself on click, so clicking the
         // one already checked would otherwise leave neither checked.
         ViewSessions.IsChecked = _view == "sessions";
