@@ -115,11 +115,10 @@ public static class SessionValueCatalog
                     values[name].Add(value);
             }
 
-            var where_ = where;
             // Places compare exactly, since they are text built here and not something the guest
             // typed.
-            if (!setBy[name].Contains(where_, StringComparer.Ordinal))
-                setBy[name].Add(where_);
+            if (!setBy[name].Contains(where, StringComparer.Ordinal))
+                setBy[name].Add(where);
 
             // A name is a number only when every place that keeps it keeps a number.
             // Inconclusive - null - leaves what has been seen so far standing.
