@@ -92,7 +92,7 @@ public sealed class BrevoEmailProvider : IDeliveryProvider
     {
         // The file name follows the detected media kind; anything not GIF or video is named
         // photo.jpg.
-        var (fileName, mime) = EmailPayloads.AttachmentFor(imageData);
+        var (fileName, _) = EmailPayloads.AttachmentFor(imageData);
         var request = new BrevoRequest(
             Sender: new BrevoPerson(_fromEmail, _fromName),
             To: new[] { new BrevoPerson(recipient, null) },
