@@ -92,7 +92,7 @@ public sealed partial class BoothStateMachine
             Interlocked.Increment(ref _captureFailures);
             ErrorOccurred?.Invoke(this, new BoothFault(
                 BoothComponent.Camera,
-                _captureRetries < 2 ? "Let's take that one again." : "The camera isn't responding right now.",
+                _captureRetries < MaxCaptureRetries ? "Let's take that one again." : "The camera isn't responding right now.",
                 $"Camera capture failed: {ex.Message}"));
         }
     }

@@ -178,7 +178,7 @@ public sealed partial class BoothStateMachine
             }
             else if (screenTakesPhotos
                      && Volatile.Read(ref _captureFailures) != failuresBefore
-                     && _captureRetries < 2
+                     && _captureRetries < MaxCaptureRetries
                      && ShotsOutstanding(wantedShots) > 0)
             {
                 _captureRetries++;

@@ -95,7 +95,7 @@ public static class ProfileLimits
 
     // --- timing -----------------------------------------------------------
     public static readonly NumberRange InactivitySeconds = new(0, 3600, "s");
-    public static readonly NumberRange CountdownFontSize = new(24, 800, "px");
+    public static readonly NumberRange CountdownFontSize = new(SessionSettings.MinCountdownFontSize, SessionSettings.MaxCountdownFontSize, "px");
 
     // --- display ----------------------------------------------------------
     public static readonly NumberRange DiagonalInches = new(5, 120, "in");

@@ -55,9 +55,9 @@ public static class PriceSlots
                      + "it changed since the page loaded. Reload and try again.";
             // The new price must be in whole cents from 0.01 to 655.35. For example, 1.005 is
             // rejected rather than rounded.
-            if (change.To <= 0m || change.To > 655.35m || decimal.Round(change.To, 2) != change.To)
+            if (change.To <= 0m || change.To > PriceRules.MaximumCharge || decimal.Round(change.To, 2) != change.To)
                 return $"{what} can't be {change.To.ToString(CultureInfo.InvariantCulture)} - "
-                     + $"a price is between 0.01 and {SessionValueNumbers.Money(655.35m)}, to the cent.";
+                     + $"a price is between 0.01 and {SessionValueNumbers.Money(PriceRules.MaximumCharge)}, to the cent.";
         }
         return null;
     }
