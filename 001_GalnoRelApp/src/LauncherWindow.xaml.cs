@@ -337,12 +337,12 @@ public partial class LauncherWindow : Window
         if (dialog.ShowDialog() != true) return null;
         var name = dialog.Value.Trim();
         // A name that is too long is shortened rather than refused.
-        if (name.Length > 60)
+        if (name.Length > ProfileLimits.MaxProfileName)
         {
             // Cut to 60 chars, then trailing spaces are dropped. Example: a 75-char name becomes
             // 60 or fewer. It cannot become empty, because the input was trimmed first.
-            name = name[..60].TrimEnd();
-            StatusText.Text = $"Names are limited to {60} characters. Shortened to '{name}'.";
+            name = name[..ProfileLimits.MaxProfileName].TrimEnd();
+            StatusText.Text = $"Names are limited to {ProfileLimits.MaxProfileName} characters. Shortened to '{name}'.";
         }
         if (name.Length > 0) return name;
 

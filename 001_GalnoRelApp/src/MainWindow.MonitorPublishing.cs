@@ -95,11 +95,11 @@ public partial class MainWindow : Window
             if (!cloud.UploadContacts)
                 contactsUpload = new ContactsInfo(false,
                     "This booth does not send guests' phone numbers. Check " +
-                    "\"Guests' phone numbers and emails\" under Cloud.", 0, 600000);
+                    "\"Guests' phone numbers and emails\" under Cloud.", 0, ContactsVault.Iterations);
             else if (!RemoteControl.CanSign(pin) || string.IsNullOrEmpty(monitorKey))
                 contactsUpload = new ContactsInfo(false,
                     "Phone numbers are locked with the control PIN, which needs 8 or more characters. Change it under Monitoring.",
-                    0, 600000);
+                    0, ContactsVault.Iterations);
             else
             {
                 // Keys are derived once and cached.
@@ -156,9 +156,9 @@ public partial class MainWindow : Window
                 if (contactsOk) sent = fingerprint;
                 failed |= !contactsOk;
                 contactsUpload = contactsOk
-                    ? new ContactsInfo(true, null, entries.Count, 600000)
+                    ? new ContactsInfo(true, null, entries.Count, ContactsVault.Iterations)
                     : new ContactsInfo(false, "The list has not uploaded yet. Try again in a minute.",
-                        0, 600000);
+                        0, ContactsVault.Iterations);
             }
 
             // The list's file name changes with the PIN. Blank the old file once, so a

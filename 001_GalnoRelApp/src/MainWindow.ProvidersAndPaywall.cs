@@ -221,7 +221,7 @@ public partial class MainWindow : Window
             // A timeout of 0 or less stays as it is. A positive Stripe timeout of 45 s becomes 120
             // s, and 300 s stays 300 s.
             return seconds > 0 && _paymentProvider is StripeQrPaymentProvider
-                ? Math.Max(seconds, 120)
+                ? Math.Max(seconds, StripeQrPaymentProvider.MinimumWaitSeconds)
                 : seconds;
         }
     }

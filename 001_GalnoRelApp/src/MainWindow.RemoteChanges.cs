@@ -220,7 +220,7 @@ public partial class MainWindow : Window
                 return (false, "Strip not swapped. The file is not on this booth's command server.");
             // Capped at 15 × 1024 × 1024 = 15,728,640 bytes. A null result means nothing usable
             // arrived.
-            file = await GalnoRel.Delivery.Ntfy.NtfyNotifier.DownloadAsync(request.Url, 15 * 1024 * 1024);
+            file = await GalnoRel.Delivery.Ntfy.NtfyNotifier.DownloadAsync(request.Url, OverlaySwaps.MaxBytes);
             if (file == null) return (false, "Strip not swapped. The file could not be downloaded. Files last 3 hours. Send it again.");
             // A phone's file is opened with the command key before anything reads it. With no key
             // in the phone settings, the bytes are used as downloaded.

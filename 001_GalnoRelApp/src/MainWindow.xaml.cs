@@ -95,10 +95,10 @@ public partial class MainWindow : Window
         if (!RemoteProfiles.UrlAllowed(request.Url, server))
             return (false, "Profile not uploaded. The file is not on this booth's command server.");
 
-        // 15 * 1024 * 1024 is 15,728,640 bytes, the most that is fetched. A null result covers
+        // MaxBytes, 15,728,640 bytes, is the most that is fetched. A null result covers
         // every failed download, so one message serves them all.
         byte[]? sealed_ =
-            await NtfyNotifier.DownloadAsync(request.Url, 15 * 1024 * 1024, CancellationToken.None);
+            await NtfyNotifier.DownloadAsync(request.Url, RemoteProfiles.MaxBytes, CancellationToken.None);
         if (sealed_ == null)
             return (false, "Profile not uploaded. The file could not be downloaded. Files last 3 hours. Send it again.");
 

@@ -272,7 +272,7 @@ internal sealed class CaptureFramingEditor : Grid
 		var bottom = start.Y + start.Height;
 		// The frame can never be narrower or shorter than 5% of the picture. The opposite edge
 		// stays where the drag began.
-		const double minimum = 0.05;
+		const double minimum = CaptureFraming.MinimumSide;
 		if (_dragEdge.Contains('w')) left = Math.Clamp(start.X + dx, 0, start.X + start.Width - minimum);
 		if (_dragEdge.Contains('e')) right = Math.Clamp(start.X + start.Width + dx, start.X + minimum, 1);
 		if (_dragEdge.Contains('n')) top = Math.Clamp(start.Y + dy, 0, start.Y + start.Height - minimum);

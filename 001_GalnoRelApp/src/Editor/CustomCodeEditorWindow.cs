@@ -297,7 +297,7 @@ public sealed class CustomCodeEditorWindow : Window
             var pagePath = Path.Combine(preview, file);
             Directory.CreateDirectory(Path.GetDirectoryName(pagePath)!);
             File.WriteAllText(pagePath, _code.Text);
-            _preview.CoreWebView2.Navigate("https://booth.example/" + string.Join('/', file.Split('/').Select(Uri.EscapeDataString)) + "?t=" + Environment.TickCount64);
+            _preview.CoreWebView2.Navigate(CustomCodeHost.Origin + string.Join('/', file.Split('/').Select(Uri.EscapeDataString)) + "?t=" + Environment.TickCount64);
         }
         catch (Exception exception)
         {
@@ -316,14 +316,14 @@ public sealed class CustomCodeEditorWindow : Window
         core.DownloadStarting += (_, e) => e.Cancel = true;
         // Top-level navigation is limited to the preview origin and about:blank. Sub-requests are
         // handled separately by WebResourceRequested.
-        core.NavigationStarting += (_, e) => { if (!e.Uri.StartsWith("https://booth.example/", StringComparison.OrdinalIgnoreCase) && e.Uri != "about:blank") e.Cancel = true; };
+        core.NavigationStarting += (_, e) => { if (!e.Uri.StartsWith(CustomCodeHost.Origin, StringComparison.OrdinalIgnoreCase) && e.Uri != "about:blank") e.Cancel = true; };
         // Every request is routed through the handler below, so nothing reaches the network unless
         // the handler lets it through.
         core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += (_, e) =>
         {
             var uri = e.Request.Uri;
-            if (uri.StartsWith("https://booth.example/", StringComparison.OrdinalIgnoreCase))
+            if (uri.StartsWith(CustomCodeHost.Origin, StringComparison.OrdinalIgnoreCase))
                 e.Response = CustomCodeHost.Serve(core.Environment, uri, _previewFolder, Path.Combine(_profileDirectory, "media"));
             else if (uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase) || uri.StartsWith("blob:", StringComparison.OrdinalIgnoreCase))
                 { }

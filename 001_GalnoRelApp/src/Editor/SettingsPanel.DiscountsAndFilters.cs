@@ -26,7 +26,7 @@ public partial class SettingsPanel : UserControl
         var text = new TextBox
         {
             Text = code.Code, Width = 150, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
-            MaxLength = 20, CharacterCasing = CharacterCasing.Upper
+            MaxLength = DiscountCodeRules.MaxCodeLength, CharacterCasing = CharacterCasing.Upper
         };
         AutomationProperties.SetName(text, "Code");
         text.ToolTip = "The code a guest types. Letters and digits; upper or lower case both work.";

@@ -359,10 +359,10 @@ public partial class SettingsPanel : UserControl
             Code.EndsOn = Lasts.SelectedIndex == 1 && EndsOn.SelectedDate is { } date ? DateOnly.FromDateTime(date) : null;
             // A day count exists only for limit index 2: it is clamped to 1..3650, and unparsable
             // text gives 30.
-            Code.LastsDays = Lasts.SelectedIndex == 2 ? (int.TryParse(Days.Text.Trim(), out var days) ? Math.Clamp(days, 1, 3650) : 30) : null;
+            Code.LastsDays = Lasts.SelectedIndex == 2 ? (int.TryParse(Days.Text.Trim(), out var days) ? Math.Clamp(days, 1, DiscountCodeRules.MaxDays) : 30) : null;
             // A cap of zero or less, or unparsable text, means no cap; caps above 100000 become
             // 100000.
-            Code.MaxUses = int.TryParse(Cap.Text.Trim(), out var cap) && cap > 0 ? Math.Min(cap, 100000) : null;
+            Code.MaxUses = int.TryParse(Cap.Text.Trim(), out var cap) && cap > 0 ? Math.Min(cap, DiscountCodeRules.MaxUseCap) : null;
             // Visibility is refreshed here, so switching the limit kind shows its matching field.
             ShowLimits();
             Panel.ProfileEdited?.Invoke(Panel, EventArgs.Empty);

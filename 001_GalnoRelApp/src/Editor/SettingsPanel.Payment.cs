@@ -154,7 +154,7 @@ public partial class SettingsPanel
     private void BuildPaymentBehaviour()
     {
         // Used both to clamp the timeout and in the hint text.
-        const int minimum = 45;
+        const int minimum = PaymentSettings.MinimumTapTimeoutSeconds;
         var options = _profile.PaymentOptions;
         var p = AddCard("Taking payment", "When the guest is charged, and how long the reader is live.");
         var g = AddGrid(p);

@@ -1624,7 +1624,7 @@ public partial class GalleryControl : UserControl
         var prefix = new TextBox
         {
             Text = naming.FilenamePrefix,
-            MaxLength = 24,
+            MaxLength = ProfileLimits.MaxFilenamePrefix,
             Margin = new Thickness(0, 2, 0, 8),
         };
         // The box keeps what was typed while the profile stores the cleaned prefix. Returning when
