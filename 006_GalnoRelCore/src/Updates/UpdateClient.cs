@@ -17,13 +17,13 @@ public static class UpdateClient
 	/// </summary>
 	private static readonly HttpClient Http = new()
 	{
-		Timeout = TimeSpan.FromSeconds( 30 ),
+		Timeout = TimeSpan.FromSeconds( CheckTimeoutSeconds ),
 	};
 
 	/// <summary>The installer is large, so a download gets far longer than a quick check.</summary>
 	private static readonly HttpClient Downloader = new()
 	{
-		Timeout = TimeSpan.FromMinutes( 30 ),
+		Timeout = TimeSpan.FromMinutes( DownloadTimeoutMinutes ),
 	};
 
 	/// <summary>
