@@ -526,7 +526,7 @@ public partial class GalleryControl : UserControl
             return;
         SessionsPanel.Children.Clear();
 
-        var filtered = all.Where(e2 => PassesFilters(e2.Session.WhenUtc, e2.ProfileId)).ToList();
+        var filtered = all.Where(entry => PassesFilters(entry.Session.WhenUtc, entry.ProfileId)).ToList();
         // Based on the unfiltered list, because Delete all ignores the filters.
         DeleteAllButton.IsEnabled = all.Count > 0;
 
