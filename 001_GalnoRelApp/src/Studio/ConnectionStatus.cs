@@ -234,8 +234,8 @@ public static class ConnectionStatus
             // Only spares that are not Connected are listed. With the main printer ready and two
             // spares ready, the detail reads "Main · 2 more ready". The reading's state is always
             // the main printer's, whatever the spares show.
-            var spareStates = spare.Select(p => (p, ReadOne(p))).Where(x => x.Item2.Item1 != ConnectionState.Connected)
-                                   .Select(x => $"{x.p.DisplayName}: {x.Item2.Item2}").ToList();
+            var spareStates = spare.Select(p => (p, Reading: ReadOne(p))).Where(x => x.Reading.State != ConnectionState.Connected)
+                                   .Select(x => $"{x.p.DisplayName}: {x.Reading.Detail}").ToList();
             detail += spareStates.Count == 0
                 ? $" · {spare.Count} more ready"
                 : " · " + string.Join(" · ", spareStates);
