@@ -104,7 +104,7 @@ internal sealed class LiveFrameGate
     /// <summary>The first frame to arrive after now, as read from <paramref name="clock"/>.</summary>
     public async Task<byte[]> NextStillAsync(Func<long> clock, CancellationToken ct)
     {
-        var entry = (clock(), new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously));
+        var entry = (AskedAt: clock(), Photo: new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously));
         lock (_lock)
         {
             _stills.Add(entry);
@@ -112,7 +112,7 @@ internal sealed class LiveFrameGate
 
         try
         {
-            return await entry.Item2.Task.WaitAsync(_stillTimeout, ct).ConfigureAwait(false);
+            return await entry.Photo.Task.WaitAsync(_stillTimeout, ct).ConfigureAwait(false);
         }
         catch (TimeoutException)
         {
