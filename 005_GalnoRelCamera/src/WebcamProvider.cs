@@ -394,7 +394,7 @@ public sealed class WebcamProvider : ICameraProvider, ICameraControls, IDisposab
         // Wait out a connect already in flight, bounded - anything else would be a second
         // shutdown hang, which is the one thing this method must not be. Past the bound, or
         // once the process is closing, what is still running is free to finish on its own.
-        var released = _connectGate.Wait(TimeSpan.FromSeconds(10));
+        var entered = _connectGate.Wait(TimeSpan.FromSeconds(10));
         try
         {
             // Dispose only signals the stop and does not wait for it, so shutdown is not held up
@@ -403,7 +403,7 @@ public sealed class WebcamProvider : ICameraProvider, ICameraControls, IDisposab
         }
         finally
         {
-            if (released)
+            if (entered)
             {
                 _connectGate.Release();
             }
