@@ -43,8 +43,8 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
     private const uint CapLiveViewProhibit = 33374;
     private const uint CapLiveViewSelect = 33619;
     private const uint CapCaptureAlt = 34008;
-    private const uint TypeUnsigned = 4;
-    private const uint TypeProcess = 1;
+    private const uint OperationSet = 4;
+    private const uint OperationStart = 1;
     private const uint LiveViewOff = 0;
     private const uint LiveViewReady = 1;
     private const uint LiveViewMonitor = 3;
@@ -300,7 +300,7 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
         camera.Event += OnCameraEvent;
 
         // Ask the camera to deliver shots over USB rather than to the card; a refused write is ignored.
-        if (camera.Supports(CapCaptureDestination, TypeUnsigned))
+        if (camera.Supports(CapCaptureDestination, OperationSet))
         {
             camera.TrySetUnsigned(CapCaptureDestination, 1);
         }
@@ -316,14 +316,14 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
     private void StartLiveView(NikonMaidObject camera)
     {
         LiveViewUnavailable = null;
-        if (!camera.Supports(CapLiveViewOn, TypeUnsigned))
+        if (!camera.Supports(CapLiveViewOn, OperationSet))
         {
             LiveViewUnavailable = "this camera has no live view over USB";
             return;
         }
 
         // Route live view to the monitor where the camera offers the choice.
-        if (camera.Supports(CapLiveViewSelect, TypeUnsigned))
+        if (camera.Supports(CapLiveViewSelect, OperationSet))
         {
             camera.TrySetUnsigned(CapLiveViewSelect, LiveViewSelectMonitor);
         }
@@ -528,7 +528,7 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
                 int startRc = camera.TryStart(CapCapture);
                 // Only a "not supported" result on the first capability tries the alternative
                 // capture capability.
-                if (startRc == ErrorNotSupported && camera.Supports(CapCaptureAlt, TypeProcess))
+                if (startRc == ErrorNotSupported && camera.Supports(CapCaptureAlt, OperationStart))
                 {
                     startRc = camera.TryStart(CapCaptureAlt);
                 }
@@ -822,7 +822,7 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
                 {
                     if (camera != null)
                     {
-                        if (camera.Supports(CapLiveViewOn, TypeUnsigned))
+                        if (camera.Supports(CapLiveViewOn, OperationSet))
                         {
                             camera.TrySetUnsigned(CapLiveViewOn, LiveViewOff);
                         }
