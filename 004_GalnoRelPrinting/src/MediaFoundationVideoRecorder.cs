@@ -209,7 +209,7 @@ public sealed class MediaFoundationVideoRecorder : IVideoRecorder
             {
                 // Read before the microphone stops, so the log compares sound against the pictures
                 // actually taken.
-                var pictures = clock.Elapsed;
+                var pictureTime = clock.Elapsed;
                 Volatile.Write(ref recording, true);
                 try { microphone.Stop(); }
                 catch (Exception) { /* stopping is best effort: the clip finishes either way */ }
@@ -217,10 +217,10 @@ public sealed class MediaFoundationVideoRecorder : IVideoRecorder
                 microphone.Dispose();
 
                 // On a long clip, how far the sound and the pictures drifted apart is worth knowing.
-                if (pictures > TimeSpan.FromSeconds(30))
+                if (pictureTime > TimeSpan.FromSeconds(30))
                 {
                     _log?.Invoke($"Recording timing: sound ran {soundBytes / 96000d:0.000} s " +
-                                 $"against {pictures.TotalSeconds:0.000} s of picture.");
+                                 $"against {pictureTime.TotalSeconds:0.000} s of picture.");
                 }
             }
 
