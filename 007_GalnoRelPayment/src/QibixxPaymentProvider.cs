@@ -209,8 +209,8 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
             }
         }
         DrainStrayBillData(setup);
-        var reply33 = BillCommand("R,33");
-        if (reply33 is null)
+        var pollReply = BillCommand("R,33");
+        if (pollReply is null)
         {
             // Each miss costs BillReplyTimeout plus the poll interval, so ten misses take about
             // nine seconds with the defaults.
@@ -224,7 +224,7 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
         // Clearing is silent. A problem after this one is announced again because it differs from
         // null.
         SetBillProblem(null);
-        foreach (var b in Hex(reply33))
+        foreach (var b in Hex(pollReply))
         {
             HandleBillByte(b, setup);
         }
@@ -1150,7 +1150,7 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
         }
 
         bool paidInCash;
-        bool needReward;
+        bool requestNow;
         lock (_gate)
         {
             // Checked again under _gate, because a newer call may have started during the awaits.
@@ -1171,7 +1171,7 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
             _sale = paidInCash ? Sale.None : Sale.Armed;
             // The amount goes out now when a session is open or the reader takes the
             // price first; otherwise it goes out when a card is presented.
-            needReward = !paidInCash && !stillPending && (_sessionOpen || _priceFirst);
+            requestNow = !paidInCash && !stillPending && (_sessionOpen || _priceFirst);
         }
         EnsureBillLoop();
         if (paidInCash)
@@ -1179,7 +1179,7 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
             // No card sale to run at all: cash paid the whole price.
             _ = Task.Run(() => SessionApproved?.Invoke(this, EventArgs.Empty));
         }
-        else if (needReward)
+        else if (requestNow)
         {
             RequestArmedAmount();
         }
@@ -1594,7 +1594,7 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
         {
             // A card session also counts as the reader being up during bring-up.
             _readerIdle.Set();
-            var reward = false;
+            var announceCard = false;
             var resend = false;
             Sale sale;
             bool beginPending;
@@ -1604,10 +1604,10 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
                 // A card also counts as wanted while a bring-up is still running (_beginPending).
                 // On Castles, CardPresented is raised only once per session; BeginSessionAsync
                 // clears the flag.
-                reward = _sale != Sale.None || _beginPending;
-                if (reward && Castles)
+                announceCard = _sale != Sale.None || _beginPending;
+                if (announceCard && Castles)
                 {
-                    reward = !_castlesCardReported;
+                    announceCard = !_castlesCardReported;
                     _castlesCardReported = true;
                 }
                 // The reader opened a session for a price that went out before the tap. The price
@@ -1622,7 +1622,7 @@ public sealed partial class QibixxPaymentProvider : IPaymentProvider, IPaymentPr
                 sale = _sale;
                 beginPending = _beginPending;
             }
-            if (reward)
+            if (announceCard)
             {
                 CardPresented?.Invoke(this, EventArgs.Empty);
             }
