@@ -137,7 +137,7 @@ public partial class ProfileEditorWindow
         grid.Children.Add(button);
         // A disregarded warning stays listed, dimmed and prefixed, so it can be restored.
         grid.Children.Add(SettingLinks.Fill(
-            FlowText_("", 12, disregarded ? FlowSecondary : OrderWarningInk, false, false),
+            FlowText("", 12, disregarded ? FlowSecondary : OrderWarningInk, false, false),
             disregarded ? "Disregarded: " + warning.Text : warning.Text,
             SettingLinks.NavigatorFor(this)));
 
@@ -179,8 +179,8 @@ public partial class ProfileEditorWindow
 
         var row = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
         AutomationProperties.SetName(row, "Only if");
-        row.Children.Add(FlowText_("ONLY IF", 11, FlowSectionInk, true, false));
-        var note = FlowText_("Skipped when this is not true. The next step still runs.",
+        row.Children.Add(FlowText("ONLY IF", 11, FlowSectionInk, true, false));
+        var note = FlowText("Skipped when this is not true. The next step still runs.",
             11.5, FlowSecondary, false, false);
         note.Margin = new Thickness(0, 0, 0, 6);
         row.Children.Add(note);
@@ -258,7 +258,7 @@ public partial class ProfileEditorWindow
         var ifButton = new Button
         {
             Style = (Style)FlowStyles["Flow.AddButton"],
-            Content = FlowText_("+ If / Otherwise", 12, FlowSecondary, false, false),
+            Content = FlowText("+ If / Otherwise", 12, FlowSecondary, false, false),
             Margin = new Thickness(6, 0, 0, 0),
             Padding = new Thickness(12, 0, 12, 0),
             ToolTip = "Steps that run only when a check is true, and others for when it is not",
@@ -289,7 +289,7 @@ public partial class ProfileEditorWindow
         var button = new Button
         {
             Style = (Style)FlowStyles["Flow.AddButton"],
-            Content = FlowText_(text, 12, FlowSecondary),
+            Content = FlowText(text, 12, FlowSecondary),
             Margin = margin,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(12, 0, 12, 0),
@@ -315,9 +315,9 @@ public partial class ProfileEditorWindow
         int lo, int hi, List<Action> refreshers)
     {
         var action = list[index];
-        var name = FlowText_("", 13, FlowText, bold: true);
-        var detail = FlowText_("", 11.5, FlowSecondary);
-        var chipText = FlowText_("", 11, FlowChipInk);
+        var name = FlowText("", 13, FlowTextInk, bold: true);
+        var detail = FlowText("", 11.5, FlowSecondary);
+        var chipText = FlowText("", 11, FlowChipInk);
         var chip = new Border
         {
             Background = FlowChipGround, CornerRadius = new CornerRadius(8), Padding = new Thickness(6, 1, 6, 2),
@@ -472,9 +472,9 @@ public partial class ProfileEditorWindow
             Padding = new Thickness(6, 1, 6, 2),
             Margin = new Thickness(0, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center,
-            Child = FlowText_(label, 11, Brushes.White, true, true),
+            Child = FlowText(label, 11, Brushes.White, true, true),
         });
-        blockBadge.Children.Add(FlowText_("If / Otherwise", 13, FlowText, true, false));
+        blockBadge.Children.Add(FlowText("If / Otherwise", 13, FlowTextInk, true, false));
         header.Children.Add(blockBadge);
         stack.Children.Add(new Border
         {
@@ -523,7 +523,7 @@ public partial class ProfileEditorWindow
                 DockPanel.SetDock(removeBranch, Dock.Right);
                 testRow.Children.Add(removeBranch);
             }
-            var caption_ = FlowText_(caption, 10.5, FlowSectionInk, true, true);
+            var caption_ = FlowText(caption, 10.5, FlowSectionInk, true, true);
             caption_.Margin = new Thickness(0, 0, 8, 0);
             testRow.Children.Add(caption_);
 
@@ -533,7 +533,7 @@ public partial class ProfileEditorWindow
                 // The test, folded to its sentence: a quiet row that
                 // opens the editor when clicked, so the rail stays about
                 // the steps rather than about tuning a check.
-                var sentence = FlowText_("", 12.5, FlowText, false, false);
+                var sentence = FlowText("", 12.5, FlowTextInk, false, false);
                 var chevron = new TextBlock
                 {
                     FontFamily = Glyphs,
@@ -594,7 +594,7 @@ public partial class ProfileEditorWindow
             }
             else
             {
-                testRow.Children.Add(FlowText_(
+                testRow.Children.Add(FlowText(
                     isOtherwise ? "When nothing above is true" : "Always",
                     12, FlowSecondary, false, false));
                 branchBox.Children.Add(testRow);
@@ -627,7 +627,7 @@ public partial class ProfileEditorWindow
         var addBranch = new Button
         {
             Style = (Style)FlowStyles["Flow.AddButton"],
-            Content = FlowText_("+ Otherwise if", 12, FlowSecondary, false, false),
+            Content = FlowText("+ Otherwise if", 12, FlowSecondary, false, false),
             Padding = new Thickness(12, 0, 12, 0),
             Margin = new Thickness(0, 0, 6, 0),
             ToolTip = "Another test, tried when the ones above are not true",
@@ -649,7 +649,7 @@ public partial class ProfileEditorWindow
             var addElse = new Button
             {
                 Style = (Style)FlowStyles["Flow.AddButton"],
-                Content = FlowText_("+ Otherwise", 12, FlowSecondary, false, false),
+                Content = FlowText("+ Otherwise", 12, FlowSecondary, false, false),
                 Padding = new Thickness(12, 0, 12, 0),
                 ToolTip = "Steps for when none of the tests above is true",
             };

@@ -297,7 +297,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     {
         var open = expanded;
         var chevron = new TextBlock { FontFamily = Glyphs, FontSize = 10, Foreground = FlowMuted, VerticalAlignment = VerticalAlignment.Center };
-        var title = FlowText_(header, 12.5, FlowText, bold: true);
+        var title = FlowText(header, 12.5, FlowTextInk, bold: true);
         var row = new DockPanel { LastChildFill = true };
         DockPanel.SetDock(chevron, Dock.Right);
         row.Children.Add(chevron);

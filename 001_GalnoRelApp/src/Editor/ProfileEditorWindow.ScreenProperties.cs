@@ -352,7 +352,7 @@ namespace GalnoRel.App.Editor;
 	        // padding.
 	        var first = host.Children.Count == 0;
 	        var card = new StackPanel();
-	        card.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, FontSize = 15, Foreground = FlowText, TextWrapping = TextWrapping.Wrap });
+	        card.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, FontSize = 15, Foreground = FlowTextInk, TextWrapping = TextWrapping.Wrap });
 	        if (subtitle is not null)
 	        {
 	            card.Children.Add(new TextBlock { Text = subtitle, TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = FlowSecondary, Margin = new Thickness(0, 2, 0, 0) });
@@ -487,7 +487,7 @@ namespace GalnoRel.App.Editor;
 	            {
 	                if (tab.Header is TextBlock label)
 	                {
-	                    label.Foreground = tab.IsSelected ? FlowText : FlowSecondary;
+	                    label.Foreground = tab.IsSelected ? FlowTextInk : FlowSecondary;
 	                    label.FontWeight = tab.IsSelected ? FontWeights.SemiBold : FontWeights.Normal;
 	                    System.Windows.Automation.AutomationProperties.SetName(tab, label.Text);
 	                }

@@ -30,7 +30,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
     private static readonly System.Windows.Media.Brush FlowLineOpen = Frozen(132, 173, 255);
     private static readonly System.Windows.Media.Brush FlowDivider = Frozen(234, 236, 240);
     private static readonly System.Windows.Media.Brush FlowRail = Frozen(228, 231, 236);
-    private static readonly System.Windows.Media.Brush FlowText = Frozen(16, 24, 40);
+    private static readonly System.Windows.Media.Brush FlowTextInk = Frozen(16, 24, 40);
     private static readonly System.Windows.Media.Brush FlowSecondary = Frozen(102, 112, 133);
     private static readonly System.Windows.Media.Brush FlowMuted = Frozen(102, 112, 133);
     private static readonly System.Windows.Media.Brush FlowSectionInk = Frozen(71, 84, 103);
@@ -79,7 +79,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(8, 3, 8, 3),
             Margin = new Thickness(0, 0, 4, 4),
-            Child = FlowText_(text, 11.5, here ? FlowAccentInk : Frozen(52, 64, 84), here, false),
+            Child = FlowText(text, 11.5, here ? FlowAccentInk : Frozen(52, 64, 84), here, false),
         });
     }
 

@@ -410,11 +410,11 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             }
             return label;
         }
-        panel.Children.Add(FlowText_(StepLabel(), 11, FlowMuted, bold: false, caps: true));
+        panel.Children.Add(FlowText(StepLabel(), 11, FlowMuted, bold: false, caps: true));
 
         // Falls back to the id when the name is blank, so the heading is never empty.
         string ScreenName(Screen s) => string.IsNullOrWhiteSpace(s.Name) ? s.Id : s.Name;
-        var name = FlowText_(ScreenName(screen), 18, FlowText, bold: false, caps: false);
+        var name = FlowText(ScreenName(screen), 18, FlowTextInk, bold: false, caps: false);
         name.FontWeight = FontWeights.SemiBold;
         name.Margin = new Thickness(0, 2, 0, 8);
         panel.Children.Add(name);
@@ -431,7 +431,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     CornerRadius = new CornerRadius(10),
                     Padding = new Thickness(8, 3, 8, 3),
                     Margin = new Thickness(0, 0, 4, 4),
-                    Child = FlowText_(text, 11.5, current ? FlowAccentInk : Frozen(52, 64, 84), bold: current, caps: false)
+                    Child = FlowText(text, 11.5, current ? FlowAccentInk : Frozen(52, 64, 84), bold: current, caps: false)
                 });
             }
             void Arrow() => path.Children.Add(new TextBlock
@@ -546,8 +546,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             Text = "\uE72C", FontFamily = Glyphs, FontSize = 12, Foreground = FlowAccentInk,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0),
         });
-        heading.Children.Add(FlowText_("FOR EVERY PHOTO", 11.5, FlowAccentInk, bold: true));
-        var tag = FlowText_("repeats", 11, FlowMuted, caps: true);
+        heading.Children.Add(FlowText("FOR EVERY PHOTO", 11.5, FlowAccentInk, bold: true));
+        var tag = FlowText("repeats", 11, FlowMuted, caps: true);
         tag.SetValue(DockPanel.DockProperty, Dock.Right);
         heading.Children.Add(tag);
         stack.Children.Add(heading);
@@ -582,10 +582,10 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         dot.VerticalAlignment = VerticalAlignment.Center;
         heading.Children.Add(dot);
 
-        var headingText = FlowText_(title, 11.5, FlowSectionInk, bold: true, caps: false);
+        var headingText = FlowText(title, 11.5, FlowSectionInk, bold: true, caps: false);
         heading.Children.Add(headingText);
 
-        var tagText = FlowText_(tag, 11, FlowMuted, bold: false, caps: true);
+        var tagText = FlowText(tag, 11, FlowMuted, bold: false, caps: true);
         tagText.SetValue(DockPanel.DockProperty, Dock.Right);
         heading.Children.Add(tagText);
         section.Children.Add(heading);

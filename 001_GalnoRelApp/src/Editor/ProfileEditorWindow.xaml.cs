@@ -28,12 +28,12 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             new TextBlock { Text = glyph, FontFamily = Glyphs, FontSize = 13,
                 Foreground = FlowMuted, Margin = new Thickness(0, 0, 8, 0),
                 VerticalAlignment = VerticalAlignment.Center },
-            FlowText_(title, 11.5, FlowSectionInk, bold: true),
+            FlowText(title, 11.5, FlowSectionInk, bold: true),
         },
     };
 
     // Text wherever this window puts some, in whichever family it is drawing with now.
-    private static TextBlock FlowText_(string text, double size, Brush ink, bool bold = false, bool mono = false, bool caps = false) =>
+    private static TextBlock FlowText(string text, double size, Brush ink, bool bold = false, bool mono = false, bool caps = false) =>
         new()
         {
             Text = caps ? text.ToUpperInvariant() : text, FontSize = size, Foreground = ink,
@@ -362,7 +362,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         var host = new StackPanel();
         AutomationProperties.SetName(host, "Rule");
         // The words of a link-like button, and the button itself.
-        TextBlock Picked(string text) => FlowText_(text, 12, FlowAccentInk);
+        TextBlock Picked(string text) => FlowText(text, 12, FlowAccentInk);
         System.Windows.Controls.Button Button(UIElement content, string name, RoutedEventHandler click)
         {
             var button = new System.Windows.Controls.Button { Content = content, Style = (Style)FlowStyles["Flow.RowButton"], Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(0, 0, 8, 0) };
@@ -398,7 +398,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         {
             var line = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
             if (rule.Checks.Count < 2) return line;
-            line.Children.Add(FlowText_("Run when", 12, FlowSectionInk));
+            line.Children.Add(FlowText("Run when", 12, FlowSectionInk));
             var all = new ComboBox { Margin = new Thickness(6, 0, 6, 0), MinWidth = 70 };
             all.Items.Add(new ComboBoxItem { Content = "all", Tag = RuleMatch.All });
             all.Items.Add(new ComboBoxItem { Content = "any", Tag = RuleMatch.Any });
@@ -413,7 +413,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 }
             };
             line.Children.Add(all);
-            line.Children.Add(FlowText_("of these are true", 12, FlowSectionInk));
+            line.Children.Add(FlowText("of these are true", 12, FlowSectionInk));
             return line;
         }
 
@@ -503,11 +503,11 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             value.Children.Add(ValueEditor(check, false));
             if (check.Op == CheckOp.Between)
             {
-                value.Children.Add(FlowText_("and", 11.5, FlowSecondary));
+                value.Children.Add(FlowText("and", 11.5, FlowSecondary));
                 value.Children.Add(ValueEditor(check, true));
             }
             if (check.Subject == CheckSubject.TimeOfDay)
-                value.Children.Add(FlowText_("Like 17:00 or 5:00 pm. Between can run past midnight.", 11, FlowSecondary));
+                value.Children.Add(FlowText("Like 17:00 or 5:00 pm. Between can run past midnight.", 11, FlowSecondary));
             Grid.SetColumn(value, 1);
             compare.Children.Add(value);
         }
