@@ -484,7 +484,7 @@ public partial class ProfileEditorWindow
             Child = header,
         });
 
-        var teaching = false; // set once the block has its Otherwise
+        var hasOtherwise = false; // set once the block has its Otherwise
         // This is the index of the branch being pretended, or null when none is.
         var pretend = PretendBranch(list, start);
         for (var b = 0; b < block.Heads.Count; b++)
@@ -496,7 +496,7 @@ public partial class ProfileEditorWindow
             // one. For example, heads at 3 and 7 with end 10 give bodies 3..6 and 7..9.
             var bodyEnd = b + 1 < block.Heads.Count ? block.Heads[b + 1] : end;
             var isOtherwise = branchHead.Type == ActionType.Otherwise;
-            teaching |= isOtherwise;
+            hasOtherwise |= isOtherwise;
 
             var caption = b == 0 ? "IF" : isOtherwise ? "OTHERWISE" : "OTHERWISE IF";
             var branchName = label + " › " + (b == 0 ? "Then" : isOtherwise ? "Otherwise" : "Otherwise if");
@@ -523,9 +523,9 @@ public partial class ProfileEditorWindow
                 DockPanel.SetDock(removeBranch, Dock.Right);
                 testRow.Children.Add(removeBranch);
             }
-            var caption_ = FlowText(caption, 10.5, FlowSectionInk, true, true);
-            caption_.Margin = new Thickness(0, 0, 8, 0);
-            testRow.Children.Add(caption_);
+            var captionText = FlowText(caption, 10.5, FlowSectionInk, true, true);
+            captionText.Margin = new Thickness(0, 0, 8, 0);
+            testRow.Children.Add(captionText);
 
             var when = branchHead.When;
             if (when != null)
@@ -644,7 +644,7 @@ public partial class ProfileEditorWindow
         };
         links.Children.Add(addBranch);
         // The Otherwise button is offered only while no branch is an Otherwise.
-        if (!teaching)
+        if (!hasOtherwise)
         {
             var addElse = new Button
             {
