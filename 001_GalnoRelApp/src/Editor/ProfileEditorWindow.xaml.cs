@@ -256,11 +256,11 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
         // Caps at the profile's own count, so a pretend night is one the operator
         // could actually book, and so a long strip does not open a long list.
-        var guestMax = Math.Max(1, (from c in CaptureModes.AllKinds.Select(Settings)
+        var photoMax = Math.Max(1, (from c in CaptureModes.AllKinds.Select(Settings)
                                         where c.Enabled select c.FrameCount).DefaultIfEmpty(_profile.Session.PhotoCount).Max());
         AddPretend("Photo", Options(
-            Enumerable.Range(1, Math.Min(guestMax, 12)).Select(n => (n, n.ToString(CultureInfo.InvariantCulture))),
-            Math.Min(_pretendPhoto, guestMax), n => _pretendPhoto = n));
+            Enumerable.Range(1, Math.Min(photoMax, 12)).Select(n => (n, n.ToString(CultureInfo.InvariantCulture))),
+            Math.Min(_pretendPhoto, photoMax), n => _pretendPhoto = n));
         AddPretend("Session", Options(
             CaptureModes.AllKinds.Select(k => (k, RuleText.KindName(k))), _pretendKind, k => _pretendKind = k));
         AddPretend("Tonight", Options(
@@ -362,7 +362,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         var host = new StackPanel();
         AutomationProperties.SetName(host, "Rule");
         // The words of a link-like button, and the button itself.
-        TextBlock Picked(string text) => FlowText(text, 12, FlowAccentInk);
+        TextBlock LinkText(string text) => FlowText(text, 12, FlowAccentInk);
         System.Windows.Controls.Button Button(UIElement content, string name, RoutedEventHandler click)
         {
             var button = new System.Windows.Controls.Button { Content = content, Style = (Style)FlowStyles["Flow.RowButton"], Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(0, 0, 8, 0) };
@@ -380,8 +380,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             host.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0),
                 Children =
                 {
-                    Button(Picked("+ Add a check"), "Add a check", (_, _) => { rule.Checks.Add(NewCheck(rule.Checks.LastOrDefault()?.Subject ?? CheckSubject.SessionKind)); Redraw(); }),
-                    Button(Picked("Remove the rule"), "Remove the rule", (_, _) => { if (canEmpty) emptied(); }),
+                    Button(LinkText("+ Add a check"), "Add a check", (_, _) => { rule.Checks.Add(NewCheck(rule.Checks.LastOrDefault()?.Subject ?? CheckSubject.SessionKind)); Redraw(); }),
+                    Button(LinkText("Remove the rule"), "Remove the rule", (_, _) => { if (canEmpty) emptied(); }),
                 },
             });
         }
