@@ -213,21 +213,21 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         };
 
         // The whole row is one flat button: a click selects the element.
-        var label = FlatButton.Wrap(row, () =>
+        var rowButton = FlatButton.Wrap(row, () =>
         {
             SelectElement(screen, element);
             FocusCanvas();
         }, element.Name);
-        label.AllowDrop = true;
+        rowButton.AllowDrop = true;
 
         // The press position is kept so a drag only starts once the pointer
         // has moved past a small threshold.
         Point? pressedAt = null;
-        label.PreviewMouseLeftButtonDown += (_, e) =>
+        rowButton.PreviewMouseLeftButtonDown += (_, e) =>
         {
-            pressedAt = e.GetPosition(label);
+            pressedAt = e.GetPosition(rowButton);
         };
-        label.PreviewMouseMove += (_, e) =>
+        rowButton.PreviewMouseMove += (_, e) =>
         {
             // Having no press point means either no press began on this row or a drag has already
             // started from it.
@@ -235,7 +235,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             {
                 return;
             }
-            var moved = e.GetPosition(label) - start;
+            var moved = e.GetPosition(rowButton) - start;
             // A move under 6 units on both axes still counts as a click. For example, a move of
             // (4, 5) selects the row, while (0, 7) starts a drag.
             if (System.Math.Abs(moved.Y) < 6 && System.Math.Abs(moved.X) < 6)
@@ -245,12 +245,12 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             // The press point is cleared before the drag starts, so moves during the drag cannot
             // start a second one.
             pressedAt = null;
-            label.ReleaseMouseCapture();
+            rowButton.ReleaseMouseCapture();
             // Ghost the row while it is being dragged.
             row.Opacity = 0.5;
             try
             {
-                DragDrop.DoDragDrop(label, new DataObject(LayerDragFormat, key), DragDropEffects.Move);
+                DragDrop.DoDragDrop(rowButton, new DataObject(LayerDragFormat, key), DragDropEffects.Move);
             }
             finally
             {
@@ -259,8 +259,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                 row.Opacity = 1;
             }
         };
-        label.PreviewMouseLeftButtonUp += (_, _) => pressedAt = null;
-        label.DragOver += (_, e) =>
+        rowButton.PreviewMouseLeftButtonUp += (_, _) => pressedAt = null;
+        rowButton.DragOver += (_, e) =>
         {
             e.Effects = e.Data.GetDataPresent(LayerDragFormat) ? DragDropEffects.Move : DragDropEffects.None;
             // Only layer drags get the accent border. Any other data is refused and leaves the row
@@ -271,8 +271,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             }
             e.Handled = true;
         };
-        label.DragLeave += (_, _) => row.BorderBrush = Brushes.Transparent;
-        label.Drop += (_, e) =>
+        rowButton.DragLeave += (_, _) => row.BorderBrush = Brushes.Transparent;
+        rowButton.Drop += (_, e) =>
         {
             row.BorderBrush = Brushes.Transparent;
             // Dropping a row onto itself changes nothing.
@@ -296,7 +296,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             ShowScreenProperties(screen);
             e.Handled = true;
         };
-        return label;
+        return rowButton;
     }
 
     private void MoveLayer(Screen screen, string key, int direction, ScreenElement element)
@@ -310,9 +310,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
 
     private void SelectElement(Screen screen, ScreenElement element)
     {
-        if (element.Hotspot is { } at)
+        if (element.Hotspot is { } hotspot)
         {
-            SelectHotspot(at);
+            SelectHotspot(hotspot);
         }
         else if (element.Asset is { } image)
         {
@@ -322,9 +322,9 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         {
             SelectText(screen, words);
         }
-        else if (element.Overlay is { } shape)
+        else if (element.Overlay is { } overlay)
         {
-            SelectOverlay(screen, shape);
+            SelectOverlay(screen, overlay);
         }
         else if (element.PhotoPane is { } photo)
         {
