@@ -154,12 +154,12 @@ namespace GalnoRel.App.Editor
         private Button BuildMoveButton(List<BoothAction> owningList, int index, bool up, Action rebuild,
             int lo = 0, int hi = int.MaxValue)
         {
-            var (gStart, gEnd) = StepBlocks.SpanAt(owningList, index);
-            var (bStart, bEnd) = StepBlocks.UnitAt(owningList, index);
+            var (spanStart, spanEnd) = StepBlocks.SpanAt(owningList, index);
+            var (unitStart, unitEnd) = StepBlocks.UnitAt(owningList, index);
             // A step moves as a whole unit, from UnitAt, and must stay inside both its span and
             // the lo..hi window. For example, with lo = 0, span start 2 and unit start 2, moving
             // up needs 1 >= 2, so the button is disabled.
-            var can = up ? bStart - 1 >= Math.Max(lo, gStart) : bEnd + 1 <= Math.Min(hi, gEnd);
+            var can = up ? unitStart - 1 >= Math.Max(lo, spanStart) : unitEnd + 1 <= Math.Min(hi, spanEnd);
             var button = new Button
             {
                 Content = up ? "▲" : "▼",
