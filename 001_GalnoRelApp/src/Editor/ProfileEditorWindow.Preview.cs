@@ -51,10 +51,10 @@ public partial class ProfileEditorWindow
             var videoPath = Path.Combine(_profileDirectory, screen.BackgroundImage);
             if (File.Exists(videoPath))
             {
-                var early = _artwork.LoadVideoFrame(videoPath);
-                if (early != null)
+                var frame = _artwork.LoadVideoFrame(videoPath);
+                if (frame != null)
                 {
-                    BackgroundImage.Source = early;
+                    BackgroundImage.Source = frame;
                     isVideo = true;
                 }
             }
@@ -106,7 +106,7 @@ public partial class ProfileEditorWindow
         if (!screen.PreConfigured)
         {
             // The overlays this screen shows.
-            foreach (var asset in screen.Overlays) AddOverlayVisual(screen, asset);
+            foreach (var overlay in screen.Overlays) AddOverlayVisual(screen, overlay);
 
             // The exit button is not among the elements; it is added below on its own.
             foreach (var element in PluginGates.Shown(ScreenElements.Of(screen)))
@@ -211,9 +211,9 @@ public partial class ProfileEditorWindow
         try
         {
             // The step is matched within 0.001. If no item matches, the current step stays picked.
-            var index = SnapCombo.Items.Cast<ComboBoxItem>().FirstOrDefault(item =>
+            var savedStep = SnapCombo.Items.Cast<ComboBoxItem>().FirstOrDefault(item =>
                 item.Tag is string s && double.TryParse(s, out var p) && Math.Abs(p - prefs.ScreenSnapPixels) < 0.001);
-            if (index != null) SnapCombo.SelectedItem = index;
+            if (savedStep != null) SnapCombo.SelectedItem = savedStep;
             GridCheck.IsChecked = prefs.ScreenGrid;
             RealSizeCheck.IsChecked = prefs.ShowAtPanelSize;
         }
