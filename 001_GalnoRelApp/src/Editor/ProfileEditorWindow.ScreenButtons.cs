@@ -105,10 +105,10 @@ public partial class ProfileEditorWindow
     {
         // True only for the ready-made gallery. With no screen it is false, and both buttons still
         // stay off.
-        var picked = screen?.PreConfigured ?? false;
-        SetStartButton.IsEnabled = screen is not null && !picked;
-        RemoveScreenButton.IsEnabled = screen is not null && !picked;
-        SetStartButton.ToolTip = picked ? "The ready-made gallery cannot be the start screen." : "Make the selected screen the one the booth opens on.";
-        RemoveScreenButton.ToolTip = picked ? "The ready-made gallery cannot be removed here. Turn it off under Guest gallery." : null;
+        var readyMade = screen?.PreConfigured ?? false;
+        SetStartButton.IsEnabled = screen is not null && !readyMade;
+        RemoveScreenButton.IsEnabled = screen is not null && !readyMade;
+        SetStartButton.ToolTip = readyMade ? "The ready-made gallery cannot be the start screen." : "Make the selected screen the one the booth opens on.";
+        RemoveScreenButton.ToolTip = readyMade ? "The ready-made gallery cannot be removed here. Turn it off under Guest gallery." : null;
     }
 }

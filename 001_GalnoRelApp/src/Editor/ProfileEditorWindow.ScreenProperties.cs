@@ -249,12 +249,12 @@ namespace GalnoRel.App.Editor;
 	            }
 	            // Ready-made screens are built by the booth from its settings, so they come
 	            // after the others, named for what they are.
-	            foreach (var plated in _profile.PreConfiguredScreens)
+	            foreach (var readyMade in _profile.PreConfiguredScreens)
 	            {
 	                combo.Items.Add(new ComboBoxItem
 	                {
-	                    Content = $"{plated.Name} ({plated.Id})  ·  ready-made",
-	                    Tag = plated.Id,
+	                    Content = $"{readyMade.Name} ({readyMade.Id})  ·  ready-made",
+	                    Tag = readyMade.Id,
 	                    ToolTip = "The booth's own gallery screen, set up under Guest gallery.",
 	                });
 	            }
@@ -299,7 +299,7 @@ namespace GalnoRel.App.Editor;
 	    private FrameworkElement BuildRecordAudioEditor(BoothAction action)
 	    {
 	        var panel = new StackPanel();
-	        void SetAction(BoothAction step, int length) { step.Seconds = length; MarkEdited(); }
+	        void SetSeconds(BoothAction step, int length) { step.Seconds = length; MarkEdited(); }
 
 	        // Seconds of zero or less means recording runs until a stop step, so the two radio
 	        // buttons follow the sign of Seconds.
@@ -317,8 +317,8 @@ namespace GalnoRel.App.Editor;
 	        row.Children.Add(new TextBlock { Text = " seconds", VerticalAlignment = VerticalAlignment.Center });
 
 	        // An existing positive time is kept. Only an untimed step gets 30.
-	        timed.Checked += (_, _) => { row.IsEnabled = true; if (action.Seconds <= 0) SetAction(action, 30); };
-	        untilStop.Checked += (_, _) => { row.IsEnabled = false; SetAction(action, 0); };
+	        timed.Checked += (_, _) => { row.IsEnabled = true; if (action.Seconds <= 0) SetSeconds(action, 30); };
+	        untilStop.Checked += (_, _) => { row.IsEnabled = false; SetSeconds(action, 0); };
 	        seconds.TextChanged += (_, _) =>
 	        {
 	            // Typing while "until stop" is ticked must not turn the step back into a timed
@@ -327,7 +327,7 @@ namespace GalnoRel.App.Editor;
 	            var value = int.TryParse(seconds.Text.Trim(), out var typed) ? Math.Max(5, typed).ToString() : "";
 	            // An empty result leaves Seconds as it is. Equal values are skipped so no
 	            // redundant edit is recorded.
-	            if (value.Length > 0 && action.Seconds != int.Parse(value)) SetAction(action, int.Parse(value));
+	            if (value.Length > 0 && action.Seconds != int.Parse(value)) SetSeconds(action, int.Parse(value));
 	        };
 	        seconds.LostFocus += (_, _) => { if (timed.IsChecked == true) seconds.Text = action.Seconds.ToString(); };
 
