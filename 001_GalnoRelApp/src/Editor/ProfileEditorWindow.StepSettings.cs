@@ -28,11 +28,11 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
             case ActionType.AskToConfirm:
                 {
                     // The words on the two buttons, like Do you want to retake, so the question reads in plain speech.
-                    BoothAction ya = action;
+                    BoothAction confirmStep = action;
                     // The ??= gives a yes/no step that has no prompt a new one whose cancel word
                     // is "No". That happens as soon as the editor is opened, before anything is
                     // edited.
-                    return BuildPopupWordsEditor(ya.Number ??= new NumberPrompt { CancelText = "No" }, "Are you sure?", "Yes", "No", withTimeout: true);
+                    return BuildPopupWordsEditor(confirmStep.Number ??= new NumberPrompt { CancelText = "No" }, "Are you sure?", "Yes", "No", withTimeout: true);
                 }
 
             case ActionType.SaveValue:
@@ -142,8 +142,8 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
                     // host makes does.
                     combo.SelectionChanged += (_, _) => { action.Target = (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? ""; MarkEdited(); };
                     panel.Children.Add(combo);
-                    Profile? ai = _profile;
-                    if (ai != null && !ai.Ai.Enabled)
+                    Profile? profile = _profile;
+                    if (profile != null && !profile.Ai.Enabled)
                         panel.Children.Add(new TextBlock { Text = "AI is off under AI Setup, so this gives plain photos until it is turned on.", TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Gray, FontSize = 11, MaxWidth = 300, Margin = new Thickness(0, 4, 0, 0) });
                     return panel;
                 }

@@ -239,7 +239,7 @@ public partial class ProfileEditorWindow : Window, IColorPickerHost
         refresh();
         source.SelectionChanged += (_, _) =>
         {
-            if (source.SelectedItem is ComboBoxItem { Tag: string own } && own == "\u0001this-number")
+            if (source.SelectedItem is ComboBoxItem { Tag: string tag } && tag == "\u0001this-number")
             {
                 fromValue = "";
                 number.Visibility = Visibility.Visible;
