@@ -502,14 +502,14 @@ public partial class ScreenPreviewWindow : Window
 
         LayoutRegion region = overlay.Region ?? LayoutRegion.Full();
         // Opacity outside 0 to 1 is pulled back in: 1.5 shows as 1, -0.2 as 0.
-        double optionOpacity = Math.Clamp(overlay.Opacity, 0, 1);
+        double opacity = Math.Clamp(overlay.Opacity, 0, 1);
         try
         {
             // A kind other than GIF or still image shows nothing, both having been cleared above.
             if (ScreenMedia.KindOf(overlay.Path) == ScreenMediaKind.AnimatedGif)
             {
                 _overlayGif ??= new AnimatedGifPlayer(OverlayGifImage);
-                OverlayGifImage.Opacity = optionOpacity;
+                OverlayGifImage.Opacity = opacity;
                 OverlayGifImage.Tag = region;
                 OverlayGifImage.Visibility = Visibility.Visible;
                 _overlayGif.Play(path);
@@ -517,7 +517,7 @@ public partial class ScreenPreviewWindow : Window
             else if (ScreenMedia.KindOf(overlay.Path) == ScreenMediaKind.Image)
             {
                 OverlayImage.Source = LoadStill(path);
-                OverlayImage.Opacity = optionOpacity;
+                OverlayImage.Opacity = opacity;
                 OverlayImage.Tag = region;
                 OverlayImage.Visibility = Visibility.Visible;
             }
@@ -882,8 +882,8 @@ public partial class ScreenPreviewWindow : Window
 
                 // No amount, zero or a negative amount all read as asking for payment with no
                 // figure.
-                decimal amount2 = action.Amount is > 0 ? action.Amount.Value : 0m;
-                Toast(amount2 > 0 ? $"This button asks for {amount2:C}" : "This button asks for payment",
+                decimal fixedAmount = action.Amount is > 0 ? action.Amount.Value : 0m;
+                Toast(fixedAmount > 0 ? $"This button asks for {fixedAmount:C}" : "This button asks for payment",
                     then + "the card reader would arm and wait for a tap.");
                 break;
             }
