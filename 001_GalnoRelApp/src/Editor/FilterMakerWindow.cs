@@ -184,17 +184,17 @@ internal sealed class FilterMakerWindow : Window
     {
         var panel = new DockPanel { Margin = new Thickness(18) };
 
-        var tones = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
+        var top = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
         var viewRow = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var name in new[] { "After", "Before", "Side by side" })
         {
-            var chosen = new RadioButton { Content = name, GroupName = "view", IsChecked = name == _view, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
-            chosen.Checked += (_, _) => { _view = name; LayOutPictures(); };
-            viewRow.Children.Add(chosen);
+            var choice = new RadioButton { Content = name, GroupName = "view", IsChecked = name == _view, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
+            choice.Checked += (_, _) => { _view = name; LayOutPictures(); };
+            viewRow.Children.Add(choice);
         }
-        tones.Children.Add(viewRow);
-        DockPanel.SetDock(tones, Dock.Top);
-        panel.Children.Add(tones);
+        top.Children.Add(viewRow);
+        DockPanel.SetDock(top, Dock.Top);
+        panel.Children.Add(top);
 
         var bottom = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
         var pick = new Button { Content = "Choose a photo", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 8, 0) };
