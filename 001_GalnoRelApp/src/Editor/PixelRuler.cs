@@ -71,7 +71,7 @@ internal sealed class PixelRuler : FrameworkElement
             if (candidate * _scale >= 60) { break; }
         }
         double minor = major / 5.0;
-        double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
 
         // The 0.01 slack keeps the tick at the photo's far edge.
         for (double value = 0; value <= _length + 0.01; value += minor)
@@ -104,7 +104,7 @@ internal sealed class PixelRuler : FrameworkElement
                 int number = (int)value;
                 var label = new FormattedText(
                     number.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture,
-                    FlowDirection.LeftToRight, Face, 9, Ink, dpi);
+                    FlowDirection.LeftToRight, Face, 9, Ink, pixelsPerDip);
                 if (Horizontal)
                 {
                     dc.DrawText(label, new Point(coordinate + 3, 1));
