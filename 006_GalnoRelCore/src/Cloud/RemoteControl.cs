@@ -25,7 +25,7 @@ public sealed class SignedCommandGuard
     public static readonly TimeSpan LockFor = TimeSpan.FromMinutes(30);
 
     private DateTime _lockedUntilUtc = DateTime.MinValue;
-    private int _bad;
+    private int _failures;
 
     public bool LockedOut(DateTime nowUtc) => nowUtc < _lockedUntilUtc;
 
@@ -33,12 +33,12 @@ public sealed class SignedCommandGuard
     {
         // The fifth failure starts the lockout and clears the count, so after 30 minutes there are
         // another five tries.
-        if (++_bad < Tries) return;
-        _bad = 0;
+        if (++_failures < Tries) return;
+        _failures = 0;
         _lockedUntilUtc = nowUtc + LockFor;
     }
 
-    public void Good() => _bad = 0;
+    public void Good() => _failures = 0;
 }
 
 /// <summary>
