@@ -101,11 +101,11 @@ public static class IosPublisher
 
         // A fresh name per call keeps concurrent publishes from sharing a temp file.
         var temp = Path.Combine(Path.GetTempPath(), $"vxp-{Guid.NewGuid():N}.vbprofile");
-        byte[] sealed_;
+        byte[] sealedPackage;
         try
         {
             ProfilePackage.Export(profileDirectory, temp, true);
-            sealed_ = IosCrypto.Seal(key, await File.ReadAllBytesAsync(temp, ct));
+            sealedPackage = IosCrypto.Seal(key, await File.ReadAllBytesAsync(temp, ct));
         }
         finally
         {
@@ -117,10 +117,10 @@ public static class IosPublisher
         var file = $"{Folder(profile.Id)}v{next}.vbp";
         // Each version file is written once under a new number, which is what lets it be cached as
         // immutable.
-        await storage.PutAsync(file, sealed_, "application/octet-stream",
+        await storage.PutAsync(file, sealedPackage, "application/octet-stream",
             "public, max-age=31536000, immutable", ct);
 
-        var version = new IosVersion(next, file, IosCrypto.Sha256Hex(sealed_), sealed_.Length,
+        var version = new IosVersion(next, file, IosCrypto.Sha256Hex(sealedPackage), sealedPackage.Length,
             DateTime.UtcNow, notes.Trim());
         versions.Add(version);
         await WriteListsAsync(storage, profile.Id, versions, version, ct);
