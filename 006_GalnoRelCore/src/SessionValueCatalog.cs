@@ -173,8 +173,8 @@ public static class SessionValueCatalog
                             // Every ask-for-number action adds to "number", so it collects the
                             // offers of all of them.
                             Add("number", offered, place, isNumber: true);
-                            if (CleanName(prompt.SaveAs) is { Length: > 0 } as_)
-                                Add(as_, offered, place, isNumber: true);
+                            if (CleanName(prompt.SaveAs) is { Length: > 0 } savedAs)
+                                Add(savedAs, offered, place, isNumber: true);
                         }
 
                         break;
@@ -187,19 +187,19 @@ public static class SessionValueCatalog
                 if (CleanName(field.Id) is not { Length: > 0 } answer)
                     continue;
 
-                var where_ = "a question on '" + name + "'";
+                var place = "a question on '" + name + "'";
 
                 switch (field.Kind)
                 {
                     // A typed question knows no values - every number is whatever was typed.
                     case FormFieldKind.Number:
-                        Add(answer, Array.Empty<string>(), where_, isNumber: true, booth: false, canPrice: false);
+                        Add(answer, Array.Empty<string>(), place, isNumber: true, booth: false, canPrice: false);
                         break;
 
                     case FormFieldKind.Choice:
                         // A choice with no options is not a number, since nothing about it is
                         // known.
-                        Add(answer, field.Options, where_,
+                        Add(answer, field.Options, place,
                             isNumber: field.Options.Count > 0 && field.Options.All(o => SessionValueNumbers.TryParse(o, out _)),
                             booth: false,
                             canPrice: true);
@@ -207,12 +207,12 @@ public static class SessionValueCatalog
 
                     // A yes/no question answers yes or no.
                     case FormFieldKind.YesNo:
-                        Add(answer, ["Yes", "No"], where_, isNumber: false, booth: false, canPrice: true);
+                        Add(answer, ["Yes", "No"], place, isNumber: false, booth: false, canPrice: true);
                         break;
 
                     // Anything else holds whatever the guest gave, which is not known before.
                     default:
-                        Add(answer, Array.Empty<string>(), where_, isNumber: false, booth: false, canPrice: false);
+                        Add(answer, Array.Empty<string>(), place, isNumber: false, booth: false, canPrice: false);
                         break;
                 }
             }
