@@ -140,16 +140,16 @@ public static class RuleText
                 // blank.
                 return profile?.Filters.Select(f =>
                     (Key: f.Key, English: string.IsNullOrWhiteSpace(f.Value) ? f.Key : f.Value))
-                    .ToList() ?? new List<(string, string)>();
+                    .ToList() ?? new List<(string Key, string English)>();
 
             case CheckSubject.AiLook:
                 return profile?.AiFilters.Select(f =>
                     (Key: f.Id, English: string.IsNullOrWhiteSpace(f.Name) ? f.Id : f.Name))
-                    .ToList() ?? new List<(string, string)>();
+                    .ToList() ?? new List<(string Key, string English)>();
 
             case CheckSubject.StripDesign:
                 return profile?.StripDesigns.Keys.Select(k => (Key: k, English: k)).ToList()
-                    ?? new List<(string, string)>();
+                    ?? new List<(string Key, string English)>();
 
             // Events with the same name in different case collapse to one choice, keeping the
             // first spelling met. Nameless events are left out.
@@ -158,12 +158,12 @@ public static class RuleText
                     .Select(e => e.Name).Where(n => !string.IsNullOrWhiteSpace(n))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .Select(n => (Key: n, English: n)).ToList()
-                    ?? new List<(string, string)>();
+                    ?? new List<(string Key, string English)>();
 
             case CheckSubject.Tonight:
                 // The saved names stay PrintAndDigital and DigitalOnly, same
                 // rule as session kind above: a saved value on disk keeps its name.
-                return new List<(string, string)>
+                return new List<(string Key, string English)>
                 {
                     (Key: "PrintAndDigital", English: "printing"),
                     (Key: "DigitalOnly", English: "digital-only"),
@@ -178,13 +178,13 @@ public static class RuleText
                     .Select(d => (Key: d.ToString(), English: d.ToString())).ToList();
 
             case CheckSubject.Internet:
-                return new List<(string, string)> { (Key: "up", English: "up"), (Key: "down", English: "down") };
+                return new List<(string Key, string English)> { (Key: "up", English: "up"), (Key: "down", English: "down") };
 
             default:
                 // Yes/no subjects land here. Every other subject without a case above, such as the
                 // counts, gets null and is typed as a number.
                 if (IsYesNo(subject))
-                    return new List<(string, string)> { (Key: "yes", English: "yes"), (Key: "no", English: "no") };
+                    return new List<(string Key, string English)> { (Key: "yes", English: "yes"), (Key: "no", English: "no") };
                 return null;
         }
     }
