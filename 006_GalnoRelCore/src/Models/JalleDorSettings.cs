@@ -1,27 +1,27 @@
 namespace GalnoRel.Core.Models;
 
-/// <summary>What the booth keeps of the SmilePanels remote connection: what is published, and the
-/// connection itself. The phones, the login and the stand session are not here - they are secrets and
-/// run state, kept by the host.</summary>
+/// <summary>What the booth keeps for the JalleDor features besides session recording: whether the
+/// monitor page may change prices and swap the strip, the backup camera, and the record of price
+/// changes. Session recording has its own settings, and the control PIN is kept under Monitor.</summary>
 public sealed class JalleDorSettings
 {
-    /// <summary>The record kept for export: the newest this many changes. Enough for any evening
+    /// <summary>The record of price changes keeps the newest this many. Enough for any evening
     /// without letting the settings file grow without bound.</summary>
     public const int KeptChanges = 50;
 
-    /// <summary>Syncing the slot prices, over the install that connects the booth: the managed copy
-    /// fills in each slot left on its subsidy price and reverts the ones set here. Switched off, the
-    /// slots and strips in the box are the ones used.</summary>
+    /// <summary>Whether the monitor page's Change price may set new prices: the booth applies a
+    /// change between guests and saves it to the profile. Switched off, the booth refuses one sent
+    /// from the page anyway.</summary>
     public bool RemotePrices { get; set; }
 
-    /// <summary>Syncing the strip presets, over the connected install: the managed copy rewrites the
-    /// chosen preset (every size and overlay during an update) from the venue's pick and blocks the
-    /// built-in edits. Switched off, the box keeps its own strips.</summary>
+    /// <summary>Whether the monitor page's Swap strip may put a new overlay over a strip design,
+    /// between guests; the design's own overlay is kept and can be put back. Switched off, the booth
+    /// refuses one sent from the page anyway.</summary>
     public bool RemoteStrips { get; set; }
 
-    /// <summary>The attendant's camera: a second provider for an always-on attendant mode, live while
-    /// open. <see cref="BackupCameraEnabled"/> and <see cref="BackupCamera"/> are one unit
-    /// (<see cref="HasBackupCamera"/> reads both).</summary>
+    /// <summary>The backup camera: a webcam that takes over when the photo camera stops answering
+    /// and its reconnect fails, until the photo camera answers again. <see cref="BackupCameraEnabled"/>
+    /// and <see cref="BackupCamera"/> are one unit (<see cref="HasBackupCamera"/> reads both).</summary>
     public bool BackupCameraEnabled { get; set; }
 
     /// <summary>
@@ -30,11 +30,11 @@ public sealed class JalleDorSettings
     /// </summary>
     public ProviderConfig? BackupCamera { get; set; }
 
-    /// <summary>Whether the attendant's camera is ready to use.</summary>
+    /// <summary>Whether the backup camera is switched on and chosen.</summary>
     public bool HasBackupCamera => BackupCameraEnabled && BackupCamera is not null;
 
     /// <summary>The most recent price changes, newest last, up to <see cref="KeptChanges"/>: what
-    /// was in a slot before, so a change made at market can be traced or put back.</summary>
+    /// was in a slot before, so a change sent from the monitor page or a paired phone can be traced or put back.</summary>
     public List<PriceChangeRecord> PriceChanges { get; set; } = [];
 
     /// <summary>Adds changes to the record, keeping only the newest <see cref="KeptChanges"/>.</summary>
@@ -48,7 +48,8 @@ public sealed class JalleDorSettings
     }
 }
 
-/// <summary>One price change that was made: what the slot was and where it is now.</summary>
+/// <summary>One price change sent from the monitor page or a paired phone: the slot, what it prices
+/// and where, and its price before and after.</summary>
 public sealed class PriceChangeRecord
 {
     /// <summary>
@@ -57,9 +58,9 @@ public sealed class PriceChangeRecord
     public DateTime Utc { get; set; }
     /// <summary>The slot changed.</summary>
     public string Slot { get; set; } = "";
-    /// <summary>Where it happened.</summary>
+    /// <summary>Where the slot's price is set: its page or screen.</summary>
     public string Where { get; set; } = "";
-    /// <summary>What was changed.</summary>
+    /// <summary>What the slot's price is for.</summary>
     public string What { get; set; } = "";
     /// <summary>
     /// The slot's price before the change; To is the price after it.
