@@ -102,9 +102,9 @@ public static class Preflight
         // The weaker axis sets the sharpness, so the lower of the two dpi figures is kept. A
         // 480x360 crop on a 1.8x1.35 in slot is 480 / 1.8 ≈ 267 dpi both ways, below 300, so it is
         // reported.
-        double sharpest = Math.Min(cropW / stripW, cropH / stripH);
+        double dpi = Math.Min(cropW / stripW, cropH / stripH);
 
-        if (sharpest >= 300) return;
+        if (dpi >= 300) return;
 
         // When known is false, FrameSize still returns a size to work with, and the message says
         // the capture size is not pinned.
@@ -115,7 +115,7 @@ public static class Preflight
             PreflightSeverity.Warning,
             "The framing leaves too few pixels for the print",
             $"The framing keeps {framing.Describe()}. {size} {cropW}x{cropH} " +
-            $"pixels, about {Math.Round(sharpest)} dpi at {stripW:0.##}x{stripH:0.##} in on the " +
+            $"pixels, about {Math.Round(dpi)} dpi at {stripW:0.##}x{stripH:0.##} in on the " +
             "strip, and below 300 dpi prints look blurred. Keep more of the frame under Camera & Live View, or pin a larger capture size."));
     }
 
