@@ -127,17 +127,17 @@ public static class ProfileIntegrations
 
             // The account comes across, but not what the other booth chose to upload:
             // those choices start from the defaults here.
-            var hold = new CloudSettings();
-            cloud.UploadStrip = hold.UploadStrip;
-            cloud.UploadPhotos = hold.UploadPhotos;
-            cloud.UploadAnimation = hold.UploadAnimation;
-            cloud.UploadAnswers = hold.UploadAnswers;
-            cloud.UploadContacts = hold.UploadContacts;
-            cloud.MaskContacts = hold.MaskContacts;
-            cloud.UploadStatus = hold.UploadStatus;
-            cloud.EventGallery = hold.EventGallery;
-            cloud.Timing = hold.Timing;
-            cloud.RetentionDays = hold.RetentionDays;
+            var defaults = new CloudSettings();
+            cloud.UploadStrip = defaults.UploadStrip;
+            cloud.UploadPhotos = defaults.UploadPhotos;
+            cloud.UploadAnimation = defaults.UploadAnimation;
+            cloud.UploadAnswers = defaults.UploadAnswers;
+            cloud.UploadContacts = defaults.UploadContacts;
+            cloud.MaskContacts = defaults.MaskContacts;
+            cloud.UploadStatus = defaults.UploadStatus;
+            cloud.EventGallery = defaults.EventGallery;
+            cloud.Timing = defaults.Timing;
+            cloud.RetentionDays = defaults.RetentionDays;
             target.Cloud = cloud;
         }
 
