@@ -92,13 +92,13 @@ public static class ProfilePackage
 
         // The checks run from the highest version down, so a profile that uses features from
         // several versions stamps the highest one that applies.
-        bool usesPayments = actions.Any(a => a.Type == ActionType.BeginPaymentSession && a.PriceId != null);
-        if (usesPayments)
+        bool usesCustomPrices = actions.Any(a => a.Type == ActionType.BeginPaymentSession && a.PriceId != null);
+        if (usesCustomPrices)
         {
             return 6;
         }
 
-        bool usesSuggestions = actions.Any(a =>
+        bool sendsSessionVideo = actions.Any(a =>
             a.Type == ActionType.TriggerDelivery && a.Send == DeliveryContent.SessionVideo);
 
         bool usesRules = actions.Any(a =>
@@ -115,7 +115,7 @@ public static class ProfilePackage
         }
 
         bool usesOffline = profile.Screens.Any(s => s.SkipWhenOffline || s.ShowSessionVideo);
-        if (usesSuggestions || usesOffline)
+        if (sendsSessionVideo || usesOffline)
         {
             return 3;
         }
