@@ -339,11 +339,11 @@ public static class ProfileStorage {
         // "Café" becomes "caf"; "!!!" becomes "profile".
         var raw = (displayName ?? "").Trim().ToLowerInvariant();
 
-        var builder = new string(raw.Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-').ToArray());
-        while (builder.Contains("--", StringComparison.Ordinal)) builder = builder.Replace("--", "-", StringComparison.Ordinal);
-        builder = builder.Trim('-');
+        var slug = new string(raw.Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-').ToArray());
+        while (slug.Contains("--", StringComparison.Ordinal)) slug = slug.Replace("--", "-", StringComparison.Ordinal);
+        slug = slug.Trim('-');
 
-        return builder.Length == 0 ? "profile" : builder;
+        return slug.Length == 0 ? "profile" : slug;
     }
 
     /// <summary>Appends -2, -3, ... until the folder name is free under the root.</summary>
