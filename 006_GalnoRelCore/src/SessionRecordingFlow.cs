@@ -119,26 +119,26 @@ public static class SessionRecordingFlow
             // A screen counts as recorded when recording runs once its on-enter actions finish. A
             // screen that starts recording on entering counts; one that stops it on entering does
             // not.
-            var here = ActionsState(screen, screen.OnEnterActions, running);
-            if (here) result.Add(screen.Id);
+            var recordingAfterEntry = ActionsState(screen, screen.OnEnterActions, running);
+            if (recordingAfterEntry) result.Add(screen.Id);
             // onAutoAdvance fires only when the delay runs out without a tap, so where it goes
             // is where the machine is when it says so.
-            Enqueue(screen.AutoAdvanceScreenId, here);
+            Enqueue(screen.AutoAdvanceScreenId, recordingAfterEntry);
             // And so is the idle clock.
             if (screen.IdleTimeoutSeconds is > 0
                 && screen.IdleTimeoutScreenId is { Length: > 0 } idle
                 && !string.Equals(idle, profile.StartScreenId, StringComparison.Ordinal))
-                Enqueue(idle, here);
+                Enqueue(idle, recordingAfterEntry);
             // And so does the end of a countdown — each kind's own tail.
             if (screen.OnEnterActions.Any(a => a.Type == ActionType.TriggerCapture))
                 foreach (var kind in CaptureModes.AllKinds)
-                    Enqueue(profile.CaptureModes.For(kind).AfterCaptureScreenId, here);
+                    Enqueue(profile.CaptureModes.For(kind).AfterCaptureScreenId, recordingAfterEntry);
             // A button carries its own actions.
             foreach (var hotspot in screen.Hotspots.Where(h => !h.Hidden))
-                ActionsState(screen, hotspot.Actions, here);
+                ActionsState(screen, hotspot.Actions, recordingAfterEntry);
             // A screen's form submits the same way a button does.
             if (screen.Form is { } form)
-                ActionsState(screen, form.OnSubmitActions, here);
+                ActionsState(screen, form.OnSubmitActions, recordingAfterEntry);
         }
         return result;
 
@@ -266,15 +266,15 @@ public static class SessionRecordingFlow
         var recording = profile.SessionRecording;
         var controls = actions.Where(p => Starts(p.Action) || Stops(p.Action)
             || Uploads(p.Action) || SendsVideo(p.Action)).ToList();
-        var record = profile.Screens.FirstOrDefault(s => s.ShowSessionVideo);
-        if (controls.Count > 0 || record is not null)
+        var videoScreen = profile.Screens.FirstOrDefault(s => s.ShowSessionVideo);
+        if (controls.Count > 0 || videoScreen is not null)
         {
             // This problem carries true. It names the first screen with a recording action, or,
             // failing that, the first screen that shows the video.
             if (!recording.Enabled)
                 problems.Add(new("Session Recording", true,
                     "Screens use the session recording but it is off",
-                    Name(controls.Count > 0 ? controls[0].Screen : record!)
+                    Name(controls.Count > 0 ? controls[0].Screen : videoScreen!)
                         + (controls.Count > 0 ? " has a recording action" : " shows the session video")
                         + ", and a guest offered their video gets none. Turn Session Recording "
                         + "on under JalleDor Features, or take it off the screens.",
