@@ -230,24 +230,24 @@ public static class StudioIssues
         }
 
         // --- An action sitting after the move to the next screen ---
-        foreach (var mover in profile.Screens)
-        foreach (var hotspot in mover.Hotspots.Where(h => !h.Hidden))
+        foreach (var screen in profile.Screens)
+        foreach (var hotspot in screen.Hotspots.Where(h => !h.Hidden))
         {
             // Max over an empty int sequence throws, so DefaultIfEmpty(0) makes a hotspot with no
             // move give 0. The reported number is the largest count after any single move, not the
             // total across moves.
             var steps = hotspot.Actions;
             // StepBlocks decides which steps may still run after each move.
-            var bad = Enumerable.Range(0, steps.Count)
+            var stepsAfterLeaving = Enumerable.Range(0, steps.Count)
                 .Where(i => steps[i].Type is ActionType.GoToScreen or ActionType.ReturnToIdle)
                 .Select(i => StepBlocks.MayRunAfter(steps, i).Count())
                 .DefaultIfEmpty(0)
                 .Max();
-            if (bad == 0) continue;
+            if (stepsAfterLeaving == 0) continue;
             var name = string.IsNullOrWhiteSpace(hotspot.Label) ? hotspot.Id : hotspot.Label;
             issues.Add(new StudioIssue("Screens",
                 StudioIssueLevel.Warning,
-                $"'{name}' has {(bad == 1 ? "an action" : $"{bad} actions")} after it leaves the screen",
+                $"'{name}' has {(stepsAfterLeaving == 1 ? "an action" : $"{stepsAfterLeaving} actions")} after it leaves the screen",
                 "They run long after the guest has moved on. Drag them " +
                     "above the \"Go to a screen\" so they run while the guest is still here.",
                 "actions-after-leaving"));
@@ -422,20 +422,20 @@ public static class StudioIssues
                     "offline-skip-gives-away:" + screen.Id));
             }
             // The screen a guest pays on to reach this one.
-            var bought = profile.Screens.FirstOrDefault(s => string.Equals(
+            var payingScreen = profile.Screens.FirstOrDefault(s => string.Equals(
                 s.OnPaymentApprovedScreenId, screen.Id, StringComparison.Ordinal));
             // Only the first screen whose approved payment leads here is reported.
-            if (bought is not null)
+            if (payingScreen is not null)
             {
                 // When the paying screen is the start screen, there is no earlier screen to move
                 // the skip to. The advice is therefore to uncheck the skip on this screen instead.
-                var day = string.Equals(bought.Id, profile.StartScreenId, StringComparison.Ordinal)
+                var advice = string.Equals(payingScreen.Id, profile.StartScreenId, StringComparison.Ordinal)
                     ? "Uncheck \"Skip when the internet is down\" on this screen's Flow tab."
-                    : $"Check \"Skip when the internet is down\" on '{(string.IsNullOrWhiteSpace(bought.Name) ? bought.Id : bought.Name)}' instead, so nobody is asked to pay.";
+                    : $"Check \"Skip when the internet is down\" on '{(string.IsNullOrWhiteSpace(payingScreen.Name) ? payingScreen.Id : payingScreen.Name)}' instead, so nobody is asked to pay.";
                 issues.Add(new StudioIssue("Screens",
                     StudioIssueLevel.Warning,
-                    $"'{name}' is skipped after the guest pays on '{(string.IsNullOrWhiteSpace(bought.Name) ? bought.Id : bought.Name)}'",
-                    $"The payment goes through and what it bought is skipped. {day}",
+                    $"'{name}' is skipped after the guest pays on '{(string.IsNullOrWhiteSpace(payingScreen.Name) ? payingScreen.Id : payingScreen.Name)}'",
+                    $"The payment goes through and what it bought is skipped. {advice}",
                     "offline-skip-after-payment:" + screen.Id));
             }
         }
@@ -895,10 +895,10 @@ public static class StudioIssues
                                                  && string.Equals(a.Target, id, StringComparison.Ordinal)))
                 found.Add($"the form on '{label}'");
             // Number answers are gathered from every hotspot's actions.
-            foreach (var keys in screen.Hotspots.SelectMany(h => h.Actions).Select(a => a.Number)
+            foreach (var prompt in screen.Hotspots.SelectMany(h => h.Actions).Select(a => a.Number)
                          .OfType<NumberPrompt>())
             {
-                if (keys.Routes.Any(route => string.Equals(route.ScreenId, id, StringComparison.Ordinal)))
+                if (prompt.Routes.Any(route => string.Equals(route.ScreenId, id, StringComparison.Ordinal)))
                 {
                     found.Add($"a number answer on '{label}'");
                     // One entry per screen, however many answers route to the gallery.
