@@ -14,7 +14,7 @@ public sealed partial class BoothStateMachine
     {
         // _nextStepInBranch is read and cleared first, whatever this action's
         // own condition says, so it applies to the next action only.
-        bool stopOnFail = _nextStepInBranch || action.When != null;
+        bool conditional = _nextStepInBranch || action.When != null;
         _nextStepInBranch = false;
 
         // Markers do nothing. The branch flag has already been cleared above, though, so a marker
@@ -96,10 +96,10 @@ public sealed partial class BoothStateMachine
                     // Paying is switched off for this whole booth: a free
                     // session, leaving for the approval screen if one is named.
                     EnsureSession();
-                    if (CurrentScreen.OnPaymentApprovedScreenId is { } cheaper)
+                    if (CurrentScreen.OnPaymentApprovedScreenId is { } approvedScreenId)
                     {
                         MoveReason = "charging is off, so the payment request was skipped";
-                        await GoToScreenAsync(cheaper, ct);
+                        await GoToScreenAsync(approvedScreenId, ct);
                     }
                     break;
                 }
@@ -148,20 +148,20 @@ public sealed partial class BoothStateMachine
                     }
                     // The discount is worked from quote.Price when the quote gives one,
                     // otherwise from the amount itself.
-                    decimal floor = quote.Price ?? booked;
-                    decimal absorbed = DiscountedPrice(action, floor);
+                    decimal fullPrice = quote.Price ?? booked;
+                    decimal discounted = DiscountedPrice(action, fullPrice);
                     // Armed only when a discount code exists, no free pass is in use, and the
                     // discount actually changed the price.
-                    _discountArmed = !_freePass && absorbed != floor && _discount != null;
+                    _discountArmed = !_freePass && discounted != fullPrice && _discount != null;
                     if (_discountArmed)
                     {
                         DiscountApplied?.Invoke(this, new DiscountApplied(
-                            DiscountCodeRules.Normalize(_discount!.Code), floor, absorbed));
+                            DiscountCodeRules.Normalize(_discount!.Code), fullPrice, discounted));
                     }
                     // A discount or free pass that brings the price to zero or less approves
                     // the payment with no card involved. The discount counts as used only when
                     // it was armed.
-                    if (absorbed <= 0m)
+                    if (discounted <= 0m)
                     {
                         if (_discountArmed)
                         {
@@ -177,7 +177,7 @@ public sealed partial class BoothStateMachine
                     {
                         // From here the discounted figure is what is shown, announced and
                         // asked of the card reader.
-                        price = absorbed;
+                        price = discounted;
                         _laterPaymentArmed = againThisSession;
                         try
                         {
@@ -569,7 +569,7 @@ public sealed partial class BoothStateMachine
                 }
 
                 // The guest's own address is taken before anything is sent.
-                if (stopOnFail && RecipientHandler is { } askForReply &&
+                if (conditional && RecipientHandler is { } askForReply &&
                     action.Target is { } replyChannel &&
                     (replyChannel.Equals("Sms", StringComparison.OrdinalIgnoreCase) ||
                      replyChannel.Equals("Email", StringComparison.OrdinalIgnoreCase)))
@@ -889,10 +889,10 @@ public sealed partial class BoothStateMachine
             _recordedVideoBytes = null;
             // The poster is kept as the session's photo; a retake replaces
             // the photo in the same slot.
-            bool chaining = IsRetaking;
+            bool retaking = IsRetaking;
             int slot = PlacePhoto(clip.PosterJpeg);
-            string? previous = chaining ? PathOfSlot(slot) : null;
-            if (chaining)
+            string? previous = retaking ? PathOfSlot(slot) : null;
+            if (retaking)
             {
                 DiscardPhotoAt(slot);
                 IsFirstShotOfRetake = false;
