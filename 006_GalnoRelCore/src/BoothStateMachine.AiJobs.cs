@@ -894,19 +894,19 @@ public sealed partial class BoothStateMachine
     /// </summary>
     public async Task<int?> PickNumberAsync(int value, CancellationToken ct = default)
     {
-        var screen = CurrentScreen.NumberPicker;
-        if (screen == null)
+        var picker = CurrentScreen.NumberPicker;
+        if (picker == null)
         {
             return null; // no picker here (button left over from another screen)
         }
 
-        var prompt = AsOffered(screen);
+        var prompt = AsOffered(picker);
         // Read before the number is kept, so a change in price source caused by this pick can be
         // detected.
-        var priceBefore = ArmedPriceSource;
+        var pricedBefore = ArmedPriceSource;
         var picked = prompt.Snap(value);
         KeepNumber(prompt, picked);
-        await WithdrawIfPriceSourceChangedAsync(priceBefore, ct);
+        await WithdrawIfPriceSourceChangedAsync(pricedBefore, ct);
         return picked;
     }
 
