@@ -604,7 +604,7 @@ public sealed partial class BoothStateMachine
         }
 
         // A recorder with its own camera gets none of the photo camera's framing or adjustments.
-        bool duck = settings.HasOwnCamera;
+        bool ownCamera = settings.HasOwnCamera;
         string staging = RecordingStaging();
         string file = Path.Combine(staging, Guid.NewGuid().ToString("N") + ".mp4.partial");
         // Minutes are clamped, then turned into seconds. For example, 3 gives 180.
@@ -613,8 +613,8 @@ public sealed partial class BoothStateMachine
         int fps = (int)ProfileLimits.VideoFps.Clamp(settings.FramesPerSecond);
         bool sound = settings.RecordSound;
 
-        var framing = duck ? new CaptureFraming() : FramingNow;
-        var adjustments = duck ? new ImageAdjustments() : AdjustmentsNow;
+        var framing = ownCamera ? new CaptureFraming() : FramingNow;
+        var adjustments = ownCamera ? new ImageAdjustments() : AdjustmentsNow;
         bool watermark = _watermarker is { IsActive: true };
         CancellationToken stop = _recordingFinish.Token;
         var request = new VideoRecordingRequest(file, maxSeconds, width, fps, sound, framing, adjustments,
