@@ -124,7 +124,7 @@ public sealed partial class BoothStateMachine
             }
             // MoveReason holds this move's reason only while ScreenChanged is raised. The earlier
             // value is then put back, and the later steps of this pass overwrite it.
-            string withholdingNow = MoveReason;
+            string earlierReason = MoveReason;
             MoveReason = reasonForThisMove;
             if (!nextPhoto)
             {
@@ -134,7 +134,7 @@ public sealed partial class BoothStateMachine
                 KeepPickerStart(screen);
             }
             RaiseScreenChanged(screen);
-            MoveReason = withholdingNow;
+            MoveReason = earlierReason;
 
 
             // These counts are taken before the on-enter actions run. Comparing against them
