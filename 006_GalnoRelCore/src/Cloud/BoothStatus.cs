@@ -101,7 +101,8 @@ public sealed record BoothStatus
     /// <summary>Every command the booth answered since its last report, oldest first.</summary>
     public IReadOnlyList<RemoteCommandAck>? Acks { get; init; }
 
-    /// <summary>Loyalty/pricing status.</summary>
+    /// <summary>What the monitor page's Change price and Swap strip need: the prices, the texts with a
+    /// price typed in, the strip designs, what blocks each, and whether a change waits for the guest.</summary>
     public JalleDorStatus? JalleDor { get; init; }
     /// <summary>Payment panel status.</summary>
     public PaymentPanelStatus? Payment { get; init; }

@@ -29,7 +29,7 @@ public sealed record DiscountCodeStatus(
 /// <summary>The discount codes offered on the payment screen together with what can be taken away.</summary>
 /// <param name="Codes">The codes this booth may offer, each beside how many sales have used it.</param>
 /// <param name="CodesBlocked">What is wrong with the codes, as the panel wants it shown — <c>null</c> when nothing is.</param>
-/// <param name="BypassBlocked">What stops the 'no amend' switch from working, as the panel wants it shown.</param>
+/// <param name="BypassBlocked">What stops the 'let this guest through without paying' button from working, as the panel wants it shown.</param>
 public sealed record PaymentPanelStatus(
     bool CodesEnabled,
     IReadOnlyList<DiscountCodeStatus> Codes,
