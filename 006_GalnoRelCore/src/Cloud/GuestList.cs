@@ -84,8 +84,8 @@ public static partial class GuestList {
             // opt-in.
             string question = name[..^OptInSuffix.Length];
             // The opt-in's value names the contact field it covers; a missing field gives an empty
-            // area, which matches neither kind.
-            string area = answers.GetValueOrDefault(value) ?? "";
+            // contact, which matches neither kind.
+            string contact = answers.GetValueOrDefault(value) ?? "";
             // Consent is only the exact, case-sensitive answer "Yes".
             bool optedIn = answers.GetValueOrDefault(question) == OptedIn;
             // Wording is kept only alongside consent, so a row never carries wording for a
@@ -93,8 +93,8 @@ public static partial class GuestList {
             string? said = optedIn ? answers.GetValueOrDefault(question + WordingSuffix) : null;
             // The first email is kept unless a later opted-in one replaces a declined one; among
             // several opted-in emails the first wins.
-            if (IsEmail(area) && (email.Length == 0 || optedIn && !marketing)) { (email, marketing, wording) = (area, optedIn, said); continue; }
-            if (IsPhone(area) && (phone.Length == 0 || optedIn && !phoneMarketing)) { (phone, phoneMarketing, phoneWording) = (area, optedIn, said); }
+            if (IsEmail(contact) && (email.Length == 0 || optedIn && !marketing)) { (email, marketing, wording) = (contact, optedIn, said); continue; }
+            if (IsPhone(contact) && (phone.Length == 0 || optedIn && !phoneMarketing)) { (phone, phoneMarketing, phoneWording) = (contact, optedIn, said); }
         }
         // Contacts found here have no opt-in, so their marketing flags stay false and their
         // wording stays null.
@@ -246,7 +246,7 @@ public static partial class GuestList {
     /// and a JSON envelope holding the ephemeral public point, the nonce and the ciphertext with its tag.</summary>
     public static string Seal(byte[] plain, string sealKey, string boothId, ECDiffieHellman? ephemeral = null, byte[]? nonce = null)
     {
-        using ECDiffieHellman server = SealKeyFrom(sealKey) ?? throw new ArgumentException("Not a P-256 key.", nameof(sealKey));
+        using ECDiffieHellman recipient = SealKeyFrom(sealKey) ?? throw new ArgumentException("Not a P-256 key.", nameof(sealKey));
         // A key passed in by the caller stays the caller's to dispose. Only one made here is
         // disposed in the finally.
         bool keepEphemeral = ephemeral is not null;
@@ -256,7 +256,7 @@ public static partial class GuestList {
             nonce ??= RandomNumberGenerator.GetBytes(12);
             // The layout is ciphertext followed by the 16-byte tag, which is what Open splits on.
             byte[] box = new byte[plain.Length + 16];
-            using AesGcm gcm = new(KeyFor(ephemeral.DeriveRawSecretAgreement(server.PublicKey), boothId), 16);
+            using AesGcm gcm = new(KeyFor(ephemeral.DeriveRawSecretAgreement(recipient.PublicKey), boothId), 16);
             gcm.Encrypt(nonce, plain, box.AsSpan(0, plain.Length), box.AsSpan(plain.Length));
 
             ECPoint point = ephemeral.ExportParameters(false).Q;
