@@ -25,11 +25,11 @@ public static class MonitorHistory
             .OrderByDescending(g => g.Key)
             .Select(g =>
             {
-                IReadOnlyList<HistorySession> day = g.OrderBy(s => s.StartedUtc).ToList();
+                IReadOnlyList<HistorySession> daySessions = g.OrderBy(s => s.StartedUtc).ToList();
                 // Revenue is null, not zero, when no session of the day carries an amount.
-                var paid = day.Where(s => s.Paid is not null).Select(s => s.Paid!.Value).ToList();
-                return (new HistoryDay(g.Key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), day.Count,
-                    day.Sum(s => s.Prints), paid.Count == 0 ? null : paid.Sum()), day);
+                var paid = daySessions.Where(s => s.Paid is not null).Select(s => s.Paid!.Value).ToList();
+                return (new HistoryDay(g.Key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), daySessions.Count,
+                    daySessions.Sum(s => s.Prints), paid.Count == 0 ? null : paid.Sum()), daySessions);
             })
             .ToList();
     }
