@@ -139,7 +139,7 @@ public static class RemoteProfiles
     {
         JsonValueKind.Object => e.EnumerateObject()
             .Select(p => FirstLeak(p.Value, where + "." + p.Name)).FirstOrDefault(r => r is not null),
-        JsonValueKind.Array => AsSeq(e, FirstLeak, where),
+        JsonValueKind.Array => FirstLeakInArray(e, FirstLeak, where),
         JsonValueKind.String => LeavesFolder(e.GetString() ?? "")
             is var hit && hit ? $"{where}: '" + ((e.GetString() ?? "").Length > 80 ? (e.GetString() ?? "")[..80] + "..." : e.GetString()) + "'" : null,
         _ => null,
@@ -149,7 +149,7 @@ public static class RemoteProfiles
     /// The index counts every element, so the reported position matches the array even after clean
     /// elements.
     /// </summary>
-    static string? AsSeq(JsonElement e, Func<JsonElement, string, string?> f, string where)
+    static string? FirstLeakInArray(JsonElement e, Func<JsonElement, string, string?> f, string where)
     {
         var i = 0;
         foreach (var x in e.EnumerateArray())
