@@ -173,15 +173,15 @@ public static class CustomCodeBridge
             case "set":
             {
                 // The name is cleaned the way the page reads it back.
-                var name2 = SessionValueCatalog.CleanName(Str(args, "name"));
+                var valueName = SessionValueCatalog.CleanName(Str(args, "name"));
                 // The trimmed name is checked after cleaning, so a name made only of characters
                 // that cleaning removes fails here.
-                return name2.Length == 0
+                return valueName.Length == 0
                     ? BridgeStep.Fail("set needs a name")
                     : BridgeStep.Run(new BoothAction
                     {
                         Type = ActionType.SaveValue,
-                        Target = name2,
+                        Target = valueName,
                         // The value arrives as it was written
                         Value = Str(args, "value") ?? "",
                     });
