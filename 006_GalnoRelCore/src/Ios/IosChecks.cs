@@ -54,11 +54,11 @@ public static class IosChecks
         }
 
         // All Custom Code screens share one issue that lists their names.
-        var code = profile.Screens.Where(s => s.CustomCode is not null && !s.Hidden)
+        var customCodeScreens = profile.Screens.Where(s => s.CustomCode is not null && !s.Hidden)
             .Select(s => s.Name).ToList();
-        if (code.Count > 0)
+        if (customCodeScreens.Count > 0)
             found.Add(new StudioIssue("Screens", StudioIssueLevel.Warning,
-                "Custom Code screens don't run on iOS yet: " + string.Join(", ", code),
+                "Custom Code screens don't run on iOS yet: " + string.Join(", ", customCodeScreens),
                 "The iPad walks past them as if they were hidden. "
                     + "Hide them, or rebuild them as ordinary screens.",
                 "ios-custom-code"));
