@@ -151,18 +151,18 @@ public static class DesignAssets
             Hidden = overlay.Hidden,
         };
         // The slot's position is read before RemoveOverlay may forget it.
-        var layers = screen.LayerOrder.IndexOf("overlay");
+        var overlaySlot = screen.LayerOrder.IndexOf("overlay");
         RemoveOverlay(screen, overlay);
         screen.Assets.Add(asset);
         // An empty layer order is left empty.
         if (screen.LayerOrder.Count > 0)
         {
-            var buttons = screen.LayerOrder.FindLastIndex(k => k.StartsWith("button:", StringComparison.Ordinal));
+            var lastButton = screen.LayerOrder.FindLastIndex(k => k.StartsWith("button:", StringComparison.Ordinal));
             // If this was the last overlay, the asset takes the vacated overlays slot. Otherwise
             // it goes in at the last button's position, or at the end when there is no button.
-            var above = layers >= 0 && screen.Overlays.Count == 0
-                ? layers
-                : buttons;
+            var above = overlaySlot >= 0 && screen.Overlays.Count == 0
+                ? overlaySlot
+                : lastButton;
             screen.LayerOrder.Insert(above < 0 ? screen.LayerOrder.Count : Math.Min(above, screen.LayerOrder.Count), "asset:" + asset.Id);
         }
         return asset;
