@@ -37,7 +37,7 @@ public static class OverlaySwaps
         return [.. new[] { (Key: "", Value: profile.StripLayout) }
             .Concat(profile.StripDesigns.OrderBy(d => d.Key, StringComparer.OrdinalIgnoreCase).Select(d => (d.Key, d.Value)))
             .Where(d => d.Value.Slots.Count > 0)
-            .Select(d => new OverlayDesign(d.Item1, d.Item1.Length > 0 ? d.Item1 : "Default print", d.Value.StripPixelWidth,
+            .Select(d => new OverlayDesign(d.Key, d.Key.Length > 0 ? d.Key : "Default print", d.Value.StripPixelWidth,
                 d.Value.StripPixelHeight, d.Value.OverlaySwap?.FileName, d.Value.OverlaySwap?.Utc,
                 [.. d.Value.Slots.Select(s => new OverlayWindow(s.PhotoIndex,
                     (int)Math.Round(s.X * d.Value.StripPixelWidth), (int)Math.Round(s.Y * d.Value.StripPixelHeight),
@@ -168,7 +168,7 @@ public static class OverlaySwaps
     /// <summary>The same check for a file with the given extension.</summary>
     public static bool UrlAllowed(string? url, string server, string extension)
     {
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var photo) || !Uri.TryCreate(server, UriKind.Absolute, out var scope))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var fileUri) || !Uri.TryCreate(server, UriKind.Absolute, out var serverUri))
         {
             return false;
         }
@@ -176,10 +176,10 @@ public static class OverlaySwaps
         // omitted port compare equal. The server's trailing slash is dropped, so a server path
         // "/booth/" allows "/booth/file/Ab12.png". The extension goes into the pattern unescaped,
         // so "png|jpg" accepts either.
-        return photo.Scheme == scope.Scheme && string.Equals(photo.Host, scope.Host, StringComparison.OrdinalIgnoreCase) &&
-            photo.Port == scope.Port && photo.Query.Length == 0 && photo.Fragment.Length == 0 &&
-            System.Text.RegularExpressions.Regex.IsMatch(photo.AbsolutePath, "^" +
-                System.Text.RegularExpressions.Regex.Escape(scope.AbsolutePath.TrimEnd('/')) +
+        return fileUri.Scheme == serverUri.Scheme && string.Equals(fileUri.Host, serverUri.Host, StringComparison.OrdinalIgnoreCase) &&
+            fileUri.Port == serverUri.Port && fileUri.Query.Length == 0 && fileUri.Fragment.Length == 0 &&
+            System.Text.RegularExpressions.Regex.IsMatch(fileUri.AbsolutePath, "^" +
+                System.Text.RegularExpressions.Regex.Escape(serverUri.AbsolutePath.TrimEnd('/')) +
                 "/file/[A-Za-z0-9]{4,64}\\.(" + extension + ")$");
     }
 
