@@ -109,7 +109,7 @@ public static class RuleChecker
         CheckSubject.RetakesUsed => facts.RetakesUsed.ToString(Invariant),
         CheckSubject.PrintsThisSession => facts.PrintsThisSession.ToString(Invariant),
         CheckSubject.GuestNumberToday => facts.GuestNumberToday?.ToString(Invariant),
-        CheckSubject.PaperLeft => facts.PaperLeft() is { } shots ? Math.Round(shots, 1).ToString(Invariant) : null,
+        CheckSubject.PaperLeft => facts.PaperLeft() is { } percentLeft ? Math.Round(percentLeft, 1).ToString(Invariant) : null,
         CheckSubject.PrinterReady => Word(facts.PrinterReady),
         _ => null,
     };
