@@ -975,7 +975,7 @@ public sealed partial class BoothStateMachine
     /// </summary>
     public NumberPrompt AsOffered(NumberPrompt prompt) {
         // Only a number-to-print prompt whose top end lies above the prints left is changed.
-        if (!((prompt.Meaning == NumberMeaning.PrintCount) && (PrintsLeft is int left && left < prompt.SafeRange().Item2)))
+        if (!((prompt.Meaning == NumberMeaning.PrintCount) && (PrintsLeft is int left && left < prompt.SafeRange().Max)))
         {
             return prompt;
         }
@@ -983,7 +983,7 @@ public sealed partial class BoothStateMachine
         NumberPrompt offered = prompt.Clone();
         // The top end never drops below the prompt's own minimum. For example, with a range of
         // 1..10, 3 left gives 1..3, and 0 left gives 1..1.
-        offered.Maximum = System.Math.Max(prompt.SafeRange().Item1, left);
+        offered.Maximum = System.Math.Max(prompt.SafeRange().Min, left);
         return offered;
     }
 

@@ -609,8 +609,8 @@ public static class Preflight
                         "Remove the rule from Take the photo and put it on the steps around it."));
                 }
 
-                // PhotoLoop.Range gives the loop as a pair of step indexes, Item1 first and Item2
-                // last, or null when there is no loop. The overlap test is skipped when it is
+                // PhotoLoop.Range gives the loop as a pair of step indexes, First and Last, or
+                // null when there is no loop. The overlap test is skipped when it is
                 // null.
                 var loop = PhotoLoop.Range(steps);
                 int ifNumber = 0;
@@ -642,8 +642,8 @@ public static class Preflight
                             "out of the If, and put the If inside the photo loop."));
                     }
                     else if (loop is { } range
-                             && block.Start < range.Item2 && block.End > range.Item1
-                             && (block.Start < range.Item1 || block.End > range.Item2))
+                             && block.Start < range.Last && block.End > range.First
+                             && (block.Start < range.First || block.End > range.Last))
                     {
                         findings.Add(new PreflightFinding(
                             PreflightSeverity.Serious,

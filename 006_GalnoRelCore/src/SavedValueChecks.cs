@@ -34,8 +34,8 @@ public static class SavedValueChecks
         var pricedFrom = profile.PaymentOptions.Enabled
             ? profile.Screens
                 .SelectMany(screen => SessionValueCatalog.ActionsWithPlaces(screen, ""))
-                .Where(p => p.Item1.Type == ActionType.BeginPaymentSession && p.Item1.Price != null)
-                .Select(p => SessionValueCatalog.CleanName(p.Item1.Price!.ValueName))
+                .Where(p => p.Action.Type == ActionType.BeginPaymentSession && p.Action.Price != null)
+                .Select(p => SessionValueCatalog.CleanName(p.Action.Price!.ValueName))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase)
             : new HashSet<string>();
 
@@ -166,7 +166,7 @@ public static class SavedValueChecks
                 continue;
             }
 
-            if (TextTokens.BuiltIn.Any(t => string.Equals(t.Item1, known.Name,
+            if (TextTokens.BuiltIn.Any(t => string.Equals(t.Token, known.Name,
                     StringComparison.OrdinalIgnoreCase)))
             {
                 problems.Add(new SavedValueProblem(false,

@@ -195,7 +195,7 @@ public static class RuleWarnings
                         var gone = check.Value.Split(',')
                             .Select(v => v.Trim())
                             .Where(v => v.Length > 0)
-                            .FirstOrDefault(v => !choices.Any(c => string.Equals(c.Item1, v, StringComparison.OrdinalIgnoreCase)));
+                            .FirstOrDefault(v => !choices.Any(c => string.Equals(c.Key, v, StringComparison.OrdinalIgnoreCase)));
                         if (gone != null)
                             Add(warnings, $"rules:{chain}:gone:{check.Subject}:{gone}",
                                 $"A rule in {where} names {RuleText.LowerFirst(RuleText.SubjectName(check.Subject))} \"{gone}\", " +

@@ -39,7 +39,7 @@ public static class SessionMedia
         ScreenElementKind.AnimationPreview => "GIF, boomerang or clip",
         ScreenElementKind.PhotoReview => "One photo",
         ScreenElementKind.SessionVideo => "Session recording",
-        _ => ScreenElements.Describe(kind).Item1,
+        _ => ScreenElements.Describe(kind).Name,
     };
 
     /// <summary>
