@@ -90,11 +90,11 @@ public static class ScreenReferences
                 found.Add(new ScreenReference(named, $"The {KeyName(bind)} key on '{named}' goes to it"));
             }
 
-            // Item1 already carries its inner quotes. For example, answering 3 through the "Pay"
+            // Where already carries its inner quotes. For example, answering 3 through the "Pay"
             // button on "Home" reads "Answering 3 on 'Pay' on 'Home' goes to it".
-            foreach (var route in NumberRoutesOf(screen).Where(r => Is(r.Item2.ScreenId)))
+            foreach (var answer in NumberRoutesOf(screen).Where(r => Is(r.Route.ScreenId)))
             {
-                found.Add(new ScreenReference(named, $"Answering {route.Item2.Value} on '{route.Item1}' goes to it"));
+                found.Add(new ScreenReference(named, $"Answering {answer.Route.Value} on '{answer.Where}' goes to it"));
             }
         }
 
@@ -107,7 +107,7 @@ public static class ScreenReferences
         // One entry is added per matching route, so a key with several routes to the screen is
         // listed several times.
         foreach (var route in ActionListsOfEveryScreenKeys(profile)
-                     .SelectMany(l => l.Item2)
+                     .SelectMany(l => l.Actions)
                      .Where(a => a.Type == ActionType.AskForNumber && a.Number is not null)
                      .SelectMany(a => a.Number!.Routes)
                      .Where(r => Is(r.ScreenId)))
@@ -146,7 +146,7 @@ public static class ScreenReferences
     /// A screen's number questions as (where, route) pairs, in the order they
     /// were asked.
     /// </summary>
-    private static IEnumerable<(string, NumberRoute)> NumberRoutesOf(Screen screen)
+    private static IEnumerable<(string Where, NumberRoute Route)> NumberRoutesOf(Screen screen)
     {
         foreach (var (where, actions) in ActionListsOf(screen))
         {
@@ -163,7 +163,7 @@ public static class ScreenReferences
     /// <summary>
     /// Every action list belonging to a screen, next to a name to point at.
     /// </summary>
-    private static IEnumerable<(string, List<BoothAction>)> ActionListsOf(Screen screen)
+    private static IEnumerable<(string Where, List<BoothAction> Actions)> ActionListsOf(Screen screen)
     {
         var screenName = string.IsNullOrWhiteSpace(screen.Name) ? screen.Id : screen.Name;
 
@@ -186,7 +186,7 @@ public static class ScreenReferences
     }
 
     /// <summary>Profile keybinds and every screen's keybinds have the same action shape.</summary>
-    private static IEnumerable<(string, List<BoothAction>)> ActionListsOfEveryScreenKeys(Profile profile) =>
+    private static IEnumerable<(string Where, List<BoothAction> Actions)> ActionListsOfEveryScreenKeys(Profile profile) =>
         profile.Keybinds.Select(k => ($"the {KeyName(k)} key for every screen", k.Actions));
 
     /// <summary>
