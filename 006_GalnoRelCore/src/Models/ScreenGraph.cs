@@ -155,10 +155,10 @@ public static class ScreenGraph
                 Add(action.Target);
             }
         }
-        var where = screen.Form;
-        if (where is not null)
+        var form = screen.Form;
+        if (form is not null)
         {
-            foreach (var action in where.OnSubmitActions.Where(a => a.Type == ActionType.GoToScreen))
+            foreach (var action in form.OnSubmitActions.Where(a => a.Type == ActionType.GoToScreen))
             {
                 Add(action.Target);
             }
@@ -231,10 +231,10 @@ public static class ScreenGraph
                 Add(action.Target, "key " + binding.Key, ScreenLinkKind.Tap);
             }
         }
-        var where = screen.Form;
-        if (where is not null)
+        var form = screen.Form;
+        if (form is not null)
         {
-            foreach (var action in where.OnSubmitActions.Where(a => a.Type == ActionType.GoToScreen))
+            foreach (var action in form.OnSubmitActions.Where(a => a.Type == ActionType.GoToScreen))
             {
                 Add(action.Target, "form sent", ScreenLinkKind.Tap);
             }
