@@ -179,7 +179,7 @@ public static class ScreenWarnings
 
         // A button over a form, a past-sessions browser or a photo pane competes with it for taps.
         // Checked against the whole region each of them takes taps on.
-        var cards = hotspots.Where(h => h.Width > 0 && h.Height > 0).ToList();
+        var sizedButtons = hotspots.Where(h => h.Width > 0 && h.Height > 0).ToList();
         var areas = TouchAreas(screen).ToList();
         var touches = new List<string>();
         // A button drawn below the area it overlaps cannot win a tap against it, so only the ones
@@ -189,7 +189,7 @@ public static class ScreenWarnings
         {
             // The keys "button:" and "photo:" plus an id must be written the same way ScreenLayers
             // writes them, or IndexOf will not find them.
-            var covered = cards.Where(h => Overlaps(region, h))
+            var covered = sizedButtons.Where(h => Overlaps(region, h))
                 .Where(h => onlyWhenAbove is null || stack!.IndexOf(onlyWhenAbove) > stack.IndexOf("button:" + h.Id))
                 .ToList();
             if (covered.Count > 0)
