@@ -124,17 +124,17 @@ public sealed class ActivitySchedule
     {
         if (!Enabled) return null;
 
-        var events = new List<DateTime>();
+        var openings = new List<DateTime>();
 
         // Windows are searched earliest-start first, so this is the soonest occasion after at.
-        if (NextWindowAfter(at) is { } window) events.Add(window.Start);
+        if (NextWindowAfter(at) is { } window) openings.Add(window.Start);
 
         foreach (var weekly in ActiveWeeklyHours)
-            if (weekly.NextOpeningAfter(at) is { } next) events.Add(next);
+            if (weekly.NextOpeningAfter(at) is { } next) openings.Add(next);
 
         // The earliest across both sources wins. An occasion on Friday 20:00 against a weekly
         // opening on Thursday 18:00 gives Thursday.
-        return events.Count == 0 ? null : events.Min();
+        return openings.Count == 0 ? null : openings.Min();
     }
 
     /// <summary>
