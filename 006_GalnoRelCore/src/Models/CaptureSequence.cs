@@ -39,7 +39,7 @@ public static class CaptureSequence
         }
 
         var count = Math.Max(1, mode.FrameCount);
-        var lead0 = Math.Max(0, mode.DelayBeforeFirstMs);
+        var firstLead = Math.Max(0, mode.DelayBeforeFirstMs);
         var between = Math.Max(0, mode.DelayBetweenMs);
         var preview = Math.Max(0, mode.PreviewDurationMs);
         var noun = kind == SessionKind.Stills ? "photo" : "frame";
@@ -48,7 +48,7 @@ public static class CaptureSequence
 
         if (mode.CaptureMode == CaptureMode.OneCountdownThenBurst)
         {
-            steps.Add(new CaptureStep("countdown", $"Countdown {Seconds(lead0)}{cue}", lead0));
+            steps.Add(new CaptureStep("countdown", $"Countdown {Seconds(firstLead)}{cue}", firstLead));
             // The interval is at least 50 ms. Only the gaps between frames are timed, so 6 frames
             // 300 ms apart take 300 × 5 = 1500 ms.
             var interval = Math.Max(50, mode.BurstIntervalMs);
@@ -66,7 +66,7 @@ public static class CaptureSequence
             // The first shot waits the lead and the rest wait the between delay. With 3 photos,
             // lead 3000, between 2000 and preview 1000, the total is 3000+1000+2000+1000+2000+1000
             // = 10000 ms.
-            var delay = i == 1 ? lead0 : between;
+            var delay = i == 1 ? firstLead : between;
             steps.Add(new CaptureStep("countdown",
                 $"Countdown {Seconds(delay)}" + (i == 1 ? cue : "") +
                     (count > 1 && look.CountdownShowsPhotoCounter ? $"  ·  \"Photo {i} of {count}\"" : ""),
