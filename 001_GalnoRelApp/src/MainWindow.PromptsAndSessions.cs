@@ -62,8 +62,8 @@ public partial class MainWindow
             // The screen and visit are captured before the modal keyboard blocks. The state
             // machine may move on while it is open, and a repost answer is only kept if the guest
             // is still on the same screen.
-            Screen glow = _stateMachine.CurrentScreen;
-            int chip = _stateMachine.Visit;
+            Screen askedOn = _stateMachine.CurrentScreen;
+            int visit = _stateMachine.Visit;
             TouchKeyboardWindow panel = GuestKeyboard(phone ? "Enter your phone number" : "Enter your email address", phone ? TouchKeyboardMode.Numeric : TouchKeyboardMode.Email);
             if (phone)
             {
@@ -77,9 +77,9 @@ public partial class MainWindow
 
             // RepostAgreed is not a bool when no checkbox was shown. An answer is only recorded
             // when a recipient was also entered, because a blank entry returned above.
-            if (panel.RepostAgreed is bool agreed && ReferenceEquals(_stateMachine.CurrentScreen, glow))
+            if (panel.RepostAgreed is bool agreed && ReferenceEquals(_stateMachine.CurrentScreen, askedOn))
             {
-                RecordRepostAnswer(agreed, chip);
+                RecordRepostAnswer(agreed, visit);
             }
 
             return panel.Result.Trim();
