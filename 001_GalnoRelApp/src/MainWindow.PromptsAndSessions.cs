@@ -29,28 +29,28 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> RequestPrintConfirmationAsync(int timeoutSeconds, CancellationToken ct)
     {
-        PrintOptions line = _profile.PrintOptions;
-        NumberPrompt words = new()
+        PrintOptions options = _profile.PrintOptions;
+        NumberPrompt prompt = new()
         {
             Confirm = true,
             Minimum = 1,
             Maximum = 1,
-            Title = string.IsNullOrWhiteSpace(line.ConfirmTitle) ? "Print your photo?" : line.ConfirmTitle,
-            Subtitle = line.ConfirmSubtitle,
-            ConfirmText = string.IsNullOrWhiteSpace(line.ConfirmYesText) ? "Yes, print" : line.ConfirmYesText,
-            CancelText = string.IsNullOrWhiteSpace(line.ConfirmNoText) ? "Cancel" : line.ConfirmNoText,
+            Title = string.IsNullOrWhiteSpace(options.ConfirmTitle) ? "Print your photo?" : options.ConfirmTitle,
+            Subtitle = options.ConfirmSubtitle,
+            ConfirmText = string.IsNullOrWhiteSpace(options.ConfirmYesText) ? "Yes, print" : options.ConfirmYesText,
+            CancelText = string.IsNullOrWhiteSpace(options.ConfirmNoText) ? "Cancel" : options.ConfirmNoText,
             TimeoutSeconds = Math.Max(1, timeoutSeconds)
         };
-        int? pill = await RequestNumberAsync(words, ct, "Confirm print");
-        return pill.HasValue;
+        int? answer = await RequestNumberAsync(prompt, ct, "Confirm print");
+        return answer.HasValue;
     }
 
     private Task<string?> RequestDiscountCodeAsync(CancellationToken ct)
     {
         return Dispatcher.InvokeAsync(delegate
         {
-            TouchKeyboardWindow pill = GuestKeyboard("Enter your discount code", TouchKeyboardMode.Text);
-            return (!ShowPanel(pill) || string.IsNullOrWhiteSpace(pill.Result)) ? null : pill.Result.Trim();
+            TouchKeyboardWindow keyboard = GuestKeyboard("Enter your discount code", TouchKeyboardMode.Text);
+            return (!ShowPanel(keyboard) || string.IsNullOrWhiteSpace(keyboard.Result)) ? null : keyboard.Result.Trim();
         }).Task;
     }
 
@@ -135,7 +135,7 @@ public partial class MainWindow
             // hides the scrim) from running inline inside the Confirm or Cancel click handler that
             // completes this source.
             TaskCompletionSource<int?> answer = new(TaskCreationOptions.RunContinuationsAsynchronously);
-            using CancellationTokenRegistration beacon = ct.Register(() => answer.TrySetResult(null));
+            using CancellationTokenRegistration registration = ct.Register(() => answer.TrySetResult(null));
             _pendingNumber = answer;
             try
             {
@@ -155,14 +155,14 @@ public partial class MainWindow
 
     private void StyleNumberPicker(NumberPrompt prompt)
     {
-        Screen frame = _stateMachine.CurrentScreen;
-        NumberPickerLook look = NumberPickerLook.For(frame, _profile.LookAndFeel);
+        Screen screen = _stateMachine.CurrentScreen;
+        NumberPickerLook look = NumberPickerLook.For(screen, _profile.LookAndFeel);
         NumberPickerScrim.Background = BrushFromHex(look.ScrimBackground, "#CC0B0E14");
         NumberPickerPanelFill.Color = ColorFromHex(look.PanelBackground, "#FF232936");
         NumberPickerPanel.BorderBrush = BrushFromHex(look.BorderColor, "#3A4256");
         NumberPickerPanel.BorderThickness = new Thickness(Math.Max(0, look.BorderThickness));
         NumberPickerPanel.CornerRadius = new CornerRadius(Math.Max(0, look.CornerRadius));
-        LayoutRegion? box = frame.NumberPickerRegion;
+        LayoutRegion? box = screen.NumberPickerRegion;
         if (box is not null)
         {
             // Region values are fractions of RootGrid. For example, Width 0.25 on a 1920-wide grid
@@ -185,14 +185,14 @@ public partial class MainWindow
         }
 
         System.Windows.Media.FontFamily face = FontFamilyOrDefault(look.Font);
-        foreach (Control thumb in new Control[] { NumberPickerMinus, NumberPickerPlus, NumberPickerConfirm, NumberPickerCancel })
+        foreach (Control control in new Control[] { NumberPickerMinus, NumberPickerPlus, NumberPickerConfirm, NumberPickerCancel })
         {
-            thumb.FontFamily = face;
+            control.FontFamily = face;
         }
 
-        foreach (TextBlock banner in new TextBlock[] { NumberPickerTitle, NumberPickerSubtitle, NumberPickerValue })
+        foreach (TextBlock block in new TextBlock[] { NumberPickerTitle, NumberPickerSubtitle, NumberPickerValue })
         {
-            banner.FontFamily = face;
+            block.FontFamily = face;
         }
 
         NumberPickerStepper.Visibility = prompt.Confirm ? Visibility.Collapsed : Visibility.Visible;
@@ -208,12 +208,12 @@ public partial class MainWindow
         NumberPickerSubtitle.Visibility = string.IsNullOrWhiteSpace(prompt.Subtitle) ? Visibility.Collapsed : Visibility.Visible;
         NumberPickerValue.Foreground = BrushFromHex(look.NumberColor, "#FFFFFF");
         NumberPickerValue.FontSize = Math.Max(16, look.NumberFontSize);
-        foreach (Button thumb in new Button[] { NumberPickerMinus, NumberPickerPlus })
+        foreach (Button button in new Button[] { NumberPickerMinus, NumberPickerPlus })
         {
-            thumb.Width = Math.Max(48, look.StepSize);
-            thumb.Height = Math.Max(48, look.StepSize);
-            thumb.Background = BrushFromHex(look.StepBackground, "#FFFFFF");
-            thumb.Foreground = BrushFromHex(look.StepTextColor, "#1E2330");
+            button.Width = Math.Max(48, look.StepSize);
+            button.Height = Math.Max(48, look.StepSize);
+            button.Background = BrushFromHex(look.StepBackground, "#FFFFFF");
+            button.Foreground = BrushFromHex(look.StepTextColor, "#1E2330");
         }
 
         NumberPickerConfirm.Background = BrushFromHex(look.ConfirmBackground, "#C4126B");
@@ -221,9 +221,9 @@ public partial class MainWindow
         NumberPickerCancel.Background = BrushFromHex(look.CancelBackground, "#00000000");
         NumberPickerCancel.Foreground = BrushFromHex(look.CancelTextColor, "#C7CCDA");
         NumberPickerCancel.Content = string.IsNullOrWhiteSpace(prompt.CancelText) ? "Cancel" : StyledText.Plain(prompt.CancelText);
-        foreach (Button thumb in new Button[] { NumberPickerConfirm, NumberPickerCancel })
+        foreach (Button button in new Button[] { NumberPickerConfirm, NumberPickerCancel })
         {
-            thumb.FontSize = Math.Max(10, look.ButtonFontSize);
+            button.FontSize = Math.Max(10, look.ButtonFontSize);
         }
 
         // The backdrop is hidden first and load failures are swallowed, so a missing or bad image
@@ -284,7 +284,7 @@ public partial class MainWindow
         }
     }
 
-    private void ShowQrPopup(NumberPrompt words, System.Windows.Media.ImageSource code)
+    private void ShowQrPopup(NumberPrompt popup, System.Windows.Media.ImageSource code)
     {
         // The QR popup reuses the number panel, so it is not shown over an open prompt.
         if (_pendingNumber is not null)
@@ -292,7 +292,7 @@ public partial class MainWindow
             return;
         }
 
-        NumberPrompt prompt = words.Clone();
+        NumberPrompt prompt = popup.Clone();
         prompt.Confirm = true;
         if (string.IsNullOrWhiteSpace(prompt.Title)) prompt.Title = "Scan to get your photos";
         // A default "Cancel" becomes "Done", since there is nothing to cancel here. The confirm
@@ -421,10 +421,10 @@ public partial class MainWindow
 
     private static WpfSolidColorBrush BrushFromHex(string hex, string fallback)
     {
-        WpfSolidColorBrush pill = new(ColorFromHex(hex, fallback));
+        WpfSolidColorBrush brush = new(ColorFromHex(hex, fallback));
         // A frozen brush is immutable and can be shared without change tracking.
-        pill.Freeze();
-        return pill;
+        brush.Freeze();
+        return brush;
     }
 
     /// <summary>
