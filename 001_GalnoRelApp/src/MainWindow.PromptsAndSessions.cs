@@ -476,10 +476,10 @@ public partial class MainWindow
                 _closedForSchedule = wantClosed;
                 if (wantClosed)
                 {
-                    Screen? fine = StatusScreenFor(ScreenTrigger.BoothClosed);
-                    if (fine is not null)
+                    Screen? closedScreen = StatusScreenFor(ScreenTrigger.BoothClosed);
+                    if (closedScreen is not null)
                     {
-                        await _stateMachine.ShowStatusAsync(fine, hours.DescribeClosed(instant));
+                        await _stateMachine.ShowStatusAsync(closedScreen, hours.DescribeClosed(instant));
                     }
                     else
                     {
@@ -558,18 +558,18 @@ public partial class MainWindow
         if (_outOfServiceDeferred)
         {
             _outOfServiceDeferred = false;
-            string? grounded = _activeFaultDetail;
-            if (grounded is not null)
+            string? faultDetail = _activeFaultDetail;
+            if (faultDetail is not null)
             {
-                GuardedAsync(() => EnterOutOfServiceAsync(grounded, alert: true), "Going out of service after the session");
+                GuardedAsync(() => EnterOutOfServiceAsync(faultDetail, alert: true), "Going out of service after the session");
             }
         }
 
         if (_statusScreenDeferred is { } shortageFault)
         {
             _statusScreenDeferred = null;
-            string? grounded = _activeFaultDetail;
-            if (grounded is not null)
+            string? faultDetail = _activeFaultDetail;
+            if (faultDetail is not null)
             {
                 Screen? faultScreen = StatusScreenFor(shortageFault);
                 if (faultScreen is not null)
@@ -582,7 +582,7 @@ public partial class MainWindow
                         // Payments are held before the status screen shows and the money is
                         // withdrawn.
                         _stateMachine.PaymentsHeld = true;
-                        await _stateMachine.ShowStatusAsync(faultScreen, grounded);
+                        await _stateMachine.ShowStatusAsync(faultScreen, faultDetail);
                         await _stateMachine.WithdrawAllPaymentAsync("showing a fault screen after the session");
                     }, "Showing the fault screen after the session");
                 }
@@ -591,17 +591,17 @@ public partial class MainWindow
 
         // The record is null if no session start was seen. In that case nothing is persisted or
         // queued.
-        SessionRecord? final = _sessionRecord;
-        if (final is null)
+        SessionRecord? record = _sessionRecord;
+        if (record is null)
         {
             return;
         }
 
-        final.EndedUtc = DateTime.UtcNow;
-        PersistSession(final);
-        _eventLogger.Log(_profile.Id, "SessionEnded", $"{final.PhotoCount} photos", null, session.Code);
-        RememberRecord(session.Code, final);
-        QueueSessionForCloud(session.Code, final);
+        record.EndedUtc = DateTime.UtcNow;
+        PersistSession(record);
+        _eventLogger.Log(_profile.Id, "SessionEnded", $"{record.PhotoCount} photos", null, session.Code);
+        RememberRecord(session.Code, record);
+        QueueSessionForCloud(session.Code, record);
         _sessionRecord = null;
     }
 
@@ -666,12 +666,12 @@ public partial class MainWindow
 
     private void OnPaymentApprovedLogged(decimal amount)
     {
-        SessionRecord? final = _sessionRecord;
-        if (final is not null)
+        SessionRecord? record = _sessionRecord;
+        if (record is not null)
         {
             // Several payments in one session add up, and a missing amount counts as 0.
-            final.AmountPaid = (final.AmountPaid ?? 0m) + amount;
-            PersistSession(final);
+            record.AmountPaid = (record.AmountPaid ?? 0m) + amount;
+            PersistSession(record);
         }
 
         // Extra detail appears only from the second payment of a visit onward.
@@ -687,11 +687,11 @@ public partial class MainWindow
     {
         // A ticket with 0 or negative copies still counts as one print.
         int copies = Math.Max(1, ticket.Copies);
-        SessionRecord? final = _sessionRecord;
-        if (final is not null)
+        SessionRecord? record = _sessionRecord;
+        if (record is not null)
         {
-            final.PrintCount += copies;
-            PersistSession(final);
+            record.PrintCount += copies;
+            PersistSession(record);
         }
 
         string where = _profile.Printers.HasChoice ? " on " + ticket.DisplayName : "";
