@@ -357,7 +357,7 @@ public partial class MainWindow
         // Nothing is saved when there is no current record.
         _stateMachine.FormSubmitted += (_, _) => Dispatcher.Invoke(new Action(() =>
         {
-            if (_sessionRecord is { } n) PersistSession(n);
+            if (_sessionRecord is { } record) PersistSession(record);
         }));
         _stateMachine.OverlayChanged += (_, id) =>
             Dispatcher.BeginInvoke(new Action(() => RenderOverlay(_stateMachine.CurrentScreen, id)));
@@ -370,11 +370,11 @@ public partial class MainWindow
         _stateMachine.DeliveryTriggered += (_, channel) => Dispatcher.Invoke(new Action(() =>
             _eventLogger.Log(_profile.Id, "DeliveryTriggered", channel, sessionCode: SessionCodeOrNull)));
         _stateMachine.ErrorOccurred += (_, fault) => Dispatcher.BeginInvoke(new Action(() => OnFault(fault)));
-        _stateMachine.PrintConfirmationHandler = (copies, ct) => RequestPrintConfirmationAsync(copies, ct);
-        _stateMachine.PrintCountHandler = (permitted, composed, ct) => RequestPrintCountAsync(permitted, composed, ct);
-        _stateMachine.PhotoReviewHandler = (photo, remaining, ct) => ShowPhotoReviewAsync(photo, remaining, ct);
+        _stateMachine.PrintConfirmationHandler = (timeoutSeconds, ct) => RequestPrintConfirmationAsync(timeoutSeconds, ct);
+        _stateMachine.PrintCountHandler = (maximum, suggested, ct) => RequestPrintCountAsync(maximum, suggested, ct);
+        _stateMachine.PhotoReviewHandler = (photo, durationMs, ct) => ShowPhotoReviewAsync(photo, durationMs, ct);
         _stateMachine.NumberPromptHandler = (prompt, ct) => RequestNumberAsync(prompt, ct);
-        _stateMachine.RecipientHandler = (memberKind, ct) => RequestRecipientAsync(memberKind, ct);
+        _stateMachine.RecipientHandler = (channel, ct) => RequestRecipientAsync(channel, ct);
         _stateMachine.DiscountCodeHandler = ct => RequestDiscountCodeAsync(ct);
         // The state machine checks the driver but not the paper - only the
         // window knows what the tray has said on the live monitor.
@@ -392,7 +392,7 @@ public partial class MainWindow
         _stateMachine.DiscountUses = new DiscountUses(
             _testing.AnyMockActive ? null : DiscountUses.DefaultPath);
         _stateMachine.FormSubmitHandler = ct => SubmitFormFromButtonAsync(ct);
-        _stateMachine.ScreenFlashHandler = (kind, seconds, ct) => ShowCaptureFlashAsync(kind, seconds, ct);
+        _stateMachine.ScreenFlashHandler = (color, durationMs, ct) => ShowCaptureFlashAsync(color, durationMs, ct);
         // Every route that leaves the current screen releases its videos.
         _stateMachine.ReleaseSessionVideo = () =>
         {
