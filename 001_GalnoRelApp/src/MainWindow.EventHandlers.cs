@@ -328,7 +328,7 @@ namespace GalnoRel.App
         /// <summary>
         /// True when the caller is not the UI thread and the work was posted there instead.
         /// </summary>
-        private bool DeferIfOfBoothThread(Action work)
+        private bool DeferIfOffBoothThread(Action work)
         {
             // False means the caller is already on the UI thread and should do the work itself.
             // True means the work is queued and the caller should return without doing it.

@@ -66,7 +66,7 @@ public partial class MainWindow
         Dispatcher.BeginInvoke(() => ApplyLiveFilter(id));
     }
 
-    private void OnSessionStarted(object? sender, SessionKind kind)
+    private void OnCaptureKindSelected(object? sender, SessionKind kind)
     {
         Dispatcher.BeginInvoke(() => RenderScreen(_stateMachine.CurrentScreen));
     }
