@@ -366,12 +366,12 @@ public partial class MainWindow : Window
         // A mock printer stands in, so no profile name applies.
         if (_testing.Enabled && _testing.MockPrinter) return "Printer (test mode)";
         var active = _profile.Printers.Active;
-        var backup = _profile.Printers.Default;
+        var defaultPrinter = _profile.Printers.Default;
         // With active printers the default's name leads and the rest are counted, for example
         // three active reads "Name +2".
-        if (backup != null && active.Count > 0)
+        if (defaultPrinter != null && active.Count > 0)
         {
-            var name = string.IsNullOrWhiteSpace(backup.PrinterName) ? "Windows default printer" : backup.PrinterName;
+            var name = string.IsNullOrWhiteSpace(defaultPrinter.PrinterName) ? "Windows default printer" : defaultPrinter.PrinterName;
             return active.Count == 1 ? name : $"{name} +{active.Count - 1}";
         }
         return DescribeDevice(_profile.Print, "PrinterName", "Printer", false);
@@ -443,7 +443,7 @@ public partial class MainWindow : Window
                 _statusScreenDeferred = triggered;
                 ShowFaultBanner(_profile.Monitoring.OutOfServiceMessage);
             }
-            else if (trigger is { } triggeredNow && StatusScreenFor(triggeredNow) is { } now)
+            else if (trigger is { } triggeredNow && StatusScreenFor(triggeredNow) is { } statusScreen)
             {
                 _deviceStatusShown = true;
                 // Hidden so the status screen is the only fault message shown.
@@ -452,7 +452,7 @@ public partial class MainWindow : Window
                 // Payments are held before the two awaits, so no new charge can start while the
                 // screen changes and requests are withdrawn.
                 _stateMachine.PaymentsHeld = true;
-                await _stateMachine.ShowStatusAsync(now, fault);
+                await _stateMachine.ShowStatusAsync(statusScreen, fault);
                 await _stateMachine.WithdrawAllPaymentAsync("showing a fault screen");
             }
             else if (_profile.Monitoring.TakeOutOfServiceOnFault)
@@ -545,7 +545,7 @@ public partial class MainWindow : Window
         if (timeout is null) return;
 
         // While the booth is waiting on a human, the clock does not count.
-        var atMachine = screen.IdleTimeoutSeconds is > 0;
+        var hasOwnTimeout = screen.IdleTimeoutSeconds is > 0;
         if (IsAskingTheGuestSomething) return;
         // A card tap being handled is somebody talking to the booth: hold the countdown.
         if (_cardBeingProcessed) return;
@@ -561,7 +561,7 @@ public partial class MainWindow : Window
             HideWaitingForCard();
             // A screen with its own idle timeout goes to its timeout screen. Otherwise the card
             // request is given up.
-            if (atMachine) await GuardedAsync(() => _stateMachine.TimeOutToAsync(timeout.ScreenId), "Withdrawing the payment request");
+            if (hasOwnTimeout) await GuardedAsync(() => _stateMachine.TimeOutToAsync(timeout.ScreenId), "Withdrawing the payment request");
             else await GuardedAsync(() => _stateMachine.GiveUpOnCardAsync("the booth reset itself"), "Withdrawing the payment request");
             _lastActivityAt = DateTime.UtcNow;
             return;
