@@ -97,16 +97,16 @@ public partial class MainWindow : Window
 
         // MaxBytes, 15,728,640 bytes, is the most that is fetched. A null result covers
         // every failed download, so one message serves them all.
-        byte[]? sealed_ =
+        byte[]? sealedPackage =
             await NtfyNotifier.DownloadAsync(request.Url, RemoteProfiles.MaxBytes, CancellationToken.None);
-        if (sealed_ == null)
+        if (sealedPackage == null)
             return (false, "Profile not uploaded. The file could not be downloaded. Files last 3 hours. Send it again.");
 
         // The key is read again after the download rather than reused from the refusal check. The
         // download can take minutes, and both a missing key and a file that won't open give the
         // same answer.
         byte[]? key = _phones.Settings.CommandKeyBytes;
-        byte[]? package = key == null ? null : PhoneLink.OpenBytes(sealed_, key);
+        byte[]? package = key == null ? null : PhoneLink.OpenBytes(sealedPackage, key);
         if (key == null || package == null)
             return (false, "Profile not uploaded. The file wasn't sealed for this booth.");
 
@@ -344,10 +344,10 @@ public partial class MainWindow : Window
                             Path.GetFileName(Path.TrimEndingDirectorySeparator(previous)),
                             StringComparison.OrdinalIgnoreCase));
             // Null if that entry has gone or is still active
-            var active = previousEntry is { Active: false } ? previousEntry.Folder : null;
+            var previousFolder = previousEntry is { Active: false } ? previousEntry.Folder : null;
 
             // The last value is true while a switch is held for the guest to finish.
-            return new GalnoRel.Core.Cloud.ProfilesStatus(_profileList, active, ProfilesBlocked(), _pendingProfile.Waiting is not null);
+            return new GalnoRel.Core.Cloud.ProfilesStatus(_profileList, previousFolder, ProfilesBlocked(), _pendingProfile.Waiting is not null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
