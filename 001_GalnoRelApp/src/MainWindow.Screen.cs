@@ -227,7 +227,7 @@ public partial class MainWindow
 		/// </summary>
 		private void RedrawKeepingQr(Screen screen)
 		{
-			var viewerQr = QrCodeBorder.Visibility == Visibility.Visible ? QrCodeImage.Source : null;
+			var screenQr = QrCodeBorder.Visibility == Visibility.Visible ? QrCodeImage.Source : null;
 			// The pop-up's image is kept only while _pendingNumber is null.
 			var popupQr = _pendingNumber == null && PopupQrBorder.Visibility == Visibility.Visible
 				? PopupQrImage.Source : null;
@@ -239,9 +239,9 @@ public partial class MainWindow
 
 			// Restored only if the redraw left the state machine on this same screen. The QR's
 			// visibility is worked out again under the current "qr" rule.
-			if (viewerQr != null && _stateMachine.CurrentScreen == screen)
+			if (screenQr != null && _stateMachine.CurrentScreen == screen)
 			{
-				QrCodeImage.Source = viewerQr;
+				QrCodeImage.Source = screenQr;
 				PlaceQrCode();
 				QrCodeBorder.Visibility = Shows(screen, "qr") ? Visibility.Visible : Visibility.Collapsed;
 			}
@@ -438,24 +438,24 @@ public partial class MainWindow
 			if (!screen.ShowAnimationPreview || !Shows(screen, "animation"))
 				return;
 
-			bool useInMovingPicture = ScreenConditions.Of(screen, "animation")
+			bool recordingBound = ScreenConditions.Of(screen, "animation")
 				is ShowWhen.RecordingOnly or ShowWhen.HasRecordingOnly;
 			// A photo strip session also shows the finished recording, not only a recording-bound
 			// preview.
-			if ((useInMovingPicture || _stateMachine.SelectedCapture == SessionKind.Stills)
-				&& _stateMachine.FinishedSessionRecordingPath is { } continuousPath)
+			if ((recordingBound || _stateMachine.SelectedCapture == SessionKind.Stills)
+				&& _stateMachine.FinishedSessionRecordingPath is { } recordingPath)
 			{
 				// With the session video widget playing the recording, the preview shows nothing for a
 				// recording-bound preview and falls through to the photos otherwise.
 				if (SessionVideoWidgetPlays(screen))
 				{
-					if (useInMovingPicture)
+					if (recordingBound)
 						return;
 				}
 				else
 				{
-					PlayInMovingPicture(screen, continuousPath);
-					_recordingPreviewShown = continuousPath;
+					PlayRecordingInPreview(screen, recordingPath);
+					_recordingPreviewShown = recordingPath;
 					return;
 				}
 			}
@@ -491,19 +491,19 @@ public partial class MainWindow
 
 			// A render that finishes after the screen has changed, or after a newer one started, is dropped.
 			var renderQueued = Interlocked.Increment(ref _animationRenderToken);
-			byte[]? memory;
+			byte[]? animation;
 			try
 			{
 				// Composed on the thread pool. The await resumes on the UI thread, where the
 				// controls below are touched.
-				memory = await Task.Run(() => _stateMachine.TryGetPhotosAnimation());
+				animation = await Task.Run(() => _stateMachine.TryGetPhotosAnimation());
 			}
 			catch (Exception ex)
 			{
 				_eventLogger.Log(_profile.Id, "Error", $"Could not compose the session animation for the screen: {ex.Message}");
 				return;
 			}
-			if (memory == null || renderQueued != _animationRenderToken || _stateMachine.CurrentScreen != screen)
+			if (animation == null || renderQueued != _animationRenderToken || _stateMachine.CurrentScreen != screen)
 				return;
 
 			try
@@ -513,7 +513,7 @@ public partial class MainWindow
 				AnimationPreviewBorder.Visibility = Visibility.Visible;
 				LayoutOverlays();
 				// The stream is read-only over the composed bytes.
-				_animationPlayer.Play(new MemoryStream(memory, false));
+				_animationPlayer.Play(new MemoryStream(animation, false));
 			}
 			catch (Exception ex)
 			{
@@ -536,7 +536,7 @@ public partial class MainWindow
 		/// <summary>
 		/// Plays the finished recording in the animation preview.
 		/// </summary>
-		private void PlayInMovingPicture(Screen screen, string path)
+		private void PlayRecordingInPreview(Screen screen, string path)
 		{
 			try
 			{
