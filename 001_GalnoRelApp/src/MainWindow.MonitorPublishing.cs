@@ -227,14 +227,14 @@ public partial class MainWindow : Window
                 // Entries are stored as "alias|file". An empty alias stands for the booth's own
                 // files and is sent as null.
                 int bar = old.IndexOf('|');
-                string file = old[(bar + 1)..], eid = old[..bar];
+                string file = old[(bar + 1)..], alias = old[..bar];
                 // A blanked months file still holds a valid empty totals list. Other files become
                 // an empty JSON object.
                 byte[] blank = file == monthsFile
                     ? GuestList.MonthsJson(Array.Empty<MonthTotal>())
                     : "{}"u8.ToArray();
                 if (await _cloud.PutMonitorFileAsync(file, blank, "application/json",
-                    eid.Length == 0 ? null : eid)) continue;
+                    alias.Length == 0 ? null : alias)) continue;
                 // A file that could not be blanked stays on the list, so the next run tries again.
                 wanted.Add(old);
                 failed = true;

@@ -395,8 +395,8 @@ public partial class MainWindow
         // finer than the print layout or coarser than 60 dpi. A 6 inch strip gets 200 dpi, and a
         // 30 inch banner gets 60. The 0.5 inch floor keeps a zero-sized layout from dividing by
         // zero.
-        var strip = Math.Max(0.5, Math.Max(forScreen.StripWidthInches, forScreen.StripHeightInches));
-        forScreen.Dpi = Math.Min(canvasLayout.Dpi, Math.Max(60, (int)(1200 / strip)));
+        var longestSide = Math.Max(0.5, Math.Max(forScreen.StripWidthInches, forScreen.StripHeightInches));
+        forScreen.Dpi = Math.Min(canvasLayout.Dpi, Math.Max(60, (int)(1200 / longestSide)));
 
         // With no reviewed photos there is nothing to compose, so a 1200 pixel thumbnail of the
         // bare layout is drawn instead. Once there are photos, the composer draws onto the
