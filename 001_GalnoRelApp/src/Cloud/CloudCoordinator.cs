@@ -217,12 +217,12 @@ public sealed partial class CloudCoordinator : IDisposable {
             var manifest = built with { Answers = null, Contact = null };
             // Guest answers and contact go to record.json instead, uploaded under the
             // private prefix.
-            string? private_ = null;
+            string? recordFile = null;
             if (built.Answers is { Count: > 0 } || !string.IsNullOrEmpty(built.Contact)) {
                 // record.json is only written when there are answers or a contact, so a session
                 // without them uploads nothing private.
-                private_ = Path.Combine(archived.Directory, "record.json");
-                File.WriteAllText(private_, CloudJson.Serialize(new { built.Code, built.WhenUtc, built.Contact, built.Answers }));
+                recordFile = Path.Combine(archived.Directory, "record.json");
+                File.WriteAllText(recordFile, CloudJson.Serialize(new { built.Code, built.WhenUtc, built.Contact, built.Answers }));
             }
 
             var entries = new List<CloudUploadEntry>();
@@ -279,8 +279,8 @@ public sealed partial class CloudCoordinator : IDisposable {
                     entries.Add(new CloudUploadEntry(CloudPaths.Recording(facts.Code), clip, "video/mp4", "public, max-age=60"));
                 }
             }
-            if (private_ is not null)
-                entries.Add(new CloudUploadEntry(CloudPaths.PrivateRecord(facts.Code), private_, "application/json", "private, no-store"));
+            if (recordFile is not null)
+                entries.Add(new CloudUploadEntry(CloudPaths.PrivateRecord(facts.Code), recordFile, "application/json", "private, no-store"));
 
             // The manifest and the gallery page built from it, cached briefly so a change
             // shows within a minute.
@@ -622,9 +622,9 @@ public sealed partial class CloudCoordinator : IDisposable {
         if (_storage is null) return;
         var phones = PhoneLinkSettings.TryLoad();
         if (phones is not null && phones.Serves(_profile.Cloud.MonitorKey)) {
-            var owner = phones.Phones.Where(p => p.ViewKey is not null && p.Perms is not null
+            var viewers = phones.Phones.Where(p => p.ViewKey is not null && p.Perms is not null
                 && p.ViewKey != _profile.Cloud.MonitorKey);
-            foreach (var phone in owner) {
+            foreach (var phone in viewers) {
                 string? sealKey = phone.SealKey;
                 var copy = status.ForPerms(phone.Perms!) with {
                     GuestFile = sealKey is not null && phone.May("guests")

@@ -276,11 +276,11 @@ public sealed partial class PhoneLinkRunner : IDisposable
     private void Take(string id, string body, string topic)
     {
         var now = DateTime.UtcNow;
-        var boxKey = Settings.CommandKeyBytes;
+        var commandKey = Settings.CommandKeyBytes;
         // With no command key set, the body is read as plain text. With a key set, a body that
         // does not open becomes null and is dropped.
-        var plain = boxKey is null ? body : PhoneLink.OpenCommand(body, boxKey);
-        if (boxKey is not null && plain is null)
+        var plain = commandKey is null ? body : PhoneLink.OpenCommand(body, commandKey);
+        if (commandKey is not null && plain is null)
             _log("PhoneApp", "refused a message not sealed with this booth's key");
         var command = plain is null ? null : PhoneLink.ParseCommand(plain, _boothId, now);
         var fresh = false;
