@@ -486,17 +486,17 @@ public partial class DashboardPanel : UserControl
         }
 
         var r = 0;
-        string? lastName = null;
+        string? lastChoice = null;
         // Ordering by Choice keeps each group together, which the heading check below relies on.
         // Rows from deliveries and from session videos share the "Sent by" heading.
         foreach (var (choice, name, count) in rows.OrderBy(x => x.Choice).ThenByDescending(x => x.Count))
         {
             ChoicesGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var nameCell = new TextBlock { FontSize = 12.5, Margin = new Thickness(0, 4, 8, 4), TextTrimming = TextTrimming.CharacterEllipsis };
-            if (choice != lastName) // Show the heading on the first row of each group only.
+            if (choice != lastChoice) // Show the heading on the first row of each group only.
             {
                 nameCell.Inlines.Add(new System.Windows.Documents.Run(choice + "  ") { Foreground = (Brush)ThemeResources.Res(this, "Brush.TextSecondary"), FontSize = 11 });
-                lastName = choice;
+                lastChoice = choice;
             }
             nameCell.Inlines.Add(new System.Windows.Documents.Run(name));
             var countCell = new TextBlock { Text = count.ToString("N0"), FontSize = 12.5, FontWeight = FontWeights.Medium, Margin = new Thickness(0, 4, 0, 4), HorizontalAlignment = HorizontalAlignment.Right };
