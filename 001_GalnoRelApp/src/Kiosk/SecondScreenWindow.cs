@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using GalnoRel.App.Editor;
 using GalnoRel.Core;
 using GalnoRel.Core.Models;
-using VBText = GalnoRel.Core.Models.ScreenText;
 
 namespace GalnoRel.App.Kiosk;
 
@@ -256,7 +255,7 @@ internal sealed class SecondScreenWindow : Window
             _layers.Children.Add(img);
         }
 
-        foreach (VBText text in screen.Texts.Where(t =>
+        foreach (ScreenText text in screen.Texts.Where(t =>
             !t.Hidden && _shows(screen, "text:" + t.Id)))
         {
             var block = new TextBlock
