@@ -178,7 +178,7 @@ namespace GalnoRel.App
             _phones.EnsureRunning();
         }
 
-        private void OnMainWindowDeactivated(object? sender, RoutedEventArgs e)
+        private void OnLoadedSettleProfileSwitch(object? sender, RoutedEventArgs e)
             => SettleProfileSwitch();
 
         /// <summary>
@@ -268,12 +268,12 @@ namespace GalnoRel.App
             base.Dispatcher.BeginInvoke(new Action(OnAiPhotoReady));
         }
 
-        private void OnLocaleChanged(object? sender, EventArgs e)
+        private void OnValuesChanged(object? sender, EventArgs e)
         {
             base.Dispatcher.BeginInvoke(new Action(() =>
             {
                 RefreshScreenTexts();
-                // Show rules are checked again along with the texts after a locale change.
+                // Show rules are checked again along with the texts after the values change.
                 RecheckShowRules();
             }));
         }
@@ -373,7 +373,7 @@ namespace GalnoRel.App
             base.Dispatcher.BeginInvoke(new Action(HideWaitingForCard));
         }
 
-        private void OnPaymentNoticeReceived(object? sender, string text)
+        private void OnGuestNotice(object? sender, string text)
         {
             base.Dispatcher.BeginInvoke(new Action(() => ShowGuestNotice(text)));
         }
