@@ -14,7 +14,7 @@ namespace GalnoRel.App.Cloud;
 
 /// <summary>
 /// The home end of the owner's link, inside the booth: listens for commands sent from a phone,
-/// and sends alerts out to every synced phone. _private/cloud-and-errors.md 19.7.8.
+/// and sends alerts out to every synced phone.
 ///
 /// It sits beside <see cref="RemoteRunner"/> rather than inside it. That one has to agree with a
 /// server about versions and about which worker to ring; this one has to agree with a phone about
@@ -151,8 +151,8 @@ public sealed partial class PhoneLinkRunner : IDisposable
             .ToList();
         // The booth's hours, so the server knows how long the booth has had to phone in: a booth
         // closed at night or over the weekend is not down because it has not, and ringing over it
-        // would wear a phone down on the nights that are not there. See cloud-and-errors.md
-        // 19.7.10. On a closing the hours are sent too: the booth has just said when it left.
+        // would wear a phone down on the nights that are not there.
+        // On a closing the hours are sent too: the booth has just said when it left.
         var hours = _openHours()
             ?.Select(s => new[] { new DateTimeOffset(s.OpenUtc, TimeSpan.Zero).ToUnixTimeSeconds(),
                                   new DateTimeOffset(s.CloseUtc, TimeSpan.Zero).ToUnixTimeSeconds() });
@@ -457,7 +457,7 @@ public sealed partial class PhoneLinkRunner : IDisposable
 
     /// <summary>
     /// Counts one free session against a phone's share, in the booth's own file rather than the
-    /// server's ledger. _private/cloud-and-errors.md 19.7.12.
+    /// server's ledger.
     ///
     /// That matters across two owners: each of them pays their own phone bill, so each of them has
     /// to be able to count. The server comes back for the whole picture when a person is looking
@@ -490,7 +490,7 @@ public sealed partial class PhoneLinkRunner : IDisposable
 
     /// <summary>
     /// Sends an alert. Fire and forget: the owner's machine finding out promptly is what the link
-    /// is for, and whether it has yet is not worth a dialog box in the booth. See 19.7.8.
+    /// is for, and whether it has yet is not worth a dialog box in the booth.
     /// </summary>
     public void Push(string group, string title, string body) => Push(group, title, body, except: null);
 
