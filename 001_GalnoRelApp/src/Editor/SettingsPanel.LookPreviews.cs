@@ -289,7 +289,7 @@ namespace GalnoRel.App.Editor
             // This is the only field here that redraws the category when it changes.
             this.AddCheckField(toggle, "Use my custom microsite", s.UseCustom, value => { s.UseCustom = value; this.RefreshCurrentCategory(); }, "Serves the page you build below. Off: the built-in gallery.");
             Button preview = new Button { Content = "Preview in browser", Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-            preview.Click += (_0, _1) =>
+            preview.Click += (_, _) =>
             {
                 this.PreviewMicrosite();
             };
@@ -331,11 +331,11 @@ namespace GalnoRel.App.Editor
 
             // The same page the guests get, with stand-in photos, so there is no guessing why it looks the way it does.
             this._livePreview = new ContentControl { HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-            StackPanel preview2 = new StackPanel();
-            preview2.Children.Add(new TextBlock { Text = "On a phone", FontWeight = FontWeights.SemiBold, FontSize = 15 });
-            preview2.Children.Add(new TextBlock { Text = "The real page with stand-in photos. It changes as you type and style.", Style = (Style)ThemeResources.Res(this, "Text.Hint"), Margin = new Thickness(0, 2, 0, 12), TextWrapping = TextWrapping.Wrap });
-            preview2.Children.Add(this._livePreview);
-            Border previewCard = new Border { Background = (Brush)ThemeResources.Res(this, "Brush.Card"), BorderBrush = (Brush)ThemeResources.Res(this, "Brush.Border"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(20, 16, 20, 16), Child = preview2 };
+            StackPanel previewContent = new StackPanel();
+            previewContent.Children.Add(new TextBlock { Text = "On a phone", FontWeight = FontWeights.SemiBold, FontSize = 15 });
+            previewContent.Children.Add(new TextBlock { Text = "The real page with stand-in photos. It changes as you type and style.", Style = (Style)ThemeResources.Res(this, "Text.Hint"), Margin = new Thickness(0, 2, 0, 12), TextWrapping = TextWrapping.Wrap });
+            previewContent.Children.Add(this._livePreview);
+            Border previewCard = new Border { Background = (Brush)ThemeResources.Res(this, "Brush.Card"), BorderBrush = (Brush)ThemeResources.Res(this, "Brush.Border"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(20, 16, 20, 16), Child = previewContent };
             this.ShowStickyRight(previewCard, 340);
             // The first draw happens before hooking, so the phone shows the current settings at
             // once. Later edits redraw through the hook.
