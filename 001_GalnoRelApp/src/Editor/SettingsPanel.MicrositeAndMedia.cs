@@ -67,23 +67,23 @@ public partial class SettingsPanel : UserControl
                 Child = new TextBlock { Text = label, FontSize = 8.5, Foreground = ink, Opacity = 0.6,
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
         }
-        var stackP = new StackPanel { Margin = new Thickness(14, 18, 14, 18) };
+        var page = new StackPanel { Margin = new Thickness(14, 18, 14, 18) };
         if (!m.UseCustom)
         {
-            stackP.Children.Add(new TextBlock { Text = _profile.Name, FontSize = 15,
+            page.Children.Add(new TextBlock { Text = _profile.Name, FontSize = 15,
                 FontWeight = FontWeights.SemiBold, Foreground = ink,
                 HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 10) });
             // The built-in page always shows the strip, photos and animation, whatever the Show
             // flags say.
-            stackP.Children.Add(Photos(true, true, true));
-            stackP.Children.Add(new TextBlock { Text = "The built-in gallery: the strip, the photos, Download and Share.",
+            page.Children.Add(Photos(true, true, true));
+            page.Children.Add(new TextBlock { Text = "The built-in gallery: the strip, the photos, Download and Share.",
                 FontSize = 9.5, Foreground = ink, Opacity = 0.7, TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 10, 0, 0) });
         }
         else
         {
             if (!string.IsNullOrWhiteSpace(m.LogoUrl))
-                stackP.Children.Add(new Border { Width = 70, Height = 32, Background = cardBrush,
+                page.Children.Add(new Border { Width = 70, Height = 32, Background = cardBrush,
                     CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 0, 0, 10),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Child = new TextBlock { Text = "logo", FontSize = 9, Foreground = ink,
@@ -94,40 +94,40 @@ public partial class SettingsPanel : UserControl
             switch (block.Kind)
             {
                 case "heading":
-                    stackP.Children.Add(StyledInlines.SetStyled(new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold,
+                    page.Children.Add(StyledInlines.SetStyled(new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold,
                         Foreground = ink, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) }, block.Text));
                     break;
                 case "text":
-                    stackP.Children.Add(StyledInlines.SetStyled(new TextBlock { FontSize = 10, Foreground = ink,
+                    page.Children.Add(StyledInlines.SetStyled(new TextBlock { FontSize = 10, Foreground = ink,
                         TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) }, block.Text));
                     break;
                 case "button":
                     // A primary button is filled with the accent colour and white text. A
                     // secondary one is transparent with accent text.
-                    stackP.Children.Add(new Border { Background = block.Primary ? accent : Brushes.Transparent,
+                    page.Children.Add(new Border { Background = block.Primary ? accent : Brushes.Transparent,
                         CornerRadius = new CornerRadius(14), Padding = new Thickness(14, 6, 14, 6),
                         Margin = new Thickness(0, 2, 0, 10), HorizontalAlignment = HorizontalAlignment.Center,
                         Child = StyledInlines.SetStyled(new TextBlock { FontSize = 10.5, FontWeight = FontWeights.SemiBold,
                             Foreground = block.Primary ? Brushes.White : accent }, block.Text) });
                     break;
                 case "image":
-                    stackP.Children.Add(new Border { Height = 70, Background = cardBrush,
+                    page.Children.Add(new Border { Height = 70, Background = cardBrush,
                         CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 0, 10),
                         Child = new TextBlock { Text = "image", FontSize = 9, Foreground = ink, Opacity = 0.6,
                             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
                     break;
                 case "divider":
-                    stackP.Children.Add(new Border { Height = 1, Background = ink, Opacity = 0.2,
+                    page.Children.Add(new Border { Height = 1, Background = ink, Opacity = 0.2,
                         Margin = new Thickness(0, 4, 0, 12) });
                     break;
                 case "gallery":
-                    stackP.Children.Add(Photos(m.ShowStrip, m.ShowPhotos, m.ShowAnimation));
+                    page.Children.Add(Photos(m.ShowStrip, m.ShowPhotos, m.ShowAnimation));
                     photosPlaced = true;
                     break;
             }
             // Without a "gallery" block, the photos go after all the other blocks, so a custom
             // page always shows them at least once.
-            if (!photosPlaced) stackP.Children.Add(Photos(m.ShowStrip, m.ShowPhotos, m.ShowAnimation));
+            if (!photosPlaced) page.Children.Add(Photos(m.ShowStrip, m.ShowPhotos, m.ShowAnimation));
             if (m.AllowDownload || m.AllowShare)
             {
                 var actions = new StackPanel { Orientation = Orientation.Horizontal,
@@ -142,7 +142,7 @@ public partial class SettingsPanel : UserControl
                         CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 5, 12, 5),
                         Child = new TextBlock { Text = "Share", FontSize = 9.5, Foreground = accent,
                             FontWeight = FontWeights.SemiBold } });
-                stackP.Children.Add(actions);
+                page.Children.Add(actions);
             }
         }
         var outer = new Grid();
@@ -152,7 +152,7 @@ public partial class SettingsPanel : UserControl
         if (!string.IsNullOrWhiteSpace(m.BackgroundImageUrl))
             outer.Children.Add(new Border { Background = new LinearGradientBrush(
                 System.Windows.Media.Color.FromArgb(48, 0, 0, 0), System.Windows.Media.Color.FromArgb(16, 0, 0, 0), 90) });
-        outer.Children.Add(new ScrollViewer { Content = stackP, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
+        outer.Children.Add(new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled });
         _livePreview.Content = PhoneFrame(outer);
     }
