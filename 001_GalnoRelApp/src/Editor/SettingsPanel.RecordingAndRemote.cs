@@ -16,7 +16,7 @@ public partial class SettingsPanel
 {
     private void BuildRecordingCameraCard(SessionRecordingSettings rec)
     {
-        var c = AddCard("Camera", "The photo camera, or its own USB webcam. A DSLR's live view pauses for every photo, and that shows in the video. A webcam records straight through.");
+        var card = AddCard("Camera", "The photo camera, or its own USB webcam. A DSLR's live view pauses for every photo, and that shows in the video. A webcam records straight through.");
         // What is there now, each time the designer opens, so the list never
         // holds a camera that has since been unplugged.
         var attached = Camera.CameraDevices.All();
@@ -29,7 +29,7 @@ public partial class SettingsPanel
             ? Camera.CameraDevices.Resolve(own.Settings, attached)?.Name
               ?? Camera.CameraDevices.Describe(own.Settings)
             : PhotoCameraChoice;
-        var grid = AddGrid(c);
+        var grid = AddGrid(card);
         AddComboField(grid, "Records from", choices.ToArray(), current, v =>
         {
             if (v == PhotoCameraChoice)
@@ -48,20 +48,20 @@ public partial class SettingsPanel
 
         // A tethered camera's live view stops while it takes each photo, and
         // a guest sees the video pause for that long.
-        bool framing = !string.IsNullOrWhiteSpace(_profile.Camera.Provider) &&
+        bool tethered = !string.IsNullOrWhiteSpace(_profile.Camera.Provider) &&
             !string.Equals(_profile.Camera.Provider, "webcam", StringComparison.OrdinalIgnoreCase);
         // Warns only when the photo camera is set and is not a webcam.
-        if (!rec.HasOwnCamera && framing)
+        if (!rec.HasOwnCamera && tethered)
         {
-            AddNotice(c, Warning, "The video will pause for every photo",
+            AddNotice(card, Warning, "The video will pause for every photo",
                 "A tethered camera's live view stops while it takes each photo. Choose a webcam of its own to record straight through.");
         }
 
-        if (rec.HasOwnCamera && rec.Camera is { } own2)
+        if (rec.HasOwnCamera && rec.Camera is { } ownCamera)
         {
-            if (Camera.CameraDevices.Resolve(own2.Settings, attached) is null)
+            if (Camera.CameraDevices.Resolve(ownCamera.Settings, attached) is null)
             {
-                AddNotice(c, Warning, Camera.CameraDevices.Describe(own2.Settings) + " is not plugged in",
+                AddNotice(card, Warning, Camera.CameraDevices.Describe(ownCamera.Settings) + " is not plugged in",
                     "Visits are not recorded until it is. The booth still runs and takes photos. Plug it in, or choose another camera.");
                 // Returning here means a camera that is not attached gets no Try it button.
                 return;
@@ -69,9 +69,9 @@ public partial class SettingsPanel
             // Only when both are webcams and the same device. A different webcam still gets the
             // test button.
             if (string.Equals(_profile.Camera.Provider, "webcam", StringComparison.OrdinalIgnoreCase) &&
-                CameraSelection.SameDevice(_profile.Camera, own2))
+                CameraSelection.SameDevice(_profile.Camera, ownCamera))
             {
-                AddHint(c, "That is the photo camera's own webcam, so it records from the photo camera.");
+                AddHint(card, "That is the photo camera's own webcam, so it records from the photo camera.");
                 return;
             }
             // Actually records a five-second clip from the chosen camera, and
@@ -79,8 +79,8 @@ public partial class SettingsPanel
             var tryIt = new Button { Content = "Try it: record 5 seconds", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
             var result = new TextBlock { Style = (Style)ThemeResources.Res(this, "Text.Hint"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
             tryIt.Click += async (_, _) => await TryRecordingCameraAsync(rec, tryIt, result);
-            c.Children.Add(tryIt);
-            c.Children.Add(result);
+            card.Children.Add(tryIt);
+            card.Children.Add(result);
         }
     }
 
@@ -186,39 +186,39 @@ public partial class SettingsPanel
 
     private void BuildRemotePrices()
     {
-        var sm = _profile.JalleDor;
-        var c = AddCard("Change price from the monitor page", "A Change price button on the monitor page's control panel lists every price the booth keeps and sets new ones. The booth applies the change between guests and saves it to this profile, and every {price} in your designs follows. If Studio has the profile open, Save warns before writing over it.");
-        AddCheckField(c, "Let the monitor page change prices", sm.RemotePrices,
-            v => { sm.RemotePrices = v; RefreshCurrentCategory(); },
+        var jalleDor = _profile.JalleDor;
+        var card = AddCard("Change price from the monitor page", "A Change price button on the monitor page's control panel lists every price the booth keeps and sets new ones. The booth applies the change between guests and saves it to this profile, and every {price} in your designs follows. If Studio has the profile open, Save warns before writing over it.");
+        AddCheckField(card, "Let the monitor page change prices", jalleDor.RemotePrices,
+            v => { jalleDor.RemotePrices = v; RefreshCurrentCategory(); },
             "Off: the monitor page offers no Change price, and the booth refuses one sent anyway.");
-        if (sm.RemotePrices)
+        if (jalleDor.RemotePrices)
         {
-            AddSigningNotices(c, "Change price");
+            AddSigningNotices(card, "Change price");
             int count = PriceSlots.Of(_profile).Count;
             if (count == 0)
             {
-                AddNotice(c, Warning, "No prices are set yet.",
+                AddNotice(card, Warning, "No prices are set yet.",
                     "The page only lists prices that are set. Set them under Payment, under Bookings, or on an Ask for payment action.");
             }
-            else AddHint(c, $"The page will list {count} price{(count == 1 ? "" : "s")}.");
+            else AddHint(card, $"The page will list {count} price{(count == 1 ? "" : "s")}.");
 
             var fixedNames = PriceSlots.FixedPriceTexts(_profile);
             if (fixedNames is { Count: > 0 })
             {
-                AddNotice(c, Warning, "Some texts have a price typed in.",
+                AddNotice(card, Warning, "Some texts have a price typed in.",
                     "They keep saying it after a change. Use {price} instead: " + string.Join(", ", fixedNames) + ".");
             }
         }
 
         // Runs whether or not remote prices are on, so changes already made can still be put back
         // after turning the option off.
-        if (sm.PriceChanges.Count == 0) return;
-        AddHint(c, "Changed from the monitor page, newest first:");
+        if (jalleDor.PriceChanges.Count == 0) return;
+        AddHint(card, "Changed from the monitor page, newest first:");
         var now = PriceSlots.Of(_profile).ToDictionary(s => s.Id, s => s.Value);
         // Only a price still at what the change set it to can be put back:
         // putting back over a user edit would silently undo that edit too.
-        var lastChangeOfSlot = sm.PriceChanges.GroupBy(c => c.Slot).Select(g => g.Last()).ToHashSet();
-        foreach (var change in Enumerable.Reverse(sm.PriceChanges).Take(10).ToList())
+        var lastChangeOfSlot = jalleDor.PriceChanges.GroupBy(c => c.Slot).Select(g => g.Last()).ToHashSet();
+        foreach (var change in Enumerable.Reverse(jalleDor.PriceChanges).Take(10).ToList())
         {
             // The button docks right, so the description wraps beside it.
             var row = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
@@ -248,7 +248,7 @@ public partial class SettingsPanel
                     // history and the panel only redraws.
                     if (PriceSlots.Apply(_profile, new[] { new PriceChange(change.Slot, change.To, change.From) }) is null)
                     {
-                        sm.PriceChanges.Remove(change);
+                        jalleDor.PriceChanges.Remove(change);
                         // Tells the editor the profile changed, so the put back can be saved.
                         ProfileEdited?.Invoke(this, EventArgs.Empty);
                         SetStatus("Put back. Press Save to keep it.");
@@ -259,32 +259,32 @@ public partial class SettingsPanel
                 row.Children.Add(undo);
             }
             row.Children.Add(text);
-            Place(c, row, true);
+            Place(card, row, true);
         }
     }
 
     private void BuildBackupCamera()
     {
-        var sm = _profile.JalleDor;
-        var c = AddCard("Backup camera", "A webcam that takes over when the photo camera stops answering and its reconnect fails. The booth keeps trading on it instead of going out of service, and goes back to the photo camera when it answers again. You get an alert either way, and the monitor page says which camera is in use.");
-        AddCheckField(c, "Switch to a backup camera when the photo camera fails", sm.BackupCameraEnabled,
-            v => { sm.BackupCameraEnabled = v; RefreshCurrentCategory(); },
+        var jalleDor = _profile.JalleDor;
+        var card = AddCard("Backup camera", "A webcam that takes over when the photo camera stops answering and its reconnect fails. The booth keeps trading on it instead of going out of service, and goes back to the photo camera when it answers again. You get an alert either way, and the monitor page says which camera is in use.");
+        AddCheckField(card, "Switch to a backup camera when the photo camera fails", jalleDor.BackupCameraEnabled,
+            v => { jalleDor.BackupCameraEnabled = v; RefreshCurrentCategory(); },
             "Off: a camera that fails takes the booth out of service, as before.");
-        if (!sm.BackupCameraEnabled) return;
+        if (!jalleDor.BackupCameraEnabled) return;
 
         var camerasNow = Camera.CameraDevices.All();
         var choices = new List<string> { "Not chosen" };
         choices.AddRange(camerasNow.Select(d => d.Name).Distinct());
         // The chosen camera keeps its place in the list even when it is not
         // attached right now.
-        var chosen = sm.BackupCamera is { } bc
+        var chosen = jalleDor.BackupCamera is { } bc
             ? Camera.CameraDevices.Resolve(bc.Settings, camerasNow)?.Name
               ?? Camera.CameraDevices.Describe(bc.Settings)
             : "Not chosen";
         // Adds an unplugged saved camera's description, so the combo can show the current choice.
         if (!choices.Contains(chosen)) choices.Add(chosen);
 
-        var fields = AddGrid(c);
+        var fields = AddGrid(card);
         AddComboField(fields, "Backup camera", choices.ToArray(), chosen, v =>
         {
             // Picking the unplugged camera's own entry matches neither branch and keeps the saved
@@ -293,37 +293,37 @@ public partial class SettingsPanel
             {
                 var settings = new Dictionary<string, string>();
                 Camera.CameraDevices.Remember(settings, device);
-                sm.BackupCamera = new ProviderConfig { Provider = "webcam", Settings = settings };
+                jalleDor.BackupCamera = new ProviderConfig { Provider = "webcam", Settings = settings };
             }
             else if (v == "Not chosen")
             {
-                sm.BackupCamera = null;
+                jalleDor.BackupCamera = null;
             }
             RefreshCurrentCategory();
         }, "Opens at 1920x1080 and takes the whole frame, as it sees: the framing and color correction set for the photo camera are set aside while it stands in, because it looks through its own hole.");
 
         // Each check returns, so only the first problem shows: none chosen, then a collision, then
         // not plugged in.
-        if (sm.BackupCamera is null)
+        if (jalleDor.BackupCamera is null)
         {
-            AddNotice(c, Warning, "No backup camera is chosen.", "Nothing takes over until one is. Plug the webcam in and choose it here.");
+            AddNotice(card, Warning, "No backup camera is chosen.", "Nothing takes over until one is. Plug the webcam in and choose it here.");
             return;
         }
         // A webcam that cannot stand in says why.
         if (Kiosk.BackupCamera.Collision(_profile) is { } problem)
         {
-            AddNotice(c, Warning, "That camera cannot stand in.", problem);
+            AddNotice(card, Warning, "That camera cannot stand in.", problem);
             return;
         }
         // A chosen camera that is not plugged in would be missing the moment
         // it is needed.
-        if (Camera.CameraDevices.Resolve(sm.BackupCamera.Settings, camerasNow) is null)
+        if (Camera.CameraDevices.Resolve(jalleDor.BackupCamera.Settings, camerasNow) is null)
         {
-            AddNotice(c, Warning, Camera.CameraDevices.Describe(sm.BackupCamera.Settings) + " is not plugged in.",
+            AddNotice(card, Warning, Camera.CameraDevices.Describe(jalleDor.BackupCamera.Settings) + " is not plugged in.",
                 "Nothing takes over until it is. The booth still runs on the photo camera.");
             return;
         }
-        AddHint(c, "The switch happens on the health check, within \"Health check every\" under Monitoring. To see it without unplugging anything: under Testing, check \"Use a stand-in camera\" and \"Simulate a disconnected camera\".");
+        AddHint(card, "The switch happens on the health check, within \"Health check every\" under Monitoring. To see it without unplugging anything: under Testing, check \"Use a stand-in camera\" and \"Simulate a disconnected camera\".");
     }
 
     // What both monitor-page buttons say when they cannot work, for the warning
@@ -354,24 +354,24 @@ public partial class SettingsPanel
 
     private void BuildRemoteStrips()
     {
-        var sm = _profile.JalleDor;
-        var c = AddCard("Swap the strip from the monitor page", "A Swap strip button on the monitor page's control panel uploads a new overlay for any design: a PNG the strip's size, transparent where the photos go. The booth checks it fits and prints it over the design between guests. The design's own overlay is kept and can always be put back.");
-        AddCheckField(c, "Let the monitor page swap the strip", sm.RemoteStrips,
-            v => { sm.RemoteStrips = v; RefreshCurrentCategory(); },
+        var jalleDor = _profile.JalleDor;
+        var card = AddCard("Swap the strip from the monitor page", "A Swap strip button on the monitor page's control panel uploads a new overlay for any design: a PNG the strip's size, transparent where the photos go. The booth checks it fits and prints it over the design between guests. The design's own overlay is kept and can always be put back.");
+        AddCheckField(card, "Let the monitor page swap the strip", jalleDor.RemoteStrips,
+            v => { jalleDor.RemoteStrips = v; RefreshCurrentCategory(); },
             "Off: the monitor page offers no Swap strip, and the booth refuses one sent anyway.");
-        if (sm.RemoteStrips)
+        if (jalleDor.RemoteStrips)
         {
-            AddSigningNotices(c, "Swap strip");
+            AddSigningNotices(card, "Swap strip");
             // With strips off the overlay is never put on anything, so the page
             // would offer a swap that nothing on the strip uses.
             if (!_profile.StripLayout.Enabled)
             {
-                AddNotice(c, Warning, "Strip printing is off.",
+                AddNotice(card, Warning, "Strip printing is off.",
                     "The page has nothing to swap. Check \"Print sessions as photo strip designs\" under Photo Strip.");
             }
         }
         // Called with swaps off too, so an overlay already sent can still be put back.
-        AddSwappedDesigns(c);
+        AddSwappedDesigns(card);
     }
 
     // What the booth has been sent, with one button per design to put its own
