@@ -26,39 +26,39 @@ public partial class SettingsPanel
         var print = _profile.PrintOptions;
 
         var confirm = AddCard("How prints come out", "Copies, confirmation and sharpening. These apply to every printer.");
-        var c1 = AddGrid(confirm);
-        AddIntField(c1, "Copies per print", print.Copies, v => print.Copies = v,
+        var confirmGrid = AddGrid(confirm);
+        AddIntField(confirmGrid, "Copies per print", print.Copies, v => print.Copies = v,
                     "A two-up strip layout already puts two strips on one sheet, so one copy gives the guest two strips.", "copies", ProfileLimits.Copies);
-        AddIntField(c1, "Maximum copies allowed", print.MaxCopies, v => print.MaxCopies = v,
+        AddIntField(confirmGrid, "Maximum copies allowed", print.MaxCopies, v => print.MaxCopies = v,
                     "The most a guest can choose on a screen that lets them pick.", null, ProfileLimits.MaxCopies);
-        AddIntField(c1, "Maximum prints per session", print.MaxPrintsPerSession, v => print.MaxPrintsPerSession = v,
+        AddIntField(confirmGrid, "Maximum prints per session", print.MaxPrintsPerSession, v => print.MaxPrintsPerSession = v,
                     "The most one guest's session can print, however many times they press print. Number pickers stop at what is left, and print buttons do nothing once it is used up. 0 means no limit.", "prints", ProfileLimits.MaxPrintsPerSession);
-        AddCheckField(c1, "Confirm before printing", print.ConfirmBeforePrint, v => print.ConfirmBeforePrint = v,
+        AddCheckField(confirmGrid, "Confirm before printing", print.ConfirmBeforePrint, v => print.ConfirmBeforePrint = v,
                       "Asks in a pop-up before every print, in the pop-up look under Look and feel. No, or no answer before the timeout, skips the print.");
-        AddStyledTextField(c1, "Confirmation question", print.ConfirmTitle, v => print.ConfirmTitle = v,
+        AddStyledTextField(confirmGrid, "Confirmation question", print.ConfirmTitle, v => print.ConfirmTitle = v,
                            "Empty asks \"Print your photo?\"");
-        AddStyledTextField(c1, "Confirmation detail", print.ConfirmSubtitle, v => print.ConfirmSubtitle = v,
+        AddStyledTextField(confirmGrid, "Confirmation detail", print.ConfirmSubtitle, v => print.ConfirmSubtitle = v,
                            "A smaller line under the question. Empty for none.");
-        AddTextField(c1, "Yes button", print.ConfirmYesText, v => print.ConfirmYesText = v,
+        AddTextField(confirmGrid, "Yes button", print.ConfirmYesText, v => print.ConfirmYesText = v,
                      "Empty says \"Yes, print\"");
-        AddTextField(c1, "No button", print.ConfirmNoText, v => print.ConfirmNoText = v,
+        AddTextField(confirmGrid, "No button", print.ConfirmNoText, v => print.ConfirmNoText = v,
                      "Empty says \"Cancel\"");
 
-        var c2 = AddGrid(AddAdvanced(confirm));
-        AddIntField(c2, "Sharpen amount", print.SharpenAmount, v => print.SharpenAmount = v,
+        var advancedGrid = AddGrid(AddAdvanced(confirm));
+        AddIntField(advancedGrid, "Sharpen amount", print.SharpenAmount, v => print.SharpenAmount = v,
                     "Dye-sub prints come out slightly soft, so a modest amount helps. Too much draws white edges around people.", "of 100", ProfileLimits.SharpenAmount);
-        AddIntField(c2, "Confirm timeout", print.ConfirmTimeoutSeconds, v => print.ConfirmTimeoutSeconds = v,
+        AddIntField(advancedGrid, "Confirm timeout", print.ConfirmTimeoutSeconds, v => print.ConfirmTimeoutSeconds = v,
                     "How long the confirmation waits before skipping the print.", "s", ProfileLimits.ConfirmTimeoutSeconds);
-        AddCheckField(c2, "Duplex (double-sided) printing", print.Duplex, v => print.Duplex = v,
+        AddCheckField(advancedGrid, "Duplex (double-sided) printing", print.Duplex, v => print.Duplex = v,
                       "Only on printers that support it. Dye-sub booth printers do not.");
 
         // Reprints.
-        var rCard = AddCard("Reprints", "Lets a guest print a strip they already took. Off by default to save paper.");
-        var r1 = AddGrid(rCard);
-        AddCheckField(r1, "Allow reprints", print.AllowReprints, v => print.AllowReprints = v);
-        AddIntField(r1, "Only offer the last", print.ReprintWindowHours, v => print.ReprintWindowHours = v,
+        var reprintCard = AddCard("Reprints", "Lets a guest print a strip they already took. Off by default to save paper.");
+        var reprintGrid = AddGrid(reprintCard);
+        AddCheckField(reprintGrid, "Allow reprints", print.AllowReprints, v => print.AllowReprints = v);
+        AddIntField(reprintGrid, "Only offer the last", print.ReprintWindowHours, v => print.ReprintWindowHours = v,
                     "Keeps other events' photos off tonight's reprint screen.", "hours (0 = everything)", ProfileLimits.ReprintWindowHours);
-        AddHint(r1, "Make a screen a reprint screen under Screens, on that screen's card. Studio can reprint any session from Gallery.");
+        AddHint(reprintGrid, "Make a screen a reprint screen under Screens, on that screen's card. Studio can reprint any session from Gallery.");
     }
 
     // ---- The printer list ---------------------------------------------
