@@ -41,8 +41,8 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
     /// </summary>
     private bool _loading = true;
     private double _snapInches = 1.0 / 8;   // drag snap, in inches
-    private readonly List<(Slider Slider, TextBox Box, Func<double> Read, string Format)> _sliderBoxes = new();
-    private readonly List<(StripItem Item, Border Frame, TextBlock Name)> _layerRows = new();
+    private readonly List<(Slider Slider, TextBox Box, Func<double> PerUnit, string Format)> _sliderBoxes = new();
+    private readonly List<(StripItem Item, Border Frame, TextBlock Readout)> _layerRows = new();
 
     public StripDesignerWindow(Profile profile, string profileDirectory, string designName)
     {

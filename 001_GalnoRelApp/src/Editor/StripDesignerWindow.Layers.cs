@@ -21,7 +21,7 @@ public partial class StripDesignerWindow
     /// <summary>The band (above/below) divider each drag can land on.</summary>
     private void AddBand(string title, bool? above)
     {
-        bool band;
+        bool bandAbove;
         // Without a side the row is only a heading and takes no drops.
         var row = new DockPanel { Margin = new Thickness(12, 8, 12, 3), AllowDrop = above.HasValue };
         var line = new Border
@@ -43,7 +43,7 @@ public partial class StripDesignerWindow
         row.Children.Add(line);
         if (above is { } b)
         {
-            band = b;
+            bandAbove = b;
             row.DragOver += (_, e) =>
             {
                 // Photos cannot change sides, so the bands refuse them.
@@ -59,7 +59,7 @@ public partial class StripDesignerWindow
                 {
                     return;
                 }
-                MoveToBand(item, band);
+                MoveToBand(item, bandAbove);
                 e.Handled = true;
             };
         }
@@ -87,7 +87,7 @@ public partial class StripDesignerWindow
     private Border ArtworkRow(string what, string detail)
     {
         var content = new DockPanel { LastChildFill = true };
-        var band = new Border
+        var dot = new Border
         {
             Width = 9,
             Height = 9,
@@ -96,8 +96,8 @@ public partial class StripDesignerWindow
             Margin = new Thickness(20, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        DockPanel.SetDock(band, Dock.Left);
-        var lock_ = new TextBlock
+        DockPanel.SetDock(dot, Dock.Left);
+        var coversMark = new TextBlock
         {
             Text = "●",
             FontSize = 9,
@@ -106,9 +106,9 @@ public partial class StripDesignerWindow
             Margin = new Thickness(6, 0, 0, 0),
             ToolTip = "Covers the whole strip. Change it under Design.",
         };
-        DockPanel.SetDock(lock_, Dock.Right);
-        content.Children.Add(band);
-        content.Children.Add(lock_);
+        DockPanel.SetDock(coversMark, Dock.Right);
+        content.Children.Add(dot);
+        content.Children.Add(coversMark);
         content.Children.Add(new TextBlock
         {
             Text = $"{what} · {Path.GetFileName(detail)}",
@@ -154,7 +154,7 @@ public partial class StripDesignerWindow
         DockPanel.SetDock(grip, Dock.Left);
 
         // A dot in the kind's colour, dimmed while the item is hidden.
-        var band = new Border
+        var dot = new Border
         {
             Width = 9,
             Height = 9,
@@ -164,7 +164,7 @@ public partial class StripDesignerWindow
             Margin = new Thickness(0, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        DockPanel.SetDock(band, Dock.Left);
+        DockPanel.SetDock(dot, Dock.Left);
 
         // Eye and lock are small, always-visible toggles of their own model,
         // never a context menu you have to go and find.
@@ -185,8 +185,8 @@ public partial class StripDesignerWindow
             RefreshProperties();
         };
         DockPanel.SetDock(eye, Dock.Right);
-        var lock_ = SmallIconButton(locked ? "●" : "○", locked ? "Locked. Click to unlock." : "Lock, so it cannot be dragged by accident.");
-        lock_.Click += (_, e) =>
+        var lockButton = SmallIconButton(locked ? "●" : "○", locked ? "Locked. Click to unlock." : "Lock, so it cannot be dragged by accident.");
+        lockButton.Click += (_, e) =>
         {
             e.Handled = true;
             // Only the list is rebuilt, because locking changes the row's glyph but not what is
@@ -197,7 +197,7 @@ public partial class StripDesignerWindow
             }
             RefreshLayers();
         };
-        DockPanel.SetDock(lock_, Dock.Right);
+        DockPanel.SetDock(lockButton, Dock.Right);
 
         var size = new TextBlock
         {
@@ -220,8 +220,8 @@ public partial class StripDesignerWindow
         // Order matters in a DockPanel. The right-docked lock is added before the eye so it sits
         // outermost, and the name goes last so it fills what is left.
         content.Children.Add(grip);
-        content.Children.Add(band);
-        content.Children.Add(lock_);
+        content.Children.Add(dot);
+        content.Children.Add(lockButton);
         content.Children.Add(eye);
         content.Children.Add(size);
         content.Children.Add(name);
