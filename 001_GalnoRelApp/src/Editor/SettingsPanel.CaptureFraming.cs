@@ -178,7 +178,7 @@ public partial class SettingsPanel
         {
             // Each owner is named by its name, or by its id when the name is blank. It is listed
             // once however many of its buttons use the filter.
-            var used = buttons.Select(x => string.IsNullOrWhiteSpace(x.Item1.Name) ? x.Item1.Id : x.Item1.Name).Distinct().ToList();
+            var used = buttons.Select(x => string.IsNullOrWhiteSpace(x.Screen.Name) ? x.Screen.Id : x.Screen.Name).Distinct().ToList();
             if (used.Count > 0 || designs.Count > 0)
             {
                 var where = new List<string>();

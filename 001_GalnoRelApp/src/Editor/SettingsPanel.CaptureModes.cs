@@ -285,7 +285,7 @@ public partial class SettingsPanel : UserControl
                 RedrawSessionRun();
             }, "From the PC's microphone, including a webcam's built-in mic. "
             + "With no microphone the clip is silent.");
-        var sizes = new[]
+        var sizes = new (int Width, string Label)[]
         {
             (640, "640 wide (smallest)"), (960, "960 wide"),
             (1280, "720p (recommended)"), (1920, "1080p (largest)")
@@ -293,33 +293,33 @@ public partial class SettingsPanel : UserControl
         // A width stored outside the presets gets its own "custom" entry. First below then always
         // finds a match, and the stored value is shown unchanged. For example, 800 adds "800 wide
         // (custom)".
-        if (!sizes.Any(o => o.Item1 == mode.VideoWidth))
+        if (!sizes.Any(o => o.Width == mode.VideoWidth))
         {
             sizes = sizes.Append((mode.VideoWidth, $"{mode.VideoWidth} wide (custom)")).ToArray();
         }
-        (int, string) resolution = sizes.First(o => o.Item1 == mode.VideoWidth);
-        AddComboField(grid, "Picture size", sizes.Select(o => o.Item2).ToArray(),
-            resolution.Item2, v =>
+        (int Width, string Label) resolution = sizes.First(o => o.Width == mode.VideoWidth);
+        AddComboField(grid, "Picture size", sizes.Select(o => o.Label).ToArray(),
+            resolution.Label, v =>
             {
                 // Maps the chosen label back to its width, so every label in sizes must be
                 // distinct. The lambda reads the variable sizes, which by now includes any custom
                 // entry.
-                mode.VideoWidth = sizes.First(o => o.Item2 == v).Item1;
+                mode.VideoWidth = sizes.First(o => o.Label == v).Width;
                 RedrawSessionRun();
             }, "Never bigger than the camera's live view. 720p is about "
             + "3 MB for 10 seconds. 1080p is twice that and works the PC harder.");
-        var rates = new[] { (15, "15 (lightest)"), (24, "24 (recommended)"), (30, "30 (smoothest)") };
+        var rates = new (int Fps, string Label)[] { (15, "15 (lightest)"), (24, "24 (recommended)"), (30, "30 (smoothest)") };
         // Works like the sizes above. An unlisted rate such as 25 becomes "25 (custom)", so both
         // the lookup and the reverse mapping succeed.
-        if (!rates.Any(o => o.Item1 == mode.VideoFps))
+        if (!rates.Any(o => o.Fps == mode.VideoFps))
         {
             rates = rates.Append((mode.VideoFps, $"{mode.VideoFps} (custom)")).ToArray();
         }
-        (int, string) rate = rates.First(o => o.Item1 == mode.VideoFps);
-        AddComboField(grid, "Frames a second", rates.Select(o => o.Item2).ToArray(),
-            rate.Item2, v =>
+        (int Fps, string Label) rate = rates.First(o => o.Fps == mode.VideoFps);
+        AddComboField(grid, "Frames a second", rates.Select(o => o.Label).ToArray(),
+            rate.Label, v =>
             {
-                mode.VideoFps = rates.First(o => o.Item2 == v).Item1;
+                mode.VideoFps = rates.First(o => o.Label == v).Fps;
                 RedrawSessionRun();
             }, "A tethered camera may send fewer frames than this. The clip "
             + "still plays at the right speed.");

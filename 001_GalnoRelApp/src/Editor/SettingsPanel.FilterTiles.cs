@@ -76,17 +76,17 @@ public partial class SettingsPanel : UserControl, IComponentConnector
         AddHint(card, "Write what the photo should become, try it on a picture, then link it to a button or a design.");
     }
 
-    private Border FilterTile(PhotoFilter filter, List<(Screen , Hotspot )> buttons, Action edit = null)
+    private Border FilterTile(PhotoFilter filter, List<(Screen Screen, Hotspot Hotspot)> buttons, Action edit = null)
     {
         var id = filter.Id;
         var enabled = _profile.Filters.ContainsKey(id);
         // Each button counts once, however many matching actions it has. Ids match ignoring case,
         // and a screen without a name is shown by its id.
         var usedOn = buttons
-            .Where(b => b.Item2.Actions.Any(a => a.Type == ActionType.SelectFilter
-                                                 && string.Equals(a.Target, id, StringComparison.OrdinalIgnoreCase)))
-            .Select(b => (Screen: string.IsNullOrWhiteSpace(b.Item1.Name) ? b.Item1.Id : b.Item1.Name,
-                Button: b.Item2.Id))
+            .Where(b => b.Hotspot.Actions.Any(a => a.Type == ActionType.SelectFilter
+                                                   && string.Equals(a.Target, id, StringComparison.OrdinalIgnoreCase)))
+            .Select(b => (Screen: string.IsNullOrWhiteSpace(b.Screen.Name) ? b.Screen.Id : b.Screen.Name,
+                Button: b.Hotspot.Id))
             .ToList();
         // The original filter is always shown as on, and its switch is disabled.
         var always = Profile.IsOriginalFilter(id);
