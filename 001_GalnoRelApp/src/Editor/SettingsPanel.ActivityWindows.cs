@@ -615,7 +615,7 @@ public partial class SettingsPanel : UserControl
     private string WriteMicrositePage(string dir, bool forceCustom)
     {
         Directory.CreateDirectory(dir);
-        var items = new[]
+        var items = new (string Name, int Width, int Height, string Label)[]
         {
             ("strip.jpg", 360, 720, "STRIP"),
             ("IMG_1.jpg", 480, 480, "PHOTO 1"),
@@ -636,7 +636,7 @@ public partial class SettingsPanel : UserControl
             Code = "PREVIEW",
             WhenUtc = DateTime.UtcNow,
             Photos = 3,
-            Files = items.Select(i => "s/PREVIEW/" + i.Item1).ToArray()
+            Files = items.Select(i => "s/PREVIEW/" + i.Name).ToArray()
         };
         // Works on a copy, so forcing the custom page never changes the saved profile.
         var s = _profile.Microsite.Clone();

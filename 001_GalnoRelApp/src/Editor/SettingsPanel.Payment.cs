@@ -230,5 +230,5 @@ public partial class SettingsPanel
     /// When no entry in DeliveryProviders matches, the provider string itself is shown.
     /// </summary>
     private static string DeliveryLabel(string provider) =>
-        DeliveryProviders.FirstOrDefault(p => string.Equals(p.Item1, provider, StringComparison.OrdinalIgnoreCase)).Item2 ?? provider;
+        DeliveryProviders.FirstOrDefault(p => string.Equals(p.Provider, provider, StringComparison.OrdinalIgnoreCase)).Label ?? provider;
 }

@@ -530,7 +530,7 @@ public partial class SettingsPanel : UserControl
 
     /// <summary>True while the Phone app tab is what is on this panel.</summary>
     bool PhoneAppShowing =>
-        StudioPages.Find(_currentCategory ?? "", OpenTab, true, false)?.Item2?.Name == "Phone app";
+        StudioPages.Find(_currentCategory ?? "", OpenTab, true, false)?.Tab?.Name == "Phone app";
 
     /// <summary>
     /// The message is kept as well as shown, so a rebuilt panel starts with it (see where note.Text

@@ -405,7 +405,7 @@ public partial class SettingsPanel
             body.Children.Add(buttons);
         }
 
-        var strong = StatusPill.Colors(kind).Item3;
+        var strong = StatusPill.Colors(kind).Edge;
         var stands = kind is StatusKind.Test or StatusKind.Off;
         var card = new Border { Style = (Style)ThemeResources.Res(this, "Card"), Child = grid };
         if (stands)

@@ -428,11 +428,11 @@ public partial class SettingsPanel
         // The lock is held only for the lookup. On a miss, rendering starts outside it.
         lock (StripThumbnails)
         {
-            if (StripThumbnails.TryGetValue(cacheKey, out var cached) && cached.Item1 == stamp)
+            if (StripThumbnails.TryGetValue(cacheKey, out var cached) && cached.Stamp == stamp)
             {
                 // A cached null image comes back as the "Could not draw this design" text, not as
                 // a redraw.
-                return ThumbnailPicture(cached.Item2);
+                return ThumbnailPicture(cached.Picture);
             }
         }
         // A plain Decorator keeps the picture's own size rather than filling the tile, so the sheet

@@ -21,13 +21,13 @@ public partial class SettingsPanel : UserControl
 
     private static readonly object AdvancedTag = new object();
 
-    private static readonly Dictionary<string, (string, BitmapImage)> StripThumbnails = new Dictionary<string, (string, BitmapImage)>();
+    private static readonly Dictionary<string, (string Stamp, BitmapImage Picture)> StripThumbnails = new Dictionary<string, (string Stamp, BitmapImage Picture)>();
     /// <summary>
     /// The count of one lets a single holder in at a time.
     /// </summary>
     private static readonly SemaphoreSlim ThumbnailGate = new SemaphoreSlim(1, 1);
 
-    private static readonly (string, string)[] DeliveryProviders =
+    private static readonly (string Provider, string Label)[] DeliveryProviders =
     {
         ("Qr", "QR code"),
         ("Sms", "Text message"),

@@ -73,7 +73,7 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
         foreach (var asset in _layout.Assets) _keepAspectModels.Add(asset);
 
         PresetCombo.ItemsSource = StripPresets.All.Select(p => p.Name).Append("Custom").ToArray();
-        SnapStepCombo.ItemsSource = SnapSteps.Select(s => s.Item1).ToArray();
+        SnapStepCombo.ItemsSource = SnapSteps.Select(s => s.Label).ToArray();
         RestoreSnapPreferences();
         BuildHandles();
         AddSliderBoxes();

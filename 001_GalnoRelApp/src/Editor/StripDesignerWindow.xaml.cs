@@ -31,7 +31,7 @@ public partial class StripDesignerWindow : Window, IColorPickerHost
     /// <summary>The eight resize handles, named by the edges they pull, and the rotation ring.</summary>
     private static readonly string[] HandleIds = ["nw", "n", "ne", "w", "e", "sw", "s", "se", "rot"];
     /// <summary>What the snap step list offers; the second is the default.</summary>
-    private static readonly (string, double Inches)[] SnapSteps =
+    private static readonly (string Label, double Inches)[] SnapSteps =
         [("1/16 in", 1.0 / 16), ("1/8 in", 1.0 / 8), ("1/4 in", 1.0 / 4), ("1/2 in", 1.0 / 2)];
 
     private Gesture _gesture;
