@@ -23,7 +23,7 @@ public partial class SettingsPanel
         var c = _profile.Cloud;
         // True only when the account ID, bucket, key ID and secret are all non-blank. The header
         // then counts the account and token steps as done, and the R2 find steps are passed false.
-        bool keysHidden = !string.IsNullOrWhiteSpace(c.AccountId) && !string.IsNullOrWhiteSpace(c.Bucket)
+        bool keysIn = !string.IsNullOrWhiteSpace(c.AccountId) && !string.IsNullOrWhiteSpace(c.Bucket)
             && !string.IsNullOrWhiteSpace(c.AccessKeyId) && !string.IsNullOrWhiteSpace(c.SecretAccessKey);
 
         AddCloudStatusCard();
@@ -32,12 +32,12 @@ public partial class SettingsPanel
         // Three states. When off, the text only notes whether the keys are already in. When on,
         // the status turns to a warning until HasConnection holds.
         AddConnectionHeader(setup,
-            !c.Enabled ? (keysHidden ? "Off, keys are in" : "Off")
+            !c.Enabled ? (keysIn ? "Off, keys are in" : "Off")
             : c.HasConnection ? "On" : "On, but not connected",
             !c.Enabled ? "Brush.BorderStrong" : c.HasConnection ? "Brush.Success" : "Brush.Warning",
             new[] { "Photo links that last", "Monitor page", "Microsite", "Whole-event gallery" },
-            new[] { ("Cloudflare account", keysHidden || !string.IsNullOrWhiteSpace(c.AccountId)), ("R2 bucket", !string.IsNullOrWhiteSpace(c.Bucket)),
-                    ("Token and keys", keysHidden), ("Test", _cloudTestPassed), ("Switch on", c.Enabled) },
+            new[] { ("Cloudflare account", keysIn || !string.IsNullOrWhiteSpace(c.AccountId)), ("R2 bucket", !string.IsNullOrWhiteSpace(c.Bucket)),
+                    ("Token and keys", keysIn), ("Test", _cloudTestPassed), ("Switch on", c.Enabled) },
             "About ten minutes the first time, mostly on Cloudflare's site. Cloudflare asks for a card to enable R2. 10 GB stays free.");
         // The card is rebuilt on toggle so the header's status text and its Switch on step follow
         // the new value.
@@ -49,7 +49,7 @@ public partial class SettingsPanel
         var setupGuide = AddCard("Cloudflare R2 storage", "10 GB is free and guests opening their photos costs nothing. The steps below say where each value is on Cloudflare's site.");
         AddSiteLink(setupGuide, "https://dash.cloudflare.com/?to=/:account/r2");
         AddGuideButton(setupGuide, "r2");
-        AddR2FindSteps(setupGuide, !keysHidden);
+        AddR2FindSteps(setupGuide, !keysIn);
         var setupForm = AddGrid(setupGuide);
         AddTextField(setupForm, "Account ID", c.AccountId, v => c.AccountId = v.Trim(),
             "Where to find it: dash.cloudflare.com, then R2 Object Storage in the left menu. It is on the right of the R2 overview page under Account details: 32 letters and digits. It is also the part before \".r2.cloudflarestorage.com\" in the S3 endpoint shown after you create a token.", wide: true);
@@ -272,23 +272,23 @@ public partial class SettingsPanel
         foreach (var field in current.Fields)
         {
             // Read the saved value first, falling back to the field's default.
-            string current2 = ai.Settings.TryGetValue(field.Key, out var s) ? s : field.Default;
+            string saved = ai.Settings.TryGetValue(field.Key, out var s) ? s : field.Default;
             // Any kind not listed is edited as a plain text field.
             switch (field.Kind)
             {
                 case AiFieldKind.Secret:
                     // Each setter captures its own loop field, since a foreach variable is fresh
                     // per iteration, and writes the answer under the field's key.
-                    AddSecretField(accountCard, field.Label, current2, v => ai.Settings[field.Key] = v, field.Info);
+                    AddSecretField(accountCard, field.Label, saved, v => ai.Settings[field.Key] = v, field.Info);
                     break;
                 case AiFieldKind.Model:
-                    BuildModelPicker(accountCard, ai, current, field, current2);
+                    BuildModelPicker(accountCard, ai, current, field, saved);
                     break;
                 case AiFieldKind.Choice:
-                    AddComboField(accountCard, field.Label, field.Options?.ToArray() ?? [], current2, v => ai.Settings[field.Key] = v, field.Info);
+                    AddComboField(accountCard, field.Label, field.Options?.ToArray() ?? [], saved, v => ai.Settings[field.Key] = v, field.Info);
                     break;
                 default:
-                    AddTextField(accountCard, field.Label, current2, v => ai.Settings[field.Key] = v, field.Info);
+                    AddTextField(accountCard, field.Label, saved, v => ai.Settings[field.Key] = v, field.Info);
                     break;
             }
         }
