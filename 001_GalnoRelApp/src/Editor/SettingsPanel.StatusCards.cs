@@ -277,18 +277,18 @@ public partial class SettingsPanel
         // This holds the first Cloud-category issue whose key is not in AcknowledgedIssues. If
         // there is one, the card shows "not connected" even when HasConnection is true, and the
         // issue's headline replaces the default detail text.
-        var acknowledged = PluginGates.Issues(_profile)
+        var openIssue = PluginGates.Issues(_profile)
             .FirstOrDefault(i => i.Category.Equals("Cloud", StringComparison.OrdinalIgnoreCase)
                                  && !_profile.AcknowledgedIssues.Contains(i.Key));
         var card = !cloud.Enabled
             ? StatusCard(StatusKind.Off, "Cloud storage is off",
                 "Photo links work only on the booth's Wi-Fi while the booth is on.", Array.Empty<string>(),
                 tutorial: CloudTutorial)
-            : cloud.HasConnection && acknowledged is null
+            : cloud.HasConnection && openIssue is null
                 ? StatusCard(StatusKind.Ok, "Cloud storage connected",
                     "Bucket " + (HideSecrets ? "hidden" : cloud.Bucket), Array.Empty<string>())
                 : StatusCard(StatusKind.Attention, "Cloud storage not connected",
-                    acknowledged?.Headline ?? "Photos stay on the booth until the keys are in.",
+                    openIssue?.Headline ?? "Photos stay on the booth until the keys are in.",
                     new[]
                     {
                         "Fill in the keys under \"Cloudflare R2 storage\" below.",
@@ -405,12 +405,12 @@ public partial class SettingsPanel
             body.Children.Add(buttons);
         }
 
-        var strong = StatusPill.Colors(kind).Edge;
-        var stands = kind is StatusKind.Test or StatusKind.Off;
+        var edge = StatusPill.Colors(kind).Edge;
+        var highlighted = kind is StatusKind.Test or StatusKind.Off;
         var card = new Border { Style = (Style)ThemeResources.Res(this, "Card"), Child = grid };
-        if (stands)
+        if (highlighted)
         {
-            card.BorderBrush = strong;
+            card.BorderBrush = edge;
             card.BorderThickness = new Thickness(1.5);
         }
         return card;
