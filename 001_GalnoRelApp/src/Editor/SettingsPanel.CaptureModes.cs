@@ -387,40 +387,40 @@ public partial class SettingsPanel : UserControl
             string caption;
             string subtitle;
             string style;
-            string detail;
+            string ink;
             switch (step.Kind)
             {
                 // The "0.#" format keeps at most one decimal and drops a trailing zero. 3,000 ms
                 // reads "3 s" and 2,500 ms reads "2.5 s".
                 case "countdown":
-                    (caption, subtitle, style, detail) =
+                    (caption, subtitle, style, ink) =
                         ($"{step.Milliseconds / 1000.0:0.#} s", "countdown", "Badge",
                             "Brush.TextSecondary");
                     break;
                 case "photo":
-                    (caption, subtitle, style, detail) =
+                    (caption, subtitle, style, ink) =
                         ("📷 " + PhotoNumber(step.Text), "shot", "Badge.Accent",
                             "Brush.AccentHover");
                     break;
                 case "burst":
-                    (caption, subtitle, style, detail) =
+                    (caption, subtitle, style, ink) =
                         ("📷📷 " + Math.Max(1, mode.FrameCount),
                             "burst", "Badge.Accent", "Brush.AccentHover");
                     break;
                 case "review":
-                    (caption, subtitle, style, detail) =
+                    (caption, subtitle, style, ink) =
                         ($"{step.Milliseconds / 1000.0:0.#} s", "shows", "Badge",
                             "Brush.TextSecondary");
                     break;
                 case "record":
-                    (caption, subtitle, style, detail) =
+                    (caption, subtitle, style, ink) =
                         ($"● {step.Milliseconds / 1000.0:0.#} s", "recording", "Badge.Accent",
                             "Brush.AccentHover");
                     break;
                 // Any other step kind is drawn as the final hand-off. It shows the target screen's
                 // name, or "Next" when no screen is chosen.
                 default:
-                    (caption, subtitle, style, detail) =
+                    (caption, subtitle, style, ink) =
                         ((!string.IsNullOrWhiteSpace(mode.AfterCaptureScreenId))
                             ? ScreenNameOf(mode.AfterCaptureScreenId!)
                             : "Next", "next screen", "Badge.Success",
@@ -443,7 +443,7 @@ public partial class SettingsPanel : UserControl
                     Text = caption,
                     FontWeight = FontWeights.SemiBold,
                     FontSize = 12.5,
-                    Foreground = ThemeResources.Ink(this, detail)
+                    Foreground = ThemeResources.Ink(this, ink)
                 }
             });
             chip.Children.Add(new TextBlock
@@ -467,9 +467,9 @@ public partial class SettingsPanel : UserControl
 
         // The strip's photo count is passed only when the strip layout is on. Otherwise it is
         // zero.
-        int session = _profile.StripLayout.Enabled
+        int stripSlots = _profile.StripLayout.Enabled
             ? _profile.StripLayout.RequiredPhotoCount : 0;
-        string? advice = CaptureSequence.Advice(mode, kind, session);
+        string? advice = CaptureSequence.Advice(mode, kind, stripSlots);
         _sessionRunAdvice.Text = advice is null ? "" : "⚠  " + advice;
         // Collapsed when there is no advice, so an empty warning line takes no space.
         _sessionRunAdvice.Visibility = advice is null
