@@ -112,7 +112,7 @@ public partial class SettingsPanel : UserControl
             "Photos taken during it belong to it, so a client can be sent only their own evening's pictures.");
 
         var status = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
-        var note = Segmented(new[] { "Always trading", "Only during bookings" },
+        var modeSwitch = Segmented(new[] { "Always trading", "Only during bookings" },
             a.Enabled ? 1 : 0,
             picked =>
             {
@@ -122,35 +122,35 @@ public partial class SettingsPanel : UserControl
                 ProfileEdited?.Invoke(this, EventArgs.Empty);
                 RefreshCurrentCategory();
             });
-        note.ToolTip = "Only during bookings: the booth trades only inside booked hours. " +
+        modeSwitch.ToolTip = "Only during bookings: the booth trades only inside booked hours. " +
             "Always trading: it trades whenever it is on, and events only group photos.";
-        DockPanel.SetDock(note, Dock.Right);
-        status.Children.Add(note);
+        DockPanel.SetDock(modeSwitch, Dock.Right);
+        status.Children.Add(modeSwitch);
 
         // The state is worked out once from the clock read when the page is built. It only changes
         // when the page is rebuilt.
-        var states = a.ModeAt(now) switch
+        (string Text, string BrushKey) states = a.ModeAt(now) switch
         {
             BoothMode.Closed => ("Closed", "Brush.Danger"),
             BoothMode.DigitalOnly => ("Open, digital only", "Brush.Warning"),
             _ => ("Open, printing and digital", "Brush.Success"),
         };
-        var said = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        var summary = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var dot = new StackPanel { Orientation = Orientation.Horizontal };
         dot.Children.Add(new Ellipse
         {
             Width = 9, Height = 9,
-            Fill = (Brush)ThemeResources.Res(this, states.Item2),
+            Fill = (Brush)ThemeResources.Res(this, states.BrushKey),
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 7, 0),
         });
         dot.Children.Add(new TextBlock
         {
-            Text = "Right now: " + states.Item1,
+            Text = "Right now: " + states.Text,
             FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         });
-        said.Children.Add(dot);
+        summary.Children.Add(dot);
 
         var detail = new List<string>();
         ActivityWindow? current = a.EventAt(now);
@@ -170,7 +170,7 @@ public partial class SettingsPanel : UserControl
             detail.Add($"next opens {opens:ddd MMM d, h:mm tt}");
         }
 
-        said.Children.Add(new TextBlock
+        summary.Children.Add(new TextBlock
         {
             Text = detail.Count == 0
                 ? (a.Enabled ? "Nothing booked ahead." : "Trades whenever it is on. Events only group photos.")
@@ -178,7 +178,7 @@ public partial class SettingsPanel : UserControl
             Style = (Style)ThemeResources.Res(this, "Text.Hint"),
             Margin = new Thickness(16, 2, 0, 0),
         });
-        status.Children.Add(said);
+        status.Children.Add(summary);
         run.Children.Add(status);
 
         if (a.Enabled)
@@ -317,7 +317,7 @@ public partial class SettingsPanel : UserControl
     /// </summary>
     FrameworkElement BuildBookingsCalendar(ActivitySchedule a)
     {
-        var array = new StackPanel();
+        var calendar = new StackPanel();
         var host = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
 
         var back = new Button { Content = "‹", Width = 28, Padding = new Thickness(0, 2, 0, 2) };
@@ -364,7 +364,7 @@ public partial class SettingsPanel : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         });
-        array.Children.Add(host);
+        calendar.Children.Add(host);
 
         var grid = new UniformGrid { Columns = 7 };
         DayOfWeek first = CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
@@ -453,13 +453,13 @@ public partial class SettingsPanel : UserControl
             }
         }
 
-        array.Children.Add(grid);
+        calendar.Children.Add(grid);
 
         var key = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         key.Children.Add(KeySwatch("Brush.AccentSoft", "booked"));
         key.Children.Add(KeySwatch("Brush.CardMuted", "weekly hours"));
-        array.Children.Add(key);
+        calendar.Children.Add(key);
 
-        return array;
+        return calendar;
     }
 }
