@@ -24,7 +24,7 @@ public partial class SettingsPanel
         // photo" and a one-photo design does not get the "Wants" warning.
         int sessionPhotos = Math.Max(1, _profile.CaptureModes.Resolve(SessionKind.Stills, _profile.Session).FrameCount);
 
-        var assigned = StripDesignCatalog.Names(_profile);
+        var designNames = StripDesignCatalog.Names(_profile);
         var head = new DockPanel();
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(toolbar, Dock.Right);
@@ -36,11 +36,11 @@ public partial class SettingsPanel
         toolbar.Children.Add(create);
         head.Children.Add(toolbar);
 
-        var source = new StackPanel();
-        source.Children.Add(new TextBlock { Text = "Designs", Style = (Style)ThemeResources.Res(this, "Text.SectionHeader") });
-        source.Children.Add(new TextBlock
+        var intro = new StackPanel();
+        intro.Children.Add(new TextBlock { Text = "Designs", Style = (Style)ThemeResources.Res(this, "Text.SectionHeader") });
+        intro.Children.Add(new TextBlock
         {
-            Text = (assigned.Count == 0
+            Text = (designNames.Count == 0
                 ? "The first design is the default and prints for every session. Add another and a button with the action \"Pick a print design\" can offer it. "
                 : "The first design is the default. A button with the action \"Pick a print design\", set under Configure, picks another. ") +
                 $"The session takes {sessionPhotos} photo{(sessionPhotos == 1 ? "" : "s")}.",
@@ -65,17 +65,17 @@ public partial class SettingsPanel
         enabled.Checked += (_, _) => switched(true);
         enabled.Unchecked += (_, _) => switched(false);
 
-        AddSwappedDesigns(source);
-        source.Children.Add(enabled);
-        source.Children.Add(new TextBlock
+        AddSwappedDesigns(intro);
+        intro.Children.Add(enabled);
+        intro.Children.Add(new TextBlock
         {
             Text = enabled.IsChecked == true
-                ? (assigned.Count == 0 ? "On: every session prints the Default print below." : "On: every session prints the Default print, or the one a button picks.")
+                ? (designNames.Count == 0 ? "On: every session prints the Default print below." : "On: every session prints the Default print, or the one a button picks.")
                 : "Off: the booth prints one plain photo per print and ignores every design.",
             Style = (Style)ThemeResources.Res(this, "Text.Hint"), Margin = new Thickness(26, 2, 0, 0)
         });
 
-        head.Children.Add(source);
+        head.Children.Add(intro);
 
         var namesCard = new Border { Style = (Style)ThemeResources.Res(this, "Card"), Padding = new Thickness(18, 16, 18, 16), Child = head };
         CategoryPanel.Children.Add(namesCard);
@@ -93,7 +93,7 @@ public partial class SettingsPanel
                 Foreground = (Brush)ThemeResources.Res(this, "Brush.TextSecondary"),
                 FontSize = 12
             });
-            var whoa = new Border
+            var offWarning = new Border
             {
                 Background = (Brush)ThemeResources.Res(this, "Brush.WarningSoft"),
                 BorderBrush = (Brush)ThemeResources.Res(this, "Brush.Warning"),
@@ -103,14 +103,14 @@ public partial class SettingsPanel
                 Margin = new Thickness(0, 10, 0, 0),
                 Child = off
             };
-            CategoryPanel.Children.Add(whoa);
+            CategoryPanel.Children.Add(offWarning);
         }
 
         var row = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
         // The built-in Default first: a session with nothing chosen prints it.
         row.Children.Add(DesignCard(null, _profile.StripLayout, media, sessionPhotos));
         // Named designs follow the order Names returns, after the Default.
-        foreach (string name in assigned)
+        foreach (string name in designNames)
         {
             // The indexer throws if Names returns a name that is not a key of StripDesigns.
             row.Children.Add(DesignCard(name, _profile.StripDesigns[name], media, sessionPhotos));
