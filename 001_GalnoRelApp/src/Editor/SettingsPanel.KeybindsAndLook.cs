@@ -69,7 +69,7 @@ public partial class SettingsPanel : UserControl
         addButton.Click += (_, _) =>
         {
             AddKeybind(pick);
-            ScrollShelfTo(UnderTheSticky(pick));
+            ScrollPageTo(UnderTheSticky(pick));
         };
         addRow.Children.Add(pick);
         addRow.Children.Add(addButton);
@@ -140,7 +140,7 @@ public partial class SettingsPanel : UserControl
 
             ProfileEdited?.Invoke(this, EventArgs.Empty);
             RefreshCurrentCategory();
-            ScrollShelfTo(UnderTheSticky(removeKey));
+            ScrollPageTo(UnderTheSticky(removeKey));
         };
         // Docked and added first, so it claims the right edge before the capture box and combo
         // take the left. LastChildFill is off, so the last child does not stretch.
@@ -184,7 +184,7 @@ public partial class SettingsPanel : UserControl
 
             ProfileEdited?.Invoke(this, EventArgs.Empty);
             RefreshCurrentCategory();
-            ScrollShelfTo(UnderTheSticky(worksOn));
+            ScrollPageTo(UnderTheSticky(worksOn));
         };
         keyRow.Children.Add(worksOn);
         // Only a key bound to one screen gets this summary.

@@ -428,7 +428,7 @@ namespace GalnoRel.App.Editor
         }
 
         /// <summary>Scrolls the page once the rebuilt page has been laid out.</summary>
-        private void ScrollShelfTo(double offset) =>
+        private void ScrollPageTo(double offset) =>
             Dispatcher.BeginInvoke(new Action(() => PageScroller.ScrollToVerticalOffset(offset)), DispatcherPriority.Loaded);
 
         // A FieldGrid places the row as a half; a plain panel gets the row whole.
@@ -568,8 +568,8 @@ namespace GalnoRel.App.Editor
 
         private void BuildProfileInfo()
         {
-            var name = AddCard("Name and start screen", "What this booth is called, and the screen a guest sees first.");
-            var grid = AddGrid(name);
+            var card = AddCard("Name and start screen", "What this booth is called, and the screen a guest sees first.");
+            var grid = AddGrid(card);
             AddTextField(grid, "Name", _profile.Name, v => _profile.Name = v);
             AddTextField(grid, "Description", _profile.Description, v => _profile.Description = v, null, true, 500);
             // Second-screen screens cannot be chosen as the start screen.
@@ -577,13 +577,13 @@ namespace GalnoRel.App.Editor
             AddComboField(grid, "Start Screen", pages, _profile.StartScreenId, v => _profile.StartScreenId = v,
                 "The screen the booth waits on, and returns to after every session.");
 
-            var id = AddGrid(AddAdvanced(name));
+            var idGrid = AddGrid(AddAdvanced(card));
             // SlugId runs both on display and on store, so the field and the profile agree.
-            AddTextField(id, "Profile Id", _profile.Id, v => _profile.Id = Core.ProfileLimits.SlugId(v),
+            AddTextField(idGrid, "Profile Id", _profile.Id, v => _profile.Id = Core.ProfileLimits.SlugId(v),
                 "The folder photos are filed under, and the name in the event log. Changing it on a booth that has "
                 + "already run leaves older photos where the gallery cannot find them. Rename the profile instead.",
                 normalize: Core.ProfileLimits.SlugId);
-            AddHint(id, "Letters, digits and dashes only. Anything else becomes a dash.");
+            AddHint(idGrid, "Letters, digits and dashes only. Anything else becomes a dash.");
 
             BuildProfilePicture();
             BuildAutoSave();
