@@ -467,9 +467,9 @@ public partial class SettingsPanel : UserControl
         Place(fields, idBox);
 
         AddLabel(fields, "PIN", $"At least {4} digits or characters. Only needed to pair a phone.");
-        var pin = new StackPanel { Orientation = Orientation.Horizontal };
-        var box = new PasswordBox { Width = 180, VerticalContentAlignment = VerticalAlignment.Center };
-        AutomationProperties.SetName(box, "PIN");
+        var pinRow = new StackPanel { Orientation = Orientation.Horizontal };
+        var pinBox = new PasswordBox { Width = 180, VerticalContentAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(pinBox, "PIN");
         var set = new Button
         {
             Content = settings.HasPassword ? "Save new ID and PIN" : "Save ID and PIN",
@@ -487,7 +487,7 @@ public partial class SettingsPanel : UserControl
                 return;
             }
 
-            if (!PhoneLink.PasswordIsUsable(box.Password))
+            if (!PhoneLink.PasswordIsUsable(pinBox.Password))
             {
                 SetStatus($"Type the PIN, at least {4} digits or characters.");
                 return;
@@ -495,7 +495,7 @@ public partial class SettingsPanel : UserControl
 
             // The PIN is read here on the window thread, because a PasswordBox can't be read from
             // inside Task.Run.
-            var typed = box.Password;
+            var typed = pinBox.Password;
             // Stays disabled while the key is derived. It is re-enabled only if saving fails,
             // because on success the panel is rebuilt.
             set.IsEnabled = false;
@@ -523,9 +523,9 @@ public partial class SettingsPanel : UserControl
             SetStatus("Pairing ID and PIN saved. Phones already paired keep working.");
             RefreshCurrentCategory();
         };
-        pin.Children.Add(box);
-        pin.Children.Add(set);
-        Place(fields, pin);
+        pinRow.Children.Add(pinBox);
+        pinRow.Children.Add(set);
+        Place(fields, pinRow);
     }
 
     /// <summary>True while the Phone app tab is what is on this panel.</summary>
