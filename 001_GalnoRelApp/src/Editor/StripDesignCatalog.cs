@@ -173,7 +173,7 @@ internal static class StripDesignCatalog
     public static List<string> ButtonsFor(Profile profile, string designName)
         => ActionListsOf(profile)
             .Where(x => x.Actions.Any(a =>
-                a.Type == ActionType.SelectStripDesign && Names(a.Target, designName)))
+                a.Type == ActionType.SelectStripDesign && TargetMatches(a.Target, designName)))
             .Select(x => x.Description)
             .ToList();
 
@@ -215,7 +215,7 @@ internal static class StripDesignCatalog
     /// An empty design name matches a null or empty target; otherwise the names must match
     /// ordinally.
     /// </summary>
-    private static bool Names(string target, string designName)
+    private static bool TargetMatches(string target, string designName)
         => designName.Length == 0
             ? string.IsNullOrEmpty(target)
             : string.Equals(target, designName, StringComparison.Ordinal);
