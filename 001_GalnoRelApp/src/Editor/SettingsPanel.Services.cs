@@ -187,8 +187,8 @@ public partial class SettingsPanel
         var options = AiServices.All;
         var current = AiServices.Resolve(ai);
 
-        var usage = AddCard("AI filters", "Turns a guest's photo into whatever a prompt says (a vampire, an oil painting) through an AI image service you hold the account with. You pay the service a few cents a photo. Every AI photo leaves the booth for that service, so say so on the screen where guests choose.");
-        AddConnectionHeader(usage,
+        var intro = AddCard("AI filters", "Turns a guest's photo into whatever a prompt says (a vampire, an oil painting) through an AI image service you hold the account with. You pay the service a few cents a photo. Every AI photo leaves the booth for that service, so say so on the screen where guests choose.");
+        AddConnectionHeader(intro,
             !ai.Enabled ? (ai.HasConnection ? "Off, key is in" : "Off") : ai.HasConnection ? "On · " + current.Name : "On, but no key",
             !ai.Enabled ? "Brush.BorderStrong" : ai.HasConnection ? "Brush.Success" : "Brush.Warning",
             new[] { "AI filters", "AI looks on a strip design" },
@@ -197,7 +197,7 @@ public partial class SettingsPanel
             null);
         // Turning AI on or off sets every AI filter to the same value. Turning it on
         // therefore also enables filters that were switched off one by one.
-        AddCheckField(usage, "Transform photos with AI", ai.Enabled, v =>
+        AddCheckField(intro, "Transform photos with AI", ai.Enabled, v =>
         {
             ai.Enabled = v;
             foreach (var f in _profile.AiFilters)
@@ -205,8 +205,8 @@ public partial class SettingsPanel
             RefreshCurrentCategory();
         }, "Off: no photo leaves the booth, whatever the screens offer. Filters are made under Filters / AI.");
 
-        AddHideKeysToggle(usage);
-        AddCopyFromProfile(usage, new[] { "ai" }, "the AI service");
+        AddHideKeysToggle(intro);
+        AddCopyFromProfile(intro, new[] { "ai" }, "the AI service");
 
         var service = AddCard("Service", "Each service shows its price and what signing up takes.");
         var picker = new ComboBox { Width = TextFieldWidth, HorizontalAlignment = HorizontalAlignment.Left };
