@@ -24,7 +24,7 @@ public partial class SettingsPanel : UserControl
         List<Screen> screens = KeyableScreens();
         // Falls back to the first keyable screen when the start screen is not found, and is null
         // when there are none.
-        Screen? anySelectedScreen = _profile.FindScreen(_profile.StartScreenId) ?? screens.FirstOrDefault();
+        Screen? flowScreen = _profile.FindScreen(_profile.StartScreenId) ?? screens.FirstOrDefault();
 
         StackPanel every = AddCard(EveryScreen, "Keys that work on every guest screen. A screen's own key with the same name "
             + "wins there. They wait while a card is being asked for, a keyboard is open, or a screen's own steps run (the countdown, the photo, the print), and do nothing on the screens the booth shows by itself, such as Waiting for the card or Booth closed.");
@@ -41,9 +41,9 @@ public partial class SettingsPanel : UserControl
 
         // Steps of every-screen keys are edited from a screen's Flow tab, so the button needs keys
         // to show and a screen to open.
-        if (_profile.Keybinds.Count > 0 && anySelectedScreen is not null)
+        if (_profile.Keybinds.Count > 0 && flowScreen is not null)
         {
-            every.Children.Add(OpenFlowButton(anySelectedScreen, "Edit their steps"));
+            every.Children.Add(OpenFlowButton(flowScreen, "Edit their steps"));
         }
 
         // Only screens with their own keys get a card.
