@@ -19,11 +19,14 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
             // 0 falls back to the preview interval; otherwise the interval is 1000 / fps ms. For
             // example, 30 gives 33 ms and 7 gives 142 ms.
             _recordingFps = Math.Clamp(value, 0, 30);
-            var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+            var interval = PollIntervalMs;
             try { _liveViewTimer?.Change(interval, interval); }
             catch (ObjectDisposedException) { /* Disconnecting in parallel. */ }
         }
     }
+    /// <summary>The live-view poll interval: 1000 / RecordingFps ms while recording, else the
+    /// preview interval.</summary>
+    private int PollIntervalMs => _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
     private readonly IReadOnlyDictionary<string, string> _deviceSettings;
     private readonly int _minFrameIntervalMs;
     private int _recordingFps;
@@ -151,7 +154,7 @@ public sealed class CanonEdsdkProvider : ICameraProvider, ICameraControls, IDisp
         // connection.
         Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
         Interlocked.Exchange(ref _pollInFlight, 0);
-        var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+        var interval = PollIntervalMs;
         _liveViewTimer = new System.Threading.Timer(_ => PollLiveView(),
             null, interval, interval);
     }

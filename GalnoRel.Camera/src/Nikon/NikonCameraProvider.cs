@@ -89,7 +89,7 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
             // Clamped to 0..30; 0 means "no recording rate" and falls back to the preview
             // interval, e.g. 25 fps gives a 40 ms period, 0 gives 1000/previewFps.
             _recordingFps = Math.Clamp(value, 0, 30);
-            var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+            var interval = PollIntervalMs;
             try
             {
                 // The timer may already be disposed by Disconnect on another thread; changing it
@@ -101,6 +101,9 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
             }
         }
     }
+    /// <summary>The live-view poll interval: 1000 / RecordingFps ms while recording, else the
+    /// preview interval.</summary>
+    private int PollIntervalMs => _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
 
     public string DeviceName { get; private set; } = "";
     public string ModuleName { get; private set; } = "";
@@ -175,7 +178,7 @@ public sealed class NikonCameraProvider : ICameraProvider, ICameraControls, IDis
                 // Starts the staleness clock at connect time so readiness does not report a stale
                 // feed before the first frame.
                 Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
-                var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+                var interval = PollIntervalMs;
                 _liveViewTimer = new Timer(_ => PollLiveView(), null, interval, interval);
                 return;
             }

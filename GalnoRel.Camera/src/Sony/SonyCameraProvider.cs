@@ -61,11 +61,14 @@ public sealed class SonyCameraProvider : ICameraProvider, ICameraControls, IDisp
         {
             // 0 falls back to the preview interval; otherwise the interval is 1000 / fps ms.
             _recordingFps = Math.Clamp(value, 0, 30);
-            var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+            var interval = PollIntervalMs;
             try { _liveViewTimer?.Change(interval, interval); }
             catch (ObjectDisposedException) { /* Disconnecting in parallel. */ }
         }
     }
+    /// <summary>The live-view poll interval: 1000 / RecordingFps ms while recording, else the
+    /// preview interval.</summary>
+    private int PollIntervalMs => _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
 
     public async Task ConnectAsync(CancellationToken ct = default)
     {
@@ -112,7 +115,7 @@ public sealed class SonyCameraProvider : ICameraProvider, ICameraControls, IDisp
         }
 
         Interlocked.Exchange(ref _lastFrameTicks, Environment.TickCount64);
-        var interval = _recordingFps > 0 ? 1000 / _recordingFps : _minFrameIntervalMs;
+        var interval = PollIntervalMs;
         _liveViewTimer = new Timer(_ => PollLiveView(), null, interval, interval);
     }
 
