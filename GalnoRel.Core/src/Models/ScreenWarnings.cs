@@ -159,6 +159,9 @@ public static class ScreenWarnings
                     : $"{overlaps} pairs of buttons overlap, so a tap in a shared area only reaches the one listed last. Move them apart."));
         }
 
+        // Only buttons with a size are drawn, so only they can be hidden or compete for taps.
+        var sizedButtons = hotspots.Where(h => h.Width > 0 && h.Height > 0).ToList();
+
         // This only applies when the design is drawn under the camera. A live view with no region
         // takes the whole screen.
         if (screen.ShowLiveView && !screen.DesignAboveLiveView)
@@ -166,12 +169,11 @@ public static class ScreenWarnings
             var liveView = screen.LiveViewRegion ?? LayoutRegion.Full();
             if (liveView.IsFullScreen)
             {
-                // Only buttons with a size count, and one such button is enough to raise it.
-                var sized = hotspots.Count(h => h.Width > 0 && h.Height > 0);
-                if (sized > 0)
+                // One sized button is enough to raise it.
+                if (sizedButtons.Count > 0)
                 {
                     warnings.Add(new ScreenWarning(LiveViewFillsScreen,
-                        $"Full-screen live view hides the design, so the guest cannot see {(sized == 1 ? "this screen's button" : $"this screen's {sized} buttons")}. " +
+                        $"Full-screen live view hides the design, so the guest cannot see {(sizedButtons.Count == 1 ? "this screen's button" : $"this screen's {sizedButtons.Count} buttons")}. " +
                         "Give live view a region, or check \"Draw the design on top of the camera\"."));
                 }
             }
@@ -179,7 +181,6 @@ public static class ScreenWarnings
 
         // A button over a form, a past-sessions browser or a photo pane competes with it for taps.
         // Checked against the whole region each of them takes taps on.
-        var sizedButtons = hotspots.Where(h => h.Width > 0 && h.Height > 0).ToList();
         var areas = TouchAreas(screen).ToList();
         var touches = new List<string>();
         // A button drawn below the area it overlaps cannot win a tap against it, so only the ones
