@@ -438,7 +438,7 @@ public partial class MainWindow : Window
                 UpdateGate.CanOffer(update, _updateSettings, CurrentBoothMoment(), DateTime.UtcNow).Allowed)
             {
                 // Named by version, so the same update downloads to the same file.
-                string path = Path.Combine(Path.GetTempPath(), "GalnoRel", "GalnoRel-" + update.Version + ".msi");
+                string path = InstallerPathFor(update);
                 UpdateClient.DownloadResult got = await UpdateClient.DownloadAsync(update, path);
                 if (got.Ready) _readyInstallerPath = got.Path; // Otherwise installing downloads it instead
             }
@@ -486,9 +486,14 @@ public partial class MainWindow : Window
         UpdateBanner.Visibility = Visibility.Collapsed;
     }
 
+    /// <summary>Where an update's installer is downloaded: named by version, so the same update
+    /// downloads to the same file.</summary>
+    private static string InstallerPathFor(AvailableUpdate update) =>
+        Path.Combine(Path.GetTempPath(), "GalnoRel", "GalnoRel-" + update.Version + ".msi");
+
     /// <summary>The installer already downloaded for this same version, or "" when there is none.</summary>
     private string ReadyInstallerFor(AvailableUpdate update) =>
-        string.Equals(Path.GetFileName(_readyInstallerPath), "GalnoRel-" + update.Version + ".msi",
+        string.Equals(Path.GetFileName(_readyInstallerPath), Path.GetFileName(InstallerPathFor(update)),
             StringComparison.OrdinalIgnoreCase) ? _readyInstallerPath : "";
 
     private async void UpdateInstall_Click(object sender, RoutedEventArgs e)
@@ -521,7 +526,7 @@ public partial class MainWindow : Window
             UpdateBannerProgress.Value = 0;
             UpdateBannerProgress.Visibility = Visibility.Visible;
 
-            string dest = Path.Combine(Path.GetTempPath(), "GalnoRel", "GalnoRel-" + update.Version + ".msi");
+            string dest = InstallerPathFor(update);
             // Progress<double> is created on the UI thread and reports back through it, so the bar
             // can be set directly.
             UpdateClient.DownloadResult got = await UpdateClient.DownloadAsync(
@@ -639,7 +644,7 @@ public partial class MainWindow : Window
         string path = ReadyInstallerFor(update);
         if (path.Length == 0)
         {
-            string dest = Path.Combine(Path.GetTempPath(), "GalnoRel", "GalnoRel-" + update.Version + ".msi");
+            string dest = InstallerPathFor(update);
             UpdateClient.DownloadResult got = await UpdateClient.DownloadAsync(update, dest);
             if (!got.Ready)
                 return (false, "The update could not be downloaded. Nothing was changed: " + got.Problem);
