@@ -239,7 +239,7 @@ namespace GalnoRel.App.Editor
                 // without tabs.
                 return _openTabs.TryGetValue(_currentCategory, out var tab)
                     ? tab
-                    : StudioPages.PanelTabs(_currentCategory).FirstOrDefault();
+                    : StudioPages.PanelTabs(_currentCategory, _profile.IsIos).FirstOrDefault();
             }
         }
 
@@ -312,7 +312,7 @@ namespace GalnoRel.App.Editor
         }
 
         private IReadOnlyList<string> TabsOnThisPage()
-            => _currentCategory == null ? Array.Empty<string>() : StudioPages.PanelTabs(_currentCategory);
+            => _currentCategory == null ? Array.Empty<string>() : StudioPages.PanelTabs(_currentCategory, _profile.IsIos);
         private string? OpenTabOnThisPage() => OpenTab;
         private void OpenTabOnThisPage(string? tab)
         {

@@ -164,7 +164,12 @@ namespace GalnoRel.App.Kiosk
         private Button DressKey(Button key)
         {
             var l = _look;
-            if (l == null) return key;
+            if (l == null)
+            {
+                // Unthemed keys keep the style's size, unless ApplyLook shrank them to fit the screen.
+                key.MinWidth = key.MinHeight = Math.Min(key.MinWidth, _keySize);
+                return key;
+            }
             key.FontFamily = string.IsNullOrWhiteSpace(l.Font) ? key.FontFamily : new FontFamily(l.Font);
             key.FontSize = Math.Max(8, l.KeyFontSize);
             key.MinWidth = _keySize;

@@ -332,12 +332,12 @@ internal static class StudioPages
 
     /// <summary>
     /// The tab names declared for a class, in page order. A class with no declared tab has no tabs,
-    /// and the carousel treats it as a page on its own.
+    /// and the carousel treats it as a page on its own. The iOS build lists only the tabs it keeps.
     /// </summary>
-    public static IReadOnlyList<string> PanelTabs(string category)
+    public static IReadOnlyList<string> PanelTabs(string category, bool ios = false)
     {
         // Every declared tab, whichever section brought the page into scope.
-        return All(jalleDor: true)
+        return All(jalleDor: true, ios)
             .SelectMany(p => p.Tabs)
             .Where(t => t.Tab is not null && string.Equals(t.Destination, category, StringComparison.OrdinalIgnoreCase))
             .Select(t => t.Tab!)

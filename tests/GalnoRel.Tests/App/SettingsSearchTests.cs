@@ -33,4 +33,12 @@ public class SettingsSearchTests
         Assert.Null(StudioPages.Find("Session Recording", null, jalleDor: false));
         Assert.Equal("JalleDor Features", StudioPages.Find("Session Recording", "Backup camera", jalleDor: true)!.Value.Page.Label);
     }
+
+    [Fact]
+    public void On_the_iOS_build_a_settings_page_offers_only_the_tabs_that_build_keeps()
+    {
+        Assert.Equal(["Copies & reprints"], StudioPages.PanelTabs("Print", ios: true));
+        Assert.Equal(["Live view", "Framing"], StudioPages.PanelTabs("Camera & Live View", ios: true));
+        Assert.Equal(["Publish", "Devices"], StudioPages.PanelTabs(StudioPages.IosPublishPage, ios: true));
+    }
 }
