@@ -239,7 +239,7 @@ namespace GalnoRel.App.Editor
                 // without tabs.
                 return _openTabs.TryGetValue(_currentCategory, out var tab)
                     ? tab
-                    : StudioPages.PanelTabs(_currentCategory, _profile.IsIos).FirstOrDefault();
+                    : TabsOnThisPage().FirstOrDefault();
             }
         }
 
